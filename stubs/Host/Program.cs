@@ -11,10 +11,10 @@ namespace Host
         public static int Main(string[] args)
         {
             string project = FindProject();
-            if (project == null) { Console.WriteLine("src/IxleVik.csproj not found."); return 1; }
+            if (project == null) { System.Console.WriteLine("src/IxleVik.csproj not found."); return 1; }
             var left = Regex.Matches(File.ReadAllText(project), "<Compile Remove=\"([^\"]+)\"");
-            Console.WriteLine($"IxleVik: {left.Count} source files are still outside the build:");
-            foreach (Match m in left) Console.WriteLine("  src/" + m.Groups[1].Value);
+            System.Console.WriteLine($"IxleVik: {left.Count} source files are still outside the build:");
+            foreach (Match m in left) System.Console.WriteLine("  src/" + m.Groups[1].Value);
             return 0;
         }
 

@@ -1,0 +1,6 @@
+// Stand-in for the game's soft-referenced asset layer (namespace SoftReferenceableAssets).
+
+namespace SoftReferenceableAssets
+{
+    public struct SoftReference<T> { }
+}
