@@ -1,16 +1,8 @@
-// Stand-in for the game's own assembly (Valheim's classes in the global namespace): a plain game that lets
-// the mod's code run. Skeleton of the types; their members are filled from the mod's callers.
+// Stand-in for the game's own assembly: network, world objects, pieces, object database, console and menus
+// (global namespace). A plain game that lets the mod's code run.
 using System;
 using UnityEngine;
 
-public class Character : MonoBehaviour { }
-public class Humanoid : Character { }
-public class Player : Humanoid { }
-public class ItemDrop : MonoBehaviour { }
-public class CharacterAnimEvent : MonoBehaviour { }
-public class Skills : MonoBehaviour { }
-public class InventoryGui : MonoBehaviour { }
-public class InventoryGrid : MonoBehaviour { }
 public class ObjectDB : MonoBehaviour { }
 public class Piece : MonoBehaviour { }
 public class PieceTable : MonoBehaviour { }
@@ -21,18 +13,12 @@ public class ZNetView : MonoBehaviour { }
 public class ZNetScene : MonoBehaviour { }
 public class ZSFX : MonoBehaviour { }
 public class ZSyncAnimation : MonoBehaviour { }
-public class Game : MonoBehaviour { }
-public class GameCamera : MonoBehaviour { }
-public class Hud : MonoBehaviour { }
-public class MessageHud : MonoBehaviour { }
 public class Minimap : MonoBehaviour { }
 public class Terminal : MonoBehaviour { }
 public class Chat : Terminal { }
 public class Console : Terminal { }
 public class FejdStartup : MonoBehaviour { }
 public class Menu : MonoBehaviour { }
-public class EnemyHud : MonoBehaviour { }
-public class DamageText : MonoBehaviour { }
 public class UnifiedPopup : MonoBehaviour { }
 public class TextInput : MonoBehaviour { }
 public class Heightmap : MonoBehaviour { }
@@ -40,14 +26,6 @@ public class ZoneSystem : MonoBehaviour { }
 public class Location : MonoBehaviour { }
 public class DungeonGenerator : MonoBehaviour { }
 public class DungeonDB : MonoBehaviour { }
-public class BaseAI : MonoBehaviour { }
-public class MonsterAI : BaseAI { }
-public class AnimalAI : BaseAI { }
-public class Tameable : MonoBehaviour { }
-public class Procreation : MonoBehaviour { }
-public class Growup : MonoBehaviour { }
-public class EggGrow : MonoBehaviour { }
-public class CharacterDrop : MonoBehaviour { }
 public class Container : MonoBehaviour { }
 public class Pickable : MonoBehaviour { }
 public class Plant : MonoBehaviour { }
@@ -64,8 +42,6 @@ public class TeleportWorld : MonoBehaviour { }
 public class Teleport : MonoBehaviour { }
 public class Ship : MonoBehaviour { }
 public class Vagon : MonoBehaviour { }
-public class Sadle : MonoBehaviour { }
-public class Valkyrie : MonoBehaviour { }
 public class Vegvisir : MonoBehaviour { }
 public class TombStone : MonoBehaviour { }
 public class MineRock : MonoBehaviour { }
@@ -73,21 +49,10 @@ public class MineRock5 : MonoBehaviour { }
 public class TreeBase : MonoBehaviour { }
 public class TreeLog : MonoBehaviour { }
 public class Destructible : MonoBehaviour { }
-public class Projectile : MonoBehaviour { }
-public class VisEquipment : MonoBehaviour { }
-public class FootStep : MonoBehaviour { }
-public class MeleeWeaponTrail : MonoBehaviour { }
-public class PlayerController : MonoBehaviour { }
 public class Settings : MonoBehaviour { }
 public class ServerOptionsGUI : MonoBehaviour { }
 public class GrapplingPoint : MonoBehaviour { }
-public class StatusEffect : ScriptableObject { }
-public class SE_Stats : StatusEffect { }
 public class Recipe : ScriptableObject { }
-public class HitData { }
-public class Attack { }
-public class SEMan { }
-public class Inventory { }
 public class ZDO { }
 public class ZDOMan { }
 public class ZPackage { }
@@ -95,17 +60,12 @@ public class ZRoutedRpc { }
 public class ZRpc { }
 public class ZNetPeer { }
 public class ZInput { }
-public class Localization { }
 public class WorldGenerator { }
-public class EffectList { }
-public class DropTable { }
-public class PlayerProfile { }
 public struct ZDOID { }
 public static class ZDOVars { }
 public static class SaveSystem { }
 public static class StringExtensionMethods { }
 public enum GlobalKeys { }
-public enum PlayerStatType { }
 public enum SaveDataType { }
 public interface Interactable { }
 public interface Hoverable { }
