@@ -161,11 +161,11 @@ namespace CaldeNia
         {
             if (p.Grip == ErSim.Grip.TwoHandLeft || !id.IsAttack) return Swinging.Right;
             var k = id.Kind;
-            // This relies on the enum order. Every kind from PaceStepL to FlurryStepR strikes with
+            // This relies on the enum order. Every kind from LeftLight1 to LeftLight6 strikes with
             // the left hand.
-            if (k >= ErSim.AttackKind.PaceStepL && k <= ErSim.AttackKind.FlurryStepR) return Swinging.Left;
-            // Likewise, every kind from PairedLunge to PairedTriple strikes with both hands.
-            if (k >= ErSim.AttackKind.PairedLunge && k <= ErSim.AttackKind.PairedTriple) return Swinging.Both;
+            if (k >= ErSim.AttackKind.LeftLight1 && k <= ErSim.AttackKind.LeftLight6) return Swinging.Left;
+            // Likewise, every kind from PairedLight1 to PairedJumpLandShort strikes with both hands.
+            if (k >= ErSim.AttackKind.PairedLight1 && k <= ErSim.AttackKind.PairedJumpLandShort) return Swinging.Both;
             return Swinging.Right;
         }
 

@@ -35,7 +35,7 @@ namespace CaldeNia
                 gear *= this._vp.HaveStamina()
                     ? this._vp.m_crouchSpeed / CaldeNia.Sim.ErData.RUN_SPEED
                     : 0f;                                         // no dash without spare stamina
-                if (this.Sim.State == CaldeNia.Sim.StateKind.Stand && this.Sim.Speed > 0.1f)
+                if (this.Sim.State == CaldeNia.Sim.StateKind.Ground && this.Sim.Speed > 0.1f)
                 {
                     // Drained per 1/60 s tick, only while moving in the stand state.
                     this._vp.UseStamina(this._vp.m_encumberedStaminaDrain * (1f / 60f));
@@ -112,7 +112,7 @@ namespace CaldeNia
             // -1 for remote, AI or an empty right hand.
             this.Sim.Ash = this.Remote || this.Ai || this.Right == null ? -1
                            : WeaponMovesets.AshFor(this.Right, TypeKey(this.Right));
-            if (this.Sim.KeepTwoHandRight && this.Sim.Grip == CaldeNia.Sim.Grip.OneHanded
+            if (this.Sim.KeepTwoHandRight && this.Sim.Grip == CaldeNia.Sim.Grip.OneHand
                 && this.Sim.SwapState == null && this.Left == null)
             {
                 // Mid-heavy swings keep their saved two-hand grip after an empty-hand roll dropped it.
@@ -365,7 +365,7 @@ namespace CaldeNia
         }
 
         public bool Sneaking => this.Active && this.Sim != null && this.Sim.Crouching
-                                && this.Sim.State == CaldeNia.Sim.StateKind.Stand && this.Sim.Speed > 0.1f;
+                                && this.Sim.State == CaldeNia.Sim.StateKind.Ground && this.Sim.Speed > 0.1f;
 
         public void Catapulted()
         {

@@ -319,7 +319,7 @@ public partial class Controller : MonoBehaviour
 
     private Vec3? GuardFacing(Input inp)
     {
-        if (!Settings.GuardTowardCamera.Value || !inp.Guard.Held || !this.Sim.Guarding || this.Sim.State != StateKind.Free || GameCamera.instance == null)
+        if (!Settings.GuardTowardCamera.Value || !inp.Guard.Held || !this.Sim.Guarding || this.Sim.State != StateKind.Ground || GameCamera.instance == null)
             return null;
         Vector3 forward = GameCamera.instance.transform.forward;
         forward.y = 0f;

@@ -123,14 +123,14 @@ namespace CaldeNia
             }, grounded, feet ? dt : 0f);
 
             // The left hand only grips the right weapon when it is not a paired item, no swap is
-            // under way, the weapon has a handle, and the grip is not GripR unless the chooser
+            // under way, the weapon has a handle, and the grip is not one-handed unless the chooser
             // guards it two-handed.
             rightArmed = !Hands.IsPair(Right) && !p.SwapState.HasValue && !Handless(p.Weapon)
-                         && (p.Grip != CaldeNia.Sim.GripKind.GripR || Anim.Chooser.GuardsTwoHanded(p));
+                         && (p.Grip != CaldeNia.Sim.Grip.OneHand || Anim.Chooser.GuardsTwoHanded(p));
 
             // During a jump or airborne, the grip hold eases toward 1 over SWIM_OUT seconds,
-            // except during air attacks or with GripR.
-            lockHeld = !p.AirAttackState.HasValue && p.Grip != CaldeNia.Sim.GripKind.GripR
+            // except during air attacks or one-handed.
+            lockHeld = !p.AirAttackState.HasValue && p.Grip != CaldeNia.Sim.Grip.OneHand
                        && (p.State == CaldeNia.Sim.StateKind.Air
                            || (p.State == CaldeNia.Sim.StateKind.Act && IsJumpAct(p.Act.Id.Tag)));
             _gripHold = Mathf.MoveTowards(_gripHold, lockHeld ? 1f : 0f, dt / SWIM_OUT);

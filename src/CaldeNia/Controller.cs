@@ -66,7 +66,6 @@ public partial class Controller : MonoBehaviour
     private const int BOW_START = 36010, BOW_START_AGAIN = 36011, BOW_HOLD = 36020, BOW_LOOSE = 36000;
     private const int BOW_CROUCH = 500;                    // + 500 for crouching
     private const float BOW_IN = 0.12f, BOW_OUT = 0.25f;   // seconds in / out
-    private enum BowPhase { None, Draw, Hold, Fire }
     private static HarmonyLib.AccessTools.FieldRef<VisEquipment, int> _visLeftItem;
     private static bool _visLeftItemFailed;
 
@@ -449,7 +448,7 @@ public partial class Controller : MonoBehaviour
             return;
         }
         // A leap starts only from a heavy pressed while idle.
-        if (!inp.Heavy.Pressed || Sim.State != CaldeNia.Sim.StateKind.Idle) return;
+        if (!inp.Heavy.Pressed || Sim.State != CaldeNia.Sim.StateKind.Ground) return;
         var held = Sim.Grip == Sg.TwoHandLeft ? Left : Right;
         if (!IxleVik.PovCompat.LeapMode(_vp, held)) return;
         inp.Heavy = default;

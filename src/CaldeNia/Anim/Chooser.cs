@@ -113,18 +113,18 @@ namespace CaldeNia.Anim
             return ClipName(0, id + (uint)(10 * style));
         }
 
-        bool ShieldGuards(Player p)
+        bool ShieldGuards(Sim.Player p)
         {
             // The shield variant is used only with grip 0, a shield in the left hand, and a guard
             // that is not held with the right.
             return p.Grip == 0 && p.Left == ErData.SHIELD && !p.GuardsWithRight();
         }
-        internal static bool GuardsTwoHanded(Player p)
+        internal static bool GuardsTwoHanded(Sim.Player p)
         {
             return p.GuardsWithRight() && p.Left != p.Weapon && (p.Guarding || (p.State == StateKind.Act && p.Act.Id == ActionId.GuardHit));
         }
 
-        void Playing(Player p, float time, float dt, float ahead, out string name, out float frame, out bool looped)
+        void Playing(Sim.Player p, float time, float dt, float ahead, out string name, out float frame, out bool looped)
         {
             looped = false;
             var air = p.AirAttackState;

@@ -104,7 +104,7 @@ namespace CaldeNia.Sim
                     Airs[weapon << 16 | twoHand << 8 | kind] = new AirAttackDef
                     {
                         From = r.ReadSingle(), To = r.ReadSingle(), Stamina = r.ReadSingle(), Source = Str(r),
-                        Radius = r.ReadSingle(), Blade = Rows(r, 6), Speed = Rows(r, 4), Throw = r.ReadByte(),
+                        Radius = r.ReadSingle(), Blade = Rows(r, 6), Speed = Rows(r, 4), Throw = (ThrowKind)r.ReadByte(),
                     };
                 }
                 // Always six, indexed by SwapKind.
@@ -133,7 +133,7 @@ namespace CaldeNia.Sim
                 a.Hits[i] = new Hit
                 {
                     From = r.ReadSingle(), To = r.ReadSingle(), Mv = r.ReadSingle(), GuardDamage = r.ReadSingle(),
-                    Stamina = r.ReadSingle(), Stop = r.ReadSingle(), Radius = r.ReadSingle(), Blade = Rows(r, 6), Throw = r.ReadByte(),
+                    Stamina = r.ReadSingle(), Stop = r.ReadSingle(), Radius = r.ReadSingle(), Blade = Rows(r, 6), Throw = (ThrowKind)r.ReadByte(),
                 };
             a.HasCharge = r.ReadByte() != 0;
             // Charge frames are present in the file only when the flag is set.

@@ -37,7 +37,7 @@ namespace CaldeNia.Sim
         public float Stop;
         public float Radius;
         public float[][] Blade;
-        public byte Throw;
+        public ThrowKind Throw;
     }
 
     /// <summary>An attack made in the air.</summary>
@@ -50,7 +50,7 @@ namespace CaldeNia.Sim
         public float Radius;
         public float[][] Blade;
         public float[][] Speed;
-        public byte Throw;
+        public ThrowKind Throw;
 
         /// <summary>
         /// Uses this attack's Speed table through ActionDef.SpeedAt.
