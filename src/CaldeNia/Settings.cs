@@ -348,7 +348,7 @@ namespace CaldeNia
             var pathSet = c.Bind(MYPRESETS, "Preset menu set for Path of Valheiman", false,
                 new ConfigDescription("Internal: don't change.", null,
                     new ConfigurationManagerAttributes { Browsable = false }));
-            bool pathOfValheiman = Chainloader.PluginInfos.ContainsKey("modauthor.pathofvalheiman");
+            bool pathOfValheiman = Chainloader.PluginInfos.ContainsKey("treextr.pathofvalheiman");
             // Path of Valheiman's preset replaces only Recommended, and pathSet records that it
             // was picked automatically.
             if (pathOfValheiman && PresetMenu.Value == PresetStyle.Recommended)

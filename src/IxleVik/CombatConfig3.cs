@@ -1,4 +1,5 @@
 using BepInEx.Configuration;
+using Jotunn.Configs;
 
 namespace IxleVik
 {

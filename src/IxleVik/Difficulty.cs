@@ -1,6 +1,7 @@
 using System;
 using BepInEx.Configuration;
 using HarmonyLib;
+using Jotunn.Configs;
 
 namespace IxleVik
 {

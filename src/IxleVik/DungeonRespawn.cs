@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
+using Jotunn.Configs;
 using RuneheimCore;
 using UnityEngine;
 

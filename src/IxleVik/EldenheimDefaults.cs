@@ -1,5 +1,6 @@
 using System;
 using BepInEx.Configuration;
+using Jotunn.Configs;
 using UnityEngine;
 
 namespace IxleVik;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
+using Jotunn.Configs;
 using RuneheimCore;
 using UnityEngine;
 

@@ -219,7 +219,7 @@ namespace IxleVik
                 if (Stale) return "<color=#e8c872>Elden Ring combat: needs a rebuild</color>";
                 if (CaldeNia.Plugin.DataLoaded || built)
                     return "<color=#8fd18f>Elden Ring combat: ready</color>"
-                        + (Plugin.CombatNow != CombatStyle.Valheim ? "  (Combat style is " + EldenheimCompat.Pretty(Plugin.CombatNow) + ")" : "");
+                        + (Plugin.CombatNow != CombatStyle.EldenRing ? "  (Combat style is " + EldenheimCompat.Pretty(Plugin.CombatNow) + ")" : "");
                 return "<color=#e8c872>Elden Ring combat: not built yet</color>";
             }
             catch { return ""; }
@@ -234,7 +234,7 @@ namespace IxleVik
         {
             try
             {
-                if (Plugin.CombatNow != CombatStyle.Valheim)
+                if (Plugin.CombatNow != CombatStyle.EldenRing)
                     return "Elden Ring combat: off (Combat style is " + EldenheimCompat.Pretty(Plugin.CombatNow) + ").";
                 if (!EldenheimCompat.Fork)
                     return EldenheimCompat.Active

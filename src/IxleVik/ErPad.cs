@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
+using Jotunn.Configs;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

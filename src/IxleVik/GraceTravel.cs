@@ -50,7 +50,7 @@ namespace IxleVik
                 Active = false;
                 // Begin hid the level screen, so it is reopened here when the player is still
                 // resting.
-                if (GraceRest.Active) { LevelScreen.Open(levelMode: true); }
+                if (GraceRest.Active) { LevelScreen.Open(atGrace: true); }
             }
         }
 

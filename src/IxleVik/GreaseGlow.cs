@@ -105,7 +105,7 @@ namespace IxleVik
                         P("RS_fx_Coat_Poison", "Poison-Smoke2", 20f, .12f, .18f, .6f, .9f, false, 0f, 0f, 0f, new Color(.45f, .8f, .2f, .5f)),
                     }
                 },
-                [StatusType.Blight] = new Fx
+                [StatusType.DeathBlight] = new Fx
                 {
                     Trail = new Color(.55f, .62f, .55f),
                     Parts = new[]
@@ -123,7 +123,7 @@ namespace IxleVik
                         P("RS_fx_Coat_Blight", "Dark-Flash3", 220f, .025f, .045f, .3f, .5f, false, 0f, 0f, 0f, new Color(.40f, .010f, .020f, .55f), new Color(.55f, .020f, .030f, .55f), 0f, 2f, null, true),
                     }
                 },
-                [StatusType.Fire] = new Fx
+                [StatusType.Burn] = new Fx
                 {
                     Trail = new Color(1f, .5f, .12f),
                     Parts = new[]
@@ -139,7 +139,7 @@ namespace IxleVik
                         new Part { Vanilla = new[] { "MaceSilver" }, Rate = .8f },
                     }
                 },
-                [StatusType.Lightning] = new Fx
+                [StatusType.Shock] = new Fx
                 {
                     Trail = new Color(.6f, .8f, 1f),
                     TrailFrom = 1,

@@ -258,7 +258,7 @@ namespace IxleVik
             if (p == null || p.IsDead() || !Current(p, serial)) yield break;
 
             // The oil smear, loaded by name.
-            ErSounds.PlayRecording(p, SmearSound);
+            ErSounds.PlayRecording(p, SmearSound, 1f);
 
             if (delay > 0) yield return new WaitForSeconds(delay * 0.65f);
             // Checked again after the second wait, since the player can die or pour again in

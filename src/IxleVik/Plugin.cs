@@ -22,7 +22,7 @@ namespace IxleVik
     [BepInPlugin(Guid, ModName, Version)]
     [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("welnelix.runeheimcore", BepInDependency.DependencyFlags.HardDependency)]
-    [BepInDependency("com.gargantua.eldenheim", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("com.modauthor.eldenheim", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("treextr.pathofvalheiman", BepInDependency.DependencyFlags.SoftDependency)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Patch)]
     public class Plugin : BaseUnityPlugin

@@ -22,7 +22,7 @@ namespace IxleVik
     // With Path of Valheiman installed the mode is always on and its option is replaced by a note.
     public static class CombatOnly
     {
-        public const string PovGuid = "prirazo.pathofvalheiman";
+        public const string PovGuid = "treextr.pathofvalheiman";
         public static ConfigEntry<bool> Setting;
         static ConfigEntry<bool> povApplied;
         static bool? pending;

@@ -57,7 +57,7 @@ namespace IxleVik
             foreach (var de in Talismans.All)
             {
                 // Talismans with no scroll pool get no scroll item.
-                if (de.Pool == TalismanScrolls.ScrollPool.None) continue;
+                if (de.Pool == Heightmap.Biome.None) continue;
                 Make(TalismanScrolls.IdFor(de), "LinenThread",
                      Talismans.Colored(de.Tier, TalismanScrolls.NameFor(de)),
                      Talismans.Colored(de.Tier, de.TierName) + " talisman scroll. Read it to learn the " + de.Name + ".\n\n" + de.Full,

@@ -306,6 +306,7 @@ namespace IxleVik
                     break;
                 case StatusType.Banish:
                     bool undead = c.m_faction == Character.Faction.Undead;
+                    if (undead) StatusEffects.BlockHealing(c, HolyNoHealSeconds.Value);
                     // Banish alone deals spirit damage rather than generic damage, so the target's
                     // spirit modifiers apply to it. Undead use the higher percent.
                     hit.m_damage.m_spirit = hp * (undead ? HolyUndeadPercent.Value : HolyPercent.Value) / 100f + BanishFlat.Value;
