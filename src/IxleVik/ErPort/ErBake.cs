@@ -27,9 +27,9 @@ namespace IxleVik.ErPort
             ("a00", 4000), ("a00", 4060), ("a00", 4010),
             ("a00", 17002),
             ("a125", 32500), ("a125", 32505), ("a125", 32510), ("a125", 32515),
-            ("a010", 4000), ("a010", 4050), ("a010", 4200),
-            ("a000", 4000),
-            ("a012", 4000), ("a012", 4050), ("a012", 4200),
+            ("a10", 4000), ("a10", 4050), ("a10", 4200),
+            ("a00", 4000),
+            ("a12", 4000), ("a12", 4050), ("a12", 4200),
             ("a00", 110), ("a00", 120),
             ("a00", 19300), ("a00", 19320), ("a00", 19400), ("a00", 19420),
             ("a00", 19510), ("a00", 19520),
@@ -91,7 +91,7 @@ namespace IxleVik.ErPort
         /// set, swap pairs, each weapon's stance clips that exist, then attacks, air attacks
         /// and skills, without duplicates.</summary>
         public static List<(string file, long id)> WantedClips(Source src,
-            (List<WeaponInfo> weapons, List<Attack> attacks, List<Air> air) g)
+            (List<WeaponInfo> weapons, List<ErExtract.Attack> attacks, List<Air> air) g)
         {
             List<(string, long)> clips = new List<(string, long)>();
             foreach ((string _, string file, int id) in Base) clips.Add((file, id));
@@ -109,7 +109,7 @@ namespace IxleVik.ErPort
             // attacks and skills are added afterwards unfiltered, so a missing one reaches the
             // bake and gets an empty record.
             clips = clips.Where(x => src.HkxName(x.Item1, x.Item2) != null).ToList();
-            foreach (Attack a in g.attacks) clips.Add((a.File, a.Id));
+            foreach (ErExtract.Attack a in g.attacks) clips.Add((a.File, a.Id));
             foreach (Air a in g.air) clips.Add((a.File, a.Id));
             foreach (ErSkills.Part p in ErSkills.Gather(src, g.weapons, null))
                 clips.Add((p.File, p.Id));
@@ -254,7 +254,7 @@ namespace IxleVik.ErPort
 
         /// <summary>Clip names in payload order.</summary>
         public static List<string> ClipNames(Source src,
-            (List<WeaponInfo> weapons, List<Attack> attacks, List<Air> air) g)
+            (List<WeaponInfo> weapons, List<ErExtract.Attack> attacks, List<Air> air) g)
         {
             // Same order as WantedClips, so these names line up with the records WriteLean writes
             // when passed as namesWanted.

@@ -332,6 +332,11 @@ namespace IxleVik.ErPort
                 Kind == "media" ? new[] { Media } : Items.SelectMany(t => t.MediaIds());
         }
 
+        /// <summary>The recordings this bank's sounds play that it doesn't carry: they are loose
+        /// .wem files beside it.</summary>
+        public IEnumerable<uint> Streamed =>
+            objects.Values.Where(n => n.Kind == SOUND && n.Media != 0 && !Media.ContainsKey(n.Media)).Select(n => n.Media).Distinct();
+
         public Tree EventTree(string name, Dictionary<uint, uint> switches)
         {
             Node ev;
