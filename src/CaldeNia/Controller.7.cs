@@ -4,7 +4,6 @@ using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using MagicaCloth2;
-using Player = global::Player;
 
 namespace CaldeNia
 {

@@ -155,3 +155,16 @@ public static class Fighters
     /// </summary>
     private static void DestroyPrefix(Player __instance) { All.Remove(__instance); EndlessEitr.Remove(__instance); }
 }
+
+/// <summary>
+/// What drives a fighter's body: through the sim's input while its Controller is active, and
+/// through the game's own controls while it is not. Fighters.Spawn hands it to the Controller.
+/// </summary>
+public interface IFighterBrain
+{
+    /// <summary>The input for one sim step.</summary>
+    Sim.Input Think(Controller self);
+
+    /// <summary>Acts through the game's own controls, once a physics step.</summary>
+    void Vanilla(Controller self);
+}

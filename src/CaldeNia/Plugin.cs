@@ -146,6 +146,9 @@ namespace CaldeNia
                     MessageHud.instance?.ShowMessage(MessageHud.MessageType.TopLeft,
                         "Elden Ring combat " + (Settings.Enabled.Value ? "on" : "off"));
                 }
+                // The test commands dropped into our folder run here, their answers going to
+                // results.log.
+                Commands.Poll(Path.Combine(Dir, "commands.txt"));
                 Commands.Tick();
                 Bindings.TrackModifier();
                 // The notice is held until a local player and HUD exist, and cleared only once
