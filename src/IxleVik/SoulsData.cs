@@ -290,6 +290,9 @@ namespace IxleVik
         /// </summary>
         public static int GraceVersion { get; private set; }
 
+        /// <summary>World grace sites (WorldGraces.Key) whose grace has faded; the guide leads to none of them.</summary>
+        public static readonly System.Collections.Generic.HashSet<string> GraceFadedSites = new System.Collections.Generic.HashSet<string>();
+
         private static System.Collections.Generic.Dictionary<string, string> Names()
         {
             var d = new System.Collections.Generic.Dictionary<string, string>();
