@@ -69,8 +69,9 @@ namespace IxleVik.Tests
             }
         };
 
-        /// <summary>A 64-bit TAE: each clip id with its events (type, start and end in seconds, int parameters).</summary>
-        private static byte[] Tae(params (long Id, (int Type, float Start, float End, int[] Params)[] Events)[] anims) => Build(w =>
+        /// <summary>A 64-bit TAE: each clip id with the clip it takes its animation from (-1: its
+        /// own) and its events (type, start and end in seconds, int parameters).</summary>
+        private static byte[] Tae(params (long Id, int From, (int Type, float Start, float End, int[] Params)[] Events)[] anims) => Build(w =>
         {
             w.Write(Encoding.ASCII.GetBytes("TAE ")); At(w, 7); w.Write((byte)0xFF);
             At(w, 84); w.Write(anims.Length); w.Write(96L);
@@ -82,6 +83,7 @@ namespace IxleVik.Tests
                 long table = at + 64;
                 At(w, at); w.Write(table); At(w, at + 24); w.Write(at + 40); w.Write(evs.Length);
                 At(w, at + 40); w.Write(0L); w.Write(at + 48);
+                if (anims[i].From >= 0) { At(w, at + 57); w.Write((byte)1); At(w, at + 60); w.Write(anims[i].From); }
                 for (int e = 0; e < evs.Length; e++)
                 {
                     long block = table + evs.Length * 24 + e * 48;
@@ -152,9 +154,10 @@ namespace IxleVik.Tests
                 ("N:\\param\\AtkParam_Pc.param", Param((7000, Fields((0x00, 0.25f), (0x44, 0.1f), (0xA4, (short)150), (0xB0, (short)40)))))),
             ["chr/c0000.anibnd.dcx"] = Bnd(
                 ("skeleton.hkx", Skeleton()),
-                ("a000.tae", Tae((27000, new[] { (67, 0.1f, 0.4f, new int[0]) }))),
+                ("a000.tae", Tae((27000, -1, new[] { (67, 0.1f, 0.4f, new int[0]) }))),
                 ("a000_027000.hkx", Clip(31)), ("a000_020100.hkx", Clip(31, 5f)),
-                ("a030.tae", Tae((30000, new[] { (1, 0.3f, 0.5f, new[] { 0, 0, 310 }), (0, 0.8f, 1.2f, new[] { 4 }) }))),
+                ("a030.tae", Tae((30000, -1, new[] { (1, 0.3f, 0.5f, new[] { 0, 0, 310 }), (0, 0.8f, 1.2f, new[] { 4 }) }),
+                    (30010, 30000, new (int, float, float, int[])[0]))),
                 ("a030_030000.hkx", Clip(46))),
         };
 
@@ -182,6 +185,10 @@ namespace IxleVik.Tests
             Assert.Equal(7, hit.Blade.Length);
             Assert.Equal(new[] { 0f, 1.2f, -0.18f, 0f, 1.2f, -0.9f }, hit.Blade[0].Select(v => MathF.Round(v, 3)));
             Assert.Null(ErData.Attack(ErData.DEFAULT_WEAPON, true, AttackKind.Light1));
+            // Light2 plays Light1's clip under its own name, and Light1 chains on into it.
+            var light2 = ErData.Attack(ErData.DEFAULT_WEAPON, false, AttackKind.Light2);
+            Assert.Equal(("a030_030010", 45f), (light2.Source, light2.Total));
+            Assert.Equal(2, light.ChainLightSwing);
 
             var roll = ErData.Action(ActionId.Roll(Load.Light, Dir.Front));
             Assert.Equal(("a000_027000", 3f, 12f), (roll.Source, roll.IframesFrom, roll.IframesTo));
@@ -193,6 +200,7 @@ namespace IxleVik.Tests
             ErBake.WriteLean(source, ErBake.ClipNames(source, gathered), anims);
             var baked = ErBake.ReadOld(anims.ToArray());
             Assert.Equal(46, baked.Clips["a030_030000"].Frames);
+            Assert.Equal(46, baked.Clips["a030_030010"].Frames);
             Assert.Equal(31, baked.Clips["a000_027000"].Frames);
         }
 
