@@ -144,8 +144,8 @@ namespace IxleVik.Tests
             return Tagfile(data, (0, 1), (176, 1), (256, 1), (272, n * 32), (samples, frames));
         }
 
-        /// <summary>The made-up game: the Longsword (attack file a30) with one light attack and
-        /// its hit's numbers in the params, a light roll and a run to measure.</summary>
+        /// <summary>The made-up game: the Longsword (attack file a30) with two light attacks and a
+        /// jump attack, its hit's numbers in the params, a light roll and a run to measure.</summary>
         private static Dictionary<string, byte[]> Game() => new Dictionary<string, byte[]>
         {
             ["regulation.bin"] = Bnd(
@@ -157,7 +157,7 @@ namespace IxleVik.Tests
                 ("a000.tae", Tae((27000, -1, new[] { (67, 0.1f, 0.4f, new int[0]) }))),
                 ("a000_027000.hkx", Clip(31)), ("a000_020100.hkx", Clip(31, 5f)),
                 ("a030.tae", Tae((30000, -1, new[] { (1, 0.3f, 0.5f, new[] { 0, 0, 310 }), (0, 0.8f, 1.2f, new[] { 4 }) }),
-                    (30010, 30000, new (int, float, float, int[])[0]))),
+                    (30010, 30000, new (int, float, float, int[])[0]), (30610, -1, new[] { (1, 0.2f, 0.4f, new[] { 0, 0, 310 }) }))),
                 ("a030_030000.hkx", Clip(46))),
         };
 
@@ -189,6 +189,9 @@ namespace IxleVik.Tests
             var light2 = ErData.Attack(ErData.DEFAULT_WEAPON, false, AttackKind.Light2);
             Assert.Equal(("a030_030010", 45f), (light2.Source, light2.Total));
             Assert.Equal(2, light.ChainLightSwing);
+            // The one-handed heavy jump attack, looked up as the engine does: weapon, grip, kind.
+            var air = ErData.Air(ErData.DEFAULT_WEAPON, false, 1);
+            Assert.Equal(("a030_030610", 6f, 12f, 22f), (air.Source, air.From, air.To, air.Stamina));
 
             var roll = ErData.Action(ActionId.Roll(Load.Light, Dir.Front));
             Assert.Equal(("a000_027000", 3f, 12f), (roll.Source, roll.IframesFrom, roll.IframesTo));
