@@ -3,4 +3,10 @@
 namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : UnityEngine.Object { }
+
+    /// <summary>A mixer. Its groups are made in Unity's editor, so the stand-in's mixer has none.</summary>
+    public class AudioMixer : UnityEngine.Object
+    {
+        public AudioMixerGroup[] FindMatchingGroups(string subPath) => new AudioMixerGroup[0];
+    }
 }

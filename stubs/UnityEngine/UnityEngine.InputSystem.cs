@@ -360,3 +360,34 @@ namespace UnityEngine.InputSystem.Controls
         public override Vector2 ReadValue() => new Vector2(right.m_Value - left.m_Value, up.m_Value - down.m_Value);
     }
 }
+
+namespace UnityEngine.InputSystem
+{
+    /// <summary>A control path an action is bound to, and the path that overrides it.</summary>
+    public struct InputBinding
+    {
+        public string path { get; set; }
+        public string overridePath { get; set; }
+        public string effectivePath => string.IsNullOrEmpty(overridePath) ? path : overridePath;
+    }
+
+    /// <summary>A named action with its bindings; the stand-in keeps them and does not read devices through it.</summary>
+    public class InputAction
+    {
+        private readonly List<InputBinding> m_Bindings = new List<InputBinding>();
+        public InputAction(string name = null, string binding = null)
+        {
+            this.name = name;
+            if (binding != null) m_Bindings.Add(new InputBinding { path = binding });
+        }
+        public string name { get; }
+        public IReadOnlyList<InputBinding> bindings => m_Bindings;
+        public void AddBinding(string path) => m_Bindings.Add(new InputBinding { path = path });
+        public void ApplyBindingOverride(int bindingIndex, string path)
+        {
+            InputBinding b = m_Bindings[bindingIndex];
+            b.overridePath = path;
+            m_Bindings[bindingIndex] = b;
+        }
+    }
+}

@@ -47,6 +47,18 @@ namespace UnityEngine.UI
         public int resizeTextMaxSize { get; set; } = 40;
     }
 
+    /// <summary>A drop shadow behind a graphic.</summary>
+    public class Shadow : MonoBehaviour
+    {
+        public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
+        public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
+    }
+
+    public class Outline : Shadow { }
+
+    /// <summary>Sizes its object to its content (nothing is laid out here).</summary>
+    public class ContentSizeFitter : MonoBehaviour { }
+
     /// <summary>A control the player can use.</summary>
     public class Selectable : MonoBehaviour
     {

@@ -45,6 +45,9 @@ namespace UnityEngine
         public bool isHuman { get; set; }
     }
 
+    public enum AnimatorUpdateMode { Normal = 0, Fixed = 1, UnscaledTime = 2 }
+    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
+
     /// <summary>An animator that keeps its parameters and the state it was last told to play.</summary>
     public class Animator : Behaviour
     {
@@ -67,6 +70,8 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public bool isInitialized => true;
         public bool applyRootMotion { get; set; }
+        public AnimatorUpdateMode updateMode { get; set; }
+        public AnimatorCullingMode cullingMode { get; set; }
 
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => m_Params.TryGetValue(id, out object v) && v is bool b && b;

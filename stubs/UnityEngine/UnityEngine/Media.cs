@@ -86,3 +86,24 @@ namespace UnityEngine
         public static void CaptureScreenshot(string filename) { }
     }
 }
+
+namespace UnityEngine
+{
+    /// <summary>
+    /// Image files into textures. The stand-in reads a PNG's size from its header and gives the texture that size;
+    /// the pixels are not decoded (nothing draws them). Other formats are not read.
+    /// </summary>
+    public static class ImageConversion
+    {
+        public static bool LoadImage(Texture2D tex, byte[] data)
+        {
+            byte[] sig = { 137, 80, 78, 71, 13, 10, 26, 10 };
+            if (tex == null || data == null || data.Length < 24) return false;
+            for (int i = 0; i < sig.Length; i++) if (data[i] != sig[i]) return false;
+            int w = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19];
+            int h = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
+            if (w <= 0 || h <= 0) return false;
+            return tex.Reinitialize(w, h);
+        }
+    }
+}

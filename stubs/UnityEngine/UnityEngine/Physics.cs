@@ -19,6 +19,7 @@ namespace UnityEngine
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public float mass { get; set; } = 1f;
+        public float linearDamping { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         /// <summary>The velocity of a point of the body: the linear velocity plus the spin about the body's position.</summary>
