@@ -125,6 +125,18 @@ namespace UnityEngine
             return t.IsDefined(typeof(SerializableAttribute), false);
         }
 
+        private static readonly Dictionary<Type, bool> s_HasRefs = new Dictionary<Type, bool>();
+        /// <summary>Whether a struct holds references (if not, a copy of its bits is a full copy).</summary>
+        private static bool HasReferences(Type t)
+        {
+            lock (s_HasRefs)
+            {
+                if (!s_HasRefs.TryGetValue(t, out bool r))
+                    s_HasRefs[t] = r = (bool)typeof(RuntimeHelpers).GetMethod(nameof(RuntimeHelpers.IsReferenceOrContainsReferences)).MakeGenericMethod(t).Invoke(null, null);
+                return r;
+            }
+        }
+
         private static void CopyFields(object from, object to, Dictionary<object, object> map)
         {
             foreach (FieldInfo f in Fields(from.GetType()))
@@ -152,6 +164,8 @@ namespace UnityEngine
             if (map.TryGetValue(v, out object seen)) return seen;
             if (v is Array a)
             {
+                Type e = t.GetElementType();
+                if (e.IsPrimitive || e.IsEnum || e == typeof(string) || (e.IsValueType && !HasReferences(e))) return a.Clone();
                 Array arr = Array.CreateInstance(t.GetElementType(), a.Length);
                 map[v] = arr;
                 for (int i = 0; i < a.Length; i++) arr.SetValue(Copy(a.GetValue(i), map), i);

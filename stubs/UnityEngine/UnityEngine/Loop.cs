@@ -194,6 +194,7 @@ namespace UnityEngine
         private static readonly List<(Object obj, float at)> s_Destroys = new List<(Object, float)>();
         private static readonly List<Invocation> s_Invokes = new List<Invocation>();
         private static readonly HashSet<KeyCode> s_ReleaseAfterFrame = new HashSet<KeyCode>();
+        private static readonly List<KeyCode> s_PendingPresses = new List<KeyCode>();
 
         private sealed class Invocation
         {
@@ -212,6 +213,7 @@ namespace UnityEngine
         public static void Frame(float dt)
         {
             Time.Advance(Math.Max(0f, dt));
+            StartPresses();
             RunStarts();
             while (Time.fixedDeltaTime > 0f && Time.s_FixedTime + Time.fixedDeltaTime <= Time.s_Time + 1e-5f)
             {
@@ -247,8 +249,24 @@ namespace UnityEngine
             for (float left = seconds; left > 1e-6f; left -= step) Frame(Math.Min(step, left));
         }
 
-        /// <summary>Presses a key (or mouse button) for the next frame; it is released after that frame.</summary>
-        public static void Press(KeyCode key) { SetKey(key, true); s_ReleaseAfterFrame.Add(key); }
+        /// <summary>
+        /// Presses a key (or mouse button) for one frame: it goes down in the next frame that can show it going down
+        /// (one where it was up before) and is released after that frame.
+        /// </summary>
+        public static void Press(KeyCode key) => s_PendingPresses.Add(key);
+
+        private static void StartPresses()
+        {
+            var started = new HashSet<KeyCode>();
+            foreach (KeyCode k in s_PendingPresses.ToArray())
+            {
+                if (started.Contains(k) || Input.s_Held.Contains(k) || Input.s_Prev.Contains(k)) continue;
+                SetKey(k, true);
+                s_ReleaseAfterFrame.Add(k);
+                started.Add(k);
+                s_PendingPresses.Remove(k);
+            }
+        }
 
         /// <summary>Holds or releases a key or mouse button, for both Input and the InputSystem devices.</summary>
         public static void SetKey(KeyCode key, bool down)

@@ -166,6 +166,9 @@ namespace UnityEngine
         public Component AddComponent(Type componentType)
         {
             if (m_Destroyed) return null;
+            // An object has one Transform; only a RectTransform may take the place of a plain one.
+            if (typeof(Transform).IsAssignableFrom(componentType) && (componentType == typeof(Transform) || m_Transform.GetType() == componentType))
+                return m_Transform;
             var c = (Component)Activator.CreateInstance(componentType, true);
             Attach(c);
             Lifecycle.Added(c);
