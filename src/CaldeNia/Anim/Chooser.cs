@@ -480,6 +480,109 @@ namespace CaldeNia.Anim
         }
     }
 
+    /// The clip the sim asks for, faded in from the last one, with the overlays on top.
+    public partial class Chooser
+    {
+        /// <summary>Poses Shown for this frame. alpha is how far the render frame sits past the
+        /// last sim step, in steps; time runs the loops. False when there is nothing new to show:
+        /// the bank lacks the clip, or the same frame of the same clip is asked again at once.</summary>
+        public bool Update(Sim.Player p, float time, float dt, float alpha)
+        {
+            // A sim step moves an action half a frame, so alpha steps look that many half frames
+            // ahead.
+            Playing(p, time, dt, alpha * 0.5f, out string name, out float frame, out bool looped);
+            var clip = _clips.Get(name);
+            if (clip == null || name == Clip && frame == Frame && dt <= 0f) return false;
+
+            // A new clip, or a one-shot started over, fades in over the clip's own blend frames from
+            // the pose last shown. The first clip ever shown has nothing to fade from.
+            if (name != Clip || !looped && frame < Frame)
+            {
+                if (_hasShown) _from.CopyFrom(_blended);
+                _fade = 0f;
+                _fadeLen = _hasShown ? clip.Blend / 30f : 0f;
+            }
+            Clip = name;
+            Frame = frame;
+            Looped = looped;
+            _clips.Sample(clip, frame, looped, _target);
+            _fade += dt;
+            float w = _fade < _fadeLen ? _fade / _fadeLen : 1f;
+            for (int b = 0; b < _blended.Rot.Length; b++)
+            {
+                _blended.Rot[b] = Quaternion.Slerp(_from.Rot[b], _target.Rot[b], w);
+                _blended.Pos[b] = Vector3.Lerp(_from.Pos[b], _target.Pos[b], w);
+            }
+            // The overlays below write into Shown; _blended keeps the clip alone, so the next fade
+            // starts from the clip and not from overlays that are about to change.
+            Shown.CopyFrom(_blended);
+            _hasShown = true;
+
+            int cat = Stance(p);
+            float ease = dt / LAYER_BLEND;
+
+            // The empty-handed 000 set (walking with one hand, crouching, rolling…) carries the
+            // weapon in the stance's idle arm. A weapon change moves the arm itself.
+            bool carry = cat != 0 && name.StartsWith("a000_") && !p.SwapState.HasValue
+                && !p.AirAttackState.HasValue && p.State != StateKind.Dead;
+            _carry = Mathf.MoveTowards(_carry, carry ? 1f : 0f, ease);
+            Carry(ClipName(cat, IDLE), time, _carry, dt, cat == POLE_STANCE);
+            if (_carry > 0f && _clips.Get(ClipName(cat, IDLE)) != null) CloseHand(_rWeapon, _rightFingers);
+
+            // A weapon change plays on the arms, over whatever the legs are doing: its start clip,
+            // then its end clip.
+            _swap = Mathf.MoveTowards(_swap, p.SwapState.HasValue ? 1f : 0f, ease);
+            if (p.SwapState is Swap s)
+            {
+                var sd = ErData.Swap(s.Kind);
+                bool started = s.F < sd.StartLen;
+                Overlay(started ? sd.Start : sd.End, started ? s.F : s.F - sd.StartLen, time, _leftArm, _rightArm, _swap);
+            }
+
+            Guard(p, cat, time, ease);
+
+            // Elden Ring's sprint leans further forward than Valheim's stooped body needs; only
+            // the SprintLean share of it is kept.
+            _sprintW = Mathf.MoveTowards(_sprintW, p.Sprinting && p.State == StateKind.Ground ? 1f : 0f, ease);
+            if (_sprintW > 0f) Unlean(1f - Settings.SprintLean.Value / 100f, _sprintW);
+
+            _aim = Mathf.SmoothDamp(_aim, p.AimPitch, ref _aimRate, AIM_EASE, Mathf.Infinity, dt);
+            Aim(_aim);
+            return true;
+        }
+
+        /// <summary>The guard held on the ground, on the arms: the shield arm with a shield, else the
+        /// weapon arm, and both when the weapon is held in two hands. Standing still, the legs take
+        /// the guard's stance too. Sets what the left hand's grip needs of it.</summary>
+        void Guard(Sim.Player p, int cat, float time, float ease)
+        {
+            bool guarding = p.Guarding && p.State == StateKind.Ground;
+            _guard = Mathf.MoveTowards(_guard, guarding ? 1f : 0f, ease);
+            bool shield = ShieldGuards(p);
+            bool both = !shield && (p.Grip != Grip.OneHand || GuardsTwoHanded(p));
+            string name = shield ? ShieldClip(ClipName(0, GUARD), ShieldStyle) : ClipName(cat, GUARD);
+            if (_clips.Get(name) == null) name = ClipName(0, GUARD);
+            GuardClip = _guard > 0f && _clips.Get(name) != null ? name : null;
+            GuardWeight = 0f;
+            if (GuardClip == null) return;
+
+            LegsOverlay(name, time, p.Speed < 0.05f ? _guard : 0f);
+            Overlay(name, null, time, shield ? _leftArm : _rightArm, both ? _leftArm : null, _guard);
+            if (shield) CloseHand(_lWeapon, _leftFingers);
+            else CloseHand(_rWeapon, _rightFingers);
+            // How far along the right weapon the left hand sits in the guard clip, for the grip.
+            if (both && _lHand >= 0 && _rWeapon >= 0)
+            {
+                GuardAlong = Vector3.Dot(_layer.Pos[_lHand] - _layer.Pos[_rWeapon], _layer.Rot[_rWeapon] * Vector3.up);
+                GuardWeight = _guard;
+            }
+        }
+
+        /// <summary>The clip category of the held weapon's stance: its first stance in one hand,
+        /// its second in two (the weapon held two-handed, the left one when that is the left).</summary>
+        int Stance(Sim.Player p) => p.Moveset().Info.Stance[p.Grip == Grip.OneHand ? 0 : 1];
+    }
+
     /// One animation's pose: a quaternion + translation per bone.
     public class ErPose
     {

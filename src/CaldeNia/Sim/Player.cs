@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using CaldeNia.Sim;
 
 namespace CaldeNia.Sim
@@ -1311,6 +1312,144 @@ namespace CaldeNia.Sim
             // weapon wraps round to the shield.
             int i = System.Math.Max(order.IndexOf(left), 0);
             return order[(i + 1) % order.Count];
+        }
+    }
+
+    /// <summary>The part of a player's sim that shows, as the bytes the owner publishes in
+    /// its ZDO ("eh_pose") and other machines read to pose that player. Position and yaw
+    /// are not in it: the remote takes them from the synced transform.</summary>
+    public static class PoseState
+    {
+        const float FPS = 30f;              // animation frames per second, as in the sim
+
+        /// <summary>
+        /// Never empty: an empty array is what the owner sends when the engine is off.
+        /// </summary>
+        public static byte[] Write(Player p)
+        {
+            var ms = new MemoryStream();
+            using (var w = new BinaryWriter(ms))
+            {
+                w.Write((byte)p.State);
+                w.Write(p.DeadT);
+                w.Write((byte)p.Act.Id.Tag); w.Write(p.Act.Id.A); w.Write(p.Act.Id.B); w.Write(p.Act.Id.C);
+                w.Write(p.Act.F); w.Write(p.Act.Held); w.Write(p.Act.ChargeFull);
+                w.Write(p.Act.Landed); w.Write(p.Act.NewStrike);
+                w.Write(p.Air.F); w.Write(p.Air.Jumped); w.Write(p.Air.Thrown);
+                w.Write(p.AirAttackState.HasValue);
+                if (p.AirAttackState is AirAttack a)
+                {
+                    // The definition is looked up again from these on the other side.
+                    w.Write(a.Heavy); w.Write(a.Paired); w.Write(a.Moveset.Weapon); w.Write(a.Moveset.TwoHand);
+                    w.Write(a.F); w.Write(a.HitDone); w.Write(a.Resumed);
+                }
+                w.Write(p.SwapState.HasValue);
+                if (p.SwapState is Swap s)
+                {
+                    w.Write((byte)s.Kind); w.Write(s.F); w.Write((byte)s.Grip);
+                    w.Write((byte)s.Weapon); w.Write((byte)s.Left); w.Write(s.Applied);
+                }
+                w.Write((byte)p.Grip); w.Write((byte)p.Weapon); w.Write((byte)p.Left); w.Write((short)p.Ash);
+                w.Write((byte)p.Load);
+                w.Write(p.Speed); w.Write(p.MoveDir.X); w.Write(p.MoveDir.Z);
+                w.Write(p.Sprinting); w.Write(p.Crouching); w.Write(p.Guarding);
+                w.Write(p.AimPitch); w.Write(p.AttackRate); w.Write(p.DodgeRate);
+            }
+            return ms.ToArray();
+        }
+
+        /// <summary>Reads what Write wrote into p. False when the bytes are not a whole state
+        /// or name an action, weapon or air attack this machine's data does not hold, so the
+        /// player is not posed from them.</summary>
+        public static bool Read(byte[] data, Player p)
+        {
+            try
+            {
+                using (var r = new BinaryReader(new MemoryStream(data)))
+                {
+                    p.State = (StateKind)r.ReadByte();
+                    p.DeadT = r.ReadSingle();
+                    p.Act = new Act
+                    {
+                        Id = new ActionId((ActionTag)r.ReadByte(), r.ReadByte(), r.ReadByte(), r.ReadByte()),
+                        F = r.ReadSingle(), Held = r.ReadSingle(), ChargeFull = r.ReadSingle(),
+                        Landed = r.ReadUInt32(), NewStrike = r.ReadBoolean(),
+                    };
+                    p.Air = new Air { F = r.ReadSingle(), Jumped = r.ReadBoolean(), Thrown = r.ReadBoolean() };
+                    p.AirAttackState = null;
+                    if (r.ReadBoolean())
+                    {
+                        var a = new AirAttack { Heavy = r.ReadBoolean(), Paired = r.ReadBoolean() };
+                        a.Moveset = new Moveset(r.ReadByte(), r.ReadBoolean());
+                        a.F = r.ReadSingle(); a.HitDone = r.ReadBoolean(); a.Resumed = r.ReadBoolean();
+                        a.Def = a.Paired ? a.Moveset.AirPaired() : a.Moveset.Air(a.Heavy);
+                        if (a.Def == null) return false;
+                        p.AirAttackState = a;
+                    }
+                    p.SwapState = null;
+                    if (r.ReadBoolean())
+                    {
+                        var s = new Swap
+                        {
+                            Kind = (SwapKind)r.ReadByte(), F = r.ReadSingle(), Grip = (Grip)r.ReadByte(),
+                            Weapon = r.ReadByte(), Left = r.ReadByte(), Applied = r.ReadBoolean(),
+                        };
+                        if ((int)s.Kind >= ErData.Swaps.Length || !Known(s.Weapon) || !Known(s.Left)) return false;
+                        p.SwapState = s;
+                    }
+                    p.Grip = (Grip)r.ReadByte(); p.Weapon = r.ReadByte(); p.Left = r.ReadByte(); p.Ash = r.ReadInt16();
+                    p.Load = (Load)r.ReadByte();
+                    p.Speed = r.ReadSingle(); p.MoveDir = new Vec3(r.ReadSingle(), 0, r.ReadSingle());
+                    p.Sprinting = r.ReadBoolean(); p.Crouching = r.ReadBoolean(); p.Guarding = r.ReadBoolean();
+                    p.AimPitch = r.ReadSingle(); p.AttackRate = r.ReadSingle(); p.DodgeRate = r.ReadSingle();
+                    // Anything left over is not a state this build writes.
+                    if (r.BaseStream.Position != data.Length) return false;
+                }
+            }
+            catch (EndOfStreamException) { return false; }
+            // The chooser and the blades read the action's data every frame, so an action this
+            // machine cannot look up is refused here rather than thrown there.
+            if (p.State == StateKind.Act && ErData.Action(p.Act.Id) == null) return false;
+            return p.State <= StateKind.Dead && Known(p.Weapon) && Known(p.Left);
+        }
+
+        static bool Known(int weapon) => weapon < ErData.Weapons.Length;
+
+        /// <summary>Moves a remote player's clocks on by step seconds between two states from
+        /// its owner, at the rates the owner's sim runs them, so the pose keeps moving.</summary>
+        public static void Advance(Player p, float step)
+        {
+            var frames = step * FPS;
+            switch (p.State)
+            {
+                case StateKind.Dead:
+                    p.DeadT += frames;
+                    break;
+                case StateKind.Act:
+                    var def = p.Act.Id.Def();
+                    var rate = p.Act.Id.IsAttack ? p.AttackRate
+                        : p.Act.Id.IsRollLike || p.Act.Id.Tag == ActionTag.Backstep ? p.DodgeRate : 1f;
+                    // Held at the action's end: what follows it is for the owner to say.
+                    p.Act.F = F.Min(p.Act.F + frames * def.SpeedAt(p.Act.F) * rate, def.Total);
+                    break;
+                case StateKind.Air:
+                    p.Air.F += frames;
+                    break;
+            }
+            if (p.AirAttackState is AirAttack a)
+            {
+                a.F += frames * a.Def.SpeedAt(a.F);
+                p.AirAttackState = a;
+            }
+            if (p.SwapState is Swap s)
+            {
+                // As the sim does it: the new grip and weapons take hold at Apply, and the change
+                // ends at its Total.
+                var sd = ErData.Swap(s.Kind);
+                s.F += frames;
+                if (!s.Applied && s.F >= sd.Apply) { p.Grip = s.Grip; p.Weapon = s.Weapon; p.Left = s.Left; s.Applied = true; }
+                p.SwapState = s.F < sd.Total ? s : (Swap?)null;
+            }
         }
     }
 }
