@@ -16,13 +16,16 @@ namespace BepInEx.Configuration
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
         {
             MainKey = mainKey;
-            _modifiers = (modifiers ?? Array.Empty<KeyCode>()).Where(k => !k.Equals(mainKey)).Distinct().OrderBy(k => k).ToArray();
+            _modifiers = (modifiers ?? Array.Empty<KeyCode>()).Where(k => k != mainKey).Distinct().OrderBy(k => k).ToArray();
         }
 
         public KeyCode MainKey { get; }
         public IEnumerable<KeyCode> Modifiers => _modifiers ?? Array.Empty<KeyCode>();
 
-        private bool IsSet => !MainKey.Equals(default(KeyCode));
+        private bool IsSet => MainKey != KeyCode.None;
+
+        /// <summary>True on the frame the main key goes down while every modifier is held.</summary>
+        public bool IsDown() => IsSet && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
 
         /// <summary>The text written in the file; an empty shortcut is "Not set".</summary>
         public string Serialize() => IsSet ? string.Join(" + ", new[] { MainKey }.Concat(Modifiers)) : "Not set";

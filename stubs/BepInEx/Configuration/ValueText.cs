@@ -2,6 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
+using UnityEngine;
 
 namespace BepInEx.Configuration
 {
@@ -16,6 +18,8 @@ namespace BepInEx.Configuration
             [typeof(long)] = (v => ((long)v).ToString(CultureInfo.InvariantCulture), s => long.Parse(s, NumberStyles.Integer, CultureInfo.InvariantCulture)),
             [typeof(float)] = (v => ((float)v).ToString(CultureInfo.InvariantCulture), s => float.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture)),
             [typeof(double)] = (v => ((double)v).ToString(CultureInfo.InvariantCulture), s => double.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture)),
+            [typeof(Vector2)] = (v => Floats(((Vector2)v).x, ((Vector2)v).y), s => { float[] f = Floats(s, 2); return new Vector2(f[0], f[1]); }),
+            [typeof(Vector3)] = (v => Floats(((Vector3)v).x, ((Vector3)v).y, ((Vector3)v).z), s => { float[] f = Floats(s, 3); return new Vector3(f[0], f[1], f[2]); }),
             [typeof(KeyboardShortcut)] = (v => ((KeyboardShortcut)v).Serialize(), s => KeyboardShortcut.Deserialize(s)),
         };
 
@@ -39,6 +43,18 @@ namespace BepInEx.Configuration
                 value = null;
                 return false;
             }
+        }
+
+        // Vectors are written as {"x":1,"y":2,"z":3}, and read back by their numbers in that order.
+        private static string Floats(params float[] values) =>
+            "{" + string.Join(",", values.Select((f, i) => $"\"{"xyz"[i]}\":{f.ToString(CultureInfo.InvariantCulture)}")) + "}";
+
+        private static float[] Floats(string text, int count)
+        {
+            float[] values = text.Split(new[] { '{', '}', ',', ':', '"', ' ', 'x', 'y', 'z' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(n => float.Parse(n, NumberStyles.Float, CultureInfo.InvariantCulture)).ToArray();
+            if (values.Length != count) throw new FormatException($"{count} numbers expected in {text}");
+            return values;
         }
 
         // Strings are kept on one line: backslash, new lines and tabs are escaped.
