@@ -104,7 +104,9 @@ namespace UnityEngine
                 for (Type k = type; k != null && k != typeof(object); k = k.BaseType)
                     foreach (FieldInfo f in k.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
+#pragma warning disable SYSLIB0050 // [NonSerialized] is what Unity's serialisation reads too
                         if (f.IsNotSerialized) continue;
+#pragma warning restore SYSLIB0050
                         if (f.DeclaringType.Assembly == Engine) { list.Add(f); continue; }
                         bool visible = f.IsPublic || f.IsDefined(typeof(SerializeField), false);
                         if (visible && !f.IsInitOnly && Serialisable(f.FieldType)) list.Add(f);
