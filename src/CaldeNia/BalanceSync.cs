@@ -26,7 +26,7 @@ namespace CaldeNia
         // An admin client sends its changes to the server by this RPC; other
         // clients on a server's values are locked.
         const string SetRPC = "Eldenheim_BalanceSet";
-        public static bool Locked => UsingServer && !BravilorCore.RhServer.IsAdmin;
+        public static bool Locked => UsingServer && !RuneheimCore.RhServer.IsAdmin;
 
         /// <summary>
         /// Entries are ordered by key so the list has one fixed order for every read; unknown keys
@@ -50,7 +50,7 @@ namespace CaldeNia
                 Changed();
                 // Only an admin client on a server's values forwards, and only for its own edits;
                 // the server itself broadcasts through Changed instead.
-                if (!_applying && UsingServer && BravilorCore.RhServer.IsAdmin
+                if (!_applying && UsingServer && RuneheimCore.RhServer.IsAdmin
                     && ZNet.instance != null && !ZNet.instance.IsServer())
                     ZNet.instance.GetServerPeer()?.m_rpc.Invoke(SetRPC,
                         args.ChangedSetting.Definition.Key, args.ChangedSetting.GetSerializedValue());

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
-using RuneheimCommon;
+using RuneheimCore;
 using ErSim = CaldeNia.Sim;
 using UnityEngine;
 

@@ -120,7 +120,7 @@ namespace IxleVik
 
             // The toggle key is ignored while a text field, menu or map is open, or in build mode.
             // Pressing it again releases the lock.
-            if (!ui && !p.InPlaceMode() && BravilorCore.RhKeys.Fired(CombatConfig.LockOnKey))
+            if (!ui && !p.InPlaceMode() && RuneheimCore.RhKeys.Fired(CombatConfig.LockOnKey))
                 Target = Target != null ? null : Pick(p, null, 0);
 
             if (Target == null) return;

@@ -31,7 +31,7 @@ namespace IxleVik
             Minimap.instance.ShowPointOnMap(player.transform.position);
             player.Message(MessageHud.MessageType.Center,
                 RhPadUsing
-                    ? BravilorCore.RhPad.Say("Move the map onto a Site of Grace and press {A} to travel there")
+                    ? RuneheimCore.RhPad.Say("Move the map onto a Site of Grace and press {A} to travel there")
                     : "Click a Site of Grace to travel there");
         }
 
@@ -40,7 +40,7 @@ namespace IxleVik
         {
             // The pad's confirm is ignored for 0.3 s after Begin. It picks at the screen centre,
             // which is where the map has been moved to.
-            if (Active && Time.time - since > 0.3f && Minimap.IsOpen() && RhPadUsing && BravilorCore.RhPad.Down(BravilorCore.RhPad.Button.Confirm) && Minimap.instance != null)
+            if (Active && Time.time - since > 0.3f && Minimap.IsOpen() && RhPadUsing && RuneheimCore.RhPad.Down(RuneheimCore.RhPad.Button.Confirm) && Minimap.instance != null)
             {
                 PickAt(Minimap.instance, new Vector2(Screen.width * 0.5f, Screen.height * 0.5f));
             }
@@ -127,7 +127,7 @@ namespace IxleVik
             get
             {
                 // Any exception from the pad query counts as no pad in use.
-                try { return BravilorCore.RhPad.Using; }
+                try { return RuneheimCore.RhPad.Using; }
                 catch { return false; }
             }
         }

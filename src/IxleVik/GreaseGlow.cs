@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using BravilorCore;
+using RuneheimCore;
 using UnityEngine;
 
 namespace IxleVik
