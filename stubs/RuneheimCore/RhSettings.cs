@@ -73,7 +73,7 @@ namespace RuneheimCore
                 Func<bool> active = null, bool indent = false, bool whole = false) => Add(new Row
             {
                 Kind = Kind.Slider, Title = title, Desc = desc, Min = min, Max = max, Fmt = fmt, Active = active, Indent = indent, Whole = whole,
-                GetF = () => e.Value, SetF = v => e.Value = whole ? Mathf.Round(v) : v,
+                GetF = () => e.Value, SetF = v => e.Value = whole ? (float)Math.Round(v) : v,
                 IsDefault = () => e.Value == (float)e.DefaultValue, Reset = () => e.Value = (float)e.DefaultValue
             });
 
@@ -81,7 +81,7 @@ namespace RuneheimCore
                 Func<bool> active = null, bool indent = false) => Add(new Row
             {
                 Kind = Kind.Slider, Title = title, Desc = desc, Min = min, Max = max, Fmt = fmt, Active = active, Indent = indent, Whole = true,
-                GetF = () => e.Value, SetF = v => e.Value = Mathf.RoundToInt(v),
+                GetF = () => e.Value, SetF = v => e.Value = (int)Math.Round(v),
                 IsDefault = () => e.Value == (int)e.DefaultValue, Reset = () => e.Value = (int)e.DefaultValue
             });
 
