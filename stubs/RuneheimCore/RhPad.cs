@@ -1,6 +1,6 @@
 // Stand-in for the author's core library (RuneheimCore): its gamepad helper. It reads the buttons of the Unity
-// stand-in's current gamepad once a frame, names them, fills button placeholders in texts, and takes B and the
-// bumpers for the panels added to it while one is open.
+// stand-in's current gamepad, names them, fills button placeholders in texts, and takes B and the bumpers for the
+// panels added to it while one is open.
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
@@ -28,9 +28,8 @@ namespace RuneheimCore
         };
         static readonly string[] names = { "A", "B", "X", "Y", "LB", "RB", "LT", "RT", "LS", "RS", "Menu", "View", "D-pad up", "D-pad down", "D-pad left", "D-pad right" };
 
-        static readonly bool[] now = new bool[paths.Length], before = new bool[paths.Length];
-        static int sampled = -1;
         static Gamepad kindPad;
+        static int kindVersion;
         static float drivingAt = float.MinValue;
         static Func<string> worldHints;
         static readonly Dictionary<string, Button> actions = new Dictionary<string, Button>();
@@ -39,9 +38,10 @@ namespace RuneheimCore
         class Panel { public RectTransform Root; public Func<bool> Open; public Action Back; public Action<int> Tab; }
 
         /// <summary>Raised when the pad in use changes, so texts naming its buttons are made again.</summary>
-        public static event Action KindChanged;
+        public static event Action KindChanged { add { Runner.Ensure(); kindChanged += value; } remove { kindChanged -= value; } }
+        static Action kindChanged;
         /// <summary>Goes up by one each time the pad in use changes.</summary>
-        public static int KindVersion { get; private set; }
+        public static int KindVersion { get { CheckKind(); return kindVersion; } }
         /// <summary>Another mod's tool picker, or null.</summary>
         public static Action ToolPicker;
 
@@ -49,14 +49,16 @@ namespace RuneheimCore
         public static bool Using => ZInput.IsGamepadActive();
 
         /// <summary>Whether the pad drives one of the added panels now.</summary>
-        public static bool Driving { get { Sample(); return Using && panels.Exists(p => p.Open()); } }
+        public static bool Driving => Using && panels.Exists(p => p.Open());
 
         /// <summary>Driving, or it stopped less than a quarter second ago (the closing press is not the game's).</summary>
         public static bool DrivingOrJustClosed => Driving || Time.unscaledTime - drivingAt < 0.25f;
 
-        public static bool Held(Button b) { Sample(); return now[(int)b]; }
-        public static bool Down(Button b) { Sample(); return now[(int)b] && !before[(int)b]; }
-        public static bool Up(Button b) { Sample(); return !now[(int)b] && before[(int)b]; }
+        public static bool Held(Button b) => Control(b)?.isPressed == true;
+        public static bool Down(Button b) => Control(b)?.wasPressedThisFrame == true;
+        public static bool Up(Button b) => Control(b)?.wasReleasedThisFrame == true;
+
+        static ButtonControl Control(Button b) => Gamepad.current?.TryGetChildControl(paths[(int)b]) as ButtonControl;
 
         public static string Name(Button b) => names[(int)b];
 
@@ -85,30 +87,20 @@ namespace RuneheimCore
             panels.Add(new Panel { Root = root, Open = open, Back = back, Tab = tab });
         }
 
-        /// <summary>Reads the buttons once a frame: the first read of a frame keeps the last frame's state for Down and Up.</summary>
-        static void Sample()
+        /// <summary>Counts a change of the pad in use and tells the pages that name its buttons.</summary>
+        static void CheckKind()
         {
             Runner.Ensure();
-            if (sampled == Time.frameCount) return;
-            sampled = Time.frameCount;
-            Gamepad pad = Gamepad.current;
-            for (int i = 0; i < paths.Length; i++)
-            {
-                before[i] = now[i];
-                now[i] = pad != null && pad.TryGetChildControl(paths[i]) is ButtonControl c && c.isPressed;
-            }
-            if (pad != kindPad)
-            {
-                kindPad = pad;
-                KindVersion++;
-                KindChanged?.Invoke();
-            }
+            if (Gamepad.current == kindPad) return;
+            kindPad = Gamepad.current;
+            kindVersion++;
+            kindChanged?.Invoke();
         }
 
-        /// <summary>Runs each frame from the Runner: reads the pad and takes B and the bumpers for an open panel.</summary>
+        /// <summary>Runs each frame from the Runner: notes a new pad and takes B and the bumpers for an open panel.</summary>
         internal static void Tick()
         {
-            Sample();
+            CheckKind();
             panels.RemoveAll(p => p.Root == null);
             if (!Using) return;
             Panel open = panels.Find(p => p.Open());
