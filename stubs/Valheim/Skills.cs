@@ -1,0 +1,35 @@
+// Stand-in for the game's Skills: a player's skill levels (0 to 100). Plain: RaiseSkill gathers progress
+// and lifts the level a step at a time; the getters read the levels.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Skills : MonoBehaviour
+{
+    public enum SkillType
+    {
+        None, Swords, Knives, Clubs, Polearms, Spears, Axes, Bows, ElementalMagic, BloodMagic, Unarmed,
+        Pickaxes, Crossbows, Jump, Sneak, Run, Fishing, Cooking, Crafting, Dodge,
+    }
+
+    private readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();
+    private readonly Dictionary<SkillType, float> m_progress = new Dictionary<SkillType, float>();
+
+    public float GetSkillLevel(SkillType skill) => m_levels.TryGetValue(skill, out float level) ? level : 0f;
+
+    public float GetSkillFactor(SkillType skill) => Mathf.Clamp01(GetSkillLevel(skill) / 100f);
+
+    /// <summary>Progress adds up; a level is gained once it reaches the next level's number.</summary>
+    public void RaiseSkill(SkillType skill, float factor = 1f)
+    {
+        if (skill == SkillType.None || factor <= 0f) return;
+        float level = GetSkillLevel(skill);
+        if (level >= 100f) return;
+        float progress = (m_progress.TryGetValue(skill, out float p) ? p : 0f) + factor;
+        if (progress >= level + 1f)
+        {
+            m_levels[skill] = Mathf.Min(100f, Mathf.Floor(level) + 1f);
+            progress = 0f;
+        }
+        m_progress[skill] = progress;
+    }
+}
