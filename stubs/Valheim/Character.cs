@@ -269,6 +269,10 @@ public class Character : MonoBehaviour
     {
         m_dead = true;
         m_deathEffects.Create(transform.position, transform.rotation, transform);
+        CharacterDrop drop = GetComponent<CharacterDrop>();
+        if (drop != null) drop.OnDeath();
+        Tameable tameable = GetComponent<Tameable>();
+        if (tameable != null) tameable.OnDeath();
         if (m_nview != null && m_nview.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
     }
@@ -276,6 +280,8 @@ public class Character : MonoBehaviour
     public void FreezeFrame(float duration) { m_freezeTimer = duration; }
 
     public virtual bool InAttack() => false;
+
+    public virtual bool HaveEitr(float amount = 0f) => true;
 
     public virtual bool InDodge() => false;
 

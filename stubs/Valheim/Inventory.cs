@@ -178,6 +178,12 @@ public class Inventory
 
     public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
 
+    public void RemoveAll()
+    {
+        m_inventory.Clear();
+        Changed();
+    }
+
     public void RemoveItem(string name, int amount)
     {
         foreach (ItemDrop.ItemData item in m_inventory.ToArray())

@@ -10,6 +10,68 @@ public class ItemDrop : MonoBehaviour
     public ItemData m_itemData = new ItemData();
     public bool m_autoPickup = true;
 
+    private float m_spawnTime;
+
+    private void Awake()
+    {
+        m_spawnTime = Time.time;
+        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
+            m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(PrefabName(gameObject.name));
+    }
+
+    private void Update()
+    {
+        SlowUpdate();
+    }
+
+    /// <summary>An empty stack is gone.</summary>
+    private void SlowUpdate()
+    {
+        if (m_itemData.m_stack <= 0) Destroy(gameObject);
+    }
+
+    private static string PrefabName(string name)
+    {
+        int clone = name.IndexOf("(Clone)", StringComparison.Ordinal);
+        return clone >= 0 ? name.Substring(0, clone) : name;
+    }
+
+    public void SetStack(int stack)
+    {
+        m_itemData.m_stack = Mathf.Clamp(stack, 1, Mathf.Max(1, m_itemData.m_shared.m_maxStackSize));
+    }
+
+    public void SetQuality(int quality)
+    {
+        m_itemData.m_quality = quality;
+        m_itemData.m_durability = m_itemData.GetMaxDurability();
+    }
+
+    /// <summary>Takes one off the stack; the last one takes the drop away.</summary>
+    public bool RemoveOne()
+    {
+        if (m_itemData.m_stack <= 1)
+        {
+            Destroy(gameObject);
+            return true;
+        }
+        m_itemData.m_stack--;
+        return true;
+    }
+
+    /// <summary>Puts a copy of the item (the whole stack, or the amount given) into the world.</summary>
+    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        if (item == null || item.m_dropPrefab == null) return null;
+        GameObject go = Instantiate(item.m_dropPrefab, position, rotation);
+        ItemDrop drop = go.GetComponent<ItemDrop>();
+        if (drop == null) return null;
+        drop.m_itemData = item.Clone();
+        drop.m_itemData.m_equipped = false;
+        if (amount > 0) drop.m_itemData.m_stack = amount;
+        return drop;
+    }
+
     [Serializable]
     public class ItemData
     {
@@ -65,6 +127,25 @@ public class ItemDrop : MonoBehaviour
             public float m_attackForce;
             public string m_ammoType = "";
             public float m_timedBlockBonus = 1.5f;
+            public AnimationState m_animationState;
+            public bool m_isDrink;
+            public bool m_teleportable = true;
+            public float m_weight = 1f;
+            public float m_armor;
+            public float m_armorPerLevel;
+            public float m_blockPower;
+            public float m_blockPowerPerLevel;
+            public float m_maxDurability = 100f;
+            public float m_durabilityPerLevel;
+            public HitData.DamageTypes m_damagesPerLevel;
+            public float m_foodEatAnimTime = 1f;
+            public float m_foodRegen;
+            public float m_eitrRegenModifier;
+            public StatusEffect m_equipStatusEffect;
+            public StatusEffect m_setStatusEffect;
+            public StatusEffect m_fullAdrenalineSE;
+            public int m_value;
+            public string m_description = "";
         }
 
         public SharedData m_shared = new SharedData();
@@ -78,15 +159,96 @@ public class ItemDrop : MonoBehaviour
         public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+
+        /// <summary>A copy with its own custom data; the shared data stays shared.</summary>
+        public ItemData Clone()
+        {
+            var copy = (ItemData)MemberwiseClone();
+            copy.m_customData = new Dictionary<string, string>(m_customData);
+            return copy;
+        }
+
+        public bool IsEquipable()
+        {
+            switch (m_shared.m_itemType)
+            {
+                case ItemType.Tool: case ItemType.OneHandedWeapon: case ItemType.TwoHandedWeapon:
+                case ItemType.TwoHandedWeaponLeft: case ItemType.Bow: case ItemType.Shield: case ItemType.Helmet:
+                case ItemType.Chest: case ItemType.Legs: case ItemType.Shoulder: case ItemType.Ammo:
+                case ItemType.Torch: case ItemType.Utility:
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        public bool IsWeapon()
+        {
+            switch (m_shared.m_itemType)
+            {
+                case ItemType.OneHandedWeapon: case ItemType.Bow: case ItemType.TwoHandedWeapon:
+                case ItemType.TwoHandedWeaponLeft: case ItemType.Torch:
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        public bool HaveSecondaryAttack() => m_shared.m_secondaryAttack != null && !string.IsNullOrEmpty(m_shared.m_secondaryAttack.m_attackAnimation);
+
+        public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
+
+        public float GetNonStackedWeight() => m_shared.m_weight;
+
+        public float GetWeight() => GetNonStackedWeight() * m_stack;
+
+        public float GetMaxDurability() => GetMaxDurability(m_quality);
+
+        public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
+
+        public float GetDurabilityPercentage()
+        {
+            float max = GetMaxDurability();
+            return max > 0f ? Mathf.Clamp01(m_durability / max) : 1f;
+        }
+
+        public float GetArmor() => GetArmor(m_quality, m_worldLevel);
+
+        public float GetArmor(int quality, float worldLevel) => m_shared.m_armor + Mathf.Max(0, quality - 1) * m_shared.m_armorPerLevel;
+
+        public float GetBaseBlockPower() => GetBaseBlockPower(m_quality);
+
+        public float GetBaseBlockPower(int quality) => m_shared.m_blockPower + Mathf.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
+
+        public float GetBlockPower(int quality, float skillFactor) => GetBaseBlockPower(quality) * (1f + skillFactor * 0.5f);
+
+        public HitData.DamageTypes GetDamage() => GetDamage(m_quality, m_worldLevel);
+
+        /// <summary>The base damage, plus the per-level damage for each quality above the first.</summary>
+        public HitData.DamageTypes GetDamage(int quality, float worldLevel)
+        {
+            HitData.DamageTypes damage = m_shared.m_damages.Clone();
+            if (quality > 1) damage.Add(m_shared.m_damagesPerLevel, quality - 1);
+            return damage;
+        }
+
+        /// <summary>The text shown over an item: name, description and its main numbers.</summary>
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool showDurability = true)
+        {
+            var text = new System.Text.StringBuilder();
+            text.Append(item.m_shared.m_description);
+            float weight = item.GetNonStackedWeight() * (stackOverride > 0 ? stackOverride : item.m_stack);
+            text.Append("\n$item_weight: ").Append(weight.ToString("0.0"));
+            if (item.m_shared.m_useDurability && showDurability)
+                text.Append("\n$item_durability: ").Append(Mathf.CeilToInt(item.m_durability)).Append('/').Append(Mathf.CeilToInt(item.GetMaxDurability(qualityLevel)));
+            float damage = item.GetDamage(qualityLevel, worldLevel).GetTotalDamage();
+            if (damage > 0f) text.Append("\n$item_damage: ").Append(damage.ToString("0"));
+            float armor = item.GetArmor(qualityLevel, worldLevel);
+            if (armor > 0f) text.Append("\n$item_armor: ").Append(armor.ToString("0"));
+            float block = item.GetBaseBlockPower(qualityLevel);
+            if (block > 0f) text.Append("\n$item_blockpower: ").Append(block.ToString("0"));
+            return text.ToString();
+        }
     }
 }
 
-/// <summary>A cell of an inventory grid.</summary>
-[Serializable]
-public struct Vector2i
-{
-    public int x;
-    public int y;
-
-    public Vector2i(int x, int y) { this.x = x; this.y = y; }
-}

@@ -18,6 +18,28 @@ public class Skills : MonoBehaviour
 
     public float GetSkillFactor(SkillType skill) => Mathf.Clamp01(GetSkillLevel(skill) / 100f);
 
+    /// <summary>The console's way: raises a skill (by name, or "all") by a number of levels.</summary>
+    public void CheatRaiseSkill(string name, float value, bool showMessage = true)
+    {
+        foreach (SkillType skill in System.Enum.GetValues(typeof(SkillType)))
+        {
+            if (skill == SkillType.None || name.ToLowerInvariant() != "all" && skill.ToString().ToLowerInvariant() != name.ToLowerInvariant()) continue;
+            m_levels[skill] = Mathf.Clamp(GetSkillLevel(skill) + value, 0f, 100f);
+            m_progress[skill] = 0f;
+        }
+    }
+
+    /// <summary>The console's way: a skill (by name, or "all") back to nothing.</summary>
+    public void CheatResetSkill(string name)
+    {
+        foreach (SkillType skill in System.Enum.GetValues(typeof(SkillType)))
+        {
+            if (name.ToLowerInvariant() != "all" && skill.ToString().ToLowerInvariant() != name.ToLowerInvariant()) continue;
+            m_levels.Remove(skill);
+            m_progress.Remove(skill);
+        }
+    }
+
     /// <summary>Progress adds up; a level is gained once it reaches the next level's number.</summary>
     public void RaiseSkill(SkillType skill, float factor = 1f)
     {

@@ -56,6 +56,10 @@ public class StatusEffect : ScriptableObject
 
     public virtual void ModifyMaxCarryWeight(float baseLimit, ref float limit) { }
 
+    public virtual void ModifyJump(Vector3 baseJump, ref Vector3 jump) { }
+
+    public virtual void ModifyWalkVelocity(ref Vector3 vel) { }
+
     public virtual void ModifyHealthRegen(ref float regenMultiplier) { }
 
     public virtual void ModifyStaminaRegen(ref float staminaRegen) { }
@@ -223,9 +227,21 @@ public class SEMan
         foreach (StatusEffect se in m_statusEffects) se.ModifyAttack(skill, ref hitData);
     }
 
-    public void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir)
+    public void ApplyStatusEffectSpeedMods(ref float speed, Vector3 dir)
     {
-        foreach (StatusEffect se in m_statusEffects) se.ModifySpeed(baseSpeed, ref speed, character, dir);
+        float baseSpeed = speed;
+        foreach (StatusEffect se in m_statusEffects) se.ModifySpeed(baseSpeed, ref speed, m_character, dir);
+    }
+
+    public void ApplyStatusEffectJumpMods(ref Vector3 jump)
+    {
+        Vector3 baseJump = jump;
+        foreach (StatusEffect se in m_statusEffects) se.ModifyJump(baseJump, ref jump);
+    }
+
+    public void ModifyWalkVelocity(ref Vector3 vel)
+    {
+        foreach (StatusEffect se in m_statusEffects) se.ModifyWalkVelocity(ref vel);
     }
 
     public void ModifyMaxCarryWeight(float baseLimit, ref float limit)

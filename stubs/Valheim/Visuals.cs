@@ -1,6 +1,6 @@
 // Stand-in for the game's effects and visuals: EffectList (prefabs spawned for an event), VisEquipment
 // (the item models a character shows), CharacterAnimEvent (animation events and hit pauses), FootStep,
-// MeleeWeaponTrail, and Projectile with its IProjectile setup. Plain: rendering and animation only hold
+// WeaponLoadState, MeleeWeaponTrail, and Projectile. Plain: rendering and animation only hold
 // their values; effects and item models are spawned as objects; a projectile flies and hits what it meets.
 using System.Collections.Generic;
 using UnityEngine;
@@ -197,6 +197,13 @@ public class FootStep : MonoBehaviour
     }
 }
 
+/// <summary>A weapon that is loaded before it fires (a crossbow): its loaded and unloaded models.</summary>
+public class WeaponLoadState : MonoBehaviour
+{
+    public GameObject m_loaded;
+    public GameObject m_unloaded;
+}
+
 /// <summary>The trail behind a swung weapon, from its base to its tip.</summary>
 public class MeleeWeaponTrail : MonoBehaviour
 {
@@ -243,12 +250,6 @@ public class MeleeWeaponTrail : MonoBehaviour
         if (m_points.Count == 0 || Vector3.Distance(m_points[m_points.Count - 1], _tip.position) >= _minVertexDistance)
             m_points.Add(_tip.position);
     }
-}
-
-/// <summary>What launches a projectile hands it: who shot it, its speed, noise, hit and item.</summary>
-public interface IProjectile
-{
-    void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo);
 }
 
 /// <summary>A thrown or shot object: it flies, falls, and hits the first character it reaches.</summary>

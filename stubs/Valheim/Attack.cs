@@ -1,0 +1,259 @@
+// Stand-in for the game's Attack: one swing, shot or cast of a weapon, as the weapon's data describes it.
+// Plain: Start pays the stamina and eitr; after a moment the attack triggers and strikes (melee: the
+// characters in reach in front; area: all around; projectile: one is launched); then it is done.
+using System.Collections.Generic;
+using UnityEngine;
+
+[System.Serializable]
+public class Attack
+{
+    public enum AttackType
+    {
+        Horizontal, Vertical, Projectile, None, Area, TriggerProjectile,
+    }
+
+    public enum HitPointType
+    {
+        Closest, Average, First,
+    }
+
+    /// <summary>One thing an attack struck.</summary>
+    public class HitPoint
+    {
+        public GameObject go;
+        public Collider collider;
+        public Vector3 point;
+        public float distance;
+    }
+
+    private static int m_attackMask;
+    private static int m_attackMaskTerrain;
+    private static int m_attackMaskCharacters;
+
+    public AttackType m_attackType;
+    public string m_attackAnimation = "";
+    public int m_attackRandomAnimations;
+    public int m_attackChainLevels;
+    public bool m_loopingAttack;
+    public bool m_consumeItem;
+    public bool m_bowDraw;
+    public float m_drawDurationMin;
+    public string m_drawAnimationState = "";
+    public bool m_requiresReload;
+    public float m_attackStamina = 20f;
+    public float m_attackEitr;
+    public float m_attackHealthPercentage;
+    public float m_speedFactor = 0.2f;
+    public float m_speedFactorRotation = 0.2f;
+    public float m_attackStartNoise = 10f;
+    public float m_attackHitNoise = 30f;
+    public float m_damageMultiplier = 1f;
+    public float m_forceMultiplier = 1f;
+    public float m_staggerMultiplier = 1f;
+    public float m_raiseSkillAmount = 1f;
+    public bool m_lowerDamagePerHit = true;
+    public float m_lastChainDamageMultiplier = 2f;
+    public bool m_multiHit = true;
+    public HitPointType m_hitPointtype;
+    public string m_attackOriginJoint = "";
+    public float m_attackRange = 1.5f;
+    public float m_attackHeight = 0.6f;
+    public float m_attackOffset;
+    public float m_attackAngle = 90f;
+    public float m_attackRayWidth;
+    public float m_attackRayWidthCharExtra;
+    public float m_maxYAngle;
+    public bool m_harvest;
+    public float m_harvestRadius;
+    public float m_harvestRadiusMaxLevel;
+    public GameObject m_attackProjectile;
+    public float m_projectileVel = 10f;
+    public float m_launchAngle;
+    public EffectList m_hitEffect = new EffectList();
+    public EffectList m_hitTerrainEffect = new EffectList();
+    public EffectList m_startEffect = new EffectList();
+    public EffectList m_triggerEffect = new EffectList();
+    public EffectList m_trailStartEffect = new EffectList();
+
+    private Humanoid m_character;
+    private ItemDrop.ItemData m_weapon;
+    private float m_time;
+    private bool m_wasTriggered;
+    private bool m_abortAttack;
+    private const float TriggerTime = 0.3f;
+    private const float Duration = 0.7f;
+
+    public Attack Clone() => (Attack)MemberwiseClone();
+
+    /// <summary>Starts the attack when there is stamina and eitr for it.</summary>
+    public bool Start(Humanoid character, Rigidbody body, ZSyncAnimation zanim, CharacterAnimEvent animEvent, VisEquipment visEquipment,
+        ItemDrop.ItemData weapon, Attack previousAttack, float timeSinceLastAttack, float attackDrawPercentage)
+    {
+        m_character = character;
+        m_weapon = weapon;
+        float stamina = GetAttackStamina();
+        float eitr = GetAttackEitr();
+        if (character is Player player)
+        {
+            if (stamina > 0f && !player.HaveStamina(stamina + 0.1f))
+            {
+                Hud.instance?.StaminaBarEmptyFlash();
+                return false;
+            }
+            if (eitr > 0f && !player.HaveEitr(eitr + 0.1f))
+            {
+                Hud.instance?.EitrBarEmptyFlash();
+                return false;
+            }
+            player.UseStamina(stamina);
+            player.UseEitr(eitr);
+        }
+        character.AddNoise(m_attackStartNoise);
+        m_startEffect.Create(character.transform.position, character.transform.rotation, character.transform, 1f, -1, character.GetZDOID());
+        m_time = 0f;
+        return true;
+    }
+
+    private float GetAttackStamina()
+    {
+        if (m_attackStamina <= 0f || !(m_character is Player player)) return m_attackStamina;
+        float use = m_attackStamina * (1f + player.GetEquipmentAttackStaminaModifier());
+        player.GetSEMan().ModifyAttackStaminaUsage(m_attackStamina, ref use);
+        return use;
+    }
+
+    private float GetAttackEitr() => m_attackEitr;
+
+    /// <summary>The eitr this attack would cost that character with that weapon.</summary>
+    public float GetAttackEitr(Humanoid character, ItemDrop.ItemData weapon)
+    {
+        Attack attack = weapon?.m_shared.m_attack;
+        return attack != null ? attack.m_attackEitr : m_attackEitr;
+    }
+
+    public void Update(float dt)
+    {
+        m_time += dt;
+        if (!m_wasTriggered && !m_abortAttack && m_time >= TriggerTime)
+        {
+            m_wasTriggered = true;
+            OnAttackTrigger();
+        }
+    }
+
+    public bool IsDone() => m_abortAttack || m_time >= Duration;
+
+    public void Stop()
+    {
+        m_abortAttack = true;
+    }
+
+    private void OnAttackTrigger()
+    {
+        m_triggerEffect.Create(m_character.transform.position, m_character.transform.rotation, m_character.transform, 1f, -1, m_character.GetZDOID());
+        switch (m_attackType)
+        {
+            case AttackType.Horizontal:
+            case AttackType.Vertical:
+                DoMeleeAttack();
+                break;
+            case AttackType.Area:
+                DoAreaAttack();
+                break;
+            case AttackType.Projectile:
+            case AttackType.TriggerProjectile:
+                ProjectileAttackTriggered();
+                break;
+        }
+    }
+
+    /// <summary>Strikes every character within reach in front of the attacker.</summary>
+    private void DoMeleeAttack()
+    {
+        var hits = new List<HitPoint>();
+        Vector3 origin = m_character.transform.position + Vector3.up * m_attackHeight;
+        Vector3 forward = m_character.transform.forward;
+        foreach (Character c in Character.GetAllCharacters())
+        {
+            if (c == m_character || c.IsDead()) continue;
+            Vector3 to = c.GetCenterPoint() - origin;
+            float reach = m_attackRange + c.GetRadius() + m_attackRayWidth + m_attackRayWidthCharExtra;
+            if (to.magnitude > reach) continue;
+            Vector3 flat = new Vector3(to.x, 0f, to.z);
+            if (flat.sqrMagnitude > 0.0001f && Vector3.Angle(forward, flat) > m_attackAngle / 2f) continue;
+            AddHitPoint(hits, c.gameObject, c.GetComponent<Collider>(), c.GetCenterPoint(), to.magnitude);
+        }
+        Strike(hits);
+    }
+
+    /// <summary>Strikes every character within reach around the attacker.</summary>
+    private void DoAreaAttack()
+    {
+        var hits = new List<HitPoint>();
+        Vector3 center = m_character.transform.position + m_character.transform.forward * m_attackOffset;
+        foreach (Character c in Character.GetAllCharacters())
+        {
+            if (c == m_character || c.IsDead()) continue;
+            float distance = Vector3.Distance(c.transform.position, center);
+            if (distance > m_attackRange + c.GetRadius()) continue;
+            AddHitPoint(hits, c.gameObject, c.GetComponent<Collider>(), c.GetCenterPoint(), distance);
+        }
+        Strike(hits);
+    }
+
+    private void AddHitPoint(List<HitPoint> list, GameObject go, Collider collider, Vector3 point, float distance)
+    {
+        list.Add(new HitPoint { go = go, collider = collider, point = point, distance = distance });
+    }
+
+    private void Strike(List<HitPoint> hits)
+    {
+        foreach (HitPoint hp in hits)
+        {
+            Character target = hp.go != null ? hp.go.GetComponent<Character>() : null;
+            if (target == null || !BaseAI.IsEnemy(m_character, target)) continue;
+            HitData hit = MakeHit(hp.point, (hp.point - m_character.transform.position).normalized);
+            hit.m_hitCollider = hp.collider;
+            target.Damage(hit);
+            m_weapon.m_shared.m_hitEffect.Create(hp.point, Quaternion.identity, null, 1f, -1, m_character.GetZDOID());
+            m_hitEffect.Create(hp.point, Quaternion.identity, null, 1f, -1, m_character.GetZDOID());
+            m_character.AddNoise(m_attackHitNoise);
+        }
+        if (hits.Count > 0) m_character.RaiseSkill(m_weapon.m_shared.m_skillType, m_raiseSkillAmount);
+    }
+
+    private HitData MakeHit(Vector3 point, Vector3 dir)
+    {
+        var hit = new HitData
+        {
+            m_damage = m_weapon.GetDamage(),
+            m_point = point,
+            m_dir = dir,
+            m_pushForce = m_weapon.m_shared.m_attackForce * m_forceMultiplier,
+            m_backstabBonus = m_weapon.m_shared.m_backstabBonus,
+            m_staggerMultiplier = m_staggerMultiplier,
+            m_dodgeable = m_weapon.m_shared.m_dodgeable,
+            m_blockable = m_weapon.m_shared.m_blockable,
+            m_skill = m_weapon.m_shared.m_skillType,
+            m_skillRaiseAmount = m_raiseSkillAmount,
+            m_toolTier = (short)m_weapon.m_shared.m_toolTier,
+            m_itemLevel = (short)m_weapon.m_quality,
+            m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit,
+        };
+        hit.m_damage.Modify(m_damageMultiplier * m_character.GetRandomSkillFactor(m_weapon.m_shared.m_skillType));
+        hit.SetAttacker(m_character);
+        m_character.GetSEMan().ModifyAttack(m_weapon.m_shared.m_skillType, ref hit);
+        return hit;
+    }
+
+    /// <summary>Launches the attack's projectile the way the attacker looks.</summary>
+    private void ProjectileAttackTriggered()
+    {
+        if (m_attackProjectile == null) return;
+        Vector3 origin = m_character.transform.position + Vector3.up * m_attackHeight + m_character.transform.forward * m_attackOffset;
+        Vector3 dir = Quaternion.AngleAxis(-m_launchAngle, m_character.transform.right) * m_character.GetLookDir();
+        GameObject shot = Object.Instantiate(m_attackProjectile, origin, Quaternion.LookRotation(dir));
+        IProjectile projectile = shot.GetComponent<IProjectile>();
+        projectile?.Setup(m_character, dir * m_projectileVel, m_attackHitNoise, MakeHit(origin, dir), m_weapon, null);
+    }
+}
