@@ -444,7 +444,7 @@ public class Sadle : MonoBehaviour
 {
     public enum Speed
     {
-        Stop, Walk, Run, Turbo,
+        Stop, Walk, Run,
     }
 
     public string m_hoverText = "";

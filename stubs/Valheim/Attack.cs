@@ -14,7 +14,7 @@ public class Attack
 
     public enum HitPointType
     {
-        Closest, Average, First,
+        Closest,
     }
 
     /// <summary>One thing an attack struck.</summary>

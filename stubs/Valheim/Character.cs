@@ -277,7 +277,12 @@ public class Character : MonoBehaviour
         else Destroy(gameObject);
     }
 
-    public void FreezeFrame(float duration) { m_freezeTimer = duration; }
+    /// <summary>A hit's pause: the character and its animation stand still for a moment.</summary>
+    public void FreezeFrame(float duration)
+    {
+        m_freezeTimer = duration;
+        if (m_animEvent != null) m_animEvent.FreezeFrame(duration);
+    }
 
     public virtual bool InAttack() => false;
 
@@ -285,7 +290,7 @@ public class Character : MonoBehaviour
 
     public virtual bool InDodge() => false;
 
-    public virtual bool IsSneaking() => false;
+    public bool IsSneaking() => IsCrouching() && IsOnGround();
 
     public virtual bool IsCrouching() => false;
 
@@ -303,7 +308,12 @@ public class Character : MonoBehaviour
 
     public bool IsOnHeightmap() => m_lastHeightmap != null;
 
-    public void AddNoise(float range) { m_noise = Mathf.Max(m_noise, range); }
+    public void AddNoise(float range)
+    {
+        float noise = range;
+        m_seman.ModifyNoise(range, ref noise);
+        m_noise = Mathf.Max(m_noise, noise);
+    }
 
     public Vector3 GetVelocity() => m_currentVel;
 

@@ -108,8 +108,6 @@ public class Game : MonoBehaviour
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
 
-    public void SetPlayerProfile(PlayerProfile profile) { m_playerProfile = profile; }
-
     public void SavePlayerProfile(bool setLogoutPoint, bool logout = false)
     {
         if (setLogoutPoint && Player.m_localPlayer != null) m_playerProfile.SetLogoutPoint(Player.m_localPlayer.transform.position);
@@ -154,6 +152,7 @@ public class Game : MonoBehaviour
         go.transform.position = spawnPoint;
         Player player = go.GetComponent<Player>();
         if (player == null) player = go.AddComponent<Player>();
+        if (go.GetComponent<PlayerController>() == null) go.AddComponent<PlayerController>();
         Player.m_localPlayer = player;
         player.OnSpawned(m_firstSpawn);
         m_firstSpawn = false;
@@ -195,7 +194,6 @@ public class Game : MonoBehaviour
 /// <summary>Turns the keys and sticks into the local player's controls.</summary>
 public class PlayerController : MonoBehaviour
 {
-    public static float m_mouseSens = 1f;
     public static float m_gamepadSens = 1f;
 
     private Player m_character;

@@ -87,6 +87,12 @@ public class Humanoid : Character
         float power = blocker.GetBlockPower(blocker.m_quality, 0f);
         float damage = hit.GetTotalDamage();
         m_blockTimer = 0f;
+        if (this is Player player)
+        {
+            float use = 10f;
+            m_seman.ModifyBlockStaminaUsage(10f, ref use);
+            player.UseStamina(use);
+        }
         if (damage <= power)
         {
             hit.m_damage.Modify(0f);

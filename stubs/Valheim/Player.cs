@@ -23,7 +23,7 @@ public class Player : Humanoid
 
     public enum RequirementMode
     {
-        CanBuild, IsKnown, CanAlmostBuild,
+        CanBuild, IsKnown,
     }
 
     public static Player m_localPlayer;
@@ -161,12 +161,6 @@ public class Player : Humanoid
         if (m_useItemTime > 0f) m_useItemTime -= dt;
     }
 
-    /// <summary>Makes this the player of this machine.</summary>
-    public void SetLocalPlayer()
-    {
-        m_localPlayer = this;
-    }
-
     /// <summary>The player has arrived in the world.</summary>
     public void OnSpawned(bool spawnValkyrie)
     {
@@ -221,8 +215,6 @@ public class Player : Humanoid
     public long GetPlayerID() => m_playerID;
 
     public string GetPlayerName() => m_playerName;
-
-    public void SetPlayerName(string name) { m_playerName = name; }
 
     public override string GetHoverName() => m_playerName;
 
@@ -457,12 +449,12 @@ public class Player : Humanoid
 
     public override bool IsCrouching() => m_crouchToggled;
 
-    public override bool IsSneaking() => m_crouchToggled && IsOnGround();
-
     /// <summary>Sneaking costs stamina and earns sneak skill.</summary>
     private void OnSneaking(float dt)
     {
-        UseStamina(dt * 2f);
+        float use = dt * 2f;
+        m_seman.ModifySneakStaminaUsage(dt * 2f, ref use);
+        UseStamina(use);
         RaiseSkill(Skills.SkillType.Sneak, dt);
     }
 
@@ -472,9 +464,14 @@ public class Player : Humanoid
 
     private void UpdateActionQueue(float dt) { }
 
-    /// <summary>Swings when the attack buttons ask for it.</summary>
+    /// <summary>Swings when the attack buttons ask for it; in place mode the attack button places the piece.</summary>
     private void PlayerAttackInput(float dt)
     {
+        if (InPlaceMode())
+        {
+            if (m_attack) TryPlacePiece(m_selectedPiece);
+            return;
+        }
         ItemDrop.ItemData weapon = GetCurrentWeapon();
         if (weapon != null && weapon.m_shared.m_attack.m_bowDraw)
         {
@@ -667,6 +664,7 @@ public class Player : Humanoid
 
     public Piece GetSelectedPiece() => m_selectedPiece;
 
+    /// <summary>The piece the build menu picked.</summary>
     public void SetSelectedPiece(Piece piece)
     {
         m_selectedPiece = piece;
@@ -692,9 +690,7 @@ public class Player : Humanoid
 
     private void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
     {
-        GameObject go = Instantiate(piece.gameObject, pos, rot);
-        Piece placed = go.GetComponent<Piece>();
-        if (placed != null) placed.SetCreator(GetPlayerID());
+        Instantiate(piece.gameObject, pos, rot);
         if (!m_noPlacementCost) ConsumeResources(piece.m_resources, 0);
         Game.instance?.IncrementPlayerStat(PlayerStatType.Builds);
     }
@@ -744,6 +740,7 @@ public class Player : Humanoid
 
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
 
+    /// <summary>The station the player works at (set when it is used, cleared when left).</summary>
     public void SetCraftingStation(CraftingStation station) { m_currentStation = station; }
 
     private bool KnowStationLevel(string name, int level)

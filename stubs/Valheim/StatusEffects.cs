@@ -24,7 +24,6 @@ public class StatusEffect : ScriptableObject
 
     [System.NonSerialized] public Character m_character;
     protected float m_time;
-    protected bool m_isNew = true;
 
     public int NameHash() => name.GetStableHashCode();
 
@@ -289,13 +288,4 @@ public class SEMan
         foreach (StatusEffect se in m_statusEffects) se.ModifyRunStaminaDrain(baseDrain, ref drain, dir);
     }
 
-    public void ModifySwimStaminaUsage(float baseStaminaUse, ref float staminaUse)
-    {
-        foreach (StatusEffect se in m_statusEffects) se.ModifySwimStaminaUsage(baseStaminaUse, ref staminaUse);
-    }
-
-    public void ModifyHomeItemStaminaUsage(float baseStaminaUse, ref float staminaUse)
-    {
-        foreach (StatusEffect se in m_statusEffects) se.ModifyHomeItemStaminaUsage(baseStaminaUse, ref staminaUse);
-    }
 }
