@@ -175,8 +175,6 @@ public class HitData
 
     private Character m_attacker;
 
-    public HitData(float damage) { m_damage.m_damage = damage; }
-
     public HitData Clone() => (HitData)MemberwiseClone();
 
     public void SetAttacker(Character attacker) { m_attacker = attacker; }
