@@ -212,7 +212,7 @@ public class Character : MonoBehaviour
         ApplyDamage(hit, true, true);
     }
 
-    protected virtual bool IsDodgeInvincible() => false;
+    public virtual bool IsDodgeInvincible() => false;
 
     public virtual bool IsBlocking() => m_blocking;
 
@@ -337,7 +337,7 @@ public class Character : MonoBehaviour
         m_groundContact = false;
     }
 
-    protected void Jump(bool force = false)
+    public void Jump(bool force = false)
     {
         if (!force && !IsOnGround()) return;
         ForceJump(Vector3.up * m_jumpForce + m_moveDir * m_jumpForceForward);

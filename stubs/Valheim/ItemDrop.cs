@@ -199,7 +199,7 @@ public class ItemDrop : MonoBehaviour
 
         public float GetNonStackedWeight() => m_shared.m_weight;
 
-        public float GetWeight() => GetNonStackedWeight() * m_stack;
+        public float GetWeight(int stackOverride = -1) => GetNonStackedWeight() * (stackOverride >= 0 ? stackOverride : m_stack);
 
         public float GetMaxDurability() => GetMaxDurability(m_quality);
 

@@ -385,10 +385,15 @@ public class Player : Humanoid
 
     public bool IsEncumbered() => m_inventory.GetTotalWeight() > GetMaxCarryWeight();
 
-    public bool IsTeleportable()
+    /// <summary>False while carrying an item that can't go through a portal.</summary>
+    public bool IsTeleportable(bool showMessage = false)
     {
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
-            if (!item.m_shared.m_teleportable) return false;
+        {
+            if (item.m_shared.m_teleportable) continue;
+            if (showMessage) Message(MessageHud.MessageType.Center, "$msg_noteleport");
+            return false;
+        }
         return true;
     }
 
@@ -527,7 +532,7 @@ public class Player : Humanoid
 
     public override bool InAttack() => base.InAttack();
 
-    protected override bool IsDodgeInvincible() => m_inDodge;
+    public override bool IsDodgeInvincible() => m_inDodge;
 
     private void RPC_HitWhileDodging(long sender) { }
 

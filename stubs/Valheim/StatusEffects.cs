@@ -185,6 +185,11 @@ public class SEMan
         return true;
     }
 
+    public bool RemoveStatusEffect(StatusEffect se, bool quiet = false)
+    {
+        return se != null && m_statusEffects.Remove(se);
+    }
+
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
 
     public bool HaveStatusAttribute(StatusEffect.StatusAttribute value)
@@ -263,14 +268,17 @@ public class SEMan
         foreach (StatusEffect se in m_statusEffects) se.ModifyNoise(baseNoise, ref noise);
     }
 
-    public void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse)
+    /// <summary>Each effect adjusts the cost; with minZero it never goes below nothing.</summary>
+    public void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero = true)
     {
         foreach (StatusEffect se in m_statusEffects) se.ModifyAttackStaminaUsage(baseStaminaUse, ref staminaUse);
+        if (minZero && staminaUse < 0f) staminaUse = 0f;
     }
 
-    public void ModifyJumpStaminaUsage(float baseStaminaUse, ref float staminaUse)
+    public void ModifyJumpStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero = true)
     {
         foreach (StatusEffect se in m_statusEffects) se.ModifyJumpStaminaUsage(baseStaminaUse, ref staminaUse);
+        if (minZero && staminaUse < 0f) staminaUse = 0f;
     }
 
     public void ModifySneakStaminaUsage(float baseStaminaUse, ref float staminaUse)
@@ -283,9 +291,10 @@ public class SEMan
         foreach (StatusEffect se in m_statusEffects) se.ModifyBlockStaminaUsage(baseStaminaUse, ref staminaUse);
     }
 
-    public void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir)
+    public void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir, bool minZero = true)
     {
         foreach (StatusEffect se in m_statusEffects) se.ModifyRunStaminaDrain(baseDrain, ref drain, dir);
+        if (minZero && drain < 0f) drain = 0f;
     }
 
 }
