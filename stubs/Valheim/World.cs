@@ -1,73 +1,496 @@
-// Stand-in for the game's own assembly: network, world objects, pieces, object database, console and menus
-// (global namespace). A plain game that lets the mod's code run.
+// Stand-in for the game's world (global namespace): World, WorldGenerator, Heightmap, ZoneSystem and global keys,
+// EnvMan, Location, DungeonGenerator, DungeonDB, Room, RandomSpawn, RandomObject, Minimap, SaveSystem, and the
+// small shared helpers (Utils, Vector2i, StringExtensionMethods, FileHelpers). A plain world: flat meadows
+// above the sea, no generated terrain, locations or dungeons unless something places them.
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using SoftReferenceableAssets;
 using UnityEngine;
 
-public class ObjectDB : MonoBehaviour { }
-public class Piece : MonoBehaviour { }
-public class PieceTable : MonoBehaviour { }
-public class CraftingStation : MonoBehaviour { }
-public class StationExtension : MonoBehaviour { }
-public class ZNet : MonoBehaviour { }
-public class ZNetView : MonoBehaviour { }
-public class ZNetScene : MonoBehaviour { }
-public class ZSFX : MonoBehaviour { }
-public class ZSyncAnimation : MonoBehaviour { }
-public class Minimap : MonoBehaviour { }
-public class Terminal : MonoBehaviour { }
-public class Chat : Terminal { }
-public class Console : Terminal { }
-public class FejdStartup : MonoBehaviour { }
-public class Menu : MonoBehaviour { }
-public class UnifiedPopup : MonoBehaviour { }
-public class TextInput : MonoBehaviour { }
-public class Heightmap : MonoBehaviour { }
-public class ZoneSystem : MonoBehaviour { }
-public class Location : MonoBehaviour { }
-public class DungeonGenerator : MonoBehaviour { }
-public class DungeonDB : MonoBehaviour { }
-public class Container : MonoBehaviour { }
-public class Pickable : MonoBehaviour { }
-public class Plant : MonoBehaviour { }
-public class Beehive : MonoBehaviour { }
-public class Fermenter : MonoBehaviour { }
-public class Smelter : MonoBehaviour { }
-public class CookingStation : MonoBehaviour { }
-public class Feast : MonoBehaviour { }
-public class Fish : MonoBehaviour { }
-public class FishingFloat : MonoBehaviour { }
-public class Trader : MonoBehaviour { }
-public class StoreGui : MonoBehaviour { }
-public class TeleportWorld : MonoBehaviour { }
-public class Teleport : MonoBehaviour { }
-public class Ship : MonoBehaviour { }
-public class Vagon : MonoBehaviour { }
-public class Vegvisir : MonoBehaviour { }
-public class TombStone : MonoBehaviour { }
-public class MineRock : MonoBehaviour { }
-public class MineRock5 : MonoBehaviour { }
-public class TreeBase : MonoBehaviour { }
-public class TreeLog : MonoBehaviour { }
-public class Destructible : MonoBehaviour { }
-public class Settings : MonoBehaviour { }
-public class ServerOptionsGUI : MonoBehaviour { }
-public class GrapplingPoint : MonoBehaviour { }
-public class Recipe : ScriptableObject { }
-public class ZDO { }
-public class ZDOMan { }
-public class ZPackage { }
-public class ZRoutedRpc { }
-public class ZRpc { }
-public class ZNetPeer { }
-public class ZInput { }
-public class WorldGenerator { }
-public struct ZDOID { }
-public static class ZDOVars { }
-public static class SaveSystem { }
-public static class StringExtensionMethods { }
-public enum GlobalKeys { }
-public enum SaveDataType { }
-public interface Interactable { }
-public interface Hoverable { }
-public interface TextReceiver { }
-public interface IDestructible { }
+public enum GlobalKeys
+{
+    PlayerDamage, EnemyDamage, WorldLevel, EventRate, ResourceRate, StaminaRate, MoveStaminaRate, StaminaRegenRate,
+    SkillGainRate, SkillReductionRate, EnemySpeedSize, EnemyLevelUpRate, PlayerEvents, Fire, DeathKeepEquip,
+    DeathDeleteItems, DeathDeleteUnequipped, DeathSkillsReset, NoBuildCost, NoCraftCost, AllPiecesUnlocked,
+    NoWorkbench, AllRecipesUnlocked, WorldLevelLockedTools, PassiveMobs, NoMap, NoPortals, NoBossPortals,
+    DungeonBuild, TeleportAll, Preset, NonServerOption, defeated_bonemass, defeated_gdking, defeated_goblinking,
+    defeated_dragon, defeated_eikthyr, defeated_queen, defeated_fader, Count
+}
+
+public enum SaveDataType { World, Character }
+
+public static class FileHelpers
+{
+    public enum FileSource { Auto, Local, Legacy, Cloud }
+}
+
+/// <summary>A saved world: its name, id and where its files live.</summary>
+public class World
+{
+    public string m_name = "";
+    public string m_seedName = "";
+    public int m_seed;
+    public long m_uid;
+    public FileHelpers.FileSource m_fileSource = FileHelpers.FileSource.Local;
+
+    public World() { }
+    public World(string name)
+    {
+        m_name = name;
+        m_seedName = name;
+        m_seed = name.GetStableHashCode();
+        m_uid = m_seed;
+    }
+}
+
+/// <summary>The world's shape: flat meadows at one height, above the sea.</summary>
+public class WorldGenerator
+{
+    public static WorldGenerator instance;
+    public const float LandHeight = 31f;
+    private readonly World m_world;
+    public WorldGenerator(World world) { m_world = world; instance = this; }
+    public float GetHeight(float wx, float wy) => LandHeight;
+    public Heightmap.Biome GetBiome(float wx, float wy) => Heightmap.Biome.Meadows;
+    public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
+}
+
+/// <summary>A piece of terrain. The flat world has one, under everything.</summary>
+public class Heightmap : MonoBehaviour
+{
+    [Flags]
+    public enum Biome
+    {
+        None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64,
+        Ocean = 256, Mistlands = 512, All = 895
+    }
+
+    private static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
+    private void Awake() => s_heightmaps.Add(this);
+    private void OnDestroy() => s_heightmaps.Remove(this);
+
+    public static Heightmap FindHeightmap(Vector3 point) => s_heightmaps.Count > 0 ? s_heightmaps[0] : null;
+    public static Biome FindBiome(Vector3 point) => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : Biome.None;
+    public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => FindBiome(point);
+    public bool IsCultivated(Vector3 worldPos) => false;
+    public float GetCultivationMask(Vector3 worldPos) => 0f;
+    public bool GetHeight(Vector3 worldPos, out float height) { height = WorldGenerator.LandHeight; return true; }
+}
+
+/// <summary>The world's zones, its locations and the global keys.</summary>
+public class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance;
+    public float m_waterLevel = 30f;
+
+    public class LocationInstance
+    {
+        public ZoneLocation m_location;
+        public Vector3 m_position;
+        public bool m_placed;
+    }
+
+    public class ZoneLocation
+    {
+        public bool m_enable = true;
+        public string m_prefabName = "";
+        public SoftReference<GameObject> m_prefab;
+        public Heightmap.Biome m_biome;
+    }
+
+    public Dictionary<Vector2i, LocationInstance> m_locationInstances = new Dictionary<Vector2i, LocationInstance>();
+    private readonly HashSet<string> m_globalKeys = new HashSet<string>();
+
+    private void Awake()
+    {
+        instance = this;
+        if (WorldGenerator.instance == null) new WorldGenerator(ZNet.World ?? new World("world"));
+        if (Heightmap.FindHeightmap(Vector3.zero) == null) new GameObject("Terrain").AddComponent<Heightmap>();
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public bool GetGroundHeight(Vector3 p, out float height)
+    {
+        height = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : WorldGenerator.LandHeight;
+        return true;
+    }
+
+    public float GetGroundHeight(Vector3 p) { GetGroundHeight(p, out float h); return h; }
+    public bool IsZoneLoaded(Vector3 point) => true;
+
+    public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
+    public void SetGlobalKey(GlobalKeys key) => SetGlobalKey(key.ToString());
+    public void RemoveGlobalKey(string name)
+    {
+        string key = name.ToLowerInvariant();
+        m_globalKeys.RemoveWhere(k => k == key || k.StartsWith(key + " "));
+    }
+    public void RemoveGlobalKey(GlobalKeys key) => RemoveGlobalKey(key.ToString());
+    public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
+    public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString()) || GetGlobalKey(key, out string _);
+
+    /// <summary>A key with a value is kept as "name value".</summary>
+    public bool GetGlobalKey(string name, out string value)
+    {
+        string prefix = name.ToLowerInvariant() + " ";
+        foreach (string k in m_globalKeys)
+            if (k.StartsWith(prefix)) { value = k.Substring(prefix.Length); return true; }
+        value = "";
+        return false;
+    }
+
+    public bool GetGlobalKey(GlobalKeys key, out string value) => GetGlobalKey(key.ToString(), out value);
+    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
+
+    /// <summary>Rates that follow the world modifiers; the plain world has none to apply.</summary>
+    public void UpdateWorldRates() { }
+}
+
+/// <summary>Day and night, and the wind.</summary>
+public class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance;
+    public long m_dayLengthSec = 1200L;
+    public bool m_debugTimeOfDay;
+    public float m_debugTime = 0.5f;
+    private Vector3 m_windDir = Vector3.forward;
+
+    private void Awake() => instance = this;
+
+    public int GetDay(double time) => (int)(time / m_dayLengthSec);
+    public int GetDay() => ZNet.instance != null ? GetDay(ZNet.instance.GetTimeSeconds()) : 0;
+
+    /// <summary>The fraction of the day gone, 0 at midnight.</summary>
+    public float GetDayFraction()
+    {
+        if (m_debugTimeOfDay) return m_debugTime;
+        double t = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0.0;
+        return (float)(t % m_dayLengthSec / m_dayLengthSec);
+    }
+
+    public bool IsNight() { float f = GetDayFraction(); return f < 0.25f || f > 0.75f; }
+    public static bool IsDay() => instance == null || !instance.IsNight();
+    public static bool CanSleep() => instance != null && instance.IsNight();
+    public Vector3 GetWindDir() => m_windDir;
+}
+
+/// <summary>A placed location (a dungeon entrance, a trader's camp...).</summary>
+public class Location : MonoBehaviour
+{
+    private static List<Location> s_allLocations = new List<Location>();
+    public bool m_hasInterior;
+    public float m_exteriorRadius = 20f;
+
+    private void Awake() => s_allLocations.Add(this);
+    private void OnDestroy() => s_allLocations.Remove(this);
+
+    public static Location GetZoneLocation(Vector3 point)
+    {
+        foreach (Location loc in s_allLocations)
+            if (loc != null && Vector3.Distance(loc.transform.position, point) <= loc.m_exteriorRadius) return loc;
+        return null;
+    }
+
+    public static bool IsInsideLocation(Vector3 point, float distance) => GetZoneLocation(point) != null;
+}
+
+/// <summary>Builds a dungeon's rooms; the rooms it placed are kept in its ZDO.</summary>
+public class DungeonGenerator : MonoBehaviour
+{
+    public enum Algorithm { Dungeon, CampGrid, CampRadial }
+    public Algorithm m_algorithm;
+    public bool m_useCustomInteriorTransform;
+    public bool m_addBaseSeedToRandomSpawn;
+    private ZNetView m_nview;
+
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    public int GetSeed() => WorldGenerator.instance != null && ZNet.World != null ? ZNet.World.m_seed : 0;
+}
+
+/// <summary>The dungeon rooms by hash.</summary>
+public class DungeonDB : MonoBehaviour
+{
+    public static DungeonDB instance;
+
+    public class RoomData
+    {
+        public SoftReference<GameObject> m_prefab;
+        public int Hash => m_prefab.Name.GetStableHashCode();
+    }
+
+    private readonly Dictionary<int, RoomData> m_roomByHash = new Dictionary<int, RoomData>();
+    private void Awake() => instance = this;
+
+    public void AddRoom(RoomData room) => m_roomByHash[room.Hash] = room;
+    public RoomData GetRoom(int hash) => m_roomByHash.TryGetValue(hash, out RoomData room) ? room : null;
+}
+
+/// <summary>A dungeon room's prefab part.</summary>
+public class Room : MonoBehaviour
+{
+    public Vector3Int m_size = new Vector3Int(8, 4, 8);
+}
+
+/// <summary>An object that is there or not, by chance.</summary>
+public class RandomSpawn : MonoBehaviour
+{
+    public float m_chanceToSpawn = 50f;
+    public void Prepare() { }
+    public void Randomize(Vector3 worldPos, Location location, DungeonGenerator dg)
+        => gameObject.SetActive(UnityEngine.Random.Range(0f, 100f) <= m_chanceToSpawn);
+}
+
+/// <summary>Keeps one of its objects, picked by chance.</summary>
+public class RandomObject : MonoBehaviour
+{
+    public GameObject[] m_objects = new GameObject[0];
+    public void Randomize(Vector3 worldPos, Location location, DungeonGenerator dg)
+    {
+        if (m_objects.Length == 0) return;
+        int keep = UnityEngine.Random.Range(0, m_objects.Length);
+        for (int i = 0; i < m_objects.Length; i++) if (m_objects[i] != null) m_objects[i].SetActive(i == keep);
+    }
+}
+
+/// <summary>The map: explored pixels and pins.</summary>
+public class Minimap : MonoBehaviour
+{
+    public static Minimap instance;
+
+    public enum MapMode { None, Small, Large }
+    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea, Hildir1, Hildir2, Hildir3 }
+
+    public class PinNameData
+    {
+        public TMPro.TMP_Text PinNameText;
+        public GameObject PinNameGameObject;
+        public RectTransform PinNameRectTransform;
+    }
+
+    public class PinData
+    {
+        public string m_name = "";
+        public PinType m_type;
+        public Sprite m_icon;
+        public Vector3 m_pos;
+        public bool m_save;
+        public bool m_checked;
+        public long m_ownerID;
+        public string m_author = "";
+        public PinNameData m_NamePinData;
+        public RectTransform m_uiElement;
+    }
+
+    [Serializable]
+    public class SpriteData
+    {
+        public PinType m_name;
+        public Sprite m_icon;
+    }
+
+    public int m_textureSize = 256;
+    public float m_pixelSize = 64f;
+    public float m_exploreRadius = 100f;
+    public List<SpriteData> m_icons = new List<SpriteData>();
+    private List<PinData> m_pins = new List<PinData>();
+    private BitArray m_explored;
+    private BitArray m_exploredOthers;
+    private MapMode m_mode = MapMode.Small;
+    private Vector3 m_mapCenter;
+    private Vector3 m_lastScreenPoint;
+
+    private void Awake()
+    {
+        instance = this;
+        m_explored = new BitArray(m_textureSize * m_textureSize);
+        m_exploredOthers = new BitArray(m_textureSize * m_textureSize);
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    private void Update()
+    {
+        Player p = Player.m_localPlayer;
+        if (p != null) UpdateExplore(Time.deltaTime, p);
+    }
+
+    public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;
+    public void SetMapMode(MapMode mode) => m_mode = mode;
+    public void ShowPointOnMap(Vector3 point) { m_mapCenter = point; SetMapMode(MapMode.Large); }
+
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, string author = "")
+    {
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_author = author, m_NamePinData = new PinNameData() };
+        pin.m_icon = m_icons.Find(s => s.m_name == type)?.m_icon;
+        m_pins.Add(pin);
+        return pin;
+    }
+
+    public void RemovePin(PinData pin) => m_pins.Remove(pin);
+
+    private void UpdateExplore(float dt, Player player) => Explore(player.transform.position, m_exploreRadius);
+
+    private void Explore(Vector3 p, float radius)
+    {
+        int r = Mathf.CeilToInt(radius / m_pixelSize);
+        WorldToPixel(p, out int px, out int py);
+        for (int y = py - r; y <= py + r; y++)
+            for (int x = px - r; x <= px + r; x++)
+                if (new Vector2(x - px, y - py).magnitude <= r) Explore(x, y);
+    }
+
+    private bool Explore(int x, int y)
+    {
+        if (x < 0 || y < 0 || x >= m_textureSize || y >= m_textureSize) return false;
+        int i = y * m_textureSize + x;
+        if (m_explored[i]) return false;
+        m_explored[i] = true;
+        return true;
+    }
+
+    private void WorldToPixel(Vector3 p, out int px, out int py)
+    {
+        px = Mathf.RoundToInt(p.x / m_pixelSize + m_textureSize / 2);
+        py = Mathf.RoundToInt(p.z / m_pixelSize + m_textureSize / 2);
+    }
+
+    /// <summary>The large map shows the world around its centre, one pixel of the map a screen pixel.</summary>
+    private Vector3 ScreenToWorldPoint(Vector3 screen)
+    {
+        Vector3 fromCenter = screen - new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
+        return m_mapCenter + new Vector3(fromCenter.x * m_pixelSize, 0f, fromCenter.y * m_pixelSize);
+    }
+
+    private float PinInteractRadius => m_pixelSize * 2f;
+
+    private void OnMapLeftClick() => m_lastScreenPoint = ZInput.pointerPosition;
+    private void OnMapDblClick() => m_lastScreenPoint = ZInput.pointerPosition;
+}
+
+/// <summary>A set of save files: the save and its backups.</summary>
+public class SaveWithBackups
+{
+    public SaveFile PrimaryFile;
+    public List<SaveFile> BackupFiles = new List<SaveFile>();
+    public IEnumerable<SaveFile> AllFiles
+    {
+        get
+        {
+            if (PrimaryFile != null) yield return PrimaryFile;
+            foreach (SaveFile f in BackupFiles) yield return f;
+        }
+    }
+}
+
+/// <summary>One save: the files on disk that make it.</summary>
+public class SaveFile
+{
+    public string[] Paths = new string[0];
+    public FileHelpers.FileSource m_source = FileHelpers.FileSource.Local;
+}
+
+/// <summary>The saves on disk: characters and worlds under <see cref="SaveRoot"/>.</summary>
+public static class SaveSystem
+{
+    /// <summary>The folder the saves are in; the host points it under its run folder.</summary>
+    public static string SaveRoot = Path.Combine(Environment.CurrentDirectory, "saves");
+    private static Dictionary<string, SaveWithBackups> s_cache;
+
+    private static string Folder(SaveDataType type) => Path.Combine(SaveRoot, type == SaveDataType.World ? "worlds" : "characters");
+
+    public static void InvalidateCache() => s_cache = null;
+
+    /// <summary>A save is the files in its folder whose name without extension is the save's name;
+    /// files named name.NNN (backups) belong to it too.</summary>
+    public static bool TryGetSaveByName(string name, SaveDataType type, out SaveWithBackups save)
+    {
+        if (s_cache == null) s_cache = new Dictionary<string, SaveWithBackups>();
+        string key = type + "/" + name;
+        if (!s_cache.TryGetValue(key, out save))
+        {
+            string dir = Folder(type);
+            var primary = new List<string>();
+            var backups = new List<string>();
+            if (Directory.Exists(dir))
+                foreach (string f in Directory.GetFiles(dir))
+                {
+                    string file = Path.GetFileName(f);
+                    if (Path.GetFileNameWithoutExtension(file) == name) primary.Add(f);
+                    else if (file.StartsWith(name + ".") || file.StartsWith(name + "_backup")) backups.Add(f);
+                }
+            if (primary.Count == 0) { save = null; return false; }
+            save = new SaveWithBackups { PrimaryFile = new SaveFile { Paths = primary.ToArray() } };
+            foreach (string b in backups) save.BackupFiles.Add(new SaveFile { Paths = new[] { b } });
+            s_cache[key] = save;
+        }
+        return save != null;
+    }
+
+    public static bool Delete(SaveFile file)
+    {
+        try
+        {
+            foreach (string p in file.Paths) if (File.Exists(p)) File.Delete(p);
+            InvalidateCache();
+            return true;
+        }
+        catch (IOException) { return false; }
+    }
+}
+
+
+public static class StringExtensionMethods
+{
+    /// <summary>A hash of the string that is the same on every run and machine.</summary>
+    public static int GetStableHashCode(this string str)
+    {
+        unchecked
+        {
+            // FNV-1a over the characters.
+            uint hash = 2166136261u;
+            foreach (char c in str) { hash ^= c; hash *= 16777619u; }
+            return (int)hash;
+        }
+    }
+}
+
+/// <summary>Small helpers the game's code shares.</summary>
+public static class Utils
+{
+    /// <summary>The prefab's name: the object's name without the "(Clone)" that Instantiate adds.</summary>
+    public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
+
+    public static string GetPrefabName(string name)
+    {
+        int clone = name.IndexOf("(Clone)", StringComparison.Ordinal);
+        return (clone >= 0 ? name.Substring(0, clone) : name).Trim();
+    }
+
+    public static Camera GetMainCamera() => Camera.main;
+
+    public static Vector3 WorldToScreenPointScaled(Camera camera, Vector3 position) => camera.WorldToScreenPoint(position);
+
+    /// <summary>The first child anywhere below <paramref name="parent"/> with the name.</summary>
+    public static Transform FindChild(Transform parent, string name)
+    {
+        foreach (Transform child in parent)
+        {
+            if (child.name == name) return child;
+            Transform found = FindChild(child, name);
+            if (found != null) return found;
+        }
+        return null;
+    }
+
+    public static float DistanceXZ(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
+}

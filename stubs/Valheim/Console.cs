@@ -1,0 +1,505 @@
+// Stand-in for the game's console, chat, menus and input (global namespace, plus Valheim.SettingsGui):
+// Terminal with its console commands, Console, Chat, FejdStartup, Menu, UnifiedPopup, TextInput, TextViewer,
+// Settings, ServerOptionsGUI, ZInput and the interaction interfaces. Plain: the console runs the commands
+// registered in it and prints their output on standard output; menus and popups keep whether they are shown.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+public interface Interactable
+{
+    bool Interact(Humanoid user, bool hold, bool alt);
+    bool UseItem(Humanoid user, ItemDrop.ItemData item);
+}
+
+public interface Hoverable
+{
+    string GetHoverText();
+    string GetHoverName();
+}
+
+public interface TextReceiver
+{
+    string GetText();
+    void SetText(string text);
+}
+
+public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, Everything = 7 }
+
+public interface IDestructible
+{
+    DestructibleType GetDestructibleType();
+    void Damage(HitData hit);
+}
+
+/// <summary>A text console: commands by name, and the lines it printed.</summary>
+public class Terminal : MonoBehaviour
+{
+    public static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
+    protected static bool m_cheat;
+    public List<string> m_chatBuffer = new List<string>();
+    protected bool m_focused;
+
+    public delegate void ConsoleEvent(ConsoleEventArgs args);
+    public delegate bool ConsoleEventFailable(ConsoleEventArgs args);
+    public delegate List<string> ConsoleOptionsFetcher();
+
+    public class ConsoleEventArgs
+    {
+        public string[] Args;
+        public string FullLine;
+        public Terminal Context;
+
+        public ConsoleEventArgs(string line, Terminal context)
+        {
+            Context = context;
+            FullLine = line;
+            Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        public int Length => Args.Length;
+        public string this[int i] => Args[i];
+    }
+
+    /// <summary>A console command: made, it registers itself by its name.</summary>
+    public class ConsoleCommand
+    {
+        public string Command;
+        public string Description;
+        public bool IsCheat;
+        public bool IsNetwork;
+        public bool OnlyServer;
+        public bool IsSecret;
+        public bool AllowInDevBuild;
+        private readonly ConsoleEvent m_action;
+        private readonly ConsoleEventFailable m_actionFailable;
+        private readonly ConsoleOptionsFetcher m_tabOptionsFetcher;
+
+        public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false,
+            bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, ConsoleOptionsFetcher optionsFetcher = null)
+        {
+            Command = command.ToLowerInvariant();
+            Description = description;
+            m_action = action;
+            IsCheat = isCheat;
+            IsNetwork = isNetwork;
+            OnlyServer = onlyServer;
+            IsSecret = isSecret;
+            AllowInDevBuild = allowInDevBuild;
+            m_tabOptionsFetcher = optionsFetcher;
+            commands[Command] = this;
+        }
+
+        public ConsoleCommand(string command, string description, ConsoleEventFailable action, bool isCheat = false, bool isNetwork = false,
+            bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, ConsoleOptionsFetcher optionsFetcher = null)
+            : this(command, description, (ConsoleEvent)null, isCheat, isNetwork, onlyServer, isSecret, allowInDevBuild, optionsFetcher)
+        {
+            m_actionFailable = action;
+        }
+
+        public List<string> GetTabOptions() => m_tabOptionsFetcher?.Invoke();
+
+        /// <summary>Runs the command unless it is a cheat and cheats are off.</summary>
+        public bool RunAction(ConsoleEventArgs args)
+        {
+            if (IsCheat && !args.Context.IsCheatsEnabled())
+            {
+                args.Context.AddString("Cheats are not enabled: " + Command + " needs devcommands.");
+                return false;
+            }
+            if (m_actionFailable != null) return m_actionFailable(args);
+            m_action?.Invoke(args);
+            return true;
+        }
+    }
+
+    static Terminal() => InitTerminal();
+
+    /// <summary>The game's own commands that the mod's jobs use: help, devcommands and spawn.</summary>
+    private static void InitTerminal()
+    {
+        new ConsoleCommand("help", "Shows the commands", args =>
+        {
+            foreach (ConsoleCommand c in commands.Values)
+                if (!c.IsSecret && (!c.IsCheat || args.Context.IsCheatsEnabled())) args.Context.AddString(c.Command + " - " + c.Description);
+        });
+        new ConsoleCommand("devcommands", "Toggles cheats", args =>
+        {
+            m_cheat = !m_cheat;
+            args.Context.AddString("Dev commands: " + m_cheat);
+        });
+        new ConsoleCommand("spawn", "[name] [amount] - spawns a prefab in front of the player", args =>
+        {
+            if (args.Length < 2) { args.Context.AddString("Usage: spawn <prefab> [amount]"); return; }
+            GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(args[1]) : null;
+            if (prefab == null && ObjectDB.instance != null) prefab = ObjectDB.instance.GetItemPrefab(args[1]);
+            if (prefab == null) { args.Context.AddString("Missing object " + args[1]); return; }
+            int amount = args.Length > 2 && int.TryParse(args[2], out int n) ? n : 1;
+            Player player = Player.m_localPlayer;
+            Vector3 at = player != null ? player.transform.position + player.transform.forward * 2f + Vector3.up : Vector3.zero;
+            for (int i = 0; i < amount; i++) Instantiate(prefab, at, Quaternion.identity);
+            args.Context.AddString("Spawning object " + args[1]);
+        }, isCheat: true);
+    }
+
+    public bool IsCheatsEnabled() => m_cheat;
+    public static bool CheatsEnabled() => m_cheat;
+
+    /// <summary>Runs one line: the first word names the command, the rest are its arguments.</summary>
+    public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
+    {
+        var args = new ConsoleEventArgs(text, this);
+        if (args.Length == 0) return;
+        if (commands.TryGetValue(args[0].ToLowerInvariant(), out ConsoleCommand command)) command.RunAction(args);
+        else if (!silentFail) AddString("Unknown command " + args[0]);
+    }
+
+    /// <summary>Keeps the line and shows it on standard output.</summary>
+    public virtual void AddString(string text)
+    {
+        m_chatBuffer.Add(text);
+        System.Console.WriteLine(text);
+    }
+
+    public void Print(string text) => AddString(text);
+    public bool HasFocus() => m_focused;
+}
+
+/// <summary>The console window (F5).</summary>
+public class Console : Terminal
+{
+    private static Console m_instance;
+    private bool m_visible;
+    public static Console instance => m_instance;
+
+    private void Awake() => m_instance = this;
+    private void OnDestroy()
+    {
+        if (m_instance == this) m_instance = null;
+    }
+
+    public static bool IsVisible() => m_instance != null && m_instance.m_visible;
+    public void SetVisible(bool visible) => m_visible = m_focused = visible;
+}
+
+/// <summary>The chat window: keeps and prints what is said.</summary>
+public class Chat : Terminal
+{
+    private static Chat m_instance;
+    public static Chat instance => m_instance;
+
+    private void Awake() => m_instance = this;
+    private void OnDestroy()
+    {
+        if (m_instance == this) m_instance = null;
+    }
+
+    public void SendText(Talker.Type type, string text) => AddString((Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "") + ": " + text);
+}
+
+/// <summary>How loud something is said.</summary>
+public class Talker : MonoBehaviour
+{
+    public enum Type { Whisper, Normal, Shout, Ping }
+}
+
+/// <summary>The main menu scene: character and world lists.</summary>
+public class FejdStartup : MonoBehaviour
+{
+    private static FejdStartup m_instance;
+    public static FejdStartup instance => m_instance;
+    public GameObject m_mainMenu;
+
+    private void Awake()
+    {
+        m_instance = this;
+        if (m_mainMenu == null)
+        {
+            m_mainMenu = new GameObject("MainMenu");
+            m_mainMenu.transform.SetParent(transform, false);
+        }
+    }
+
+    private void OnDestroy()
+    {
+        if (m_instance == this) m_instance = null;
+    }
+
+    private void Start()
+    {
+        UpdateCharacterList();
+        UpdateWorldList(true);
+    }
+
+    private void UpdateCharacterList() => SaveSystem.InvalidateCache();
+    private void UpdateWorldList(bool centerSelection) => SaveSystem.InvalidateCache();
+}
+
+/// <summary>The in-game pause menu.</summary>
+public class Menu : MonoBehaviour
+{
+    private static Menu m_instance;
+    public static Menu instance => m_instance;
+    public GameObject m_root;
+    public GameObject m_gamepadRoot;
+    public Valheim.SettingsGui.GamepadMapController m_gamepadMapController;
+    private bool m_visible;
+
+    private void Awake() => m_instance = this;
+    private void OnDestroy()
+    {
+        if (m_instance == this) m_instance = null;
+    }
+
+    private void Update()
+    {
+        if (Input.GetKeyDown(KeyCode.Escape)) { if (m_visible) Hide(); else Show(); }
+    }
+
+    public static bool IsVisible() => m_instance != null && m_instance.m_visible;
+    public void Show() => m_visible = true;
+    public void Hide() => m_visible = false;
+}
+
+public delegate void PopupButtonCallback();
+
+/// <summary>A popup: its header and text.</summary>
+public class PopupBase
+{
+    public string headerText;
+    public string text;
+}
+
+public class YesNoPopup : PopupBase
+{
+    public PopupButtonCallback yesCallback;
+    public PopupButtonCallback noCallback;
+
+    public YesNoPopup(string header, string text, PopupButtonCallback yesCallback, PopupButtonCallback noCallback, bool localizeText = true, bool showCloseButton = false)
+    {
+        headerText = header;
+        this.text = text;
+        this.yesCallback = yesCallback;
+        this.noCallback = noCallback;
+    }
+}
+
+/// <summary>The stack of popups on screen; the top one is printed when pushed.</summary>
+public class UnifiedPopup : MonoBehaviour
+{
+    private static UnifiedPopup instance;
+    private readonly Stack<PopupBase> m_popups = new Stack<PopupBase>();
+
+    private void Awake() => instance = this;
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public static bool IsAvailable() => instance != null;
+    public static bool IsVisible() => instance != null && instance.m_popups.Count > 0;
+    public static PopupBase Current => instance != null && instance.m_popups.Count > 0 ? instance.m_popups.Peek() : null;
+
+    public static void Push(PopupBase popup)
+    {
+        if (instance == null) return;
+        instance.m_popups.Push(popup);
+        System.Console.WriteLine("[popup] " + popup.headerText + ": " + popup.text);
+    }
+
+    public static void Pop()
+    {
+        if (instance != null && instance.m_popups.Count > 0) instance.m_popups.Pop();
+    }
+}
+
+/// <summary>The text entry dialog: asks a receiver for its text and hands back what was typed.</summary>
+public class TextInput : MonoBehaviour
+{
+    public static TextInput instance;
+    private TextReceiver m_queuedSign;
+    private bool m_visible;
+    public string m_topic = "";
+    public string m_text = "";
+
+    private void Awake() => instance = this;
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
+
+    public void RequestText(TextReceiver sign, string topic, int charLimit)
+    {
+        m_queuedSign = sign;
+        m_topic = topic;
+        m_text = sign.GetText() ?? "";
+        if (m_text.Length > charLimit) m_text = m_text.Substring(0, charLimit);
+        m_visible = true;
+    }
+
+    /// <summary>Ends the dialog with the text typed.</summary>
+    public void OnEnter(string text)
+    {
+        m_visible = false;
+        m_queuedSign?.SetText(text);
+        m_queuedSign = null;
+    }
+
+    public void Hide() { m_visible = false; m_queuedSign = null; }
+}
+
+/// <summary>The full-screen text viewer (runestones, intro).</summary>
+public class TextViewer : MonoBehaviour
+{
+    public static TextViewer instance;
+    private bool m_visible;
+    private void Awake() => instance = this;
+    public bool IsVisible() => m_visible;
+    public void ShowText(string topic, string text) { m_visible = true; System.Console.WriteLine(topic + ": " + text); }
+    public void Hide() => m_visible = false;
+}
+
+/// <summary>The settings screen.</summary>
+public class Settings : MonoBehaviour
+{
+    public static Settings instance;
+    private void Awake() => instance = this;
+    public static bool IsSteamRunningOnSteamDeck() => false;
+}
+
+/// <summary>The world modifiers screen of the menu.</summary>
+public class ServerOptionsGUI : MonoBehaviour
+{
+    /// <summary>One line per global key the world has set.</summary>
+    public static string GetWorldModifierSummary(IEnumerable<string> keys, bool alwaysShort = false, string divider = ", ")
+        => string.Join(divider, keys);
+}
+
+public enum GamepadType { None, Xbox, PlayStation, SteamDeck, Generic }
+public enum GamepadGlyphs { Auto, Xbox, PlayStation }
+
+/// <summary>A controller layout.</summary>
+public class BaseLayout
+{
+    public string Name;
+    public BaseLayout(string name) { Name = name; }
+    public override string ToString() => Name;
+}
+
+public class AllLayouts : BaseLayout
+{
+    public AllLayouts() : base("All") { }
+}
+
+namespace Valheim.SettingsGui
+{
+    public enum GamepadMapType { Default, PS, SteamDeck }
+
+    /// <summary>The picture of the controller with its buttons' names.</summary>
+    public class GamepadMapController : MonoBehaviour
+    {
+        public BaseLayout m_layout;
+        public GamepadMapType m_type;
+
+        public void Show(BaseLayout layout, GamepadMapType type)
+        {
+            m_layout = layout;
+            m_type = type;
+        }
+
+        public static GamepadMapType GetType(GamepadType connected, GamepadGlyphs glyphs, bool steamDeck)
+            => steamDeck ? GamepadMapType.SteamDeck : glyphs == GamepadGlyphs.PlayStation || connected == GamepadType.PlayStation ? GamepadMapType.PS : GamepadMapType.Default;
+    }
+}
+
+/// <summary>The game's input: named buttons over the engine's keys.</summary>
+public class ZInput : MonoBehaviour
+{
+    public static ZInput instance;
+
+    public class ButtonDef
+    {
+        public string Name;
+        public InputAction ButtonAction;
+        public KeyCode Key;
+        public ButtonDef(string name, KeyCode key)
+        {
+            Name = name;
+            Key = key;
+            ButtonAction = new InputAction(name);
+        }
+    }
+
+    /// <summary>An entry of the controller diagram: a button's name in a layout.</summary>
+    private class PresentationKey
+    {
+        public string Name { get; }
+        public BaseLayout Layout { get; }
+        public PresentationKey(string name, BaseLayout layout) { Name = name; Layout = layout; }
+        public override bool Equals(object obj) => obj is PresentationKey k && k.Name == Name && Equals(k.Layout, Layout);
+        public override int GetHashCode() => HashCode.Combine(Name, Layout);
+    }
+
+    /// <summary>What the diagram shows for it.</summary>
+    private class PresentationValue
+    {
+        public string Name { get; }
+        public string Path { get; }
+        public bool Alternative { get; }
+        public bool ShowHints { get; }
+        public PresentationValue(string name, string path, bool alternative, bool showHints)
+        {
+            Name = name; Path = path; Alternative = alternative; ShowHints = showHints;
+        }
+    }
+
+    private static readonly BaseLayout s_defaultLayout = new BaseLayout("Default");
+    private Dictionary<string, ButtonDef> m_buttons = new Dictionary<string, ButtonDef>();
+    private Dictionary<PresentationKey, PresentationValue> m_presentationButtons = new Dictionary<PresentationKey, PresentationValue>();
+    private static readonly HashSet<string> s_reset = new HashSet<string>();
+
+    public static GamepadType ConnectedGamepadType => GamepadType.None;
+    public static GamepadGlyphs CurrentGlyph => GamepadGlyphs.Auto;
+    public static Vector3 pointerPosition => Input.mousePosition;
+
+    private void Awake()
+    {
+        instance = this;
+        foreach (var kv in new Dictionary<string, KeyCode>
+        {
+            { "Use", KeyCode.E }, { "Jump", KeyCode.Space }, { "Hide", KeyCode.R }, { "Inventory", KeyCode.Tab },
+            { "Map", KeyCode.M }, { "Crouch", KeyCode.LeftControl }, { "Run", KeyCode.LeftShift }
+        })
+            m_buttons[kv.Key] = new ButtonDef(kv.Key, kv.Value);
+        UpdateGamepadInputLayout(true);
+    }
+
+    private void LateUpdate() => s_reset.Clear();
+
+    /// <summary>Fills the diagram with the layout's buttons.</summary>
+    private void UpdateGamepadInputLayout(bool force)
+    {
+        m_presentationButtons.Clear();
+        foreach (ButtonDef b in m_buttons.Values)
+            if (b.Name.StartsWith("Joy")) m_presentationButtons[new PresentationKey(b.Name, s_defaultLayout)] = new PresentationValue(b.Name, b.Key.ToString(), false, true);
+    }
+
+    public static BaseLayout GetActiveLayout() => s_defaultLayout;
+
+    private static bool Pressed(string name, Func<KeyCode, bool> test)
+        => instance != null && !s_reset.Contains(name) && instance.m_buttons.TryGetValue(name, out ButtonDef b) && test(b.Key);
+
+    public static bool GetButton(string name) => Pressed(name, Input.GetKey);
+    public static bool GetButtonDown(string name) => Pressed(name, Input.GetKeyDown);
+    public static bool GetButtonUp(string name) => Pressed(name, Input.GetKeyUp);
+    public static void ResetButtonStatus(string name) => s_reset.Add(name);
+    public static bool IsGamepadActive() => false;
+    public static float GetJoyRightStickX() => 0f;
+    public static float GetJoyRightStickY() => 0f;
+    public static float GetJoyLeftStickX() => 0f;
+    public static float GetJoyLeftStickY() => 0f;
+    public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
+}

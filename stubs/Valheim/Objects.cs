@@ -1,0 +1,227 @@
+// Stand-in for the game's object database, recipes and build pieces (global namespace): ObjectDB, Recipe,
+// Piece, PieceTable, CraftingStation, StationExtension. Plain: lists and look-ups, no crafting rules.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>The game's items, recipes and status effects, looked up by name and hash.</summary>
+public class ObjectDB : MonoBehaviour
+{
+    public static ObjectDB instance;
+    public List<GameObject> m_items = new List<GameObject>();
+    public List<Recipe> m_recipes = new List<Recipe>();
+    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
+    private readonly Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
+
+    private void Awake()
+    {
+        instance = this;
+        VanillaPrefabs.Create();
+        foreach (GameObject item in VanillaPrefabs.Items) if (!m_items.Contains(item)) m_items.Add(item);
+        UpdateRegisters();
+    }
+
+    /// <summary>Rebuilds the hash look-up after items were added to <see cref="m_items"/>.</summary>
+    public void UpdateRegisters()
+    {
+        m_itemByHash.Clear();
+        foreach (GameObject item in m_items) if (item != null) m_itemByHash[item.name.GetStableHashCode()] = item;
+    }
+
+    public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
+
+    public GameObject GetItemPrefab(int hash)
+    {
+        if (m_itemByHash.Count != m_items.Count) UpdateRegisters();
+        return m_itemByHash.TryGetValue(hash, out GameObject go) ? go : null;
+    }
+
+    public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.Find(se => se != null && se.NameHash() == nameHash);
+
+    /// <summary>The recipe that makes the item, by the item's name.</summary>
+    public Recipe GetRecipe(ItemDrop.ItemData item)
+        => item == null ? null : m_recipes.Find(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
+}
+
+/// <summary>What an item costs and where it is made.</summary>
+public class Recipe : ScriptableObject
+{
+    public ItemDrop m_item;
+    public int m_amount = 1;
+    public bool m_enabled = true;
+    public CraftingStation m_craftingStation;
+    public CraftingStation m_repairStation;
+    public int m_minStationLevel = 1;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
+
+    public CraftingStation GetRequiredStation(int quality) => m_craftingStation;
+    public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + (quality - 1);
+}
+
+/// <summary>A build piece: what it costs and where it may stand.</summary>
+public class Piece : MonoBehaviour
+{
+    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, Feasts, Food, Meads, Max, All }
+    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
+
+    [Serializable]
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+        public int m_extraAmountOnlyOneIngredient;
+        public int m_amountPerLevel = 1;
+        public bool m_recover = true;
+        /// <summary>Needed only to upgrade, not to make the first level.</summary>
+        public bool m_upgraderResource;
+
+        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
+    }
+
+    public string m_name = "";
+    public string m_description = "";
+    public Sprite m_icon;
+    public bool m_enabled = true;
+    public PieceCategory m_category;
+    public CraftingStation m_craftingStation;
+    public Requirement[] m_resources = new Requirement[0];
+    public Heightmap.Biome m_onlyInBiome;
+    public bool m_groundOnly;
+    public bool m_groundPiece;
+    public bool m_cultivatedGroundOnly;
+    public bool m_notOnFloor;
+    public EffectList m_placeEffect = new EffectList();
+    public ComfortGroup m_comfortGroup;
+    public int m_comfort;
+    private long m_creator;
+    private ZNetView m_nview;
+
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    public void SetCreator(long uid, Splatform.PlatformUserID platformUserID)
+    {
+        m_creator = uid;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_creator, uid);
+    }
+
+    public long GetCreator() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_creator, m_creator) : m_creator;
+    public bool IsPlacedByPlayer() => GetCreator() != 0L;
+}
+
+/// <summary>The pieces a build tool offers, by category.</summary>
+public class PieceTable : MonoBehaviour
+{
+    public List<GameObject> m_pieces = new List<GameObject>();
+    public HashSet<Piece> m_availablePieces = new HashSet<Piece>();
+    private List<List<Piece>> m_availablePiecesByCategory = new List<List<Piece>>();
+
+    /// <summary>Offers every enabled piece the player knows.</summary>
+    public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnavailable, bool noPlacementCost)
+    {
+        m_availablePieces.Clear();
+        m_availablePiecesByCategory.Clear();
+        for (int i = 0; i < (int)Piece.PieceCategory.Max; i++) m_availablePiecesByCategory.Add(new List<Piece>());
+        foreach (GameObject go in m_pieces)
+        {
+            Piece piece = go != null ? go.GetComponent<Piece>() : null;
+            if (piece == null || !piece.m_enabled) continue;
+            if (!noPlacementCost && knownRecipies != null && !knownRecipies.Contains(piece.m_name)) continue;
+            m_availablePieces.Add(piece);
+            m_availablePiecesByCategory[Mathf.Clamp((int)piece.m_category, 0, (int)Piece.PieceCategory.Max - 1)].Add(piece);
+        }
+    }
+}
+
+/// <summary>A workbench, forge or other station: its name, range and level.</summary>
+public class CraftingStation : MonoBehaviour
+{
+    private static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
+    public string m_name = "";
+    public Sprite m_icon;
+    public float m_useDistance = 2f;
+    public float m_rangeBuild = 10f;
+    public bool m_craftRequireRoof;
+    public bool m_craftRequireFire;
+    public EffectList m_craftItemEffects = new EffectList();
+    public EffectList m_craftItemDoneEffects = new EffectList();
+    public EffectList m_repairItemDoneEffects = new EffectList();
+
+    private void Awake() => m_allStations.Add(this);
+    private void OnDestroy() => m_allStations.Remove(this);
+
+    public static CraftingStation FindClosestStationInRange(string name, Vector3 point, float range)
+    {
+        CraftingStation best = null;
+        float bestDistance = float.MaxValue;
+        foreach (CraftingStation st in m_allStations)
+        {
+            if (st == null || st.m_name != name) continue;
+            float d = Vector3.Distance(st.transform.position, point);
+            if (d <= range && d < bestDistance) { best = st; bestDistance = d; }
+        }
+        return best;
+    }
+
+    public static void FindStationsInRange(string name, Vector3 point, float range, List<CraftingStation> stations)
+    {
+        foreach (CraftingStation st in m_allStations)
+            if (st != null && st.m_name == name && Vector3.Distance(st.transform.position, point) <= range) stations.Add(st);
+    }
+
+    public static bool HaveBuildStationInRange(string name, Vector3 point) => FindClosestStationInRange(name, point, 20f) != null;
+
+    /// <summary>Extensions in reach raise the level.</summary>
+    public int GetLevel(bool checkExtensions = true)
+    {
+        var extensions = new List<StationExtension>();
+        if (checkExtensions) StationExtension.FindExtensions(this, transform.position, extensions);
+        return 1 + extensions.Count;
+    }
+
+    public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
+    public float GetHoverOffset() => 1f;
+
+    /// <summary>Usable unless it needs a fire that is not there; fire is not simulated, so it is.</summary>
+    public bool CheckUsable(Player player, bool showMessage) => true;
+}
+
+/// <summary>An add-on that raises a nearby station's level.</summary>
+public class StationExtension : MonoBehaviour
+{
+    private static List<StationExtension> m_allExtensions = new List<StationExtension>();
+    public CraftingStation m_craftingStation;
+    public float m_maxStationDistance = 5f;
+    public bool m_stack;
+    private Piece m_piece;
+
+    private void Awake()
+    {
+        m_piece = GetComponent<Piece>();
+        m_allExtensions.Add(this);
+    }
+
+    private void OnDestroy() => m_allExtensions.Remove(this);
+
+    public string GetExtensionName() => m_piece != null ? m_piece.m_name : name;
+
+    private CraftingStation FindClosestStationInRange(Vector3 center)
+        => m_craftingStation == null ? null : CraftingStation.FindClosestStationInRange(m_craftingStation.m_name, center, m_maxStationDistance);
+
+    private List<CraftingStation> FindStationsInRange(Vector3 center)
+    {
+        var stations = new List<CraftingStation>();
+        if (m_craftingStation != null) CraftingStation.FindStationsInRange(m_craftingStation.m_name, center, m_maxStationDistance, stations);
+        return stations;
+    }
+
+    public static void FindExtensions(CraftingStation station, Vector3 pos, List<StationExtension> extensions)
+    {
+        foreach (StationExtension ext in m_allExtensions)
+        {
+            if (ext == null || ext.m_craftingStation == null || ext.m_craftingStation.m_name != station.m_name) continue;
+            if (Vector3.Distance(ext.transform.position, pos) > ext.m_maxStationDistance) continue;
+            if (!ext.m_stack && extensions.Exists(e => e.GetExtensionName() == ext.GetExtensionName())) continue;
+            extensions.Add(ext);
+        }
+    }
+}

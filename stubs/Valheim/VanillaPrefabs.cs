@@ -1,0 +1,84 @@
+// Stand-in for the game's own prefabs (global namespace): makes the vanilla prefabs the mod looks up by name from
+// the data file VanillaPrefabs.txt (embedded in this assembly), once, when ZNetScene or ObjectDB wakes. The
+// prefabs sit under an inactive root, so they never wake themselves; their copies (Instantiate) do.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using UnityEngine;
+
+public static class VanillaPrefabs
+{
+    public static readonly List<GameObject> Items = new List<GameObject>();
+    public static readonly List<GameObject> NetPrefabs = new List<GameObject>();
+    public static readonly List<GameObject> OtherPrefabs = new List<GameObject>();
+    private static GameObject s_root;
+
+    public static void Create()
+    {
+        if (s_root != null) return;
+        s_root = new GameObject("VanillaPrefabs");
+        s_root.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(s_root);
+        using Stream stream = typeof(VanillaPrefabs).Assembly.GetManifestResourceStream("VanillaPrefabs.txt");
+        using var reader = new StreamReader(stream);
+        string line;
+        while ((line = reader.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) continue;
+            string[] parts = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            Make(parts[0], parts[1], parts[2], parts[3..]);
+        }
+    }
+
+    private static void Make(string name, string kind, string components, string[] fields)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(s_root.transform, false);
+        if (kind == "item" || kind == "net") go.AddComponent<ZNetView>();
+        ItemDrop item = kind == "item" ? go.AddComponent<ItemDrop>() : null;
+        if (components != "-")
+            foreach (string c in components.Split(',')) go.AddComponent(GameType(c));
+        foreach (string field in fields)
+        {
+            if (field == "-") continue;
+            int eq = field.IndexOf('=');
+            string path = field.Substring(0, eq), value = field.Substring(eq + 1);
+            int dot = path.IndexOf('.');
+            Type owner = dot > 0 ? typeof(VanillaPrefabs).Assembly.GetType(path.Substring(0, dot)) : null;
+            if (owner != null && typeof(Component).IsAssignableFrom(owner))
+                Set(go, go.GetComponent(owner), path.Substring(dot + 1), value);
+            else
+                Set(go, item.m_itemData.m_shared, path, value);
+        }
+        if (item != null)
+        {
+            item.m_itemData.m_dropPrefab = go;
+            Items.Add(go);
+        }
+        (kind == "fx" ? OtherPrefabs : NetPrefabs).Add(go);
+    }
+
+    private static Type GameType(string name) => typeof(VanillaPrefabs).Assembly.GetType(name) ?? throw new InvalidDataException("VanillaPrefabs.txt: no type " + name);
+
+    /// <summary>Sets a field (or a field one level down, in a struct or object) from its text.</summary>
+    private static void Set(GameObject go, object target, string path, string value)
+    {
+        int dot = path.IndexOf('.');
+        FieldInfo field = target.GetType().GetField(dot > 0 ? path.Substring(0, dot) : path, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+            ?? throw new InvalidDataException("VanillaPrefabs.txt: no field " + path + " in " + target.GetType().Name);
+        if (dot > 0)
+        {
+            object inner = field.GetValue(target) ?? Activator.CreateInstance(field.FieldType);
+            Set(go, inner, path.Substring(dot + 1), value);
+            field.SetValue(target, inner);
+            return;
+        }
+        object v;
+        if (typeof(Component).IsAssignableFrom(field.FieldType)) v = go.AddComponent(GameType(value));
+        else if (field.FieldType.IsEnum) v = Enum.Parse(field.FieldType, value);
+        else v = Convert.ChangeType(value, field.FieldType, System.Globalization.CultureInfo.InvariantCulture);
+        field.SetValue(target, v);
+    }
+}

@@ -1,0 +1,1195 @@
+// Stand-in for the game's world objects (global namespace): containers, pickables and plants, the production
+// stations (Smelter, CookingStation, Fermenter, Beehive, Feast), fish, traders and the store, portals, ships and
+// carts, rocks, trees and other destructibles, building parts (WearNTear, Door, Fireplace, ItemStand...) and a
+// few effect components. Plain: each holds its state in its fields and its ZDO; a method does the small thing
+// its name says (an item goes in, a product comes out, a hit lowers health and breaks it at 0).
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Audio;
+
+/// <summary>A clickable part of a station (the ore slot, the fuel slot).</summary>
+public class Switch : MonoBehaviour
+{
+    public string m_hoverText = "";
+}
+
+/// <summary>A chest: an inventory kept with the object.</summary>
+public class Container : MonoBehaviour, Interactable, Hoverable
+{
+    public enum PrivacySetting { Private, Group, Public }
+    public string m_name = "Container";
+    public Sprite m_bkg;
+    public int m_width = 3;
+    public int m_height = 2;
+    public PrivacySetting m_privacy = PrivacySetting.Private;
+    public bool m_checkGuardStone = true;
+    public bool m_autoDestroyEmpty;
+    public DropTable m_defaultItems = new DropTable();
+    public EffectList m_openEffects = new EffectList();
+    public EffectList m_closeEffects = new EffectList();
+    public ZNetView m_rootObjectOverride;
+    public Vagon m_wagon;
+    private Inventory m_inventory;
+    private ZNetView m_nview;
+    private bool m_inUse;
+
+    private void Awake()
+    {
+        m_nview = m_rootObjectOverride != null ? m_rootObjectOverride : GetComponent<ZNetView>();
+        m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
+        if (m_nview != null && m_nview.IsValid() && !m_nview.GetZDO().GetBool("addedDefaultItems"))
+        {
+            AddDefaultItems();
+            m_nview.GetZDO().Set("addedDefaultItems", true);
+        }
+        Load();
+    }
+
+    /// <summary>Fills the chest from its drop table.</summary>
+    private void AddDefaultItems()
+    {
+        foreach (GameObject item in m_defaultItems.GetDropList())
+        {
+            ItemDrop drop = item != null ? item.GetComponent<ItemDrop>() : null;
+            if (drop != null) m_inventory.AddItem(drop.m_itemData.Clone());
+        }
+    }
+
+    /// <summary>Nothing to read back: the inventory object is the chest's state.</summary>
+    private void Load() { }
+
+    public Inventory GetInventory() => m_inventory;
+    public bool IsInUse() => m_inUse;
+    public void SetInUse(bool inUse) => m_inUse = inUse;
+
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold) return false;
+        RPC_OpenResponse(ZDOMan.GetSessionID(), !m_inUse);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    private void RPC_OpenResponse(long uid, bool granted)
+    {
+        if (!granted || Player.m_localPlayer == null) return;
+        m_inUse = true;
+        InventoryGui.instance?.Show(this);
+    }
+
+    /// <summary>Drops every item on the ground beside the chest.</summary>
+    private void DropAllItems()
+    {
+        foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(m_inventory.GetAllItems()))
+        {
+            if (item.m_dropPrefab != null) ItemDrop.DropItem(item, item.m_stack, transform.position + Vector3.up, Quaternion.identity);
+            m_inventory.RemoveItem(item);
+        }
+    }
+
+    public string GetHoverText() => m_name;
+    public string GetHoverName() => m_name;
+}
+
+/// <summary>Something picked by hand (berries, crops); it comes back after a while.</summary>
+public class Pickable : MonoBehaviour, Interactable, Hoverable
+{
+    public GameObject m_itemPrefab;
+    public int m_amount = 1;
+    public int m_minAmountScaled = 1;
+    public bool m_dontScale;
+    public DropTable m_extraDrops = new DropTable();
+    public string m_overrideName = "";
+    public float m_respawnTimeMinutes;
+    public EffectList m_pickEffector = new EffectList();
+    public PlayerStatType m_harvestStat;
+    public Func<Pickable, bool> m_spawnCheck;
+    private ZNetView m_nview;
+    private bool m_picked;
+    private bool m_pickedLocal;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview == null || m_nview.GetZDO() == null) return;
+        m_nview.Register<bool>("RPC_SetPicked", RPC_SetPicked);
+        m_nview.Register<int>("RPC_Pick", RPC_Pick);
+        m_picked = m_nview.GetZDO().GetBool(ZDOVars.s_picked);
+    }
+
+    private void Update()
+    {
+        if (m_picked && ShouldRespawn() && m_nview != null && m_nview.IsOwner()) SetPicked(false);
+    }
+
+    /// <summary>Back once the respawn time has passed since the pick.</summary>
+    private bool ShouldRespawn()
+    {
+        if (m_respawnTimeMinutes <= 0f || ZNet.instance == null || m_nview == null || !m_nview.IsValid()) return false;
+        DateTime picked = new DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_pickedTime, 0L));
+        return (ZNet.instance.GetTime() - picked).TotalMinutes > m_respawnTimeMinutes;
+    }
+
+    public bool CanBePicked() => !m_picked && (m_spawnCheck == null || m_spawnCheck(this));
+    public bool GetPicked() => m_picked;
+    public string GetHoverName() => string.IsNullOrEmpty(m_overrideName) ? (m_itemPrefab != null ? m_itemPrefab.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_name ?? m_itemPrefab.name : name) : m_overrideName;
+    public string GetHoverText() => m_picked ? "" : GetHoverName() + "\n[E] Pick";
+
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        if (!CanBePicked() || m_nview == null || !m_nview.IsValid()) return false;
+        m_pickedLocal = true;
+        m_nview.InvokeRPC("RPC_Pick", 0);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    private void RPC_Pick(long sender, int bonus)
+    {
+        if (m_picked) return;
+        m_pickEffector.Create(transform.position, Quaternion.identity);
+        Drop(m_itemPrefab, 0, m_amount + bonus);
+        foreach (GameObject extra in m_extraDrops.GetDropList()) Drop(extra, 0, 1);
+        m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetPicked", true);
+    }
+
+    /// <summary>Drops the stack beside the plant.</summary>
+    private void Drop(GameObject prefab, int offset, int stack)
+    {
+        if (prefab == null || stack <= 0) return;
+        GameObject go = Instantiate(prefab, transform.position + Vector3.up * (0.2f + 0.1f * offset), Quaternion.identity);
+        ItemDrop drop = go.GetComponent<ItemDrop>();
+        if (drop != null) drop.m_itemData.m_stack = stack;
+    }
+
+    private void RPC_SetPicked(long sender, bool picked) => SetPicked(picked);
+
+    public void SetPicked(bool picked)
+    {
+        m_picked = picked;
+        if (m_nview == null || !m_nview.IsValid()) return;
+        m_nview.GetZDO().Set(ZDOVars.s_picked, picked);
+        if (picked && ZNet.instance != null) m_nview.GetZDO().Set(ZDOVars.s_pickedTime, ZNet.instance.GetTime().Ticks);
+    }
+}
+
+/// <summary>A sapling or crop that grows into its grown prefab.</summary>
+public class Plant : MonoBehaviour, Hoverable
+{
+    public enum Status { Healthy, NoSun, NotEnoughSpace, WrongBiome, NotCultivated, TooHot, TooCold }
+    public string m_name = "Plant";
+    public float m_growTime = 10f;
+    public float m_growTimeMax = 2000f;
+    public GameObject[] m_grownPrefabs = new GameObject[0];
+    public float m_minScale = 1f;
+    public float m_maxScale = 1f;
+    public float m_growRadius = 1f;
+    public float m_growRadiusVines;
+    public float m_attachDistance;
+    public bool m_needCultivatedGround;
+    public bool m_destroyIfCantGrow;
+    public bool m_tolerateCold;
+    public bool m_tolerateHeat;
+    public Heightmap.Biome m_biome;
+    private Status m_status;
+    private ZNetView m_nview;
+    private double m_updateTime;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview == null || !m_nview.IsValid() || ZNet.instance == null) return;
+        if (m_nview.GetZDO().GetLong(ZDOVars.s_plantTime, 0L) == 0L) m_nview.GetZDO().Set(ZDOVars.s_plantTime, ZNet.instance.GetTime().Ticks);
+    }
+
+    private void Update()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || ZNet.instance == null) return;
+        double planted = TimeSincePlanted();
+        UpdateHealth(planted);
+        if (m_status == Status.Healthy && planted > GetGrowTime()) Grow();
+    }
+
+    private double TimeSincePlanted() => (ZNet.instance.GetTime() - new DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_plantTime, ZNet.instance.GetTime().Ticks))).TotalSeconds;
+    private float GetGrowTime() => Mathf.Lerp(m_growTime, m_growTimeMax, 0.5f);
+
+    private void UpdateHealth(double timeSincePlanted)
+    {
+        Heightmap.Biome biome = Heightmap.FindBiome(transform.position);
+        if (m_biome != Heightmap.Biome.None && (m_biome & biome) == 0) m_status = Status.WrongBiome;
+        else if (!HaveRoof() && !HaveGrowSpace()) m_status = Status.NotEnoughSpace;
+        else m_status = Status.Healthy;
+    }
+
+    /// <summary>No roofs are simulated: the sky is always open.</summary>
+    private bool HaveRoof() => false;
+    private bool HaveGrowSpace() => true;
+
+    public Status GetStatus() => m_status;
+
+    /// <summary>Replaces the plant by one of its grown prefabs.</summary>
+    private GameObject Grow()
+    {
+        if (m_grownPrefabs.Length == 0) return null;
+        GameObject prefab = m_grownPrefabs[UnityEngine.Random.Range(0, m_grownPrefabs.Length)];
+        GameObject grown = Instantiate(prefab, transform.position, transform.rotation);
+        grown.transform.localScale = Vector3.one * UnityEngine.Random.Range(m_minScale, m_maxScale);
+        ZNetScene.instance?.Destroy(gameObject);
+        return grown;
+    }
+
+    public string GetHoverText() => m_name + " (" + m_status + ")";
+    public string GetHoverName() => m_name;
+}
+
+/// <summary>A beehive: honey builds up over time.</summary>
+public class Beehive : MonoBehaviour
+{
+    public string m_name = "Beehive";
+    public int m_maxHoney = 4;
+    public float m_secPerUnit = 1200f;
+    public ItemDrop m_honeyItem;
+    private ZNetView m_nview;
+
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    public int GetHoneyLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt("level") : 0;
+}
+
+/// <summary>A fermenter: one item goes in and turns into its product after the fermentation time.</summary>
+public class Fermenter : MonoBehaviour
+{
+    [Serializable]
+    public class ItemConversion
+    {
+        public ItemDrop m_from;
+        public ItemDrop m_to;
+        public int m_producedItems = 4;
+    }
+
+    public string m_name = "Fermenter";
+    public float m_fermentationDuration = 2400f;
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    private ZNetView m_nview;
+
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.GetZDO() != null) m_nview.Register<string>("RPC_AddItem", RPC_AddItem);
+    }
+
+    private double GetFermentationTime()
+    {
+        if (m_nview == null || !m_nview.IsValid() || ZNet.instance == null) return -1.0;
+        long start = m_nview.GetZDO().GetLong(ZDOVars.s_startTime, 0L);
+        return start == 0L ? -1.0 : (ZNet.instance.GetTime() - new DateTime(start)).TotalSeconds;
+    }
+
+    public bool IsReady() => GetFermentationTime() > m_fermentationDuration;
+
+    private void RPC_AddItem(long sender, string name)
+    {
+        if (!m_nview.IsOwner() || m_nview.GetZDO().GetString("Content", "") != "") return;
+        m_nview.GetZDO().Set("Content", name);
+        m_nview.GetZDO().Set(ZDOVars.s_startTime, ZNet.instance.GetTime().Ticks);
+    }
+}
+
+/// <summary>A smelter or kiln: ore and fuel go in, one product comes out per processing time.</summary>
+public class Smelter : MonoBehaviour
+{
+    [Serializable]
+    public class ItemConversion
+    {
+        public ItemDrop m_from;
+        public ItemDrop m_to;
+    }
+
+    public string m_name = "Smelter";
+    public ItemDrop m_fuelItem;
+    public int m_maxOre = 10;
+    public int m_maxFuel = 10;
+    public int m_fuelPerProduct = 1;
+    public float m_secPerProduct = 30f;
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    public Switch m_addOreSwitch;
+    public Switch m_addWoodSwitch;
+    public Transform m_outputPoint;
+    private ZNetView m_nview;
+    private float m_accumulator;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview == null || m_nview.GetZDO() == null) return;
+        m_nview.Register<string>("RPC_AddOre", RPC_AddOre);
+        m_nview.Register("RPC_AddFuel", RPC_AddFuel);
+    }
+
+    private void Update()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        m_accumulator += (float)GetDeltaTime();
+        while (m_accumulator >= m_secPerProduct && GetQueueSize() > 0 && (m_fuelItem == null || GetFuel() >= m_fuelPerProduct))
+        {
+            m_accumulator -= m_secPerProduct;
+            string ore = GetQueuedOre();
+            RemoveOneOre();
+            if (m_fuelItem != null) SetFuel(GetFuel() - m_fuelPerProduct);
+            QueueProcessed(ore);
+        }
+        if (GetQueueSize() == 0) m_accumulator = 0f;
+    }
+
+    /// <summary>Game time since the last update.</summary>
+    private double GetDeltaTime() => Time.deltaTime;
+
+    private ZDO Zdo => m_nview.GetZDO();
+    public int GetQueueSize() => Zdo.GetInt(ZDOVars.s_queued, 0);
+    public float GetFuel() => Zdo.GetFloat(ZDOVars.s_fuel, 0f);
+    private void SetFuel(float fuel) => Zdo.Set(ZDOVars.s_fuel, fuel);
+    private string GetQueuedOre() => GetQueueSize() > 0 ? Zdo.GetString("item0", "") : "";
+
+    private void RemoveOneOre()
+    {
+        int n = GetQueueSize();
+        for (int i = 0; i < n - 1; i++) Zdo.Set("item" + i, Zdo.GetString("item" + (i + 1), ""));
+        Zdo.Set("item" + (n - 1), "");
+        Zdo.Set(ZDOVars.s_queued, n - 1);
+    }
+
+    /// <summary>The first item in the inventory that this smelter takes.</summary>
+    private ItemDrop.ItemData FindCookableItem(Inventory inventory)
+    {
+        foreach (ItemConversion c in m_conversion)
+        {
+            if (c?.m_from == null) continue;
+            ItemDrop.ItemData item = inventory.GetItem(c.m_from.m_itemData.m_shared.m_name);
+            if (item != null) return item;
+        }
+        return null;
+    }
+
+    private bool IsItemAllowed(string itemName) => m_conversion.Exists(c => c?.m_from != null && c.m_from.gameObject.name == itemName);
+
+    private bool OnAddOre(Switch sw, Humanoid user, ItemDrop.ItemData item)
+    {
+        if (item == null) item = FindCookableItem(user.GetInventory());
+        if (item == null || item.m_dropPrefab == null || !IsItemAllowed(item.m_dropPrefab.name) || GetQueueSize() >= m_maxOre) return false;
+        user.GetInventory().RemoveItem(item, 1);
+        m_nview.InvokeRPC("RPC_AddOre", item.m_dropPrefab.name);
+        return true;
+    }
+
+    private bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
+    {
+        if (m_fuelItem == null || GetFuel() > m_maxFuel - 1) return false;
+        ItemDrop.ItemData fuel = user.GetInventory().GetItem(m_fuelItem.m_itemData.m_shared.m_name);
+        if (fuel == null) return false;
+        user.GetInventory().RemoveItem(fuel, 1);
+        m_nview.InvokeRPC("RPC_AddFuel");
+        return true;
+    }
+
+    private string OnHoverAddOre() => m_name + " " + GetQueueSize() + "/" + m_maxOre;
+    private string OnHoverAddFuel() => m_name + " " + GetFuel() + "/" + m_maxFuel;
+    private bool CanUseItems(Player player, bool sendErrorMessage = true) => true;
+
+    private void RPC_AddOre(long sender, string name)
+    {
+        if (!m_nview.IsOwner() || !IsItemAllowed(name)) return;
+        int n = GetQueueSize();
+        Zdo.Set("item" + n, name);
+        Zdo.Set(ZDOVars.s_queued, n + 1);
+    }
+
+    private void RPC_AddFuel(long sender)
+    {
+        if (m_nview.IsOwner()) SetFuel(GetFuel() + 1f);
+    }
+
+    private void QueueProcessed(string ore) => Spawn(ore, 1);
+
+    /// <summary>Makes the product of the ore at the output.</summary>
+    private void Spawn(string ore, int stack)
+    {
+        ItemConversion c = m_conversion.Find(x => x?.m_from != null && x.m_from.gameObject.name == ore);
+        if (c?.m_to == null) return;
+        Vector3 at = m_outputPoint != null ? m_outputPoint.position : transform.position + Vector3.up;
+        GameObject go = Instantiate(c.m_to.gameObject, at, Quaternion.identity);
+        ItemDrop drop = go.GetComponent<ItemDrop>();
+        if (drop != null) drop.m_itemData.m_stack = stack;
+    }
+}
+
+/// <summary>A cooking station: raw items on its slots cook, then burn.</summary>
+public class CookingStation : MonoBehaviour
+{
+    [Serializable]
+    public class ItemConversion
+    {
+        public ItemDrop m_from;
+        public ItemDrop m_to;
+        public float m_cookTime = 10f;
+    }
+
+    public string m_name = "Cooking station";
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    public ItemDrop m_overCookedItem;
+    public Transform[] m_slots = new Transform[0];
+    public bool m_requireFire = true;
+    public bool m_useFuel;
+    public bool m_useFueldWhileEmpty;
+    public ItemDrop m_fuelItem;
+    public int m_maxFuel = 10;
+    public ParticleSystem[] m_donePS = new ParticleSystem[0];
+    public ParticleSystem[] m_burntPS = new ParticleSystem[0];
+    private ParticleSystem[] m_ps = new ParticleSystem[0];
+    private AudioSource[] m_as = new AudioSource[0];
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview == null || m_nview.GetZDO() == null) return;
+        m_nview.Register<string>("RPC_AddItem", RPC_AddItem);
+    }
+
+    private void Update()
+    {
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) UpdateCooking();
+    }
+
+    private ZDO Zdo => m_nview.GetZDO();
+
+    /// <summary>Fire is not simulated: a station that needs fuel is lit while it has some.</summary>
+    private bool IsFireLit() => !m_useFuel || GetFuel() > 0f;
+    private float GetFuel() => Zdo.GetFloat(ZDOVars.s_fuel, 0f);
+
+    private bool HaveUncookedItem()
+    {
+        for (int i = 0; i < m_slots.Length; i++)
+        {
+            string item = Zdo.GetString("slot" + i, "");
+            if (item != "" && m_conversion.Exists(c => c?.m_from != null && c.m_from.gameObject.name == item)) return true;
+        }
+        return false;
+    }
+
+    /// <summary>Each slot's time goes up; a cooked item is replaced by its product, which later burns.</summary>
+    private void UpdateCooking()
+    {
+        if (m_requireFire && !IsFireLit()) return;
+        for (int i = 0; i < m_slots.Length; i++)
+        {
+            string item = Zdo.GetString("slot" + i, "");
+            if (item == "") continue;
+            float time = Zdo.GetFloat("slot" + i, 0f) + Time.deltaTime;
+            Zdo.Set("slot" + i, time);
+            ItemConversion raw = m_conversion.Find(c => c?.m_from != null && c.m_from.gameObject.name == item);
+            if (raw != null && time > raw.m_cookTime)
+            {
+                Zdo.Set("slot" + i, raw.m_to.gameObject.name);
+                Zdo.Set("slot" + i, 0f);
+                continue;
+            }
+            ItemConversion cooked = m_conversion.Find(c => c?.m_to != null && c.m_to.gameObject.name == item);
+            if (cooked != null && m_overCookedItem != null && time > cooked.m_cookTime)
+            {
+                Zdo.Set("slot" + i, m_overCookedItem.gameObject.name);
+                Zdo.Set("slot" + i, 0f);
+            }
+        }
+    }
+
+    private void RPC_AddItem(long sender, string itemName)
+    {
+        for (int i = 0; i < m_slots.Length; i++)
+            if (Zdo.GetString("slot" + i, "") == "")
+            {
+                Zdo.Set("slot" + i, itemName);
+                Zdo.Set("slot" + i, 0f);
+                return;
+            }
+    }
+
+    /// <summary>Takes the item off its slot and puts it in the world by the user.</summary>
+    private void SpawnItem(string name, int slot, Vector3 userPoint, bool cheated)
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+        if (prefab == null) return;
+        Vector3 at = slot >= 0 && slot < m_slots.Length && m_slots[slot] != null ? m_slots[slot].position : transform.position;
+        Instantiate(prefab, at + (userPoint - at).normalized * 0.5f + Vector3.up * 0.2f, Quaternion.identity);
+    }
+}
+
+/// <summary>A feast: a food that stands on a table and is eaten a portion at a time.</summary>
+public class Feast : MonoBehaviour
+{
+    public int m_eatStacks = 5;
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.GetZDO() != null) m_nview.Register("RPC_EatConfirmation", RPC_EatConfirmation);
+    }
+
+    private void Start() => UpdateVisual();
+
+    public int GetStackSize() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt("stack", m_eatStacks) : m_eatStacks;
+
+    /// <summary>Shows as many portions as are left: there is nothing to draw, so it only reads them.</summary>
+    public void UpdateVisual() => GetStackSize();
+
+    private void RPC_EatConfirmation(long sender)
+    {
+        int left = GetStackSize() - 1;
+        if (left <= 0) { ZNetScene.instance?.Destroy(gameObject); return; }
+        m_nview.GetZDO().Set("stack", left);
+        UpdateVisual();
+    }
+}
+
+/// <summary>A fish in the water; hooked, it tries to escape until its time runs out.</summary>
+public class Fish : MonoBehaviour
+{
+    public string m_name = "Fish";
+    private float m_escapeTime;
+    private FishingFloat m_fishingFloat;
+    private ZNetView m_nview;
+
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    public bool IsHooked() => m_fishingFloat != null;
+    public void OnHooked(FishingFloat ff) => m_fishingFloat = ff;
+
+    private void Escape()
+    {
+        m_escapeTime = Time.time;
+        m_fishingFloat = null;
+    }
+}
+
+/// <summary>The float of a fishing rod.</summary>
+public class FishingFloat : MonoBehaviour
+{
+    private Fish m_catch;
+
+    public Fish GetCatch() => m_catch;
+
+    /// <summary>The fish is caught: it becomes an item by the fisher.</summary>
+    private void Catch(Fish fish, Character owner)
+    {
+        m_catch = null;
+        if (fish != null && owner != null) fish.transform.position = owner.transform.position + Vector3.up;
+    }
+}
+
+/// <summary>A trader: the items on offer.</summary>
+public class Trader : MonoBehaviour
+{
+    [Serializable]
+    public class TradeItem
+    {
+        public ItemDrop m_prefab;
+        public int m_stack = 1;
+        public int m_price = 100;
+        public string m_requiredGlobalKey = "";
+    }
+
+    public string m_name = "Trader";
+    public List<TradeItem> m_items = new List<TradeItem>();
+
+    /// <summary>The items whose global key is set (or that need none).</summary>
+    public List<TradeItem> GetAvailableItems()
+        => m_items.FindAll(t => string.IsNullOrEmpty(t.m_requiredGlobalKey) || (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(t.m_requiredGlobalKey)));
+
+    public void OnBought(TradeItem item) => System.Console.WriteLine(m_name + ": sold " + item.m_prefab?.name);
+}
+
+/// <summary>The trade screen: buys the selected item for coins.</summary>
+public class StoreGui : MonoBehaviour
+{
+    public static StoreGui instance;
+    private Trader m_trader;
+    private Trader.TradeItem m_selectedItem;
+    private bool m_visible;
+
+    private void Awake() => instance = this;
+    public static bool IsVisible() => instance != null && instance.m_visible;
+
+    public void Show(Trader trader)
+    {
+        m_trader = trader;
+        m_visible = true;
+        m_selectedItem = trader.GetAvailableItems().Find(t => t != null);
+    }
+
+    public void Hide() => m_visible = false;
+    public void SelectItem(Trader.TradeItem item) => m_selectedItem = item;
+
+    private void BuySelectedItem()
+    {
+        Player player = Player.m_localPlayer;
+        if (m_selectedItem?.m_prefab == null || player == null || m_trader == null) return;
+        Inventory inv = player.GetInventory();
+        if (inv.CountItems("$item_coins") < m_selectedItem.m_price) return;
+        inv.RemoveItem("$item_coins", m_selectedItem.m_price);
+        inv.AddItem(m_selectedItem.m_prefab.gameObject, m_selectedItem.m_stack);
+        m_trader.OnBought(m_selectedItem);
+    }
+}
+
+/// <summary>A portal: it sends the player to the portal with the same tag.</summary>
+public class TeleportWorld : MonoBehaviour, Interactable, Hoverable
+{
+    public bool m_allowAllItems;
+    public float m_activationRange = 5f;
+    public Transform m_proximityRoot;
+    private ZNetView m_nview;
+    private static readonly List<TeleportWorld> s_portals = new List<TeleportWorld>();
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        s_portals.Add(this);
+    }
+
+    private void OnDestroy() => s_portals.Remove(this);
+    private void Update() => UpdatePortal();
+
+    private void UpdatePortal() { }
+
+    public string GetText() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("tag", "") : "";
+    public void SetText(string text) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("tag", text); }
+
+    /// <summary>Moves the player to the other portal with this one's tag.</summary>
+    public void Teleport(Player player)
+    {
+        if (player == null || (!m_allowAllItems && !player.IsTeleportable())) return;
+        TeleportWorld target = s_portals.Find(p => p != null && p != this && p.GetText() == GetText());
+        if (target != null) player.TeleportTo(target.transform.position + target.transform.forward * 2f, target.transform.rotation, true);
+    }
+
+    public bool Interact(Humanoid human, bool hold, bool alt) => false;
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    public string GetHoverText() => "Portal " + GetText();
+    public string GetHoverName() => "Portal";
+}
+
+/// <summary>A dungeon door that moves the player to its target point.</summary>
+public class Teleport : MonoBehaviour, Interactable, Hoverable
+{
+    public string m_hoverText = "";
+    public Teleport m_targetPoint;
+
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || m_targetPoint == null || !(character is Player player)) return false;
+        player.TeleportTo(m_targetPoint.transform.position, m_targetPoint.transform.rotation, false);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    public string GetHoverText() => m_hoverText;
+    public string GetHoverName() => m_hoverText;
+}
+
+/// <summary>The helm of a ship.</summary>
+public class ShipControlls : MonoBehaviour
+{
+    public Ship m_ship;
+    public Transform m_attachPoint;
+    private ZNetView m_nview;
+
+    private void Awake() => m_nview = GetComponentInParent<ZNetView>();
+
+    /// <summary>The player id of who holds the helm, 0 when nobody does.</summary>
+    public long GetUser() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_user, 0L) : 0L;
+}
+
+/// <summary>A ship: its sail pushes it along its forward direction.</summary>
+public class Ship : MonoBehaviour
+{
+    public float m_sailForceFactor = 0.1f;
+    public float m_sailForceOffset;
+    public ShipControlls m_shipControlls;
+    private ZNetView m_nview;
+    private Rigidbody m_body;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_body = GetComponent<Rigidbody>();
+    }
+
+    private void FixedUpdate() => CustomFixedUpdate(Time.fixedDeltaTime);
+
+    private void CustomFixedUpdate(float fixedDeltaTime) { }
+
+    private Vector3 GetSailForce(float sailSize, float dt) => transform.forward * (sailSize * m_sailForceFactor);
+}
+
+/// <summary>A cart that a character pulls.</summary>
+public class Vagon : MonoBehaviour
+{
+    private static List<Vagon> m_instances = new List<Vagon>();
+    public string m_name = "Cart";
+    public Transform m_attachPoint;
+    public Container m_container;
+    private Character m_attachedTo;
+
+    private void Awake()
+    {
+        m_instances.Add(this);
+        if (m_attachPoint == null) m_attachPoint = transform;
+        if (m_container == null) m_container = GetComponentInChildren<Container>();
+    }
+
+    private void OnDestroy() => m_instances.Remove(this);
+
+    public bool IsAttached(Character character) => m_attachedTo != null && m_attachedTo == character;
+    public bool IsAttached() => m_attachedTo != null;
+    public void AttachTo(Character character) => m_attachedTo = character;
+    public void Detach() => m_attachedTo = null;
+}
+
+/// <summary>A runestone that shows a location on the map.</summary>
+public class Vegvisir : MonoBehaviour, Interactable, Hoverable
+{
+    public string m_name = "Vegvisir";
+    public string m_locationName = "";
+    public string m_pinName = "";
+    public Minimap.PinType m_pinType = Minimap.PinType.Boss;
+
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold) return false;
+        Minimap.instance?.AddPin(transform.position, m_pinType, m_pinName, false, false);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    public string GetHoverText() => m_name;
+    public string GetHoverName() => m_name;
+}
+
+/// <summary>A grave holding a dead player's items.</summary>
+public class TombStone : MonoBehaviour
+{
+    public Container m_container;
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_container == null) m_container = GetComponent<Container>();
+    }
+
+    public void Setup(string ownerName, long ownerUID)
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        m_nview.GetZDO().Set(ZDOVars.s_owner, ownerUID);
+        m_nview.GetZDO().Set(ZDOVars.s_ownerName, ownerName);
+    }
+
+    private bool IsOwner()
+    {
+        Player p = Player.m_localPlayer;
+        return p != null && m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) == p.GetPlayerID();
+    }
+}
+
+/// <summary>A rock mined in one piece per hit area.</summary>
+public class MineRock : MonoBehaviour, IDestructible
+{
+    public string m_name = "Rock";
+    public float m_health = 100f;
+    public int m_minToolTier;
+    public DropTable m_dropItems = new DropTable();
+    private Collider[] m_hitAreas = new Collider[0];
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_hitAreas = GetComponentsInChildren<Collider>();
+        if (m_nview != null && m_nview.GetZDO() != null) m_nview.Register<HitData, int>("Hit", RPC_Hit);
+    }
+
+    public DestructibleType GetDestructibleType() => DestructibleType.Default;
+
+    public void Damage(HitData hit)
+    {
+        if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("Hit", hit, 0);
+    }
+
+    /// <summary>Lowers the area's health; at 0 it drops its items and goes.</summary>
+    private void RPC_Hit(long sender, HitData hit, int hitAreaIndex)
+    {
+        if (hit.m_toolTier < m_minToolTier) return;
+        ZDO zdo = m_nview.GetZDO();
+        float health = zdo.GetFloat("Health" + hitAreaIndex, m_health) - hit.GetTotalDamage();
+        zdo.Set("Health" + hitAreaIndex, health);
+        if (health > 0f) return;
+        foreach (GameObject drop in m_dropItems.GetDropList()) Instantiate(drop, transform.position + Vector3.up, Quaternion.identity);
+        if (hitAreaIndex >= 0 && hitAreaIndex < m_hitAreas.Length && m_hitAreas[hitAreaIndex] != null) m_hitAreas[hitAreaIndex].gameObject.SetActive(false);
+    }
+}
+
+/// <summary>A large rock made of hit areas that break one by one.</summary>
+public class MineRock5 : MonoBehaviour, IDestructible
+{
+    private class HitArea
+    {
+        public Collider m_collider;
+        public float m_health;
+    }
+
+    public string m_name = "Rock";
+    public float m_health = 100f;
+    public int m_minToolTier;
+    public DropTable m_dropItems = new DropTable();
+    private List<HitArea> m_hitAreas = new List<HitArea>();
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        foreach (Collider c in GetComponentsInChildren<Collider>()) m_hitAreas.Add(new HitArea { m_collider = c, m_health = m_health });
+        if (m_nview != null && m_nview.GetZDO() != null) m_nview.Register<HitData, int>("RPC_Damage", RPC_Damage);
+    }
+
+    public DestructibleType GetDestructibleType() => DestructibleType.Default;
+
+    public void Damage(HitData hit)
+    {
+        if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit, 0);
+    }
+
+    private void RPC_Damage(long sender, HitData hit, int hitAreaIndex)
+    {
+        if (hit.m_toolTier < m_minToolTier || hitAreaIndex < 0 || hitAreaIndex >= m_hitAreas.Count) return;
+        HitArea area = m_hitAreas[hitAreaIndex];
+        if (area.m_health <= 0f) return;
+        area.m_health -= hit.GetTotalDamage();
+        if (area.m_health > 0f) return;
+        foreach (GameObject drop in m_dropItems.GetDropList()) Instantiate(drop, area.m_collider.transform.position, Quaternion.identity);
+        area.m_collider.gameObject.SetActive(false);
+        if (m_hitAreas.TrueForAll(a => a.m_health <= 0f)) ZNetScene.instance?.Destroy(gameObject);
+    }
+}
+
+/// <summary>A standing tree: it falls into a log at 0 health.</summary>
+public class TreeBase : MonoBehaviour, IDestructible
+{
+    public float m_health = 100f;
+    public int m_minToolTier;
+    public GameObject m_logPrefab;
+    public GameObject m_stubPrefab;
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.GetZDO() != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
+    }
+
+    public DestructibleType GetDestructibleType() => DestructibleType.Tree;
+
+    public void Damage(HitData hit)
+    {
+        if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit);
+    }
+
+    private void RPC_Damage(long sender, HitData hit)
+    {
+        if (hit.m_toolTier < m_minToolTier) return;
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
+        m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        if (health > 0f) return;
+        SpawnLog(hit.m_dir);
+        ZNetScene.instance?.Destroy(gameObject);
+    }
+
+    private void SpawnLog(Vector3 hitDir)
+    {
+        if (m_stubPrefab != null) Instantiate(m_stubPrefab, transform.position, transform.rotation);
+        if (m_logPrefab != null) Instantiate(m_logPrefab, transform.position + Vector3.up, transform.rotation);
+    }
+}
+
+/// <summary>A felled log: it breaks into its drops at 0 health.</summary>
+public class TreeLog : MonoBehaviour, IDestructible
+{
+    public float m_health = 60f;
+    public int m_minToolTier;
+    public DropTable m_dropWhenDestroyed = new DropTable();
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.GetZDO() != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
+    }
+
+    public DestructibleType GetDestructibleType() => DestructibleType.Tree;
+
+    public void Damage(HitData hit)
+    {
+        if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit);
+    }
+
+    private void RPC_Damage(long sender, HitData hit)
+    {
+        if (hit.m_toolTier < m_minToolTier) return;
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
+        m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        if (health > 0f) return;
+        foreach (GameObject drop in m_dropWhenDestroyed.GetDropList()) Instantiate(drop, transform.position + Vector3.up, Quaternion.identity);
+        ZNetScene.instance?.Destroy(gameObject);
+    }
+}
+
+/// <summary>Anything that breaks when hit enough: bushes, stumps, small rocks.</summary>
+public class Destructible : MonoBehaviour, IDestructible
+{
+    public DestructibleType m_destructibleType = DestructibleType.Default;
+    public float m_health = 1f;
+    public int m_minToolTier;
+    public GameObject m_spawnWhenDestroyed;
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.GetZDO() != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
+    }
+
+    public DestructibleType GetDestructibleType() => m_destructibleType;
+
+    public void Damage(HitData hit)
+    {
+        if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit);
+    }
+
+    private void RPC_Damage(long sender, HitData hit)
+    {
+        if (hit.m_toolTier < m_minToolTier) return;
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
+        m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        if (health > 0f) return;
+        if (m_spawnWhenDestroyed != null) Instantiate(m_spawnWhenDestroyed, transform.position, transform.rotation);
+        ZNetScene.instance?.Destroy(gameObject);
+    }
+}
+
+/// <summary>A building part's health.</summary>
+public class WearNTear : MonoBehaviour, IDestructible
+{
+    public float m_health = 100f;
+    public GameObject m_new;
+    public GameObject m_worn;
+    public GameObject m_broken;
+    public GameObject m_wet;
+    public float m_snowBuildup;
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.GetZDO() != null) m_nview.Register<float>("RPC_HealthChanged", RPC_HealthChanged);
+    }
+
+    public DestructibleType GetDestructibleType() => DestructibleType.Default;
+
+    public void Damage(HitData hit)
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
+        m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        m_nview.InvokeRPC(ZNetView.Everybody, "RPC_HealthChanged", health);
+    }
+
+    /// <summary>Snow on the piece goes up or down, never below none.</summary>
+    public void ChangeSnow(float change) => m_snowBuildup = Mathf.Max(0f, m_snowBuildup + change);
+
+    public float GetHealthPercentage() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) / m_health : 1f;
+
+    private void RPC_HealthChanged(long sender, float health)
+    {
+        if (health <= 0f) ZNetScene.instance?.Destroy(gameObject);
+    }
+}
+
+/// <summary>A door: open or shut, kept in its ZDO's state.</summary>
+public class Door : MonoBehaviour, Interactable, Hoverable
+{
+    public string m_name = "Door";
+    public ItemDrop m_keyItem;
+    public bool m_canNotBeClosed;
+    private ZNetView m_nview;
+
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || m_nview == null || !m_nview.IsValid()) return false;
+        int state = m_nview.GetZDO().GetInt(ZDOVars.s_state, 0);
+        if (state != 0 && m_canNotBeClosed) return false;
+        m_nview.GetZDO().Set(ZDOVars.s_state, state == 0 ? 1 : 0);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    public string GetHoverText() => m_name;
+    public string GetHoverName() => m_name;
+}
+
+/// <summary>A fire: lit while it has fuel.</summary>
+public class Fireplace : MonoBehaviour
+{
+    public float m_maxFuel = 10f;
+    public float m_startFuel = 3f;
+    public GameObject m_enabledObject;
+    public GameObject m_enabledObjectLow;
+    public GameObject m_enabledObjectHigh;
+    public GameObject m_fireworks;
+    private ZNetView m_nview;
+
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    public bool IsBurning() => m_nview == null || !m_nview.IsValid() || m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, m_startFuel) > 0f;
+}
+
+/// <summary>An area with an effect on who stands in it (warmth, no monsters...).</summary>
+public class EffectArea : MonoBehaviour
+{
+    [Flags]
+    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64, PrivateProperty = 128 }
+    public Type m_type;
+    public string m_statusEffect = "";
+}
+
+/// <summary>A stand that shows an item hung on it.</summary>
+public class ItemStand : MonoBehaviour
+{
+    /// <summary>The item's prefab, the part that is shown on a stand: here the item's own object.</summary>
+    public static GameObject GetAttachPrefab(GameObject item) => item;
+
+    public static GameObject GetAttachGameObject(GameObject prefab)
+    {
+        Transform attach = prefab.transform.Find("attach");
+        return attach != null ? attach.gameObject : prefab;
+    }
+}
+
+/// <summary>Spawns creatures around itself.</summary>
+public class SpawnArea : MonoBehaviour
+{
+    public float m_spawnRadius = 2f;
+}
+
+/// <summary>A ward: building and picking near it needs permission.</summary>
+public class PrivateArea : MonoBehaviour
+{
+    private static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
+    public float m_radius = 10f;
+    private void Awake() => m_allAreas.Add(this);
+    private void OnDestroy() => m_allAreas.Remove(this);
+
+    /// <summary>Wards here belong to the only player there is, so access is always given.</summary>
+    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false) => true;
+}
+
+/// <summary>A vine or rope point a player can grapple to.</summary>
+public class GrapplingPoint : MonoBehaviour
+{
+    /// <summary>The local player's grapple while one is in use.</summary>
+    public static GameObject m_localGrappler;
+}
+
+/// <summary>Destroys its object after a while.</summary>
+public class TimedDestruction : MonoBehaviour
+{
+    public float m_timeout = 1f;
+    public bool m_triggerOnAwake;
+
+    private void Awake()
+    {
+        if (m_triggerOnAwake) Trigger();
+    }
+
+    public void Trigger() => Invoke(nameof(DestroyNow), m_timeout);
+    public void Trigger(float timeout) => Invoke(nameof(DestroyNow), timeout);
+
+    private void DestroyNow()
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        if (view != null && view.IsValid()) ZNetScene.instance?.Destroy(gameObject); else Destroy(gameObject);
+    }
+}
+
+/// <summary>The sounds a button makes.</summary>
+public class ButtonSfx : MonoBehaviour
+{
+    public GameObject m_sfxPrefab;
+    public GameObject m_selectSfxPrefab;
+    public GameObject m_selectSfxPrefabVibrationOnly;
+}
+
+/// <summary>Turns a light off far from the camera; here the camera is always near.</summary>
+public class LightLod : MonoBehaviour
+{
+    public float m_lightDistance = 40f;
+}
+
+/// <summary>The game's central update loop for many components; the engine's own loop runs them here.</summary>
+public class MonoUpdaters : MonoBehaviour
+{
+    private void FixedUpdate() { }
+    private void Update() { }
+    private void LateUpdate() { }
+}
+
+/// <summary>The game's audio: its mixer.</summary>
+public class AudioMan : MonoBehaviour
+{
+    public static AudioMan instance;
+    public AudioMixer m_masterMixer;
+    private void Awake() => instance = this;
+}
+
+/// <summary>Pushes the mist back around its holder.</summary>
+public class Demister : MonoBehaviour
+{
+    public float m_disableForcefieldDelay;
+}
+
+/// <summary>The wisp light's status effect: it brings a demister along.</summary>
+public class SE_Demister : StatusEffect
+{
+    public GameObject m_ballPrefab;
+}
+
+/// <summary>The harpoon's status effect: the target is pulled toward the attacker.</summary>
+public class SE_Harpooned : StatusEffect
+{
+    public float m_pullForce = 1f;
+}
+
+/// <summary>What a projectile is set up with when it is fired.</summary>
+public interface IProjectile
+{
+    void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo);
+}
+
+/// <summary>Marks a ledge that a character jumps up by itself.</summary>
+public class AutoJumpLedge : MonoBehaviour
+{
+    public bool m_forwardOnly = true;
+}
