@@ -66,7 +66,6 @@ public partial class Controller : MonoBehaviour
     private const int BOW_START = 36010, BOW_START_AGAIN = 36011, BOW_HOLD = 36020, BOW_LOOSE = 36000;
     private const int BOW_CROUCH = 500;                    // + 500 for crouching
     private const float BOW_IN = 0.12f, BOW_OUT = 0.25f;   // seconds in / out
-    private enum BowPhase { None, Draw, Hold, Fire }
     private static HarmonyLib.AccessTools.FieldRef<VisEquipment, int> _visLeftItem;
     private static bool _visLeftItemFailed;
 
@@ -449,7 +448,7 @@ public partial class Controller : MonoBehaviour
             return;
         }
         // A leap starts only from a heavy pressed while idle.
-        if (!inp.Heavy.Pressed || Sim.State != CaldeNia.Sim.StateKind.Idle) return;
+        if (!inp.Heavy.Pressed || Sim.State != CaldeNia.Sim.StateKind.Ground) return;
         var held = Sim.Grip == Sg.TwoHandLeft ? Left : Right;
         if (!IxleVik.PovCompat.LeapMode(_vp, held)) return;
         inp.Heavy = default;
@@ -610,6 +609,14 @@ public partial class Controller : MonoBehaviour
 
     private float _groundY;
     private float _groundRate;
+    /// <summary>One sim step, in seconds: the sim runs at 60 Hz whatever the frame rate.</summary>
+    private const float Dt = 1f / 60f;
+    /// <summary>
+    /// How fast the glued ground's vertical rate follows the ground, per second: as fast as the
+    /// height itself is pulled onto the ground (8), so a slope's rate is learned in the time the
+    /// height settles, and a single step down is still eased rather than dropped.
+    /// </summary>
+    private const float RateRate = 8f;
 
     internal Vector3 LastMiss;
     internal float ChestPitch;
