@@ -434,7 +434,8 @@ public class ZNetScene : MonoBehaviour
     public void AddPrefab(GameObject prefab)
     {
         if (prefab == null) return;
-        if (prefab.GetComponent<ZNetView>() != null) m_prefabs.Add(prefab); else m_nonNetViewPrefabs.Add(prefab);
+        if (!m_prefabs.Contains(prefab) && !m_nonNetViewPrefabs.Contains(prefab))
+            (prefab.GetComponent<ZNetView>() != null ? m_prefabs : m_nonNetViewPrefabs).Add(prefab);
         m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
 

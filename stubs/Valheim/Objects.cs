@@ -139,6 +139,9 @@ public class CraftingStation : MonoBehaviour
     public string m_name = "";
     public Sprite m_icon;
     public float m_useDistance = 2f;
+    public bool m_upgrader;
+    public bool m_showBasicRecipies;
+    public Skills.SkillType m_craftingSkill;
     public float m_rangeBuild = 10f;
     public bool m_craftRequireRoof;
     public bool m_craftRequireFire;

@@ -367,7 +367,7 @@ public class Smelter : MonoBehaviour
         foreach (ItemConversion c in m_conversion)
         {
             if (c?.m_from == null) continue;
-            ItemDrop.ItemData item = inventory.GetItem(c.m_from.m_itemData.m_shared.m_name);
+            ItemDrop.ItemData item = inventory.GetAllItems().Find(i => i.m_shared.m_name == c.m_from.m_itemData.m_shared.m_name);
             if (item != null) return item;
         }
         return null;
@@ -387,7 +387,7 @@ public class Smelter : MonoBehaviour
     private bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
         if (m_fuelItem == null || GetFuel() > m_maxFuel - 1) return false;
-        ItemDrop.ItemData fuel = user.GetInventory().GetItem(m_fuelItem.m_itemData.m_shared.m_name);
+        ItemDrop.ItemData fuel = user.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == m_fuelItem.m_itemData.m_shared.m_name);
         if (fuel == null) return false;
         user.GetInventory().RemoveItem(fuel, 1);
         m_nview.InvokeRPC("RPC_AddFuel");
@@ -1058,6 +1058,7 @@ public class Fireplace : MonoBehaviour
     public GameObject m_enabledObject;
     public GameObject m_enabledObjectLow;
     public GameObject m_enabledObjectHigh;
+    public GameObject m_emptyObject;
     public GameObject m_fireworks;
     private ZNetView m_nview;
 
