@@ -494,12 +494,12 @@ public class ZInput : MonoBehaviour
 
     public static bool GetButton(string name) => Pressed(name, Input.GetKey);
     public static bool GetButtonDown(string name) => Pressed(name, Input.GetKeyDown);
-    public static bool GetButtonUp(string name) => Pressed(name, Input.GetKeyUp);
     public static void ResetButtonStatus(string name) => s_reset.Add(name);
     public static bool IsGamepadActive() => false;
     public static float GetJoyRightStickX() => 0f;
     public static float GetJoyRightStickY() => 0f;
     public static float GetJoyLeftStickX() => 0f;
     public static float GetJoyLeftStickY() => 0f;
-    public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
+    /// <summary>There is no mouse wheel here.</summary>
+    public static float GetMouseScrollWheel() => 0f;
 }

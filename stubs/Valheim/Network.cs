@@ -485,18 +485,21 @@ public class ZNetScene : MonoBehaviour
     public bool IsAreaReady(Vector3 point) => true;
 }
 
-/// <summary>Syncs an animator's parameters: here it sets them on the animator it drives.</summary>
+/// <summary>Syncs an animator's parameters to the other machines: here it keeps them, and passes triggers and speed
+/// on to the animator it drives.</summary>
 public class ZSyncAnimation : MonoBehaviour
 {
     private Animator m_animator;
+    private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
+    private readonly Dictionary<int, bool> m_bools = new Dictionary<int, bool>();
     private void Awake() => m_animator = GetComponentInChildren<Animator>();
-    public static int GetHash(string name) => Animator.StringToHash(name);
-    public void SetFloat(int hash, float value) { if (m_animator != null) m_animator.SetFloat(hash, value); }
+    public static int GetHash(string name) => name.GetStableHashCode();
+    public void SetFloat(int hash, float value) => m_floats[hash] = value;
     public void SetFloat(string name, float value) => SetFloat(GetHash(name), value);
-    public void SetBool(int hash, bool value) { if (m_animator != null) m_animator.SetBool(hash, value); }
+    public float GetFloat(int hash) => m_floats.TryGetValue(hash, out float v) ? v : 0f;
+    public void SetBool(int hash, bool value) => m_bools[hash] = value;
     public void SetBool(string name, bool value) => SetBool(GetHash(name), value);
-    public void SetInt(int hash, int value) { if (m_animator != null) m_animator.SetInteger(hash, value); }
-    public void SetInt(string name, int value) => SetInt(GetHash(name), value);
+    public bool GetBool(int hash) => m_bools.TryGetValue(hash, out bool v) && v;
     public void SetTrigger(string name) { if (m_animator != null) m_animator.SetTrigger(name); }
     public void SetSpeed(float speed) { if (m_animator != null) m_animator.speed = speed; }
 }

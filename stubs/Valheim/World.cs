@@ -235,7 +235,7 @@ public class DungeonDB : MonoBehaviour
 /// <summary>A dungeon room's prefab part.</summary>
 public class Room : MonoBehaviour
 {
-    public Vector3Int m_size = new Vector3Int(8, 4, 8);
+    public string m_theme = "";
 }
 
 /// <summary>An object that is there or not, by chance.</summary>
