@@ -449,6 +449,22 @@ public static class SaveSystem
 }
 
 
+/// <summary>A 2-D integer coordinate (zones, inventory cells).</summary>
+[Serializable]
+public struct Vector2i : IEquatable<Vector2i>
+{
+    public int x;
+    public int y;
+    public static readonly Vector2i zero = new Vector2i(0, 0);
+    public Vector2i(int x, int y) { this.x = x; this.y = y; }
+    public bool Equals(Vector2i other) => x == other.x && y == other.y;
+    public override bool Equals(object obj) => obj is Vector2i o && Equals(o);
+    public override int GetHashCode() => HashCode.Combine(x, y);
+    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
+    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
+    public override string ToString() => "(" + x + ", " + y + ")";
+}
+
 public static class StringExtensionMethods
 {
     /// <summary>A hash of the string that is the same on every run and machine.</summary>
