@@ -53,7 +53,7 @@ public class WorldGenerator
     private readonly World m_world;
     public WorldGenerator(World world) { m_world = world; instance = this; }
     public float GetHeight(float wx, float wy) => LandHeight;
-    public Heightmap.Biome GetBiome(float wx, float wy) => Heightmap.Biome.Meadows;
+    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => Heightmap.Biome.Meadows;
     public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
 }
 

@@ -667,10 +667,11 @@ public class TeleportWorld : MonoBehaviour, Interactable, Hoverable
     public string GetText() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("tag", "") : "";
     public void SetText(string text) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("tag", text); }
 
-    /// <summary>Moves the player to the other portal with this one's tag.</summary>
+    /// <summary>Moves the player to the other portal with this one's tag. What may be carried through is the
+    /// game's rule and is not kept here: <see cref="m_allowAllItems"/> only holds the setting.</summary>
     public void Teleport(Player player)
     {
-        if (player == null || (!m_allowAllItems && !player.IsTeleportable())) return;
+        if (player == null) return;
         TeleportWorld target = s_portals.Find(p => p != null && p != this && p.GetText() == GetText());
         if (target != null) player.TeleportTo(target.transform.position + target.transform.forward * 2f, target.transform.rotation, true);
     }
