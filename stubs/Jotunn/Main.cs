@@ -1,6 +1,8 @@
-// Stand-in for Jotunn's plug-in class: its GUID, and its log.
+// Stand-in for Jotunn's plug-in class: its GUID, its log, and the host's entry that loads the mods' additions into the game.
 using BepInEx;
 using BepInEx.Logging;
+using Jotunn.Managers;
+using Jotunn.Registry;
 
 namespace Jotunn
 {
@@ -12,5 +14,18 @@ namespace Jotunn
         public const string Version = "2.0.0";
 
         internal static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource(ModName);
+
+        /// <summary>
+        /// The host's entry, called once the game's ZNetScene and ObjectDB exist with their prefabs (and again if the
+        /// game makes a new ObjectDB): the first time it raises PrefabManager.OnVanillaPrefabsAvailable; each time it
+        /// makes the front GUI canvas if missing, registers every added prefab, status effect, item (with its recipe),
+        /// piece and console command into the game, then raises ItemManager.OnItemsRegistered. What mods add after
+        /// this goes into the game at once.
+        /// </summary>
+        public static void LoadIntoGame()
+        {
+            GUIManager.CreateCustomGUIFront();
+            GameRegistry.Load();
+        }
     }
 }
