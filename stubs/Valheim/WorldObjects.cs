@@ -1195,3 +1195,9 @@ public class AutoJumpLedge : MonoBehaviour
 {
     public bool m_forwardOnly = true;
 }
+
+/// <summary>A part of a piece that is told when the player has placed it.</summary>
+public interface IPlaced
+{
+    void OnPlaced();
+}
