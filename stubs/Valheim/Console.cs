@@ -424,12 +424,13 @@ public class ZInput : MonoBehaviour
     {
         public string Name;
         public InputAction ButtonAction;
-        public KeyCode Key;
-        public ButtonDef(string name, KeyCode key)
+        /// <summary>The keyboard key, for the keyboard's buttons; null for the pad's.</summary>
+        public KeyCode? Key;
+        public ButtonDef(string name, KeyCode? key, string binding)
         {
             Name = name;
             Key = key;
-            ButtonAction = new InputAction(name);
+            ButtonAction = new InputAction(name, binding);
         }
     }
 
@@ -473,7 +474,20 @@ public class ZInput : MonoBehaviour
             { "Use", KeyCode.E }, { "Jump", KeyCode.Space }, { "Hide", KeyCode.R }, { "Inventory", KeyCode.Tab },
             { "Map", KeyCode.M }, { "Crouch", KeyCode.LeftControl }, { "Run", KeyCode.LeftShift }
         })
-            m_buttons[kv.Key] = new ButtonDef(kv.Key, kv.Value);
+            m_buttons[kv.Key] = new ButtonDef(kv.Key, kv.Value, "<Keyboard>/" + kv.Value.ToString().ToLowerInvariant());
+        // The pad's default layout: one binding per action.
+        foreach (var kv in new Dictionary<string, string>
+        {
+            { "JoyUse", "buttonWest" }, { "JoyJump", "buttonSouth" }, { "JoyDodge", "buttonEast" }, { "JoyBlock", "leftShoulder" },
+            { "JoyAttack", "rightShoulder" }, { "JoySecondaryAttack", "rightTrigger" }, { "JoyCrouch", "leftStickPress" },
+            { "JoyGP", "leftTrigger" }, { "JoyRadial", "dpad/up" }, { "JoyInventory", "buttonNorth" }, { "JoyMenu", "start" },
+            { "JoyMap", "select" }, { "JoySit", "dpad/down" }, { "JoyHide", "rightStickPress" }, { "JoyRun", "leftStickPress" },
+            { "JoyAltKeys", "leftTrigger" }, { "JoyChat", "select" }, { "JoyToggleHUD", "dpad/left" }, { "JoyCamZoomIn", "dpad/up" },
+            { "JoyCamZoomOut", "dpad/down" }, { "JoyMiniMapZoomIn", "dpad/right" }, { "JoyMiniMapZoomOut", "dpad/left" },
+            { "JoyAutoPickup", "rightStickPress" }, { "JoyHotbarLeft", "dpad/left" }, { "JoyHotbarRight", "dpad/right" },
+            { "JoyHotbarUse", "dpad/down" }, { "JoyButtonY", "buttonNorth" }, { "JoyButtonB", "buttonEast" }
+        })
+            m_buttons[kv.Key] = new ButtonDef(kv.Key, null, "<Gamepad>/" + kv.Value);
         UpdateGamepadInputLayout(true);
     }
 
@@ -484,13 +498,13 @@ public class ZInput : MonoBehaviour
     {
         m_presentationButtons.Clear();
         foreach (ButtonDef b in m_buttons.Values)
-            if (b.Name.StartsWith("Joy")) m_presentationButtons[new PresentationKey(b.Name, s_defaultLayout)] = new PresentationValue(b.Name, b.Key.ToString(), false, true);
+            if (b.Key == null) m_presentationButtons[new PresentationKey(b.Name, s_defaultLayout)] = new PresentationValue(b.Name, b.ButtonAction.bindings[0].effectivePath, false, true);
     }
 
     public static BaseLayout GetActiveLayout() => s_defaultLayout;
 
     private static bool Pressed(string name, Func<KeyCode, bool> test)
-        => instance != null && !s_reset.Contains(name) && instance.m_buttons.TryGetValue(name, out ButtonDef b) && test(b.Key);
+        => instance != null && !s_reset.Contains(name) && instance.m_buttons.TryGetValue(name, out ButtonDef b) && b.Key != null && test(b.Key.Value);
 
     public static bool GetButton(string name) => Pressed(name, Input.GetKey);
     public static bool GetButtonDown(string name) => Pressed(name, Input.GetKeyDown);
