@@ -115,16 +115,22 @@ public class Inventory
             have.m_stack += move;
             item.m_stack -= move;
         }
+        int maxStack = Mathf.Max(1, item.m_shared.m_maxStackSize);
         while (item.m_stack > 0)
         {
             Vector2i? cell = FindEmptySlot();
             if (cell == null) break;
-            ItemDrop.ItemData part = item.m_stack > item.m_shared.m_maxStackSize ? item.Clone() : item;
-            part.m_stack = Mathf.Min(item.m_stack, Mathf.Max(1, item.m_shared.m_maxStackSize));
+            if (item.m_stack <= maxStack)
+            {
+                item.m_gridPos = cell.Value;
+                m_inventory.Add(item);
+                break;
+            }
+            ItemDrop.ItemData part = item.Clone();
+            part.m_stack = maxStack;
             part.m_gridPos = cell.Value;
-            item.m_stack -= part.m_stack;
+            item.m_stack -= maxStack;
             m_inventory.Add(part);
-            if (part == item) break;
         }
         Changed();
         return true;

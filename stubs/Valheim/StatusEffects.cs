@@ -172,6 +172,7 @@ public class SEMan
             return have;
         }
         StatusEffect copy = statusEffect.Clone();
+        copy.name = statusEffect.name;
         m_statusEffects.Add(copy);
         copy.Setup(m_character);
         return copy;
