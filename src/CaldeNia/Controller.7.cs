@@ -53,6 +53,7 @@ namespace CaldeNia
             _weight = Mathf.MoveTowards(_weight, a, dt / 0.15f);
             _pose.Weight = _weight;
             if (!Active || _chooser == null) return;
+            _chooser.SprintLean = Settings.SprintLean.Value / 100f;
 
             // When the chooser has nothing new, the rest is skipped and the pose keeps the values
             // it was last given.

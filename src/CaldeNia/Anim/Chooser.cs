@@ -483,6 +483,10 @@ namespace CaldeNia.Anim
     /// The clip the sim asks for, faded in from the last one, with the overlays on top.
     public partial class Chooser
     {
+        /// <summary>The share of the sprint's forward lean that is kept, 0 to 1; the controller
+        /// sets it from its settings, as it sets ShieldStyle.</summary>
+        public float SprintLean = 1f;
+
         /// <summary>Poses Shown for this frame. alpha is how far the render frame sits past the
         /// last sim step, in steps; time runs the loops. False when there is nothing new to show:
         /// the bank lacks the clip, or the same frame of the same clip is asked again at once.</summary>
@@ -544,7 +548,7 @@ namespace CaldeNia.Anim
             // Elden Ring's sprint leans further forward than Valheim's stooped body needs; only
             // the SprintLean share of it is kept.
             _sprintW = Mathf.MoveTowards(_sprintW, p.Sprinting && p.State == StateKind.Ground ? 1f : 0f, ease);
-            if (_sprintW > 0f) Unlean(1f - Settings.SprintLean.Value / 100f, _sprintW);
+            Unlean(1f - SprintLean, _sprintW);
 
             _aim = Mathf.SmoothDamp(_aim, p.AimPitch, ref _aimRate, AIM_EASE, Mathf.Infinity, dt);
             Aim(_aim);
