@@ -400,17 +400,15 @@ public class ZNetView : MonoBehaviour
 public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
-    public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
+    /// <summary>The game's prefabs, there before the scene wakes (as the scene's saved data is).</summary>
+    public List<GameObject> m_prefabs = new List<GameObject>(VanillaPrefabs.NetPrefabs);
+    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>(VanillaPrefabs.OtherPrefabs);
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
     private void Awake()
     {
         instance = this;
-        VanillaPrefabs.Create();
-        m_prefabs.AddRange(VanillaPrefabs.NetPrefabs);
-        m_nonNetViewPrefabs.AddRange(VanillaPrefabs.OtherPrefabs);
         foreach (GameObject go in m_prefabs) m_namedPrefabs[go.name.GetStableHashCode()] = go;
         foreach (GameObject go in m_nonNetViewPrefabs) m_namedPrefabs[go.name.GetStableHashCode()] = go;
     }

@@ -8,7 +8,8 @@ using UnityEngine;
 public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
-    public List<GameObject> m_items = new List<GameObject>();
+    /// <summary>The game's items, there before the object database wakes (as the scene's saved data is).</summary>
+    public List<GameObject> m_items = new List<GameObject>(VanillaPrefabs.Items);
     public List<Recipe> m_recipes = new List<Recipe>();
     public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
     private readonly Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
@@ -16,8 +17,6 @@ public class ObjectDB : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        VanillaPrefabs.Create();
-        foreach (GameObject item in VanillaPrefabs.Items) if (!m_items.Contains(item)) m_items.Add(item);
         UpdateRegisters();
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for the game's own prefabs (global namespace): makes the vanilla prefabs the mod looks up by name from
-// the data file VanillaPrefabs.txt (embedded in this assembly), once, when ZNetScene or ObjectDB wakes. The
+// the data file VanillaPrefabs.txt (embedded in this assembly), once, when ZNetScene or ObjectDB is made. The
 // prefabs sit under an inactive root, so they never wake themselves; their copies (Instantiate) do.
 using System;
 using System.Collections.Generic;
@@ -9,12 +9,19 @@ using UnityEngine;
 
 public static class VanillaPrefabs
 {
-    public static readonly List<GameObject> Items = new List<GameObject>();
-    public static readonly List<GameObject> NetPrefabs = new List<GameObject>();
-    public static readonly List<GameObject> OtherPrefabs = new List<GameObject>();
+    private static readonly List<GameObject> s_items = new List<GameObject>();
+    private static readonly List<GameObject> s_netPrefabs = new List<GameObject>();
+    private static readonly List<GameObject> s_otherPrefabs = new List<GameObject>();
     private static GameObject s_root;
 
-    public static void Create()
+    /// <summary>The item prefabs (ObjectDB's), made on first use.</summary>
+    public static List<GameObject> Items { get { Create(); return s_items; } }
+    /// <summary>The networked prefabs (ZNetScene's), items included.</summary>
+    public static List<GameObject> NetPrefabs { get { Create(); return s_netPrefabs; } }
+    /// <summary>The prefabs without a ZNetView (effects and sounds).</summary>
+    public static List<GameObject> OtherPrefabs { get { Create(); return s_otherPrefabs; } }
+
+    private static void Create()
     {
         if (s_root != null) return;
         s_root = new GameObject("VanillaPrefabs");
@@ -55,9 +62,9 @@ public static class VanillaPrefabs
         if (item != null)
         {
             item.m_itemData.m_dropPrefab = go;
-            Items.Add(go);
+            s_items.Add(go);
         }
-        (kind == "fx" ? OtherPrefabs : NetPrefabs).Add(go);
+        (kind == "fx" ? s_otherPrefabs : s_netPrefabs).Add(go);
     }
 
     private static Type GameType(string name) => typeof(VanillaPrefabs).Assembly.GetType(name) ?? throw new InvalidDataException("VanillaPrefabs.txt: no type " + name);
