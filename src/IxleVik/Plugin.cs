@@ -122,7 +122,7 @@ namespace IxleVik
         public static ConfigEntry<float> RequirementDamageStep, PenaltyPerPoint, PenaltyCap;
 
         /// <summary>
-        /// Three Harmony ids, so each group can be removed alone with UnpatchSelf. Main and combat
+        /// Three Harmony ids, so each group can be removed alone with UnpatchAll(id). Main and combat
         /// get unpatched on mode and style changes. Nothing here unpatches shared, so its patches
         /// stay for the whole session.
         /// </summary>
@@ -280,8 +280,8 @@ namespace IxleVik
                 // States end before unpatching, so the off-hand unequip still runs through the
                 // patches that manage it.
                 EndCombatStates();
-                main.UnpatchSelf();
-                combat.UnpatchSelf();
+                main.UnpatchAll(main.Id);
+                combat.UnpatchAll(combat.Id);
                 // Destroyed components may already be gone, hence the null check. Clearing the
                 // list afterwards keeps the next mode's list fresh.
                 foreach (var c in Instance.modeParts)
@@ -418,7 +418,7 @@ namespace IxleVik
         {
             try
             {
-                combat.UnpatchSelf();
+                combat.UnpatchAll(combat.Id);
                 if (!EldenheimCompat.Active)
                     foreach (var t in combatTypes) combat.CreateClassProcessor(t).Patch();
             }
@@ -446,7 +446,7 @@ namespace IxleVik
         {
             try
             {
-                combat.UnpatchSelf();
+                combat.UnpatchAll(combat.Id);
                 bool runehCombat = !EldenheimCompat.Active;
                 // Mirrors whether the lock-on patches below get applied, so LockOn can check it at
                 // runtime.

@@ -165,15 +165,14 @@ namespace IxleVik
                 shownRunes = SoulsData.Runes;
                 runesText.text = "Runes  " + shownRunes.ToString("N0", Ci);
             }
-            // This local string shadows the field. The Text label is this.flaskText.
-            string flaskText = Flask.MaxEitrCharges > 0
+            string flaskLine = Flask.MaxEitrCharges > 0
                 ? string.Format("Flask  {0}/{1}   <color=#7fa8e8>Eitr  {2}/{3}</color>",
                     Flask.Left, Flask.MaxCharges, Flask.EitrLeft, Flask.MaxEitrCharges)
                 : string.Format("Flask  {0} / {1}", Flask.Left, Flask.MaxCharges);
-            if (flaskText != shownFlask)
+            if (flaskLine != shownFlask)
             {
-                shownFlask = flaskText;
-                this.flaskText.text = flaskText;
+                shownFlask = flaskLine;
+                this.flaskText.text = flaskLine;
                 // Turns gray once no flask charges are left.
                 this.flaskText.color = Flask.Left > 0 ? FlaskColor : Color.gray;
             }
