@@ -375,6 +375,8 @@ namespace IxleVik
                     (InOverlap(t) ? overlapTypes : combatTypes).Add(t);
                     continue;
                 }
+                // Harmony 2.4 reads a Cleanup or Transpiler method of any class as a patch's
+                if (!Attribute.IsDefined(t, typeof(HarmonyAttribute))) continue;
                 // a class that fails to patch never fails the rest of the mod
                 try { main.CreateClassProcessor(t).Patch(); }
                 catch (Exception e) { Log.LogError("Patch " + t.FullName + " failed and was skipped: " + (e.InnerException?.Message ?? e.Message)); }

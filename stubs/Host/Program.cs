@@ -1,8 +1,7 @@
 // The host's part, a console program standing in for BepInEx and the game: it loads and runs the plug-in.
-// Until every file of the mod compiles, it reports which files are still left out of the build.
-using System;
-using System.IO;
-using System.Text.RegularExpressions;
+// Usage: Host [run folder] (default ./run). Each line typed is a console command, "wait <seconds>" or
+// "press <KeyCode>"; what the game shows is printed; the end of the input quits.
+using UnityEngine;
 
 namespace Host
 {
@@ -10,22 +9,16 @@ namespace Host
     {
         public static int Main(string[] args)
         {
-            string project = FindProject();
-            if (project == null) { System.Console.WriteLine("src/IxleVik.csproj not found."); return 1; }
-            var left = Regex.Matches(File.ReadAllText(project), "<Compile Remove=\"([^\"]+)\"");
-            System.Console.WriteLine($"IxleVik: {left.Count} source files are still outside the build:");
-            foreach (Match m in left) System.Console.WriteLine("  src/" + m.Groups[1].Value);
-            return 0;
-        }
-
-        private static string FindProject()
-        {
-            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+            Game.Boot(args.Length > 0 ? args[0] : "run");
+            bool typed = !System.Console.IsInputRedirected;
+            while (!HostLoop.QuitRequested)
             {
-                string p = Path.Combine(dir.FullName, "src", "IxleVik.csproj");
-                if (File.Exists(p)) return p;
+                if (typed) System.Console.Write("> ");
+                string line = System.Console.ReadLine();
+                if (line == null) break;
+                Game.Run(line);
             }
-            return null;
+            return 0;
         }
     }
 }

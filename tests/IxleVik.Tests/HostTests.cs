@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace IxleVik.Tests
+{
+    /// <summary>The game booted once through the host's own boot code, with what it printed meanwhile.</summary>
+    public sealed class BootedGame
+    {
+        public string Output { get; }
+
+        public BootedGame()
+        {
+            string run = Path.Combine(Path.GetTempPath(), "ixlevik-host-" + Guid.NewGuid().ToString("N"));
+            TextWriter console = System.Console.Out;
+            var output = new StringWriter();
+            System.Console.SetOut(output);
+            try { Host.Game.Boot(run); }
+            finally { System.Console.SetOut(console); }
+            Output = output.ToString();
+        }
+    }
+
+    /// <summary>Every test that needs the booted game: the engine and the game keep static state, so it boots once.</summary>
+    [CollectionDefinition("Host")]
+    public class HostCollection : ICollectionFixture<BootedGame> { }
+
+    /// <summary>The start: the plug-in loads as BepInEx would, the game boots into a world, the console runs its commands.</summary>
+    [Collection("Host")]
+    public class HostTests
+    {
+        private readonly BootedGame game;
+
+        public HostTests(BootedGame game) { this.game = game; }
+
+        [Fact]
+        public void Boot_LoadsThePluginWithItsPatchesRegistrationsAndEngine()
+        {
+            Assert.Contains("IxleVik 0.52.6 loaded.", game.Output);
+            Assert.DoesNotContain("failed and was skipped", game.Output);
+            Assert.NotNull(ObjectDB.instance.GetItemPrefab(SoulsItems.RuneArc));
+            Assert.NotNull(ZNetScene.instance.GetPrefab(SiteOfGrace.PrefabName));
+            Assert.NotNull(ObjectDB.instance.GetStatusEffect("SE_IxleVik".GetStableHashCode()));
+            foreach (string command in new[] { "rs_affinity", "rs_graces", "rs_runes", "rs_craftrunes", "rs_talisman", "rs_keepsake", "rs_mimic", "rs_spirit" })
+                Assert.True(Terminal.commands.ContainsKey(command), command);
+            Assert.Contains("engine started", File.ReadAllText(Path.Combine(BepInEx.Paths.CachePath, "IxleVik", "EldenRing", "results.log")));
+            Assert.Null(FejdStartup.instance);
+            Assert.NotNull(Player.m_localPlayer);
+        }
+
+        [Fact]
+        public void TypedConsoleLine_RunsTheModsCommand()
+        {
+            Host.Game.Run("devcommands");
+            Host.Game.Run("rs_runes");
+            Assert.Equal("Runes: 0", global::Console.instance.m_chatBuffer[^1]);
+        }
+    }
+}
