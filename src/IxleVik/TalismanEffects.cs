@@ -154,14 +154,16 @@ namespace IxleVik
         }
 
         /// <summary>
-        /// Attack stamina in the game's own combat. Frozen Drake Heart: -30% below 30% stamina;
+        /// Attack stamina of a weapon, in the game's combat and in the engine's. Frozen Drake Heart: -30% below 30% stamina;
         /// Fletcher's Charm: -15% for a drawn bow; Zil and Thungr's Pact: free for 4 s after it
         /// triggers.
         /// </summary>
         public static void AttackStamina(ref float staminaUse)
         {
-            staminaUse *= AttackMult();
-            var w = Player.m_localPlayer?.GetCurrentWeapon();
+            var p = Player.m_localPlayer;
+            if (Talismans.Has(Talismans.ZilThungrPact) && Time.time - springUpAt < 4f) staminaUse = 0f;
+            if (Talismans.Has(Talismans.FrozenDrakeHeart) && p != null && p.GetStaminaPercentage() < 0.3f) staminaUse *= 0.7f;
+            var w = p?.GetCurrentWeapon();
             // A bow's stamina is the draw; crossbows have their own skill and are not touched.
             if (Talismans.Has(Talismans.Fletcher) && w != null && w.m_shared.m_skillType == Skills.SkillType.Bows)
                 staminaUse *= 0.85f;
@@ -349,8 +351,7 @@ namespace IxleVik
 
         /// <summary>
         /// Stamina one hit of an Elden Ring attack costs. The talismans that name a kind of attack
-        /// (Talismans' move map) lower it for that kind; Frozen Drake Heart and Zil and Thungr's
-        /// Pact apply to every attack.
+        /// (Talismans' move map) lower it for that kind; Zil and Thungr's Pact makes it free.
         /// </summary>
         public static float AttackHitCost(CaldeNia.Sim.ActionId id, float cost)
         {
@@ -365,7 +366,11 @@ namespace IxleVik
             // Black Metal Blade is a sword talisman: every other light attack of a sword is free.
             if (Reaches(Talismans.BlackMetalBlade, kind)
                 && Player.m_localPlayer?.GetCurrentWeapon()?.m_shared.m_skillType == Skills.SkillType.Swords) cost = 0f;
-            return cost * AttackMult();
+            // The weapon's part of the cost already went through AttackStamina, so Frozen Drake
+            // Heart is not taken twice. A free attack there only drops to the move's own cost,
+            // so the pact's free window is kept here too.
+            if (Talismans.Has(Talismans.ZilThungrPact) && Time.time - springUpAt < 4f) cost = 0f;
+            return cost;
         }
 
         // ---- shared rules -------------------------------------------------------------------
@@ -375,18 +380,12 @@ namespace IxleVik
             sim != null && Player.m_localPlayer != null && CaldeNia.Controller.Local?.Sim == sim;
 
         // The talisman is worn and its move map lists this kind of attack.
-        private static bool Reaches(string id, CaldeNia.Sim.AttackKind kind)
+        private static bool Reaches(string id, CaldeNia.Sim.AttackKind kind) => Listed(id, kind) && Talismans.Has(id);
+
+        private static bool Listed(string id, CaldeNia.Sim.AttackKind kind)
         {
             var moves = Talismans.Find(id)?.Moves;
-            return moves != null && System.Array.IndexOf(moves, kind) >= 0 && Talismans.Has(id);
-        }
-
-        // Frozen Drake Heart and Zil and Thungr's Pact, on every attack.
-        private static float AttackMult()
-        {
-            if (Talismans.Has(Talismans.ZilThungrPact) && Time.time - springUpAt < 4f) return 0f;
-            var p = Player.m_localPlayer;
-            return Talismans.Has(Talismans.FrozenDrakeHeart) && p != null && p.GetStaminaPercentage() < 0.3f ? 0.7f : 1f;
+            return moves != null && System.Array.IndexOf(moves, kind) >= 0;
         }
 
         // The poise talismans multiply together. A hit that took `lost` health is judged against
@@ -452,13 +451,14 @@ namespace IxleVik
         private static readonly AccessTools.FieldRef<Humanoid, bool> Secondary =
             RhSafe.FieldRef<Humanoid, bool>("m_currentAttackIsSecondary");
 
-        // A heavy: the engine's heavy kinds, else the game's secondary attack.
+        // A heavy: in the engine, a kind that Abomination Root's move map lists; else the game's
+        // secondary attack.
         private static bool HeavyAttack(Player p)
         {
             var c = CaldeNia.Controller.Local;
             if (c != null && c.Active && c.Sim != null)
                 return c.Sim.State == CaldeNia.Sim.StateKind.Act && c.Sim.Act.Id.IsAttack
-                    && System.Array.IndexOf(Talismans.Find(Talismans.AbominationRoot).Moves, c.Sim.Act.Id.Kind) >= 0;
+                    && Listed(Talismans.AbominationRoot, c.Sim.Act.Id.Kind);
             return Secondary(p);
         }
 
