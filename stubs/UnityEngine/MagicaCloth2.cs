@@ -10,8 +10,8 @@ using UnityEngine;
 
 namespace MagicaCloth2
 {
-    public enum ClothUpdateMode { Normal = 0, UnityPhysics = 1, Unscaled = 2, AnimatorLinkage = 3 }
-    public enum ClothType { MeshCloth = 0, BoneCloth = 1, BoneSpring = 2 }
+    public enum ClothUpdateMode { Normal = 0, Unscaled = 2 }
+    public enum ClothType { MeshCloth = 0 }
 
     /// <summary>A cloth on a mesh or bones.</summary>
     public class MagicaCloth : MonoBehaviour

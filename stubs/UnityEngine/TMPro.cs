@@ -8,11 +8,11 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028 }
-    public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3 }
-    [Flags] public enum TMP_VertexDataUpdateFlags { None = 0, Vertices = 1, Uv0 = 2, Uv2 = 4, Uv4 = 8, Colors32 = 16, All = 255 }
+    [Flags] public enum FontStyles { Normal = 0, UpperCase = 16 }
+    public enum TextAlignmentOptions { TopLeft = 257, Center = 514 }
+    public enum TextWrappingModes { NoWrap = 0, Normal = 1 }
+    public enum TextOverflowModes { Overflow = 0 }
+    [Flags] public enum TMP_VertexDataUpdateFlags { Vertices = 1, Colors32 = 16 }
 
     public class TMP_FontAsset : ScriptableObject { }
 
@@ -26,7 +26,6 @@ namespace TMPro
 
     public struct TMP_CharacterInfo
     {
-        public char character;
         public bool isVisible;
         public int materialReferenceIndex;
         public int vertexIndex;
@@ -56,7 +55,6 @@ namespace TMPro
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         public TextOverflowModes overflowMode { get; set; }
         public float characterSpacing { get; set; }
-        public bool richText { get; set; } = true;
         public Color32 outlineColor { get; set; }
         public float outlineWidth { get; set; }
         public TMP_TextInfo textInfo { get; } = new TMP_TextInfo();

@@ -11,8 +11,6 @@ namespace UnityEngine.Events
         // Listeners added at run time are not copied by Instantiate, as in Unity.
         [NonSerialized] private List<UnityAction> m_Listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => (m_Listeners ??= new List<UnityAction>()).Add(call);
-        public void RemoveListener(UnityAction call) => m_Listeners?.Remove(call);
-        public void RemoveAllListeners() => m_Listeners?.Clear();
         public void Invoke() { if (m_Listeners != null) foreach (UnityAction a in m_Listeners.ToArray()) a(); }
     }
 }

@@ -32,7 +32,6 @@ namespace UnityEngine.InputSystem
         public string path => parent == null ? "/" + name : parent.path + "/" + name;
         /// <summary>True for a control made from others (a stick's up/down/left/right buttons).</summary>
         public bool synthetic { get; private set; }
-        public IReadOnlyList<InputControl> children => m_Children;
 
         /// <summary>A descendant by a relative path ("buttonSouth", "leftStick/x"); matching ignores case.</summary>
         public InputControl TryGetChildControl(string childPath)
@@ -136,11 +135,6 @@ namespace UnityEngine.InputSystem
 
         public IReadOnlyList<KeyControl> allKeys => m_Keys;
         public KeyControl escapeKey => s_ByCode[KeyCode.Escape];
-        public KeyControl spaceKey => s_ByCode[KeyCode.Space];
-        public KeyControl enterKey => s_ByCode[KeyCode.Return];
-        public KeyControl leftShiftKey => s_ByCode[KeyCode.LeftShift];
-        public KeyControl leftCtrlKey => s_ByCode[KeyCode.LeftControl];
-        public KeyControl leftAltKey => s_ByCode[KeyCode.LeftAlt];
     }
 
     /// <summary>The mouse: position, motion, scroll and five buttons.</summary>
@@ -382,7 +376,6 @@ namespace UnityEngine.InputSystem
         }
         public string name { get; }
         public IReadOnlyList<InputBinding> bindings => m_Bindings;
-        public void AddBinding(string path) => m_Bindings.Add(new InputBinding { path = path });
         public void ApplyBindingOverride(int bindingIndex, string path)
         {
             InputBinding b = m_Bindings[bindingIndex];

@@ -4,10 +4,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum ShaderPropertyType { Color = 0, Vector = 1, Float = 2, Range = 3, Texture = 4, Int = 5 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum ShaderPropertyType { Color = 0, Vector = 1, Float = 2, Texture = 4 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
+    public enum CullMode { Front = 1, Back = 2 }
 
     /// <summary>Names a render target.</summary>
     public struct RenderTargetIdentifier
@@ -23,11 +23,8 @@ namespace UnityEngine.Rendering
         public string name { get; set; }
         public int sizeInBytes { get; private set; }
         public void SetRenderTarget(RenderTargetIdentifier[] colors, RenderTargetIdentifier depth) { sizeInBytes++; }
-        public void SetRenderTarget(RenderTargetIdentifier rt) { sizeInBytes++; }
         public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) { sizeInBytes++; }
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass, MaterialPropertyBlock properties) { sizeInBytes++; }
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material) { sizeInBytes++; }
-        public void Clear() { sizeInBytes = 0; }
         public void Release() { sizeInBytes = 0; }
     }
 

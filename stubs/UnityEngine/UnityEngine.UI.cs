@@ -10,7 +10,6 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
         /// <summary>The canvas renderer beside the graphic (added when first asked for).</summary>
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
@@ -18,7 +17,6 @@ namespace UnityEngine.UI
 
     public class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
@@ -28,7 +26,6 @@ namespace UnityEngine.UI
         public Type type { get; set; }
         public bool fillCenter { get; set; } = true;
         public bool preserveAspect { get; set; }
-        public float fillAmount { get; set; } = 1f;
     }
 
     public class Text : MaskableGraphic
@@ -36,7 +33,6 @@ namespace UnityEngine.UI
         public string text { get; set; } = "";
         public Font font { get; set; }
         public int fontSize { get; set; } = 14;
-        public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool supportRichText { get; set; } = true;
         public HorizontalWrapMode horizontalOverflow { get; set; }
@@ -51,7 +47,6 @@ namespace UnityEngine.UI
     public class Shadow : MonoBehaviour
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
-        public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
     }
 
     public class Outline : Shadow { }
@@ -63,7 +58,6 @@ namespace UnityEngine.UI
     public class Selectable : MonoBehaviour
     {
         public bool interactable { get; set; } = true;
-        public Graphic targetGraphic { get; set; }
     }
 
     public class Button : Selectable

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (namespace UnityEngine): animators, clips, curves and gradients.
 // Plain: an Animator holds its parameters, speed and the state it was told to play; nothing animates.
-// AnimationCurve and Gradient evaluate for real.
+// AnimationCurve evaluates for real; a Gradient holds its keys.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,24 +13,17 @@ namespace UnityEngine
         public int shortNameHash { get; internal set; }
         public int tagHash { get; internal set; }
         public float normalizedTime { get; internal set; }
-        public float length { get; internal set; }
-        public bool IsTag(string tag) => tagHash == Animator.StringToHash(tag);
-        public bool IsName(string name) => fullPathHash == Animator.StringToHash(name) || shortNameHash == Animator.StringToHash(name);
     }
 
     public sealed class AnimationEvent
     {
         public float time { get; set; }
         public string functionName { get; set; } = "";
-        public string stringParameter { get; set; } = "";
-        public float floatParameter { get; set; }
-        public int intParameter { get; set; }
     }
 
     public sealed class AnimationClip : Object
     {
         public float length { get; set; }
-        public float frameRate { get; set; } = 60f;
         public AnimationEvent[] events { get; set; } = new AnimationEvent[0];
     }
 
@@ -45,8 +38,8 @@ namespace UnityEngine
         public bool isHuman { get; set; }
     }
 
-    public enum AnimatorUpdateMode { Normal = 0, Fixed = 1, UnscaledTime = 2 }
-    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
+    public enum AnimatorUpdateMode { Normal = 0 }
+    public enum AnimatorCullingMode { AlwaysAnimate = 0 }
 
     /// <summary>An animator that keeps its parameters and the state it was last told to play.</summary>
     public class Animator : Behaviour
@@ -69,26 +62,13 @@ namespace UnityEngine
         public Avatar avatar { get; set; }
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public bool isInitialized => true;
-        public bool applyRootMotion { get; set; }
         public AnimatorUpdateMode updateMode { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
 
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => m_Params.TryGetValue(id, out object v) && v is bool b && b;
         public void SetBool(string name, bool value) => m_Params[StringToHash(name)] = value;
-        public void SetBool(int id, bool value) => m_Params[id] = value;
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
-        public float GetFloat(int id) => m_Params.TryGetValue(id, out object v) && v is float f ? f : 0f;
-        public void SetFloat(string name, float value) => m_Params[StringToHash(name)] = value;
-        public void SetFloat(int id, float value) => m_Params[id] = value;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => m_Params.TryGetValue(id, out object v) && v is int i ? i : 0;
-        public void SetInteger(string name, int value) => m_Params[StringToHash(name)] = value;
-        public void SetInteger(int id, int value) => m_Params[id] = value;
         public void SetTrigger(string name) => m_Params[StringToHash(name)] = true;
-        public void SetTrigger(int id) => m_Params[id] = true;
-        public void ResetTrigger(string name) => m_Params.Remove(StringToHash(name));
-        public void ResetTrigger(int id) => m_Params.Remove(id);
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => m_State;
         /// <summary>There are no transitions, so the next state is empty.</summary>
@@ -96,11 +76,8 @@ namespace UnityEngine
         public bool IsInTransition(int layerIndex) => false;
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = 0f)
             => m_State = new AnimatorStateInfo { fullPathHash = stateNameHash, shortNameHash = stateNameHash, normalizedTime = normalizedTime };
-        public void Play(string stateName, int layer = -1, float normalizedTime = 0f) => Play(StringToHash(stateName), layer, normalizedTime);
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f, float normalizedTransitionTime = 0f)
             => Play(stateHashName, layer, 0f);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f, float normalizedTransitionTime = 0f)
-            => Play(StringToHash(stateName), layer, 0f);
     }
 
     [Serializable]
@@ -123,18 +100,6 @@ namespace UnityEngine
     {
         private Keyframe[] m_Keys;
         public AnimationCurve(params Keyframe[] keys) { m_Keys = (keys ?? new Keyframe[0]).OrderBy(k => k.time).ToArray(); }
-        public Keyframe[] keys { get => (Keyframe[])m_Keys.Clone(); set => m_Keys = (value ?? new Keyframe[0]).OrderBy(k => k.time).ToArray(); }
-        public int length => m_Keys.Length;
-        public Keyframe this[int index] => m_Keys[index];
-
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
-        {
-            var list = m_Keys.ToList();
-            list.Add(key);
-            m_Keys = list.OrderBy(k => k.time).ToArray();
-            return Array.IndexOf(m_Keys, key);
-        }
 
         public float Evaluate(float time)
         {
@@ -182,9 +147,9 @@ namespace UnityEngine
         public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
     }
 
-    public enum GradientMode { Blend = 0, Fixed = 1 }
+    public enum GradientMode { Blend = 0 }
 
-    /// <summary>Colour and alpha keys over 0..1; Evaluate blends between them.</summary>
+    /// <summary>Colour and alpha keys over 0..1.</summary>
     [Serializable]
     public class Gradient
     {
@@ -194,27 +159,5 @@ namespace UnityEngine
         public GradientColorKey[] colorKeys { get => (GradientColorKey[])m_Colors.Clone(); set => m_Colors = value.OrderBy(k => k.time).ToArray(); }
         public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])m_Alphas.Clone(); set => m_Alphas = value.OrderBy(k => k.time).ToArray(); }
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
-
-        public Color Evaluate(float time)
-        {
-            Color c = Blend(m_Colors.Select(k => (k.time, (Vector4)k.color)).ToArray(), time);
-            c.a = Blend(m_Alphas.Select(k => (k.time, new Vector4(k.alpha, 0f, 0f, 0f))).ToArray(), time).x;
-            return c;
-        }
-
-        private Vector4 Blend((float time, Vector4 v)[] keys, float t)
-        {
-            if (keys.Length == 0) return Vector4.one;
-            if (t <= keys[0].time) return keys[0].v;
-            for (int i = 1; i < keys.Length; i++)
-                if (t <= keys[i].time)
-                {
-                    if (mode == GradientMode.Fixed) return keys[i].v;
-                    float span = keys[i].time - keys[i - 1].time;
-                    float f = span <= 0f ? 1f : (t - keys[i - 1].time) / span;
-                    return keys[i - 1].v + (keys[i].v - keys[i - 1].v) * f;
-                }
-            return keys[keys.Length - 1].v;
-        }
     }
 }

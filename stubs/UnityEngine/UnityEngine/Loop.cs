@@ -461,7 +461,6 @@ namespace UnityEngine
     {
         internal readonly MonoBehaviour m_Owner;
         internal readonly IEnumerator m_Root;
-        internal string m_Method;
         private readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         private object m_Wait;
         private int m_WaitFrame;
@@ -527,9 +526,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; } = true;
-        public float progress => isDone ? 1f : 0f;
-        public event Action<AsyncOperation> completed;
-        internal void Complete() { isDone = true; completed?.Invoke(this); }
     }
 
     /// <summary>The clock. The host's frames advance it (HostLoop.Frame); realtimeSinceStartup is the wall clock.</summary>
@@ -550,7 +546,6 @@ namespace UnityEngine
         }
 
         public static float time => s_InFixed ? s_FixedTime : s_Time;
-        public static double timeAsDouble => time;
         public static float deltaTime => s_InFixed ? fixedDeltaTime : s_Delta;
         public static float unscaledTime => s_Unscaled;
         public static float unscaledDeltaTime => s_UnscaledDelta;

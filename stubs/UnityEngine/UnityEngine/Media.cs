@@ -9,10 +9,10 @@ using UnityEngine.Audio;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN = 0, OGGVORBIS = 14, WAV = 20, MPEG = 13, VORBIS = 14 }
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
-    public enum AudioClipLoadType { DecompressOnLoad = 0, CompressedInMemory = 1, Streaming = 2 }
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
+    public enum AudioType { VORBIS = 14 }
+    public enum AudioDataLoadState { Unloaded = 0, Loaded = 2, Failed = 3 }
+    public enum AudioClipLoadType { DecompressOnLoad = 0 }
+    public enum AudioRolloffMode { Linear = 1 }
 
     /// <summary>A sound. The stand-in decodes no audio, so a clip has no samples.</summary>
     public sealed class AudioClip : Object
@@ -32,8 +32,6 @@ namespace UnityEngine
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
-        public bool loop { get; set; }
-        public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
@@ -44,8 +42,6 @@ namespace UnityEngine
         /// <summary>True from Play until Stop (a clip never runs out, since nothing plays).</summary>
         public bool isPlaying { get; private set; }
         public void Play() { isPlaying = clip != null; time = 0f; }
-        public void Stop() { isPlaying = false; }
-        public void PlayOneShot(AudioClip c, float volumeScale = 1f) { }
     }
 
     /// <summary>A bundle of assets read from a file; the stand-in reads none out of it.</summary>
@@ -58,7 +54,6 @@ namespace UnityEngine
             return new AssetBundle { name = Path.GetFileName(path) };
         }
         public T LoadAsset<T>(string name) where T : Object => null;
-        public void Unload(bool unloadAllLoadedObjects) => Lifecycle.DestroyNow(this);
     }
 
     public static class Resources

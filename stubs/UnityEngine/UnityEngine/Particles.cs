@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (namespace UnityEngine): particle systems. Plain: the modules hold the values set
-// on them, Play/Stop/Pause keep the state, and Emit adds particles that stay where they are (there is no
+// on them, Play/Stop keep the state, and Emit adds particles that stay where they are (there is no
 // simulation) up to main.maxParticles; GetParticles/SetParticles read and write them.
 using System;
 using System.Collections.Generic;
@@ -7,21 +7,21 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
+    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3 }
+    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
     public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemStopAction { None = 0, Disable = 1, Destroy = 2, Callback = 3 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, ConeVolume = 7, Circle = 10, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19, SpriteRenderer = 20 }
-    public enum ParticleSystemMeshShapeType { Vertex = 0, Edge = 1, Triangle = 2 }
+    public enum ParticleSystemStopAction { None = 0 }
+    public enum ParticleSystemShapeType { Cone = 4, Box = 5, Mesh = 6, Circle = 10, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxEdge = 16 }
+    public enum ParticleSystemMeshShapeType { Triangle = 2 }
     public enum ParticleSystemCollisionType { Planes = 0, World = 1 }
-    public enum ParticleSystemCollisionMode { Collision3D = 0, Collision2D = 1 }
-    public enum ParticleSystemCollisionQuality { High = 0, Medium = 1, Low = 2 }
+    public enum ParticleSystemCollisionMode { Collision3D = 0 }
+    public enum ParticleSystemCollisionQuality { Low = 2 }
     public enum ParticleSystemInheritVelocityMode { Initial = 0, Current = 1 }
-    public enum ParticleSystemEmitterVelocityMode { Transform = 0, Rigidbody = 1, Custom = 2 }
-    public enum ParticleSystemAnimationType { WholeSheet = 0, SingleRow = 1 }
-    public enum ParticleSystemForceFieldShape { Sphere = 0, Hemisphere = 1, Cylinder = 2, Box = 3 }
+    public enum ParticleSystemEmitterVelocityMode { Transform = 0 }
+    public enum ParticleSystemAnimationType { WholeSheet = 0 }
+    public enum ParticleSystemForceFieldShape { Sphere = 0 }
 
     public class ParticleSystem : Component
     {
@@ -289,7 +289,7 @@ namespace UnityEngine
         }
 
         private List<Particle> m_Particles = new List<Particle>();
-        private bool m_Playing, m_Paused;
+        private bool m_Playing;
 
         public MainModule main { get; } = new MainModule();
         public EmissionModule emission { get; } = new EmissionModule();
@@ -308,31 +308,22 @@ namespace UnityEngine
         public TrailModule trails { get; } = new TrailModule();
         public LightsModule lights { get; } = new LightsModule();
 
-        public bool isPlaying => m_Playing && !m_Paused;
-        public bool isPaused => m_Paused;
+        public bool isPlaying => m_Playing;
         public bool isStopped => !m_Playing;
-        public bool isEmitting => m_Playing && !m_Paused;
         public int particleCount => m_Particles.Count;
-        public float time { get; set; }
 
         /// <summary>This system and, with withChildren, the ones below it.</summary>
         private IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 
-        public void Play(bool withChildren = true) { foreach (ParticleSystem p in Systems(withChildren)) { p.m_Playing = true; p.m_Paused = false; } }
-        public void Pause(bool withChildren = true) { foreach (ParticleSystem p in Systems(withChildren)) p.m_Paused = true; }
+        public void Play(bool withChildren = true) { foreach (ParticleSystem p in Systems(withChildren)) p.m_Playing = true; }
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
             foreach (ParticleSystem p in Systems(withChildren))
             {
-                p.m_Playing = false; p.m_Paused = false;
+                p.m_Playing = false;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) p.m_Particles.Clear();
             }
         }
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
-        public void Clear(bool withChildren = true) { foreach (ParticleSystem p in Systems(withChildren)) p.m_Particles.Clear(); }
-        public bool IsAlive(bool withChildren = true) { foreach (ParticleSystem p in Systems(withChildren)) if (p.m_Playing || p.m_Particles.Count > 0) return true; return false; }
-
-        public void Emit(int count) => Emit(new EmitParams { position = Vector3.zero }, count);
         public void Emit(EmitParams emitParams, int count)
         {
             Vector3 at = main.simulationSpace == ParticleSystemSimulationSpace.World ? transform.position + emitParams.position : emitParams.position;
@@ -358,17 +349,14 @@ namespace UnityEngine
             m_Particles.Clear();
             for (int i = 0; i < size && i < particles.Length; i++) m_Particles.Add(particles[i]);
         }
-        public void SetParticles(Particle[] particles) => SetParticles(particles, particles.Length);
     }
 
     public class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode { get; set; }
         public Material trailMaterial { get; set; }
-        public Mesh mesh { get; set; }
         public float lengthScale { get; set; } = 2f;
         public float velocityScale { get; set; }
-        public float minParticleSize { get; set; }
         public float maxParticleSize { get; set; } = 0.5f;
         public float sortingFudge { get; set; }
         public float cameraVelocityScale { get; set; }
@@ -377,9 +365,6 @@ namespace UnityEngine
     public class ParticleSystemForceField : Behaviour
     {
         public ParticleSystemForceFieldShape shape { get; set; }
-        public float startRange { get; set; }
         public float endRange { get; set; } = 1f;
-        public ParticleSystem.MinMaxCurve gravity { get; set; }
-        public ParticleSystem.MinMaxCurve drag { get; set; }
     }
 }

@@ -48,9 +48,6 @@ namespace UnityEngine
                 return b;
             }
         }
-        public void SetPropertyBlock(MaterialPropertyBlock properties) { m_Block = properties; }
-        public void GetPropertyBlock(MaterialPropertyBlock dest) { if (m_Block != null) dest.CopyFrom(m_Block); }
-        private MaterialPropertyBlock m_Block;
     }
 
     public class MeshRenderer : Renderer { }
@@ -77,7 +74,7 @@ namespace UnityEngine
     }
 
     public enum LineAlignment { View = 0, TransformZ = 1 }
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
+    public enum LineTextureMode { Stretch = 0 }
 
     /// <summary>A line through points; it keeps the points it is given.</summary>
     public class LineRenderer : Renderer
@@ -85,8 +82,6 @@ namespace UnityEngine
         private Vector3[] m_Positions = new Vector3[0];
         public int positionCount { get => m_Positions.Length; set => Array.Resize(ref m_Positions, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
-        public Vector3 GetPosition(int index) => m_Positions[index];
-        public void SetPositions(Vector3[] positions) { positionCount = positions.Length; Array.Copy(positions, m_Positions, positions.Length); }
         public bool useWorldSpace { get; set; } = true;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
@@ -104,22 +99,19 @@ namespace UnityEngine
     public class TrailRenderer : Renderer
     {
         public float time { get; set; } = 5f;
-        public bool emitting { get; set; } = true;
         public float minVertexDistance { get; set; } = 0.1f;
         public AnimationCurve widthCurve { get; set; } = AnimationCurve.Constant(0f, 1f, 1f);
         public Gradient colorGradient { get; set; } = new Gradient();
         public int numCapVertices { get; set; }
         public LineTextureMode textureMode { get; set; }
-        public void Clear() { }
     }
 
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0 }
 
     /// <summary>One bone's weight on a vertex.</summary>
     public struct BoneWeight1
@@ -254,8 +246,6 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
         public string[] shaderKeywords { get => m_Keywords.ToArray(); set => m_Keywords = new HashSet<string>(value ?? new string[0]); }
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
@@ -269,43 +259,28 @@ namespace UnityEngine
         public Color GetColor(string prop) => Get(prop, Color.white);
         public Color GetColor(int id) => GetColor(N(id));
         public void SetFloat(string prop, float f) => Set(prop, f, ShaderPropertyType.Float);
-        public void SetFloat(int id, float f) => SetFloat(N(id), f);
         public float GetFloat(string prop) => Get(prop, 0f);
-        public float GetFloat(int id) => GetFloat(N(id));
-        public void SetInt(string prop, int i) => SetFloat(prop, i);
-        public int GetInt(string prop) => (int)GetFloat(prop);
         public void SetVector(string prop, Vector4 v) => Set(prop, v, ShaderPropertyType.Vector);
-        public void SetVector(int id, Vector4 v) => SetVector(N(id), v);
         public Vector4 GetVector(string prop) => Get(prop, Vector4.zero);
-        public Vector4 GetVector(int id) => GetVector(N(id));
         public void SetTexture(string prop, Texture t) => Set(prop, t, ShaderPropertyType.Texture);
-        public void SetTexture(int id, Texture t) => SetTexture(N(id), t);
         public Texture GetTexture(string prop) => Get<Texture>(prop, null);
-        public Texture GetTexture(int id) => GetTexture(N(id));
     }
 
     /// <summary>Per-renderer material values.</summary>
     public sealed class MaterialPropertyBlock
     {
         private readonly Dictionary<string, object> m_Values = new Dictionary<string, object>();
-        private static string N(int id) => Shader.NameOf(id) ?? id.ToString();
         public void SetColor(string name, Color value) => m_Values[name] = value;
-        public void SetColor(int id, Color value) => m_Values[N(id)] = value;
         public void SetFloat(string name, float value) => m_Values[name] = value;
-        public void SetFloat(int id, float value) => m_Values[N(id)] = value;
         public void SetVector(string name, Vector4 value) => m_Values[name] = value;
-        public void SetVector(int id, Vector4 value) => m_Values[N(id)] = value;
         public void SetTexture(string name, Texture value) => m_Values[name] = value;
-        public void SetTexture(int id, Texture value) => m_Values[N(id)] = value;
-        public void Clear() => m_Values.Clear();
-        internal void CopyFrom(MaterialPropertyBlock other) { m_Values.Clear(); foreach (var kv in other.m_Values) m_Values[kv.Key] = kv.Value; }
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAHalf = 17, RGBAFloat = 20 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, ARGBFloat = 11, Default = 7 }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
+    public enum TextureFormat { RGBA32 = 4, RGBAFloat = 20 }
+    public enum RenderTextureFormat { ARGB32 = 0, ARGBFloat = 11 }
+    public enum RenderTextureReadWrite { sRGB = 2 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum TextureWrapMode { Clamp = 1 }
 
     public class Texture : Object
     {
@@ -339,10 +314,8 @@ namespace UnityEngine
                 return s_White;
             }
         }
-        public Color GetPixel(int x, int y) => m_Pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) m_Pixels[y * width + x] = c; }
         public Color[] GetPixels() => (Color[])m_Pixels.Clone();
-        public Color32[] GetPixels32() => m_Pixels.Select(c => (Color32)c).ToArray();
         public void SetPixels(Color[] colors) => Array.Copy(colors, m_Pixels, Math.Min(colors.Length, m_Pixels.Length));
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < Math.Min(colors.Length, m_Pixels.Length); i++) m_Pixels[i] = colors[i]; }
         /// <summary>Reading back from the screen or a render target gives nothing here: the pixels stay as they are.</summary>
@@ -361,14 +334,12 @@ namespace UnityEngine
         {
             this.width = width; this.height = height; this.format = format;
         }
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTextureFormat format { get; }
         public static RenderTexture active { get; set; }
         public bool Create() => true;
         public void Release() { }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
             => new RenderTexture(width, height, depthBuffer, format);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => new RenderTexture(width, height, depthBuffer);
         public static void ReleaseTemporary(RenderTexture temp) { }
     }
 
@@ -383,14 +354,13 @@ namespace UnityEngine
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
         public Vector4 border { get; private set; }
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default)
             => new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border, name = texture != null ? texture.name : "" };
     }
 
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None = 0 }
 
     public class Light : Behaviour
     {
@@ -409,18 +379,13 @@ namespace UnityEngine
 
     public struct LOD
     {
-        public float screenRelativeTransitionHeight;
         public Renderer[] renderers;
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; }
     }
 
     public class LODGroup : Component
     {
         private LOD[] m_LODs = new LOD[0];
-        public bool enabled { get; set; } = true;
         public LOD[] GetLODs() => (LOD[])m_LODs.Clone();
-        public void SetLODs(LOD[] lods) => m_LODs = (LOD[])lods.Clone();
-        public int lodCount => m_LODs.Length;
     }
 
     /// <summary>A camera; Camera.main is the enabled camera on an active object tagged "MainCamera".</summary>
@@ -428,10 +393,6 @@ namespace UnityEngine
     {
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
 
         /// <summary>A point in viewport space (0..1 across the screen, z the distance along the view).</summary>
         public Vector3 WorldToViewportPoint(Vector3 position)

@@ -41,11 +41,6 @@ namespace UnityEngine
             get { Vector3 lp = localPosition; Vector2 r = AnchorReference; return new Vector2(lp.x - r.x, lp.y - r.y); }
             set { Vector2 r = AnchorReference; localPosition = new Vector3(r.x + value.x, r.y + value.y, localPosition.z); }
         }
-        public Vector3 anchoredPosition3D
-        {
-            get { Vector2 a = anchoredPosition; return new Vector3(a.x, a.y, localPosition.z); }
-            set { anchoredPosition = value; Vector3 lp = localPosition; lp.z = value.z; localPosition = lp; }
-        }
         // Changing anchors or pivot keeps anchoredPosition, as in Unity.
         public Vector2 anchorMin { get => m_AnchorMin; set { Vector2 a = anchoredPosition; m_AnchorMin = value; anchoredPosition = a; } }
         public Vector2 anchorMax { get => m_AnchorMax; set { Vector2 a = anchoredPosition; m_AnchorMax = value; anchoredPosition = a; } }
@@ -74,12 +69,6 @@ namespace UnityEngine
         }
 
         public enum Axis { Horizontal = 0, Vertical = 1 }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Vector2 sd = m_SizeDelta;
-            sd[(int)axis] = size - ParentRect.size[(int)axis] * (m_AnchorMax[(int)axis] - m_AnchorMin[(int)axis]);
-            m_SizeDelta = sd;
-        }
 
         /// <summary>The corners in local space: bottom-left, top-left, top-right, bottom-right.</summary>
         public void GetLocalCorners(Vector3[] corners)
@@ -114,16 +103,13 @@ namespace UnityEngine
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam == null ? (Vector2)worldPoint : (Vector2)cam.WorldToScreenPoint(worldPoint);
     }
 
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0 }
 
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public Camera worldCamera { get; set; }
-        public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
         /// <summary>The outermost canvas this one is nested in (itself when it is the root).</summary>
         public Canvas rootCanvas
         {
@@ -148,15 +134,12 @@ namespace UnityEngine
     {
         private float m_Alpha = 1f;
         public float GetAlpha() => m_Alpha;
-        public void SetAlpha(float alpha) => m_Alpha = alpha;
-        public bool cull { get; set; }
     }
 
-    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
-    public enum TextAlignment { Left = 0, Center = 1, Right = 2 }
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
-    public enum HorizontalWrapMode { Wrap = 0, Overflow = 1 }
-    public enum VerticalWrapMode { Truncate = 0, Overflow = 1 }
+    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5 }
+    public enum FontStyle { Bold = 1 }
+    public enum HorizontalWrapMode { Wrap = 0 }
+    public enum VerticalWrapMode { Truncate = 0 }
 
     /// <summary>3D text: it keeps its string and settings.</summary>
     public sealed class TextMesh : Component
@@ -167,31 +150,18 @@ namespace UnityEngine
         public FontStyle fontStyle { get; set; }
         public float characterSize { get; set; } = 1f;
         public TextAnchor anchor { get; set; }
-        public TextAlignment alignment { get; set; }
         public Color color { get; set; } = Color.white;
-        public float lineSpacing { get; set; } = 1f;
-        public bool richText { get; set; } = true;
     }
 
     // ---- immediate-mode GUI ----
 
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
+    public enum EventType { Repaint = 7 }
 
     /// <summary>The GUI event being handled; the frame loop calls OnGUI once a frame with a Repaint event.</summary>
     public sealed class Event
     {
         public static Event current { get; set; }
         public EventType type { get; set; }
-        public KeyCode keyCode { get; set; }
-        public Vector2 mousePosition { get; set; }
-        public void Use() { type = EventType.Used; }
-    }
-
-    public sealed class GUIContent
-    {
-        public string text { get; set; }
-        public GUIContent() { }
-        public GUIContent(string text) { this.text = text; }
     }
 
     public sealed class GUIStyleState
@@ -220,9 +190,6 @@ namespace UnityEngine
     public sealed class GUISkin : ScriptableObject
     {
         public GUIStyle box { get; set; } = new GUIStyle { alignment = TextAnchor.UpperCenter, wordWrap = false };
-        public GUIStyle label { get; set; } = new GUIStyle { wordWrap = true };
-        public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter };
-        public GUIStyle textField { get; set; } = new GUIStyle();
     }
 
     /// <summary>Immediate-mode drawing: nothing is drawn.</summary>
@@ -230,11 +197,7 @@ namespace UnityEngine
     {
         private static GUISkin s_Skin;
         public static GUISkin skin { get => s_Skin ??= ScriptableObject.CreateInstance<GUISkin>(); set => s_Skin = value; }
-        public static Color color { get; set; } = Color.white;
-        public static void Box(Rect position, string text) { }
         public static void Box(Rect position, string text, GUIStyle style) { }
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
         public static void DrawTexture(Rect position, Texture image) { }
     }
 
@@ -249,11 +212,8 @@ namespace UnityEngine
     public static class GUILayout
     {
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("expandWidth", expand);
-        public static GUILayoutOption Width(float width) => new GUILayoutOption("width", width);
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
         public static void Label(string text, params GUILayoutOption[] options) { }
         public static bool Button(string text, params GUILayoutOption[] options) => false;
         public static string TextField(string text, params GUILayoutOption[] options) => text;
