@@ -77,8 +77,9 @@ namespace Host
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
             camera.AddComponent<GameCamera>();
-            // The game spawns the local player from the Player prefab.
+            // The game spawns the local player from the Player prefab in the first frame; the HUD shows it in the next.
             main.AddComponent<global::Game>().RequestRespawn(0f);
+            HostLoop.Frame(FrameTime);
             HostLoop.Frame(FrameTime);
             ShowHud();
         }
