@@ -53,7 +53,7 @@ namespace RuneheimCore
                 IsDefault = () => e.Value == (bool)e.DefaultValue, Reset = () => e.Value = (bool)e.DefaultValue
             });
 
-            /// <summary>One option per value of the enum, in value order, named by name and explained by tip.</summary>
+            /// <summary>One option per value of the enum, in value order, named by name (else the value's own name) and explained by tip.</summary>
             public Row Choice<T>(ConfigEntry<T> e, string title, string desc, Func<T, string> name, Func<T, string> tip = null, Func<bool> active = null)
                 where T : struct, Enum
             {
@@ -62,7 +62,7 @@ namespace RuneheimCore
                 return Add(new Row
                 {
                     Kind = Kind.Choice, Title = title, Desc = desc, Active = active,
-                    Options = values.Select(name).ToArray(), OptionTips = tip == null ? null : values.Select(tip).ToArray(),
+                    Options = values.Select(name ?? (v => v.ToString())).ToArray(), OptionTips = tip == null ? null : values.Select(tip).ToArray(),
                     ChoiceValues = values.Cast<object>().ToArray(),
                     GetI = () => Array.IndexOf(values, e.Value), SetI = i => e.Value = values[i],
                     IsDefault = () => e.Value.Equals(e.DefaultValue), Reset = () => e.Value = (T)e.DefaultValue
