@@ -23,9 +23,6 @@ namespace UnityEngine
             => (T)Cloner.Clone(original, null, true, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
             => (T)Cloner.Clone(original, parent, true, position, rotation);
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, position, rotation);
     }
 
     internal static class Cloner
@@ -104,7 +101,9 @@ namespace UnityEngine
                 for (Type k = type; k != null && k != typeof(object); k = k.BaseType)
                     foreach (FieldInfo f in k.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
+#pragma warning disable SYSLIB0050 // [NonSerialized] is what Unity's serialisation reads too
                         if (f.IsNotSerialized) continue;
+#pragma warning restore SYSLIB0050
                         if (f.DeclaringType.Assembly == Engine) { list.Add(f); continue; }
                         bool visible = f.IsPublic || f.IsDefined(typeof(SerializeField), false);
                         if (visible && !f.IsInitOnly && Serialisable(f.FieldType)) list.Add(f);
