@@ -34,6 +34,21 @@ namespace IxleVik.Tests
         public HostTests(BootedGame game) { this.game = game; }
 
         [Fact]
+        public void Boot_LoadsThePluginWithItsPatchesRegistrationsAndEngine()
+        {
+            Assert.Contains("IxleVik 0.52.6 loaded.", game.Output);
+            Assert.DoesNotContain("failed and was skipped", game.Output);
+            Assert.NotNull(ObjectDB.instance.GetItemPrefab(SoulsItems.RuneArc));
+            Assert.NotNull(ZNetScene.instance.GetPrefab(SiteOfGrace.PrefabName));
+            Assert.NotNull(ObjectDB.instance.GetStatusEffect("SE_IxleVik".GetStableHashCode()));
+            foreach (string command in new[] { "rs_affinity", "rs_graces", "rs_runes", "rs_craftrunes", "rs_talisman", "rs_keepsake", "rs_mimic", "rs_spirit" })
+                Assert.True(Terminal.commands.ContainsKey(command), command);
+            Assert.Contains("engine started", File.ReadAllText(Path.Combine(BepInEx.Paths.CachePath, "IxleVik", "EldenRing", "results.log")));
+            Assert.Null(FejdStartup.instance);
+            Assert.NotNull(Player.m_localPlayer);
+        }
+
+        [Fact]
         public void TypedConsoleLine_RunsTheModsCommand()
         {
             Host.Game.Run("devcommands");
