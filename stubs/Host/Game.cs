@@ -23,9 +23,6 @@ namespace Host
         /// <summary>The folder the host runs in: BepInEx's folders and the saves are under it.</summary>
         public static string RunDir { get; private set; }
 
-        /// <summary>The plug-in, as BepInEx made it.</summary>
-        public static IxleVik.Plugin Plugin { get; private set; }
-
         /// <summary>
         /// Loads the plug-in and starts a world with the local player in it. Once per process: the engine's and the
         /// game's state is static, as in the game.
@@ -38,7 +35,7 @@ namespace Host
             Paths.SetPaths(RunDir);
             var manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(manager);
-            Plugin = manager.AddComponent<IxleVik.Plugin>();
+            manager.AddComponent<IxleVik.Plugin>();
             // The game boots: its prefabs wake, then Jotunn adds the mods' things into it.
             var main = new GameObject("_GameMain");
             main.AddComponent<ZNetScene>();
