@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (namespace UnityEngine): audio, asset bundles, resources and screenshots.
+// Stand-in for the Unity engine (namespace UnityEngine): audio, asset bundles, resources, images and screenshots.
 // Plain: an AudioSource holds its settings and whether it plays (nothing is heard); asset bundles load only from a
 // file that exists and then hold no assets (the mod's bundles are not in this repository).
 using System;
@@ -80,10 +80,7 @@ namespace UnityEngine
     {
         public static void CaptureScreenshot(string filename) { }
     }
-}
 
-namespace UnityEngine
-{
     /// <summary>
     /// Image files into textures. The stand-in reads a PNG's size from its header and gives the texture that size;
     /// the pixels are not decoded (nothing draws them). Other formats are not read.
