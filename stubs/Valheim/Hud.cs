@@ -48,6 +48,12 @@ public class Hud : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        if (m_rootObject == null)
+        {
+            // The HUD's root, under which the game's own bars sit and which hides with the HUD.
+            m_rootObject = new GameObject("hudroot");
+            m_rootObject.transform.SetParent(transform, false);
+        }
         if (m_radialMenu == null) m_radialMenu = gameObject.AddComponent<RadialMenu>();
     }
 
