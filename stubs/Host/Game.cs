@@ -33,6 +33,10 @@ namespace Host
             RunDir = Path.GetFullPath(runDir);
             // BepInEx: its folders, then the plug-in's object; Awake runs at once.
             Paths.SetPaths(RunDir);
+            // The game's own physics layers that the mod names, before its masks are read.
+            string[] layers = { "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "character", "character_net",
+                "character_ghost", "hitbox", "character_noenv", "vehicle", "item" };
+            for (int i = 0; i < layers.Length; i++) HostLoop.SetLayerName(8 + i, layers[i]);
             var manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(manager);
             manager.AddComponent<IxleVik.Plugin>();

@@ -170,6 +170,7 @@ public class Attack
     /// <summary>Strikes every character within reach in front of the attacker.</summary>
     private void DoMeleeAttack()
     {
+        WearWeapon();
         var hits = new List<HitPoint>();
         Vector3 origin = m_character.transform.position + Vector3.up * m_attackHeight;
         Vector3 forward = m_character.transform.forward;
@@ -189,6 +190,7 @@ public class Attack
     /// <summary>Strikes every character within reach around the attacker.</summary>
     private void DoAreaAttack()
     {
+        WearWeapon();
         var hits = new List<HitPoint>();
         Vector3 center = m_character.transform.position + m_character.transform.forward * m_attackOffset;
         foreach (Character c in Character.GetAllCharacters())
@@ -199,6 +201,13 @@ public class Attack
             AddHitPoint(hits, c.gameObject, c.GetComponent<Collider>(), c.GetCenterPoint(), distance);
         }
         Strike(hits);
+    }
+
+    /// <summary>A player's weapon wears with each use.</summary>
+    private void WearWeapon()
+    {
+        if (m_character.IsPlayer() && m_weapon.m_shared.m_useDurability)
+            m_weapon.m_durability = Mathf.Max(0f, m_weapon.m_durability - m_weapon.m_shared.m_useDurabilityDrain);
     }
 
     private void AddHitPoint(List<HitPoint> list, GameObject go, Collider collider, Vector3 point, float distance)
@@ -249,6 +258,7 @@ public class Attack
     /// <summary>Launches the attack's projectile the way the attacker looks.</summary>
     private void ProjectileAttackTriggered()
     {
+        WearWeapon();
         if (m_attackProjectile == null) return;
         Vector3 origin = m_character.transform.position + Vector3.up * m_attackHeight + m_character.transform.forward * m_attackOffset;
         Vector3 dir = Quaternion.AngleAxis(-m_launchAngle, m_character.transform.right) * m_character.GetLookDir();

@@ -206,6 +206,7 @@ public class Character : MonoBehaviour
         if (hit.m_dodgeable && IsDodgeInvincible()) return;
         if (hit.m_blockable && IsBlocking() && BlockAttack(hit, attacker)) return;
         hit.ApplyResistance(m_damageModifiers);
+        DamageArmorDurability(hit);
         hit.ApplyArmor(GetBodyArmor());
         AddStaggerDamage(hit.m_damage.GetTotalDamage() * hit.m_staggerMultiplier, hit.m_dir, hit);
         m_lastHit = hit;
@@ -219,6 +220,9 @@ public class Character : MonoBehaviour
     protected virtual bool BlockAttack(HitData hit, Character attacker) => false;
 
     public virtual float GetBodyArmor() => 0f;
+
+    /// <summary>What is worn wears with a hit (a creature wears nothing).</summary>
+    protected virtual void DamageArmorDurability(HitData hit) { }
 
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {

@@ -404,7 +404,7 @@ public class Player : Humanoid
     public float GetEquipmentRunStaminaModifier() => 0f;
 
     /// <summary>Worn armor loses durability with a hit.</summary>
-    private void DamageArmorDurability(HitData hit)
+    protected override void DamageArmorDurability(HitData hit)
     {
         float damage = hit.m_damage.m_blunt + hit.m_damage.m_slash + hit.m_damage.m_pierce + hit.m_damage.m_fire
             + hit.m_damage.m_frost + hit.m_damage.m_lightning + hit.m_damage.m_poison + hit.m_damage.m_spirit;
@@ -429,10 +429,10 @@ public class Player : Humanoid
         m_walking = movedir.sqrMagnitude > 0f && !run;
         if (crouch) SetCrouch(!m_crouchToggled);
         if (jump) Jump();
-        if (dodge && m_moveDir.sqrMagnitude > 0f)
+        if (dodge)
         {
             m_queuedDodgeTimer = 0.5f;
-            m_queuedDodgeDir = m_moveDir;
+            m_queuedDodgeDir = m_moveDir.sqrMagnitude > 0f ? m_moveDir : m_lookDir;
         }
         if (m_moveDir.sqrMagnitude > 0f) StopEmote();
     }
