@@ -472,7 +472,8 @@ public class ZInput : MonoBehaviour
         foreach (var kv in new Dictionary<string, KeyCode>
         {
             { "Use", KeyCode.E }, { "Jump", KeyCode.Space }, { "Hide", KeyCode.R }, { "Inventory", KeyCode.Tab },
-            { "Map", KeyCode.M }, { "Crouch", KeyCode.LeftControl }, { "Run", KeyCode.LeftShift }
+            { "Map", KeyCode.M }, { "Crouch", KeyCode.LeftControl }, { "Run", KeyCode.LeftShift },
+            { "AltPlace", KeyCode.LeftShift }
         })
             m_buttons[kv.Key] = new ButtonDef(kv.Key, kv.Value, "<Keyboard>/" + kv.Value.ToString().ToLowerInvariant());
         // The pad's default layout: one binding per action.

@@ -114,6 +114,7 @@ public class Player : Humanoid
     private readonly Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
     private readonly List<Piece> m_availablePieces = new List<Piece>();
     private float m_guardianPowerCooldown;
+    public float m_maxInteractDistance = 5f;
 
     protected override void Awake()
     {
@@ -136,6 +137,11 @@ public class Player : Humanoid
 
     private void Update()
     {
+        if (this == m_localPlayer && !IsDead())
+        {
+            UpdateHover();
+            if (m_hoverObject != null && ZInput.GetButtonDown("Use")) Interact(m_hoverObject, false, ZInput.GetButton("AltPlace"));
+        }
         if (m_teleporting)
         {
             m_teleportTimer += Time.deltaTime;
@@ -177,6 +183,26 @@ public class Player : Humanoid
             item.m_equipped = false;
             EquipItem(item, false);
         }
+    }
+
+    /// <summary>What the player looks at: here, the nearest thing it can use within reach.</summary>
+    private void UpdateHover()
+    {
+        m_hoverObject = null;
+        float best = m_maxInteractDistance;
+        foreach (MonoBehaviour b in FindObjectsOfType<MonoBehaviour>())
+        {
+            if (!(b is Interactable) || b.transform.IsChildOf(transform)) continue;
+            float d = Vector3.Distance(b.transform.position, transform.position);
+            if (d <= best) { best = d; m_hoverObject = b.gameObject; }
+        }
+    }
+
+    /// <summary>Uses what is looked at; alt for its second use.</summary>
+    public void Interact(GameObject go, bool hold, bool alt)
+    {
+        Interactable target = go.GetComponentInParent<Interactable>();
+        if (target != null) target.Interact(this, hold, alt);
     }
 
     public static List<Player> GetAllPlayers() => s_players;
