@@ -1,0 +1,123 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace IxleVik.Tests
+{
+    /// <summary>The mod's usable items in the booted game: used from the inventory, sold by traders, dropped as loot.</summary>
+    [Collection("Host")]
+    public class SoulsItemsTests
+    {
+        public SoulsItemsTests(BootedGame game) { }
+
+        /// <summary>What the game printed (messages, console lines) while the action ran.</summary>
+        internal static string Said(Action action)
+        {
+            TextWriter console = System.Console.Out;
+            var output = new StringWriter();
+            System.Console.SetOut(output);
+            try { action(); }
+            finally { System.Console.SetOut(console); }
+            return output.ToString();
+        }
+
+        [Fact]
+        public void RuneArc_UsedFromTheInventory_GivesRuneBlessingOnceAndIsConsumed()
+        {
+            var p = Player.m_localPlayer;
+            var inv = p.GetInventory();
+            inv.AddItem(ObjectDB.instance.GetItemPrefab(SoulsItems.RuneArc), 2);
+            var arc = inv.GetAllItems().Find(i => i.m_shared.m_name == "Rune Arc");
+            try
+            {
+                string used = Said(() => { p.UseItem(inv, arc, true); Host.Game.Run("wait 0.1"); });
+                Assert.True(RuneBlessing.Active);
+                Assert.Contains("Rune Blessing: +10% max health", used);
+                Assert.Equal(1, inv.CountItems("Rune Arc"));
+
+                // a second blessing is refused, and the arc is kept
+                string refused = Said(() => p.UseItem(inv, arc, true));
+                Assert.Contains("You already have Rune Blessing", refused);
+                Assert.Equal(1, inv.CountItems("Rune Arc"));
+            }
+            finally
+            {
+                RuneBlessing.Set(false);
+                inv.RemoveItem("Rune Arc", 10);
+            }
+        }
+
+        [Fact]
+        public void Haldor_SellsRuneArcsUpToTheCharactersCap()
+        {
+            var p = Player.m_localPlayer;
+            var inv = p.GetInventory();
+            var haldor = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Haldor")).GetComponent<Trader>();
+            var hildir = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Hildir")).GetComponent<Trader>();
+            var buy = HarmonyLib.AccessTools.Method(typeof(StoreGui), "BuySelectedItem");
+            Trader.TradeItem Arc(Trader t) => t.GetAvailableItems().Find(i => i.m_prefab.name == SoulsItems.RuneArc);
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 500);
+            try
+            {
+                Assert.Null(Arc(hildir));
+                StoreGui.instance.Show(haldor);
+                for (int bought = 0; bought < 2; bought++)
+                {
+                    var arc = Arc(haldor);
+                    Assert.Equal(150, arc.m_price);
+                    StoreGui.instance.SelectItem(arc);
+                    buy.Invoke(StoreGui.instance, null);
+                }
+                Assert.Equal(2, inv.CountItems("Rune Arc"));
+                Assert.Equal(200, inv.CountItems("$item_coins"));
+                Assert.Null(Arc(haldor));       // sold out for this character
+            }
+            finally
+            {
+                StoreGui.instance.Hide();
+                SoulsData.SetInt("Bought.haldor." + SoulsItems.RuneArc, 0);
+                inv.RemoveItem("Rune Arc", 10);
+                inv.RemoveItem("$item_coins", 1000);
+                UnityEngine.Object.Destroy(haldor.gameObject);
+                UnityEngine.Object.Destroy(hildir.gameObject);
+            }
+        }
+
+        [Fact]
+        public void Boss_DropsOneOrTwoRuneArcs()
+        {
+            var at = new UnityEngine.Vector3(300f, 30f, 300f);
+            var boss = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Eikthyr"), at, UnityEngine.Quaternion.identity).GetComponent<Character>();
+            var hit = new HitData();
+            hit.m_damage.m_damage = 1e6f;
+            boss.Damage(hit);
+            Host.Game.Run("wait 0.1");
+            var arcs = Array.FindAll(UnityEngine.Object.FindObjectsOfType<ItemDrop>(),
+                d => Utils.GetPrefabName(d.gameObject) == SoulsItems.RuneArc && UnityEngine.Vector3.Distance(d.transform.position, at) < 5f);
+            int dropped = 0;
+            foreach (var d in arcs) { dropped += d.m_itemData.m_stack; UnityEngine.Object.Destroy(d.gameObject); }
+            Assert.InRange(dropped, 1, 2);
+        }
+
+        [Fact]
+        public void DungeonChest_MayHoldARuneArc_OpenWorldChestDoesNot()
+        {
+            float chance = Plugin.ChestRuneArcChance.Value;
+            Plugin.ChestRuneArcChance.Value = 100f;
+            var prefab = ZNetScene.instance.GetPrefab("piece_chest_wood");
+            var dungeon = UnityEngine.Object.Instantiate(prefab, new UnityEngine.Vector3(0f, 5000f, 0f), UnityEngine.Quaternion.identity);
+            var field = UnityEngine.Object.Instantiate(prefab, new UnityEngine.Vector3(0f, 30f, 0f), UnityEngine.Quaternion.identity);
+            try
+            {
+                Assert.Equal(1, dungeon.GetComponent<Container>().GetInventory().CountItems("Rune Arc"));
+                Assert.Equal(0, field.GetComponent<Container>().GetInventory().CountItems("Rune Arc"));
+            }
+            finally
+            {
+                Plugin.ChestRuneArcChance.Value = chance;
+                UnityEngine.Object.Destroy(dungeon);
+                UnityEngine.Object.Destroy(field);
+            }
+        }
+    }
+}
