@@ -79,6 +79,12 @@ namespace IxleVik.Tests
             Host.Game.Run("wait 0.02");
         }
 
+        /// <summary>Closes a pause menu another test left open (the game takes no controls while it shows).</summary>
+        public static void CloseMenu()
+        {
+            if (Menu.IsVisible()) Menu.instance.Hide();
+        }
+
         public static string LastLine => global::Console.instance.m_chatBuffer[^1];
     }
 
