@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace IxleVik.Tests
@@ -62,6 +64,114 @@ namespace IxleVik.Tests
                     Assert.Equal(bare, inventory.GetTotalWeight(), 3);
                 }
                 finally { inventory.RemoveItem("$item_bronze", 10); }
+            });
+        }
+    
+
+        /// <summary>Raises the keepsake's skill to its level and wears it in slot 1, as a player types it.</summary>
+        private static void Wear(string id)
+        {
+            var d = Keepsakes.Find("RS_Ks_" + id);
+            Host.Game.Run("rs_keepsake level " + d.Skill.ToString().ToLowerInvariant() + " " + d.Level);
+            Host.Game.Run("rs_keepsake equip 1 " + id);
+            Assert.True(Keepsakes.Has(d.Id));
+        }
+
+        /// <summary>Spawns a prefab through the console and gives the new object's component.</summary>
+        private static T Spawn<T>(string prefab) where T : Component
+        {
+            var before = UnityEngine.Object.FindObjectsOfType<T>();
+            Host.Game.Run("spawn " + prefab);
+            return UnityEngine.Object.FindObjectsOfType<T>().Except(before).Single();
+        }
+
+        [Fact]
+        public void GaldrTable_RecipesNeedOneStationLevelLess()
+        {
+            var p = Player.m_localPlayer;
+            var gui = InventoryGui.instance;
+            WithCheats(() =>
+            {
+                var workbench = Spawn<CraftingStation>("piece_workbench");
+                var recipe = ScriptableObject.CreateInstance<Recipe>();
+                recipe.m_item = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>();
+                recipe.m_craftingStation = workbench;
+                recipe.m_minStationLevel = 2;
+                int Craft()
+                {
+                    int had = p.GetInventory().CountItems("$item_club");
+                    gui.SetRecipe(recipe, null);
+                    Host.Game.Run("wait 2.1");
+                    return p.GetInventory().CountItems("$item_club") - had;
+                }
+                p.SetCraftingStation(workbench);
+                gui.Show(null);
+                try
+                {
+                    Assert.Equal(0, Craft());       // a level 1 workbench is one short
+                    Wear("GaldrTable");
+                    Assert.Equal(1, Craft());
+                }
+                finally
+                {
+                    gui.Hide();
+                    p.SetCraftingStation(null);
+                    p.GetInventory().RemoveItem("$item_club", 1);
+                    ZNetScene.instance.Destroy(workbench.gameObject);
+                }
+            });
+        }
+
+        [Fact]
+        public void SurtlingCore_SmeltersNearTheWearerWorkFifteenPercentFaster()
+        {
+            // A one-second bar: 0.9 s is not enough bare, and is with the keepsake (0.9 x 1.15).
+            int Smelted()
+            {
+                var smelter = Spawn<Smelter>("smelter");
+                try
+                {
+                    smelter.m_secPerProduct = 1f;
+                    smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ObjectDB.instance.GetItemPrefab("CopperOre").GetComponent<ItemDrop>(), m_to = ObjectDB.instance.GetItemPrefab("Copper").GetComponent<ItemDrop>() });
+                    smelter.GetComponent<ZNetView>().InvokeRPC("RPC_AddOre", "CopperOre");
+                    Assert.Equal(1, smelter.GetQueueSize());
+                    Host.Game.Run("wait 0.9");
+                    return 1 - smelter.GetQueueSize();
+                }
+                finally { ZNetScene.instance.Destroy(smelter.gameObject); }
+            }
+            WithCheats(() =>
+            {
+                Assert.Equal(0, Smelted());
+                Wear("SurtlingCore");
+                Assert.Equal(1, Smelted());
+            });
+        }
+
+        [Fact]
+        public void WolfFang_FedAnimalsTameTwentyFivePercentFaster()
+        {
+            WithCheats(() =>
+            {
+                var wolf = Spawn<Tameable>("Wolf");
+                try
+                {
+                    wolf.GetComponent<MonsterAI>().m_consumeItems.Add(ObjectDB.instance.GetItemPrefab("Entrails").GetComponent<ItemDrop>());
+                    Host.Game.Run("spawn Entrails");
+                    Host.Game.Run("wait 0.1");
+                    Assert.False(wolf.IsHungry());
+                    float Tamed(float seconds)
+                    {
+                        float left = wolf.GetRemainingTime();
+                        Host.Game.Run("wait " + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                        return left - wolf.GetRemainingTime();
+                    }
+                    float bare = Tamed(1f);
+                    Wear("WolfFang");
+                    Tamed(1.1f);            // whether a wearer is near is looked up once a second
+                    Assert.Equal(bare * 1.25f, Tamed(1f), 3);
+                }
+                finally { ZNetScene.instance.Destroy(wolf.gameObject); }
             });
         }
     }
