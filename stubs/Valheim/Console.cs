@@ -4,8 +4,10 @@
 // registered in it and prints their output on standard output; menus and popups keep whether they are shown.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 
 public interface Interactable
 {
@@ -509,7 +511,20 @@ public class ZInput : MonoBehaviour
     public static bool GetButton(string name) => Pressed(name, Input.GetKey);
     public static bool GetButtonDown(string name) => Pressed(name, Input.GetKeyDown);
     public static void ResetButtonStatus(string name) => s_reset.Add(name);
-    public static bool IsGamepadActive() => false;
+    private static bool s_padInUse;
+    /// <summary>
+    /// Whether the player plays with the pad: one is plugged in and it was the last device used (a pad control off
+    /// rest makes it so; a key, a mouse button or the mouse's motion ends it).
+    /// </summary>
+    public static bool IsGamepadActive()
+    {
+        Gamepad pad = Gamepad.current;
+        if (pad == null || !pad.added) return s_padInUse = false;
+        if (pad.allControls.Any(c => c is AxisControl a && !c.synthetic && Math.Abs(a.ReadValue()) >= 0.5f)) s_padInUse = true;
+        else if (Keyboard.current.allKeys.Any(k => k.isPressed) || Mouse.current.leftButton.isPressed || Mouse.current.rightButton.isPressed
+            || Mouse.current.delta.ReadValue() != Vector2.zero) s_padInUse = false;
+        return s_padInUse;
+    }
     public static float GetJoyRightStickX() => 0f;
     public static float GetJoyRightStickY() => 0f;
     public static float GetJoyLeftStickX() => 0f;
