@@ -1,6 +1,6 @@
 // Stand-in for the game's Humanoid: a character with an inventory, equipment slots and attacks.
 // Plain: EquipItem/UnequipItem set the slots, UseItem equips or consumes, StartAttack runs an Attack,
-// and a blocking character stops a blockable hit with its shield.
+// and a blocking character takes a blockable hit on its shield (or weapon): what the block power leaves still lands.
 using UnityEngine;
 
 public class Humanoid : Character
@@ -79,7 +79,7 @@ public class Humanoid : Character
 
     public override bool IsBlocking() => m_blocking && !InAttack() && !m_staggering;
 
-    /// <summary>A blocked hit is taken off the shield's block power; true when the hit is stopped.</summary>
+    /// <summary>A blocked hit is taken off the shield's block power; true when there was something to block with.</summary>
     protected override bool BlockAttack(HitData hit, Character attacker)
     {
         ItemDrop.ItemData blocker = GetCurrentBlocker();
@@ -93,13 +93,8 @@ public class Humanoid : Character
             m_seman.ModifyBlockStaminaUsage(10f, ref use);
             player.UseStamina(use);
         }
-        if (damage <= power)
-        {
-            hit.m_damage.Modify(0f);
-            return true;
-        }
-        hit.m_damage.Modify((damage - power) / damage);
-        return false;
+        hit.m_damage.Modify(damage <= power ? 0f : (damage - power) / damage);
+        return true;
     }
 
     public bool IsItemEquiped(ItemDrop.ItemData item)
