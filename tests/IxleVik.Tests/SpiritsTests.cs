@@ -1,0 +1,80 @@
+using System;
+using UnityEngine;
+using Xunit;
+
+namespace IxleVik.Tests
+{
+    /// <summary>Spirit summons in the booted game: bought from Hildir, then called with the Calling Bell.</summary>
+    [Collection("Host")]
+    public class SpiritsTests
+    {
+        public SpiritsTests(BootedGame game) { }
+
+        [Fact]
+        public void MimicVeil_BoughtFromHildir_ThenTheBellSummonsTheMimicForFiftyEitr()
+        {
+            var p = Player.m_localPlayer;
+            var inv = p.GetInventory();
+            var hildir = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Hildir")).GetComponent<Trader>();
+            Trader.TradeItem Veil() => hildir.GetAvailableItems().Find(i => i.m_prefab.name == "RS_Spirit_Mimic");
+            float baseEitr = Plugin.BaseEitr.Value;
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 3000);
+            inv.AddItem(ObjectDB.instance.GetItemPrefab(Spirits.Bell), 1);
+            var bell = inv.GetAllItems().Find(i => i.m_shared.m_name == Spirits.BellName);
+            try
+            {
+                StoreGui.instance.Show(hildir);
+                StoreGui.instance.SelectItem(Veil());
+                HarmonyLib.AccessTools.Method(typeof(StoreGui), "BuySelectedItem").Invoke(StoreGui.instance, null);
+                Assert.True(Spirits.Owns("Mimic"));
+                Assert.Equal("Mimic", Spirits.Worn);
+                Assert.Equal(0, inv.CountItems("Mimic Veil"));      // the token is redeemed at once
+                Assert.Null(Veil());                                // and no longer sold
+
+                Assert.Contains("Not enough eitr (50 needed)", SoulsItemsTests.Said(() => p.UseItem(inv, bell, true)));
+                Plugin.BaseEitr.Value = 60f;
+                Host.Game.Run("wait 0.1");
+                p.AddEitr(60f);
+                float eitrLeft = 0f;
+                string answered = SoulsItemsTests.Said(() => { p.UseItem(inv, bell, true); eitrLeft = p.GetEitr(); Host.Game.Run("wait 2"); });
+                Assert.Equal(10f, eitrLeft, 0);
+                Assert.Contains("[Mimic] summoned for 60s", answered);
+                Assert.NotNull(UnityEngine.Object.FindObjectOfType<Spectral>());
+                Assert.Contains("answers again in 10 min", SoulsItemsTests.Said(() => p.UseItem(inv, bell, true)));
+            }
+            finally
+            {
+                StoreGui.instance.Hide();
+                Plugin.BaseEitr.Value = baseEitr;
+                SoulsData.SetString("Spirits.Owned", "");
+                Spirits.Wear("");
+                inv.RemoveItem(bell);
+                inv.RemoveItem("$item_coins", 10000);
+                foreach (var s in UnityEngine.Object.FindObjectsOfType<Spectral>()) UnityEngine.Object.Destroy(s.gameObject);
+                UnityEngine.Object.Destroy(hildir.gameObject);
+                Host.Game.Run("wait 0.1");
+            }
+        }
+
+        [Fact]
+        public void SpiritCommand_UnlocksAndWearsTheMimic_OrListsTheSpirits()
+        {
+            bool cheats = global::Console.instance.IsCheatsEnabled();
+            if (!cheats) Host.Game.Run("devcommands");
+            try
+            {
+                Host.Game.Run("rs_spirit Wolf");
+                Assert.Equal("No spirit Wolf. Spirits: Mimic", global::Console.instance.m_chatBuffer[^1]);
+                Host.Game.Run("rs_spirit");
+                Assert.Equal("Mimic Veil unlocked (worn: Mimic).", global::Console.instance.m_chatBuffer[^1]);
+                Assert.True(Spirits.Owns("Mimic"));
+            }
+            finally
+            {
+                SoulsData.SetString("Spirits.Owned", "");
+                Spirits.Wear("");
+                if (!cheats) Host.Game.Run("devcommands");
+            }
+        }
+    }
+}
