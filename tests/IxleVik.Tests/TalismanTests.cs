@@ -1,30 +1,28 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Xunit;
 
 namespace IxleVik.Tests
 {
     /// <summary>
     /// Talismans given and worn through the console in the booted game: what each caller works out
-    /// changes as the talisman's text says, and goes back when it is taken off.
+    /// changes as the talisman's text says.
     /// </summary>
     [Collection("Host")]
     public class TalismanTests
     {
         public TalismanTests(BootedGame game) { }
 
-        /// <summary>Runs the job bare, then with the talisman worn in slot 1, and takes it off again.</summary>
-        private static (T Bare, T Worn) BareAndWorn<T>(string talisman, Func<T> job)
+        /// <summary>
+        /// Runs the job with devcommands on (rs_talisman and spawn are cheats); afterwards the
+        /// talismans are taken off and the cheats, if they were off, go off again.
+        /// </summary>
+        private static void Cheating(Action job)
         {
             bool cheats = global::Console.instance.IsCheatsEnabled();
             if (!cheats) Host.Game.Run("devcommands");
-            try
-            {
-                T bare = job();
-                Host.Game.Run("rs_talisman give " + talisman);
-                Host.Game.Run("rs_talisman equip 1 " + talisman);
-                Assert.True(Talismans.Has("RS_Tal_" + talisman));
-                return (bare, job());
-            }
+            try { job(); }
             finally
             {
                 Host.Game.Run("rs_talisman unequip all");
@@ -32,11 +30,28 @@ namespace IxleVik.Tests
             }
         }
 
+        /// <summary>A Greydwarf spawned for the job, and gone after it.</summary>
+        private static void WithGreydwarf(Action<Character> job) => Cheating(() =>
+        {
+            var before = new HashSet<Character>(Character.GetAllCharacters());
+            Host.Game.Run("spawn Greydwarf");
+            var greydwarf = Character.GetAllCharacters().First(c => !before.Contains(c));
+            try { job(greydwarf); }
+            finally { UnityEngine.Object.Destroy(greydwarf.gameObject); }
+        });
+
+        private static void Wear(string talisman)
+        {
+            Host.Game.Run("rs_talisman give " + talisman);
+            Host.Game.Run("rs_talisman equip 1 " + talisman);
+            Assert.True(Talismans.Has("RS_Tal_" + talisman));
+        }
+
         [Fact]
         public void TurnipSeed_SneakingDrainsThirtyPercentLessStamina()
         {
             var p = Player.m_localPlayer;
-            var (bare, worn) = BareAndWorn("TurnipSeed", () =>
+            float Sneak()
             {
                 Host.Game.Run("press LeftControl");     // crouch: sneaking drains stamina every frame
                 float before = p.GetStamina();
@@ -44,9 +59,76 @@ namespace IxleVik.Tests
                 float drained = before - p.GetStamina();
                 Host.Game.Run("press LeftControl");
                 return drained;
+            }
+            Cheating(() =>
+            {
+                float bare = Sneak();
+                Wear("TurnipSeed");
+                Assert.True(bare > 1f);
+                Assert.Equal(bare * 0.7f, Sneak(), 3);
             });
-            Assert.True(bare > 1f);
-            Assert.Equal(bare * 0.7f, worn, 3);
+        }
+
+        [Fact]
+        public void SeekerBrood_AFadingSummonStaggersAnEnemyBesideIt_OncePerSixSeconds()
+        {
+            var p = Player.m_localPlayer;
+            WithGreydwarf(greydwarf =>
+            {
+                // The mimic rises 1.5 m behind the player and bursts where it fades.
+                bool Burst()
+                {
+                    greydwarf.transform.position = p.transform.position - p.transform.forward * 1.5f;
+                    Host.Game.Run("rs_mimic 0.2");
+                    Host.Game.Run("wait 0.4");
+                    bool staggered = greydwarf.IsStaggering();
+                    Host.Game.Run("wait 1.2");          // the stagger is over
+                    return staggered;
+                }
+                Assert.False(Burst());
+                Wear("SeekerBrood");
+                Assert.True(Burst());
+                Assert.False(Burst());                  // the shared talisman stagger limit: 6 s
+                Host.Game.Run("wait 3.5");
+                Assert.True(Burst());
+            });
+        }
+
+        [Fact]
+        public void Magecap_ASealReachesAnEnemyTwentyPercentFurther()
+        {
+            var p = Player.m_localPlayer;
+            var inventory = p.GetInventory();
+            inventory.AddItem(ObjectDB.instance.GetItemPrefab(SacredSeals.WoodenCross), 1);
+            var seal = inventory.GetAllItems().Last();
+            p.EquipItem(seal);
+            try
+            {
+                WithGreydwarf(greydwarf =>
+                {
+                    Host.Game.Run("press Q");          // lock on
+                    Assert.Equal(greydwarf, LockOn.Target);
+                    // A cast at the locked enemy 22 m away: beyond the seal's 20 m, within 24 m.
+                    bool Cast()
+                    {
+                        Host.Game.Run("wait 1");        // eitr for the cast
+                        float health = greydwarf.GetHealth();
+                        greydwarf.transform.position = p.transform.position + p.transform.forward * 22f;
+                        // The game's attack, as the attack button starts it.
+                        p.StartAttack(null, false);
+                        Host.Game.Run("wait 1");
+                        return greydwarf.GetHealth() < health;
+                    }
+                    Assert.False(Cast());
+                    Wear("Magecap");
+                    Assert.True(Cast());
+                });
+            }
+            finally
+            {
+                p.UnequipItem(seal);
+                inventory.RemoveItem(seal);
+            }
         }
     }
 }
