@@ -277,6 +277,9 @@ public class Character : MonoBehaviour
     {
         m_dead = true;
         m_deathEffects.Create(transform.position, transform.rotation, transform);
+        // A kill by a player is reported to that player's game.
+        if (!IsPlayer() && m_lastHit?.GetAttacker() is Player && ZRoutedRpc.instance != null)
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "RPC_RegisterKill", m_name, m_boss ? 1 : 0);
         CharacterDrop drop = GetComponent<CharacterDrop>();
         if (drop != null) drop.OnDeath();
         Tameable tameable = GetComponent<Tameable>();

@@ -1,5 +1,5 @@
 // Stand-in for the game's session: Game (the world's rates, spawning and respawning the local player),
-// PlayerProfile (the character's save: stats and spawn points), PlayerStatType, PlayerController (turns input
+// PlayerProfile (the character's save: stats, spawn points and the player's own data), PlayerStatType, PlayerController (turns input
 // into the player's controls) and Localization ($tokens to text). Plain: state in fields; the player spawns
 // where the profile says, or at the start.
 using System.Collections.Generic;
@@ -57,6 +57,22 @@ public class PlayerProfile
 
     public void SetLogoutPoint(Vector3 point) { m_logoutPoint = point; }
 
+    /// <summary>The player's own data (kept when it leaves the world or dies, given back when it comes again).</summary>
+    private ZPackage m_playerData;
+
+    public void SavePlayerData(Player player)
+    {
+        m_playerData = new ZPackage();
+        player.Save(m_playerData);
+    }
+
+    public void LoadPlayerData(Player player)
+    {
+        if (m_playerData == null) return;
+        m_playerData.SetPos(0);
+        player.Load(m_playerData);
+    }
+
 }
 
 public class Game : MonoBehaviour
@@ -89,6 +105,7 @@ public class Game : MonoBehaviour
     {
         instance = this;
         UpdateWorldRates();
+        ZRoutedRpc.instance?.Register<string, int>("RPC_RegisterKill", RPC_RegisterKill);
     }
 
     private void OnDestroy()
@@ -111,6 +128,7 @@ public class Game : MonoBehaviour
     public void SavePlayerProfile(bool setLogoutPoint, bool logout = false)
     {
         if (setLogoutPoint && Player.m_localPlayer != null) m_playerProfile.SetLogoutPoint(Player.m_localPlayer.transform.position);
+        if (Player.m_localPlayer != null) m_playerProfile.SavePlayerData(Player.m_localPlayer);
     }
 
     /// <summary>Leaves the world: the local player is saved and removed.</summary>
@@ -153,7 +171,9 @@ public class Game : MonoBehaviour
         Player player = go.GetComponent<Player>();
         if (player == null) player = go.AddComponent<Player>();
         if (go.GetComponent<PlayerController>() == null) go.AddComponent<PlayerController>();
+        if (Player.m_localPlayer != null) m_playerProfile.SavePlayerData(Player.m_localPlayer);   // the one that fell, not yet gone
         Player.m_localPlayer = player;
+        m_playerProfile.LoadPlayerData(player);
         player.OnSpawned(m_firstSpawn);
         m_firstSpawn = false;
         return player;

@@ -132,7 +132,9 @@ public class Player : Humanoid
     {
         base.OnDestroy();
         s_players.Remove(this);
-        if (m_localPlayer == this) m_localPlayer = null;
+        if (m_localPlayer != this) return;
+        Game.instance?.GetPlayerProfile().SavePlayerData(this);
+        m_localPlayer = null;
     }
 
     private void Update()
@@ -588,8 +590,19 @@ public class Player : Humanoid
             container.GetInventory().MoveItemToThis(m_inventory, item);
     }
 
+    /// <summary>Writes the player's data to save.</summary>
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_customData.Count);
+        foreach (KeyValuePair<string, string> kv in m_customData)
+        {
+            pkg.Write(kv.Key);
+            pkg.Write(kv.Value);
+        }
+    }
+
     /// <summary>Reads the player's saved data.</summary>
-    private void Load(ZPackage pkg)
+    public void Load(ZPackage pkg)
     {
         m_customData = new Dictionary<string, string>();
         int count = pkg.ReadInt();

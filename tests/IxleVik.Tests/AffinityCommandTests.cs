@@ -61,15 +61,18 @@ namespace IxleVik.Tests
             Player.m_localPlayer.GetInventory().RemoveItem(item);
         }
 
-        /// <summary>Spawns a creature through the console, in front of the player, and returns it.</summary>
+        /// <summary>Spawns a creature through the console and returns it, in reach in front of the player.</summary>
         public static Character Spawn(string prefab)
         {
+            Player p = Player.m_localPlayer;
             var before = Character.GetAllCharacters().ToList();
             bool cheats = global::Console.instance.IsCheatsEnabled();
             if (!cheats) Host.Game.Run("devcommands");
             Host.Game.Run("spawn " + prefab);
             if (!cheats) Host.Game.Run("devcommands");
-            return Character.GetAllCharacters().Except(before).Single();
+            Character c = Character.GetAllCharacters().Except(before).Single();
+            c.transform.position = p.transform.position + p.transform.forward * 1.5f;  // it lands and comes up (nothing falls here)
+            return c;
         }
 
         /// <summary>Removes a spawned creature at once.</summary>

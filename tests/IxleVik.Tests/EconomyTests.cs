@@ -1,0 +1,62 @@
+using UnityEngine;
+using Xunit;
+
+namespace IxleVik.Tests
+{
+    /// <summary>The rune economy in the booted game: kills pay runes, death drops them, attributes raise the vitals.</summary>
+    [Collection("Host")]
+    public class EconomyTests
+    {
+        public EconomyTests(BootedGame game) { Play.CloseMenu(); }
+
+        [Fact]
+        public void KillingACreature_PaysItsHealthInRunes()
+        {
+            Player p = Player.m_localPlayer;
+            Character greydwarf = Play.Spawn("Greydwarf");
+            ItemDrop.ItemData sword = Play.Equip("SwordIron");
+            long before = SoulsData.Runes;
+            try
+            {
+                for (int i = 0; i < 20 && !greydwarf.IsDead(); i++) { p.AddStamina(100f); Host.Game.Run("press Mouse0"); Host.Game.Run("wait 0.8"); }
+                Assert.True(greydwarf.IsDead(), greydwarf.GetHealth() + " " + greydwarf.transform.position + " " + p.transform.position + " " + p.transform.forward + " " + sword.m_durability);
+                Assert.Equal(Mathf.RoundToInt(40f * Plugin.RunesPerHealth.Value * Plugin.BiomeRuneMult[Heightmap.Biome.Meadows].Value), SoulsData.Runes - before);
+            }
+            finally
+            {
+                SoulsData.SpendRunes(SoulsData.Runes - before);
+                p.SetHealth(p.GetMaxHealth());
+                Play.Drop(sword);
+                if (greydwarf) Play.Remove(greydwarf);
+            }
+        }
+
+        [Fact]
+        public void Death_DropsTheRunesWhereThePlayerFell_AndTheyComeBackThere()
+        {
+            Player p = Player.m_localPlayer;
+            Character greydwarf = Play.Spawn("Greydwarf");
+            long before = SoulsData.Runes;
+            SoulsData.AddRunes(100);
+            try
+            {
+                Play.Hit(greydwarf, 100000f);
+                Assert.True(p.IsDead());
+                Assert.Equal(0L, SoulsData.Runes);
+                Assert.True(SoulsData.TryGetLost(out Vector3 at, out long lost, out _));
+                Assert.Equal(before + 100, lost);
+                Assert.Equal(p.transform.position, at);
+                global::Game.instance.RequestRespawn(0f, true);     // back at the start, where it fell
+                Assert.Contains("Recovered " + (before + 100) + " runes", Play.Shown("wait 0.1"));
+                Assert.NotSame(p, Player.m_localPlayer);
+                Assert.Equal(before + 100, SoulsData.Runes);
+            }
+            finally
+            {
+                if (Player.m_localPlayer == null || Player.m_localPlayer.IsDead()) { global::Game.instance.RequestRespawn(0f, true); Host.Game.Run("wait 0.1"); }
+                SoulsData.SpendRunes(SoulsData.Runes - before);
+                Play.Remove(greydwarf);
+            }
+        }
+    }
+}
