@@ -83,10 +83,10 @@ public class Game : MonoBehaviour
     public static float m_staminaRate = 1f;
     public static float m_moveStaminaRate = 1f;
     public static float m_staminaRegenRate = 1f;
-    public static float m_playerDamageRate = 100f;
-    public static float m_enemyDamageRate = 100f;
-    public static float m_enemySpeedSize = 100f;
-    public static float m_enemyLevelUpRate = 100f;
+    public static float m_playerDamageRate = 1f;
+    public static float m_enemyDamageRate = 1f;
+    public static float m_enemySpeedSize = 1f;
+    public static float m_enemyLevelUpRate = 1f;
     public static int m_worldLevel;
 
     public GameObject m_playerPrefab;
@@ -187,9 +187,9 @@ public class Game : MonoBehaviour
     /// <summary>How many drops the world's resource rate makes of an amount.</summary>
     public int ScaleDrops(GameObject drop, int amount) => amount;
 
-    public float GetDifficultyDamageScaleEnemy(Vector3 pos) => m_enemyDamageRate / 100f;
+    public float GetDifficultyDamageScaleEnemy(Vector3 pos) => m_enemyDamageRate;
 
-    public float GetDifficultyDamageScalePlayer(Vector3 pos) => m_playerDamageRate / 100f;
+    public float GetDifficultyDamageScalePlayer(Vector3 pos) => m_playerDamageRate;
 
     /// <summary>The world's rates back to their defaults.</summary>
     private void UpdateWorldRates()
@@ -198,10 +198,10 @@ public class Game : MonoBehaviour
         m_staminaRate = 1f;
         m_moveStaminaRate = 1f;
         m_staminaRegenRate = 1f;
-        m_playerDamageRate = 100f;
-        m_enemyDamageRate = 100f;
-        m_enemySpeedSize = 100f;
-        m_enemyLevelUpRate = 100f;
+        m_playerDamageRate = 1f;
+        m_enemyDamageRate = 1f;
+        m_enemySpeedSize = 1f;
+        m_enemyLevelUpRate = 1f;
     }
 
     /// <summary>A kill reported to this player (the mod watches it).</summary>
