@@ -14,13 +14,14 @@ namespace IxleVik.Tests
         {
             var p = Player.m_localPlayer;
             bool cheats = global::Console.instance.IsCheatsEnabled();
-            float noHeal = StatusBuildup.HolyNoHealSeconds.Value;
+            float noHeal = StatusBuildup.HolyNoHealSeconds.Value, beam = StatusBuildup.BanishSeconds.Value;
             if (!cheats) Host.Game.Run("devcommands");
             Host.Game.Run("spawn Skeleton");
             var skeleton = Character.GetAllCharacters().Last(c => c.m_name == "$enemy_skeleton");
             try
             {
                 StatusBuildup.HolyNoHealSeconds.Value = 1f;
+                StatusBuildup.BanishSeconds.Value = 1f;         // its burning ground is gone by the end
                 float max = skeleton.GetMaxHealth();
                 // Spirit hits build Banish; each is healed back until the burst lands and the heal no longer takes.
                 int hits = 0;
@@ -43,6 +44,7 @@ namespace IxleVik.Tests
             finally
             {
                 StatusBuildup.HolyNoHealSeconds.Value = noHeal;
+                StatusBuildup.BanishSeconds.Value = beam;
                 ZNetScene.instance.Destroy(skeleton.gameObject);
                 if (!cheats) Host.Game.Run("devcommands");
             }
