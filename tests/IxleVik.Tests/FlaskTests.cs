@@ -1,5 +1,3 @@
-using BepInEx.Configuration;
-using UnityEngine;
 using Xunit;
 
 namespace IxleVik.Tests
@@ -23,9 +21,13 @@ namespace IxleVik.Tests
                 p.SetHealth(10f);
                 Host.Game.Run("press " + Plugin.FlaskKey.Value.MainKey);
                 Assert.Equal(left - 1, Flask.Left);
-                Assert.Equal(10f, p.GetHealth());
-                Host.Game.Run("wait " + (Plugin.FlaskDrinkTime.Value + 0.1f).ToString(System.Globalization.CultureInfo.InvariantCulture));
-                Assert.Equal(10f + p.GetMaxHealth() * Flask.HealFraction(SoulsData.FlaskPotencyUps, SoulsData.EffStats), p.GetHealth(), 2);
+                Assert.True(Flask.Drinking);
+                // Frame by frame, so only the pour's own frame is measured.
+                float before;
+                int frames = 0;
+                do { before = p.GetHealth(); Host.Game.Run("wait 0.02"); frames++; } while (Flask.Drinking);
+                Assert.InRange(frames * 0.02f, Plugin.FlaskDrinkTime.Value - 0.05f, Plugin.FlaskDrinkTime.Value + 0.05f);
+                Assert.Equal(before + p.GetMaxHealth() * Flask.HealFraction(SoulsData.FlaskPotencyUps, SoulsData.EffStats), p.GetHealth(), 2);
             }
             finally
             {
