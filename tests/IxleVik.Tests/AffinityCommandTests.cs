@@ -44,12 +44,15 @@ namespace IxleVik.Tests
         }
 
         /// <summary>What the game printed (console, messages, damage texts) while the lines ran.</summary>
-        public static string Shown(params string[] lines)
+        public static string Shown(params string[] lines) => Shown(() => { foreach (string line in lines) Host.Game.Run(line); });
+
+        /// <summary>What the game printed while the action ran.</summary>
+        public static string Shown(System.Action action)
         {
             System.IO.TextWriter was = System.Console.Out;
             var output = new System.IO.StringWriter();
             System.Console.SetOut(output);
-            try { foreach (string line in lines) Host.Game.Run(line); }
+            try { action(); }
             finally { System.Console.SetOut(was); }
             return output.ToString();
         }
