@@ -51,9 +51,12 @@ namespace IxleVik.Tests
         [Fact]
         public void TypedConsoleLine_RunsTheModsCommand()
         {
+            if (global::Console.instance.IsCheatsEnabled()) Host.Game.Run("devcommands");   // cheats off, as in a new game
+            Host.Game.Run("rs_runes");
+            Assert.DoesNotContain("Runes:", global::Console.instance.m_chatBuffer[^1]);
             Host.Game.Run("devcommands");
             Host.Game.Run("rs_runes");
-            Assert.Equal("Runes: 0", global::Console.instance.m_chatBuffer[^1]);
+            Assert.Equal($"Runes: {SoulsData.Runes:N0}", global::Console.instance.m_chatBuffer[^1]);
         }
     }
 }
