@@ -19,6 +19,7 @@ namespace IxleVik.Tests
             var knife = inv.GetAllItems().Find(i => i.m_shared.m_name == "$item_knife_skollandhati");
             p.EquipItem(knife);
             var boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), p.transform.position + Vector3.forward * 2f, Quaternion.identity).GetComponent<Character>();
+            long runes = SoulsData.Runes, craftRunes = SoulsData.CraftRunes;
             void Stab()
             {
                 var hit = new HitData();
@@ -41,6 +42,8 @@ namespace IxleVik.Tests
                 p.UnequipItem(knife);
                 inv.RemoveItem(knife);
                 if (boar != null) UnityEngine.Object.Destroy(boar.gameObject);
+                SoulsData.SpendRunes(Math.Max(0L, SoulsData.Runes - runes));            // a burst that kills gives the kill's runes
+                SoulsData.SpendCraftRunes(Math.Max(0L, SoulsData.CraftRunes - craftRunes));
             }
         }
 
