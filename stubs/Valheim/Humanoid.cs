@@ -44,7 +44,7 @@ public class Humanoid : Character
         m_timeSinceLastAttack += dt;
         if (m_currentAttack != null)
         {
-            m_currentAttack.Update(dt);
+            m_currentAttack.Update(m_animator != null ? dt * m_animator.speed : dt);    // the swing goes at its animation's pace
             if (m_currentAttack.IsDone())
             {
                 m_previousAttack = m_currentAttack;

@@ -67,7 +67,8 @@ public static class VanillaPrefabs
         (kind == "fx" ? s_otherPrefabs : s_netPrefabs).Add(go);
     }
 
-    private static Type GameType(string name) => typeof(VanillaPrefabs).Assembly.GetType(name) ?? throw new InvalidDataException("VanillaPrefabs.txt: no type " + name);
+    private static Type GameType(string name) => typeof(VanillaPrefabs).Assembly.GetType(name) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + name)
+        ?? throw new InvalidDataException("VanillaPrefabs.txt: no type " + name);
 
     /// <summary>Sets a field (or a field one level down, in a struct or object) from its text.</summary>
     private static void Set(GameObject go, object target, string path, string value)

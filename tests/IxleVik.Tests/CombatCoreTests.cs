@@ -69,6 +69,7 @@ namespace IxleVik.Tests
                 Assert.Equal(hit.GetTotalDamage() / 1.8f, StaggerDamage(p), 3);
                 StaggerDamage(p) = 0f;
                 sword = Play.Equip("THSwordKrom");
+                p.AddStamina(p.GetMaxStamina());
                 Host.Game.Run("press Mouse0");
                 Host.Game.Run("wait 0.04");
                 Assert.True(p.InAttack());

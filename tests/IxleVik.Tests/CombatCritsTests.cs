@@ -9,11 +9,11 @@ namespace IxleVik.Tests
     {
         public CombatCritsTests(BootedGame game) { Play.CloseMenu(); }
 
-        /// <summary>The player's sword hit of 10 slash on the creature, as the swing deals it; the health it took.</summary>
+        /// <summary>The player's sword hit of 2 slash on the creature, as the swing deals it; the health it took.</summary>
         private static float Strike(Character target)
         {
             var hit = new HitData { m_point = target.GetCenterPoint(), m_dir = target.transform.position - Player.m_localPlayer.transform.position, m_skill = Skills.SkillType.Swords };
-            hit.m_damage.m_slash = 10f;
+            hit.m_damage.m_slash = 2f;
             hit.SetAttacker(Player.m_localPlayer);
             float before = target.GetHealth();
             target.Damage(hit);
@@ -39,6 +39,35 @@ namespace IxleVik.Tests
                 Assert.Equal(plain * 3f, Strike(other), 2);
             }
             finally { Play.Remove(greydwarf); Play.Remove(other); }
+        }
+
+        [Fact]
+        public void HeavyAttack_HeldChargesUpToItsFullBonus()
+        {
+            Player p = Player.m_localPlayer;
+            ItemDrop.ItemData sword = Play.Equip("SwordIron");
+            p.AddStamina(p.GetMaxStamina());
+            try
+            {
+                HostLoop.SetKey(KeyCode.Mouse2, true);
+                Host.Game.Run("wait 0.5");
+                Assert.True(p.InAttack());              // held in its wind-up
+                HostLoop.SetKey(KeyCode.Mouse2, false);
+                Host.Game.Run("wait 0.02");
+                AttackState.Bonuses(out float damage, out float stance);
+                Assert.InRange(damage, 1.2f, 1.26f);    // about half the full hold: +0.25
+                Assert.Equal(damage, stance);
+                Host.Game.Run("wait 1");
+                Assert.False(p.InAttack());
+                p.AddStamina(p.GetMaxStamina());
+                HostLoop.SetKey(KeyCode.Mouse2, true);
+                Host.Game.Run("wait 1.5");
+                HostLoop.SetKey(KeyCode.Mouse2, false);
+                AttackState.Bonuses(out damage, out _);
+                Assert.Equal(1f + CombatConfig2.ChargeMaxBonus.Value, damage, 3);
+                Host.Game.Run("wait 1");
+            }
+            finally { HostLoop.SetKey(KeyCode.Mouse2, false); Play.Drop(sword); }
         }
     }
 }
