@@ -87,5 +87,41 @@ namespace IxleVik.Tests
                 Assert.False(RuneheimCore.RhPad.Using);
             });
         }
+
+        private static bool Shows(string text) =>
+            Array.Exists(UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Text>(), t => t.text == text && t.gameObject.activeInHierarchy);
+
+        [Fact]
+        public void EquipmentHud_ShowsTheChosenFlask_AndThePadsItemButtonDrinksIt()
+        {
+            if (UnityEngine.InputSystem.Gamepad.current == null) HostLoop.ConnectGamepad();
+            if (Menu.IsVisible()) Host.Game.Run("press Escape");   // a pause menu another test left open
+            Player p = Player.m_localPlayer;
+            Plugin.EldenRingMode.Value = true;
+            MadeUpData.With(() =>
+            {
+                try
+                {
+                    Flask.Refill();
+                    Host.Game.Run("wait 1.1");
+                    Assert.True(Shows("Flask of Crimson Tears"));
+                    string left = Flask.Left.ToString();
+                    Assert.True(Shows(left));
+                    Tap(PadLayout.Path(PadLayout.Act.UseItem));
+                    Assert.True(Flask.Drinking);
+                    Host.Game.Run("wait 1");
+                    Assert.True(Shows((Flask.Left).ToString()));
+                    Assert.NotEqual(left, Flask.Left.ToString());
+                }
+                finally
+                {
+                    BackToMouse();
+                    Flask.Refill();
+                    Plugin.EldenRingMode.Value = false;
+                    p.SetHealth(p.GetMaxHealth());
+                }
+            });
+            Assert.False(Shows("Flask of Crimson Tears"));
+        }
     }
 }
