@@ -1,6 +1,7 @@
 // Stand-in for the game's Humanoid: a character with an inventory, equipment slots and attacks.
 // Plain: EquipItem/UnequipItem set the slots, UseItem equips or consumes, StartAttack runs an Attack,
-// and a blocking character takes a blockable hit on its shield (or weapon): what the block power leaves still lands.
+// and a blocking character takes a blockable hit on its shield (or weapon): what the block power leaves still lands,
+// and a guard raised within a quarter second parries the hit.
 using UnityEngine;
 
 public class Humanoid : Character
@@ -86,12 +87,19 @@ public class Humanoid : Character
         if (blocker == null) return false;
         float power = blocker.GetBlockPower(blocker.m_quality, 0f);
         float damage = hit.GetTotalDamage();
-        m_blockTimer = 0f;
         if (this is Player player)
         {
             float use = 10f;
             m_seman.ModifyBlockStaminaUsage(10f, ref use);
             player.UseStamina(use);
+        }
+        if (m_blockTimer < 0.25f)
+        {
+            // A guard raised just before the hit parries it: nothing lands and the attacker staggers.
+            hit.m_damage.Modify(0f);
+            if (attacker != null) attacker.Stagger(-hit.m_dir);
+            if (this is Player parrier) parrier.m_perfectBlockEffect.Create(transform.position, transform.rotation, transform);
+            return true;
         }
         hit.m_damage.Modify(damage <= power ? 0f : (damage - power) / damage);
         return true;

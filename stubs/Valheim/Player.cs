@@ -451,6 +451,7 @@ public class Player : Humanoid
         m_attack = attack;
         m_attackHold = attackHold;
         m_secondaryAttack = secondaryAttack;
+        if (blockHold && !m_blocking) m_blockTimer = 0f;    // the guard goes up
         m_blocking = blockHold;
         m_running = run;
         m_autoRun = autoRun;

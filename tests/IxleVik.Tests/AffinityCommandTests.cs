@@ -34,9 +34,9 @@ namespace IxleVik.Tests
         }
 
         /// <summary>A creature's hit on the local player, as its attack deals it.</summary>
-        public static HitData Hit(Character attacker, float blunt)
+        public static HitData Hit(Character attacker, float blunt, bool blockable = false)
         {
-            var hit = new HitData { m_point = Player.m_localPlayer.GetCenterPoint(), m_dir = Vector3.back };
+            var hit = new HitData { m_point = Player.m_localPlayer.GetCenterPoint(), m_dir = Vector3.back, m_blockable = blockable };
             hit.m_damage.m_blunt = blunt;
             hit.SetAttacker(attacker);
             Player.m_localPlayer.Damage(hit);

@@ -69,5 +69,39 @@ namespace IxleVik.Tests
             }
             finally { HostLoop.SetKey(KeyCode.Mouse2, false); Play.Drop(sword); }
         }
+
+        [Fact]
+        public void ParryPatch_BucklersParryLate_TowerShieldsNever_OtherShieldsInATighterWindow()
+        {
+            Player p = Player.m_localPlayer;
+            Character greydwarf = Play.Spawn("Greydwarf");
+            bool Parried(string shield, float raisedFor)
+            {
+                ItemDrop.ItemData item = Play.Equip(shield);
+                p.AddStamina(p.GetMaxStamina());
+                try
+                {
+                    HostLoop.SetKey(KeyCode.Mouse1, true);
+                    Host.Game.Run("wait " + raisedFor.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    Assert.True(p.IsBlocking());
+                    Play.Hit(greydwarf, 5f, blockable: true);
+                    return greydwarf.IsStaggering();
+                }
+                finally
+                {
+                    HostLoop.SetKey(KeyCode.Mouse1, false);
+                    Host.Game.Run("wait 1.2");
+                    Play.Drop(item);
+                }
+            }
+            try
+            {
+                Assert.True(Parried("ShieldWood", 0.1f));
+                Assert.False(Parried("ShieldWood", 0.26f));     // the guard is up about 0.23 s: a vanilla parry, not here
+                Assert.True(Parried("ShieldBronzeBuckler", 0.3f));
+                Assert.False(Parried("ShieldBlackmetalTower", 0.1f));
+            }
+            finally { p.SetHealth(p.GetMaxHealth()); Play.Remove(greydwarf); }
+        }
     }
 }
