@@ -662,7 +662,16 @@ public class TeleportWorld : MonoBehaviour, Interactable, Hoverable
     private void OnDestroy() => s_portals.Remove(this);
     private void Update() => UpdatePortal();
 
-    private void UpdatePortal() { }
+    private bool m_playerInside;
+
+    /// <summary>The portal's trigger: the local player stepping into it (within a metre) is sent through.</summary>
+    private void UpdatePortal()
+    {
+        Player p = Player.m_localPlayer;
+        bool inside = p != null && !p.IsTeleporting() && Vector3.Distance(p.transform.position, transform.position) < 1f;
+        if (inside && !m_playerInside) Teleport(p);
+        m_playerInside = inside;
+    }
 
     public string GetText() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("tag", "") : "";
     public void SetText(string text) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("tag", text); }
