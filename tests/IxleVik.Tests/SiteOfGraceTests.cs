@@ -51,8 +51,9 @@ namespace IxleVik.Tests
                 Host.Game.Run("press E");
                 Assert.Equal(p.GetMaxHealth(), p.GetHealth(), 1);
                 Assert.True(ClassScreen.IsOpen);
-                Host.Game.Run("press Escape");
+                Host.Game.Run("press Escape");              // "decide later"; the pause menu opens with it
                 Assert.False(ClassScreen.IsOpen);
+                if (Menu.IsVisible()) Host.Game.Run("press Escape");
 
                 HostLoop.SetKey(KeyCode.LeftShift, true);
                 Host.Game.Run("press E");
@@ -70,7 +71,7 @@ namespace IxleVik.Tests
                 GraceRest.End();
                 p.transform.position = stood;
                 if (!cheats) Host.Game.Run("devcommands");
-                Host.Game.Run("wait 0.1");
+                Host.Game.Run("wait 1");                    // the camera pans back
             }
         }
     }
