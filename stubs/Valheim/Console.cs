@@ -475,6 +475,8 @@ public class ZInput : MonoBehaviour
         {
             { "Use", KeyCode.E }, { "Jump", KeyCode.Space }, { "Hide", KeyCode.R }, { "Inventory", KeyCode.Tab },
             { "Map", KeyCode.M }, { "Crouch", KeyCode.LeftControl }, { "Run", KeyCode.LeftShift },
+            { "Forward", KeyCode.W }, { "Backward", KeyCode.S }, { "Left", KeyCode.A }, { "Right", KeyCode.D },
+            { "Attack", KeyCode.Mouse0 }, { "SecondaryAttack", KeyCode.Mouse2 }, { "Block", KeyCode.Mouse1 }, { "Dodge", KeyCode.LeftAlt },
             { "AltPlace", KeyCode.LeftShift }
         })
             m_buttons[kv.Key] = new ButtonDef(kv.Key, kv.Value, "<Keyboard>/" + kv.Value.ToString().ToLowerInvariant());
