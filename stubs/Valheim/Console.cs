@@ -532,6 +532,6 @@ public class ZInput : MonoBehaviour
     public static float GetJoyRightStickY() => 0f;
     public static float GetJoyLeftStickX() => 0f;
     public static float GetJoyLeftStickY() => 0f;
-    /// <summary>There is no mouse wheel here.</summary>
-    public static float GetMouseScrollWheel() => 0f;
+    /// <summary>The mouse wheel's turn this frame.</summary>
+    public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
 }

@@ -231,7 +231,15 @@ public class GameCamera : MonoBehaviour
 
     private void LateUpdate()
     {
+        UpdateMouseCapture();
         UpdateCamera(Time.deltaTime);
+    }
+
+    /// <summary>The cursor is held by the game while the player plays, and let go while a window is open.</summary>
+    private void UpdateMouseCapture()
+    {
+        bool free = Player.m_localPlayer == null || InventoryGui.IsVisible() || Menu.IsVisible() || Minimap.IsOpen() || Console.IsVisible() || TextInput.IsVisible();
+        Cursor.lockState = free ? CursorLockMode.None : CursorLockMode.Locked;
     }
 
     /// <summary>Zooms with the mouse wheel and follows the local player.</summary>

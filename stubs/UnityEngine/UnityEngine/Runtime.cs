@@ -53,7 +53,7 @@ namespace UnityEngine
         public static void Quit() { HostLoop.QuitRequested = true; }
     }
 
-    public enum CursorLockMode { Locked = 1 }
+    public enum CursorLockMode { None = 0, Locked = 1 }
 
     public static class Cursor
     {
