@@ -192,7 +192,7 @@ public class Game : MonoBehaviour
     public float GetDifficultyDamageScalePlayer(Vector3 pos) => m_playerDamageRate;
 
     /// <summary>The world's rates back to their defaults.</summary>
-    private void UpdateWorldRates()
+    public void UpdateWorldRates()
     {
         m_durabilityRate = 1f;
         m_staminaRate = 1f;

@@ -148,8 +148,8 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(GlobalKeys key, out string value) => GetGlobalKey(key.ToString(), out value);
     public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 
-    /// <summary>Rates that follow the world modifiers; the plain world has none to apply.</summary>
-    public void UpdateWorldRates() { }
+    /// <summary>The game's rates follow the world modifiers again (the plain world has none, so they are the defaults).</summary>
+    public void UpdateWorldRates() => Game.instance?.UpdateWorldRates();
 }
 
 /// <summary>Day and night, and the wind.</summary>
