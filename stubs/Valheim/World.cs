@@ -49,7 +49,7 @@ public class World
 public class WorldGenerator
 {
     public static WorldGenerator instance;
-    public const float LandHeight = 31f;
+    public const float LandHeight = 32f;
     private readonly World m_world;
     public WorldGenerator(World world) { m_world = world; instance = this; }
     public float GetHeight(float wx, float wy) => LandHeight;
