@@ -155,7 +155,12 @@ public class Character : MonoBehaviour
 
     public bool IsTamed() => m_tamed;
 
-    public void SetTamed(bool tamed) { m_tamed = tamed; }
+    /// <summary>Tamed or not; the ZDO keeps it too, where the server reads it.</summary>
+    public void SetTamed(bool tamed)
+    {
+        m_tamed = tamed;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed);
+    }
 
     public bool IsPVPEnabled() => m_pvp;
 

@@ -174,5 +174,37 @@ namespace IxleVik.Tests
                 finally { ZNetScene.instance.Destroy(wolf.gameObject); }
             });
         }
+    
+
+        [Fact]
+        public void HornOfCelebration_HKeyCallsYourTameToYou_ThenWaitsItsCooldown()
+        {
+            var p = Player.m_localPlayer;
+            var prefab = ZNetScene.instance.GetPrefab("Wolf").GetComponent<Tameable>();
+            float taming = prefab.m_tamingTime;
+            WithCheats(() =>
+            {
+                prefab.m_tamingTime = 0.2f;         // a quick tame; the horn is what is tested
+                var wolf = Spawn<Tameable>("Wolf");
+                prefab.m_tamingTime = taming;
+                try
+                {
+                    wolf.GetComponent<MonsterAI>().m_consumeItems.Add(ObjectDB.instance.GetItemPrefab("Entrails").GetComponent<ItemDrop>());
+                    Host.Game.Run("spawn Entrails");
+                    Host.Game.Run("wait 0.5");
+                    Assert.True(wolf.GetComponent<Character>().IsTamed());
+                    wolf.transform.position = p.transform.position + new Vector3(40f, 0f, 0f);
+
+                    Host.Game.Run("press H");
+                    Assert.True(Vector3.Distance(wolf.transform.position, p.transform.position) > 30f);   // not worn
+                    Wear("HornOfCelebration");
+                    string said = SoulsItemsTests.Said(() => { Host.Game.Run("press H"); Host.Game.Run("wait 0.1"); });
+                    Assert.InRange(Vector3.Distance(wolf.transform.position, p.transform.position), 2f, 5f);
+                    Assert.Contains("Your animals answer the horn (1).", said);
+                    Assert.Contains("The horn isn't ready", SoulsItemsTests.Said(() => Host.Game.Run("press H")));
+                }
+                finally { ZNetScene.instance.Destroy(wolf.gameObject); }
+            });
+        }
     }
 }
