@@ -187,9 +187,11 @@ public class Game : MonoBehaviour
     /// <summary>How many drops the world's resource rate makes of an amount.</summary>
     public int ScaleDrops(GameObject drop, int amount) => amount;
 
-    public float GetDifficultyDamageScaleEnemy(Vector3 pos) => m_enemyDamageRate;
+    /// <summary>How much of a hit a creature takes, by the players near it (one here).</summary>
+    public float GetDifficultyDamageScaleEnemy(Vector3 pos) => 1f;
 
-    public float GetDifficultyDamageScalePlayer(Vector3 pos) => m_playerDamageRate;
+    /// <summary>How much of a creature's hit a player takes, by the players near it (one here).</summary>
+    public float GetDifficultyDamageScalePlayer(Vector3 pos) => 1f;
 
     /// <summary>The world's rates back to their defaults.</summary>
     public void UpdateWorldRates()
