@@ -34,5 +34,43 @@ namespace IxleVik.Tests
                 if (!cheats) Host.Game.Run("devcommands");
             }
         }
+
+        /// <summary>A monster the player's Death Blight marked rises again when it dies: tamed, spectral, at the player's heel.</summary>
+        [Fact]
+        public void DeathBlightMarkedMonster_RisesTamedToFollowThePlayer()
+        {
+            var p = Player.m_localPlayer;
+            Play.CloseMenu();
+            Character greydwarf = Play.Spawn("Greydwarf");
+            greydwarf.SetMaxHealth(1000f);
+            greydwarf.SetHealth(1000f);
+            ItemDrop.ItemData club = Play.Equip("Club");
+            Inventory bag = p.GetInventory();
+            bag.AddItem(ObjectDB.instance.GetItemPrefab("RS_Grease_Blight"), 1);
+            p.UseItem(bag, bag.GetAllItems().Single(i => i.m_dropPrefab.name == "RS_Grease_Blight"), true);
+            Character reborn = null;
+            try
+            {
+                for (int i = 0; i < 20 && !StatusEffects.IsMarked(greydwarf); i++) { p.AddStamina(100f); Host.Game.Run("press Mouse0"); Host.Game.Run("wait 0.8"); }
+                Assert.True(StatusEffects.IsMarked(greydwarf));
+                greydwarf.SetHealth(1f);
+                p.AddStamina(100f);
+                Host.Game.Run("press Mouse0");
+                Host.Game.Run("wait 0.8");
+                Assert.True(greydwarf == null || greydwarf.IsDead());
+                Host.Game.Run("wait 1");
+                reborn = Character.GetAllCharacters().Single(c => c.GetComponent<Spectral>() != null && c.name.StartsWith("Greydwarf"));
+                Assert.True(reborn.IsTamed());
+                Assert.Same(p.gameObject, ((MonsterAI)reborn.GetBaseAI()).GetFollowTarget());
+            }
+            finally
+            {
+                p.GetSEMan().RemoveStatusEffect(Greases.All.Single(d => d.Key == "Blight").Se.NameHash(), true);
+                Play.Drop(club);
+                Play.Remove(greydwarf);
+                Play.Remove(reborn);
+                p.SetHealth(p.GetMaxHealth());
+            }
+        }
     }
 }

@@ -1,0 +1,51 @@
+using System.Linq;
+using RuneheimCore;
+using Xunit;
+
+namespace IxleVik.Tests
+{
+    /// <summary>The Souls Combat Only mode's settings rows, in the booted world.</summary>
+    [Collection("Host")]
+    public class SoulsCombatOnlyTests
+    {
+        public SoulsCombatOnlyTests(BootedGame game) { }
+
+        private static RhSettings.Row[] Rows() => RhSettings.Pages.Single(pg => pg.Id == "rs_systems").Rows.ToArray();
+
+        /// <summary>
+        /// Ticking only arms the change with its warning; Cancel drops it; Confirm in a world saves it for the next game
+        /// start and leaves the live mode as it was.
+        /// </summary>
+        [Fact]
+        public void Toggle_WarnsThenConfirmInAWorld_SavesForTheNextStart()
+        {
+            RhSettings.Row[] rows = Rows();
+            int at = System.Array.FindIndex(rows, r => r.Title == "Souls Combat Only" && r.Kind == RhSettings.Kind.Toggle);
+            RhSettings.Row toggle = rows[at], warning = rows[at + 1];
+            RhSettings.Row confirm = rows.Skip(at).First(r => r.Title == "Confirm"), cancel = rows.Skip(at).First(r => r.Title == "Cancel");
+            try
+            {
+                toggle.Set(true);
+                Assert.True(toggle.Get());
+                Assert.False(CombatOnly.Setting.Value);
+                Assert.Contains("turns OFF everything", warning.Shown);
+                cancel.Click();
+                Assert.False(toggle.Get());
+                Assert.False(confirm.Active());
+
+                toggle.Set(true);
+                confirm.Click();
+                Assert.True(CombatOnly.Setting.Value);
+                Assert.False(CombatOnly.Active);
+                Assert.Contains("Restart the game to turn Souls Combat Only on.", warning.Shown);
+            }
+            finally
+            {
+                toggle.Set(false);
+                if (confirm.Active()) confirm.Click();
+            }
+            Assert.False(CombatOnly.Setting.Value);
+            Assert.Equal("", warning.Shown);
+        }
+    }
+}
