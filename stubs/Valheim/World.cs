@@ -322,6 +322,8 @@ public class Minimap : MonoBehaviour
     {
         Player p = Player.m_localPlayer;
         if (p != null) UpdateExplore(Time.deltaTime, p);
+        // A left click on the large map is the map's.
+        if (m_mode == MapMode.Large && Input.GetKeyDown(KeyCode.Mouse0)) OnMapLeftClick();
     }
 
     public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;

@@ -1,0 +1,62 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace IxleVik.Tests
+{
+    /// <summary>Travel between graces: from the rest screen's Travel button, a click on a discovered grace on the map takes the player there.</summary>
+    [Collection("Host")]
+    public class GraceTravelTests
+    {
+        public GraceTravelTests(BootedGame game) { }
+
+        private static void Click(string screen, string label) =>
+            GameObject.Find(screen).GetComponentsInChildren<Button>()
+                .First(b => b.gameObject.activeInHierarchy && b.GetComponentInChildren<Text>().text == label).onClick.Invoke();
+
+        [Fact]
+        public void TravelButton_ThenAClickOnADiscoveredGraceOnTheMap_TakesThePlayerThere()
+        {
+            bool cheats = global::Console.instance.IsCheatsEnabled();
+            if (!cheats) Host.Game.Run("devcommands");
+            if (Menu.IsVisible()) Host.Game.Run("press Escape");   // a pause menu another test left open
+            Player p = Player.m_localPlayer;
+            Vector3 stood = p.transform.position, far = stood + new Vector3(300f, 0f, 200f);
+            Host.Game.Run("spawn RS_SiteOfGraceWorld");
+            SiteOfGrace grace = Object.FindObjectsOfType<SiteOfGrace>().Last();
+            Plugin.EldenRingMode.Value = true;
+            try
+            {
+                SoulsData.DiscoverGrace(far);
+                Host.Game.Run("press E");               // found
+                Host.Game.Run("wait 0.1");
+                Host.Game.Run("press E");               // rested
+                if (ClassScreen.IsOpen) Click("IxleVik_ClassScreen", "Choose");
+                Assert.True(LevelScreen.IsOpen);
+
+                Click("IxleVik_LevelScreen", "Travel");
+                Assert.True(Minimap.IsOpen());
+                Vector3 off = (far - p.transform.position) / Minimap.instance.m_pixelSize;   // the map opens on the player
+                HostLoop.SetMouse(new Vector2(Screen.width / 2f + off.x, Screen.height / 2f + off.z), Vector2.zero, Vector2.zero);
+                Host.Game.Run("press Mouse0");
+                Assert.False(Minimap.IsOpen());
+                Assert.True(p.IsTeleporting());
+                Host.Game.Run("wait 2.1");                  // a distant teleport's load
+                Assert.InRange(Vector3.Distance(new Vector3(far.x, 0f, far.z), new Vector3(p.transform.position.x, 0f, p.transform.position.z)), 1.9f, 2.1f);
+            }
+            finally
+            {
+                Plugin.EldenRingMode.Value = false;
+                Minimap.instance.SetMapMode(Minimap.MapMode.Small);
+                LevelScreen.Close();
+                GraceRest.End();
+                SoulsData.ForgetGraces();
+                Object.Destroy(grace.gameObject);
+                p.transform.position = stood;
+                if (!cheats) Host.Game.Run("devcommands");
+                Host.Game.Run("wait 1");
+            }
+        }
+    }
+}
