@@ -4,7 +4,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Character : MonoBehaviour
+public class Character : MonoBehaviour, IDestructible
 {
     public enum Faction
     {
@@ -191,6 +191,8 @@ public class Character : MonoBehaviour
         if (showText && m_currentHealth > before && DamageText.instance != null)
             DamageText.instance.ShowText(DamageText.TextType.Normal, GetTopPoint(), "+" + (m_currentHealth - before).ToString("0"), IsPlayer());
     }
+
+    public DestructibleType GetDestructibleType() => DestructibleType.Character;
 
     /// <summary>A hit on this character: delivered at once to <see cref="RPC_Damage"/>, as the owner would.</summary>
     public void Damage(HitData hit)

@@ -473,9 +473,12 @@ public class ZInput : MonoBehaviour
         {
             { "Use", KeyCode.E }, { "Jump", KeyCode.Space }, { "Hide", KeyCode.R }, { "Inventory", KeyCode.Tab },
             { "Map", KeyCode.M }, { "Crouch", KeyCode.LeftControl }, { "Run", KeyCode.LeftShift },
-            { "AltPlace", KeyCode.LeftShift }
+            { "AltPlace", KeyCode.LeftShift }, { "Forward", KeyCode.W }, { "Backward", KeyCode.S }, { "Left", KeyCode.A },
+            { "Right", KeyCode.D }, { "Attack", KeyCode.Mouse0 }, { "Block", KeyCode.Mouse1 }, { "SecondaryAttack", KeyCode.Mouse2 }
         })
-            m_buttons[kv.Key] = new ButtonDef(kv.Key, kv.Value, "<Keyboard>/" + kv.Value.ToString().ToLowerInvariant());
+            m_buttons[kv.Key] = new ButtonDef(kv.Key, kv.Value, kv.Value >= KeyCode.Mouse0 && kv.Value <= KeyCode.Mouse2
+                ? "<Mouse>/" + new[] { "leftButton", "rightButton", "middleButton" }[kv.Value - KeyCode.Mouse0]
+                : "<Keyboard>/" + kv.Value.ToString().ToLowerInvariant());
         // The pad's default layout: one binding per action.
         foreach (var kv in new Dictionary<string, string>
         {

@@ -76,7 +76,8 @@ public class Game : MonoBehaviour
     public GameObject m_playerPrefab;
     public float m_respawnLoadDuration = 8f;
     public float m_difficultyScaleRange = 100f;
-    public Vector3 m_startPoint = new Vector3(0f, 32f, 0f);
+    /// <summary>Where a new character arrives: on the flat world's ground.</summary>
+    public Vector3 m_startPoint = new Vector3(0f, WorldGenerator.LandHeight, 0f);
 
     private PlayerProfile m_playerProfile = new PlayerProfile("player");
     private bool m_requestRespawn;

@@ -639,10 +639,16 @@ public class Player : Humanoid
         if (InAttack() || IsDead()) return false;
         m_emoteState = emote;
         m_emoteOneshot = oneshot;
+        // The emote goes on the player's ZDO, where others (and the mod) read it.
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_emote, emote);
         return true;
     }
 
-    private void StopEmote() { m_emoteState = ""; }
+    private void StopEmote()
+    {
+        m_emoteState = "";
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_emote, "");
+    }
 
     /// <summary>Uses the guardian power, when its cooldown is over.</summary>
     private bool StartGuardianPower()

@@ -1,9 +1,11 @@
 // Stand-in for the game's own prefabs (global namespace): makes the vanilla prefabs the mod looks up by name from
 // the data file VanillaPrefabs.txt (embedded in this assembly), once, when ZNetScene or ObjectDB is made. The
-// prefabs sit under an inactive root, so they never wake themselves; their copies (Instantiate) do.
+// prefabs sit under an inactive root, so they never wake themselves; their copies (Instantiate) do. The player's
+// prefab gets the body the game's has: a skeleton of named bones and a renderer bound to it, no art.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 
@@ -59,6 +61,7 @@ public static class VanillaPrefabs
             else
                 Set(go, item.m_itemData.m_shared, path, value);
         }
+        if (go.GetComponent<Player>() != null) PlayerBody(go);
         if (item != null)
         {
             item.m_itemData.m_dropPrefab = go;
@@ -67,7 +70,51 @@ public static class VanillaPrefabs
         (kind == "fx" ? s_otherPrefabs : s_netPrefabs).Add(go);
     }
 
-    private static Type GameType(string name) => typeof(VanillaPrefabs).Assembly.GetType(name) ?? throw new InvalidDataException("VanillaPrefabs.txt: no type " + name);
+    private static Type GameType(string name) => typeof(VanillaPrefabs).Assembly.GetType(name) ?? typeof(Component).Assembly.GetType("UnityEngine." + name)
+        ?? throw new InvalidDataException("VanillaPrefabs.txt: no type " + name);
+
+    /// <summary>
+    /// The body the game's player prefab has, without art: a Visual with its Animator, a skeleton of the named bones
+    /// (hips 1 m up, facing +z), the hands' attach points, and a body renderer bound to the bones as they stand.
+    /// </summary>
+    private static void PlayerBody(GameObject player)
+    {
+        var visual = new GameObject("Visual");
+        visual.transform.SetParent(player.transform, false);
+        visual.AddComponent<Animator>().avatar = new Avatar { isHuman = true };
+        visual.AddComponent<CharacterAnimEvent>();
+        var bones = new List<Transform>();
+        Transform Bone(string name, Transform parent, float x, float y, float z)
+        {
+            var t = new GameObject(name).transform;
+            t.SetParent(parent, false);
+            t.localPosition = new Vector3(x, y, z);
+            if (parent != visual.transform) bones.Add(t);
+            return t;
+        }
+        Transform armature = Bone("Armature", visual.transform, 0f, 0f, 0f);
+        Transform hips = Bone("Hips", armature, 0f, 1f, 0f);
+        Transform spine2 = Bone("Spine2", Bone("Spine1", Bone("Spine", hips, 0f, 0.1f, 0f), 0f, 0.15f, 0f), 0f, 0.15f, 0f);
+        Bone("Head", Bone("Neck", spine2, 0f, 0.2f, 0f), 0f, 0.1f, 0f);
+        var vis = player.GetComponent<VisEquipment>();
+        foreach (var (side, x) in new[] { ("Left", -1f), ("Right", 1f) })
+        {
+            Transform hand = Bone(side + "Hand", Bone(side + "ForeArm", Bone(side + "Arm", Bone(side + "Shoulder", spine2, x * 0.05f, 0.15f, 0f), x * 0.12f, 0f, 0f), x * 0.28f, 0f, 0f), x * 0.25f, 0f, 0f);
+            Bone(side + "HandMiddle1", hand, x * 0.08f, 0f, 0f);
+            var attach = new GameObject(side + "Hand_Attach").transform;
+            attach.SetParent(hand, false);
+            if (side == "Left") vis.m_leftHand = attach; else vis.m_rightHand = attach;
+            Bone(side + "ToeBase", Bone(side + "Foot", Bone(side + "Leg", Bone(side + "UpLeg", hips, x * 0.1f, -0.05f, 0f), 0f, -0.45f, 0f), 0f, -0.45f, 0f), 0f, -0.05f, 0.12f);
+        }
+        var body = new GameObject("body");
+        body.transform.SetParent(visual.transform, false);
+        var skin = body.AddComponent<SkinnedMeshRenderer>();
+        skin.bones = bones.ToArray();
+        skin.sharedMesh = new Mesh { bindposes = bones.Select(b => b.worldToLocalMatrix * body.transform.localToWorldMatrix).ToArray() };
+        vis.m_bodyModel = skin;
+        vis.m_isPlayer = true;
+        typeof(Character).GetField("m_visual", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(player.GetComponent<Character>(), visual);
+    }
 
     /// <summary>Sets a field (or a field one level down, in a struct or object) from its text.</summary>
     private static void Set(GameObject go, object target, string path, string value)

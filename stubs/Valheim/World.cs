@@ -68,7 +68,14 @@ public class Heightmap : MonoBehaviour
     }
 
     private static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
-    private void Awake() => s_heightmaps.Add(this);
+    private void Awake()
+    {
+        s_heightmaps.Add(this);
+        // The ground under the whole flat world, its top at the land height.
+        var ground = gameObject.AddComponent<BoxCollider>();
+        ground.center = new Vector3(0f, WorldGenerator.LandHeight - 1f, 0f);
+        ground.size = new Vector3(100000f, 2f, 100000f);
+    }
     private void OnDestroy() => s_heightmaps.Remove(this);
 
     public static Heightmap FindHeightmap(Vector3 point) => s_heightmaps.Count > 0 ? s_heightmaps[0] : null;

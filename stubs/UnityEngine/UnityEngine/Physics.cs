@@ -170,7 +170,8 @@ namespace UnityEngine
             }
             Vector3 n = Vector3.zero;
             if (axis >= 0) n[axis] = sign; else n = -dir;
-            return new RaycastHit { collider = c, distance = tMin, point = origin + dir * tMin, normal = n };
+            // A sphere touches the collider one radius from its centre, against the normal.
+            return new RaycastHit { collider = c, distance = tMin, point = origin + dir * tMin - n * radius, normal = n };
         }
 
         private static RaycastHit[] CastAll(Vector3 origin, Vector3 direction, float radius, float maxDistance, int mask, QueryTriggerInteraction q)
