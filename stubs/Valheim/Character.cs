@@ -206,9 +206,6 @@ public class Character : MonoBehaviour, IDestructible
         if (m_dead || hit == null) return;
         Character attacker = hit.GetAttacker();
         if (hit.m_dodgeable && IsDodgeInvincible()) return;
-        // The world's difficulty scale: a player's hit on a creature, and a creature's hit on a player.
-        if (Game.instance != null && attacker != null && (attacker is Player) != (this is Player))
-            hit.m_damage.Modify(this is Player ? Game.instance.GetDifficultyDamageScalePlayer(transform.position) : Game.instance.GetDifficultyDamageScaleEnemy(transform.position));
         // A block takes off what it can; what is left of the hit still lands.
         if (hit.m_blockable && IsBlocking() && BlockAttack(hit, attacker) && hit.GetTotalDamage() <= 0f) return;
         hit.ApplyResistance(m_damageModifiers);
@@ -279,6 +276,9 @@ public class Character : MonoBehaviour, IDestructible
     {
         m_dead = true;
         m_deathEffects.Create(transform.position, transform.rotation, transform);
+        // A kill by a player is reported to that player's game.
+        if (!IsPlayer() && m_lastHit?.GetAttacker() is Player && ZRoutedRpc.instance != null)
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "RPC_RegisterKill", m_name, m_boss ? 1 : 0);
         CharacterDrop drop = GetComponent<CharacterDrop>();
         if (drop != null) drop.OnDeath();
         Tameable tameable = GetComponent<Tameable>();

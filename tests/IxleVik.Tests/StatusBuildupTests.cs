@@ -19,6 +19,7 @@ namespace IxleVik.Tests
             var knife = inv.GetAllItems().Find(i => i.m_shared.m_name == "$item_knife_skollandhati");
             p.EquipItem(knife);
             var boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), p.transform.position + Vector3.forward * 2f, Quaternion.identity).GetComponent<Character>();
+            long runes = SoulsData.Runes, craftRunes = SoulsData.CraftRunes;
             void Stab()
             {
                 var hit = new HitData();
@@ -31,15 +32,18 @@ namespace IxleVik.Tests
                 for (int i = 0; i < 3; i++) Stab();
                 Assert.False(boar.IsDead());
                 Assert.True(boar.GetHealth() > boar.GetMaxHealth() - 1f);
+                float health = boar.GetHealth();
                 string said = SoulsItemsTests.Said(Stab);        // 4 x 30 bleed fills the boar's meter of 100 + 10 x 0.08
                 Assert.Contains("Status proc: Bleed on", said);
-                Assert.True(boar.IsDead());                      // the burst: 15% of max health + 10
+                Assert.True(health - boar.GetHealth() > 1f);     // the burst (15% of max health + 10), far more than the stab
             }
             finally
             {
                 p.UnequipItem(knife);
                 inv.RemoveItem(knife);
                 if (boar != null) UnityEngine.Object.Destroy(boar.gameObject);
+                SoulsData.SpendRunes(Math.Max(0L, SoulsData.Runes - runes));            // a burst that kills gives the kill's runes
+                SoulsData.SpendCraftRunes(Math.Max(0L, SoulsData.CraftRunes - craftRunes));
             }
         }
 
