@@ -1,11 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using CaldeNia;
 using CaldeNia.Sim;
-using IxleVik.ErPort;
 using UnityEngine;
 using Xunit;
 
@@ -13,7 +10,8 @@ namespace IxleVik.Tests
 {
     /// <summary>
     /// The Elden Ring engine in the booted game, over data the mod's own exporter and baker wrote from the made-up
-    /// game of <see cref="ErExtractTests"/>, put where the engine reads it and loaded as the mod loads a fresh build.
+    /// game of <see cref="ErExtractTests"/>, put where the engine reads it and loaded as the mod loads a fresh build
+    /// (<see cref="MadeUpData"/>).
     /// </summary>
     [Collection("Host")]
     public class CaldeNiaTests
@@ -23,45 +21,37 @@ namespace IxleVik.Tests
         private static string Dir => Path.Combine(BepInEx.Paths.CachePath, "IxleVik", "EldenRing");
         private static Player Me => Player.m_localPlayer;
 
-        /// <summary>Runs the job with the made-up data loaded and a sword in hand, then puts the game back as it
-        /// booted: the sword gone, and a data file that fails to load switching the engine off.</summary>
-        private static void WithData(Action job)
+        /// <summary>Runs the job over the made-up data with a sword in hand, then takes the sword back.</summary>
+        private static void WithSword(Action job)
         {
-            var files = (Dictionary<string, byte[]>)typeof(ErExtractTests).GetMethod("Game", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-            var source = new ErExtract.Source(files);
-            var gathered = ErExtract.Gather(source, null);
-            File.WriteAllBytes(Path.Combine(Dir, "eldenheim_data.bin"), ErExport.Export(ErExtract.Generate(source, gathered)));
-            using (var anims = File.Create(Path.Combine(Dir, "eldenheim_anims_all.bin")))
-                ErBake.WriteLean(source, ErBake.ClipNames(source, gathered), anims);
-            var sword = Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("SwordIron"), 1) ? Me.GetInventory().GetAllItems().Last() : null;
+            Assert.False(Controller.Local.Active);
+            var inventory = Me.GetInventory();
+            inventory.AddItem(ObjectDB.instance.GetItemPrefab("SwordIron"), 1);
+            var sword = inventory.GetAllItems().Last();
             try
             {
-                Assert.False(Controller.Local.Active);
-                Assert.True(CaldeNia.Plugin.LoadData());
-                Me.EquipItem(sword);
-                Host.Game.Run("wait 0.1");
-                job();
+                MadeUpData.With(() =>
+                {
+                    Me.EquipItem(sword);
+                    // Looking level: a swing follows the view's pitch, which a lock-on leaves on its last target.
+                    HarmonyLib.Traverse.Create(Me).Field("m_lookPitch").SetValue(0f);
+                    Host.Game.Run("wait 0.1");
+                    job();
+                });
             }
             finally
             {
                 HostLoop.SetKey(KeyCode.W, false);
                 HostLoop.SetKey(KeyCode.Mouse1, false);
                 Me.UnequipItem(sword);
-                Me.GetInventory().RemoveItem(sword);
-                File.WriteAllText(Path.Combine(Dir, "eldenheim_data.bin"), "not data");
-                Assert.False(CaldeNia.Plugin.LoadData());
-                ErData.Loaded = false;
-                Controller.Clips = null;
-                File.Delete(Path.Combine(Dir, "eldenheim_data.bin"));
-                File.Delete(Path.Combine(Dir, "eldenheim_anims_all.bin"));
-                Host.Game.Run("wait 0.1");
+                inventory.RemoveItem(sword);
             }
         }
 
         [Fact]
         public void Controller_TakesThePlayerIntoEldenRingCombat_RollsStrikesAndGuards()
         {
-            WithData(() =>
+            WithSword(() =>
             {
                 var me = Controller.Local;
                 Assert.True(me.Active, me.Why);
@@ -80,11 +70,12 @@ namespace IxleVik.Tests
                 Host.Game.Run("wait 1.5");
                 Assert.Equal(StateKind.Ground, me.Sim.State);
 
-                // A light attack on a greydwarf. The made-up skeleton never turns its weapon bone, so its sword
-                // points back: the greydwarf stands where that blade sweeps, behind, at reach.
+                // A light attack on a greydwarf (with a body to strike). The made-up skeleton never turns its weapon
+                // bone, so its sword points back: the greydwarf stands where that blade sweeps, behind, at reach.
                 var foe = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), Me.transform.position - Me.transform.forward, Quaternion.identity).GetComponent<Character>();
                 try
                 {
+                    foe.gameObject.AddComponent<CapsuleCollider>();
                     foe.SetMaxHealth(1000f);
                     foe.SetHealth(1000f);
                     HostLoop.Press(KeyCode.Mouse0);
