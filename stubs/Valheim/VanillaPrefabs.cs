@@ -70,7 +70,7 @@ public static class VanillaPrefabs
         (kind == "fx" ? s_otherPrefabs : s_netPrefabs).Add(go);
     }
 
-    private static Type GameType(string name) => typeof(VanillaPrefabs).Assembly.GetType(name) ?? typeof(Component).Assembly.GetType("UnityEngine." + name)
+    private static Type GameType(string name) => typeof(VanillaPrefabs).Assembly.GetType(name) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + name)
         ?? throw new InvalidDataException("VanillaPrefabs.txt: no type " + name);
 
     /// <summary>

@@ -34,9 +34,9 @@ namespace IxleVik.Tests
         }
 
         /// <summary>A creature's hit on the local player, as its attack deals it.</summary>
-        public static HitData Hit(Character attacker, float blunt)
+        public static HitData Hit(Character attacker, float blunt, bool blockable = false)
         {
-            var hit = new HitData { m_point = Player.m_localPlayer.GetCenterPoint(), m_dir = Vector3.back };
+            var hit = new HitData { m_point = Player.m_localPlayer.GetCenterPoint(), m_dir = Vector3.back, m_blockable = blockable };
             hit.m_damage.m_blunt = blunt;
             hit.SetAttacker(attacker);
             Player.m_localPlayer.Damage(hit);
@@ -44,12 +44,15 @@ namespace IxleVik.Tests
         }
 
         /// <summary>What the game printed (console, messages, damage texts) while the lines ran.</summary>
-        public static string Shown(params string[] lines)
+        public static string Shown(params string[] lines) => Shown(() => { foreach (string line in lines) Host.Game.Run(line); });
+
+        /// <summary>What the game printed while the action ran.</summary>
+        public static string Shown(System.Action action)
         {
             System.IO.TextWriter was = System.Console.Out;
             var output = new System.IO.StringWriter();
             System.Console.SetOut(output);
-            try { foreach (string line in lines) Host.Game.Run(line); }
+            try { action(); }
             finally { System.Console.SetOut(was); }
             return output.ToString();
         }
