@@ -368,7 +368,8 @@ public class InventoryGui : MonoBehaviour
             if (!player.GetInventory().AddItem(made)) return;
         }
         player.ConsumeResources(recipe.m_resources, quality);
-        Game.instance?.IncrementPlayerStat(m_craftUpgradeItem != null ? PlayerStatType.Upgrades : PlayerStatType.CraftsOrUpgrades);
+        Game.instance?.IncrementPlayerStat(PlayerStatType.CraftsOrUpgrades);
+        Game.instance?.IncrementPlayerStat(m_craftUpgradeItem != null ? PlayerStatType.Upgrades : PlayerStatType.ItemCraft);
     }
 
     private bool CanRepair(ItemDrop.ItemData item)
