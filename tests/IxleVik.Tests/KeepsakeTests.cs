@@ -207,5 +207,76 @@ namespace IxleVik.Tests
                 finally { ZNetScene.instance.Destroy(wolf.gameObject); }
             });
         }
+    
+
+        [Fact]
+        public void Bedroll_NKeyAtNightLiesDownWhereYouStandAndMakesItTheSpawnPoint()
+        {
+            var p = Player.m_localPlayer;
+            var profile = global::Game.instance.GetPlayerProfile();
+            var env = EnvMan.instance;
+            float time = env.m_debugTime;
+            WithCheats(() =>
+            {
+                try
+                {
+                    Wear("Bedroll");
+                    env.m_debugTimeOfDay = true;
+                    env.m_debugTime = 0.5f;                 // noon
+                    Assert.Contains("msg_cantsleep", SoulsItemsTests.Said(() => Host.Game.Run("press N")));
+                    Assert.False(p.IsAttached());
+
+                    env.m_debugTime = 0.9f;                 // night
+                    Host.Game.Run("wait 0.1");
+                    Host.Game.Run("press N");
+                    Assert.True(p.IsAttached());
+                    Assert.True(p.IsSleeping());
+                    Assert.True(profile.HaveCustomSpawnPoint());
+                    Assert.Equal(0f, Vector3.Distance(p.transform.position, profile.GetCustomSpawnPoint()), 2);
+                }
+                finally
+                {
+                    env.m_debugTimeOfDay = false;
+                    env.m_debugTime = time;
+                    p.AttachStop();
+                    profile.ClearCustomSpawnPoint();
+                    Host.Game.Run("wait 0.6");              // the bedroll is put away
+                }
+            });
+        }
+    
+
+        [Fact]
+        public void MuninsWing_KKeyInADungeonTakesYouToItsExitOncePerVisit()
+        {
+            var p = Player.m_localPlayer;
+            Vector3 stood = p.transform.position;
+            // A dungeon's exit door, its inside above 3000 m, leading out to the entrance.
+            var exit = new GameObject("exit door").AddComponent<Teleport>();
+            exit.transform.position = stood + new Vector3(0f, 5000f, 0f);
+            exit.m_targetPoint = new GameObject("entrance").AddComponent<Teleport>();
+            exit.m_targetPoint.transform.position = stood + new Vector3(0f, 0f, 5f);
+            WithCheats(() =>
+            {
+                try
+                {
+                    Wear("MuninsWing");
+                    p.transform.position = stood + new Vector3(60f, 5000f, 0f);
+                    Host.Game.Run("press K");
+                    Host.Game.Run("wait 0.1");
+                    Assert.InRange(Vector3.Distance(p.transform.position, exit.transform.position), 0f, 2f);
+                    p.transform.position = stood + new Vector3(60f, 5000f, 0f);
+                    Host.Game.Run("wait 0.1");
+                    Assert.Contains("Munin's Wing is spent", SoulsItemsTests.Said(() => Host.Game.Run("press K")));
+                }
+                finally
+                {
+                    p.transform.position = stood;
+                    UnityEngine.Object.Destroy(exit.m_targetPoint.gameObject);
+                    UnityEngine.Object.Destroy(exit.gameObject);
+                    Host.Game.Run("wait 0.6");              // outside again, the wing is ready for the next dungeon
+                }
+            });
+        }
     }
 }
