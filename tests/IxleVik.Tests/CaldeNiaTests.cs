@@ -1,17 +1,19 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using CaldeNia;
 using CaldeNia.Sim;
+using IxleVik.ErPort;
 using UnityEngine;
 using Xunit;
 
 namespace IxleVik.Tests
 {
     /// <summary>
-    /// The Elden Ring engine in the booted game, over data the mod's own exporter and baker wrote from the made-up
-    /// game of <see cref="ErExtractTests"/>, put where the engine reads it and loaded as the mod loads a fresh build
-    /// (<see cref="MadeUpData"/>).
+    /// The Elden Ring engine in the booted game, over data the mod's own exporter and baker wrote from a made-up game,
+    /// put where the engine reads it and loaded as the mod loads a fresh build.
     /// </summary>
     [Collection("Host")]
     public class CaldeNiaTests
@@ -21,23 +23,49 @@ namespace IxleVik.Tests
         private static string Dir => Path.Combine(BepInEx.Paths.CachePath, "IxleVik", "EldenRing");
         private static Player Me => Player.m_localPlayer;
 
-        /// <summary>Runs the job over the made-up data with a sword in hand, then takes the sword back.</summary>
+        /// <summary>One of ErExtractTests' made-up game helpers, reached by name.</summary>
+        private static object Made(string helper, params object[] args) =>
+            typeof(ErExtractTests).GetMethod(helper, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+
+        /// <summary>ErExtractTests' made-up game, with the reactions that hits play as well: the guard's block
+        /// (timeline 19200) and a knockdown from the front (10300).</summary>
+        private static Dictionary<string, byte[]> Game()
+        {
+            var files = (Dictionary<string, byte[]>)Made("Game");
+            var binder = ErContainers.OpenBnd(files["chr/c0000.anibnd.dcx"]).Where(f => f.Name != "a000.tae").Select(f => (f.Name, f.Data)).ToList();
+            (long, int, (int, float, float, int[])[]) Own(long id) => (id, -1, new (int, float, float, int[])[0]);
+            // The roll as ErExtractTests has it, then the two reactions.
+            binder.Add(("a000.tae", (byte[])Made("Tae", new object[] { new[] { (27000L, -1, new[] { (67, 0.1f, 0.4f, new int[0]) }), Own(19200), Own(10300) } })));
+            binder.Add(("a000_019200.hkx", (byte[])Made("Clip", 31, 0f)));
+            binder.Add(("a000_010300.hkx", (byte[])Made("Clip", 61, 0f)));
+            files["chr/c0000.anibnd.dcx"] = (byte[])Made("Bnd", new object[] { binder.ToArray() });
+            return files;
+        }
+
+        /// <summary>
+        /// Runs the job with a sword in hand over the data exported and baked from <see cref="Game"/>, loaded as the
+        /// mod loads a fresh build; then the game is put back as it booted: the sword gone, a data file that fails
+        /// to load switching the engine off, and no data left behind.
+        /// </summary>
         private static void WithSword(Action job)
         {
             Assert.False(Controller.Local.Active);
+            var source = new ErExtract.Source(Game());
+            var gathered = ErExtract.Gather(source, null);
+            File.WriteAllBytes(Path.Combine(Dir, "eldenheim_data.bin"), ErExport.Export(ErExtract.Generate(source, gathered)));
+            using (var anims = File.Create(Path.Combine(Dir, "eldenheim_anims_all.bin")))
+                ErBake.WriteLean(source, ErBake.ClipNames(source, gathered), anims);
             var inventory = Me.GetInventory();
             inventory.AddItem(ObjectDB.instance.GetItemPrefab("SwordIron"), 1);
             var sword = inventory.GetAllItems().Last();
             try
             {
-                MadeUpData.With(() =>
-                {
-                    Me.EquipItem(sword);
-                    // Looking level: a swing follows the view's pitch, which a lock-on leaves on its last target.
-                    HarmonyLib.Traverse.Create(Me).Field("m_lookPitch").SetValue(0f);
-                    Host.Game.Run("wait 0.1");
-                    job();
-                });
+                Assert.True(CaldeNia.Plugin.LoadData());
+                Me.EquipItem(sword);
+                // Looking level: a swing follows the view's pitch, which a lock-on leaves on its last target.
+                HarmonyLib.Traverse.Create(Me).Field("m_lookPitch").SetValue(0f);
+                Host.Game.Run("wait 0.1");
+                job();
             }
             finally
             {
@@ -45,6 +73,13 @@ namespace IxleVik.Tests
                 HostLoop.SetKey(KeyCode.Mouse1, false);
                 Me.UnequipItem(sword);
                 inventory.RemoveItem(sword);
+                File.WriteAllText(Path.Combine(Dir, "eldenheim_data.bin"), "not data");
+                Assert.False(CaldeNia.Plugin.LoadData());
+                ErData.Loaded = false;
+                Controller.Clips = null;
+                File.Delete(Path.Combine(Dir, "eldenheim_data.bin"));
+                File.Delete(Path.Combine(Dir, "eldenheim_anims_all.bin"));
+                Host.Game.Run("wait 0.1");
             }
         }
 
@@ -92,6 +127,61 @@ namespace IxleVik.Tests
                 Host.Game.Run("wait 0.2");
                 Assert.True(me.Sim.GuardUp());
                 Assert.True(Me.IsBlocking());
+            });
+        }
+
+        /// <summary>A greydwarf's blows on the player: skipped inside the roll's i-frames, taken on the raised guard
+        /// (the block reaction plays), and one that takes half the player's health or more knocks the player down.</summary>
+        [Fact]
+        public void Blows_AreDodgedInTheRoll_BlockedOnTheGuard_AndAHardOneKnocksDown()
+        {
+            WithSword(() =>
+            {
+                var me = Controller.Local;
+                var foe = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), Me.transform.position + Me.transform.forward * 2f, Quaternion.identity).GetComponent<Character>();
+                void Blow(float damage)
+                {
+                    var hit = new HitData { m_dodgeable = true, m_blockable = true, m_point = Me.GetCenterPoint(), m_dir = -Me.transform.forward };
+                    hit.m_damage.m_blunt = damage;
+                    hit.SetAttacker(foe);
+                    Me.Damage(hit);
+                    Host.Game.Run("wait 0.02");
+                }
+                try
+                {
+                    float full = Me.GetMaxHealth();
+                    Me.SetHealth(full);
+                    HostLoop.SetKey(KeyCode.W, true);
+                    HostLoop.Press(KeyCode.LeftAlt);
+                    for (int i = 0; i < 20 && !Me.IsDodgeInvincible(); i++) Host.Game.Run("wait 0.02");
+                    HostLoop.SetKey(KeyCode.W, false);
+                    Assert.True(Me.IsDodgeInvincible());
+                    Blow(full / 5f);
+                    Assert.Equal(full, Me.GetHealth());
+                    Host.Game.Run("wait 1.5");
+
+                    HostLoop.SetKey(KeyCode.Mouse1, true);
+                    Host.Game.Run("wait 0.4");
+                    Blow(full / 5f);
+                    Assert.Equal((StateKind.Act, ActionId.GuardHit), (me.Sim.State, me.Sim.Act.Id));
+                    HostLoop.SetKey(KeyCode.Mouse1, false);
+                    Host.Game.Run("wait 1.5");
+
+                    // An open blow: a light one only hurts, a hard one knocks down.
+                    Me.SetHealth(full);
+                    Blow(full / 4f);
+                    float small = full - Me.GetHealth();
+                    Assert.True(small > 0f && small < full / 2f && me.Sim.State != StateKind.Act, small + " " + me.Sim.State);
+                    Me.SetHealth(full);
+                    Blow(full * 0.52f);
+                    Assert.True(full - Me.GetHealth() >= full / 2f && !Me.IsDead());
+                    Assert.Equal(ActionId.Hurt(HurtLevel.Knockdown, CaldeNia.Sim.Dir.Front), me.Sim.Act.Id);
+                }
+                finally
+                {
+                    UnityEngine.Object.Destroy(foe.gameObject);
+                    Me.SetHealth(Me.GetMaxHealth());
+                }
             });
         }
 
