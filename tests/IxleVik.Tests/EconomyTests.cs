@@ -58,5 +58,43 @@ namespace IxleVik.Tests
                 Play.Remove(greydwarf);
             }
         }
+
+        [Fact]
+        public void Attributes_RaiseTheVitals()
+        {
+            Player p = Player.m_localPlayer;
+            int[] stats = (int[])SoulsData.StatValues.Clone();
+            float health = p.GetMaxHealth(), stamina = p.GetMaxStamina();
+            int[] more = (int[])stats.Clone();
+            more[0] = System.Math.Max(more[0], Stats.Base) + 10;      // Vigor
+            more[2] = System.Math.Max(more[2], Stats.Base) + 10;      // Endurance
+            try
+            {
+                SoulsData.SetStats(more);
+                Host.Game.Run("wait 0.04");
+                Assert.True(Stats.BonusHealth(SoulsData.EffStats) > Stats.BonusHealth(stats));
+                Assert.Equal(health + Stats.BonusHealth(SoulsData.EffStats) - Stats.BonusHealth(stats), p.GetMaxHealth(), 2);
+                Assert.True(p.GetMaxStamina() > stamina);
+            }
+            finally
+            {
+                SoulsData.SetStats(stats);
+                Host.Game.Run("wait 0.04");
+                p.SetHealth(p.GetMaxHealth());
+            }
+            Assert.Equal(health, p.GetMaxHealth(), 2);
+        }
+
+        [Fact]
+        public void WeaponTooltip_ShowsItsScalingDamageAndRequirement()
+        {
+            ItemDrop.ItemData sword = ObjectDB.instance.GetItemPrefab("SwordIron").GetComponent<ItemDrop>().m_itemData;
+            string tip = ItemDrop.ItemData.GetTooltip(sword, 1, false, 0f);
+            Assert.Contains("Scaling</color>", tip);
+            Assert.Contains("With your stats", tip);
+            Assert.Contains("Slash <b>", tip);
+            Assert.Contains("Requires</color>", tip);
+            Assert.DoesNotContain("Scaling", ItemDrop.ItemData.GetTooltip(ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData, 1, false, 0f));
+        }
     }
 }
