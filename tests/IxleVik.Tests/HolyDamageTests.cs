@@ -1,4 +1,5 @@
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace IxleVik.Tests
@@ -47,6 +48,36 @@ namespace IxleVik.Tests
                 StatusBuildup.BanishSeconds.Value = beam;
                 ZNetScene.instance.Destroy(skeleton.gameObject);
                 if (!cheats) Host.Game.Run("devcommands");
+            }
+        }
+    
+
+        /// <summary>
+        /// Spirit on a seal's hit counts as holy: it becomes plain damage scaled by the target's poison weakness
+        /// (Immune still takes half) and builds Banish by what lands.
+        /// </summary>
+        [Fact]
+        public void Convert_TurnsSpiritIntoDamageByThePoisonWeakness_AndBuildsBanish()
+        {
+            var skeleton = Object.Instantiate(ZNetScene.instance.GetPrefab("Skeleton"), Player.m_localPlayer.transform.position + Vector3.forward * 3f, Quaternion.identity).GetComponent<Character>();
+            try
+            {
+                foreach (var (modifier, landed) in new[] { (HitData.DamageModifier.Normal, 20f), (HitData.DamageModifier.Weak, 30f), (HitData.DamageModifier.Immune, 10f) })
+                {
+                    skeleton.m_damageModifiers.m_poison = modifier;
+                    StatusBuildup.Meters.Remove(skeleton);
+                    var hit = new HitData();
+                    hit.m_damage.m_spirit = 20f;
+                    Assert.Equal(landed, HolyDamage.Convert(skeleton, hit));
+                    Assert.Equal(0f, hit.m_damage.m_spirit);
+                    Assert.Equal(landed, hit.m_damage.m_damage);
+                    Assert.Equal(landed * StatusBuildup.ElementPerDamage.Value, StatusBuildup.Meters[skeleton].Value[(int)StatusType.Banish]);
+                }
+            }
+            finally
+            {
+                StatusBuildup.Meters.Remove(skeleton);
+                Object.Destroy(skeleton.gameObject);
             }
         }
     }
