@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using RuneheimCore;
 using UnityEngine;
@@ -55,6 +56,55 @@ namespace IxleVik.Tests
             }
             Assert.False(Hardcore);
             Assert.NotEqual(p, Player.m_localPlayer);
+        }
+    
+
+        /// <summary>
+        /// Permadeath: the death is written down, respawning is refused, the game logs out after 5 s, and back at
+        /// the main menu the character's save and the player's own world's, backups included, are deleted.
+        /// </summary>
+        [Fact]
+        public void Permadeath_LogsOutThenTheMenuDeletesTheCharacterAndTheOwnWorld()
+        {
+            string pending = Path.Combine(BepInEx.Paths.ConfigPath, "IxleVik.Permadeath.txt");
+            string characters = Path.Combine(SaveSystem.SaveRoot, "characters"), worlds = Path.Combine(SaveSystem.SaveRoot, "worlds");
+            Directory.CreateDirectory(characters);
+            Directory.CreateDirectory(worlds);
+            string[] saves = { Path.Combine(characters, "player.fch"), Path.Combine(worlds, "world.db"), Path.Combine(worlds, "world.fwl"), Path.Combine(worlds, "world.db.1") };
+            string other = Path.Combine(worlds, "elsewhere.db");
+            foreach (string f in saves.Append(other)) File.WriteAllText(f, "save");
+            var p = Player.m_localPlayer;
+            GameObject menu = null;
+            try
+            {
+                Row("Permadeath").Set(true);
+                Row("Confirm Permadeath").Click();
+                var hit = new HitData();
+                hit.m_damage.m_damage = 100000f;
+                p.Damage(hit);
+                Assert.True(p.IsDead());
+                Assert.Equal(new[] { "player", "Local", "world", "Local" }, File.ReadAllLines(pending));
+                Host.Game.Run("wait 5.1");
+                Assert.Null(Player.m_localPlayer);              // logged out, and no respawn
+
+                // Back at the main menu.
+                menu = new GameObject("_StartMenu");
+                menu.AddComponent<FejdStartup>();
+                Host.Game.Run("wait 0.05");
+                Assert.All(saves, f => Assert.False(File.Exists(f), f));
+                Assert.True(File.Exists(other));
+                Assert.False(File.Exists(pending));
+            }
+            finally
+            {
+                Row("Permadeath").Set(false);
+                File.Delete(pending);
+                foreach (string f in saves.Append(other)) File.Delete(f);
+                if (menu != null) Object.Destroy(menu);
+                if (Player.m_localPlayer == null || Player.m_localPlayer.IsDead()) global::Game.instance.RequestRespawn(0f, true);
+                Host.Game.Run("wait 0.1");
+            }
+            Assert.NotNull(Player.m_localPlayer);
         }
     }
 }
