@@ -1,0 +1,52 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace IxleVik.Tests
+{
+    /// <summary>In Elden Ring mode a world has only so many built Sites of Grace: the server counts them, building checks.</summary>
+    [Collection("Host")]
+    public class BuiltGraceLimitTests
+    {
+        public BuiltGraceLimitTests(BootedGame game) { Play.CloseMenu(); }
+
+        [Fact]
+        public void BuildingAGracePastTheLimit_IsRefused()
+        {
+            Player p = Player.m_localPlayer;
+            int limit = Plugin.GraceBuildLimit.Value;
+            long craftRunes = SoulsData.CraftRunes;
+            Plugin.EldenRingMode.Value = true;
+            Plugin.GraceBuildLimit.Value = 1;
+            SiteOfGrace.UpdateBuildable();
+            Piece grace = ZNetScene.instance.GetPrefab(SiteOfGrace.PrefabName).GetComponent<Piece>();
+            foreach (Piece.Requirement r in grace.m_resources) p.GetInventory().AddItem(r.m_resItem.gameObject, r.m_amount * 2);
+            ItemDrop.ItemData hammer = Play.Equip("Hammer");
+            var before = Object.FindObjectsOfType<SiteOfGrace>();
+            try
+            {
+                p.SetSelectedPiece(grace);
+                Host.Game.Run("press Mouse0");
+                Host.Game.Run("wait 0.04");
+                Assert.Single(Object.FindObjectsOfType<SiteOfGrace>().Except(before));
+                Host.Game.Run("wait 5.1");          // the server's count
+                Assert.Equal(1, BuiltGraceLimit.Count());
+                Assert.Contains("Only 1 Site of Grace can be built in this world", Play.Shown("press Mouse0", "wait 0.04"));
+                Assert.Single(Object.FindObjectsOfType<SiteOfGrace>().Except(before));
+            }
+            finally
+            {
+                foreach (SiteOfGrace built in Object.FindObjectsOfType<SiteOfGrace>().Except(before)) ZNetScene.instance.Destroy(built.gameObject);
+                p.SetSelectedPiece(null);
+                Play.Drop(hammer);
+                foreach (Piece.Requirement r in grace.m_resources) p.GetInventory().RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, p.GetInventory().CountItems(r.m_resItem.m_itemData.m_shared.m_name));
+                SoulsData.SpendCraftRunes(SoulsData.CraftRunes - craftRunes);     // building earned some
+                Plugin.GraceBuildLimit.Value = limit;
+                Plugin.EldenRingMode.Value = false;
+                SiteOfGrace.UpdateBuildable();
+                SoulsData.ForgetGraces();
+                Host.Game.Run("wait 5.1");          // counted again
+            }
+        }
+    }
+}
