@@ -48,6 +48,36 @@ namespace IxleVik.Tests
         }
 
         [Fact]
+        public void BlackForestScroll_TeachesATalismanOfItsBiome_ItsOwnScrollThenCrumblesIntoRuneArcs()
+        {
+            var p = Player.m_localPlayer;
+            var inv = p.GetInventory();
+            string found = SoulsData.GetString("TalismansFound");
+            ItemDrop.ItemData Give(string id)
+            {
+                inv.AddItem(ObjectDB.instance.GetItemPrefab(id), 1);
+                return inv.GetAllItems().Find(i => i.m_dropPrefab?.name == id);
+            }
+            try
+            {
+                int before = TalismanScrolls.Found().Count;
+                p.UseItem(inv, Give(TalismanScrolls.IdFor(Heightmap.Biome.BlackForest)), true);
+                var learned = Assert.Single(TalismanScrolls.Found(), id => !(found ?? "").Contains(id));
+                Assert.Equal(Heightmap.Biome.BlackForest, Talismans.Find(learned).Pool);
+                Assert.Equal(before + 1, TalismanScrolls.Found().Count);
+
+                p.UseItem(inv, Give(TalismanScrolls.IdFor(Talismans.Find(learned))), true);
+                Assert.Equal(before + 1, TalismanScrolls.Found().Count);
+                Assert.True(inv.CountItems("Rune Arc") > 0);
+            }
+            finally
+            {
+                SoulsData.SetString("TalismansFound", found ?? "");
+                inv.RemoveItem("Rune Arc", 100);
+            }
+        }
+
+        [Fact]
         public void Haldor_SellsRuneArcsUpToTheCharactersCap()
         {
             var p = Player.m_localPlayer;
