@@ -22,21 +22,23 @@ namespace IxleVik.Tests
             Piece grace = ZNetScene.instance.GetPrefab(SiteOfGrace.PrefabName).GetComponent<Piece>();
             foreach (Piece.Requirement r in grace.m_resources) p.GetInventory().AddItem(r.m_resItem.gameObject, r.m_amount * 2);
             ItemDrop.ItemData hammer = Play.Equip("Hammer");
-            var before = Object.FindObjectsOfType<SiteOfGrace>();
+            // Built graces (the world's own ones come with Elden Ring mode, and go with it).
+            SiteOfGrace[] Built() => Object.FindObjectsOfType<SiteOfGrace>().Where(g => Utils.GetPrefabName(g.gameObject) == SiteOfGrace.PrefabName).ToArray();
+            var before = Built();
             try
             {
                 p.SetSelectedPiece(grace);
                 Host.Game.Run("press Mouse0");
                 Host.Game.Run("wait 0.04");
-                Assert.Single(Object.FindObjectsOfType<SiteOfGrace>().Except(before));
+                Assert.Single(Built().Except(before));
                 Host.Game.Run("wait 5.1");          // the server's count
                 Assert.Equal(1, BuiltGraceLimit.Count());
                 Assert.Contains("Only 1 Site of Grace can be built in this world", Play.Shown("press Mouse0", "wait 0.04"));
-                Assert.Single(Object.FindObjectsOfType<SiteOfGrace>().Except(before));
+                Assert.Single(Built().Except(before));
             }
             finally
             {
-                foreach (SiteOfGrace built in Object.FindObjectsOfType<SiteOfGrace>().Except(before)) ZNetScene.instance.Destroy(built.gameObject);
+                foreach (SiteOfGrace built in Built().Except(before)) ZNetScene.instance.Destroy(built.gameObject);
                 p.SetSelectedPiece(null);
                 Play.Drop(hammer);
                 foreach (Piece.Requirement r in grace.m_resources) p.GetInventory().RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, p.GetInventory().CountItems(r.m_resItem.m_itemData.m_shared.m_name));
