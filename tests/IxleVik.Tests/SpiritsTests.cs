@@ -76,5 +76,38 @@ namespace IxleVik.Tests
                 if (!cheats) Host.Game.Run("devcommands");
             }
         }
+
+        [Fact]
+        public void CallingBell_IsCraftedAtAForge_FromFourBronzeAndFourRoundLogs()
+        {
+            var p = Player.m_localPlayer;
+            var inv = p.GetInventory();
+            long craftRunes = SoulsData.CraftRunes;
+            var forge = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("forge"), p.transform.position + p.transform.forward * 2f, Quaternion.identity).GetComponent<CraftingStation>();
+            var recipe = ObjectDB.instance.GetRecipe(ObjectDB.instance.GetItemPrefab(Spirits.Bell).GetComponent<ItemDrop>().m_itemData);
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("Bronze"), 4);
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("RoundLog"), 4);
+            try
+            {
+                Assert.Equal("$piece_forge", recipe.m_craftingStation.m_name);
+                p.SetCraftingStation(forge);
+                InventoryGui.instance.Show(null);
+                InventoryGui.instance.SetRecipe(recipe, null);
+                Host.Game.Run("wait 2.1");
+                Assert.Equal(1, inv.CountItems(Spirits.BellName));
+                Assert.Equal(0, inv.CountItems("$item_bronze") + inv.CountItems("$item_roundlog"));
+            }
+            finally
+            {
+                InventoryGui.instance.Hide();
+                p.SetCraftingStation(null);
+                inv.RemoveItem(Spirits.BellName, 10);
+                inv.RemoveItem("$item_bronze", 10);
+                inv.RemoveItem("$item_roundlog", 10);
+                SoulsData.SpendCraftRunes(System.Math.Max(0L, SoulsData.CraftRunes - craftRunes));
+                ZNetScene.instance.Destroy(forge.gameObject);
+                Host.Game.Run("wait 0.02");
+            }
+        }
     }
 }
