@@ -741,7 +741,8 @@ public class Player : Humanoid
 
     private void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
     {
-        Instantiate(piece.gameObject, pos, rot);
+        GameObject placed = Instantiate(piece.gameObject, pos, rot);
+        placed.GetComponent<Piece>()?.SetCreator(GetPlayerID(), Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID);
         if (!m_noPlacementCost) ConsumeResources(piece.m_resources, 0);
         Game.instance?.IncrementPlayerStat(PlayerStatType.Builds);
     }

@@ -278,5 +278,88 @@ namespace IxleVik.Tests
                 }
             });
         }
+    
+
+        [Fact]
+        public void Sausages_FoodEatenGivesTenPercentMoreHealthAndStamina()
+        {
+            var p = Player.m_localPlayer;
+            WithCheats(() =>
+            {
+                try
+                {
+                    p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("CookedMeat"), 1);
+                    p.UseItem(p.GetInventory(), p.GetInventory().GetAllItems().Last(), true);
+                    Host.Game.Run("wait 0.1");
+                    float health = p.GetMaxHealth(), stamina = p.GetMaxStamina();
+                    Wear("Sausages");
+                    Host.Game.Run("wait 0.1");
+                    Assert.Equal(health + 3f, p.GetMaxHealth(), 2);     // the meat's 30 health and 10 stamina
+                    Assert.Equal(stamina + 1f, p.GetMaxStamina(), 2);
+                }
+                finally
+                {
+                    p.GetFoods().Clear();
+                    Host.Game.Run("wait 0.1");
+                }
+            });
+        }
+
+        [Fact]
+        public void Cultivator_PlantsSownByTheWearerNeedThirtyPercentLessSpace()
+        {
+            var p = Player.m_localPlayer;
+            var sapling = ZNetScene.instance.GetPrefab("sapling_carrot");
+            float Sow()
+            {
+                var before = UnityEngine.Object.FindObjectsOfType<Plant>();
+                Host.Game.Run("press Mouse0");
+                Host.Game.Run("wait 0.04");
+                var plant = UnityEngine.Object.FindObjectsOfType<Plant>().Except(before).Single();
+                float radius = plant.m_growRadius;
+                ZNetScene.instance.Destroy(plant.gameObject);
+                return radius;
+            }
+            WithCheats(() =>
+            {
+                var cultivator = Play.Equip("Cultivator");
+                p.SetSelectedPiece(sapling.GetComponent<Piece>());
+                try
+                {
+                    float bare = Sow();
+                    Wear("Cultivator");
+                    Assert.Equal(bare * 0.7f, Sow(), 3);
+                }
+                finally
+                {
+                    p.SetSelectedPiece(null);
+                    Play.Drop(cultivator);
+                    Host.Game.Run("wait 0.02");
+                }
+            });
+        }
+
+        [Fact]
+        public void Feather_FallDamageThirtyPercentLower()
+        {
+            var p = Player.m_localPlayer;
+            float Fall()
+            {
+                float health = p.GetHealth();
+                var fall = new HitData { m_hitType = HitData.HitType.Fall, m_point = p.transform.position };
+                fall.m_damage.m_damage = 20f;
+                p.Damage(fall);
+                float taken = health - p.GetHealth();
+                p.Heal(taken, false);
+                return taken;
+            }
+            WithCheats(() =>
+            {
+                float bare = Fall();
+                Assert.True(bare > 0f);
+                Wear("Feather");
+                Assert.Equal(bare * 0.7f, Fall(), 2);
+            });
+        }
     }
 }
