@@ -1,5 +1,6 @@
 using System.Linq;
 using CaldeNia;
+using CaldeNia.Sim;
 using UnityEngine;
 using Xunit;
 
@@ -48,6 +49,36 @@ namespace IxleVik.Tests
             {
                 others.Value = false;
                 Object.Destroy(item.m_dropPrefab);
+            }
+        }
+
+        [Fact]
+        public void TwoHandKey_TapSwitchesTheSwordToTwoHands_AndTheEquipLoadSetsTheRollLoad()
+        {
+            if (Menu.IsVisible()) Host.Game.Run("press Escape");   // a pause menu another test left open
+            ItemDrop.ItemData sword = Play.Equip("SwordIron");
+            ItemDrop.ItemData chest = null;
+            try
+            {
+                MadeUpData.With(() =>
+                {
+                    Host.Game.Run("wait 0.1");
+                    Assert.NotNull(Controller.Local);
+                    Assert.Equal(Grip.OneHand, Controller.Local.Sim.Grip);
+                    Host.Game.Run("press Y");
+                    Host.Game.Run("wait 0.1");
+                    Assert.Equal(Grip.TwoHandRight, Controller.Local.Sim.Grip);
+
+                    Assert.Equal(Load.Light, Controller.Local.Sim.Load);
+                    chest = Play.Wear(EquipLoad.Max(SoulsData.EffStats) * 0.85f, 0f);
+                    Host.Game.Run("wait 0.1");
+                    Assert.Equal(Load.Heavy, Controller.Local.Sim.Load);
+                });
+            }
+            finally
+            {
+                if (chest != null) Play.Drop(chest);
+                Play.Drop(sword);
             }
         }
     }
