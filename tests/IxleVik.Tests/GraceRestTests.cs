@@ -19,7 +19,7 @@ namespace IxleVik.Tests
             if (Menu.IsVisible()) Host.Game.Run("press Escape");   // a pause menu another test left open
             Player p = Player.m_localPlayer;
             Vector3 stood = p.transform.position;
-            Host.Game.Run("spawn RS_SiteOfGraceWorld");
+            Host.Game.Run("spawn " + SiteOfGrace.PrefabName);      // a built grace: the world's own plan never takes it away
             SiteOfGrace grace = Object.FindObjectsOfType<SiteOfGrace>().Last();
             Transform cam = GameCamera.instance.transform;
             try

@@ -23,7 +23,7 @@ namespace IxleVik.Tests
             if (Menu.IsVisible()) Host.Game.Run("press Escape");   // a pause menu another test left open
             Player p = Player.m_localPlayer;
             Vector3 stood = p.transform.position, far = stood + new Vector3(300f, 0f, 200f);
-            Host.Game.Run("spawn RS_SiteOfGraceWorld");
+            Host.Game.Run("spawn " + SiteOfGrace.PrefabName);      // a built grace: the world's own plan never takes it away
             SiteOfGrace grace = Object.FindObjectsOfType<SiteOfGrace>().Last();
             Plugin.EldenRingMode.Value = true;
             try
