@@ -185,6 +185,69 @@ namespace IxleVik.Tests
             });
         }
 
+        /// <summary>The lock-on key locks onto the enemy nearest the middle of the view and the player turns to it; a
+        /// quick mouse flick to the right moves the lock to the enemy on that side; the key again lets go.</summary>
+        [Fact]
+        public void LockOnKey_LocksTheEnemyInView_AFlickSwitchesIt_AndTheKeyLetsGo()
+        {
+            WithSword(() =>
+            {
+                var me = Controller.Local;
+                Transform view = GameCamera.instance.transform;
+                Vector3 ahead = Vector3.ProjectOnPlane(view.forward, Vector3.up).normalized;
+                // One 15 degrees to the left of the view, one 25 degrees to the right, 6 m away.
+                var foes = new[] { -15f, 25f }.Select(turn => UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"),
+                    Me.transform.position + Quaternion.Euler(0f, turn, 0f) * ahead * 6f, Quaternion.identity).GetComponent<Character>()).ToArray();
+                try
+                {
+                    HostLoop.Press(KeyCode.Q);
+                    Host.Game.Run("wait 0.5");
+                    Assert.Same(foes[0], me.LockTarget);
+                    Assert.True(Vector3.Angle(Me.transform.forward, Vector3.ProjectOnPlane(foes[0].transform.position - Me.transform.position, Vector3.up)) < 5f);
+
+                    HostLoop.SetMouse(Vector2.zero, new Vector2(200f, 0f), Vector2.zero);
+                    Host.Game.Run("wait 0.02");
+                    HostLoop.SetMouse(Vector2.zero, Vector2.zero, Vector2.zero);
+                    Host.Game.Run("wait 0.02");
+                    Assert.Same(foes[1], me.LockTarget);
+
+                    HostLoop.Press(KeyCode.Q);
+                    Host.Game.Run("wait 0.1");
+                    Assert.Null(me.LockTarget);
+                }
+                finally
+                {
+                    HostLoop.SetMouse(Vector2.zero, Vector2.zero, Vector2.zero);
+                    foreach (var foe in foes) UnityEngine.Object.Destroy(foe.gameObject);
+                }
+            });
+        }
+
+        /// <summary>The engine's own on/off key, once the player binds one: pressed, the Elden Ring combat goes off (the
+        /// player is back on Valheim's) and says so; pressed again, it comes back.</summary>
+        [Fact]
+        public void ToggleKey_TurnsTheEldenRingCombatOffAndBackOn()
+        {
+            WithSword(() =>
+            {
+                CaldeNia.Settings.ToggleKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.F9);
+                try
+                {
+                    Assert.Contains("[TopLeft] Elden Ring combat off", SoulsItemsTests.Said(() => Host.Game.Run("press F9")));
+                    Host.Game.Run("wait 0.05");
+                    Assert.False(Controller.Local.Active);
+                    Assert.Contains("[TopLeft] Elden Ring combat on", SoulsItemsTests.Said(() => Host.Game.Run("press F9")));
+                    Host.Game.Run("wait 0.05");
+                    Assert.True(Controller.Local.Active);
+                }
+                finally
+                {
+                    CaldeNia.Settings.ToggleKey.Value = new BepInEx.Configuration.KeyboardShortcut();
+                    CaldeNia.Settings.Enabled.Value = true;
+                }
+            });
+        }
+
         /// <summary>A test run dropped in the engine's folder as commands.txt: each line runs in turn on the game's
         /// frames (a wait holds the rest back), and each answers in results.log.</summary>
         [Fact]
