@@ -48,6 +48,10 @@ namespace IxleVik.Tests
                     Host.Game.Run("rs_keepsake equip 1 iron scrap");
                     Assert.Equal("Iron Scrap Keepsake unlocks at Crafting 40.", Last);
                     Host.Game.Run("rs_keepsake level crafting 40");
+                    Host.Game.Run("rs_keepsake");
+                    Assert.Contains(global::Console.instance.m_chatBuffer.TakeLast(140), l => l.StartsWith("+ IronScrap "));
+                    Host.Game.Run("rs_keepsake equip 1 wing");
+                    Assert.Equal("Name one keepsake: MuninsWing, ModerWing, DrakeWing, ValkyrieWing", Last);
                     Host.Game.Run("rs_keepsake equip 1 iron scrap");
                     Assert.Equal(id, Keepsakes.InSlot(0));
                     Host.Game.Run("wait 0.6");
@@ -199,9 +203,13 @@ namespace IxleVik.Tests
                     Host.Game.Run("press H");
                     Assert.True(Vector3.Distance(wolf.transform.position, p.transform.position) > 30f);   // not worn
                     Wear("HornOfCelebration");
+                    Host.Game.Run("wait 0.6");
+                    var shown = p.GetSEMan().GetStatusEffect(Keepsakes.Hash("RS_Ks_HornOfCelebration"));   // its HUD icon
+                    Assert.Equal("Ready", shown.GetIconText());
                     string said = SoulsItemsTests.Said(() => { Host.Game.Run("press H"); Host.Game.Run("wait 0.1"); });
                     Assert.InRange(Vector3.Distance(wolf.transform.position, p.transform.position), 2f, 5f);
                     Assert.Contains("Your animals answer the horn (1).", said);
+                    Assert.Equal("4:59", shown.GetIconText());      // five minutes, a frame gone
                     Assert.Contains("The horn isn't ready", SoulsItemsTests.Said(() => Host.Game.Run("press H")));
                 }
                 finally { ZNetScene.instance.Destroy(wolf.gameObject); }
