@@ -38,7 +38,7 @@ namespace IxleVik.Tests
                 foreach (float f in new[] { 0f, 5000f, 0f, 0f, 0f, 0f }) w.Write(f);
             }
             crypt.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_roomData, rooms.ToArray());
-            Character Inside() => Character.GetAllCharacters().SingleOrDefault(c => c.transform.position.y > 4000f);
+            Character Inside() => Character.GetAllCharacters().SingleOrDefault(c => !c.IsPlayer() && c.transform.position.y > 4000f);
             var enabled = (BepInEx.Configuration.ConfigEntry<bool>)Plugin.Instance.Config["Dungeons", "Respawning dungeons"];
             int days = (int)Plugin.Instance.Config["Dungeons", "Days between respawns"].BoxedValue;
             enabled.Value = true;
