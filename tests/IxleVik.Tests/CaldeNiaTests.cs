@@ -248,6 +248,69 @@ namespace IxleVik.Tests
             });
         }
 
+        /// <summary>With the engine on, the other hand keeps its item: a battleaxe taken up beside a torch leaves the torch
+        /// in the left hand, and a shield taken up beside the battleaxe leaves the battleaxe in the right.</summary>
+        [Fact]
+        public void Equipping_KeepsTheOtherHandsItem()
+        {
+            var inventory = Me.GetInventory();
+            var items = new[] { "Torch", "Battleaxe", "ShieldWood" }.Select(name =>
+            {
+                inventory.AddItem(ObjectDB.instance.GetItemPrefab(name), 1);
+                return inventory.GetAllItems().Last();
+            }).ToArray();
+            var (torch, battleaxe, shield) = (items[0], items[1], items[2]);
+            try
+            {
+                Me.EquipItem(torch);
+                Me.EquipItem(battleaxe);
+                Assert.Equal((battleaxe, torch), (Controller.Local.Right, Controller.Local.Left));
+                Me.EquipItem(shield);
+                Assert.Equal((battleaxe, shield), (Controller.Local.Right, Controller.Local.Left));
+                Assert.False(torch.m_equipped);
+            }
+            finally
+            {
+                foreach (var item in items)
+                {
+                    Me.UnequipItem(item);
+                    inventory.RemoveItem(item);
+                }
+            }
+        }
+
+        /// <summary>This machine is the server: a player who connects is sent the server's "(server)" settings once its
+        /// info arrives, and an admin's change sent back through the set RPC lands on the server and goes out to
+        /// everyone again.</summary>
+        [Fact]
+        public void ServerBalance_GoesToAConnectingPlayer_AndAnAdminsChangeToEveryone()
+        {
+            var knockdown = CaldeNia.Settings.KnockdownPercent;
+            int was = knockdown.Value;
+            var peer = new ZNetPeer(new ZSocket("friend"), false);
+            var sent = new List<Dictionary<string, string>>();
+            // What the player's machine receives.
+            peer.m_rpc.Register<ZPackage>("Eldenheim_Balance", (rpc, pkg) =>
+                sent.Add(Enumerable.Range(0, pkg.ReadInt()).Select(_ => (pkg.ReadString(), pkg.ReadString())).ToDictionary(kv => kv.Item1, kv => kv.Item2)));
+            void Net(string method, object arg) => typeof(ZNet).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ZNet.instance, new[] { arg });
+            try
+            {
+                Net("OnNewConnection", peer);
+                Net("RPC_PeerInfo", peer.m_rpc);
+                Assert.Equal(was.ToString(), Assert.Single(sent)["KnockdownPercent"]);
+                Assert.DoesNotContain("LockOnRange", sent[0].Keys);
+
+                peer.m_rpc.Invoke("Eldenheim_BalanceSet", "KnockdownPercent", "65");
+                Assert.Equal(65, knockdown.Value);
+                Assert.Equal("65", sent.Last()["KnockdownPercent"]);
+            }
+            finally
+            {
+                ZNet.instance.GetPeers().Remove(peer);
+                knockdown.Value = was;
+            }
+        }
+
         /// <summary>A test run dropped in the engine's folder as commands.txt: each line runs in turn on the game's
         /// frames (a wait holds the rest back), and each answers in results.log.</summary>
         [Fact]
