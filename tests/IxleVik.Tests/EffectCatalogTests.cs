@@ -1,0 +1,42 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace IxleVik.Tests
+{
+    /// <summary>Named effects played on the player: discovering a Site of Grace plays the game's activation effect.</summary>
+    [Collection("Host")]
+    public class EffectCatalogTests
+    {
+        public EffectCatalogTests(BootedGame game) { Play.CloseMenu(); }
+
+        [Fact]
+        public void DiscoveringAGrace_PlaysItsEffectAtThePlayerForFifteenSeconds()
+        {
+            bool cheats = global::Console.instance.IsCheatsEnabled();
+            if (!cheats) Host.Game.Run("devcommands");
+            Player p = Player.m_localPlayer;
+            Host.Game.Run("spawn RS_SiteOfGraceWorld");
+            SiteOfGrace grace = Object.FindObjectsOfType<SiteOfGrace>().Last();
+            GameObject Effect() => Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.name == "fx_GP_Activation(Clone)");
+            try
+            {
+                Host.Game.Run("press E");
+                Assert.True(grace.Discovered);
+                GameObject fx = Effect();
+                Assert.NotNull(fx);
+                Assert.Equal(p.transform.position, fx.transform.position);
+                Assert.Null(fx.GetComponent<ZNetView>()?.GetZDO());     // local only
+                Host.Game.Run("wait 15.1");
+                Assert.Null(Effect());
+            }
+            finally
+            {
+                Object.Destroy(grace.gameObject);
+                SoulsData.ForgetGraces();
+                if (!cheats) Host.Game.Run("devcommands");
+                Host.Game.Run("wait 0.1");
+            }
+        }
+    }
+}
