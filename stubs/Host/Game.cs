@@ -56,6 +56,7 @@ namespace Host
             ZNet.SetWorld(new World("world"));
             UnityEngine.Object.Destroy(menu);
             HostLoop.Frame(FrameTime);
+            main.AddComponent<MonoUpdaters>();
             main.AddComponent<ZNet>();
             main.AddComponent<ZoneSystem>();
             main.AddComponent<EnvMan>();

@@ -105,9 +105,9 @@ public class Character : MonoBehaviour, IDestructible
         s_characters.Remove(this);
     }
 
-    protected virtual void FixedUpdate()
+    /// <summary>The character's physics step, which the game's updater runs for every character.</summary>
+    public virtual void CustomFixedUpdate(float dt)
     {
-        float dt = Time.fixedDeltaTime;
         if (m_dead) return;
         if (m_freezeTimer > 0f) m_freezeTimer -= dt;
         if (m_staggerTimer > 0f)

@@ -38,10 +38,9 @@ public class Humanoid : Character
         m_visEquipment = GetComponent<VisEquipment>();
     }
 
-    protected override void FixedUpdate()
+    public override void CustomFixedUpdate(float dt)
     {
-        base.FixedUpdate();
-        float dt = Time.fixedDeltaTime;
+        base.CustomFixedUpdate(dt);
         m_timeSinceLastAttack += dt;
         if (m_currentAttack != null)
         {

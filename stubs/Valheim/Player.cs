@@ -156,9 +156,8 @@ public class Player : Humanoid
         }
     }
 
-    protected override void FixedUpdate()
+    private void FixedUpdate()
     {
-        base.FixedUpdate();
         if (IsDead()) return;
         float dt = Time.fixedDeltaTime;
         UpdateStats(dt);

@@ -1159,10 +1159,14 @@ public class LightLod : MonoBehaviour
     public float m_lightDistance = 40f;
 }
 
-/// <summary>The game's central update loop for many components; the engine's own loop runs them here.</summary>
+/// <summary>The game's central update loop for many components: each physics step, every character's own step.</summary>
 public class MonoUpdaters : MonoBehaviour
 {
-    private void FixedUpdate() { }
+    private void FixedUpdate()
+    {
+        foreach (Character c in new List<Character>(Character.GetAllCharacters()))
+            if (c != null && c.isActiveAndEnabled) c.CustomFixedUpdate(Time.fixedDeltaTime);
+    }
     private void Update() { }
     private void LateUpdate() { }
 }

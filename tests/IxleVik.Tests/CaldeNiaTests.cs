@@ -248,6 +248,41 @@ namespace IxleVik.Tests
             });
         }
 
+        /// <summary>A fighter (the mimic the rs_mimic command calls, a copy of the player with the player's sword) is a
+        /// player body its brain drives through the engine: with an enemy at reach, it swings at it.</summary>
+        [Fact]
+        public void Fighter_DrivenByItsBrain_SwingsAtAnEnemyInReach()
+        {
+            WithSword(() =>
+            {
+                bool cheats = global::Console.instance.IsCheatsEnabled();
+                if (!cheats) Host.Game.Run("devcommands");
+                Player mimic = null;
+                Character foe = null;
+                try
+                {
+                    Host.Game.Run("rs_mimic 10");
+                    mimic = Player.GetAllPlayers().Single(p => Fighters.Is(p));
+                    foe = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), mimic.transform.position + mimic.transform.forward * 1.5f, Quaternion.identity).GetComponent<Character>();
+                    var fighter = Fighters.Of(mimic);
+                    bool swung = false;
+                    for (int i = 0; i < 150 && !swung; i++)
+                    {
+                        Host.Game.Run("wait 0.02");
+                        swung = fighter.Active && fighter.Sim.State == StateKind.Act && fighter.Sim.Act.Id.IsAttack;
+                    }
+                    Assert.True(swung);
+                    Assert.Same(foe, fighter.LockTarget);
+                }
+                finally
+                {
+                    if (mimic != null) Fighters.Despawn(mimic);
+                    if (foe != null) UnityEngine.Object.Destroy(foe.gameObject);
+                    if (!cheats) Host.Game.Run("devcommands");
+                }
+            });
+        }
+
         /// <summary>With the engine on, the other hand keeps its item: a battleaxe taken up beside a torch leaves the torch
         /// in the left hand, and a shield taken up beside the battleaxe leaves the battleaxe in the right.</summary>
         [Fact]
