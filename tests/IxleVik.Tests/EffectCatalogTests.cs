@@ -18,7 +18,9 @@ namespace IxleVik.Tests
             Player p = Player.m_localPlayer;
             Host.Game.Run("spawn RS_SiteOfGraceWorld");
             SiteOfGrace grace = Object.FindObjectsOfType<SiteOfGrace>().Last();
-            GameObject Effect() => Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.name == "fx_GP_Activation(Clone)");
+            GameObject[] Effects() => Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).Where(g => g.name == "fx_GP_Activation(Clone)").ToArray();
+            GameObject[] before = Effects();        // another test's, still playing
+            GameObject Effect() => Effects().Except(before).SingleOrDefault();
             try
             {
                 Host.Game.Run("press E");
