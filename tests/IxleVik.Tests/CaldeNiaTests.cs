@@ -130,6 +130,53 @@ namespace IxleVik.Tests
             });
         }
 
+        /// <summary>With the two-hand key (Use) held, the light attack key takes the sword in both hands instead of
+        /// swinging; the same again puts it back in one.</summary>
+        [Fact]
+        public void TwoHandKeyWithLightAttack_SwapsTheGrip()
+        {
+            WithSword(() =>
+            {
+                var me = Controller.Local;
+                void TwoHandLight()
+                {
+                    HostLoop.SetKey(KeyCode.E, true);
+                    HostLoop.Press(KeyCode.Mouse0);
+                    Host.Game.Run("wait 0.05");
+                    HostLoop.SetKey(KeyCode.E, false);
+                    Assert.False(me.Sim.Act.Id.IsAttack && me.Sim.State == StateKind.Act);
+                    Host.Game.Run("wait 1.5");
+                }
+                try
+                {
+                    TwoHandLight();
+                    Assert.Equal(Grip.TwoHandRight, me.Sim.Grip);
+                    TwoHandLight();
+                    Assert.Equal(Grip.OneHand, me.Sim.Grip);
+                }
+                finally { HostLoop.SetKey(KeyCode.E, false); }
+            });
+        }
+
+        /// <summary>A weapon's moveset, picked for it on the settings page, is the one the engine fights with at once.</summary>
+        [Fact]
+        public void MovesetPickedForAWeapon_IsTheOneItFightsWith()
+        {
+            WithSword(() =>
+            {
+                string own = WeaponMovesets.Own("SwordIron");
+                try
+                {
+                    WeaponMovesets.Set("SwordIron", "Uchigatana");
+                    Host.Game.Run("wait 0.05");
+                    Assert.Equal("Uchigatana", ErData.Weapons[Controller.Local.Sim.Weapon].Name);
+                }
+                finally { WeaponMovesets.Set("SwordIron", own); }
+                Host.Game.Run("wait 0.05");
+                Assert.Equal("Longsword", ErData.Weapons[Controller.Local.Sim.Weapon].Name);
+            });
+        }
+
         /// <summary>A greydwarf's blows on the player: skipped inside the roll's i-frames, taken on the raised guard
         /// (the block reaction plays), and one that takes half the player's health or more knocks the player down.</summary>
         [Fact]
