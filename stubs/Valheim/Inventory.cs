@@ -230,7 +230,13 @@ public class InventoryGrid : MonoBehaviour
 {
     private Inventory m_inventory;
 
+    /// <summary>Who hears a right click on one of the grid's cells.</summary>
+    public Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
+
     public void UpdateInventory(Inventory inventory) { m_inventory = inventory; }
+
+    /// <summary>A right click on a cell: the item there (or none) goes to who hears it.</summary>
+    public void RightClick(Vector2i pos) => m_onRightClick?.Invoke(this, m_inventory?.GetItemAt(pos.x, pos.y), pos);
 
     public Inventory GetInventory() => m_inventory;
 }
@@ -284,6 +290,8 @@ public class InventoryGui : MonoBehaviour
         instance = this;
         if (m_playerGrid == null) m_playerGrid = gameObject.AddComponent<InventoryGrid>();
         if (m_containerGrid == null) m_containerGrid = gameObject.AddComponent<InventoryGrid>();
+        m_playerGrid.m_onRightClick = OnRightClickItem;
+        m_containerGrid.m_onRightClick = OnRightClickItem;
     }
 
     private void OnDestroy()

@@ -369,5 +369,55 @@ namespace IxleVik.Tests
                 Assert.Equal(bare * 0.7f, Fall(), 2);
             });
         }
+    
+
+        /// <summary>
+        /// A craft records what the item really cost; at its station, Alt + right-click on it under the Grinding
+        /// Wheel breaks it down for three quarters of that.
+        /// </summary>
+        [Fact]
+        public void GrindingWheel_AltRightClickAtTheStationBreaksACraftDownForThreeQuartersOfItsCost()
+        {
+            var p = Player.m_localPlayer;
+            var inventory = p.GetInventory();
+            var gui = InventoryGui.instance;
+            WithCheats(() =>
+            {
+                var workbench = Spawn<CraftingStation>("piece_workbench");
+                var recipe = ScriptableObject.CreateInstance<Recipe>();
+                recipe.m_item = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>();
+                recipe.m_craftingStation = workbench;
+                recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 4 } };
+                ObjectDB.instance.m_recipes.Add(recipe);
+                inventory.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 4);
+                p.SetCraftingStation(workbench);
+                gui.Show(null);
+                try
+                {
+                    Wear("GrindingWheel");
+                    gui.SetRecipe(recipe, null);
+                    Host.Game.Run("wait 2.1");
+                    var club = inventory.GetAllItems().Single(i => i.m_shared.m_name == "$item_club");
+                    Assert.Equal(0, inventory.CountItems("$item_wood"));
+                    Assert.Equal("Wood:4", club.m_customData[KsEffectsCrafting.CostKey]);
+
+                    HostLoop.SetKey(KeyCode.LeftAlt, true);
+                    gui.m_playerGrid.RightClick(club.m_gridPos);
+                    HostLoop.SetKey(KeyCode.LeftAlt, false);
+                    Assert.Equal(0, inventory.CountItems("$item_club"));
+                    Assert.Equal(3, inventory.CountItems("$item_wood"));
+                }
+                finally
+                {
+                    HostLoop.SetKey(KeyCode.LeftAlt, false);
+                    gui.Hide();
+                    p.SetCraftingStation(null);
+                    ObjectDB.instance.m_recipes.Remove(recipe);
+                    inventory.RemoveItem("$item_club", inventory.CountItems("$item_club"));
+                    inventory.RemoveItem("$item_wood", inventory.CountItems("$item_wood"));
+                    ZNetScene.instance.Destroy(workbench.gameObject);
+                }
+            });
+        }
     }
 }
