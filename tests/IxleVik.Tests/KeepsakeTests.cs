@@ -398,14 +398,16 @@ namespace IxleVik.Tests
                     gui.SetRecipe(recipe, null);
                     Host.Game.Run("wait 2.1");
                     var club = inventory.GetAllItems().Single(i => i.m_shared.m_name == "$item_club");
-                    Assert.Equal(0, inventory.CountItems("$item_wood"));
-                    Assert.Equal("Wood:4", club.m_customData[KsEffectsCrafting.CostKey]);
+                    // At Crafting 40 the craft skill may refund the wood, and then the club cost nothing.
+                    int left = inventory.CountItems("$item_wood");
+                    Assert.Contains(left, new[] { 0, 4 });
+                    Assert.Equal(left == 0 ? "Wood:4" : "", club.m_customData[KsEffectsCrafting.CostKey]);
 
                     HostLoop.SetKey(KeyCode.LeftAlt, true);
                     gui.m_playerGrid.RightClick(club.m_gridPos);
                     HostLoop.SetKey(KeyCode.LeftAlt, false);
                     Assert.Equal(0, inventory.CountItems("$item_club"));
-                    Assert.Equal(3, inventory.CountItems("$item_wood"));
+                    Assert.Equal(left == 0 ? 3 : 4, inventory.CountItems("$item_wood"));
                 }
                 finally
                 {
