@@ -130,6 +130,53 @@ namespace IxleVik.Tests
             });
         }
 
+        /// <summary>With the two-hand key (Use) held, the light attack key takes the sword in both hands instead of
+        /// swinging; the same again puts it back in one.</summary>
+        [Fact]
+        public void TwoHandKeyWithLightAttack_SwapsTheGrip()
+        {
+            WithSword(() =>
+            {
+                var me = Controller.Local;
+                void TwoHandLight()
+                {
+                    HostLoop.SetKey(KeyCode.E, true);
+                    HostLoop.Press(KeyCode.Mouse0);
+                    Host.Game.Run("wait 0.05");
+                    HostLoop.SetKey(KeyCode.E, false);
+                    Assert.False(me.Sim.Act.Id.IsAttack && me.Sim.State == StateKind.Act);
+                    Host.Game.Run("wait 1.5");
+                }
+                try
+                {
+                    TwoHandLight();
+                    Assert.Equal(Grip.TwoHandRight, me.Sim.Grip);
+                    TwoHandLight();
+                    Assert.Equal(Grip.OneHand, me.Sim.Grip);
+                }
+                finally { HostLoop.SetKey(KeyCode.E, false); }
+            });
+        }
+
+        /// <summary>A weapon's moveset, picked for it on the settings page, is the one the engine fights with at once.</summary>
+        [Fact]
+        public void MovesetPickedForAWeapon_IsTheOneItFightsWith()
+        {
+            WithSword(() =>
+            {
+                string own = WeaponMovesets.Own("SwordIron");
+                try
+                {
+                    WeaponMovesets.Set("SwordIron", "Uchigatana");
+                    Host.Game.Run("wait 0.05");
+                    Assert.Equal("Uchigatana", ErData.Weapons[Controller.Local.Sim.Weapon].Name);
+                }
+                finally { WeaponMovesets.Set("SwordIron", own); }
+                Host.Game.Run("wait 0.05");
+                Assert.Equal("Longsword", ErData.Weapons[Controller.Local.Sim.Weapon].Name);
+            });
+        }
+
         /// <summary>A greydwarf's blows on the player: skipped inside the roll's i-frames, taken on the raised guard
         /// (the block reaction plays), and one that takes half the player's health or more knocks the player down.</summary>
         [Fact]
@@ -244,6 +291,41 @@ namespace IxleVik.Tests
                 {
                     CaldeNia.Settings.ToggleKey.Value = new BepInEx.Configuration.KeyboardShortcut();
                     CaldeNia.Settings.Enabled.Value = true;
+                }
+            });
+        }
+
+        /// <summary>A fighter (the mimic the rs_mimic command calls, a copy of the player with the player's sword) is a
+        /// player body its brain drives through the engine: with an enemy at reach, it swings at it.</summary>
+        [Fact]
+        public void Fighter_DrivenByItsBrain_SwingsAtAnEnemyInReach()
+        {
+            WithSword(() =>
+            {
+                bool cheats = global::Console.instance.IsCheatsEnabled();
+                if (!cheats) Host.Game.Run("devcommands");
+                Player mimic = null;
+                Character foe = null;
+                try
+                {
+                    Host.Game.Run("rs_mimic 10");
+                    mimic = Player.GetAllPlayers().Single(p => Fighters.Is(p));
+                    foe = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), mimic.transform.position + mimic.transform.forward * 1.5f, Quaternion.identity).GetComponent<Character>();
+                    var fighter = Fighters.Of(mimic);
+                    bool swung = false;
+                    for (int i = 0; i < 150 && !swung; i++)
+                    {
+                        Host.Game.Run("wait 0.02");
+                        swung = fighter.Active && fighter.Sim.State == StateKind.Act && fighter.Sim.Act.Id.IsAttack;
+                    }
+                    Assert.True(swung);
+                    Assert.Same(foe, fighter.LockTarget);
+                }
+                finally
+                {
+                    if (mimic != null) Fighters.Despawn(mimic);
+                    if (foe != null) UnityEngine.Object.Destroy(foe.gameObject);
+                    if (!cheats) Host.Game.Run("devcommands");
                 }
             });
         }
