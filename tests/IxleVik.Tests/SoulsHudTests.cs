@@ -4,7 +4,7 @@ using Xunit;
 
 namespace IxleVik.Tests
 {
-    /// <summary>The mod's HUD read-out in the booted game.</summary>
+    /// <summary>The mod's HUD in the booted game: the read-out and the graces' map pins.</summary>
     [Collection("Host")]
     public class SoulsHudTests
     {
@@ -42,6 +42,58 @@ namespace IxleVik.Tests
             {
                 Host.Game.Run("rs_runes set " + start);
                 if (!cheats) Host.Game.Run("devcommands");
+            }
+        }
+
+        private static Minimap.PinData[] GracePins() =>
+            HarmonyLib.Traverse.Create(Minimap.instance).Field<System.Collections.Generic.List<Minimap.PinData>>("m_pins").Value
+                .Where(pin => pin.m_type == Minimap.PinType.Icon0 && pin.m_icon == GraceIcon.Sprite).ToArray();
+
+        /// <summary>
+        /// In Elden Ring mode each discovered grace has a pin on the map, named "(respawn)" once rested at (unnamed,
+        /// under the default naming); the pins go with the mode.
+        /// </summary>
+        [Fact]
+        public void EldenRingMode_PinsTheDiscoveredGracesOnTheMap()
+        {
+            var p = Player.m_localPlayer;
+            Vector3 stood = p.transform.position;
+            bool cheats = global::Console.instance.IsCheatsEnabled();
+            if (!cheats) Host.Game.Run("devcommands");
+            Play.CloseMenu();
+            var before = Object.FindObjectsOfType<SiteOfGrace>();
+            Host.Game.Run("spawn RS_SiteOfGraceWorld");
+            SiteOfGrace grace = Object.FindObjectsOfType<SiteOfGrace>().Single(g => !before.Contains(g));
+            try
+            {
+                Plugin.EldenRingMode.Value = true;
+                Host.Game.Run("press E");
+                Host.Game.Run("wait 2.1");
+                Minimap.PinData pin = GracePins().Single();
+                Assert.Equal(grace.transform.position, pin.m_pos);
+                Assert.Equal("", pin.m_name);
+
+                Host.Game.Run("wait 0.05");
+                Host.Game.Run("press E");                   // rest: in Elden Ring mode the respawn point
+                if (ClassScreen.IsOpen) Host.Game.Run("press Escape");
+                Play.CloseMenu();
+                Host.Game.Run("wait 2.1");
+                Assert.Equal("(respawn)", GracePins().Single().m_name);
+
+                Plugin.EldenRingMode.Value = false;
+                Host.Game.Run("wait 2.1");
+                Assert.Empty(GracePins());
+            }
+            finally
+            {
+                Plugin.EldenRingMode.Value = false;
+                Object.Destroy(grace.gameObject);
+                SoulsData.ForgetGraces();
+                SoulsData.ClearGrace();
+                GraceRest.End();
+                p.transform.position = stood;
+                if (!cheats) Host.Game.Run("devcommands");
+                Host.Game.Run("wait 2.1");
             }
         }
     }

@@ -1,0 +1,49 @@
+using Xunit;
+
+namespace IxleVik.Tests
+{
+    /// <summary>The plug-in's live combat style switch in the booted game.</summary>
+    [Collection("Host")]
+    public class PluginTests
+    {
+        public PluginTests(BootedGame game) { }
+
+        /// <summary>Switched to Goo's Combat Overhaul, the Runeheim combat rules (a backstab's critical) are off; switched back, on again.</summary>
+        [Fact]
+        public void CombatStyle_SwitchedLive_TurnsTheRuneheimCombatOffAndOn()
+        {
+            var p = Player.m_localPlayer;
+            Play.CloseMenu();
+            ItemDrop.ItemData club = Play.Equip("Club");
+            CombatStyle style = Plugin.Combat.Value;
+            float Backstab()
+            {
+                Character skeleton = Play.Spawn("Skeleton");
+                skeleton.transform.rotation = p.transform.rotation;        // its back to the player
+                try
+                {
+                    p.AddStamina(100f);
+                    Host.Game.Run("press Mouse0");
+                    Host.Game.Run("wait 0.8");
+                    return skeleton.GetMaxHealth() - skeleton.GetHealth();
+                }
+                finally { Play.Remove(skeleton); }
+            }
+            try
+            {
+                float critical = Backstab();
+                Plugin.Combat.Value = CombatStyle.GoosCombatOverhaul;
+                float plain = Backstab();
+                Assert.True(plain > 0f);
+                Assert.True(critical > plain * 2f);
+                Plugin.Combat.Value = style;
+                Assert.True(Backstab() > plain * 2f);
+            }
+            finally
+            {
+                Plugin.Combat.Value = style;
+                Play.Drop(club);
+            }
+        }
+    }
+}
