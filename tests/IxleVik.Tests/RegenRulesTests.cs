@@ -14,6 +14,7 @@ namespace IxleVik.Tests
         {
             var p = Player.m_localPlayer;
             float regen = p.m_eiterRegen;
+            p.m_eiterRegen = 5f;                            // a fresh player's: the rule zeroes it for the session
             try
             {
                 p.UseEitr(p.GetMaxEitr());
