@@ -158,6 +158,44 @@ namespace IxleVik.Tests
             });
         }
 
+        /// <summary>With the engine's own dodge settings (sprint on the dodge key, the roll on its release): a tap rolls
+        /// when the key comes up, a hold sprints and never rolls.</summary>
+        [Fact]
+        public void DodgeKeyOnRelease_TapRolls_HoldSprints()
+        {
+            WithSword(() =>
+            {
+                var me = Controller.Local;
+                var (separate, trigger) = (CaldeNia.Settings.SeparateSprint.Value, CaldeNia.Settings.Dodge.Value);
+                CaldeNia.Settings.SeparateSprint.Value = false;
+                CaldeNia.Settings.Dodge.Value = DodgeTrigger.Release;
+                try
+                {
+                    HostLoop.SetKey(KeyCode.W, true);
+                    HostLoop.SetKey(KeyCode.LeftAlt, true);
+                    Host.Game.Run("wait 0.05");
+                    Assert.NotEqual(StateKind.Act, me.Sim.State);
+                    HostLoop.SetKey(KeyCode.LeftAlt, false);
+                    Host.Game.Run("wait 0.05");
+                    Assert.Equal((StateKind.Act, ActionTag.Roll), (me.Sim.State, me.Sim.Act.Id.Tag));
+                    Host.Game.Run("wait 1.5");
+
+                    HostLoop.SetKey(KeyCode.LeftAlt, true);
+                    Host.Game.Run("wait 0.5");
+                    Assert.True(me.Sim.Sprinting);
+                    HostLoop.SetKey(KeyCode.LeftAlt, false);
+                    Host.Game.Run("wait 0.05");
+                    Assert.NotEqual(StateKind.Act, me.Sim.State);
+                }
+                finally
+                {
+                    HostLoop.SetKey(KeyCode.LeftAlt, false);
+                    CaldeNia.Settings.SeparateSprint.Value = separate;
+                    CaldeNia.Settings.Dodge.Value = trigger;
+                }
+            });
+        }
+
         /// <summary>A weapon's moveset, picked for it on the settings page, is the one the engine fights with at once.</summary>
         [Fact]
         public void MovesetPickedForAWeapon_IsTheOneItFightsWith()
