@@ -16,8 +16,10 @@ namespace IxleVik.Tests
             Player p = Player.m_localPlayer;
             int limit = Plugin.GraceBuildLimit.Value;
             long craftRunes = SoulsData.CraftRunes;
+            Host.Game.Run("wait 5.1");              // the server's count of graces built so far
+            int built = BuiltGraceLimit.Count();
             Plugin.EldenRingMode.Value = true;
-            Plugin.GraceBuildLimit.Value = 1;
+            Plugin.GraceBuildLimit.Value = built + 1;
             SiteOfGrace.UpdateBuildable();
             Piece grace = ZNetScene.instance.GetPrefab(SiteOfGrace.PrefabName).GetComponent<Piece>();
             foreach (Piece.Requirement r in grace.m_resources) p.GetInventory().AddItem(r.m_resItem.gameObject, r.m_amount * 2);
@@ -32,13 +34,14 @@ namespace IxleVik.Tests
                 Host.Game.Run("wait 0.04");
                 Assert.Single(Built().Except(before));
                 Host.Game.Run("wait 5.1");          // the server's count
-                Assert.Equal(1, BuiltGraceLimit.Count());
-                Assert.Contains("Only 1 Site of Grace can be built in this world", Play.Shown("press Mouse0", "wait 0.04"));
+                Assert.Equal(built + 1, BuiltGraceLimit.Count());
+                Assert.Contains(built == 0 ? "Only 1 Site of Grace can be built in this world" : "Only " + (built + 1) + " Sites of Grace can be built in this world",
+                    Play.Shown("press Mouse0", "wait 0.04"));
                 Assert.Single(Built().Except(before));
             }
             finally
             {
-                foreach (SiteOfGrace built in Built().Except(before)) ZNetScene.instance.Destroy(built.gameObject);
+                foreach (SiteOfGrace g in Built().Except(before)) ZNetScene.instance.Destroy(g.gameObject);
                 p.SetSelectedPiece(null);
                 Play.Drop(hammer);
                 foreach (Piece.Requirement r in grace.m_resources) p.GetInventory().RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, p.GetInventory().CountItems(r.m_resItem.m_itemData.m_shared.m_name));
