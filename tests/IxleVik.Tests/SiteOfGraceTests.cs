@@ -28,6 +28,7 @@ namespace IxleVik.Tests
             if (!cheats) Host.Game.Run("devcommands");
             var p = Player.m_localPlayer;
             Vector3 stood = p.transform.position;
+            Plugin.EldenRingMode.Value = true;              // the world's graces are Elden Ring mode's
             SiteOfGrace grace = Spawn<SiteOfGrace>("RS_SiteOfGraceWorld");
             Character enemy = null;
             try
@@ -68,10 +69,66 @@ namespace IxleVik.Tests
                 if (enemy != null) Object.Destroy(enemy.gameObject);
                 Object.Destroy(grace.gameObject);
                 SoulsData.ForgetGraces();
+                SoulsData.ClearGrace();
+                Plugin.EldenRingMode.Value = false;
                 GraceRest.End();
                 p.transform.position = stood;
                 if (!cheats) Host.Game.Run("devcommands");
                 Host.Game.Run("wait 1");                    // the camera pans back
+            }
+        }
+
+        /// <summary>A world grace that stands under the ground is lifted onto it a few seconds after it appears.</summary>
+        [Fact]
+        public void BuriedWorldGrace_IsLiftedOntoTheGround()
+        {
+            bool cheats = global::Console.instance.IsCheatsEnabled();
+            if (!cheats) Host.Game.Run("devcommands");
+            Plugin.EldenRingMode.Value = true;
+            SiteOfGrace grace = Spawn<SiteOfGrace>("RS_SiteOfGraceWorld");
+            try
+            {
+                Vector3 at = grace.transform.position;
+                float ground = ZoneSystem.instance.GetGroundHeight(at);
+                grace.transform.position = new Vector3(at.x, ground - 2f, at.z);
+                Host.Game.Run("wait 6.2");
+                Assert.Equal(ground, grace.transform.position.y, 3);
+                Assert.Equal(ground, grace.GetComponent<ZNetView>().GetZDO().GetPosition().y, 3);
+            }
+            finally
+            {
+                Object.Destroy(grace.gameObject);
+                Plugin.EldenRingMode.Value = false;
+                if (!cheats) Host.Game.Run("devcommands");
+                Host.Game.Run("wait 0.02");
+            }
+        }
+
+        /// <summary>
+        /// The hammer's grace costs a portal's price in Elden Ring mode, and isn't buildable where the world allows no
+        /// built graces; out of the mode it is buildable for stone and wood.
+        /// </summary>
+        [Fact]
+        public void GracePiece_FollowsTheModeAndTheWorldsLimit()
+        {
+            Piece piece = ZNetScene.instance.GetPrefab(SiteOfGrace.PrefabName).GetComponent<Piece>();
+            int limit = Plugin.GraceBuildLimit.Value;
+            try
+            {
+                Plugin.GraceBuildLimit.Value = 0;                   // no built graces in this world
+                Plugin.EldenRingMode.Value = true;
+                Assert.False(piece.m_enabled);
+                Assert.Equal(new[] { "FineWood20", "GreydwarfEye10", "SurtlingCore2" }, piece.m_resources.Select(r => r.m_resItem.name + r.m_amount));
+
+                Plugin.EldenRingMode.Value = false;
+                Assert.True(piece.m_enabled);
+                Assert.Equal(new[] { "Stone10", "Wood10" }, piece.m_resources.Select(r => r.m_resItem.name + r.m_amount));
+            }
+            finally
+            {
+                Plugin.EldenRingMode.Value = false;
+                Plugin.GraceBuildLimit.Value = limit;
+                SiteOfGrace.UpdateBuildable();
             }
         }
     }
