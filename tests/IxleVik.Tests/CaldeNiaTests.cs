@@ -215,6 +215,41 @@ namespace IxleVik.Tests
             });
         }
 
+        /// <summary>Another player's body, owned by another machine, is posed by the engine from what that machine
+        /// publishes in the body's ZDO (here the local player's own state, copied over as the network would): it
+        /// rolls when the local player rolls.</summary>
+        [Fact]
+        public void AnotherMachinesPlayer_IsPosedFromItsPublishedState()
+        {
+            WithSword(() =>
+            {
+                var other = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Me.transform.position + Me.transform.right * 3f, Quaternion.identity).GetComponent<Player>();
+                try
+                {
+                    ZDO mine = Me.GetComponent<ZNetView>().GetZDO(), theirs = other.GetComponent<ZNetView>().GetZDO();
+                    theirs.SetOwner(mine.GetOwner() + 1);
+                    void Synced(float seconds)
+                    {
+                        for (float t = 0f; t < seconds; t += Host.Game.FrameTime)
+                        {
+                            theirs.Set("eh_pose".GetStableHashCode(), mine.GetByteArray("eh_pose".GetStableHashCode()));
+                            theirs.Set("eh_data".GetStableHashCode(), mine.GetInt("eh_data".GetStableHashCode()));
+                            Host.Game.Run("wait " + Host.Game.FrameTime.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                        }
+                    }
+                    var body = other.GetComponent<Controller>();
+                    Synced(0.1f);
+                    Assert.True(body.Active);
+                    Assert.Equal(StateKind.Ground, body.Sim.State);
+                    HostLoop.SetKey(KeyCode.W, true);
+                    HostLoop.Press(KeyCode.LeftAlt);
+                    Synced(0.2f);
+                    Assert.Equal((StateKind.Act, ActionId.Roll(Load.Light, CaldeNia.Sim.Dir.Front)), (body.Sim.State, body.Sim.Act.Id));
+                }
+                finally { UnityEngine.Object.Destroy(other.gameObject); }
+            });
+        }
+
         /// <summary>A greydwarf's blows on the player: skipped inside the roll's i-frames, taken on the raised guard
         /// (the block reaction plays), and one that takes half the player's health or more knocks the player down.</summary>
         [Fact]
