@@ -1,3 +1,6 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using RuneheimCore;
 using Xunit;
@@ -46,6 +49,30 @@ namespace IxleVik.Tests
             }
             Assert.False(CombatOnly.Setting.Value);
             Assert.Equal("", warning.Shown);
+        }
+
+        /// <summary>
+        /// Saved on, Souls Combat Only rules the next start (the host program run afresh): the plug-in loads in that
+        /// mode, the HUD stays away and a Site of Grace does nothing.
+        /// </summary>
+        [Fact]
+        public void SavedOn_TheNextStartRunsOnlyTheCombat()
+        {
+            string run = Path.Combine(Path.GetTempPath(), "ixlevik-combatonly-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(run, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(run, "BepInEx", "config", Plugin.Guid + ".cfg"), "[Systems]\nSouls Combat Only = true\n");
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            start.ArgumentList.Add(typeof(Host.Game).Assembly.Location);
+            start.ArgumentList.Add(run);
+            using Process host = Process.Start(start);
+            host.StandardInput.Write("devcommands\nspawn RS_SiteOfGraceWorld\nwait 1\npress E\nwait 0.1\n");
+            host.StandardInput.Close();
+            string shown = host.StandardOutput.ReadToEnd();
+            host.WaitForExit();
+            Assert.Contains("loaded (Souls Combat Only).", shown);
+            Assert.Contains("Spawning object RS_SiteOfGraceWorld", shown);
+            Assert.DoesNotContain("[hud] Runes", shown);
+            Assert.DoesNotContain("LOST GRACE DISCOVERED", shown);
         }
     }
 }
