@@ -534,4 +534,6 @@ public class ZInput : MonoBehaviour
     public static float GetJoyLeftStickY() => 0f;
     /// <summary>The mouse wheel's turn this frame.</summary>
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
+    /// <summary>The mouse's motion this frame.</summary>
+    public static Vector2 GetMouseDelta() => Mouse.current.delta.ReadValue();
 }

@@ -256,7 +256,7 @@ public class PlayerController : MonoBehaviour
     private void LateUpdate()
     {
         if (m_character == null || !TakeInput(true)) return;
-        Vector2 look = new Vector2(ZInput.GetJoyRightStickX() * m_gamepadSens, 0f);
+        Vector2 look = ZInput.GetMouseDelta() + new Vector2(ZInput.GetJoyRightStickX() * m_gamepadSens, 0f);
         m_character.SetMouseLook(look);
     }
 }

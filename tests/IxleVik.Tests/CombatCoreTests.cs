@@ -13,18 +13,26 @@ namespace IxleVik.Tests
         public CombatCoreTests(BootedGame game) { Play.CloseMenu(); }
 
         [Fact]
-        public void LockOnKey_LocksOntoTheEnemyInFrontAndReleases()
+        public void LockOnKey_LocksOntoTheEnemyInFront_TheWheelAndAFlickSwitch_AndItReleases()
         {
-            Character greydwarf = Play.Spawn("Greydwarf");
+            Player p = Player.m_localPlayer;
+            Character ahead = Play.Spawn("Greydwarf"), right = Play.Spawn("Greydwarf");
+            right.transform.position = p.transform.position + p.transform.forward * 4f + p.transform.right * 2f;
             try
             {
                 Host.Game.Run("press Q");
-                Assert.Same(greydwarf, LockOn.Target);
+                Assert.Same(ahead, LockOn.Target);
+                HostLoop.SetMouse(Vector2.zero, Vector2.zero, new Vector2(0f, LockScroll.Reverse.Value ? -1f : 1f));
+                Host.Game.Run("wait 0.02");
+                Assert.Same(right, LockOn.Target);
+                HostLoop.SetMouse(Vector2.zero, new Vector2(-40f, 0f), Vector2.zero);
+                Host.Game.Run("wait 0.02");
+                Assert.Same(ahead, LockOn.Target);
                 Host.Game.Run("press Q");
                 Host.Game.Run("wait 0.1");      // a key pressed again goes down once it has been up a frame
                 Assert.Null(LockOn.Target);
             }
-            finally { Play.Remove(greydwarf); LockOn.Target = null; }
+            finally { Play.Remove(ahead); Play.Remove(right); LockOn.Target = null; }
         }
 
         [Fact]
