@@ -69,6 +69,7 @@ namespace IxleVik.Tests
             host.StandardInput.Close();
             string shown = host.StandardOutput.ReadToEnd();
             host.WaitForExit();
+            Directory.Delete(run, true);
             Assert.Contains("loaded (Souls Combat Only).", shown);
             Assert.Contains("Spawning object RS_SiteOfGraceWorld", shown);
             Assert.DoesNotContain("[hud] Runes", shown);
