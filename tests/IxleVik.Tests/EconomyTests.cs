@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -95,6 +96,54 @@ namespace IxleVik.Tests
             Assert.Contains("Slash <b>", tip);
             Assert.Contains("Requires</color>", tip);
             Assert.DoesNotContain("Scaling", ItemDrop.ItemData.GetTooltip(ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData, 1, false, 0f));
+        }
+
+        [Fact]
+        public void InEldenRingMode_DeathRespawnsAtTheGraceLastRestedAt_UntilABedIsSet()
+        {
+            bool cheats = global::Console.instance.IsCheatsEnabled();
+            if (!cheats) Host.Game.Run("devcommands");
+            Player p = Player.m_localPlayer;
+            Vector3 stood = p.transform.position;
+            Plugin.EldenRingMode.Value = true;
+            Host.Game.Run("spawn RS_SiteOfGraceWorld");
+            SiteOfGrace grace = Object.FindObjectsOfType<SiteOfGrace>().OrderBy(g => Vector3.Distance(g.transform.position, stood)).First();
+            Character greydwarf = null;
+            try
+            {
+                Host.Game.Run("press E");               // found
+                Host.Game.Run("wait 0.1");
+                Host.Game.Run("press E");               // rested: the respawn point
+                LevelScreen.Close();
+                GraceRest.End();
+                Assert.True(SoulsData.TryGetGrace(out Vector3 spawn));
+                Assert.Equal(grace.SpawnPoint, spawn);
+                greydwarf = Play.Spawn("Greydwarf");
+                Play.Hit(greydwarf, 100000f);
+                Assert.True(p.IsDead());
+                Host.Game.Run("wait 10.5");
+                Assert.NotSame(p, Player.m_localPlayer);
+                Assert.Equal(grace.SpawnPoint, Player.m_localPlayer.transform.position);
+                Assert.Equal(Flask.MaxCharges, Flask.Left);             // refilled on arrival
+                global::Game.instance.GetPlayerProfile().SetCustomSpawnPoint(stood);    // slept in a bed
+                Assert.False(SoulsData.TryGetGrace(out _));
+            }
+            finally
+            {
+                if (Player.m_localPlayer == null || Player.m_localPlayer.IsDead()) { global::Game.instance.RequestRespawn(0f, true); Host.Game.Run("wait 0.1"); }
+                global::Game.instance.GetPlayerProfile().ClearCustomSpawnPoint();
+                if (greydwarf != null) Play.Remove(greydwarf);
+                LevelScreen.Close();
+                GraceRest.End();
+                Object.Destroy(grace.gameObject);
+                SoulsData.ForgetGraces();
+                SoulsData.ClearGrace();
+                Plugin.EldenRingMode.Value = false;
+                Player.m_localPlayer.transform.position = stood;
+                Player.m_localPlayer.SetHealth(Player.m_localPlayer.GetMaxHealth());
+                if (!cheats) Host.Game.Run("devcommands");
+                Host.Game.Run("wait 2.1");              // the world's graces go with Elden Ring mode
+            }
         }
     }
 }
