@@ -23,6 +23,7 @@ namespace IxleVik.Tests
                 s[(int)Stat.Strength] = strength;
                 SoulsData.SetStats(s);
                 p.AddStamina(100f);
+                UnityEngine.Random.InitState(1);     // the same roll of the skill's damage range for both swings
                 Character skeleton = Play.Spawn("Skeleton");
                 try { return float.Parse(Regex.Match(Play.Shown("press Mouse0", "wait 0.8"), @"\[Normal text\] (\d+)").Groups[1].Value); }
                 finally { Play.Remove(skeleton); }

@@ -38,13 +38,14 @@ namespace IxleVik.ErPort
         const double DefaultRadius = 0.3;
 
         /// <summary>The weapons of the table, in its order, with the regulation row each one's
-        /// numbers are read from: the moveset classes, the added movesets, then the shield.</summary>
+        /// numbers are read from: the moveset classes, the added movesets, then the shield. Names are
+        /// the data's, which the engine's menu shows under others (CaldeNia.Settings.DataName).</summary>
         public static readonly (string Name, int Id)[] Weapons = new (string, int)[]
         {
             ("Dagger", 1000000), ("Erdsteel Dagger", 1140000), ("Smithscript Dagger", 62500000), ("Longsword", 2000000),
             ("Warhawk's Talon", 2540000), ("Carian Knight's Sword", 2190000), ("Milady", 67500000), ("Claymore", 3180000),
-            ("Knight's Greatsword", 3040000), ("Colossal Sword", 4000000), ("Rapier", 5000000), ("Heavy Thrusting Sword", 6000000),
-            ("Great Épée", 6000000), ("Curved Sword", 7000000), ("Shamshir", 7030000), ("Curved Greatsword", 8000000),
+            ("Inseparable Sword", 3040000), ("Greatsword", 4000000), ("Rapier", 5000000), ("Heavy Thrusting Sword", 6000000),
+            ("Great Epee", 6000000), ("Curved Sword", 7000000), ("Shamshir", 7030000), ("Curved Greatsword", 8000000),
             ("Zamor Curved Sword", 8100000), ("Uchigatana", 9000000), ("Serpentbone Blade", 9060000), ("Meteoric Ore Blade", 9070000),
             ("Great Katana", 66500000), ("Rakshasa's Great Katana", 66520000), ("Twinblade", 10000000), ("Godskin Peeler", 10010000),
             ("Battle Axe", 14000000), ("Hand Axe", 14020000), ("Warped Axe", 14050000), ("Smithscript Axe", 14500000),
