@@ -50,6 +50,7 @@ public class Humanoid : Character
                 m_previousAttack = m_currentAttack;
                 m_currentAttack = null;
                 m_timeSinceLastAttack = 0f;
+                if (m_animator != null) m_animator.speed = 1f;     // what plays next plays at its own pace
             }
         }
         if (m_blocking) m_blockTimer += dt;

@@ -145,5 +145,39 @@ namespace IxleVik.Tests
                 Host.Game.Run("wait 2.1");              // the world's graces go with Elden Ring mode
             }
         }
+
+        [Fact]
+        public void Dexterity_QuickensTheSwingsOfWeaponsThatScaleWithIt()
+        {
+            Player p = Player.m_localPlayer;
+            int[] stats = (int[])SoulsData.StatValues.Clone();
+            ItemDrop.ItemData knife = Play.Equip("KnifeFlint");
+            Animator animator = p.GetComponentInChildren<Animator>();
+            float Swing()
+            {
+                p.AddStamina(p.GetMaxStamina());
+                Host.Game.Run("press Mouse0");
+                Host.Game.Run("wait 0.1");
+                Assert.True(p.InAttack());
+                float speed = animator.speed;
+                Host.Game.Run("wait 1");
+                return speed;
+            }
+            try
+            {
+                Assert.True(Stats.ScalesWith(knife, Stat.Dexterity));
+                var quick = (int[])stats.Clone();
+                quick[(int)Stat.Dexterity] = 40;
+                SoulsData.SetStats(quick);
+                Assert.Equal(1f + Stats.AttackSpeedBonus(SoulsData.EffStats), Swing(), 3);
+                Assert.True(Stats.AttackSpeedBonus(SoulsData.EffStats) > 0f);
+                Assert.Equal(1f, animator.speed);       // back to normal after the swing
+            }
+            finally
+            {
+                SoulsData.SetStats(stats);
+                Play.Drop(knife);
+            }
+        }
     }
 }
