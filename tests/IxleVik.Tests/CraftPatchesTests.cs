@@ -57,5 +57,32 @@ namespace IxleVik.Tests
                 Host.Game.Run("wait 0.02");
             }
         }
+
+        [Fact]
+        public void CraftSkills_LengthenTheFoodEaten_AndQuickenCrafting()
+        {
+            Player p = Player.m_localPlayer;
+            int[] craft = (int[])SoulsData.CraftValues.Clone();
+            float duration = InventoryGui.instance.m_craftDuration;
+            var skilled = (int[])craft.Clone();
+            skilled[(int)CraftSkill.Cooking] = 20;
+            skilled[(int)CraftSkill.Crafting] = 20;
+            SoulsData.SetCraftValues(skilled);
+            try
+            {
+                Host.Game.Run("wait 0.02");
+                Assert.Equal(duration / (1f - CraftSkills.CraftSpeed(craft)) * (1f - 20 * Plugin.CraftingSpeedPerPoint.Value / 100f), InventoryGui.instance.m_craftDuration, 3);
+                p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("CookedMeat"), 1);
+                p.UseItem(null, p.GetInventory().GetAllItems().Last(), true);      // eaten
+                Player.Food food = p.GetFoods().Single(f => f.m_name == "CookedMeat");
+                Assert.Equal(1200f * (1f + 20 * Plugin.CookingDurationPerPoint.Value / 100f), food.m_time, 1);
+            }
+            finally
+            {
+                SoulsData.SetCraftValues(craft);
+                p.GetFoods().RemoveAll(f => f.m_name == "CookedMeat");
+                Host.Game.Run("wait 0.02");
+            }
+        }
     }
 }
