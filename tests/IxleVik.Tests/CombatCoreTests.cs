@@ -22,6 +22,7 @@ namespace IxleVik.Tests
             {
                 Host.Game.Run("press Q");
                 Assert.Same(ahead, LockOn.Target);
+                Assert.True(GameObject.Find("IxleVik_LockOn").activeSelf);     // the reticle on it
                 HostLoop.SetMouse(Vector2.zero, Vector2.zero, new Vector2(0f, LockScroll.Reverse.Value ? -1f : 1f));
                 Host.Game.Run("wait 0.02");
                 Assert.Same(right, LockOn.Target);

@@ -103,5 +103,40 @@ namespace IxleVik.Tests
             }
             finally { p.SetHealth(p.GetMaxHealth()); Play.Remove(greydwarf); }
         }
+
+        [Fact]
+        public void HeavyRightAfterABlock_IsAGuardCounter()
+        {
+            Player p = Player.m_localPlayer;
+            Character greydwarf = Play.Spawn("Greydwarf");
+            ItemDrop.ItemData sword = Play.Equip("SwordIron");
+            p.AddStamina(p.GetMaxStamina());
+            try
+            {
+                HostLoop.SetKey(KeyCode.Mouse1, true);
+                Host.Game.Run("wait 0.3");
+                Play.Hit(greydwarf, 5f, blockable: true);
+                HostLoop.SetKey(KeyCode.Mouse1, false);
+                Host.Game.Run("press Mouse2");
+                Host.Game.Run("wait 0.04");
+                Assert.True(AttackState.GuardCounter);
+                AttackState.Bonuses(out float damage, out float stance);
+                Assert.Equal(1f + CombatConfig2.GuardCounterBonus.Value, damage, 3);
+                Assert.Equal(2f, stance, 3);            // double stance damage
+                Host.Game.Run("wait 1.5");
+                p.AddStamina(p.GetMaxStamina());
+                Host.Game.Run("press Mouse2");          // long after the block: a plain heavy
+                Host.Game.Run("wait 0.04");
+                Assert.False(AttackState.GuardCounter);
+                Host.Game.Run("wait 1");
+            }
+            finally
+            {
+                HostLoop.SetKey(KeyCode.Mouse1, false);
+                p.SetHealth(p.GetMaxHealth());
+                Play.Drop(sword);
+                Play.Remove(greydwarf);
+            }
+        }
     }
 }
