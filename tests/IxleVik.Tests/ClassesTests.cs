@@ -1,6 +1,5 @@
 using System.Linq;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace IxleVik.Tests
@@ -10,9 +9,6 @@ namespace IxleVik.Tests
     public class ClassesTests
     {
         public ClassesTests(BootedGame game) { Play.CloseMenu(); }
-
-        private static void Click(string label) =>
-            GameObject.Find("IxleVik_ClassScreen").GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>().text == label).onClick.Invoke();
 
         [Fact]
         public void FirstRest_PicksAClass_WhichAddsTenAndItsBonusToEachStat()
@@ -24,16 +20,15 @@ namespace IxleVik.Tests
             int[] stats = (int[])SoulsData.StatValues.Clone();
             string chosen = Classes.Chosen;
             SoulsData.SetString("Class", "");
-            Host.Game.Run("spawn RS_SiteOfGraceWorld");
-            SiteOfGrace grace = Object.FindObjectsOfType<SiteOfGrace>().Last();
+            SiteOfGrace grace = Play.Spawn<SiteOfGrace>("RS_SiteOfGraceWorld");
             try
             {
                 Host.Game.Run("press E");               // found
                 Host.Game.Run("wait 0.1");
                 Host.Game.Run("press E");               // rested
                 Assert.True(ClassScreen.IsOpen);
-                Click("Dvergr Runecaster");
-                Click("Choose");
+                Play.Click("IxleVik_ClassScreen", "Dvergr Runecaster");
+                Play.Click("IxleVik_ClassScreen", "Choose");
                 Assert.Equal("Dvergr Runecaster", Classes.Chosen);
                 int[] bonus = Classes.Bonus(Classes.All[4]);     // Mind and Intelligence above 10, capped at 5
                 Assert.Equal(stats.Select((v, i) => System.Math.Min(99, v + 10 + bonus[i])), SoulsData.StatValues);

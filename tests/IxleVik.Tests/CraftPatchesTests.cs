@@ -17,9 +17,8 @@ namespace IxleVik.Tests
             long start = SoulsData.CraftRunes, before = start;
             bool cheats = global::Console.instance.IsCheatsEnabled();
             if (!cheats) Host.Game.Run("devcommands");
-            Host.Game.Run("spawn piece_workbench");
+            CraftingStation workbench = Play.Spawn<CraftingStation>("piece_workbench");
             if (!cheats) Host.Game.Run("devcommands");
-            CraftingStation workbench = Object.FindObjectsOfType<CraftingStation>().Last();
             var recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.m_item = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>();
             recipe.m_craftingStation = workbench;

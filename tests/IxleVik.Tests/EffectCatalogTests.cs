@@ -16,8 +16,7 @@ namespace IxleVik.Tests
             bool cheats = global::Console.instance.IsCheatsEnabled();
             if (!cheats) Host.Game.Run("devcommands");
             Player p = Player.m_localPlayer;
-            Host.Game.Run("spawn RS_SiteOfGraceWorld");
-            SiteOfGrace grace = Object.FindObjectsOfType<SiteOfGrace>().Last();
+            SiteOfGrace grace = Play.Spawn<SiteOfGrace>("RS_SiteOfGraceWorld");
             GameObject[] Effects() => Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).Where(g => g.name == "fx_GP_Activation(Clone)").ToArray();
             GameObject[] before = Effects();        // another test's, still playing
             GameObject Effect() => Effects().Except(before).SingleOrDefault();

@@ -16,7 +16,7 @@ namespace IxleVik.Tests
         [Fact]
         public void BuildButton_StopsWithItsOwnError_WithoutAnInstall_AndAtTheOodleDllOfAMadeUpOne()
         {
-            var page = RuneheimCore.RhSettings.Pages.Single(p => p.Id == "rs_systems");
+            var page = Play.Page("rs_systems");
             var build = page.Rows.Single(r => r.Kind == RuneheimCore.RhSettings.Kind.Button && r.Title == "Build Elden Ring data");
             var status = page.Rows.First(r => r.Shown != null && r.Shown.Contains("Elden Ring combat:"));
             Assert.True(IxleVik.Plugin.Instance.Config.TryGetEntry("Elden Ring", "Game folder", out ConfigEntry<string> folder));

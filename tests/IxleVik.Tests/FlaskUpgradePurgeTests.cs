@@ -24,7 +24,7 @@ namespace IxleVik.Tests
             try
             {
                 Host.Game.Run("spawn RS_GoldenSeed");
-                Assert.Equal("Spawning object RS_GoldenSeed", global::Console.instance.m_chatBuffer[^1]);
+                Assert.Equal("Spawning object RS_GoldenSeed", Play.LastLine);
                 Host.Game.Run("wait 0.1");
                 Assert.Equal(0, OnGround());
 

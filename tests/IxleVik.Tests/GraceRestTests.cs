@@ -1,6 +1,4 @@
-using System.Linq;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace IxleVik.Tests
@@ -19,17 +17,14 @@ namespace IxleVik.Tests
             if (Menu.IsVisible()) Host.Game.Run("press Escape");   // a pause menu another test left open
             Player p = Player.m_localPlayer;
             Vector3 stood = p.transform.position;
-            Host.Game.Run("spawn " + SiteOfGrace.PrefabName);      // a built grace: the world's own plan never takes it away
-            SiteOfGrace grace = Object.FindObjectsOfType<SiteOfGrace>().Last();
+            SiteOfGrace grace = Play.Spawn<SiteOfGrace>(SiteOfGrace.PrefabName);      // a built grace: the world's own plan never takes it away
             Transform cam = GameCamera.instance.transform;
             try
             {
                 Host.Game.Run("press E");               // found
                 Host.Game.Run("wait 0.1");
                 Host.Game.Run("press E");               // rested
-                if (ClassScreen.IsOpen)
-                    GameObject.Find("IxleVik_ClassScreen").GetComponentsInChildren<Button>()
-                        .First(b => b.gameObject.activeInHierarchy && b.GetComponentInChildren<Text>().text == "Choose").onClick.Invoke();
+                if (ClassScreen.IsOpen) Play.Click("IxleVik_ClassScreen", "Choose");
                 Assert.True(GraceRest.Active);
                 Assert.True(p.InEmote());
                 Assert.Equal(Plugin.SitDistance.Value, Vector3.Distance(Flat(p.transform.position), Flat(grace.transform.position)), 2);

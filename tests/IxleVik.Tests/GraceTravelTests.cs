@@ -1,6 +1,4 @@
-using System.Linq;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace IxleVik.Tests
@@ -11,10 +9,6 @@ namespace IxleVik.Tests
     {
         public GraceTravelTests(BootedGame game) { }
 
-        private static void Click(string screen, string label) =>
-            GameObject.Find(screen).GetComponentsInChildren<Button>()
-                .First(b => b.gameObject.activeInHierarchy && b.GetComponentInChildren<Text>().text == label).onClick.Invoke();
-
         [Fact]
         public void TravelButton_ThenAClickOnADiscoveredGraceOnTheMap_TakesThePlayerThere()
         {
@@ -23,8 +17,7 @@ namespace IxleVik.Tests
             if (Menu.IsVisible()) Host.Game.Run("press Escape");   // a pause menu another test left open
             Player p = Player.m_localPlayer;
             Vector3 stood = p.transform.position, far = stood + new Vector3(300f, 0f, 200f);
-            Host.Game.Run("spawn " + SiteOfGrace.PrefabName);      // a built grace: the world's own plan never takes it away
-            SiteOfGrace grace = Object.FindObjectsOfType<SiteOfGrace>().Last();
+            SiteOfGrace grace = Play.Spawn<SiteOfGrace>(SiteOfGrace.PrefabName);      // a built grace: the world's own plan never takes it away
             Plugin.EldenRingMode.Value = true;
             try
             {
@@ -32,10 +25,10 @@ namespace IxleVik.Tests
                 Host.Game.Run("press E");               // found
                 Host.Game.Run("wait 0.1");
                 Host.Game.Run("press E");               // rested
-                if (ClassScreen.IsOpen) Click("IxleVik_ClassScreen", "Choose");
+                if (ClassScreen.IsOpen) Play.Click("IxleVik_ClassScreen", "Choose");
                 Assert.True(LevelScreen.IsOpen);
 
-                Click("IxleVik_LevelScreen", "Travel");
+                Play.Click("IxleVik_LevelScreen", "Travel");
                 Assert.True(Minimap.IsOpen());
                 Vector3 off = (far - p.transform.position) / Minimap.instance.m_pixelSize;   // the map opens on the player
                 HostLoop.SetMouse(new Vector2(Screen.width / 2f + off.x, Screen.height / 2f + off.z), Vector2.zero, Vector2.zero);

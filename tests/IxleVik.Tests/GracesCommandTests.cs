@@ -12,7 +12,7 @@ namespace IxleVik.Tests
         private static string Said(string line)
         {
             Host.Game.Run(line);
-            return global::Console.instance.m_chatBuffer[^1];
+            return Play.LastLine;
         }
 
         private static int Count(string text, string pattern) => int.Parse(Regex.Match(text, pattern).Groups[1].Value);

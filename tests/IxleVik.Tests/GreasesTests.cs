@@ -24,7 +24,7 @@ namespace IxleVik.Tests
             {
                 bag.AddItem(ObjectDB.instance.GetItemPrefab("RS_Grease_Frost"), 1);
                 ItemDrop.ItemData grease = bag.GetAllItems().Single(i => i.m_dropPrefab.name == "RS_Grease_Frost");
-                Assert.Contains("[Center] Hold a weapon to coat it.", SoulsItemsTests.Said(() => p.UseItem(bag, grease, true)));
+                Assert.Contains("[Center] Hold a weapon to coat it.", Play.Shown(() => p.UseItem(bag, grease, true)));
                 Assert.Null(Greases.Coat(p));
 
                 p.EquipItem(club);

@@ -12,12 +12,7 @@ namespace IxleVik.Tests
         public BootedGame()
         {
             string run = Path.Combine(Path.GetTempPath(), "ixlevik-host-" + Guid.NewGuid().ToString("N"));
-            TextWriter console = System.Console.Out;
-            var output = new StringWriter();
-            System.Console.SetOut(output);
-            try { Host.Game.Boot(run); }
-            finally { System.Console.SetOut(console); }
-            Output = output.ToString();
+            Output = Play.Shown(() => Host.Game.Boot(run));
         }
     }
 
@@ -53,10 +48,10 @@ namespace IxleVik.Tests
         {
             if (global::Console.instance.IsCheatsEnabled()) Host.Game.Run("devcommands");   // cheats off, as in a new game
             Host.Game.Run("rs_runes");
-            Assert.DoesNotContain("Runes:", global::Console.instance.m_chatBuffer[^1]);
+            Assert.DoesNotContain("Runes:", Play.LastLine);
             Host.Game.Run("devcommands");
             Host.Game.Run("rs_runes");
-            Assert.Equal($"Runes: {SoulsData.Runes:N0}", global::Console.instance.m_chatBuffer[^1]);
+            Assert.Equal($"Runes: {SoulsData.Runes:N0}", Play.LastLine);
         }
     }
 }

@@ -14,8 +14,6 @@ namespace IxleVik.Tests
     {
         public KeepsakeTests(BootedGame game) { }
 
-        private static string Last => global::Console.instance.m_chatBuffer[^1];
-
         /// <summary>Runs the test with cheats on, then empties the slots and puts the craft levels back.</summary>
         private static void WithCheats(Action test)
         {
@@ -46,12 +44,12 @@ namespace IxleVik.Tests
                     float bare = inventory.GetTotalWeight();
                     Host.Game.Run("rs_keepsake level crafting 39");
                     Host.Game.Run("rs_keepsake equip 1 iron scrap");
-                    Assert.Equal("Iron Scrap Keepsake unlocks at Crafting 40.", Last);
+                    Assert.Equal("Iron Scrap Keepsake unlocks at Crafting 40.", Play.LastLine);
                     Host.Game.Run("rs_keepsake level crafting 40");
                     Host.Game.Run("rs_keepsake");
                     Assert.Contains(global::Console.instance.m_chatBuffer.TakeLast(140), l => l.StartsWith("+ IronScrap "));
                     Host.Game.Run("rs_keepsake equip 1 wing");
-                    Assert.Equal("Name one keepsake: MuninsWing, ModerWing, DrakeWing, ValkyrieWing", Last);
+                    Assert.Equal("Name one keepsake: MuninsWing, ModerWing, DrakeWing, ValkyrieWing", Play.LastLine);
                     Host.Game.Run("rs_keepsake equip 1 iron scrap");
                     Assert.Equal(id, Keepsakes.InSlot(0));
                     Host.Game.Run("wait 0.6");
@@ -82,14 +80,6 @@ namespace IxleVik.Tests
             Assert.True(Keepsakes.Has(d.Id));
         }
 
-        /// <summary>Spawns a prefab through the console and gives the new object's component.</summary>
-        private static T Spawn<T>(string prefab) where T : Component
-        {
-            var before = UnityEngine.Object.FindObjectsOfType<T>();
-            Host.Game.Run("spawn " + prefab);
-            return UnityEngine.Object.FindObjectsOfType<T>().Except(before).Single();
-        }
-
         [Fact]
         public void GaldrTable_RecipesNeedOneStationLevelLess()
         {
@@ -97,7 +87,7 @@ namespace IxleVik.Tests
             var gui = InventoryGui.instance;
             WithCheats(() =>
             {
-                var workbench = Spawn<CraftingStation>("piece_workbench");
+                var workbench = Play.Spawn<CraftingStation>("piece_workbench");
                 var recipe = ScriptableObject.CreateInstance<Recipe>();
                 recipe.m_item = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>();
                 recipe.m_craftingStation = workbench;
@@ -133,7 +123,7 @@ namespace IxleVik.Tests
             // A one-second bar: 0.9 s is not enough bare, and is with the keepsake (0.9 x 1.15).
             int Smelted()
             {
-                var smelter = Spawn<Smelter>("smelter");
+                var smelter = Play.Spawn<Smelter>("smelter");
                 try
                 {
                     smelter.m_secPerProduct = 1f;
@@ -158,7 +148,7 @@ namespace IxleVik.Tests
         {
             WithCheats(() =>
             {
-                var wolf = Spawn<Tameable>("Wolf");
+                var wolf = Play.Spawn<Tameable>("Wolf");
                 try
                 {
                     wolf.GetComponent<MonsterAI>().m_consumeItems.Add(ObjectDB.instance.GetItemPrefab("Entrails").GetComponent<ItemDrop>());
@@ -190,7 +180,7 @@ namespace IxleVik.Tests
             WithCheats(() =>
             {
                 prefab.m_tamingTime = 0.2f;         // a quick tame; the horn is what is tested
-                var wolf = Spawn<Tameable>("Wolf");
+                var wolf = Play.Spawn<Tameable>("Wolf");
                 prefab.m_tamingTime = taming;
                 try
                 {
@@ -206,11 +196,11 @@ namespace IxleVik.Tests
                     Host.Game.Run("wait 0.6");
                     var shown = p.GetSEMan().GetStatusEffect(Keepsakes.Hash("RS_Ks_HornOfCelebration"));   // its HUD icon
                     Assert.Equal("Ready", shown.GetIconText());
-                    string said = SoulsItemsTests.Said(() => { Host.Game.Run("press H"); Host.Game.Run("wait 0.1"); });
+                    string said = Play.Shown(() => { Host.Game.Run("press H"); Host.Game.Run("wait 0.1"); });
                     Assert.InRange(Vector3.Distance(wolf.transform.position, p.transform.position), 2f, 5f);
                     Assert.Contains("Your animals answer the horn (1).", said);
                     Assert.Equal("4:59", shown.GetIconText());      // five minutes, a frame gone
-                    Assert.Contains("The horn isn't ready", SoulsItemsTests.Said(() => Host.Game.Run("press H")));
+                    Assert.Contains("The horn isn't ready", Play.Shown(() => Host.Game.Run("press H")));
                 }
                 finally { ZNetScene.instance.Destroy(wolf.gameObject); }
             });
@@ -231,7 +221,7 @@ namespace IxleVik.Tests
                     Wear("Bedroll");
                     env.m_debugTimeOfDay = true;
                     env.m_debugTime = 0.5f;                 // noon
-                    Assert.Contains("msg_cantsleep", SoulsItemsTests.Said(() => Host.Game.Run("press N")));
+                    Assert.Contains("msg_cantsleep", Play.Shown(() => Host.Game.Run("press N")));
                     Assert.False(p.IsAttached());
 
                     env.m_debugTime = 0.9f;                 // night
@@ -275,7 +265,7 @@ namespace IxleVik.Tests
                     Assert.InRange(Vector3.Distance(p.transform.position, exit.transform.position), 0f, 2f);
                     p.transform.position = stood + new Vector3(60f, 5000f, 0f);
                     Host.Game.Run("wait 0.1");
-                    Assert.Contains("Munin's Wing is spent", SoulsItemsTests.Said(() => Host.Game.Run("press K")));
+                    Assert.Contains("Munin's Wing is spent", Play.Shown(() => Host.Game.Run("press K")));
                 }
                 finally
                 {
@@ -383,7 +373,7 @@ namespace IxleVik.Tests
             var gui = InventoryGui.instance;
             WithCheats(() =>
             {
-                var workbench = Spawn<CraftingStation>("piece_workbench");
+                var workbench = Play.Spawn<CraftingStation>("piece_workbench");
                 var recipe = ScriptableObject.CreateInstance<Recipe>();
                 recipe.m_item = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>();
                 recipe.m_craftingStation = workbench;

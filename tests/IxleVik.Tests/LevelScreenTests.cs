@@ -1,6 +1,4 @@
-using System.Linq;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace IxleVik.Tests
@@ -11,14 +9,6 @@ namespace IxleVik.Tests
     {
         public LevelScreenTests(BootedGame game) { }
 
-        /// <summary>Clicks the shown button with that label under the named screen (the nth, in the screen's order).</summary>
-        private static void Click(string screen, string label, int nth = 0)
-        {
-            var buttons = GameObject.Find(screen).GetComponentsInChildren<Button>()
-                .Where(b => b.gameObject.activeInHierarchy && b.GetComponentInChildren<Text>().text == label).ToList();
-            buttons[nth].onClick.Invoke();
-        }
-
         [Fact]
         public void RestAtGrace_PicksAClassThenBuysACraftLevelAndWearsTheKeepsakeItUnlocks()
         {
@@ -28,8 +18,7 @@ namespace IxleVik.Tests
             Vector3 stood = p.transform.position;
             int[] stats = (int[])SoulsData.StatValues.Clone(), craft = (int[])SoulsData.CraftValues.Clone();
             long craftRunes = SoulsData.CraftRunes;
-            Host.Game.Run("spawn RS_SiteOfGraceWorld");
-            var grace = Object.FindObjectsOfType<SiteOfGrace>().Last();
+            var grace = Play.Spawn<SiteOfGrace>("RS_SiteOfGraceWorld");
             try
             {
                 Host.Game.Run("rs_keepsake level crafting 4");
@@ -38,21 +27,21 @@ namespace IxleVik.Tests
                 Host.Game.Run("wait 0.1");
                 Host.Game.Run("press E");               // rested
                 Assert.True(ClassScreen.IsOpen);
-                Click("IxleVik_ClassScreen", "Choose");
+                Play.Click("IxleVik_ClassScreen", "Choose");
                 Assert.True(Classes.HasChosen);
                 Assert.True(LevelScreen.IsOpen);
 
-                Click("IxleVik_LevelScreen", "Craft Skills");
-                Click("IxleVik_LevelScreen", "+", 0);  // Crafting
+                Play.Click("IxleVik_LevelScreen", "Craft Skills");
+                Play.Click("IxleVik_LevelScreen", "+", 0);  // Crafting
                 Assert.Equal(4, SoulsData.CraftValues[0]);
-                Click("IxleVik_LevelScreen", "Confirm");
+                Play.Click("IxleVik_LevelScreen", "Confirm");
                 Assert.Equal(5, SoulsData.CraftValues[0]);
                 Assert.True(SoulsData.CraftRunes < craftRunes + 100000);
 
-                Click("IxleVik_LevelScreen", "Keepsakes");
-                Click("IxleVik_LevelScreen", "+", 0);  // Keepsake 1: the first it unlocked
+                Play.Click("IxleVik_LevelScreen", "Keepsakes");
+                Play.Click("IxleVik_LevelScreen", "+", 0);  // Keepsake 1: the first it unlocked
                 Assert.Equal("", Keepsakes.InSlot(0));
-                Click("IxleVik_LevelScreen", "Confirm");
+                Play.Click("IxleVik_LevelScreen", "Confirm");
                 Assert.Equal("RS_Ks_WorkbenchChisel", Keepsakes.InSlot(0));
 
                 Host.Game.Run("press Escape");

@@ -1,4 +1,3 @@
-using System.Linq;
 using RuneheimCore;
 using UnityEngine;
 using Xunit;
@@ -30,7 +29,7 @@ namespace IxleVik.Tests
             GameObject skeleton = ZNetScene.instance.GetPrefab("Skeleton");
             var ahead = Object.Instantiate(skeleton, ahead8, Quaternion.identity).GetComponent<Character>();
             var right = Object.Instantiate(skeleton, ahead8 + cam.transform.right * 3f, Quaternion.identity).GetComponent<Character>();
-            RhSettings.Row row = RhSettings.Pages.Single(pg => pg.Id == "rs_systems").Rows.Single(r => r.Title == "Scroll wheel switches lock-on target");
+            RhSettings.Row row = Play.Row("rs_systems", "Scroll wheel switches lock-on target");
             float start = cam.m_distance, zoom = start;
             try
             {

@@ -17,7 +17,7 @@ namespace IxleVik.Tests
         [Fact]
         public void EditEffectRows_ChangeAllEffectsOrTheChosenOne()
         {
-            RhSettings.Row[] rows = RhSettings.Pages.Single(pg => pg.Id == "rs_systems").Rows.ToArray();
+            RhSettings.Row[] rows = Play.Page("rs_systems").Rows.ToArray();
             RhSettings.Row edit = rows.Single(r => r.Title == "Edit effect");
             RhSettings.Row reset = rows.Single(r => r.Title == "Reset to All");
             RhSettings.Row amount = rows.Single(r => r.Title == "Particle amount");

@@ -19,7 +19,7 @@ namespace IxleVik.Tests
             {
                 var owner = Player.m_localPlayer;
                 Host.Game.Run("rs_mimic 1");
-                Assert.Equal("Mimic summoned.", global::Console.instance.m_chatBuffer[^1]);
+                Assert.Equal("Mimic summoned.", Play.LastLine);
                 Player mimic = Player.GetAllPlayers().Single(p => p.GetComponent<Spectral>() != null);
                 Assert.True(CaldeNia.Fighters.Is(mimic));
                 Assert.Equal(owner.GetPlayerName(), mimic.GetPlayerName());

@@ -8,8 +8,6 @@ namespace IxleVik.Tests
     {
         public RuneCommandsTests(BootedGame game) { }
 
-        private static string Last => global::Console.instance.m_chatBuffer[^1];
-
         /// <summary>Give adds, take is clamped to what is held, set moves the balance there; kept on the player.</summary>
         [Fact]
         public void RsRunesAndRsCraftRunes_GiveTakeSet_ChangeTheBalanceKeptOnThePlayer()
@@ -26,11 +24,11 @@ namespace IxleVik.Tests
                 Assert.Equal(start + 1000, SoulsData.Runes);
                 Assert.Equal((start + 1000).ToString(), Player.m_localPlayer.m_customData["IxleVik.Runes"]);
                 Host.Game.Run("rs_runes set 250");
-                Assert.Equal("Runes: 250", Last);
+                Assert.Equal("Runes: 250", Play.LastLine);
                 Host.Game.Run("rs_runes take 900");
-                Assert.Equal("Runes: 0", Last);
+                Assert.Equal("Runes: 0", Play.LastLine);
                 Host.Game.Run("rs_runes give -5");
-                Assert.Equal("Usage: rs_runes give|take|set <amount>", Last);
+                Assert.Equal("Usage: rs_runes give|take|set <amount>", Play.LastLine);
                 Host.Game.Run("rs_runes set " + start);
 
                 long craft = SoulsData.CraftRunes;

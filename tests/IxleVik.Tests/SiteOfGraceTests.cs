@@ -10,13 +10,6 @@ namespace IxleVik.Tests
     {
         public SiteOfGraceTests(BootedGame game) { }
 
-        private static T Spawn<T>(string prefab) where T : Component
-        {
-            var before = Object.FindObjectsOfType<T>();
-            Host.Game.Run("spawn " + prefab);
-            return Object.FindObjectsOfType<T>().Single(t => !before.Contains(t));
-        }
-
         /// <summary>
         /// Use touches a lost grace (discovered), then rests at it (full health, the class pick opens), but not
         /// while an alerted enemy is near; Alt+Use renames it.
@@ -29,7 +22,7 @@ namespace IxleVik.Tests
             var p = Player.m_localPlayer;
             Vector3 stood = p.transform.position;
             Plugin.EldenRingMode.Value = true;              // the world's graces are Elden Ring mode's
-            SiteOfGrace grace = Spawn<SiteOfGrace>("RS_SiteOfGraceWorld");
+            SiteOfGrace grace = Play.Spawn<SiteOfGrace>("RS_SiteOfGraceWorld");
             Character enemy = null;
             try
             {
@@ -41,7 +34,7 @@ namespace IxleVik.Tests
                 Assert.True(grace.Discovered);
 
                 p.SetHealth(p.GetMaxHealth() / 2f);
-                enemy = Spawn<Character>("Greydwarf");
+                enemy = Play.Spawn<Character>("Greydwarf");
                 Host.Game.Run("wait 0.2");                  // it sees the player
                 Host.Game.Run("press E");
                 Assert.Equal(p.GetMaxHealth() / 2f, p.GetHealth(), 1);
@@ -85,7 +78,7 @@ namespace IxleVik.Tests
             bool cheats = global::Console.instance.IsCheatsEnabled();
             if (!cheats) Host.Game.Run("devcommands");
             Plugin.EldenRingMode.Value = true;
-            SiteOfGrace grace = Spawn<SiteOfGrace>("RS_SiteOfGraceWorld");
+            SiteOfGrace grace = Play.Spawn<SiteOfGrace>("RS_SiteOfGraceWorld");
             try
             {
                 Vector3 at = grace.transform.position;

@@ -13,8 +13,6 @@ namespace IxleVik.Tests
     {
         public SoulsCombatOnlyTests(BootedGame game) { }
 
-        private static RhSettings.Row[] Rows() => RhSettings.Pages.Single(pg => pg.Id == "rs_systems").Rows.ToArray();
-
         /// <summary>
         /// Ticking only arms the change with its warning; Cancel drops it; Confirm in a world saves it for the next game
         /// start and leaves the live mode as it was.
@@ -22,7 +20,7 @@ namespace IxleVik.Tests
         [Fact]
         public void Toggle_WarnsThenConfirmInAWorld_SavesForTheNextStart()
         {
-            RhSettings.Row[] rows = Rows();
+            RhSettings.Row[] rows = Play.Page("rs_systems").Rows.ToArray();
             int at = System.Array.FindIndex(rows, r => r.Title == "Souls Combat Only" && r.Kind == RhSettings.Kind.Toggle);
             RhSettings.Row toggle = rows[at], warning = rows[at + 1];
             RhSettings.Row confirm = rows.Skip(at).First(r => r.Title == "Confirm"), cancel = rows.Skip(at).First(r => r.Title == "Cancel");

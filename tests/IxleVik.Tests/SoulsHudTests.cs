@@ -61,9 +61,7 @@ namespace IxleVik.Tests
             bool cheats = global::Console.instance.IsCheatsEnabled();
             if (!cheats) Host.Game.Run("devcommands");
             Play.CloseMenu();
-            var before = Object.FindObjectsOfType<SiteOfGrace>();
-            Host.Game.Run("spawn RS_SiteOfGraceWorld");
-            SiteOfGrace grace = Object.FindObjectsOfType<SiteOfGrace>().Single(g => !before.Contains(g));
+            SiteOfGrace grace = Play.Spawn<SiteOfGrace>("RS_SiteOfGraceWorld");
             try
             {
                 Plugin.EldenRingMode.Value = true;

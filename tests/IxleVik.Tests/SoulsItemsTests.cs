@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Xunit;
 
 namespace IxleVik.Tests
@@ -11,15 +10,7 @@ namespace IxleVik.Tests
         public SoulsItemsTests(BootedGame game) { }
 
         /// <summary>What the game printed (messages, console lines) while the action ran.</summary>
-        internal static string Said(Action action)
-        {
-            TextWriter console = System.Console.Out;
-            var output = new StringWriter();
-            System.Console.SetOut(output);
-            try { action(); }
-            finally { System.Console.SetOut(console); }
-            return output.ToString();
-        }
+        internal static string Said(Action action) => Play.Shown(action);
 
         [Fact]
         public void RuneArc_UsedFromTheInventory_GivesRuneBlessingOnceAndIsConsumed()
@@ -30,13 +21,13 @@ namespace IxleVik.Tests
             var arc = inv.GetAllItems().Find(i => i.m_shared.m_name == "Rune Arc");
             try
             {
-                string used = Said(() => { p.UseItem(inv, arc, true); Host.Game.Run("wait 0.1"); });
+                string used = Play.Shown(() => { p.UseItem(inv, arc, true); Host.Game.Run("wait 0.1"); });
                 Assert.True(RuneBlessing.Active);
                 Assert.Contains("Rune Blessing: +10% max health", used);
                 Assert.Equal(1, inv.CountItems("Rune Arc"));
 
                 // a second blessing is refused, and the arc is kept
-                string refused = Said(() => p.UseItem(inv, arc, true));
+                string refused = Play.Shown(() => p.UseItem(inv, arc, true));
                 Assert.Contains("You already have Rune Blessing", refused);
                 Assert.Equal(1, inv.CountItems("Rune Arc"));
             }

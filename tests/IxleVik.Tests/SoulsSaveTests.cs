@@ -15,10 +15,10 @@ namespace IxleVik.Tests
             if (!cheats) Host.Game.Run("devcommands");
             try
             {
-                Assert.DoesNotContain("Character saved", SoulsItemsTests.Said(() => Host.Game.Run("rs_spirit")));
+                Assert.DoesNotContain("Character saved", Play.Shown(() => Host.Game.Run("rs_spirit")));
                 Assert.True(SoulsSave.Dirty);
-                Assert.DoesNotContain("Character saved", SoulsItemsTests.Said(() => Host.Game.Run("wait 0.8")));
-                Assert.Contains("Character saved (checkpoint).", SoulsItemsTests.Said(() => Host.Game.Run("wait 0.4")));
+                Assert.DoesNotContain("Character saved", Play.Shown(() => Host.Game.Run("wait 0.8")));
+                Assert.Contains("Character saved (checkpoint).", Play.Shown(() => Host.Game.Run("wait 0.4")));
                 Assert.False(SoulsSave.Dirty);
             }
             finally

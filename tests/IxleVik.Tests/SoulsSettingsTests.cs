@@ -1,5 +1,4 @@
 using System;
-using RuneheimCore;
 using Xunit;
 
 namespace IxleVik.Tests
@@ -10,23 +9,13 @@ namespace IxleVik.Tests
     {
         public SoulsSettingsTests(BootedGame game) { }
 
-        /// <summary>The page's row with that title that holds a value (not its section or heading).</summary>
-        internal static RhSettings.Row Row(string page, string title)
-            => Page(page)?.Rows.Find(r => r.Title == title && r.Value() != null);
-
-        internal static RhSettings.Page Page(string id)
-        {
-            foreach (var p in RhSettings.Pages) if (p.Id == id) return p;
-            return null;
-        }
-
         [Fact]
         public void DifficultyPage_AHardWorldSetsTheRates_OnlyCustomLetsTheAdminChangeThem()
         {
             var tier = Difficulty.Setting.Value;
             float custom = Difficulty.CustomEnemyDamage.Value;
-            var difficulty = Row("rs_difficulty", "Difficulty");
-            var enemyDamage = Row("rs_difficulty", "Enemy damage");
+            var difficulty = Play.Row("rs_difficulty", "Difficulty");
+            var enemyDamage = Play.Row("rs_difficulty", "Enemy damage");
             try
             {
                 difficulty.SetI(Array.IndexOf(difficulty.Options, "Hard"));
@@ -56,16 +45,16 @@ namespace IxleVik.Tests
             Plugin.EldenRingMode.Value = false;
             try
             {
-                string refused = SoulsItemsTests.Said(() => Row("rs_systems", "Elden Ring mode").Set(true));
+                string refused = Play.Shown(() => Play.Row("rs_systems", "Elden Ring mode").Set(true));
                 Assert.Contains("Elden Ring mode can only be switched on the main menu", refused);
                 Assert.False(Plugin.EldenRingMode.Value);
 
-                Row("rs_systems", "Souls Combat Only").Set(true);  // pending until the next game start
+                Play.Row("rs_systems", "Souls Combat Only").Set(true);  // pending until the next game start
                 Host.Game.Run("wait 0.6");
-                Assert.StartsWith("Souls Combat Only is on", Page("rs_systems").Rows[0].Title);
-                Row("rs_systems", "Souls Combat Only").Set(false);
+                Assert.StartsWith("Souls Combat Only is on", Play.Page("rs_systems").Rows[0].Title);
+                Play.Row("rs_systems", "Souls Combat Only").Set(false);
                 Host.Game.Run("wait 0.6");
-                Assert.NotNull(Row("rs_systems", "Elden Ring mode"));
+                Assert.NotNull(Play.Row("rs_systems", "Elden Ring mode"));
             }
             finally
             {
@@ -76,7 +65,7 @@ namespace IxleVik.Tests
         [Fact]
         public void WeaponMovesetsPage_BuiltAtSpawn_TheServerLetsPlayersChooseTheirMovesets()
         {
-            var choose = Row("rs_weapon_movesets", "Players choose movesets");
+            var choose = Play.Row("rs_weapon_movesets", "Players choose movesets");
             bool was = CaldeNia.WeaponMovesets.PlayersChoose.Value;
             try
             {

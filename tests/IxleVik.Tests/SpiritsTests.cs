@@ -31,16 +31,16 @@ namespace IxleVik.Tests
                 Assert.Equal(0, inv.CountItems("Mimic Veil"));      // the token is redeemed at once
                 Assert.Null(Veil());                                // and no longer sold
 
-                Assert.Contains("Not enough eitr (50 needed)", SoulsItemsTests.Said(() => p.UseItem(inv, bell, true)));
+                Assert.Contains("Not enough eitr (50 needed)", Play.Shown(() => p.UseItem(inv, bell, true)));
                 Plugin.BaseEitr.Value = 60f;
                 Host.Game.Run("wait 0.1");
                 p.AddEitr(60f);
                 float eitrLeft = 0f;
-                string answered = SoulsItemsTests.Said(() => { p.UseItem(inv, bell, true); eitrLeft = p.GetEitr(); Host.Game.Run("wait 2"); });
+                string answered = Play.Shown(() => { p.UseItem(inv, bell, true); eitrLeft = p.GetEitr(); Host.Game.Run("wait 2"); });
                 Assert.Equal(10f, eitrLeft, 0);
                 Assert.Contains("[Mimic] summoned for 60s", answered);
                 Assert.NotNull(UnityEngine.Object.FindObjectOfType<Spectral>());
-                Assert.Contains("answers again in 10 min", SoulsItemsTests.Said(() => p.UseItem(inv, bell, true)));
+                Assert.Contains("answers again in 10 min", Play.Shown(() => p.UseItem(inv, bell, true)));
             }
             finally
             {
@@ -64,9 +64,9 @@ namespace IxleVik.Tests
             try
             {
                 Host.Game.Run("rs_spirit Wolf");
-                Assert.Equal("No spirit Wolf. Spirits: Mimic", global::Console.instance.m_chatBuffer[^1]);
+                Assert.Equal("No spirit Wolf. Spirits: Mimic", Play.LastLine);
                 Host.Game.Run("rs_spirit");
-                Assert.Equal("Mimic Veil unlocked (worn: Mimic).", global::Console.instance.m_chatBuffer[^1]);
+                Assert.Equal("Mimic Veil unlocked (worn: Mimic).", Play.LastLine);
                 Assert.True(Spirits.Owns("Mimic"));
             }
             finally

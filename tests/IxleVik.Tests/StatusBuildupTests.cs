@@ -33,7 +33,7 @@ namespace IxleVik.Tests
                 Assert.False(boar.IsDead());
                 Assert.True(boar.GetHealth() > boar.GetMaxHealth() - 1f);
                 float health = boar.GetHealth();
-                string said = SoulsItemsTests.Said(Stab);        // 4 x 30 bleed fills the boar's meter of 100 + 10 x 0.08
+                string said = Play.Shown(Stab);        // 4 x 30 bleed fills the boar's meter of 100 + 10 x 0.08
                 Assert.Contains("Status proc: Bleed on", said);
                 Assert.True(health - boar.GetHealth() > 1f);     // the burst (15% of max health + 10), far more than the stab
             }

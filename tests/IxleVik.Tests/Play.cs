@@ -1,0 +1,118 @@
+using System.Linq;
+using RuneheimCore;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace IxleVik.Tests
+{
+    /// <summary>What a player does in the booted game for the tests: take a weapon, face a creature, click a screen's buttons.</summary>
+    internal static class Play
+    {
+        /// <summary>Puts a vanilla item in the local player's inventory and uses it from there (equips it).</summary>
+        public static ItemDrop.ItemData Equip(string prefab)
+        {
+            Player p = Player.m_localPlayer;
+            Assert.True(p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), 1));
+            ItemDrop.ItemData item = p.GetInventory().GetAllItems().Last();
+            p.UseItem(null, item, true);
+            Assert.True(item.m_equipped);
+            return item;
+        }
+
+        /// <summary>Puts on a chest piece of the given weight and armour (no such prefab is in the game's data here).</summary>
+        public static ItemDrop.ItemData Wear(float weight, float armor)
+        {
+            var chest = new ItemDrop.ItemData();
+            chest.m_shared = new ItemDrop.ItemData.SharedData
+            {
+                m_name = "test chest", m_itemType = ItemDrop.ItemData.ItemType.Chest, m_weight = weight, m_armor = armor, m_useDurability = true,
+            };
+            Player p = Player.m_localPlayer;
+            Assert.True(p.GetInventory().AddItem(chest));
+            p.UseItem(null, chest, true);
+            Assert.True(chest.m_equipped);
+            return chest;
+        }
+
+        /// <summary>A creature's hit on the local player, as its attack deals it.</summary>
+        public static HitData Hit(Character attacker, float blunt, bool blockable = false)
+        {
+            var hit = new HitData { m_point = Player.m_localPlayer.GetCenterPoint(), m_dir = Vector3.back, m_blockable = blockable };
+            hit.m_damage.m_blunt = blunt;
+            hit.SetAttacker(attacker);
+            Player.m_localPlayer.Damage(hit);
+            return hit;
+        }
+
+        /// <summary>What the game printed (console, messages, damage texts) while the lines ran.</summary>
+        public static string Shown(params string[] lines) => Shown(() => { foreach (string line in lines) Host.Game.Run(line); });
+
+        /// <summary>What the game printed while the action ran.</summary>
+        public static string Shown(System.Action action)
+        {
+            System.IO.TextWriter was = System.Console.Out;
+            var output = new System.IO.StringWriter();
+            System.Console.SetOut(output);
+            try { action(); }
+            finally { System.Console.SetOut(was); }
+            return output.ToString();
+        }
+
+        /// <summary>Takes the item off and out of the inventory again.</summary>
+        public static void Drop(ItemDrop.ItemData item)
+        {
+            Player.m_localPlayer.UnequipItem(item);
+            Player.m_localPlayer.GetInventory().RemoveItem(item);
+        }
+
+        /// <summary>Spawns a prefab through the console (cheats on) and gives the new object's component.</summary>
+        public static T Spawn<T>(string prefab) where T : Component
+        {
+            var before = Object.FindObjectsOfType<T>();
+            Host.Game.Run("spawn " + prefab);
+            return Object.FindObjectsOfType<T>().Except(before).Single();
+        }
+
+        /// <summary>Spawns a creature through the console and returns it, in reach in front of the player.</summary>
+        public static Character Spawn(string prefab)
+        {
+            Player p = Player.m_localPlayer;
+            bool cheats = global::Console.instance.IsCheatsEnabled();
+            if (!cheats) Host.Game.Run("devcommands");
+            Character c = Spawn<Character>(prefab);
+            if (!cheats) Host.Game.Run("devcommands");
+            c.transform.position = p.transform.position + p.transform.forward * 1.5f;  // it lands and comes up (nothing falls here)
+            return c;
+        }
+
+        /// <summary>Removes a spawned creature at once.</summary>
+        public static void Remove(Character c)
+        {
+            if (c != null) ZNetScene.instance.Destroy(c.gameObject);
+            Host.Game.Run("wait 0.02");
+        }
+
+        /// <summary>Closes the pause menu that the Escape closing a screen opened with it (the game takes no controls while it shows).</summary>
+        public static void CloseMenu()
+        {
+            if (Menu.IsVisible()) Menu.instance.Hide();
+        }
+
+        /// <summary>Clicks the shown button with that label under the named screen (the nth, in the screen's order).</summary>
+        public static void Click(string screen, string label, int nth = 0)
+        {
+            var buttons = GameObject.Find(screen).GetComponentsInChildren<Button>()
+                .Where(b => b.gameObject.activeInHierarchy && b.GetComponentInChildren<Text>().text == label).ToList();
+            buttons[nth].onClick.Invoke();
+        }
+
+        /// <summary>The settings page with that id.</summary>
+        public static RhSettings.Page Page(string id) => RhSettings.Pages.Single(p => p.Id == id);
+
+        /// <summary>The page's row with that title that holds a value (not its section or heading).</summary>
+        public static RhSettings.Row Row(string page, string title) => Page(page).Rows.Find(r => r.Title == title && r.Value() != null);
+
+        public static string LastLine => global::Console.instance.m_chatBuffer[^1];
+    }
+}
