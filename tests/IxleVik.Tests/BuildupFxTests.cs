@@ -8,7 +8,7 @@ namespace IxleVik.Tests
     [Collection("Host")]
     public class BuildupFxTests
     {
-        public BuildupFxTests(BootedGame game) { Play.CloseMenu(); }
+        public BuildupFxTests(BootedGame game) { }
 
         [Fact]
         public void PlayersFrostBar_GlidesTowardItsMeter_OrStepsWithSmoothingOff()

@@ -8,7 +8,7 @@ namespace IxleVik.Tests
     [Collection("Host")]
     public class BuiltGraceLimitTests
     {
-        public BuiltGraceLimitTests(BootedGame game) { Play.CloseMenu(); }
+        public BuiltGraceLimitTests(BootedGame game) { }
 
         [Fact]
         public void BuildingAGracePastTheLimit_IsRefused()

@@ -8,7 +8,7 @@ namespace IxleVik.Tests
     [Collection("Host")]
     public class ClassesTests
     {
-        public ClassesTests(BootedGame game) { Play.CloseMenu(); }
+        public ClassesTests(BootedGame game) { }
 
         [Fact]
         public void FirstRest_PicksAClass_WhichAddsTenAndItsBonusToEachStat()

@@ -10,7 +10,7 @@ namespace IxleVik.Tests
     {
         private static readonly AccessTools.FieldRef<Character, float> StaggerDamage = AccessTools.FieldRefAccess<Character, float>("m_staggerDamage");
 
-        public CombatCoreTests(BootedGame game) { Play.CloseMenu(); }
+        public CombatCoreTests(BootedGame game) { }
 
         [Fact]
         public void LockOnKey_LocksOntoTheEnemyInFront_TheWheelAndAFlickSwitch_AndItReleases()

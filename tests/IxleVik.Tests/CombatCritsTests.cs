@@ -7,7 +7,7 @@ namespace IxleVik.Tests
     [Collection("Host")]
     public class CombatCritsTests
     {
-        public CombatCritsTests(BootedGame game) { Play.CloseMenu(); }
+        public CombatCritsTests(BootedGame game) { }
 
         /// <summary>The player's sword hit of 2 slash on the creature, as the swing deals it; the health it took.</summary>
         private static float Strike(Character target)

@@ -7,7 +7,7 @@ namespace IxleVik.Tests
     [Collection("Host")]
     public class CombatERTests
     {
-        public CombatERTests(BootedGame game) { Play.CloseMenu(); }
+        public CombatERTests(BootedGame game) { }
 
         [Fact]
         public void RollWithNoDirection_HopsBackwardsForLessStamina()

@@ -8,7 +8,7 @@ namespace IxleVik.Tests
     [Collection("Host")]
     public class CraftPatchesTests
     {
-        public CraftPatchesTests(BootedGame game) { Play.CloseMenu(); }
+        public CraftPatchesTests(BootedGame game) { }
 
         [Fact]
         public void CraftingAndBuilding_EarnCraftRunes()

@@ -7,7 +7,7 @@ namespace IxleVik.Tests
     [Collection("Host")]
     public class DualWieldTests
     {
-        public DualWieldTests(BootedGame game) { Play.CloseMenu(); }
+        public DualWieldTests(BootedGame game) { }
 
         [Fact]
         public void PowerStance_AddsTheLeftWeaponsShareToEachHit_AndCantBlock()

@@ -10,7 +10,7 @@ namespace IxleVik.Tests
     [Collection("Host")]
     public class DungeonRespawnTests
     {
-        public DungeonRespawnTests(BootedGame game) { Play.CloseMenu(); }
+        public DungeonRespawnTests(BootedGame game) { }
 
         [Fact]
         public void AfterItsDays_ADungeonFillsAgain_AndAPlayerInsideIsTold()

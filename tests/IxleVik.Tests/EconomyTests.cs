@@ -8,7 +8,7 @@ namespace IxleVik.Tests
     [Collection("Host")]
     public class EconomyTests
     {
-        public EconomyTests(BootedGame game) { Play.CloseMenu(); }
+        public EconomyTests(BootedGame game) { }
 
         [Fact]
         public void KillingACreature_PaysItsHealthInRunes()

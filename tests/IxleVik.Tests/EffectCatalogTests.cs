@@ -8,7 +8,7 @@ namespace IxleVik.Tests
     [Collection("Host")]
     public class EffectCatalogTests
     {
-        public EffectCatalogTests(BootedGame game) { Play.CloseMenu(); }
+        public EffectCatalogTests(BootedGame game) { }
 
         [Fact]
         public void DiscoveringAGrace_PlaysItsEffectAtThePlayerForFifteenSeconds()

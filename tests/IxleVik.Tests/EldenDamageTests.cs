@@ -6,7 +6,7 @@ namespace IxleVik.Tests
     [Collection("Host")]
     public class EldenDamageTests
     {
-        public EldenDamageTests(BootedGame game) { Play.CloseMenu(); }
+        public EldenDamageTests(BootedGame game) { }
 
         [Fact]
         public void CreaturesHit_IsScaledByItsBiome_ThenCutByTheDefenceCurveAndArmour()

@@ -55,7 +55,6 @@ namespace IxleVik.Tests
         [Fact]
         public void TwoHandKey_TapSwitchesTheSwordToTwoHands_AndTheEquipLoadSetsTheRollLoad()
         {
-            if (Menu.IsVisible()) Host.Game.Run("press Escape");   // a pause menu another test left open
             ItemDrop.ItemData sword = Play.Equip("SwordIron");
             ItemDrop.ItemData chest = null;
             try

@@ -12,7 +12,6 @@ namespace IxleVik.Tests
         public void FlaskKey_SpendsACharge_AndHealsWhenThePourLands()
         {
             Player p = Player.m_localPlayer;
-            if (Menu.IsVisible()) Host.Game.Run("press Escape");   // a pause menu another test left open
             Plugin.EldenRingMode.Value = true;
             try
             {

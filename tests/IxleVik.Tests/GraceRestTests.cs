@@ -14,7 +14,6 @@ namespace IxleVik.Tests
         {
             bool cheats = global::Console.instance.IsCheatsEnabled();
             if (!cheats) Host.Game.Run("devcommands");
-            if (Menu.IsVisible()) Host.Game.Run("press Escape");   // a pause menu another test left open
             Player p = Player.m_localPlayer;
             Vector3 stood = p.transform.position;
             SiteOfGrace grace = Play.Spawn<SiteOfGrace>(SiteOfGrace.PrefabName);      // a built grace: the world's own plan never takes it away

@@ -14,7 +14,6 @@ namespace IxleVik.Tests
         public void HeldGuard_LetsChipThroughAFullBlock_AndBreaksWithoutStamina()
         {
             Player p = Player.m_localPlayer;
-            if (Menu.IsVisible()) Host.Game.Run("press Escape");   // a pause menu another test left open
             Inventory bag = p.GetInventory();
             bag.AddItem(ObjectDB.instance.GetItemPrefab("Club"), 1);
             ItemDrop.ItemData club = bag.GetAllItems().Last(i => i.m_shared.m_name == "$item_club");

@@ -20,7 +20,6 @@ namespace IxleVik.Tests
             bool cheats = global::Console.instance.IsCheatsEnabled();
             int[] levels = (int[])SoulsData.CraftValues.Clone();
             if (!cheats) Host.Game.Run("devcommands");
-            if (Menu.IsVisible()) Host.Game.Run("press Escape");   // a pause menu another test left open
             try { test(); }
             finally
             {

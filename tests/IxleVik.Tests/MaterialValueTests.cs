@@ -8,7 +8,7 @@ namespace IxleVik.Tests
     [Collection("Host")]
     public class MaterialValueTests
     {
-        public MaterialValueTests(BootedGame game) { Play.CloseMenu(); }
+        public MaterialValueTests(BootedGame game) { }
 
         /// <summary>Crafting from a Black Forest material (tier 1 in the tiers file the mod writes) earns the tier's bonus of craft runes.</summary>
         [Fact]

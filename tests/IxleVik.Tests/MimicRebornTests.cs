@@ -40,7 +40,6 @@ namespace IxleVik.Tests
         public void DeathBlightMarkedMonster_RisesTamedToFollowThePlayer()
         {
             var p = Player.m_localPlayer;
-            Play.CloseMenu();
             Character greydwarf = Play.Spawn("Greydwarf");
             greydwarf.SetMaxHealth(1000f);
             greydwarf.SetHealth(1000f);

@@ -13,7 +13,6 @@ namespace IxleVik.Tests
         public void CombatStyle_SwitchedLive_TurnsTheRuneheimCombatOffAndOn()
         {
             var p = Player.m_localPlayer;
-            Play.CloseMenu();
             ItemDrop.ItemData club = Play.Equip("Club");
             CombatStyle style = Plugin.Combat.Value;
             float Backstab()

@@ -14,7 +14,6 @@ namespace IxleVik.Tests
         public void Blessed_ShowsTheIconRaisesMaxHealthAndKillRunes()
         {
             var p = Player.m_localPlayer;
-            Play.CloseMenu();
             Inventory bag = p.GetInventory();
             Host.Game.Run("wait 0.1");                      // the maximums follow a blessing another test ended
             float health = p.GetMaxHealth();

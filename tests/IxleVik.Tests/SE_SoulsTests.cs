@@ -14,7 +14,6 @@ namespace IxleVik.Tests
         public void KeptOn_ItScalesTheWeaponsHitsWithTheStats()
         {
             var p = Player.m_localPlayer;
-            Play.CloseMenu();
             p.GetSEMan().RemoveStatusEffect(SE_Souls.Hash, true);
             Host.Game.Run("wait 0.05");
             Assert.True(p.GetSEMan().HaveStatusEffect(SE_Souls.Hash));

@@ -43,7 +43,6 @@ namespace IxleVik.Tests
         [Fact]
         public void ShockBurst_JumpsToTheNextFoeForAShareOfItsHealth()
         {
-            Play.CloseMenu();
             Character first = Play.Spawn("Skeleton");
             Character next = Play.Spawn("Skeleton");
             next.transform.position = first.transform.position + Vector3.ProjectOnPlane(Player.m_localPlayer.transform.forward, Vector3.up).normalized * 3f;

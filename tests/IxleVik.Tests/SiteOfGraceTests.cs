@@ -60,6 +60,7 @@ namespace IxleVik.Tests
             finally
             {
                 if (enemy != null) Object.Destroy(enemy.gameObject);
+                Play.CloseMenu();                           // the pause menu the Escape opened
                 Object.Destroy(grace.gameObject);
                 SoulsData.ForgetGraces();
                 SoulsData.ClearGrace();

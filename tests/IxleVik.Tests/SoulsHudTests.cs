@@ -60,7 +60,6 @@ namespace IxleVik.Tests
             Vector3 stood = p.transform.position;
             bool cheats = global::Console.instance.IsCheatsEnabled();
             if (!cheats) Host.Game.Run("devcommands");
-            Play.CloseMenu();
             SiteOfGrace grace = Play.Spawn<SiteOfGrace>("RS_SiteOfGraceWorld");
             try
             {

@@ -7,7 +7,7 @@ namespace IxleVik.Tests
     [Collection("Host")]
     public class StatsTests
     {
-        public StatsTests(BootedGame game) { Play.CloseMenu(); }
+        public StatsTests(BootedGame game) { }
 
         [Fact]
         public void IronSledge_BelowItsStrengthRequirementHitsWeaker_AtFortyStrengthHarder()
