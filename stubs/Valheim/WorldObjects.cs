@@ -814,6 +814,18 @@ public class TombStone : MonoBehaviour
     }
 }
 
+/// <summary>The health of a destructible, kept in its ZDO.</summary>
+internal static class ZdoHealth
+{
+    /// <summary>Lowers the health kept under the key (full while none is kept) by the hit's damage; gives what is left.</summary>
+    public static float Lower(ZDO zdo, int key, float full, HitData hit)
+    {
+        float health = zdo.GetFloat(key, full) - hit.GetTotalDamage();
+        zdo.Set(key, health);
+        return health;
+    }
+}
+
 /// <summary>A rock mined in one piece per hit area.</summary>
 public class MineRock : MonoBehaviour, IDestructible
 {
@@ -841,11 +853,7 @@ public class MineRock : MonoBehaviour, IDestructible
     /// <summary>Lowers the area's health; at 0 it drops its items and goes.</summary>
     private void RPC_Hit(long sender, HitData hit, int hitAreaIndex)
     {
-        if (hit.m_toolTier < m_minToolTier) return;
-        ZDO zdo = m_nview.GetZDO();
-        float health = zdo.GetFloat("Health" + hitAreaIndex, m_health) - hit.GetTotalDamage();
-        zdo.Set("Health" + hitAreaIndex, health);
-        if (health > 0f) return;
+        if (hit.m_toolTier < m_minToolTier || ZdoHealth.Lower(m_nview.GetZDO(), ("Health" + hitAreaIndex).GetStableHashCode(), m_health, hit) > 0f) return;
         foreach (GameObject drop in m_dropItems.GetDropList()) Instantiate(drop, transform.position + Vector3.up, Quaternion.identity);
         if (hitAreaIndex >= 0 && hitAreaIndex < m_hitAreas.Length && m_hitAreas[hitAreaIndex] != null) m_hitAreas[hitAreaIndex].gameObject.SetActive(false);
     }
@@ -918,10 +926,7 @@ public class TreeBase : MonoBehaviour, IDestructible
 
     private void RPC_Damage(long sender, HitData hit)
     {
-        if (hit.m_toolTier < m_minToolTier) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health > 0f) return;
+        if (hit.m_toolTier < m_minToolTier || ZdoHealth.Lower(m_nview.GetZDO(), ZDOVars.s_health, m_health, hit) > 0f) return;
         SpawnLog(hit.m_dir);
         ZNetScene.instance?.Destroy(gameObject);
     }
@@ -956,10 +961,7 @@ public class TreeLog : MonoBehaviour, IDestructible
 
     private void RPC_Damage(long sender, HitData hit)
     {
-        if (hit.m_toolTier < m_minToolTier) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health > 0f) return;
+        if (hit.m_toolTier < m_minToolTier || ZdoHealth.Lower(m_nview.GetZDO(), ZDOVars.s_health, m_health, hit) > 0f) return;
         foreach (GameObject drop in m_dropWhenDestroyed.GetDropList()) Instantiate(drop, transform.position + Vector3.up, Quaternion.identity);
         ZNetScene.instance?.Destroy(gameObject);
     }
@@ -989,10 +991,7 @@ public class Destructible : MonoBehaviour, IDestructible
 
     private void RPC_Damage(long sender, HitData hit)
     {
-        if (hit.m_toolTier < m_minToolTier) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health > 0f) return;
+        if (hit.m_toolTier < m_minToolTier || ZdoHealth.Lower(m_nview.GetZDO(), ZDOVars.s_health, m_health, hit) > 0f) return;
         if (m_spawnWhenDestroyed != null) Instantiate(m_spawnWhenDestroyed, transform.position, transform.rotation);
         ZNetScene.instance?.Destroy(gameObject);
     }
@@ -1020,9 +1019,7 @@ public class WearNTear : MonoBehaviour, IDestructible
     public void Damage(HitData hit)
     {
         if (m_nview == null || !m_nview.IsValid()) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        m_nview.InvokeRPC(ZNetView.Everybody, "RPC_HealthChanged", health);
+        m_nview.InvokeRPC(ZNetView.Everybody, "RPC_HealthChanged", ZdoHealth.Lower(m_nview.GetZDO(), ZDOVars.s_health, m_health, hit));
     }
 
     /// <summary>Snow on the piece goes up or down, never below none.</summary>
