@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace IxleVik.Tests
@@ -128,6 +129,45 @@ namespace IxleVik.Tests
             {
                 p.UnequipItem(seal);
                 inventory.RemoveItem(seal);
+            }
+        }
+
+        [Fact]
+        public void HildirsStitch_BelowAQuarterHealth_ARollStaysInvincibleSixFramesLonger()
+        {
+            var p = Player.m_localPlayer;
+            // A roll forward in the engine (the dodge key with the move key held): how long the game sees the player
+            // dodge-invincible, looked at every 0.02 s.
+            float Roll()
+            {
+                float invincible = 0f;
+                HostLoop.SetKey(KeyCode.W, true);
+                HostLoop.Press(KeyCode.LeftAlt);
+                for (int i = 0; i < 50; i++) { Host.Game.Run("wait 0.02"); if (p.IsDodgeInvincible()) invincible += 0.02f; }
+                HostLoop.SetKey(KeyCode.W, false);
+                Host.Game.Run("wait 0.5");
+                return invincible;
+            }
+            var sword = Play.Equip("SwordIron");
+            p.SetHealth(p.GetMaxHealth() * 0.2f);
+            try
+            {
+                MadeUpData.With(() => Cheating(() =>
+                {
+                    Host.Game.Run("wait 0.1");
+                    Assert.True(CaldeNia.Controller.Local.Active, CaldeNia.Controller.Local.Why);
+                    float bare = Roll();
+                    Wear("HildirStitch");
+                    float worn = Roll();
+                    Assert.True(bare > 0.2f, bare.ToString());
+                    Assert.InRange(worn - bare, 0.15f, 0.25f);     // 6 frames at 30 a second
+                }));
+            }
+            finally
+            {
+                HostLoop.SetKey(KeyCode.W, false);
+                Play.Drop(sword);
+                p.SetHealth(p.GetMaxHealth());
             }
         }
     }
