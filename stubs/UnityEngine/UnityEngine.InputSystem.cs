@@ -1,5 +1,5 @@
 // Stand-in for Unity's Input System package (namespaces UnityEngine.InputSystem and .Controls).
-// Plain: devices and controls hold the values the host sets (HostLoop.SetKey/SetMouse/SetControl/SetStick);
+// Plain: devices and controls hold the values the host sets (HostLoop.SetKey/SetMouse/SetControl);
 // "pressed this frame" compares a button with its value at the end of the previous frame. Paths follow the
 // package's form: "<Keyboard>/space", "<Gamepad>/buttonSouth", "/Mouse/leftButton".
 using System;
@@ -298,11 +298,11 @@ namespace UnityEngine.InputSystem.Controls
             y = new AxisControl(); y.Setup("y", this);
         }
 
-        internal virtual void Set(Vector2 v) { x.m_Value = v.x; y.m_Value = v.y; }
+        internal void Set(Vector2 v) { x.m_Value = v.x; y.m_Value = v.y; }
         public override Vector2 ReadValue() => new Vector2(x.m_Value, y.m_Value);
     }
 
-    /// <summary>Two axes with up/down/left/right buttons made from them (synthetic).</summary>
+    /// <summary>Two axes with up/down/left/right buttons, marked synthetic as a stick's are.</summary>
     public class StickControl : Vector2Control
     {
         public ButtonControl up { get; private set; }
@@ -317,13 +317,6 @@ namespace UnityEngine.InputSystem.Controls
             down = new ButtonControl(); down.Setup("down", this, true);
             left = new ButtonControl(); left.Setup("left", this, true);
             right = new ButtonControl(); right.Setup("right", this, true);
-        }
-
-        internal override void Set(Vector2 v)
-        {
-            base.Set(v);
-            up.m_Value = Math.Max(0f, v.y); down.m_Value = Math.Max(0f, -v.y);
-            right.m_Value = Math.Max(0f, v.x); left.m_Value = Math.Max(0f, -v.x);
         }
     }
 
@@ -342,13 +335,6 @@ namespace UnityEngine.InputSystem.Controls
             down = new ButtonControl(); down.Setup("down", this);
             left = new ButtonControl(); left.Setup("left", this);
             right = new ButtonControl(); right.Setup("right", this);
-        }
-
-        internal override void Set(Vector2 v)
-        {
-            up.m_Value = v.y > 0f ? 1f : 0f; down.m_Value = v.y < 0f ? 1f : 0f;
-            right.m_Value = v.x > 0f ? 1f : 0f; left.m_Value = v.x < 0f ? 1f : 0f;
-            base.Set(v);
         }
 
         public override Vector2 ReadValue() => new Vector2(right.m_Value - left.m_Value, up.m_Value - down.m_Value);

@@ -307,8 +307,6 @@ public class Tameable : MonoBehaviour
         return true;
     }
 
-    public bool HaveSaddle() => m_haveSaddle;
-
     internal void SetSaddle(bool enabled)
     {
         m_haveSaddle = enabled;

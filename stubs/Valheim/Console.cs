@@ -100,8 +100,6 @@ public class Terminal : MonoBehaviour
             m_actionFailable = action;
         }
 
-        public List<string> GetTabOptions() => m_tabOptionsFetcher?.Invoke();
-
         /// <summary>Runs the command unless it is a cheat and cheats are off.</summary>
         public bool RunAction(ConsoleEventArgs args)
         {
@@ -146,7 +144,6 @@ public class Terminal : MonoBehaviour
     }
 
     public bool IsCheatsEnabled() => m_cheat;
-    public static bool CheatsEnabled() => m_cheat;
 
     /// <summary>Runs one line: the first word names the command, the rest are its arguments.</summary>
     public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
@@ -182,7 +179,6 @@ public class Console : Terminal
     }
 
     public static bool IsVisible() => m_instance != null && m_instance.m_visible;
-    public void SetVisible(bool visible) => m_visible = m_focused = visible;
 }
 
 /// <summary>The chat window: keeps and prints what is said.</summary>
@@ -196,14 +192,6 @@ public class Chat : Terminal
     {
         if (m_instance == this) m_instance = null;
     }
-
-    public void SendText(Talker.Type type, string text) => AddString((Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "") + ": " + text);
-}
-
-/// <summary>How loud something is said.</summary>
-public class Talker : MonoBehaviour
-{
-    public enum Type { Whisper, Normal, Shout, Ping }
 }
 
 /// <summary>The main menu scene: character and world lists.</summary>
@@ -243,7 +231,6 @@ public class Menu : MonoBehaviour
 {
     private static Menu m_instance;
     public static Menu instance => m_instance;
-    public GameObject m_root;
     public GameObject m_gamepadRoot;
     public Valheim.SettingsGui.GamepadMapController m_gamepadMapController;
     private bool m_visible;
@@ -300,8 +287,6 @@ public class UnifiedPopup : MonoBehaviour
     }
 
     public static bool IsAvailable() => instance != null;
-    public static bool IsVisible() => instance != null && instance.m_popups.Count > 0;
-    public static PopupBase Current => instance != null && instance.m_popups.Count > 0 ? instance.m_popups.Peek() : null;
 
     public static void Push(PopupBase popup)
     {
@@ -349,8 +334,6 @@ public class TextInput : MonoBehaviour
         m_queuedSign?.SetText(text);
         m_queuedSign = null;
     }
-
-    public void Hide() { m_visible = false; m_queuedSign = null; }
 }
 
 /// <summary>The full-screen text viewer (runestones, intro).</summary>
@@ -360,8 +343,6 @@ public class TextViewer : MonoBehaviour
     private bool m_visible;
     private void Awake() => instance = this;
     public bool IsVisible() => m_visible;
-    public void ShowText(string topic, string text) { m_visible = true; System.Console.WriteLine(topic + ": " + text); }
-    public void Hide() => m_visible = false;
 }
 
 /// <summary>The settings screen.</summary>
@@ -529,9 +510,6 @@ public class ZInput : MonoBehaviour
         return s_padInUse;
     }
     public static float GetJoyRightStickX() => 0f;
-    public static float GetJoyRightStickY() => 0f;
-    public static float GetJoyLeftStickX() => 0f;
-    public static float GetJoyLeftStickY() => 0f;
     /// <summary>The mouse wheel's turn this frame.</summary>
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
     /// <summary>The mouse's motion this frame.</summary>

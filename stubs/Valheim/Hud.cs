@@ -22,12 +22,6 @@ public class Hud : MonoBehaviour
             m_current = config;
             m_isOpen = true;
         }
-
-        public void Close()
-        {
-            m_isOpen = false;
-            m_current = null;
-        }
     }
 
     public static Hud instance;

@@ -43,12 +43,10 @@ public class ZDO
     public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) => m_position = pos;
-    public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) => m_rotation = rot;
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
-    public bool HasOwner() => m_owner != 0L;
 
     private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object v) && v is T t ? t : defaultValue;
     private void Put(int hash, object value)
@@ -62,19 +60,12 @@ public class ZDO
     public void Set(string name, long value) => Put(name.GetStableHashCode(), value);
     public void Set(string name, bool value) => Put(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Put(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Put(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Put(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] value) => Put(name.GetStableHashCode(), value);
-    public void Set(string name, ZDOID value) => Put(name.GetStableHashCode(), value);
     public void Set(int hash, int value, bool okForNotOwner = false) => Put(hash, value);
     public void Set(int hash, float value) => Put(hash, value);
     public void Set(int hash, long value) => Put(hash, value);
     public void Set(int hash, bool value) => Put(hash, value);
     public void Set(int hash, string value) => Put(hash, value);
-    public void Set(int hash, Vector3 value) => Put(hash, value);
-    public void Set(int hash, Quaternion value) => Put(hash, value);
     public void Set(int hash, byte[] value) => Put(hash, value);
-    public void Set(int hash, ZDOID value) => Put(hash, value);
 
     public int GetInt(string name, int defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
@@ -86,15 +77,8 @@ public class ZDO
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
     public string GetString(string name, string defaultValue = "") => Get(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => Get(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(hash, defaultValue);
-    public ZDOID GetZDOID(string name) => Get(name.GetStableHashCode(), ZDOID.None);
-    public ZDOID GetZDOID(int hash) => Get(hash, ZDOID.None);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => Get(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
     public bool GetByteArray(int hash, out byte[] value) { value = Get<byte[]>(hash, null); return value != null; }
-    public bool GetByteArray(string name, out byte[] value) => GetByteArray(name.GetStableHashCode(), out value);
 }
 
 /// <summary>Keeps every ZDO of the world, by id.</summary>
@@ -161,9 +145,7 @@ public static class ZDOVars
     public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_user = "user".GetStableHashCode();
     public static readonly int s_fuel = "fuel".GetStableHashCode();
-    public static readonly int s_items = "items".GetStableHashCode();
     public static readonly int s_owner = "owner".GetStableHashCode();
-    public static readonly int s_ownerName = "ownerName".GetStableHashCode();
 }
 
 /// <summary>Values written and read back in the same order.</summary>
@@ -174,32 +156,19 @@ public class ZPackage
 
     public ZPackage() { }
     public void Write(int v) => m_values.Add(v);
-    public void Write(uint v) => m_values.Add(v);
     public void Write(long v) => m_values.Add(v);
-    public void Write(float v) => m_values.Add(v);
-    public void Write(double v) => m_values.Add(v);
     public void Write(bool v) => m_values.Add(v);
     public void Write(string v) => m_values.Add(v);
-    public void Write(byte[] v) => m_values.Add(v);
     public void Write(Vector3 v) => m_values.Add(v);
-    public void Write(Quaternion v) => m_values.Add(v);
     public void Write(ZDOID v) => m_values.Add(v);
-    public void Write(ZPackage v) => m_values.Add(v);
     private T Next<T>() => (T)m_values[m_read++];
     public int ReadInt() => Next<int>();
-    public uint ReadUInt() => Next<uint>();
     public long ReadLong() => Next<long>();
-    public float ReadSingle() => Next<float>();
-    public double ReadDouble() => Next<double>();
     public bool ReadBool() => Next<bool>();
     public string ReadString() => Next<string>();
-    public byte[] ReadByteArray() => Next<byte[]>();
     public Vector3 ReadVector3() => Next<Vector3>();
-    public Quaternion ReadQuaternion() => Next<Quaternion>();
     public ZDOID ReadZDOID() => Next<ZDOID>();
-    public ZPackage ReadPackage() => Next<ZPackage>();
     public void SetPos(int pos) => m_read = pos;
-    public int Size() => m_values.Count;
 }
 
 /// <summary>Calls RPC handlers by name with the arguments given, as the registered delegate's parameters take them.</summary>
@@ -223,11 +192,8 @@ public class ZRpc
     public ZRpc(ZSocket socket) { m_socket = socket; }
     public ZSocket GetSocket() => m_socket;
     public bool IsConnected() => m_socket != null && m_socket.IsConnected();
-    public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
     public void Invoke(string method, params object[] parameters)
     {
         if (m_functions.TryGetValue(method.GetStableHashCode(), out Delegate f)) RpcCalls.Call(f, new object[] { this }, parameters);
@@ -251,7 +217,6 @@ public class ZNetPeer
     public long m_uid;
     public string m_playerName = "";
     public Vector3 m_refPos;
-    public ZDOID m_characterID;
     public ZNetPeer(ZSocket socket, bool server) { m_socket = socket; m_rpc = new ZRpc(socket); }
 }
 
@@ -263,25 +228,13 @@ public class ZRoutedRpc
     private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
     public ZRoutedRpc(bool server) { instance = this; }
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = f;
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         if (m_functions.TryGetValue(methodName.GetStableHashCode(), out Delegate f))
             RpcCalls.Call(f, new object[] { ZDOMan.GetSessionID() }, parameters);
-    }
-
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, methodName, parameters);
-
-    /// <summary>An object's RPC: delivered to the ZNetView that holds the ZDO.</summary>
-    public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
-    {
-        ZNetView view = ZNetScene.instance?.FindInstance(targetZDO)?.GetComponent<ZNetView>();
-        view?.HandleRoutedRPC(ZDOMan.GetSessionID(), methodName, parameters);
     }
 }
 
@@ -301,9 +254,7 @@ public class ZNet : MonoBehaviour
 
     public struct PlayerInfo
     {
-        public string m_name;
         public ZDOID m_characterID;
-        public Vector3 m_position;
     }
 
     public static World World => m_world;
@@ -346,7 +297,6 @@ public class ZNet : MonoBehaviour
     /// <summary>The ZDOs of the characters in the world.</summary>
     public List<ZDO> GetAllCharacterZDOS() => ZNetScene.instance != null ? ZNetScene.instance.GetCharacterZDOs() : new List<ZDO>();
     public void SetReferencePosition(Vector3 pos) => m_referencePosition = pos;
-    public Vector3 GetReferencePosition() => m_referencePosition;
 }
 
 /// <summary>Ties a game object to its ZDO and its RPCs.</summary>
@@ -377,8 +327,6 @@ public class ZNetView : MonoBehaviour
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = f;
 
     public void InvokeRPC(long targetID, string method, params object[] parameters)
         => HandleRoutedRPC(ZDOMan.GetSessionID(), method, parameters);
@@ -439,7 +387,6 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject go) ? go : null;
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
 
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
     internal void OnZDODestroyed(ZDO zdo)
@@ -460,11 +407,6 @@ public class ZNetScene : MonoBehaviour
     }
 
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) ? v : null;
-    public GameObject FindInstance(ZDOID id)
-    {
-        ZNetView v = FindInstance(ZDOMan.instance?.GetZDO(id));
-        return v != null ? v.gameObject : null;
-    }
 
     /// <summary>Destroys a networked object and its ZDO.</summary>
     public void Destroy(GameObject go)
@@ -489,15 +431,9 @@ public class ZSyncAnimation : MonoBehaviour
 {
     private Animator m_animator;
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
-    private readonly Dictionary<int, bool> m_bools = new Dictionary<int, bool>();
     private void Awake() => m_animator = GetComponentInChildren<Animator>();
     public static int GetHash(string name) => name.GetStableHashCode();
     public void SetFloat(int hash, float value) => m_floats[hash] = value;
-    public void SetFloat(string name, float value) => SetFloat(GetHash(name), value);
-    public float GetFloat(int hash) => m_floats.TryGetValue(hash, out float v) ? v : 0f;
-    public void SetBool(int hash, bool value) => m_bools[hash] = value;
-    public void SetBool(string name, bool value) => SetBool(GetHash(name), value);
-    public bool GetBool(int hash) => m_bools.TryGetValue(hash, out bool v) && v;
     public void SetTrigger(string name) { if (m_animator != null) m_animator.SetTrigger(name); }
     public void SetSpeed(float speed) { if (m_animator != null) m_animator.speed = speed; }
 }
@@ -505,9 +441,6 @@ public class ZSyncAnimation : MonoBehaviour
 /// <summary>Syncs a transform; here the transform is already the one shown.</summary>
 public class ZSyncTransform : MonoBehaviour
 {
-    public bool m_syncPosition = true;
-    public bool m_syncRotation = true;
-    public bool m_characterParentSync;
 
     /// <summary>Writes the transform to the ZDO at once.</summary>
     public void SyncNow()

@@ -61,14 +61,12 @@ public class Recipe : ScriptableObject
 public class Piece : MonoBehaviour
 {
     public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, Feasts, Food, Meads, Max, All }
-    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
 
     [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
         /// <summary>Needed only to upgrade, not to make the first level.</summary>
@@ -86,12 +84,8 @@ public class Piece : MonoBehaviour
     public Requirement[] m_resources = new Requirement[0];
     public Heightmap.Biome m_onlyInBiome;
     public bool m_groundOnly;
-    public bool m_groundPiece;
     public bool m_cultivatedGroundOnly;
-    public bool m_notOnFloor;
     public EffectList m_placeEffect = new EffectList();
-    public ComfortGroup m_comfortGroup;
-    public int m_comfort;
     private long m_creator;
     private ZNetView m_nview;
 
@@ -104,7 +98,6 @@ public class Piece : MonoBehaviour
     }
 
     public long GetCreator() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_creator, m_creator) : m_creator;
-    public bool IsPlacedByPlayer() => GetCreator() != 0L;
 }
 
 /// <summary>The pieces a build tool offers, by category.</summary>
@@ -136,15 +129,11 @@ public class CraftingStation : MonoBehaviour
 {
     private static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
     public string m_name = "";
-    public Sprite m_icon;
     public float m_useDistance = 2f;
     public bool m_upgrader;
     public bool m_showBasicRecipies;
     public Skills.SkillType m_craftingSkill;
-    public float m_rangeBuild = 10f;
-    public bool m_craftRequireRoof;
     public bool m_craftRequireFire;
-    public EffectList m_craftItemEffects = new EffectList();
     public EffectList m_craftItemDoneEffects = new EffectList();
     public EffectList m_repairItemDoneEffects = new EffectList();
 
@@ -169,8 +158,6 @@ public class CraftingStation : MonoBehaviour
         foreach (CraftingStation st in m_allStations)
             if (st != null && st.m_name == name && Vector3.Distance(st.transform.position, point) <= range) stations.Add(st);
     }
-
-    public static bool HaveBuildStationInRange(string name, Vector3 point) => FindClosestStationInRange(name, point, 20f) != null;
 
     /// <summary>Extensions in reach raise the level.</summary>
     public int GetLevel(bool checkExtensions = true)

@@ -18,11 +18,8 @@ namespace SoftReferenceableAssets
         private T m_asset;
         private int m_references;
 
-        public SoftReference(string name) { Name = name; m_asset = null; m_references = 0; }
         public SoftReference(T asset) { Name = asset != null ? asset.name : ""; m_asset = asset; m_references = 0; }
 
-        public bool IsValid => !string.IsNullOrEmpty(Name);
-        public bool IsLoaded => m_asset != null;
         public T Asset => m_asset;
 
         public void Load()

@@ -15,7 +15,6 @@ namespace Splatform
     public class LocalUser
     {
         public PlatformUserID PlatformUserID = new PlatformUserID("None", Environment.UserName);
-        public string DisplayName => PlatformUserID.m_userID;
     }
 
     public class DistributionPlatform

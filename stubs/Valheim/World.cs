@@ -83,7 +83,6 @@ public class Heightmap : MonoBehaviour
     public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => FindBiome(point);
     public bool IsCultivated(Vector3 worldPos) => false;
     public float GetCultivationMask(Vector3 worldPos) => 0f;
-    public bool GetHeight(Vector3 worldPos, out float height) { height = WorldGenerator.LandHeight; return true; }
 }
 
 /// <summary>The world's zones, its locations and the global keys.</summary>
@@ -96,15 +95,11 @@ public class ZoneSystem : MonoBehaviour
     {
         public ZoneLocation m_location;
         public Vector3 m_position;
-        public bool m_placed;
     }
 
     public class ZoneLocation
     {
-        public bool m_enable = true;
         public string m_prefabName = "";
-        public SoftReference<GameObject> m_prefab;
-        public Heightmap.Biome m_biome;
     }
 
     public Dictionary<Vector2i, LocationInstance> m_locationInstances = new Dictionary<Vector2i, LocationInstance>();
@@ -153,7 +148,6 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public bool GetGlobalKey(GlobalKeys key, out string value) => GetGlobalKey(key.ToString(), out value);
-    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 
     /// <summary>The game's rates follow the world modifiers again (the plain world has none, so they are the defaults).</summary>
     public void UpdateWorldRates() => Game.instance?.UpdateWorldRates();
@@ -182,7 +176,6 @@ public class EnvMan : MonoBehaviour
     }
 
     public bool IsNight() { float f = GetDayFraction(); return f < 0.25f || f > 0.75f; }
-    public static bool IsDay() => instance == null || !instance.IsNight();
     public static bool CanSleep() => instance != null && instance.IsNight();
     public Vector3 GetWindDir() => m_windDir;
 }
@@ -203,8 +196,6 @@ public class Location : MonoBehaviour
             if (loc != null && Vector3.Distance(loc.transform.position, point) <= loc.m_exteriorRadius) return loc;
         return null;
     }
-
-    public static bool IsInsideLocation(Vector3 point, float distance) => GetZoneLocation(point) != null;
 }
 
 /// <summary>Builds a dungeon's rooms; the rooms it placed are kept in its ZDO.</summary>
@@ -242,7 +233,6 @@ public class DungeonDB : MonoBehaviour
 /// <summary>A dungeon room's prefab part.</summary>
 public class Room : MonoBehaviour
 {
-    public string m_theme = "";
 }
 
 /// <summary>An object that is there or not, by chance.</summary>
@@ -277,7 +267,6 @@ public class Minimap : MonoBehaviour
     public class PinNameData
     {
         public TMPro.TMP_Text PinNameText;
-        public GameObject PinNameGameObject;
         public RectTransform PinNameRectTransform;
     }
 
@@ -405,7 +394,6 @@ public class SaveWithBackups
 public class SaveFile
 {
     public string[] Paths = new string[0];
-    public FileHelpers.FileSource m_source = FileHelpers.FileSource.Local;
 }
 
 /// <summary>The saves on disk: characters and worlds under <see cref="SaveRoot"/>.</summary>
@@ -464,7 +452,6 @@ public struct Vector2i : IEquatable<Vector2i>
 {
     public int x;
     public int y;
-    public static readonly Vector2i zero = new Vector2i(0, 0);
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
     public bool Equals(Vector2i other) => x == other.x && y == other.y;
     public override bool Equals(object obj) => obj is Vector2i o && Equals(o);
@@ -516,6 +503,4 @@ public static class Utils
         }
         return null;
     }
-
-    public static float DistanceXZ(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
 }

@@ -11,7 +11,6 @@ using UnityEngine.Audio;
 /// <summary>A clickable part of a station (the ore slot, the fuel slot).</summary>
 public class Switch : MonoBehaviour
 {
-    public string m_hoverText = "";
 }
 
 /// <summary>A chest: an inventory kept with the object.</summary>
@@ -24,7 +23,6 @@ public class Container : MonoBehaviour, Interactable, Hoverable
     public int m_height = 2;
     public PrivacySetting m_privacy = PrivacySetting.Private;
     public bool m_checkGuardStone = true;
-    public bool m_autoDestroyEmpty;
     public DropTable m_defaultItems = new DropTable();
     public EffectList m_openEffects = new EffectList();
     public EffectList m_closeEffects = new EffectList();
@@ -61,7 +59,6 @@ public class Container : MonoBehaviour, Interactable, Hoverable
 
     public Inventory GetInventory() => m_inventory;
     public bool IsInUse() => m_inUse;
-    public void SetInUse(bool inUse) => m_inUse = inUse;
 
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
@@ -196,7 +193,6 @@ public class Plant : MonoBehaviour, Hoverable
     public Heightmap.Biome m_biome;
     private Status m_status;
     private ZNetView m_nview;
-    private double m_updateTime;
 
     private void Awake()
     {
@@ -248,15 +244,11 @@ public class Plant : MonoBehaviour, Hoverable
 /// <summary>A beehive: honey builds up over time.</summary>
 public class Beehive : MonoBehaviour
 {
-    public string m_name = "Beehive";
     public int m_maxHoney = 4;
     public float m_secPerUnit = 1200f;
-    public ItemDrop m_honeyItem;
     private ZNetView m_nview;
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
-
-    public int GetHoneyLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt("level") : 0;
 }
 
 /// <summary>A fermenter: one item goes in and turns into its product after the fermentation time.</summary>
@@ -267,11 +259,8 @@ public class Fermenter : MonoBehaviour
     {
         public ItemDrop m_from;
         public ItemDrop m_to;
-        public int m_producedItems = 4;
     }
 
-    public string m_name = "Fermenter";
-    public float m_fermentationDuration = 2400f;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     private ZNetView m_nview;
 
@@ -287,8 +276,6 @@ public class Fermenter : MonoBehaviour
         long start = m_nview.GetZDO().GetLong(ZDOVars.s_startTime, 0L);
         return start == 0L ? -1.0 : (ZNet.instance.GetTime() - new DateTime(start)).TotalSeconds;
     }
-
-    public bool IsReady() => GetFermentationTime() > m_fermentationDuration;
 
     private void RPC_AddItem(long sender, string name)
     {
@@ -315,8 +302,6 @@ public class Smelter : MonoBehaviour
     public int m_fuelPerProduct = 1;
     public float m_secPerProduct = 30f;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
-    public Switch m_addOreSwitch;
-    public Switch m_addWoodSwitch;
     public Transform m_outputPoint;
     private ZNetView m_nview;
     private float m_accumulator;
@@ -436,15 +421,12 @@ public class CookingStation : MonoBehaviour
         public float m_cookTime = 10f;
     }
 
-    public string m_name = "Cooking station";
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public ItemDrop m_overCookedItem;
     public Transform[] m_slots = new Transform[0];
     public bool m_requireFire = true;
     public bool m_useFuel;
     public bool m_useFueldWhileEmpty;
-    public ItemDrop m_fuelItem;
-    public int m_maxFuel = 10;
     public ParticleSystem[] m_donePS = new ParticleSystem[0];
     public ParticleSystem[] m_burntPS = new ParticleSystem[0];
     private ParticleSystem[] m_ps = new ParticleSystem[0];
@@ -557,7 +539,6 @@ public class Feast : MonoBehaviour
 /// <summary>A fish in the water; hooked, it tries to escape until its time runs out.</summary>
 public class Fish : MonoBehaviour
 {
-    public string m_name = "Fish";
     private float m_escapeTime;
     private FishingFloat m_fishingFloat;
     private ZNetView m_nview;
@@ -565,7 +546,6 @@ public class Fish : MonoBehaviour
     private void Awake() => m_nview = GetComponent<ZNetView>();
 
     public bool IsHooked() => m_fishingFloat != null;
-    public void OnHooked(FishingFloat ff) => m_fishingFloat = ff;
 
     private void Escape()
     {
@@ -578,8 +558,6 @@ public class Fish : MonoBehaviour
 public class FishingFloat : MonoBehaviour
 {
     private Fish m_catch;
-
-    public Fish GetCatch() => m_catch;
 
     /// <summary>The fish is caught: it becomes an item by the fisher.</summary>
     private void Catch(Fish fish, Character owner)
@@ -648,8 +626,6 @@ public class StoreGui : MonoBehaviour
 public class TeleportWorld : MonoBehaviour, Interactable, Hoverable
 {
     public bool m_allowAllItems;
-    public float m_activationRange = 5f;
-    public Transform m_proximityRoot;
     private ZNetView m_nview;
     private static readonly List<TeleportWorld> s_portals = new List<TeleportWorld>();
 
@@ -674,7 +650,6 @@ public class TeleportWorld : MonoBehaviour, Interactable, Hoverable
     }
 
     public string GetText() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("tag", "") : "";
-    public void SetText(string text) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("tag", text); }
 
     /// <summary>Moves the player to the other portal with this one's tag. What may be carried through is the
     /// game's rule and is not kept here: <see cref="m_allowAllItems"/> only holds the setting.</summary>
@@ -712,8 +687,6 @@ public class Teleport : MonoBehaviour, Interactable, Hoverable
 /// <summary>The helm of a ship.</summary>
 public class ShipControlls : MonoBehaviour
 {
-    public Ship m_ship;
-    public Transform m_attachPoint;
     private ZNetView m_nview;
 
     private void Awake() => m_nview = GetComponentInParent<ZNetView>();
@@ -726,7 +699,6 @@ public class ShipControlls : MonoBehaviour
 public class Ship : MonoBehaviour
 {
     public float m_sailForceFactor = 0.1f;
-    public float m_sailForceOffset;
     public ShipControlls m_shipControlls;
     private ZNetView m_nview;
     private Rigidbody m_body;
@@ -763,16 +735,12 @@ public class Vagon : MonoBehaviour
     private void OnDestroy() => m_instances.Remove(this);
 
     public bool IsAttached(Character character) => m_attachedTo != null && m_attachedTo == character;
-    public bool IsAttached() => m_attachedTo != null;
-    public void AttachTo(Character character) => m_attachedTo = character;
-    public void Detach() => m_attachedTo = null;
 }
 
 /// <summary>A runestone that shows a location on the map.</summary>
 public class Vegvisir : MonoBehaviour, Interactable, Hoverable
 {
     public string m_name = "Vegvisir";
-    public string m_locationName = "";
     public string m_pinName = "";
     public Minimap.PinType m_pinType = Minimap.PinType.Boss;
 
@@ -798,13 +766,6 @@ public class TombStone : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         if (m_container == null) m_container = GetComponent<Container>();
-    }
-
-    public void Setup(string ownerName, long ownerUID)
-    {
-        if (m_nview == null || !m_nview.IsValid()) return;
-        m_nview.GetZDO().Set(ZDOVars.s_owner, ownerUID);
-        m_nview.GetZDO().Set(ZDOVars.s_ownerName, ownerName);
     }
 
     private bool IsOwner()
@@ -1025,8 +986,6 @@ public class WearNTear : MonoBehaviour, IDestructible
     /// <summary>Snow on the piece goes up or down, never below none.</summary>
     public void ChangeSnow(float change) => m_snowBuildup = Mathf.Max(0f, m_snowBuildup + change);
 
-    public float GetHealthPercentage() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) / m_health : 1f;
-
     private void RPC_HealthChanged(long sender, float health)
     {
         if (health <= 0f) ZNetScene.instance?.Destroy(gameObject);
@@ -1037,7 +996,6 @@ public class WearNTear : MonoBehaviour, IDestructible
 public class Door : MonoBehaviour, Interactable, Hoverable
 {
     public string m_name = "Door";
-    public ItemDrop m_keyItem;
     public bool m_canNotBeClosed;
     private ZNetView m_nview;
 
@@ -1060,27 +1018,18 @@ public class Door : MonoBehaviour, Interactable, Hoverable
 /// <summary>A fire: lit while it has fuel.</summary>
 public class Fireplace : MonoBehaviour
 {
-    public float m_maxFuel = 10f;
-    public float m_startFuel = 3f;
     public GameObject m_enabledObject;
     public GameObject m_enabledObjectLow;
     public GameObject m_enabledObjectHigh;
     public GameObject m_emptyObject;
-    public GameObject m_fireworks;
     private ZNetView m_nview;
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
-
-    public bool IsBurning() => m_nview == null || !m_nview.IsValid() || m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, m_startFuel) > 0f;
 }
 
 /// <summary>An area with an effect on who stands in it (warmth, no monsters...).</summary>
 public class EffectArea : MonoBehaviour
 {
-    [Flags]
-    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64, PrivateProperty = 128 }
-    public Type m_type;
-    public string m_statusEffect = "";
 }
 
 /// <summary>A stand that shows an item hung on it.</summary>
@@ -1099,14 +1048,12 @@ public class ItemStand : MonoBehaviour
 /// <summary>Spawns creatures around itself.</summary>
 public class SpawnArea : MonoBehaviour
 {
-    public float m_spawnRadius = 2f;
 }
 
 /// <summary>A ward: building and picking near it needs permission.</summary>
 public class PrivateArea : MonoBehaviour
 {
     private static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
-    public float m_radius = 10f;
     private void Awake() => m_allAreas.Add(this);
     private void OnDestroy() => m_allAreas.Remove(this);
 
@@ -1133,7 +1080,6 @@ public class TimedDestruction : MonoBehaviour
     }
 
     public void Trigger() => Invoke(nameof(DestroyNow), m_timeout);
-    public void Trigger(float timeout) => Invoke(nameof(DestroyNow), timeout);
 
     private void DestroyNow()
     {
@@ -1145,7 +1091,6 @@ public class TimedDestruction : MonoBehaviour
 /// <summary>The sounds a button makes.</summary>
 public class ButtonSfx : MonoBehaviour
 {
-    public GameObject m_sfxPrefab;
     public GameObject m_selectSfxPrefab;
     public GameObject m_selectSfxPrefabVibrationOnly;
 }
@@ -1153,7 +1098,6 @@ public class ButtonSfx : MonoBehaviour
 /// <summary>Turns a light off far from the camera; here the camera is always near.</summary>
 public class LightLod : MonoBehaviour
 {
-    public float m_lightDistance = 40f;
 }
 
 /// <summary>The game's central update loop for many components: each physics step, every character's own step.</summary>
@@ -1179,7 +1123,6 @@ public class AudioMan : MonoBehaviour
 /// <summary>Pushes the mist back around its holder.</summary>
 public class Demister : MonoBehaviour
 {
-    public float m_disableForcefieldDelay;
 }
 
 /// <summary>The wisp light's status effect: it brings a demister along.</summary>
@@ -1191,7 +1134,6 @@ public class SE_Demister : StatusEffect
 /// <summary>The harpoon's status effect: the target is pulled toward the attacker.</summary>
 public class SE_Harpooned : StatusEffect
 {
-    public float m_pullForce = 1f;
 }
 
 /// <summary>What a projectile is set up with when it is fired.</summary>
@@ -1203,7 +1145,6 @@ public interface IProjectile
 /// <summary>Marks a ledge that a character jumps up by itself.</summary>
 public class AutoJumpLedge : MonoBehaviour
 {
-    public bool m_forwardOnly = true;
 }
 
 /// <summary>A part of a piece that is told when the player has placed it.</summary>

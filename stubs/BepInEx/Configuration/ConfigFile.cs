@@ -43,7 +43,6 @@ namespace BepInEx.Configuration
         }
 
         public ICollection<ConfigDefinition> Keys { get { lock (_lock) return _entries.Keys.ToList(); } }
-        public int Count { get { lock (_lock) return _entries.Count; } }
 
         public ConfigEntryBase this[ConfigDefinition key] { get { lock (_lock) return _entries[key]; } }
         public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
@@ -92,9 +91,6 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-
-        /// <summary>Forgets a bound setting; its value stays in the file only until the next save.</summary>
-        public bool Remove(ConfigDefinition key) { lock (_lock) return _entries.Remove(key); }
 
         /// <summary>Reads the file again: bound settings take its values (raising their events), the rest become orphans.</summary>
         public void Reload()

@@ -184,7 +184,7 @@ namespace UnityEngine
     /// The host's part of the engine (not a Unity API): the host program and the tests run frames and set input here.
     /// <para>Frame(dt) runs one frame: Time advances by dt; new scripts get Start; FixedUpdate runs for each fixed
     /// step that fits; then Update, coroutines and Invokes, LateUpdate, OnGUI, end-of-frame coroutines, and the
-    /// Destroy calls that are due. Press/SetKey/SetMouse/SetControl/SetStick set the input that the next frame reads.</para>
+    /// Destroy calls that are due. Press/SetKey/SetMouse/SetControl set the input that the next frame reads.</para>
     /// </summary>
     public static class HostLoop
     {
@@ -298,14 +298,6 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>Sets a stick or other two-axis control by its path, e.g. "&lt;Gamepad&gt;/leftStick".</summary>
-        public static bool SetStick(string path, Vector2 value)
-        {
-            if (!(InputSystem.InputSystem.FindControl(path) is InputSystem.Controls.Vector2Control v)) return false;
-            v.Set(value);
-            return true;
-        }
-
         private static void EndInput()
         {
             Input.s_Prev.Clear();
@@ -388,9 +380,6 @@ namespace UnityEngine
 
         internal static void CancelInvokes(MonoBehaviour owner, string method)
             => s_Invokes.RemoveAll(i => i.owner == (object)owner && (method == null || i.method == method));
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-            => s_Invokes.Any(i => i.owner == (object)owner && (method == null || i.method == method));
 
         private static void RunInvokes()
         {

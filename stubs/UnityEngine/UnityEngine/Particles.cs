@@ -34,25 +34,11 @@ namespace UnityEngine
             public float constantMin { get; set; }
             public float constantMax { get; set; }
             public float curveMultiplier { get; set; }
-            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
-            public AnimationCurve curveMin { get; set; }
             public AnimationCurve curveMax { get; set; }
             public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; curveMax = curve; }
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this() { mode = ParticleSystemCurveMode.TwoCurves; curveMultiplier = multiplier; curveMin = min; curveMax = max; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
-            /// <summary>The value at a time (0..1) and a blend (0..1) between the low and high curve or constant.</summary>
-            public float Evaluate(float time, float lerpFactor = 0.5f)
-            {
-                switch (mode)
-                {
-                    case ParticleSystemCurveMode.Constant: return constantMax;
-                    case ParticleSystemCurveMode.TwoConstants: return Mathf.Lerp(constantMin, constantMax, lerpFactor);
-                    case ParticleSystemCurveMode.Curve: return (curveMax?.Evaluate(time) ?? 0f) * curveMultiplier;
-                    default: return Mathf.Lerp(curveMin?.Evaluate(time) ?? 0f, curveMax?.Evaluate(time) ?? 0f, lerpFactor) * curveMultiplier;
-                }
-            }
         }
 
         /// <summary>A colour that is a constant, a range, or gradients.</summary>
@@ -80,10 +66,8 @@ namespace UnityEngine
             public float time { get; set; }
             public MinMaxCurve count { get; set; }
             public int cycleCount { get; set; }
-            public float repeatInterval { get; set; }
             public float probability { get; set; }
             public Burst(float time, short count) : this() { this.time = time; this.count = count; cycleCount = 1; probability = 1f; }
-            public Burst(float time, MinMaxCurve count) : this() { this.time = time; this.count = count; cycleCount = 1; probability = 1f; }
         }
 
         /// <summary>One particle.</summary>
@@ -95,8 +79,6 @@ namespace UnityEngine
             public float startLifetime { get; set; }
             public float startSize { get; set; }
             public Color32 startColor { get; set; }
-            public float rotation { get; set; }
-            public uint randomSeed { get; set; }
         }
 
         /// <summary>Overrides for Emit.</summary>
@@ -106,7 +88,6 @@ namespace UnityEngine
             public Vector3 velocity { get; set; }
             public float startSize { get; set; }
             public float startLifetime { get; set; }
-            public Color32 startColor { get; set; }
             public bool applyShapeToPosition { get; set; }
         }
 
@@ -150,7 +131,6 @@ namespace UnityEngine
             public int burstCount { get => m_Bursts.Count; set { while (m_Bursts.Count < value) m_Bursts.Add(new Burst(0f, 30)); if (value < m_Bursts.Count) m_Bursts.RemoveRange(value, m_Bursts.Count - value); } }
             public Burst GetBurst(int index) => m_Bursts[index];
             public void SetBurst(int index, Burst burst) { if (index >= m_Bursts.Count) burstCount = index + 1; m_Bursts[index] = burst; }
-            public void SetBursts(Burst[] bursts) => m_Bursts = new List<Burst>(bursts);
         }
 
         [Serializable]
@@ -159,8 +139,6 @@ namespace UnityEngine
             public bool enabled { get; set; } = true;
             public ParticleSystemShapeType shapeType { get; set; } = ParticleSystemShapeType.Cone;
             public float radius { get; set; } = 1f;
-            public float angle { get; set; } = 25f;
-            public float arc { get; set; } = 360f;
             public Vector3 position { get; set; }
             public Vector3 rotation { get; set; }
             public Vector3 scale { get; set; } = Vector3.one;
@@ -190,15 +168,12 @@ namespace UnityEngine
             public ParticleSystemCollisionType type { get; set; }
             public ParticleSystemCollisionMode mode { get; set; }
             public ParticleSystemCollisionQuality quality { get; set; }
-            public MinMaxCurve dampen { get; set; }
             public MinMaxCurve bounce { get; set; } = 1f;
             public MinMaxCurve lifetimeLoss { get; set; }
             public LayerMask collidesWith { get; set; } = -1;
-            public bool sendCollisionMessages { get; set; }
             public float radiusScale { get; set; } = 1f;
             private Transform[] m_Planes = new Transform[8];
             public void SetPlane(int index, Transform transform) => m_Planes[index] = transform;
-            public Transform GetPlane(int index) => m_Planes[index];
         }
 
         [Serializable]
@@ -219,8 +194,6 @@ namespace UnityEngine
         public class RotationOverLifetimeModule
         {
             public bool enabled { get; set; }
-            public MinMaxCurve x { get; set; }
-            public MinMaxCurve y { get; set; }
             public MinMaxCurve z { get; set; }
         }
 

@@ -68,8 +68,6 @@ namespace UnityEngine
             set { Vector2 o = value - offsetMax; m_SizeDelta += o; anchoredPosition += Vector2.Scale(o, m_Pivot); }
         }
 
-        public enum Axis { Horizontal = 0, Vertical = 1 }
-
         /// <summary>The corners in local space: bottom-left, top-left, top-right, bottom-right.</summary>
         public void GetLocalCorners(Vector3[] corners)
         {
