@@ -1,0 +1,66 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Configuration;
+using RuneheimCore;
+using Xunit;
+
+namespace IxleVik.Tests
+{
+    /// <summary>Jobs of the Elden Ring engine and its neighbours in the booted game: the engine's own combat presets, its
+    /// parry, the keepsakes' unlock banner, the back-sheathed item and the summons' game-controls brain.</summary>
+    [Collection("Host")]
+    public class EngineJobsTests
+    {
+        public EngineJobsTests(BootedGame game) { }
+
+        /// <summary>On the settings page: a slider moved makes the preset Custom; Save preset keeps the sliders under the
+        /// typed name; picking Recommended and then the saved one puts its values back; Delete preset removes it.</summary>
+        [Fact]
+        public void CombatPresets_SavedFromTheSliders_PickedBack_AndDeleted()
+        {
+            const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Static;
+            var saved = (ConfigEntry<string>[])typeof(CaldeNia.Settings).GetField("MyPresets", Hidden).GetValue(null);
+            var sliders = (ConfigEntry<float>[])typeof(CaldeNia.Settings).GetProperty("PresetEntries", Hidden).GetValue(null);
+            var names = CaldeNia.Settings.MyPresetNames;
+            string[] wasSaved = saved.Select(e => e.Value).ToArray(), wasNames = names.Select(e => e.Value).ToArray();
+            float[] wasSliders = sliders.Select(e => e.Value).ToArray();
+            var wasPicked = CaldeNia.Settings.PresetMenu.Value;
+
+            RhSettings.Row menu = Play.Row("rs_systems", "Preset values"), name = Play.Row("rs_systems", "Preset name"),
+                save = Play.Row("rs_systems", "Save preset"), delete = Play.Row("rs_systems", "Delete preset"),
+                damage = Play.Row("rs_systems", "Damage");     // power stance's, the first group
+            void Pick(string option) => menu.SetI(Array.IndexOf(menu.Options, option));
+            try
+            {
+                foreach (var slot in saved.Concat(names)) slot.Value = "";
+                Pick("Recommended");
+                float recommended = damage.GetF();
+                damage.SetF(recommended + 7f);
+                Assert.Equal("Custom", menu.Value());
+
+                name.SetS("Glass cannon");
+                Assert.Contains("Saved as Glass cannon", Play.Shown(save.Click));
+                Assert.Equal(("Glass cannon", ""), (menu.Value(), name.Value()));
+                Pick("Recommended");
+                Assert.Equal(recommended, damage.GetF());
+                Pick("Glass cannon");
+                Assert.Equal(recommended + 7f, damage.GetF());
+
+                Assert.True(delete.Editable);
+                Assert.Contains("Deleted Glass cannon", Play.Shown(delete.Click));
+                Assert.Equal("Recommended", menu.Value());
+                Assert.Equal(recommended, damage.GetF());
+                Assert.DoesNotContain("Glass cannon", menu.Options);
+                Assert.False(CaldeNia.Settings.MyPresetSaved(CaldeNia.Settings.PresetStyle.MyPreset1));
+            }
+            finally
+            {
+                for (int i = 0; i < saved.Length; i++) (saved[i].Value, names[i].Value) = (wasSaved[i], wasNames[i]);
+                for (int i = 0; i < sliders.Length; i++) sliders[i].Value = wasSliders[i];
+                CaldeNia.Settings.PresetMenu.Value = wasPicked;
+                CaldeNia.Settings.NewPresetName.Value = "";
+            }
+        }
+    }
+}
