@@ -27,6 +27,7 @@ public class Humanoid : Character
     protected Attack m_previousAttack;
     protected float m_timeSinceLastAttack = 999f;
     protected float m_blockTimer = 9999f;
+    private bool m_guardWasUp;
     protected float m_useItemTime;
     protected GameObject m_useItemVisual;
     protected ItemDrop.ItemData.AnimationState m_animationState;
@@ -53,7 +54,11 @@ public class Humanoid : Character
                 if (m_animator != null) m_animator.speed = 1f;     // what plays next plays at its own pace
             }
         }
-        if (m_blocking) m_blockTimer += dt;
+        // The block timer counts from when the guard goes up: by the block control, or (none held) as IsBlocking reports it.
+        bool guard = IsBlocking();
+        if (guard && !m_guardWasUp && !m_blocking) m_blockTimer = 0f;
+        m_guardWasUp = guard;
+        if (m_blocking || guard) m_blockTimer += dt;
     }
 
     public Inventory GetInventory() => m_inventory;

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using RuneheimCore;
+using UnityEngine;
 using Xunit;
 
 namespace IxleVik.Tests
@@ -60,6 +61,38 @@ namespace IxleVik.Tests
                 for (int i = 0; i < sliders.Length; i++) sliders[i].Value = wasSliders[i];
                 CaldeNia.Settings.PresetMenu.Value = wasPicked;
                 CaldeNia.Settings.NewPresetName.Value = "";
+            }
+        }
+
+        /// <summary>With the Elden Ring combat on, a blow that meets the engine's guard just raised is the game's parry,
+        /// and the engine counts it in the player's ZDO, where other machines read it to play its sound.</summary>
+        [Fact]
+        public void EngineGuardRaisedJustBeforeABlow_Parries_AndCountsItForOtherMachines()
+        {
+            Player p = Player.m_localPlayer;
+            ItemDrop.ItemData sword = Play.Equip("SwordIron");
+            Character foe = null;
+            try
+            {
+                MadeUpData.With(() =>
+                {
+                    Host.Game.Run("wait 0.1");
+                    Assert.True(CaldeNia.Controller.Local.Active, CaldeNia.Controller.Local.Why);
+                    foe = Play.Spawn("Greydwarf");
+                    ZDO zdo = p.GetComponent<ZNetView>().GetZDO();
+                    int parries = zdo.GetInt("eh_parry".GetStableHashCode());
+                    HostLoop.SetKey(KeyCode.Mouse1, true);
+                    for (int i = 0; i < 10 && !p.IsBlocking(); i++) Host.Game.Run("wait 0.02");
+                    Play.Hit(foe, 20f, blockable: true);
+                    Assert.Equal(parries + 1, zdo.GetInt("eh_parry".GetStableHashCode()));
+                });
+            }
+            finally
+            {
+                HostLoop.SetKey(KeyCode.Mouse1, false);
+                Play.Remove(foe);
+                Play.Drop(sword);
+                p.SetHealth(p.GetMaxHealth());
             }
         }
     }
