@@ -15,8 +15,9 @@ public class ItemDrop : MonoBehaviour
     private void Awake()
     {
         m_spawnTime = Time.time;
-        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
-            m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(PrefabName(gameObject.name));
+        // A copy's drop prefab that points at itself (Instantiate remaps the prefab's own reference) is unset too.
+        if ((m_itemData.m_dropPrefab == null || m_itemData.m_dropPrefab == gameObject) && ObjectDB.instance != null)
+            m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(PrefabName(gameObject.name)) ?? m_itemData.m_dropPrefab;
     }
 
     private void Update()

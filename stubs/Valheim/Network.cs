@@ -23,7 +23,7 @@ public struct ZDOID : IEquatable<ZDOID>
     public override string ToString() => UserID + ":" + ID;
 }
 
-/// <summary>A networked object's stored values, by the hash of their key.</summary>
+/// <summary>A networked object's stored values, by the hash of their key and their type (a float and a string may share a key).</summary>
 public class ZDO
 {
     public ZDOID m_uid;
@@ -31,7 +31,7 @@ public class ZDO
     public bool Created;
     /// <summary>Goes up each time a value is set, so a reader can tell that something changed.</summary>
     public uint DataRevision;
-    private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
+    private readonly Dictionary<(int, Type), object> m_values = new Dictionary<(int, Type), object>();
     private Vector3 m_position;
     private Quaternion m_rotation = Quaternion.identity;
     private int m_prefab;
@@ -48,10 +48,10 @@ public class ZDO
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 
-    private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object v) && v is T t ? t : defaultValue;
-    private void Put(int hash, object value)
+    private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue((hash, typeof(T)), out object v) && v is T t ? t : defaultValue;
+    private void Put<T>(int hash, T value)
     {
-        m_values[hash] = value;
+        m_values[(hash, typeof(T))] = value;
         DataRevision++;
     }
 

@@ -438,6 +438,7 @@ public class CookingStation : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         if (m_nview == null || m_nview.GetZDO() == null) return;
         m_nview.Register<string>("RPC_AddItem", RPC_AddItem);
+        m_nview.Register<Vector3>("RPC_RemoveDoneItem", RPC_RemoveDoneItem);
     }
 
     private void Update()
@@ -461,28 +462,34 @@ public class CookingStation : MonoBehaviour
         return false;
     }
 
-    /// <summary>Each slot's time goes up; a cooked item is replaced by its product, which later burns.</summary>
+    /// <summary>
+    /// Each slot's time goes up by the time since the last update (its stamp is the start time); at the cook time a
+    /// raw item is replaced by its product (status 1), which burns at twice that time (status 2).
+    /// </summary>
     private void UpdateCooking()
     {
+        DateTime now = ZNet.instance.GetTime();
+        float dt = (float)(now - new DateTime(Zdo.GetLong(ZDOVars.s_startTime, now.Ticks))).TotalSeconds;
+        Zdo.Set(ZDOVars.s_startTime, now.Ticks);
         if (m_requireFire && !IsFireLit()) return;
         for (int i = 0; i < m_slots.Length; i++)
         {
             string item = Zdo.GetString("slot" + i, "");
             if (item == "") continue;
-            float time = Zdo.GetFloat("slot" + i, 0f) + Time.deltaTime;
+            float time = Zdo.GetFloat("slot" + i, 0f) + dt;
             Zdo.Set("slot" + i, time);
             ItemConversion raw = m_conversion.Find(c => c?.m_from != null && c.m_from.gameObject.name == item);
             if (raw != null && time > raw.m_cookTime)
             {
                 Zdo.Set("slot" + i, raw.m_to.gameObject.name);
-                Zdo.Set("slot" + i, 0f);
+                Zdo.Set("slotstatus" + i, 1);
                 continue;
             }
             ItemConversion cooked = m_conversion.Find(c => c?.m_to != null && c.m_to.gameObject.name == item);
-            if (cooked != null && m_overCookedItem != null && time > cooked.m_cookTime)
+            if (cooked != null && m_overCookedItem != null && time > cooked.m_cookTime * 2f)
             {
                 Zdo.Set("slot" + i, m_overCookedItem.gameObject.name);
-                Zdo.Set("slot" + i, 0f);
+                Zdo.Set("slotstatus" + i, 2);
             }
         }
     }
@@ -494,8 +501,24 @@ public class CookingStation : MonoBehaviour
             {
                 Zdo.Set("slot" + i, itemName);
                 Zdo.Set("slot" + i, 0f);
+                Zdo.Set("slotstatus" + i, 0);
+                Zdo.Set(ZDOVars.s_playerID + i, sender);
                 return;
             }
+    }
+
+    /// <summary>Takes the first cooked (or burnt) item off its slot and spawns it by the user.</summary>
+    private void RPC_RemoveDoneItem(long sender, Vector3 userPoint)
+    {
+        for (int i = 0; i < m_slots.Length; i++)
+        {
+            string item = Zdo.GetString("slot" + i, "");
+            if (item == "" || !(m_conversion.Exists(c => c?.m_to != null && c.m_to.gameObject.name == item)
+                || m_overCookedItem != null && m_overCookedItem.gameObject.name == item)) continue;
+            Zdo.Set("slot" + i, "");
+            SpawnItem(item, i, userPoint, false);
+            return;
+        }
     }
 
     /// <summary>Takes the item off its slot and puts it in the world by the user.</summary>
