@@ -48,7 +48,7 @@ namespace TMPro
     {
         public string text { get; set; } = "";
         public TMP_FontAsset font { get; set; }
-        public Material fontMaterial { get; set; }
+        public Material fontMaterial { get; set; } = new Material((Shader)null);
         public float fontSize { get; set; } = 36f;
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;

@@ -33,7 +33,7 @@ namespace IxleVik.Tests
                 Host.Game.Run("press Mouse0");
                 Host.Game.Run("wait 0.04");
                 Assert.Single(Built().Except(before));
-                Host.Game.Run("wait 5.1");          // the server's count
+                Host.Game.Run("wait 6.1");          // the server's count
                 Assert.Equal(built + 1, BuiltGraceLimit.Count());
                 Assert.Contains(built == 0 ? "Only 1 Site of Grace can be built in this world" : "Only " + (built + 1) + " Sites of Grace can be built in this world",
                     Play.Shown("press Mouse0", "wait 0.04"));

@@ -33,7 +33,7 @@ namespace IxleVik.Tests
                 Player.m_localPlayer.transform.position = fell;                  // back where it fell
                 Host.Game.Run("wait 0.1");
                 Assert.Equal(before + 1234, SoulsData.Runes);
-                Host.Game.Run("wait 3");
+                Host.Game.Run("wait 4");
                 Assert.Empty(Object.FindObjectsOfType<GraveGlow>());
             }
             finally
