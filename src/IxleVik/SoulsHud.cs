@@ -442,9 +442,8 @@ namespace IxleVik
 
         private void Cleanup()
         {
-            if (marker != null) Destroy(marker);
-            marker = null;
-            lostPin = null;
+            ClearMarker();
+            if (Minimap.instance != null) foreach (Minimap.PinData pin in foundPins) Minimap.instance.RemovePin(pin);
             foundPins.Clear();
             // A key of -1 forces the grace pins to be rebuilt once the data and HUD are available
             // again.
