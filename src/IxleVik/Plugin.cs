@@ -375,7 +375,8 @@ namespace IxleVik
                     (InOverlap(t) ? overlapTypes : combatTypes).Add(t);
                     continue;
                 }
-                // Harmony 2.4 reads a Cleanup or Transpiler method of any class as a patch's
+                // Classes without a Harmony attribute are skipped: Harmony 2.4 would take their
+                // Cleanup or Transpiler method as a patch method.
                 if (!Attribute.IsDefined(t, typeof(HarmonyAttribute))) continue;
                 // a class that fails to patch never fails the rest of the mod
                 try { main.CreateClassProcessor(t).Patch(); }

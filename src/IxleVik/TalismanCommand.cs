@@ -123,7 +123,7 @@ namespace IxleVik {
                     break;
                 case "scrolls":
                     TalismanScrolls.DevGiveAll();
-                    c.Print("Gave one Talisman Scroll of every biome.");
+                    c.Print("Gave one Talisman Scroll of every talisman.");
                     return;
                 default:
                     c.Print($"Usage: {Name} {Help.Replace("(devcommands) ", "")}");
