@@ -4,6 +4,7 @@ using System.Reflection;
 using BepInEx.Configuration;
 using RuneheimCore;
 using UnityEngine;
+using TMPro;
 using Xunit;
 
 namespace IxleVik.Tests
@@ -93,6 +94,37 @@ namespace IxleVik.Tests
                 Play.Remove(foe);
                 Play.Drop(sword);
                 p.SetHealth(p.GetMaxHealth());
+            }
+        }
+
+        /// <summary>Craft levels raised from nothing to all 60 with the console unlock many keepsakes at once: one banner
+        /// says so, with how many.</summary>
+        [Fact]
+        public void CraftLevelsRaisedToAll60_ShowOneKeepsakesUnlockedBanner()
+        {
+            bool cheats = global::Console.instance.IsCheatsEnabled();
+            int[] levels = (int[])SoulsData.CraftValues.Clone();
+            if (!cheats) Host.Game.Run("devcommands");
+            try
+            {
+                Host.Game.Run("rs_keepsake level all 0");
+                int owned = Keepsakes.All.Count(k => Keepsakes.Owns(k.Id));
+                // A banner still showing (another job's) plays out first.
+                GameObject banner = GameObject.Find("IxleVik_TalismanPopup");
+                for (int i = 0; i < 70 && banner != null && banner.GetComponent<CanvasGroup>().alpha > 0f; i++) Host.Game.Run("wait 0.1");
+
+                Host.Game.Run("rs_keepsake level all 60");
+                int unlocked = Keepsakes.All.Count(k => Keepsakes.Owns(k.Id)) - owned;
+                Assert.True(unlocked > 2, unlocked.ToString());
+                banner = GameObject.Find("IxleVik_TalismanPopup");
+                Assert.Equal(1f, banner.GetComponent<CanvasGroup>().alpha);
+                var texts = banner.GetComponentsInChildren<TMP_Text>(true).ToDictionary(t => t.name, t => t.text);
+                Assert.Equal(("KEEPSAKES UNLOCKED", unlocked + " new keepsakes"), (texts["caption"], texts["title"]));
+            }
+            finally
+            {
+                SoulsData.SetCraftValues(levels);
+                if (!cheats) Host.Game.Run("devcommands");
             }
         }
     }
