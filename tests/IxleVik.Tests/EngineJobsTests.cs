@@ -109,14 +109,19 @@ namespace IxleVik.Tests
             {
                 Host.Game.Run("rs_keepsake level all 0");
                 int owned = Keepsakes.All.Count(k => Keepsakes.Owns(k.Id));
-                // A banner still showing (another job's) plays out first.
-                GameObject banner = GameObject.Find("IxleVik_TalismanPopup");
-                for (int i = 0; i < 70 && banner != null && banner.GetComponent<CanvasGroup>().alpha > 0f; i++) Host.Game.Run("wait 0.1");
+                // Banners other jobs left showing or waiting are dismissed.
+                var popup = UnityEngine.Object.FindObjectOfType<TalismanPopup>();
+                if (popup != null)
+                {
+                    object waiting = HarmonyLib.Traverse.Create(popup).Field("waiting").GetValue();
+                    waiting.GetType().GetMethod("Clear").Invoke(waiting, null);
+                    HarmonyLib.Traverse.Create(popup).Method("Next").GetValue();
+                }
 
                 Host.Game.Run("rs_keepsake level all 60");
                 int unlocked = Keepsakes.All.Count(k => Keepsakes.Owns(k.Id)) - owned;
                 Assert.True(unlocked > 2, unlocked.ToString());
-                banner = GameObject.Find("IxleVik_TalismanPopup");
+                GameObject banner = GameObject.Find("IxleVik_TalismanPopup");
                 Assert.Equal(1f, banner.GetComponent<CanvasGroup>().alpha);
                 var texts = banner.GetComponentsInChildren<TMP_Text>(true).ToDictionary(t => t.name, t => t.text);
                 Assert.Equal(("KEEPSAKES UNLOCKED", unlocked + " new keepsakes"), (texts["caption"], texts["title"]));
