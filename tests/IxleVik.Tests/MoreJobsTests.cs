@@ -1,0 +1,164 @@
+using System;
+using System.Linq;
+using Xunit;
+
+namespace IxleVik.Tests
+{
+    /// <summary>Jobs of the mod that had no test of their own, each run in the booted game as a player runs it.</summary>
+    [Collection("Host")]
+    public class MoreJobsTests
+    {
+        public MoreJobsTests(BootedGame game) { }
+
+        /// <summary>
+        /// On the Controller layout page, Jump picked on Dodge's button swaps the two, the engine's gamepad paths follow
+        /// and the preset reads Custom; picking the Elden Ring preset puts every button back.
+        /// </summary>
+        [Fact]
+        public void ControllerPage_AButtonAnotherActionUses_SwapsTheTwo_AndTheEngineFollows()
+        {
+            var jump = Play.Row("rs_controller", "Jump");
+            var preset = Play.Row("rs_controller", "Layout preset");
+            try
+            {
+                string said = Play.Shown(() => jump.SetI(Array.IndexOf(jump.Options, "B")));
+                Assert.Contains("Dodge moved to A", said);
+                Assert.Equal("A", Play.Row("rs_controller", "Dodge").Value());
+                Assert.Equal("<Gamepad>/buttonSouth", CaldeNia.Settings.Gamepad["Dodge"].Value);
+                Assert.Equal("<Gamepad>/buttonEast", CaldeNia.Settings.Gamepad["Jump"].Value);
+                Assert.Equal("Custom", preset.Value());
+            }
+            finally { preset.SetI(Array.IndexOf(preset.Options, "Elden Ring")); }
+            Assert.Equal("<Gamepad>/buttonEast", CaldeNia.Settings.Gamepad["Dodge"].Value);
+            Assert.Equal("A", jump.Value());
+        }
+        /// <summary>
+        /// In Elden Ring mode a Golden Seed used from the bag adds a flask charge, a Sacred Tear makes the flasks heal
+        /// more, a Talisman Pouch opens another slot, and a pouch at the fourth slot is refused and kept.
+        /// </summary>
+        [Fact]
+        public void GoldenSeedTearAndPouch_UsedFromTheBag_RaiseTheFlasksAndSlots_APouchAtFourIsRefused()
+        {
+            var p = Player.m_localPlayer;
+            var bag = p.GetInventory();
+            int charges = SoulsData.FlaskChargeUps, potency = SoulsData.FlaskPotencyUps, slots = Talismans.Slots;
+            bool mode = Plugin.EldenRingMode.Value;
+            ItemDrop.ItemData Give(string id)
+            {
+                bag.AddItem(ObjectDB.instance.GetItemPrefab(id), 1);
+                return bag.GetAllItems().Find(i => i.m_dropPrefab?.name == id);
+            }
+            try
+            {
+                Plugin.EldenRingMode.Value = true;
+                SoulsData.SetFlaskUpgrades(0, 0);
+                int total = Flask.TotalCharges;
+                p.UseItem(bag, Give(SoulsItems.Seed), true);
+                Assert.Equal(total + 1, Flask.TotalCharges);
+                Assert.Null(bag.GetAllItems().Find(i => i.m_dropPrefab?.name == SoulsItems.Seed));
+                Assert.Contains("Flask potency: heals", Play.Shown(() => p.UseItem(bag, Give(SoulsItems.Tear), true)));
+                Assert.Equal(1, SoulsData.FlaskPotencyUps);
+
+                Talismans.Slots = 3;
+                p.UseItem(bag, Give(SoulsItems.Pouch), true);
+                Assert.Equal(4, Talismans.Slots);
+                var pouch = Give(SoulsItems.Pouch);
+                Assert.Contains("You already have every talisman slot", Play.Shown(() => p.UseItem(bag, pouch, true)));
+                Assert.Contains(pouch, bag.GetAllItems());
+            }
+            finally
+            {
+                SoulsData.SetFlaskUpgrades(charges, potency);
+                Talismans.Slots = slots;
+                Flask.Refill();
+                Plugin.EldenRingMode.Value = mode;
+                foreach (var i in bag.GetAllItems().FindAll(i => i.m_dropPrefab?.name is SoulsItems.Seed or SoulsItems.Tear or SoulsItems.Pouch))
+                    bag.RemoveItem(i);
+            }
+        }
+
+        /// <summary>
+        /// rs_talisman's own outputs: the list tags a worn talisman by its slot, fewer slots leave it owned, and take
+        /// makes it unowned; the last line counts the owned talismans and the slots.
+        /// </summary>
+        [Fact]
+        public void TalismanCommand_ListsSlotsAndTakes()
+        {
+            bool cheats = global::Console.instance.IsCheatsEnabled();
+            if (!cheats) Host.Game.Run("devcommands");
+            string found = SoulsData.GetString("TalismansFound");
+            int slots = Talismans.Slots;
+            try
+            {
+                Host.Game.Run("rs_talisman slots 2");
+                Host.Game.Run("rs_talisman equip 2 TurnipSeed");
+                int owned = TalismanScrolls.Found().Count;
+                Assert.Contains("[slot 2] TurnipSeed: ", Play.Shown("rs_talisman list"));
+                Assert.EndsWith($"Owned {owned}/{Talismans.All.Length}, slots 2", Play.LastLine);
+
+                Assert.Contains("[owned] TurnipSeed: ", Play.Shown("rs_talisman slots 1"));
+                Assert.False(Talismans.Has("RS_Tal_TurnipSeed"));
+                Assert.Contains("[ - ] TurnipSeed: ", Play.Shown("rs_talisman take TurnipSeed"));
+                Assert.EndsWith($"Owned {owned - 1}/{Talismans.All.Length}, slots 1", Play.LastLine);
+            }
+            finally
+            {
+                Host.Game.Run("rs_talisman unequip all");
+                SoulsData.SetString("TalismansFound", found ?? "");
+                Talismans.Slots = slots;
+                if (!cheats) Host.Game.Run("devcommands");
+            }
+        }
+
+        /// <summary>
+        /// A weapon coated in Soporific Grease builds sleep on a boar until it bursts: the boar sleeps under its
+        /// purple mark and light; a hit after the burst wakes it and takes the mark away.
+        /// </summary>
+        [Fact]
+        public void SoporificGrease_PutsABoarToSleepUnderItsMark_AHitWakesIt()
+        {
+            var p = Player.m_localPlayer;
+            var bag = p.GetInventory();
+            bag.AddItem(ObjectDB.instance.GetItemPrefab("Club"), 1);
+            var club = bag.GetAllItems().FindLast(i => i.m_shared.m_name == "$item_club");
+            var boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), p.transform.position + UnityEngine.Vector3.forward * 2f, UnityEngine.Quaternion.identity).GetComponent<Character>();
+            long runes = SoulsData.Runes, craftRunes = SoulsData.CraftRunes;
+            void Hit(float blunt = 0.1f)
+            {
+                var hit = new HitData { m_point = boar.transform.position };
+                hit.m_damage.m_blunt = blunt;
+                hit.SetAttacker(p);
+                boar.Damage(hit);
+            }
+            try
+            {
+                p.EquipItem(club);
+                bag.AddItem(ObjectDB.instance.GetItemPrefab("RS_Grease_Sleep"), 1);
+                p.UseItem(bag, bag.GetAllItems().Find(i => i.m_dropPrefab?.name == "RS_Grease_Sleep"), true);
+                Host.Game.Run("wait 0.1");
+                for (int i = 0; i < 10 && !StatusBuildup.IsAsleep(boar); i++) Hit();
+                Assert.True(StatusBuildup.IsAsleep(boar));
+                Assert.NotNull(boar.GetComponent<SleepMark>());
+                Assert.NotNull(boar.transform.Find("RS_SleepGlow"));
+
+                Host.Game.Run("wait 0.6");
+                Assert.NotNull(boar.GetComponent<SleepMark>());
+                Hit(2f);
+                Host.Game.Run("wait 0.1");
+                Assert.False(boar.IsDead());
+                Assert.False(StatusBuildup.IsAsleep(boar));
+                Assert.Null(boar.GetComponent<SleepMark>());
+                Assert.Null(boar.transform.Find("RS_SleepGlow"));
+            }
+            finally
+            {
+                p.GetSEMan().RemoveStatusEffect(Greases.All.First(d => d.Key == "Sleep").Se.NameHash(), true);
+                p.UnequipItem(club);
+                bag.RemoveItem(club);
+                if (boar != null) UnityEngine.Object.Destroy(boar.gameObject);
+                SoulsData.SpendRunes(Math.Max(0L, SoulsData.Runes - runes));
+                SoulsData.SpendCraftRunes(Math.Max(0L, SoulsData.CraftRunes - craftRunes));
+            }
+        }
+    }
+}
