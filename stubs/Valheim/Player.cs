@@ -590,7 +590,7 @@ public class Player : Humanoid
             container.GetInventory().MoveItemToThis(m_inventory, item);
     }
 
-    /// <summary>Writes the player's data to save.</summary>
+    /// <summary>Writes the player's data to save: its custom data and what it carries.</summary>
     public void Save(ZPackage pkg)
     {
         pkg.Write(m_customData.Count);
@@ -598,6 +598,15 @@ public class Player : Humanoid
         {
             pkg.Write(kv.Key);
             pkg.Write(kv.Value);
+        }
+        // What the player carries: each stack by its item's prefab.
+        List<ItemDrop.ItemData> carried = m_inventory.GetAllItems().FindAll(i => i.m_dropPrefab != null);
+        pkg.Write(carried.Count);
+        foreach (ItemDrop.ItemData item in carried)
+        {
+            pkg.Write(item.m_dropPrefab.name);
+            pkg.Write(item.m_stack);
+            pkg.Write(item.m_quality);
         }
     }
 
@@ -607,6 +616,19 @@ public class Player : Humanoid
         m_customData = new Dictionary<string, string>();
         int count = pkg.ReadInt();
         for (int i = 0; i < count; i++) m_customData[pkg.ReadString()] = pkg.ReadString();
+        int stacks = pkg.ReadInt();
+        for (int i = 0; i < stacks; i++)
+        {
+            string prefab = pkg.ReadString();
+            int stack = pkg.ReadInt(), quality = pkg.ReadInt();
+            ItemDrop drop = ObjectDB.instance?.GetItemPrefab(prefab)?.GetComponent<ItemDrop>();
+            if (drop == null) continue;
+            ItemDrop.ItemData item = drop.m_itemData.Clone();
+            item.m_dropPrefab = drop.gameObject;
+            item.m_stack = stack;
+            item.m_quality = quality;
+            m_inventory.AddItem(item);
+        }
     }
 
     // ---- states

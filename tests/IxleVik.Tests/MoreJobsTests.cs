@@ -74,6 +74,10 @@ namespace IxleVik.Tests
                 Plugin.EldenRingMode.Value = mode;
                 foreach (var i in bag.GetAllItems().FindAll(i => i.m_dropPrefab?.name is SoulsItems.Seed or SoulsItems.Tear or SoulsItems.Pouch))
                     bag.RemoveItem(i);
+                UnityEngine.HostLoop.SetKey(UnityEngine.KeyCode.W, true);     // a step ends the kneel the seed and the tear began
+                Host.Game.Run("wait 0.04");
+                UnityEngine.HostLoop.SetKey(UnityEngine.KeyCode.W, false);
+                Assert.False(p.InEmote());
             }
         }
 
@@ -159,6 +163,44 @@ namespace IxleVik.Tests
                 SoulsData.SpendRunes(Math.Max(0L, SoulsData.Runes - runes));
                 SoulsData.SpendCraftRunes(Math.Max(0L, SoulsData.CraftRunes - craftRunes));
             }
+        }
+        /// <summary>
+        /// Souls Combat Only switched on at the main menu (after a logout) takes the mod's own items out of the bag as
+        /// the character comes back into the world, and leaves the game's items; switched off there again, all is back.
+        /// </summary>
+        [Fact]
+        public void CombatOnly_SwitchedOnAtTheMainMenu_TheNextSpawnTakesTheModsItemsOut()
+        {
+            Player.m_localPlayer.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(SoulsItems.RuneArc), 2);
+            Player.m_localPlayer.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Resin"), 1);
+            string Switch(bool on)
+            {
+                global::Game.instance.Logout();
+                Host.Game.Run("wait 0.02");
+                var menu = new UnityEngine.GameObject("_StartMenu");
+                menu.AddComponent<FejdStartup>();
+                Play.Row("rs_systems", "Souls Combat Only").Set(on);
+                Play.Row("rs_systems", "Confirm").Click();
+                UnityEngine.Object.Destroy(menu);
+                global::Game.instance.RequestRespawn(0f);
+                return Play.Shown("wait 0.05");
+            }
+            try
+            {
+                string said = Switch(true);
+                Assert.True(CombatOnly.Active);
+                Assert.Contains("IxleVik items removed (Souls Combat Only)", said);
+                Assert.Equal(0, Player.m_localPlayer.GetInventory().CountItems("Rune Arc"));
+                Assert.Equal(1, Player.m_localPlayer.GetInventory().CountItems("$item_resin"));
+            }
+            finally
+            {
+                if (CombatOnly.Active) Switch(false);
+                Player.m_localPlayer.GetInventory().RemoveItem("$item_resin", 1);
+                Player.m_localPlayer.GetInventory().RemoveItem("Rune Arc", 2);
+            }
+            Assert.False(CombatOnly.Active);
+            Assert.NotNull(Play.Row("rs_systems", "Elden Ring mode"));
         }
     }
 }
