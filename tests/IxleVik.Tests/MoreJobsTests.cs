@@ -202,5 +202,56 @@ namespace IxleVik.Tests
             Assert.False(CombatOnly.Active);
             Assert.NotNull(Play.Row("rs_systems", "Elden Ring mode"));
         }
+        /// <summary>
+        /// A weapon coated in Frenzied Grease builds madness on a greydwarf until it bursts: it and the greydwarf beside
+        /// it go mad and turn on each other instead of on the player.
+        /// </summary>
+        [Fact]
+        public void FrenziedGrease_MadnessBurst_TurnsTheGreydwarvesThereOnEachOther()
+        {
+            var p = Player.m_localPlayer;
+            var bag = p.GetInventory();
+            bag.AddItem(ObjectDB.instance.GetItemPrefab("Club"), 1);
+            var club = bag.GetAllItems().FindLast(i => i.m_shared.m_name == "$item_club");
+            Character Greydwarf(float right) => UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"),
+                p.transform.position + p.transform.forward * 8f + p.transform.right * right, UnityEngine.Quaternion.identity).GetComponent<Character>();
+            Character hit = Greydwarf(-1.5f), beside = Greydwarf(1.5f);
+            long runes = SoulsData.Runes, craftRunes = SoulsData.CraftRunes;
+            try
+            {
+                p.EquipItem(club);
+                bag.AddItem(ObjectDB.instance.GetItemPrefab("RS_Grease_Madness"), 1);
+                p.UseItem(bag, bag.GetAllItems().Find(i => i.m_dropPrefab?.name == "RS_Grease_Madness"), true);
+                Host.Game.Run("wait 0.1");
+                Assert.False(StatusEffects.IsMad(beside));
+                string said = Play.Shown(() =>
+                {
+                    for (int i = 0; i < 15 && !StatusEffects.IsMad(hit); i++)
+                    {
+                        var blow = new HitData { m_point = hit.transform.position };
+                        blow.m_damage.m_blunt = 0.1f;
+                        blow.SetAttacker(p);
+                        hit.Damage(blow);
+                    }
+                });
+                Assert.Contains("Status proc: Madness on", said);
+                Assert.True(StatusEffects.IsMad(beside));
+                Host.Game.Run("wait 0.2");
+                Assert.Contains("target=" + hit.m_name, StatusEffects.Debug(beside));
+                Assert.Contains("target=" + beside.m_name, StatusEffects.Debug(hit));
+                Assert.DoesNotContain("(player)", StatusEffects.Debug(beside));
+            }
+            finally
+            {
+                p.GetSEMan().RemoveStatusEffect(Greases.All.First(d => d.Key == "Madness").Se.NameHash(), true);
+                p.UnequipItem(club);
+                bag.RemoveItem(club);
+                UnityEngine.Object.Destroy(hit.gameObject);
+                UnityEngine.Object.Destroy(beside.gameObject);
+                Host.Game.Run("wait 0.02");
+                SoulsData.SpendRunes(Math.Max(0L, SoulsData.Runes - runes));
+                SoulsData.SpendCraftRunes(Math.Max(0L, SoulsData.CraftRunes - craftRunes));
+            }
+        }
     }
 }
