@@ -170,5 +170,40 @@ namespace IxleVik.Tests
                 Play.Drop(sword);
             }
         }
+
+        /// <summary>Without the Elden Ring engine, the mimic rs_mimic calls (a copy of the player with the player's sword)
+        /// fights through the game's own controls: its brain locks onto an enemy beside it and swings at it.</summary>
+        [Fact]
+        public void RsMimicWithoutTheEngine_LocksOntoAnEnemyAndSwingsThroughTheGameControls()
+        {
+            bool cheats = global::Console.instance.IsCheatsEnabled();
+            ItemDrop.ItemData sword = Play.Equip("SwordIron");
+            Player mimic = null;
+            Character foe = null;
+            if (!cheats) Host.Game.Run("devcommands");
+            try
+            {
+                Host.Game.Run("rs_mimic 10");
+                mimic = Player.GetAllPlayers().Single(CaldeNia.Fighters.Is);
+                var self = CaldeNia.Fighters.Of(mimic);
+                Assert.False(self.Active);
+                foe = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), mimic.transform.position + mimic.transform.forward * 1.5f, Quaternion.identity).GetComponent<Character>();
+                bool swung = false;
+                for (int i = 0; i < 150 && !swung; i++)
+                {
+                    Host.Game.Run("wait 0.02");
+                    swung = mimic.InAttack();
+                }
+                Assert.True(swung);
+                Assert.Same(foe, self.LockTarget);
+            }
+            finally
+            {
+                if (mimic != null) CaldeNia.Fighters.Despawn(mimic);
+                if (foe != null) UnityEngine.Object.Destroy(foe.gameObject);
+                Play.Drop(sword);
+                if (!cheats) Host.Game.Run("devcommands");
+            }
+        }
     }
 }
