@@ -253,5 +253,27 @@ namespace IxleVik.Tests
                 SoulsData.SpendCraftRunes(Math.Max(0L, SoulsData.CraftRunes - craftRunes));
             }
         }
+        /// <summary>
+        /// With "Save every (minutes)" set short, a new game start (the host program run afresh) saves the character on
+        /// that beat once the mod's data changed, and not again while nothing changes.
+        /// </summary>
+        [Fact]
+        public void AutoSave_SavesTheChangedCharacterOnItsBeat_OnlyOnce()
+        {
+            string run = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ixlevik-autosave-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(run, "BepInEx", "config"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(run, "BepInEx", "config", Plugin.Guid + ".cfg"), "[Saving]\nSave every (minutes) = 0.02\n");
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            start.ArgumentList.Add(typeof(Host.Game).Assembly.Location);
+            start.ArgumentList.Add(run);
+            using var host = System.Diagnostics.Process.Start(start);
+            host.StandardInput.Write("wait 3\ndevcommands\nrs_talisman give TurnipSeed\nwait 3\n");   // 1.2 s beats: two pass after the change
+            host.StandardInput.Close();
+            string shown = host.StandardOutput.ReadToEnd();
+            host.WaitForExit();
+            System.IO.Directory.Delete(run, true);
+            string after = shown.Substring(shown.IndexOf("Owned 1/"));
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(after, @"Character saved \(periodic\)\."));
+        }
     }
 }
