@@ -275,5 +275,44 @@ namespace IxleVik.Tests
             string after = shown.Substring(shown.IndexOf("Owned 1/"));
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(after, @"Character saved \(periodic\)\."));
         }
+        /// <summary>
+        /// With the flask system on as the player arrives, the removed meads' recipes are switched off (a stamina mead's
+        /// stays on), and a fermenter built afterwards no longer turns a health mead base into its mead.
+        /// </summary>
+        [Fact]
+        public void FlaskSystem_SwitchesTheRemovedMeadsRecipesOff_AndTheFermentersConversion()
+        {
+            var db = ObjectDB.instance;
+            ItemDrop Item(string prefab) => db.GetItemPrefab(prefab).GetComponent<ItemDrop>();
+            Recipe Recipe(string prefab)           // the game's own recipes, which the stand-in's data doesn't hold
+            {
+                var r = UnityEngine.ScriptableObject.CreateInstance<Recipe>();
+                r.m_item = Item(prefab);
+                db.m_recipes.Add(r);
+                return r;
+            }
+            Recipe healthBase = Recipe("MeadBaseHealthMinor"), staminaMead = Recipe("MeadStaminaMinor");
+            var template = new UnityEngine.GameObject("fermenter");
+            template.AddComponent<Fermenter>().m_conversion.Add(new Fermenter.ItemConversion { m_from = Item("MeadBaseHealthMinor"), m_to = Item("MeadHealthMinor") });
+            bool mode = Plugin.EldenRingMode.Value;
+            UnityEngine.GameObject built = null;
+            try
+            {
+                Plugin.EldenRingMode.Value = true;
+                Player.m_localPlayer.OnSpawned(false);
+                Assert.False(healthBase.m_enabled);
+                Assert.True(staminaMead.m_enabled);
+                built = UnityEngine.Object.Instantiate(template);
+                Assert.Empty(built.GetComponent<Fermenter>().m_conversion);
+            }
+            finally
+            {
+                Plugin.EldenRingMode.Value = mode;
+                db.m_recipes.Remove(healthBase);
+                db.m_recipes.Remove(staminaMead);
+                UnityEngine.Object.Destroy(template);
+                if (built != null) UnityEngine.Object.Destroy(built);
+            }
+        }
     }
 }
