@@ -300,10 +300,10 @@ namespace IxleVik
             // criticals and backstabs.
             bool firstInStagger = !lastCrit.TryGetValue(id, out float lc) || Time.time - lc > 2.5f;
 
-            if (StatusBuildup.IsAsleep(__instance))
+            if (StatusBuildup.IsAsleep(__instance) && Time.time >= StatusBuildup.Meters[__instance].SleepGrace)
             {
                 // A sleeper takes the full multiplier even if it is a boss, and every such hit
-                // wakes it.
+                // wakes it (the burst's own hit, in the sleep grace, doesn't).
                 dmgMul *= critMul;
                 lastCrit[id] = Time.time;
                 Critical(__instance, hit);

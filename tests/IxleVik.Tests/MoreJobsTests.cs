@@ -131,6 +131,7 @@ namespace IxleVik.Tests
             {
                 var hit = new HitData { m_point = boar.transform.position };
                 hit.m_damage.m_blunt = blunt;
+                hit.m_skill = Skills.SkillType.Clubs;
                 hit.SetAttacker(p);
                 boar.Damage(hit);
             }
@@ -147,7 +148,7 @@ namespace IxleVik.Tests
 
                 Host.Game.Run("wait 0.6");
                 Assert.NotNull(boar.GetComponent<SleepMark>());
-                Hit(2f);
+                Hit();
                 Host.Game.Run("wait 0.1");
                 Assert.False(boar.IsDead());
                 Assert.False(StatusBuildup.IsAsleep(boar));
