@@ -53,5 +53,46 @@ namespace IxleVik.Tests
                 Play.Drop(sword);
             }
         }
+
+        /// <summary>An attack started while sprinting deals the running attack's bonus on its hit, as the settings say.</summary>
+        [Fact]
+        public void AttackStartedWhileSprinting_HitsWithTheRunningBonus()
+        {
+            Player p = Player.m_localPlayer;
+            ItemDrop.ItemData sword = Play.Equip("SwordIron");
+            Character greydwarf = Play.Spawn("Greydwarf");
+            // The sword's hit on the greydwarf as the swing deals it; the health it took.
+            float Swing()
+            {
+                p.AddStamina(p.GetMaxStamina());
+                HostLoop.Press(KeyCode.Mouse0);
+                Host.Game.Run("wait 0.04");
+                Assert.True(p.InAttack());
+                var hit = new HitData { m_point = greydwarf.GetCenterPoint(), m_dir = greydwarf.transform.position - p.transform.position, m_skill = Skills.SkillType.Swords };
+                hit.m_damage.m_slash = 2f;
+                hit.SetAttacker(p);
+                float before = greydwarf.GetHealth();
+                greydwarf.Damage(hit);
+                return before - greydwarf.GetHealth();
+            }
+            try
+            {
+                float standing = Swing();
+                Host.Game.Run("wait 1.2");
+                HostLoop.SetKey(KeyCode.W, true);
+                HostLoop.SetKey(KeyCode.LeftShift, true);
+                Host.Game.Run("wait 0.2");
+                Assert.True(p.IsRunning());
+                Assert.Equal(standing * (1f + CombatConfig2.RunningBonus.Value), Swing(), 3);
+            }
+            finally
+            {
+                HostLoop.SetKey(KeyCode.W, false);
+                HostLoop.SetKey(KeyCode.LeftShift, false);
+                Host.Game.Run("wait 1.2");
+                Play.Remove(greydwarf);
+                Play.Drop(sword);
+            }
+        }
     }
 }
