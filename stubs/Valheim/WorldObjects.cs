@@ -262,12 +262,15 @@ public class Fermenter : MonoBehaviour
     }
 
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    public float m_fermentationDuration = 2400f;
     private ZNetView m_nview;
 
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        if (m_nview != null && m_nview.GetZDO() != null) m_nview.Register<string>("RPC_AddItem", RPC_AddItem);
+        if (m_nview == null || m_nview.GetZDO() == null) return;
+        m_nview.Register<string>("RPC_AddItem", RPC_AddItem);
+        m_nview.Register("RPC_Tap", RPC_Tap);
     }
 
     private double GetFermentationTime()
@@ -282,6 +285,17 @@ public class Fermenter : MonoBehaviour
         if (!m_nview.IsOwner() || m_nview.GetZDO().GetString("Content", "") != "") return;
         m_nview.GetZDO().Set("Content", name);
         m_nview.GetZDO().Set(ZDOVars.s_startTime, ZNet.instance.GetTime().Ticks);
+    }
+
+    /// <summary>Once the content has fermented for the duration, empties the fermenter and puts its product out.</summary>
+    private void RPC_Tap(long sender)
+    {
+        string content = m_nview.GetZDO().GetString("Content", "");
+        ItemConversion c = m_conversion.Find(x => x?.m_from != null && x.m_from.gameObject.name == content);
+        if (!m_nview.IsOwner() || c == null || GetFermentationTime() < m_fermentationDuration) return;
+        m_nview.GetZDO().Set("Content", "");
+        m_nview.GetZDO().Set(ZDOVars.s_startTime, 0L);
+        Instantiate(c.m_to.gameObject, transform.position + Vector3.up, Quaternion.identity);
     }
 }
 
@@ -435,6 +449,8 @@ public class CookingStation : MonoBehaviour
 
     private void Awake()
     {
+        m_ps = Array.ConvertAll(m_slots, s => s.GetComponent<ParticleSystem>());
+        m_as = Array.ConvertAll(m_slots, s => s.GetComponent<AudioSource>());
         m_nview = GetComponent<ZNetView>();
         if (m_nview == null || m_nview.GetZDO() == null) return;
         m_nview.Register<string>("RPC_AddItem", RPC_AddItem);
