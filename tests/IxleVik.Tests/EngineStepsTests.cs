@@ -94,5 +94,39 @@ namespace IxleVik.Tests
                 Play.Drop(sword);
             }
         }
+
+        /// <summary>With the engine's EventLog setting on, a fighter the engine takes up (a mimic called with rs_mimic) traces
+        /// its pose mapping into the engine's results.log.</summary>
+        [Fact]
+        public void EventLogOn_TracesANewFightersPose_IntoResultsLog()
+        {
+            string results = System.IO.Path.Combine(BepInEx.Paths.CachePath, "IxleVik", "EldenRing", "results.log");
+            bool was = CaldeNia.Settings.EventLog.Value, cheats = global::Console.instance.IsCheatsEnabled();
+            ItemDrop.ItemData sword = Play.Equip("SwordIron");
+            Player mimic = null;
+            if (!cheats) Host.Game.Run("devcommands");
+            try
+            {
+                CaldeNia.Settings.EventLog.Value = true;
+                MadeUpData.With(() =>
+                {
+                    long from = new System.IO.FileInfo(results).Length;
+                    Host.Game.Run("rs_mimic 10");
+                    mimic = Player.GetAllPlayers().Single(CaldeNia.Fighters.Is);
+                    Host.Game.Run("wait 0.1");
+                    Assert.True(CaldeNia.Fighters.Of(mimic).Active, CaldeNia.Fighters.Of(mimic).Why);
+                    Assert.Contains("] pose: mapped ", System.IO.File.ReadAllText(results).Substring((int)from));
+                    CaldeNia.Fighters.Despawn(mimic);
+                    mimic = null;
+                });
+            }
+            finally
+            {
+                CaldeNia.Settings.EventLog.Value = was;
+                if (mimic != null) CaldeNia.Fighters.Despawn(mimic);
+                Play.Drop(sword);
+                if (!cheats) Host.Game.Run("devcommands");
+            }
+        }
     }
 }
