@@ -241,7 +241,7 @@ public class Plant : MonoBehaviour, Hoverable
     public string GetHoverName() => m_name;
 }
 
-/// <summary>A beehive: honey builds up over time.</summary>
+/// <summary>A beehive: honey builds up over time, a unit each m_secPerUnit seconds, up to m_maxHoney (its ZDO's "level").</summary>
 public class Beehive : MonoBehaviour
 {
     public int m_maxHoney = 4;
@@ -249,6 +249,21 @@ public class Beehive : MonoBehaviour
     private ZNetView m_nview;
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    private void Update()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || ZNet.instance == null) return;
+        ZDO zdo = m_nview.GetZDO();
+        DateTime now = ZNet.instance.GetTime();
+        float product = zdo.GetFloat("product", 0f) + (float)(now - new DateTime(zdo.GetLong(ZDOVars.s_startTime, now.Ticks))).TotalSeconds;
+        zdo.Set(ZDOVars.s_startTime, now.Ticks);
+        if (product >= m_secPerUnit)
+        {
+            product -= m_secPerUnit;
+            zdo.Set("level", Mathf.Min(zdo.GetInt("level", 0) + 1, m_maxHoney));
+        }
+        zdo.Set("product", product);
+    }
 }
 
 /// <summary>A fermenter: one item goes in and turns into its product after the fermentation time.</summary>

@@ -12,8 +12,8 @@ namespace IxleVik.Tests
     {
         public StationAndSealJobsTests(BootedGame game) { }
 
-        /// <summary>Runs the action with cheats on and the cooking keepsakes owned; takes them off and back after.</summary>
-        private static void WithCookingKeepsakes(System.Action action)
+        /// <summary>Runs the action with cheats on and the skill's keepsakes owned; takes them off and back after.</summary>
+        private static void WithKeepsakes(string skill, System.Action action)
         {
             bool cheats = global::Console.instance.IsCheatsEnabled();
             int[] levels = (int[])SoulsData.CraftValues.Clone();
@@ -21,7 +21,7 @@ namespace IxleVik.Tests
             if (!cheats) Host.Game.Run("devcommands");
             try
             {
-                Host.Game.Run("rs_keepsake level cooking 35");
+                Host.Game.Run("rs_keepsake level " + skill + " 35");
                 action();
             }
             finally
@@ -42,7 +42,7 @@ namespace IxleVik.Tests
         public void FermenterKeepsake_MeadPutInByTheWearerFerments25PercentFaster()
         {
             var spawned = new List<ItemDrop>();
-            WithCookingKeepsakes(() =>
+            WithKeepsakes("cooking", () =>
             {
                 var fermenter = Play.Spawn<Fermenter>("fermenter");
                 try
@@ -89,7 +89,7 @@ namespace IxleVik.Tests
             long runes = SoulsData.CraftRunes;
             GameObject built = null;
             ItemDrop.ItemData hammer = null;
-            WithCookingKeepsakes(() =>
+            WithKeepsakes("cooking", () =>
             {
                 try
                 {
@@ -120,6 +120,61 @@ namespace IxleVik.Tests
                     if (built != null) ZNetScene.instance.Destroy(built);
                     foreach (var slot in prefab.m_slots) Object.Destroy(slot.gameObject);
                     prefab.m_slots = slots;
+                    SoulsData.SpendCraftRunes(SoulsData.CraftRunes - runes);
+                }
+            });
+        }
+
+        /// <summary>
+        /// A hive that makes a unit of honey a second and holds one: built by the wearer of the Queen Bee and Beehive keepsakes,
+        /// it has one at 0.9 s (25% faster) and two by 3 s (twice as much); built bare just after, none at 0.8 s and one by 3 s.
+        /// </summary>
+        [Fact]
+        public void QueenBeeAndBeehiveKeepsakes_HiveBuiltByTheWearerMakesHoneyFasterAndHoldsTwice()
+        {
+            Player p = Player.m_localPlayer;
+            var prefab = ZNetScene.instance.GetPrefab("piece_beehive").GetComponent<Beehive>();
+            float secPerUnit = prefab.m_secPerUnit;
+            int maxHoney = prefab.m_maxHoney;
+            long runes = SoulsData.CraftRunes;
+            var built = new List<GameObject>();
+            ItemDrop.ItemData hammer = null;
+            WithKeepsakes("farming", () =>
+            {
+                try
+                {
+                    prefab.m_secPerUnit = 1f;
+                    prefab.m_maxHoney = 1;
+                    hammer = Play.Equip("Hammer");
+                    p.SetSelectedPiece(prefab.GetComponent<Piece>());
+                    ZDO Build()
+                    {
+                        var before = Object.FindObjectsOfType<Beehive>();
+                        Host.Game.Run("press Mouse0");
+                        Host.Game.Run("wait 0.04");
+                        built.Add(Object.FindObjectsOfType<Beehive>().Except(before).Single().gameObject);
+                        return built[^1].GetComponent<ZNetView>().GetZDO();
+                    }
+                    Host.Game.Run("rs_keepsake equip 1 QueenBee");
+                    Host.Game.Run("rs_keepsake equip 2 Beehive");
+                    ZDO worn = Build();
+                    Host.Game.Run("rs_keepsake unequip all");
+                    ZDO bare = Build();
+                    int[] Honey(float after)
+                    {
+                        Host.Game.Run("wait " + after);
+                        return new[] { bare.GetInt("level"), worn.GetInt("level") };
+                    }
+                    Assert.Equal(new[] { 0, 1 }, Honey(0.8f));
+                    Assert.Equal(new[] { 1, 2 }, Honey(2f));
+                }
+                finally
+                {
+                    p.SetSelectedPiece(null);
+                    if (hammer != null) Play.Drop(hammer);
+                    foreach (var hive in built) ZNetScene.instance.Destroy(hive);
+                    prefab.m_secPerUnit = secPerUnit;
+                    prefab.m_maxHoney = maxHoney;
                     SoulsData.SpendCraftRunes(SoulsData.CraftRunes - runes);
                 }
             });
