@@ -19,9 +19,7 @@ namespace IxleVik.Tests
             if (!cheats) Host.Game.Run("devcommands");
             CraftingStation workbench = Play.Spawn<CraftingStation>("piece_workbench");
             if (!cheats) Host.Game.Run("devcommands");
-            var recipe = ScriptableObject.CreateInstance<Recipe>();
-            recipe.m_item = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>();
-            recipe.m_craftingStation = workbench;
+            var recipe = Play.ClubRecipe(workbench);
             ItemDrop.ItemData hammer = null;
             GameObject built = null;
             try

@@ -87,9 +87,7 @@ namespace IxleVik.Tests
             WithCheats(() =>
             {
                 var workbench = Play.Spawn<CraftingStation>("piece_workbench");
-                var recipe = ScriptableObject.CreateInstance<Recipe>();
-                recipe.m_item = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>();
-                recipe.m_craftingStation = workbench;
+                var recipe = Play.ClubRecipe(workbench);
                 recipe.m_minStationLevel = 2;
                 int Craft()
                 {
@@ -373,9 +371,7 @@ namespace IxleVik.Tests
             WithCheats(() =>
             {
                 var workbench = Play.Spawn<CraftingStation>("piece_workbench");
-                var recipe = ScriptableObject.CreateInstance<Recipe>();
-                recipe.m_item = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>();
-                recipe.m_craftingStation = workbench;
+                var recipe = Play.ClubRecipe(workbench);
                 recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 4 } };
                 ObjectDB.instance.m_recipes.Add(recipe);
                 inventory.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 4);

@@ -20,9 +20,7 @@ namespace IxleVik.Tests
             if (!cheats) Host.Game.Run("devcommands");
             CraftingStation workbench = Play.Spawn<CraftingStation>("piece_workbench");
             if (!cheats) Host.Game.Run("devcommands");
-            var recipe = ScriptableObject.CreateInstance<Recipe>();
-            recipe.m_item = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>();
-            recipe.m_craftingStation = workbench;
+            var recipe = Play.ClubRecipe(workbench);
             recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Bronze").GetComponent<ItemDrop>(), m_amount = 1 } };
             p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Bronze"), 1);
             try

@@ -59,6 +59,15 @@ namespace IxleVik.Tests
             return output.ToString();
         }
 
+        /// <summary>A recipe (in no list) that crafts a Club at the given station.</summary>
+        public static Recipe ClubRecipe(CraftingStation station)
+        {
+            var recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.m_item = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>();
+            recipe.m_craftingStation = station;
+            return recipe;
+        }
+
         /// <summary>Takes the item off and out of the inventory again.</summary>
         public static void Drop(ItemDrop.ItemData item)
         {
