@@ -571,6 +571,7 @@ public class Player : Humanoid
     protected override void OnDeath()
     {
         CreateTombStone();
+        m_skills.OnDeath();
         UnequipAllItems();
         m_foods.Clear();
         base.OnDeath();
@@ -663,7 +664,12 @@ public class Player : Humanoid
 
     public CapsuleCollider GetCollider() => GetComponent<CapsuleCollider>();
 
-    public Ship GetControlledShip() => null;
+    private ShipControlls m_shipControl;
+
+    public Ship GetControlledShip() => m_shipControl != null ? m_shipControl.GetShip() : null;
+
+    /// <summary>The player has the helm.</summary>
+    public void StartShipControl(ShipControlls shipControl) { m_shipControl = shipControl; }
 
     public Ship GetStandingOnShip() => null;
 
@@ -698,7 +704,7 @@ public class Player : Humanoid
     {
         m_attached = true;
         m_attachPoint = attachPoint;
-        m_sleeping = isBed;
+        SetSleeping(isBed);
         if (hideWeapons) HideHandItems();
     }
 
@@ -706,7 +712,7 @@ public class Player : Humanoid
     {
         m_attached = false;
         m_attachPoint = null;
-        m_sleeping = false;
+        SetSleeping(false);
     }
 
     public bool IsAttached() => m_attached;

@@ -1,5 +1,5 @@
 // Stand-in for the game's Skills: a player's skill levels (0 to 100). Plain: RaiseSkill gathers progress
-// and lifts the level a step at a time; the getters read the levels.
+// and lifts the level a step at a time; death lowers them all by a share; the getters read the levels.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -37,6 +37,18 @@ public class Skills : MonoBehaviour
             if (name.ToLowerInvariant() != "all" && skill.ToString().ToLowerInvariant() != name.ToLowerInvariant()) continue;
             m_levels.Remove(skill);
             m_progress.Remove(skill);
+        }
+    }
+
+    public float m_DeathLowerFactor = 0.05f;
+
+    /// <summary>Death costs every skill its share of the levels, and the progress to the next.</summary>
+    public void OnDeath()
+    {
+        foreach (SkillType skill in new List<SkillType>(m_levels.Keys))
+        {
+            m_levels[skill] -= m_levels[skill] * m_DeathLowerFactor;
+            m_progress[skill] = 0f;
         }
     }
 

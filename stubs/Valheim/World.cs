@@ -1,7 +1,8 @@
 // Stand-in for the game's world (global namespace): World, WorldGenerator, Heightmap, ZoneSystem and global keys,
 // EnvMan, Location, DungeonGenerator, DungeonDB, Room, RandomSpawn, RandomObject, Minimap, SaveSystem, and the
 // small shared helpers (Utils, Vector2i, StringExtensionMethods, FileHelpers). A plain world: flat meadows
-// above the sea, no generated terrain, locations or dungeons unless something places them.
+// above the sea, no generated terrain, locations or dungeons unless something places them. EnvSetup is a weather
+// and SpawnSystem spawns creatures.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -153,16 +154,39 @@ public class ZoneSystem : MonoBehaviour
     public void UpdateWorldRates() => Game.instance?.UpdateWorldRates();
 }
 
-/// <summary>Day and night, and the wind.</summary>
+/// <summary>One weather.</summary>
+public class EnvSetup
+{
+    public string m_name = "";
+}
+
+/// <summary>Day and night, the weather and the wind.</summary>
 public class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
     public long m_dayLengthSec = 1200L;
     public bool m_debugTimeOfDay;
     public float m_debugTime = 0.5f;
+    public long m_environmentDuration = 666L;
+    public List<EnvSetup> m_environments = new List<EnvSetup>
+    {
+        new EnvSetup { m_name = "Clear" }, new EnvSetup { m_name = "Rain" }, new EnvSetup { m_name = "Misty" }, new EnvSetup { m_name = "ThunderStorm" },
+    };
+    private EnvSetup m_currentEnv;
     private Vector3 m_windDir = Vector3.forward;
 
     private void Awake() => instance = this;
+
+    private void Update()
+    {
+        if (ZNet.instance != null) UpdateEnvironment((long)ZNet.instance.GetTimeSeconds(), Heightmap.Biome.Meadows);
+    }
+
+    /// <summary>Each period of m_environmentDuration has one weather, picked by a chance seeded with the period.</summary>
+    private void UpdateEnvironment(long sec, Heightmap.Biome biome)
+        => m_currentEnv = m_environments[new System.Random((int)(sec / m_environmentDuration)).Next(m_environments.Count)];
+
+    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
 
     public int GetDay(double time) => (int)(time / m_dayLengthSec);
     public int GetDay() => ZNet.instance != null ? GetDay(ZNet.instance.GetTimeSeconds()) : 0;
@@ -178,6 +202,30 @@ public class EnvMan : MonoBehaviour
     public bool IsNight() { float f = GetDayFraction(); return f < 0.25f || f > 0.75f; }
     public static bool CanSleep() => instance != null && instance.IsNight();
     public Vector3 GetWindDir() => m_windDir;
+}
+
+/// <summary>Spawns the world's creatures around the players; a spawned creature may level up.</summary>
+public class SpawnSystem : MonoBehaviour
+{
+    public class SpawnData
+    {
+        public GameObject m_prefab;
+        public int m_minLevel = 1;
+        public int m_maxLevel = 1;
+        public float m_overrideLevelupChance = -1f;
+    }
+
+    /// <summary>The chance, in percent, that a spawn goes up a level: the creature's own, or 10.</summary>
+    public static float GetLevelUpChance(SpawnData creature) => creature.m_overrideLevelupChance >= 0f ? creature.m_overrideLevelupChance : 10f;
+
+    /// <summary>Spawns the creature there, raised a level at a time by chance, up to its maximum.</summary>
+    private void Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner)
+    {
+        Character c = Instantiate(critter.m_prefab, spawnPoint, Quaternion.identity).GetComponent<Character>();
+        int level = critter.m_minLevel;
+        while (level < critter.m_maxLevel && UnityEngine.Random.Range(0f, 100f) <= GetLevelUpChance(critter)) level++;
+        if (c != null && level > 1) c.SetLevel(level);
+    }
 }
 
 /// <summary>A placed location (a dungeon entrance, a trader's camp...).</summary>

@@ -2,7 +2,8 @@
 // stations (Smelter, CookingStation, Fermenter, Beehive, Feast), fish, traders and the store, portals, ships and
 // carts, rocks, trees and other destructibles, building parts (WearNTear, Door, Fireplace, ItemStand...) and a
 // few effect components. Plain: each holds its state in its fields and its ZDO; a method does the small thing
-// its name says (an item goes in, a product comes out, a hit lowers health and breaks it at 0).
+// its name says (an item goes in, a product comes out, a hit lowers health and breaks it at 0). Beacon marks
+// buried treasure.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -88,6 +89,14 @@ public class Container : MonoBehaviour, Interactable, Hoverable
 
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
+}
+
+/// <summary>The mark of buried treasure, which the wishbone finds.</summary>
+public class Beacon : MonoBehaviour
+{
+    private static readonly List<Beacon> m_instances = new List<Beacon>();
+    private void Awake() => m_instances.Add(this);
+    private void OnDestroy() => m_instances.Remove(this);
 }
 
 /// <summary>Something picked by hand (berries, crops); it comes back after a while.</summary>
@@ -590,16 +599,29 @@ public class Feast : MonoBehaviour
     }
 }
 
-/// <summary>A fish in the water; hooked, it tries to escape until its time runs out.</summary>
+/// <summary>A fish in the water; by a float it nibbles once a second; hooked, it tries to escape until its time runs out.</summary>
 public class Fish : MonoBehaviour
 {
+    public float m_baseHookChance = 0.5f;
     private float m_escapeTime;
+    private float m_lastNibbleTime;
     private FishingFloat m_fishingFloat;
     private ZNetView m_nview;
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
 
+    private void FixedUpdate()
+    {
+        if (IsHooked() || Time.time - m_lastNibbleTime < 1f) return;
+        FishingFloat ff = FishingFloat.GetAllInstances().Find(f => Vector3.Distance(f.transform.position, transform.position) < 1f);
+        if (ff == null) return;
+        m_lastNibbleTime = Time.time;
+        ff.Nibble(this, true);
+    }
+
     public bool IsHooked() => m_fishingFloat != null;
+
+    public void OnHooked(FishingFloat ff) => m_fishingFloat = ff;
 
     private void Escape()
     {
@@ -611,7 +633,20 @@ public class Fish : MonoBehaviour
 /// <summary>The float of a fishing rod.</summary>
 public class FishingFloat : MonoBehaviour
 {
+    private static readonly List<FishingFloat> s_allInstances = new List<FishingFloat>();
     private Fish m_catch;
+
+    private void Awake() => s_allInstances.Add(this);
+    private void OnDestroy() => s_allInstances.Remove(this);
+    public static List<FishingFloat> GetAllInstances() => s_allInstances;
+
+    /// <summary>A fish nibbles: on the right bait it takes the hook, by its hook chance.</summary>
+    public void Nibble(Fish fish, bool correctBait)
+    {
+        if (m_catch != null || !correctBait || UnityEngine.Random.value >= fish.m_baseHookChance) return;
+        m_catch = fish;
+        fish.OnHooked(this);
+    }
 
     /// <summary>The fish is caught: it becomes an item by the fisher.</summary>
     private void Catch(Fish fish, Character owner)
@@ -643,7 +678,7 @@ public class Trader : MonoBehaviour
     public void OnBought(TradeItem item) => System.Console.WriteLine(m_name + ": sold " + item.m_prefab?.name);
 }
 
-/// <summary>The trade screen: buys the selected item for coins.</summary>
+/// <summary>The trade screen: buys the selected item for coins, sells valuables.</summary>
 public class StoreGui : MonoBehaviour
 {
     public static StoreGui instance;
@@ -673,6 +708,16 @@ public class StoreGui : MonoBehaviour
         inv.RemoveItem("$item_coins", m_selectedItem.m_price);
         inv.AddItem(m_selectedItem.m_prefab.gameObject, m_selectedItem.m_stack);
         m_trader.OnBought(m_selectedItem);
+    }
+
+    /// <summary>Sells the first valuable the player carries, the whole stack, for its value in coins.</summary>
+    private void SellItem()
+    {
+        Inventory inv = Player.m_localPlayer?.GetInventory();
+        ItemDrop.ItemData item = inv?.GetAllItems().Find(i => i.m_shared.m_value > 0);
+        if (item == null || m_trader == null) return;
+        inv.RemoveItem(item);
+        inv.AddItem(ObjectDB.instance.GetItemPrefab("Coins"), item.m_shared.m_value * item.m_stack);
     }
 }
 
@@ -739,14 +784,32 @@ public class Teleport : MonoBehaviour, Interactable, Hoverable
 }
 
 /// <summary>The helm of a ship.</summary>
-public class ShipControlls : MonoBehaviour
+public class ShipControlls : MonoBehaviour, Interactable
 {
     private ZNetView m_nview;
+    private Ship m_ship;
 
-    private void Awake() => m_nview = GetComponentInParent<ZNetView>();
+    private void Awake()
+    {
+        m_nview = GetComponentInParent<ZNetView>();
+        m_ship = GetComponentInParent<Ship>();
+    }
+
+    public Ship GetShip() => m_ship;
 
     /// <summary>The player id of who holds the helm, 0 when nobody does.</summary>
     public long GetUser() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_user, 0L) : 0L;
+
+    /// <summary>A player takes the free helm and steers the ship.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || GetUser() != 0L || !(user is Player player) || m_nview == null || !m_nview.IsValid()) return false;
+        m_nview.GetZDO().Set(ZDOVars.s_user, player.GetPlayerID());
+        player.StartShipControl(this);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 /// <summary>A ship: its sail pushes it along its forward direction.</summary>
