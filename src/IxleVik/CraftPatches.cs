@@ -294,7 +294,7 @@ namespace IxleVik
         public static void Give(long runes)
         {
             // Every payment is at least 1, even when a computed amount is zero or below.
-            SoulsData.AddCraftRunes(Math.Max(1, runes));
+            SoulsData.AddCraftRunes(KsEffectsLuck.Pay(Math.Max(1, runes), true));
         }
 
         // one explore step, scaled by the distance mult at the player's position; whole runes are paid
@@ -308,7 +308,7 @@ namespace IxleVik
             int whole = Mathf.FloorToInt(exploreCarry);
             if (whole <= 0) return;
             exploreCarry -= whole;
-            SoulsData.AddCraftRunes(whole);
+            SoulsData.AddCraftRunes(KsEffectsLuck.Pay(whole, true));
         }
     }
 

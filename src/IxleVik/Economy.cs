@@ -31,7 +31,7 @@ namespace IxleVik
                 // combined multiplier of 0.5 give 200 runes, and 0.4 health at level 1 with that
                 // multiplier still gives 1.
                 int amount = Mathf.Max(1, Mathf.RoundToInt(health * hit.Level * mult));
-                SoulsData.AddRunes(amount);
+                SoulsData.AddRunes(KsEffectsLuck.Pay(amount, false));
                 Plugin.Log.LogInfo($"[runes] {enemyName}: {health} health x level {hit.Level} x {biome} {BiomeMult(biome)} = {amount}");
             }
             catch (System.Exception e) { Plugin.Log.LogError("Rune reward failed: " + e); }

@@ -200,7 +200,7 @@ public static class MaterialValue
   };
 
   /// Farm tiers by fish species.
-  private static readonly Dictionary<string, int> FishTiers = new()
+  internal static readonly Dictionary<string, int> FishTiers = new()
   {
     { "Fish1", 0 }, { "Fish2", 1 }, { "Fish3", 2 }, { "Fish5", 2 }, { "Fish6", 2 }, { "Fish8", 2 }, { "Fish12", 2 },
     { "Fish4_cave", 3 }, { "Fish7", 4 }, { "Fish9", 5 }, { "Fish11", 6 }, { "Fish10", 7 },
