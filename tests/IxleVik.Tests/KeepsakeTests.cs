@@ -358,6 +358,91 @@ namespace IxleVik.Tests
         }
     
 
+        [Fact]
+        public void Ruby_SellingToHaldorPaysFifteenPercentMoreCoins()
+        {
+            var inventory = Player.m_localPlayer.GetInventory();
+            var haldor = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Haldor")).GetComponent<Trader>();
+            var sell = HarmonyLib.AccessTools.Method(typeof(StoreGui), "SellItem");
+            int coins = inventory.CountItems("$item_coins");
+            int Sold()
+            {
+                int had = inventory.CountItems("$item_coins");
+                inventory.AddItem(ObjectDB.instance.GetItemPrefab("Ruby"), 2);
+                sell.Invoke(StoreGui.instance, null);
+                Assert.Equal(0, inventory.CountItems("$item_ruby"));
+                return inventory.CountItems("$item_coins") - had;
+            }
+            WithCheats(() =>
+            {
+                StoreGui.instance.Show(haldor);
+                try
+                {
+                    Assert.Equal(40, Sold());       // two rubies of 20
+                    Wear("Ruby");
+                    Assert.Equal(46, Sold());
+                }
+                finally
+                {
+                    StoreGui.instance.Hide();
+                    inventory.RemoveItem("$item_coins", inventory.CountItems("$item_coins") - coins);
+                    UnityEngine.Object.Destroy(haldor.gameObject);
+                }
+            });
+        }
+
+        [Fact]
+        public void FulingTotem_TodaysCraftSkillCountsFiveLevelsHigher_UnlockingItsKeepsakesEarly()
+        {
+            WithCheats(() =>
+            {
+                Host.Game.Run("rs_keepsake level all 0");
+                Wear("FulingTotem");
+                Host.Game.Run("wait 1.1");          // the day's skill is rolled within a second
+                var skill = Enum.GetValues<CraftSkill>().Single(s => Keepsakes.Level(s) != SoulsData.CraftValues[(int)s]);
+                int stored = SoulsData.CraftValues[(int)skill];
+                Assert.Equal(stored + 5, Keepsakes.Level(skill));
+                var early = Keepsakes.All.First(d => d.Skill == skill && d.Level == stored + 5);
+                Assert.True(Keepsakes.Owns(early.Id));
+
+                Host.Game.Run("rs_keepsake unequip 1");
+                Assert.Equal(stored, Keepsakes.Level(skill));
+                Assert.False(Keepsakes.Owns(early.Id));
+            });
+        }
+
+        [Fact]
+        public void WishboneShard_OnceADayAnArmorPieceAboutToBreakIsFullyRepairedInstead()
+        {
+            var p = Player.m_localPlayer;
+            float refund = CombatConfig.DurabilityRefund.Value;
+            WithCheats(() =>
+            {
+                var chest = Play.Wear(1f, 10f);
+                CombatConfig.DurabilityRefund.Value = 0f;     // none of the wear comes back: the piece breaks
+                float Hit()
+                {
+                    chest.m_durability = 1f;
+                    float health = p.GetHealth();
+                    Play.Hit(null, 6f);
+                    p.Heal(health - p.GetHealth(), false);
+                    return chest.m_durability;
+                }
+                try
+                {
+                    KeepsakeStatus.SetInt("day." + Keepsakes.WishboneShard, 0);
+                    Wear("WishboneShard");
+                    Assert.Equal(chest.GetMaxDurability(), Hit());
+                    Assert.Equal(0f, Hit());        // not twice in a day
+                }
+                finally
+                {
+                    CombatConfig.DurabilityRefund.Value = refund;
+                    Play.Drop(chest);
+                }
+            });
+        }
+
         /// <summary>
         /// A craft records what the item really cost; at its station, Alt + right-click on it under the Grinding
         /// Wheel breaks it down for three quarters of that.
