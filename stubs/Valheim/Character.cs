@@ -1,6 +1,6 @@
 // Stand-in for the game's Character: the base of every creature and of the player (health, damage,
 // stagger, movement values, skills and status effects). Plain: state in fields; damage lowers health and
-// kills at 0, heal raises it. Motion and animation only hold their values.
+// kills at 0, heal raises it. A character walks its move direction; animation only holds its values.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -362,11 +362,16 @@ public class Character : MonoBehaviour, IDestructible
 
     protected float GetSlideAngle() => m_slideAngle;
 
+    /// <summary>Walks the move direction at the running or walking speed: the body carries it (without one, the
+    /// character steps); root motion moves the character as it comes.</summary>
     protected void UpdateMotion(float dt)
     {
         if (m_freezeTimer > 0f) return;
         transform.position += m_rootMotion;
         m_rootMotion = Vector3.zero;
+        m_currentVel = m_moveDir * (m_running ? m_runSpeed : m_speed);
+        if (m_body != null && !m_body.isKinematic) m_body.velocity = m_currentVel;
+        else transform.position += m_currentVel * dt;
     }
 
     protected void UpdateSwimming(float dt) { }

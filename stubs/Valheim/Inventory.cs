@@ -1,6 +1,6 @@
 // Stand-in for the game's inventories: Inventory (a grid of item stacks), InventoryGui (the inventory and
 // crafting window) and InventoryGrid (one grid shown in it). Plain: items are added, stacked, moved and
-// removed; the window holds its state and crafts the selected recipe.
+// removed; the window opens and closes with its keys, holds its state and crafts the selected recipe.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -292,6 +292,21 @@ public class InventoryGui : MonoBehaviour
         if (m_containerGrid == null) m_containerGrid = gameObject.AddComponent<InventoryGrid>();
         m_playerGrid.m_onRightClick = OnRightClickItem;
         m_containerGrid.m_onRightClick = OnRightClickItem;
+        // The window's panels and dialogs, closed.
+        if (m_trophiesPanel == null) m_trophiesPanel = Panel("Trophies").gameObject;
+        if (m_achievementsPanel == null) m_achievementsPanel = Panel("Achievements");
+        if (m_skillsDialog == null) m_skillsDialog = Panel("Skills");
+        if (m_textsDialog == null) m_textsDialog = Panel("Texts");
+        if (m_variantDialog == null) m_variantDialog = Panel("Variants");
+        if (m_splitDialog == null) m_splitDialog = Panel("Split").gameObject.AddComponent<Dialog>();
+    }
+
+    private RectTransform Panel(string name)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(transform, false);
+        go.SetActive(false);
+        return (RectTransform)go.transform;
     }
 
     private void OnDestroy()
@@ -329,7 +344,18 @@ public class InventoryGui : MonoBehaviour
     private void Update()
     {
         Player player = Player.m_localPlayer;
-        if (!m_visible || player == null) return;
+        if (player == null) return;
+        // Tab opens the window and closes it again, as Escape does.
+        if (!m_visible)
+        {
+            if (ZInput.GetButtonDown("Inventory") && !Minimap.IsOpen() && !Menu.IsVisible() && !Console.IsVisible()) Show(null);
+            return;
+        }
+        if (ZInput.GetButtonDown("Inventory") || Input.GetKeyDown(KeyCode.Escape))
+        {
+            Hide();
+            return;
+        }
         if (m_currentContainer != null && Vector3.Distance(m_currentContainer.transform.position, player.transform.position) > m_autoCloseDistance)
         {
             Hide();

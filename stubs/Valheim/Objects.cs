@@ -124,8 +124,8 @@ public class PieceTable : MonoBehaviour
     }
 }
 
-/// <summary>A workbench, forge or other station: its name, range and level.</summary>
-public class CraftingStation : MonoBehaviour
+/// <summary>A workbench, forge or other station: its name, range and level; using it opens the crafting window there.</summary>
+public class CraftingStation : MonoBehaviour, Interactable
 {
     private static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
     public string m_name = "";
@@ -172,6 +172,19 @@ public class CraftingStation : MonoBehaviour
 
     /// <summary>Usable unless it needs a fire that is not there; fire is not simulated, so it is.</summary>
     public bool CheckUsable(Player player, bool showMessage) => true;
+
+    /// <summary>The local player in reach works here: the crafting window opens at this station.</summary>
+    public bool Interact(Humanoid user, bool repeat, bool alt)
+    {
+        if (repeat || user != Player.m_localPlayer || !InUseDistance(user)) return false;
+        Player player = (Player)user;
+        if (!CheckUsable(player, true)) return false;
+        player.SetCraftingStation(this);
+        InventoryGui.instance.Show(null);
+        return false;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 /// <summary>An add-on that raises a nearby station's level.</summary>

@@ -446,6 +446,9 @@ public class Player : Humanoid
         bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {
         if (IsDead() || InCutscene() || IsTeleporting()) movedir = Vector3.zero;
+        // The keys' direction turned to where the player looks.
+        Vector3 look = new Vector3(m_lookDir.x, 0f, m_lookDir.z).normalized;
+        movedir = movedir.z * look + movedir.x * Vector3.Cross(Vector3.up, look);
         m_moveDir = movedir.sqrMagnitude > 1f ? movedir.normalized : movedir;
         m_attack = attack;
         m_attackHold = attackHold;

@@ -74,11 +74,13 @@ public static class VanillaPrefabs
         ?? throw new InvalidDataException("VanillaPrefabs.txt: no type " + name);
 
     /// <summary>
-    /// The body the game's player prefab has, without art: a Visual with its Animator, a skeleton of the named bones
-    /// (hips 1 m up, facing +z), the hands' attach points, and a body renderer bound to the bones as they stand.
+    /// The body the game's player prefab has, without art: on the character layer, a Visual with its Animator, a
+    /// skeleton of the named bones (hips 1 m up, facing +z), the hands' attach points, and a body renderer bound to the
+    /// bones as they stand.
     /// </summary>
     private static void PlayerBody(GameObject player)
     {
+        player.layer = LayerMask.NameToLayer("character");
         var visual = new GameObject("Visual");
         visual.transform.SetParent(player.transform, false);
         visual.AddComponent<Animator>().avatar = new Avatar { isHuman = true };

@@ -30,7 +30,7 @@ namespace IxleVik.Tests
                 Host.Game.Run("wait 2.1");
                 Assert.Equal(1, p.GetInventory().CountItems("$item_club"));
                 Assert.Equal(Plugin.EarnCraft.Value, SoulsData.CraftRunes - before);
-                InventoryGui.instance.Hide();
+                Host.Game.Run("press Tab");             // the window closes, so the hammer builds
 
                 before = SoulsData.CraftRunes;
                 hammer = Play.Equip("Hammer");

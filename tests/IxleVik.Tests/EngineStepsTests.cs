@@ -59,6 +59,7 @@ namespace IxleVik.Tests
         public void AttackStartedWhileSprinting_HitsWithTheRunningBonus()
         {
             Player p = Player.m_localPlayer;
+            Vector3 stood = p.transform.position;
             ItemDrop.ItemData sword = Play.Equip("SwordIron");
             Character greydwarf = Play.Spawn("Greydwarf");
             // The sword's hit on the greydwarf as the swing deals it; the health it took.
@@ -90,6 +91,7 @@ namespace IxleVik.Tests
                 HostLoop.SetKey(KeyCode.W, false);
                 HostLoop.SetKey(KeyCode.LeftShift, false);
                 Host.Game.Run("wait 1.2");
+                p.transform.position = stood;
                 Play.Remove(greydwarf);
                 Play.Drop(sword);
             }

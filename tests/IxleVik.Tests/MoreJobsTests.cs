@@ -41,6 +41,7 @@ namespace IxleVik.Tests
         {
             var p = Player.m_localPlayer;
             var bag = p.GetInventory();
+            UnityEngine.Vector3 stood = p.transform.position;
             int charges = SoulsData.FlaskChargeUps, potency = SoulsData.FlaskPotencyUps, slots = Talismans.Slots;
             bool mode = Plugin.EldenRingMode.Value;
             ItemDrop.ItemData Give(string id)
@@ -78,6 +79,7 @@ namespace IxleVik.Tests
                 Host.Game.Run("wait 0.04");
                 UnityEngine.HostLoop.SetKey(UnityEngine.KeyCode.W, false);
                 Assert.False(p.InEmote());
+                p.transform.position = stood;
             }
         }
 

@@ -182,9 +182,9 @@ namespace UnityEngine
 
     /// <summary>
     /// The host's part of the engine (not a Unity API): the host program and the tests run frames and set input here.
-    /// <para>Frame(dt) runs one frame: Time advances by dt; new scripts get Start; FixedUpdate runs for each fixed
-    /// step that fits; then Update, coroutines and Invokes, LateUpdate, OnGUI, end-of-frame coroutines, and the
-    /// Destroy calls that are due. Press/SetKey/SetMouse/SetControl set the input that the next frame reads.</para>
+    /// <para>Frame(dt) runs one frame: Time advances by dt; new scripts get Start; FixedUpdate and the physics step
+    /// run for each fixed step that fits; then Update, coroutines and Invokes, LateUpdate, OnGUI, end-of-frame
+    /// coroutines, and the Destroy calls that are due. Press/SetKey/SetMouse/SetControl set the input that the next frame reads.</para>
     /// </summary>
     public static class HostLoop
     {
@@ -223,6 +223,7 @@ namespace UnityEngine
                 {
                     RunStarts();
                     foreach (MonoBehaviour b in Running()) Lifecycle.Call(b, Lifecycle.Of(b.GetType()).FixedUpdate);
+                    Physics.Simulate(Time.fixedDeltaTime);
                     Resume(Phase.Fixed);
                 }
                 finally { Time.s_InFixed = false; }

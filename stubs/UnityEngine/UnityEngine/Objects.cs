@@ -159,6 +159,8 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(componentType, true);
             Attach(c);
             Lifecycle.Added(c);
+            // A TextMesh brings the MeshRenderer that draws it.
+            if (c is TextMesh && GetComponent(typeof(MeshRenderer)) == null) AddComponent(typeof(MeshRenderer));
             return c;
         }
 

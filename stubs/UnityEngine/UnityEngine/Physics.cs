@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine (namespace UnityEngine): rigidbodies, colliders and physics queries.
-// There is no simulation: rigidbodies hold their values. The queries are answered only as far as that is trivial:
-// every enabled collider on an active object counts as its world-space bounding box, and a query hits what it
-// touches (layers and triggers filtered as asked). Nothing else is found.
+// The physics step only carries each non-kinematic rigidbody by its velocity; nothing collides or falls. The queries
+// are answered only as far as that is trivial: every enabled collider on an active object counts as its world-space
+// bounding box, and a query hits what it touches (layers and triggers filtered as asked). Nothing else is found.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,6 +12,15 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
+        private static readonly List<Rigidbody> s_All = new List<Rigidbody>();
+        public Rigidbody() { s_All.Add(this); }
+
+        internal static IEnumerable<Rigidbody> Live()
+        {
+            s_All.RemoveAll(b => b.m_Destroyed);
+            return s_All.Where(b => b.m_GameObject != null && b.m_GameObject.activeInHierarchy).ToArray();
+        }
+
         private Vector3 m_Velocity;
         public Vector3 linearVelocity { get => m_Velocity; set => m_Velocity = value; }
         public Vector3 velocity { get => m_Velocity; set => m_Velocity = value; }
@@ -130,6 +139,13 @@ namespace UnityEngine
         public const int AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
+
+        /// <summary>One physics step: each non-kinematic rigidbody moves by its velocity.</summary>
+        public static void Simulate(float step)
+        {
+            foreach (Rigidbody b in Rigidbody.Live())
+                if (!b.isKinematic) b.position += b.velocity * step;
+        }
 
         private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
         {

@@ -139,7 +139,7 @@ namespace UnityEngine
     public enum HorizontalWrapMode { Wrap = 0 }
     public enum VerticalWrapMode { Truncate = 0 }
 
-    /// <summary>3D text: it keeps its string and settings.</summary>
+    /// <summary>3D text: it keeps its string and settings. Added to an object, it brings its MeshRenderer.</summary>
     public sealed class TextMesh : Component
     {
         public string text { get; set; } = "";
