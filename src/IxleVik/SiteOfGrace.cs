@@ -167,6 +167,7 @@ namespace IxleVik
             // Discovery is rechecked at most once per second.
             if (CombatOnly.Active || Time.time < nextDiscoveryCheck) return;
             nextDiscoveryCheck = Time.time + 1f;
+            if (Built) SoulsData.DiscoverGrace(transform.position);   // recorded, so its pin shows and travel takes it
             Discovered = Built || (Player.m_localPlayer != null && SoulsData.GraceDiscovered(transform.position));
         }
 

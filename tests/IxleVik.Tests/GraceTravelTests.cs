@@ -10,18 +10,19 @@ namespace IxleVik.Tests
         public GraceTravelTests(BootedGame game) { }
 
         [Fact]
-        public void TravelButton_ThenAClickOnADiscoveredGraceOnTheMap_TakesThePlayerThere()
+        public void TravelButton_ThenAClickOnAGraceThePlayerBuiltOnTheMap_TakesThePlayerThere()
         {
             bool cheats = global::Console.instance.IsCheatsEnabled();
             if (!cheats) Host.Game.Run("devcommands");
             Player p = Player.m_localPlayer;
             Vector3 stood = p.transform.position, far = stood + new Vector3(300f, 0f, 200f);
-            SiteOfGrace grace = Play.Spawn<SiteOfGrace>(SiteOfGrace.PrefabName);      // a built grace: the world's own plan never takes it away
             Plugin.EldenRingMode.Value = true;
+            p.transform.position = far;
+            SiteOfGrace built = Play.Spawn<SiteOfGrace>(SiteOfGrace.PrefabName);      // built out there, and left unvisited
+            p.transform.position = stood;
+            SiteOfGrace grace = Play.Spawn<SiteOfGrace>(SiteOfGrace.PrefabName);      // the grace the player rests at
             try
             {
-                SoulsData.DiscoverGrace(far);
-                Host.Game.Run("press E");               // found
                 Host.Game.Run("wait 0.1");
                 Host.Game.Run("press E");               // rested
                 if (ClassScreen.IsOpen) Play.Click("IxleVik_ClassScreen", "Choose");
@@ -29,13 +30,14 @@ namespace IxleVik.Tests
 
                 Play.Click("IxleVik_LevelScreen", "Travel");
                 Assert.True(Minimap.IsOpen());
-                Vector3 off = (far - p.transform.position) / Minimap.instance.m_pixelSize;   // the map opens on the player
+                Vector3 off = (built.transform.position - p.transform.position) / Minimap.instance.m_pixelSize;   // the map opens on the player
                 HostLoop.SetMouse(new Vector2(Screen.width / 2f + off.x, Screen.height / 2f + off.z), Vector2.zero, Vector2.zero);
                 Host.Game.Run("press Mouse0");
                 Assert.False(Minimap.IsOpen());
                 Assert.True(p.IsTeleporting());
                 Host.Game.Run("wait 2.1");                  // a distant teleport's load
-                Assert.InRange(Vector3.Distance(new Vector3(far.x, 0f, far.z), new Vector3(p.transform.position.x, 0f, p.transform.position.z)), 1.9f, 2.1f);
+                Vector3 to = built.transform.position;
+                Assert.InRange(Vector3.Distance(new Vector3(to.x, 0f, to.z), new Vector3(p.transform.position.x, 0f, p.transform.position.z)), 1.9f, 2.1f);
             }
             finally
             {
@@ -45,6 +47,7 @@ namespace IxleVik.Tests
                 GraceRest.End();
                 SoulsData.ForgetGraces();
                 Object.Destroy(grace.gameObject);
+                Object.Destroy(built.gameObject);
                 p.transform.position = stood;
                 if (!cheats) Host.Game.Run("devcommands");
                 Host.Game.Run("wait 1");
