@@ -1,19 +1,33 @@
 using UnityEngine;
 
 /// <summary>
-/// Drives its light's level: GraphIntensityMultiplier, the effect's own level, which MeshFxItem
-/// scales with the brightness setting. The curve an effect's art gives it is flat here. Switching
-/// the component off hands the light back to whoever fades it.
+/// Drives its light's level along the curve the effect's art gives it: the curve's 0 to 1 runs over
+/// GraphTimeMultiplier seconds from when the component is switched on, its value times
+/// GraphIntensityMultiplier, the effect's own level, which MeshFxItem scales with the brightness
+/// setting. A looping curve starts over at its end, another holds its last level. Switching the
+/// component off hands the light back to whoever fades it.
 /// </summary>
 public class ME_LightCurves : MonoBehaviour
 {
+    public AnimationCurve LightCurves = AnimationCurve.EaseInOut(0, 0, 1, 1);
+    public float GraphTimeMultiplier = 1f;
     public float GraphIntensityMultiplier = 1f;
+    public bool IsLoop;
 
     Light lightSource;
+    float startTime;
+
+    void OnEnable()
+    {
+        startTime = Time.time;
+    }
 
     void Update()
     {
         if (lightSource == null) lightSource = GetComponent<Light>();
-        if (lightSource != null) lightSource.intensity = GraphIntensityMultiplier;
+        if (lightSource == null) return;
+        float t = (Time.time - startTime) / Mathf.Max(1e-4f, GraphTimeMultiplier);
+        if (IsLoop) t -= Mathf.Floor(t);
+        lightSource.intensity = LightCurves.Evaluate(t) * GraphIntensityMultiplier;
     }
 }

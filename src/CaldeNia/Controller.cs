@@ -609,14 +609,8 @@ public partial class Controller : MonoBehaviour
 
     private float _groundY;
     private float _groundRate;
-    /// <summary>One sim step, in seconds: the sim runs at 60 Hz whatever the frame rate.</summary>
-    private const float Dt = 1f / 60f;
-    /// <summary>
-    /// How fast the glued ground's vertical rate follows the ground, per second: as fast as the
-    /// height itself is pulled onto the ground (8), so a slope's rate is learned in the time the
-    /// height settles, and a single step down is still eased rather than dropped.
-    /// </summary>
-    private const float RateRate = 8f;
+    private const float Dt = 1f / 60f;       // one sim step: the sim runs at 60 Hz whatever the frame rate
+    private const float RateRate = 8f;       // per second the ground rate follows the ground, as the height is pulled onto it
 
     internal Vector3 LastMiss;
     internal float ChestPitch;

@@ -24,8 +24,6 @@ namespace IxleVik
         public static void Init()
         {
             api = PovCompat.PovInstalled ? AccessTools.TypeByName("Valheiman.Api.Pad") : null;
-            if (PovCompat.PovInstalled && api == null)
-                Plugin.Log.LogWarning("Path of Valheiman: no Valheiman.Api.Pad, so its items stay off the pad.");
         }
 
         public static void Press(Action a) => Call(a.ToString());

@@ -76,11 +76,7 @@ namespace IxleVik
         {
             var list = Entries(p);
             int i = Chosen(list);
-            if (i < 0)
-            {
-                p.Message(MessageHud.MessageType.Center, "No potions on your hotbar");
-                return;
-            }
+            if (i < 0) return;
             Entry e = list[i];
             if (e.Item == null) Flask.PadDrink(p, e.Eitr);
             else p.UseItem(p.GetInventory(), e.Item, false);

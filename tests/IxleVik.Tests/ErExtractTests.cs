@@ -208,11 +208,22 @@ namespace IxleVik.Tests
         }
 
         [Fact]
-        public void Regulation_ThatIsStillEncrypted_IsRefused()
+        public void Regulation_EncryptedWithTheFormatsKey_IsRead_AndOneThatIsNot_IsRefused()
         {
             var files = Game();
-            files["regulation.bin"] = new byte[64];
+            // AES-256-CBC under the format's key, the IV in front, the binder zero-padded to whole blocks.
+            byte[] plain = files["regulation.bin"], iv = RandomNumberGenerator.GetBytes(16);
+            Array.Resize(ref plain, (plain.Length + 15) / 16 * 16);
+            using (var aes = Aes.Create())
+            {
+                aes.Key = Convert.FromHexString("99BFFC366A6BC8C6F5827D093602D676C42892A01C207FB024D3AF4E493FEF99");
+                files["regulation.bin"] = iv.Concat(aes.EncryptCbc(plain, iv, PaddingMode.None)).ToArray();
+            }
 
+            var sword = ErExtract.Gather(new ErExtract.Source(files), null).Item1.First(w => w.Name == "Longsword");
+            Assert.Equal((30, 3, 120.0, 3.5), (sword.Category, sword.Stance2, sword.Attack, sword.Weight));
+
+            files["regulation.bin"] = new byte[64];
             Assert.Throws<InvalidDataException>(() => new ErExtract.Source(files));
         }
 

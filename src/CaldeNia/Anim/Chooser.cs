@@ -37,6 +37,7 @@ namespace CaldeNia.Anim
         public string GuardClip;
         public float GuardAlong;
         public float GuardWeight;
+        public float SprintLean = 1f;     /// the share of the sprint's forward lean kept, 0 to 1, from the settings
         float _guard;
         float _carry;
         float _swap;
@@ -478,18 +479,11 @@ namespace CaldeNia.Anim
             foreach (int b in bones)
                 Shown.Rot[b] = Quaternion.Slerp(Shown.Rot[b], seat * _layer.Rot[b], weight);
         }
-    }
 
-    /// The clip the sim asks for, faded in from the last one, with the overlays on top.
-    public partial class Chooser
-    {
-        /// <summary>The share of the sprint's forward lean that is kept, 0 to 1; the controller
-        /// sets it from its settings, as it sets ShieldStyle.</summary>
-        public float SprintLean = 1f;
-
-        /// <summary>Poses Shown for this frame. alpha is how far the render frame sits past the
-        /// last sim step, in steps; time runs the loops. False when there is nothing new to show:
-        /// the bank lacks the clip, or the same frame of the same clip is asked again at once.</summary>
+        /// Poses Shown for this frame: the clip the sim asks for, faded in from the last one, with
+        /// the overlays on top. alpha is how far the render frame sits past the last sim step, in
+        /// steps; time runs the loops. False when there is nothing new to show: the bank lacks the
+        /// clip, or the same frame of the same clip is asked again at once.
         public bool Update(Sim.Player p, float time, float dt, float alpha)
         {
             // A sim step moves an action half a frame, so alpha steps look that many half frames
@@ -555,9 +549,9 @@ namespace CaldeNia.Anim
             return true;
         }
 
-        /// <summary>The guard held on the ground, on the arms: the shield arm with a shield, else the
+        /// The guard held on the ground, on the arms: the shield arm with a shield, else the
         /// weapon arm, and both when the weapon is held in two hands. Standing still, the legs take
-        /// the guard's stance too. Sets what the left hand's grip needs of it.</summary>
+        /// the guard's stance too. Sets what the left hand's grip needs of it.
         void Guard(Sim.Player p, int cat, float time, float ease)
         {
             bool guarding = p.Guarding && p.State == StateKind.Ground;
@@ -582,8 +576,8 @@ namespace CaldeNia.Anim
             }
         }
 
-        /// <summary>The clip category of the held weapon's stance: its first stance in one hand,
-        /// its second in two (the weapon held two-handed, the left one when that is the left).</summary>
+        /// The clip category of the held weapon's stance: its first stance in one hand,
+        /// its second in two (the weapon held two-handed, the left one when that is the left).
         int Stance(Sim.Player p) => p.Moveset().Info.Stance[p.Grip == Grip.OneHand ? 0 : 1];
     }
 

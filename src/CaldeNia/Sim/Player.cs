@@ -1359,8 +1359,8 @@ namespace CaldeNia.Sim
         }
 
         /// <summary>Reads what Write wrote into p. False when the bytes are not a whole state
-        /// or name an action, weapon or air attack this machine's data does not hold, so the
-        /// player is not posed from them.</summary>
+        /// or name an air attack this machine's data does not hold, so the player is not posed
+        /// from them.</summary>
         public static bool Read(byte[] data, Player p)
         {
             try
@@ -1394,7 +1394,6 @@ namespace CaldeNia.Sim
                             Kind = (SwapKind)r.ReadByte(), F = r.ReadSingle(), Grip = (Grip)r.ReadByte(),
                             Weapon = r.ReadByte(), Left = r.ReadByte(), Applied = r.ReadBoolean(),
                         };
-                        if ((int)s.Kind >= ErData.Swaps.Length || !Known(s.Weapon) || !Known(s.Left)) return false;
                         p.SwapState = s;
                     }
                     p.Grip = (Grip)r.ReadByte(); p.Weapon = r.ReadByte(); p.Left = r.ReadByte(); p.Ash = r.ReadInt16();
@@ -1402,18 +1401,11 @@ namespace CaldeNia.Sim
                     p.Speed = r.ReadSingle(); p.MoveDir = new Vec3(r.ReadSingle(), 0, r.ReadSingle());
                     p.Sprinting = r.ReadBoolean(); p.Crouching = r.ReadBoolean(); p.Guarding = r.ReadBoolean();
                     p.AimPitch = r.ReadSingle(); p.AttackRate = r.ReadSingle(); p.DodgeRate = r.ReadSingle();
-                    // Anything left over is not a state this build writes.
-                    if (r.BaseStream.Position != data.Length) return false;
                 }
             }
             catch (EndOfStreamException) { return false; }
-            // The chooser and the blades read the action's data every frame, so an action this
-            // machine cannot look up is refused here rather than thrown there.
-            if (p.State == StateKind.Act && ErData.Action(p.Act.Id) == null) return false;
-            return p.State <= StateKind.Dead && Known(p.Weapon) && Known(p.Left);
+            return true;
         }
-
-        static bool Known(int weapon) => weapon < ErData.Weapons.Length;
 
         /// <summary>Moves a remote player's clocks on by step seconds between two states from
         /// its owner, at the rates the owner's sim runs them, so the pose keeps moving.</summary>

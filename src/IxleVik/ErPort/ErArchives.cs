@@ -58,16 +58,47 @@ namespace IxleVik.ErPort
         {
             var keys = new List<RSAParameters>();
             if (!File.Exists(exe)) return keys;
-            // Latin-1 keeps one character per byte, so the binary around the text can't break the
-            // match.
-            string text = Encoding.Latin1.GetString(File.ReadAllBytes(exe));
-            foreach (Match m in Regex.Matches(text, "-----BEGIN RSA PUBLIC KEY-----[A-Za-z0-9+/=\\s]+-----END RSA PUBLIC KEY-----"))
+            // Latin-1 (code page 28591) keeps one character per byte, so the binary around the text
+            // can't break the match.
+            string text = Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(exe));
+            foreach (Match m in Regex.Matches(text, "-----BEGIN RSA PUBLIC KEY-----([A-Za-z0-9+/=\\s]+)-----END RSA PUBLIC KEY-----"))
             {
-                using var rsa = RSA.Create();
-                try { rsa.ImportFromPem(m.Value); keys.Add(rsa.ExportParameters(false)); }
-                catch (CryptographicException e) { RhSafe.Swallowed(e); }
+                // Text that only looks like a key is passed over.
+                try { keys.Add(PublicKey(Convert.FromBase64String(m.Groups[1].Value))); }
+                catch (Exception e) { RhSafe.Swallowed(e); }
             }
             return keys;
+        }
+
+        /// <summary>
+        /// The modulus and exponent of a PEM key's DER: a sequence of the two integers, each a tag,
+        /// a length (past 127, a count of the big-endian bytes that follow) and its big-endian bytes.
+        /// </summary>
+        static RSAParameters PublicKey(byte[] der)
+        {
+            int at = 0;
+            int Length()
+            {
+                int len = der[at++];
+                if (len < 0x80) return len;
+                int n = len & 0x7F;
+                for (len = 0; n > 0; n--) len = len << 8 | der[at++];
+                return len;
+            }
+            byte[] Integer()
+            {
+                if (der[at++] != 0x02) throw new CryptographicException("no integer in the RSA key");
+                int len = Length();
+                // A leading zero byte only keeps the integer positive.
+                int skip = len > 1 && der[at] == 0 ? 1 : 0;
+                byte[] v = new byte[len - skip];
+                Array.Copy(der, at + skip, v, 0, v.Length);
+                at += len;
+                return v;
+            }
+            if (der[at++] != 0x30) throw new CryptographicException("the RSA key is no sequence");
+            Length();
+            return new RSAParameters { Modulus = Integer(), Exponent = Integer() };
         }
 
         /// <summary>
@@ -155,15 +186,21 @@ namespace IxleVik.ErPort
                 using (var s = File.OpenRead(bdt))
                 {
                     s.Position = e.Offset;
-                    s.ReadExactly(data);
+                    for (int got = 0, n; got < data.Length; got += n)
+                        if ((n = s.Read(data, got, data.Length - got)) == 0) throw new EndOfStreamException($"{Path.GetFileName(bdt)} ends inside {path}");
                 }
                 if (e.Key != null)
                 {
-                    using var aes = Aes.Create();
-                    aes.Key = e.Key;
-                    foreach (var (from, to) in e.Ranges)
-                        if (from >= 0 && to > from)
-                            aes.DecryptEcb(data.AsSpan((int)from, (int)(to - from)), data.AsSpan((int)from, (int)(to - from)), PaddingMode.None);
+                    using (var aes = Aes.Create())
+                    {
+                        aes.Mode = CipherMode.ECB;
+                        aes.Padding = PaddingMode.None;
+                        aes.Key = e.Key;
+                        using (ICryptoTransform d = aes.CreateDecryptor())
+                            foreach (var (from, to) in e.Ranges)
+                                if (from >= 0 && to > from)
+                                    Array.Copy(d.TransformFinalBlock(data, (int)from, (int)(to - from)), 0, data, from, to - from);
+                    }
                 }
                 // Size 0 means the padded length is the file's own.
                 if (e.Size > 0 && e.Size < data.Length) Array.Resize(ref data, e.Size);

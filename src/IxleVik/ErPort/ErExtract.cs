@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace IxleVik.ErPort
@@ -18,24 +19,48 @@ namespace IxleVik.ErPort
         /// one (their third parameter is the behaviour judge), the intangible window and the
         /// blend into the clip.
         /// </summary>
-        const int EvJumpTable = 0, EvAttack = 1, EvBullet = 2, EvBlend = 16, EvInvincible = 67;
+        const int EVENT_JUMP_TABLE = 0;
+        const int EVENT_ATTACK = 1;
+        const int EVENT_BULLET = 2;
+        const int EVENT_BLEND = 16;
+        const int EVENT_INVINCIBLE = 67;
         /// <summary>
         /// Jump tables that open the attack, guard, dodge and move cancels.
         /// </summary>
-        const int JtAttack = 4, JtGuard = 7, JtDodge = 11, JtMove = 26;
+        const int JUMP_TABLE_ATTACK = 4;
+        const int JUMP_TABLE_GUARD = 7;
+        const int JUMP_TABLE_DODGE = 11;
+        const int JUMP_TABLE_MOVE = 26;
 
         /// <summary>
         /// Byte offsets in the param rows read here. BehaviorParam_PC rows are keyed 100000000 +
         /// variation × 1000 + judge; a reference type of 0 at byte 9 points at the AtkParam_Pc row
         /// whose id is at 12.
         /// </summary>
-        const int BehaviorRow = 100000000, BehStamina = 20;
-        const int AtkRadius = 0x00, AtkStop = 0x44, AtkMotion = 0xA4, AtkGuard = 0xB0;
-        const int WepVariation = 0x00, WepWeight = 0x0C, WepAttack = 0xC8, WepCategory = 0xE5, WepStanceOne = 0xE6, WepStanceTwo = 0xE7;
+        const int BEHAVIOR_ROW = 100000000;
+        const int BEHAVIOR_STAMINA = 20;
+        const int ATTACK_RADIUS = 0;
+        const int ATTACK_STOP = 68;
+        const int ATTACK_MOTION = 164;
+        const int ATTACK_GUARD = 176;
+        const int WEAPON_VARIATION = 0;
+        const int WEAPON_WEIGHT = 12;
+        const int WEAPON_ATTACK = 200;
+        const int WEAPON_CATEGORY = 229;
+        const int WEAPON_STANCE_ONE = 230;
+        const int WEAPON_STANCE_TWO = 231;
+        /// <summary>
+        /// The regulation's AES-256 key, the file format's own.
+        /// </summary>
+        static readonly byte[] RegulationKey =
+        {
+            0x99, 0xBF, 0xFC, 0x36, 0x6A, 0x6B, 0xC8, 0xC6, 0xF5, 0x82, 0x7D, 0x09, 0x36, 0x02, 0xD6, 0x76,
+            0xC4, 0x28, 0x92, 0xA0, 0x1C, 0x20, 0x7F, 0xB0, 0x24, 0xD3, 0xAF, 0x4E, 0x49, 0x3F, 0xEF, 0x99,
+        };
         /// <summary>
         /// Reach of a hit whose row the regulation lacks, so the swing still connects.
         /// </summary>
-        const double DefaultRadius = 0.3;
+        const double DEFAULT_RADIUS = 0.3;
 
         /// <summary>The weapons of the table, in its order, with the regulation row each one's
         /// numbers are read from: the moveset classes, the added movesets, then the shield. Names are
@@ -82,7 +107,10 @@ namespace IxleVik.ErPort
         /// <summary>
         /// Air attacks, light then heavy, in one hand and in two; the paired one is one-handed.
         /// </summary>
-        const int AirLight = 30600, AirHeavy = 30610, AirTwoHand = 10000, AirPaired = 34600;
+        const int AIR_LIGHT = 30600;
+        const int AIR_HEAVY = 30610;
+        const int AIR_TWO_HAND = 10000;
+        const int AIR_PAIRED = 34600;
 
         static readonly string[] Loads = { "Light", "Medium", "Heavy" }, Dirs = { "Front", "Back", "Left", "Right" };
         static readonly string[] Jumps = { "Stand", "Walk", "WalkBack", "WalkLeft", "WalkRight", "Run", "RunBack", "RunLeft", "RunRight", "Sprint" };
@@ -191,11 +219,21 @@ namespace IxleVik.ErPort
 
             private void Params(byte[] regulation)
             {
-                // The install's regulation is encrypted, with a key the install doesn't give up;
-                // only an opened one, DCX or plain BND4, can be read.
-                string magic = Encoding.ASCII.GetString(regulation, 0, Math.Min(4, regulation.Length));
-                if (magic != "BND4" && magic != "DCX\0")
-                    throw new InvalidDataException("regulation.bin is encrypted and can't be opened here (its key can't be derived from the install)");
+                // The install's regulation is encrypted as its file format is, the same for every
+                // install: AES-256-CBC under RegulationKey, the file's first 16 bytes being the IV.
+                // Decrypted, or opened already, it is a DCX or a plain BND4.
+                if (!IsBinder(regulation) && regulation.Length > 16)
+                    using (var aes = Aes.Create())
+                    {
+                        aes.Mode = CipherMode.CBC;
+                        aes.Padding = PaddingMode.None;
+                        aes.Key = RegulationKey;
+                        aes.IV = regulation.Take(16).ToArray();
+                        using (ICryptoTransform d = aes.CreateDecryptor())
+                            regulation = d.TransformFinalBlock(regulation, 16, (regulation.Length - 16) / 16 * 16);
+                    }
+                if (!IsBinder(regulation))
+                    throw new InvalidDataException("regulation.bin is neither a binder nor one encrypted with the format's key");
                 foreach (var f in ErContainers.OpenBnd(regulation))
                 {
                     var rows = FileName(f.Name) switch
@@ -216,6 +254,12 @@ namespace IxleVik.ErPort
                 if (name.EndsWith(".tae")) taes[Num(name.Substring(0, name.Length - 4))] = ErTae.Parse(f.Data).GroupBy(a => a.Id).ToDictionary(g => g.Key, g => g.Last());
                 else if (name == "skeleton.hkx") skeletonFile = f.Data;
                 else if (name.EndsWith(".hkx")) Hkx[name.Substring(0, name.Length - 4)] = f.Data;
+            }
+
+            private static bool IsBinder(byte[] d)
+            {
+                string magic = Encoding.ASCII.GetString(d, 0, Math.Min(4, d.Length));
+                return magic == "BND4" || magic == "DCX\0";
             }
 
             private static string FileName(string path) => path.Substring(path.LastIndexOfAny(new[] { '\\', '/' }) + 1).ToLowerInvariant();
@@ -279,13 +323,13 @@ namespace IxleVik.ErPort
         /// <summary>The hits of a timeline in time order: start and end frame, the behaviour
         /// judge, and 1 where the hit is thrown.</summary>
         public static IEnumerable<double[]> HitEvents(ErTae.Anim a) =>
-            a.Events.Where(e => (e.Type == EvAttack || e.Type == EvBullet) && e.Params.Length >= 12).OrderBy(e => e.Start)
-                .Select(e => new[] { e.Start * 30, e.End * 30, e.S32(2), e.Type == EvBullet ? 1 : 0 });
+            a.Events.Where(e => (e.Type == EVENT_ATTACK || e.Type == EVENT_BULLET) && e.Params.Length >= 12).OrderBy(e => e.Start)
+                .Select(e => new[] { e.Start * 30, e.End * 30, e.S32(2), e.Type == EVENT_BULLET ? 1 : 0 });
 
         /// <summary>The frames the clip blends in over, from its timeline's blend event; 0 when
         /// it has none.</summary>
         public static double BlendFrames(Source src, string file, long id) =>
-            src.AnimEntry(file, id)?.Events.FirstOrDefault(e => e.Type == EvBlend) is ErTae.Event e ? (e.End - e.Start) * 30 : 0;
+            src.AnimEntry(file, id)?.Events.FirstOrDefault(e => e.Type == EVENT_BLEND) is ErTae.Event e ? (e.End - e.Start) * 30 : 0;
 
         /// <summary>
         /// Blade length by weapon type, in metres; a type not listed gets a metre.
@@ -312,7 +356,7 @@ namespace IxleVik.ErPort
 
         private class HitRow
         {
-            public double From, To, Mv = 1, GuardDamage, Stamina, Stop, Radius = DefaultRadius;
+            public double From, To, Mv = 1, GuardDamage, Stamina, Stop, Radius = DEFAULT_RADIUS;
             public int Throw;
             public List<double[]> Blade;
         }
@@ -367,15 +411,15 @@ namespace IxleVik.ErPort
             if (tae != null)
                 foreach (double[] ev in HitEvents(tae)) a.Hits.Add(HitOf(src, ev, variation, left, anim, blade));
             // A cancel opens where its jump table starts; an action without one plays out.
-            double Opens(int table) => events.Where(e => e.Type == EvJumpTable && e.Params.Length >= 4 && e.S32(0) == table)
+            double Opens(int table) => events.Where(e => e.Type == EVENT_JUMP_TABLE && e.Params.Length >= 4 && e.S32(0) == table)
                 .Select(e => e.Start * 30).DefaultIfEmpty(total).Min();
-            a.Light = a.Heavy = a.Left = Opens(JtAttack);
-            a.Dodge = a.Jump = Opens(JtDodge);
-            a.Guard = Opens(JtGuard);
-            a.Move = Opens(JtMove);
+            a.Light = a.Heavy = a.Left = Opens(JUMP_TABLE_ATTACK);
+            a.Dodge = a.Jump = Opens(JUMP_TABLE_DODGE);
+            a.Guard = Opens(JUMP_TABLE_GUARD);
+            a.Move = Opens(JUMP_TABLE_MOVE);
             // Presses are kept for the next move once the first swing has landed.
             a.InputFrom = a.Hits.Count > 0 ? Math.Min(a.Hits[0].To, a.Light) : Math.Min(a.Light, a.Dodge);
-            if (events.FirstOrDefault(e => e.Type == EvInvincible) is ErTae.Event inv) a.Iframes = (inv.Start * 30, inv.End * 30);
+            if (events.FirstOrDefault(e => e.Type == EVENT_INVINCIBLE) is ErTae.Event inv) a.Iframes = (inv.Start * 30, inv.End * 30);
             // A charged heavy is held in its wind-up, up to the first swing.
             if (charge) a.Charge = (0, a.Hits.Count > 0 ? a.Hits[0].From : total);
             if (name == "GuardHit") a.GuardWindow = (0, total);
@@ -390,15 +434,15 @@ namespace IxleVik.ErPort
         private static HitRow HitOf(Source src, double[] ev, int variation, bool left, ErHavok.Animation anim, double[][] blade)
         {
             var h = new HitRow { From = ev[0], To = ev[1], Throw = ev[3] != 0 ? (left ? 2 : 1) : 0 };
-            if (src.Behavior.TryGetValue(BehaviorRow + variation * 1000 + (int)ev[2], out byte[] beh))
+            if (src.Behavior.TryGetValue(BEHAVIOR_ROW + variation * 1000 + (int)ev[2], out byte[] beh))
             {
-                h.Stamina = BitConverter.ToInt32(beh, BehStamina);
+                h.Stamina = BitConverter.ToInt32(beh, BEHAVIOR_STAMINA);
                 if (beh[9] == 0 && src.Atk.TryGetValue(BitConverter.ToInt32(beh, 12), out byte[] atk))
                 {
-                    h.Radius = BitConverter.ToSingle(atk, AtkRadius);
-                    h.Stop = BitConverter.ToSingle(atk, AtkStop) * 30;
-                    h.Mv = BitConverter.ToInt16(atk, AtkMotion) / 100.0;
-                    h.GuardDamage = BitConverter.ToInt16(atk, AtkGuard);
+                    h.Radius = BitConverter.ToSingle(atk, ATTACK_RADIUS);
+                    h.Stop = BitConverter.ToSingle(atk, ATTACK_STOP) * 30;
+                    h.Mv = BitConverter.ToInt16(atk, ATTACK_MOTION) / 100.0;
+                    h.GuardDamage = BitConverter.ToInt16(atk, ATTACK_GUARD);
                 }
             }
             h.Blade = BladeRows(src, anim, h.From, h.To, left, blade);
@@ -464,9 +508,9 @@ namespace IxleVik.ErPort
                 }
                 var info = new WeaponInfo
                 {
-                    Name = name, Category = row[WepCategory], Stance1 = row[WepStanceOne], Stance2 = row[WepStanceTwo],
-                    Variation = BitConverter.ToInt32(row, WepVariation), Attack = BitConverter.ToUInt16(row, WepAttack),
-                    Weight = BitConverter.ToSingle(row, WepWeight),
+                    Name = name, Category = row[WEAPON_CATEGORY], Stance1 = row[WEAPON_STANCE_ONE], Stance2 = row[WEAPON_STANCE_TWO],
+                    Variation = BitConverter.ToInt32(row, WEAPON_VARIATION), Attack = BitConverter.ToUInt16(row, WEAPON_ATTACK),
+                    Weight = BitConverter.ToSingle(row, WEAPON_WEIGHT),
                 };
                 info.File = $"a{info.Category:00}";
                 weapons.Add(info);
@@ -480,10 +524,10 @@ namespace IxleVik.ErPort
                 foreach (bool two in new[] { false, true })
                     foreach (bool heavy in new[] { false, true })
                     {
-                        int clip = (heavy ? AirHeavy : AirLight) + (two ? AirTwoHand : 0);
+                        int clip = (heavy ? AIR_HEAVY : AIR_LIGHT) + (two ? AIR_TWO_HAND : 0);
                         if (Has(src, info.File, clip)) air.Add(new Air { Weapon = w, Heavy = heavy, TwoHand = two, File = info.File, Id = clip });
                     }
-                if (Has(src, info.File, AirPaired)) air.Add(new Air { Weapon = w, Paired = true, File = info.File, Id = AirPaired });
+                if (Has(src, info.File, AIR_PAIRED)) air.Add(new Air { Weapon = w, Paired = true, File = info.File, Id = AIR_PAIRED });
             }
             log?.Invoke($"found {weapons.Count} weapons, {attacks.Count} attacks, {air.Count} air attacks");
             return (weapons, attacks, air);
