@@ -45,6 +45,9 @@ namespace Host
             main.AddComponent<ZNetScene>();
             main.AddComponent<ObjectDB>();
             Jotunn.Main.LoadIntoGame();
+            // The game's saves (characters and worlds), which the main menu lists.
+            SaveSystem.SaveRoot = Path.Combine(RunDir, "saves");
+            Directory.CreateDirectory(SaveSystem.SaveRoot);
             // The main menu; its Start runs in the first frame.
             var menu = new GameObject("_StartMenu");
             menu.AddComponent<FejdStartup>();
@@ -52,7 +55,6 @@ namespace Host
             menu.AddComponent<TextInput>();
             HostLoop.Frame(FrameTime);
             // A world on this machine, server and client at once: the menu goes, the world's objects come.
-            SaveSystem.SaveRoot = Path.Combine(RunDir, "saves");
             ZNet.SetWorld(new World("world"));
             UnityEngine.Object.Destroy(menu);
             HostLoop.Frame(FrameTime);

@@ -1,8 +1,9 @@
 // Stand-in for the game's session: Game (the world's rates, spawning and respawning the local player),
-// PlayerProfile (the character's save: stats, spawn points and the player's own data), PlayerStatType, PlayerController (turns input
-// into the player's controls) and Localization ($tokens to text). Plain: state in fields; the player spawns
-// where the profile says, or at the start.
+// PlayerProfile (the character's save: stats, spawn points and the player's own data, in saves/characters/<name>.fch),
+// PlayerStatType, PlayerController (turns input into the player's controls) and Localization ($tokens to text). Plain:
+// state in fields; the game reads the character's file when it starts; the player spawns where the profile says, or at the start.
 using System.Collections.Generic;
+using System.IO;
 using System.Text.RegularExpressions;
 using UnityEngine;
 
@@ -73,6 +74,40 @@ public class PlayerProfile
         player.Load(m_playerData);
     }
 
+    private string FilePath => Path.Combine(SaveSystem.SaveRoot, "characters", m_filename + ".fch");
+
+    /// <summary>Writes the character to its file: stats, foods eaten, spawn and logout points, the player's data.</summary>
+    public void Save()
+    {
+        var pkg = new ZPackage();
+        pkg.Write(m_playerStats.Count);
+        foreach (KeyValuePair<PlayerStatType, float> kv in m_playerStats) { pkg.Write((int)kv.Key); pkg.Write(kv.Value); }
+        pkg.Write(m_foodEaten.Count);
+        foreach (KeyValuePair<string, float> kv in m_foodEaten) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+        foreach (Vector3? point in new[] { m_customSpawnPoint, m_logoutPoint })
+        {
+            pkg.Write(point.HasValue);
+            if (point.HasValue) pkg.Write(point.Value);
+        }
+        pkg.Write(m_playerData != null);
+        if (m_playerData != null) pkg.Write(m_playerData.GetArray());
+        Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+        File.WriteAllBytes(FilePath, pkg.GetArray());
+    }
+
+    /// <summary>Reads the character from its file; false when it has none (a new character).</summary>
+    public bool Load()
+    {
+        if (!File.Exists(FilePath)) return false;
+        var pkg = new ZPackage(File.ReadAllBytes(FilePath));
+        for (int i = pkg.ReadInt(); i > 0; i--) m_playerStats[(PlayerStatType)pkg.ReadInt()] = pkg.ReadSingle();
+        for (int i = pkg.ReadInt(); i > 0; i--) m_foodEaten[pkg.ReadString()] = pkg.ReadSingle();
+        m_customSpawnPoint = pkg.ReadBool() ? pkg.ReadVector3() : (Vector3?)null;
+        m_logoutPoint = pkg.ReadBool() ? pkg.ReadVector3() : (Vector3?)null;
+        m_playerData = pkg.ReadBool() ? new ZPackage(pkg.ReadByteArray()) : null;
+        return true;
+    }
+
 }
 
 public class Game : MonoBehaviour
@@ -105,6 +140,7 @@ public class Game : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        m_playerProfile.Load();
         UpdateWorldRates();
         ZRoutedRpc.instance?.Register<string, int>("RPC_RegisterKill", RPC_RegisterKill);
     }
@@ -130,12 +166,17 @@ public class Game : MonoBehaviour
     {
         if (setLogoutPoint && Player.m_localPlayer != null) m_playerProfile.SetLogoutPoint(Player.m_localPlayer.transform.position);
         if (Player.m_localPlayer != null) m_playerProfile.SavePlayerData(Player.m_localPlayer);
+        m_playerProfile.Save();
     }
 
-    /// <summary>Leaves the world: the local player is saved and removed.</summary>
+    /// <summary>Leaves the world: the local player and the world are saved, the player is removed.</summary>
     public void Logout(bool save = true, bool changeToStartScene = true)
     {
-        if (save) SavePlayerProfile(true, true);
+        if (save)
+        {
+            SavePlayerProfile(true, true);
+            ZNet.instance?.Save(true);
+        }
         if (Player.m_localPlayer != null) Destroy(Player.m_localPlayer.gameObject);
         m_requestRespawn = false;
     }

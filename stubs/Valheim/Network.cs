@@ -1,7 +1,7 @@
 // Stand-in for the game's network layer (global namespace): ZNet, ZDO, ZDOMan, ZNetView, ZNetScene, ZPackage,
 // ZRoutedRpc, ZRpc, ZNetPeer, ZDOVars, ZSyncAnimation, ZSyncTransform, ZSFX. A plain network with one machine:
-// the world runs here, this machine is the server and the only client, and every RPC reaches the handler
-// registered on it.
+// the world runs here (ZNet saves its files under saves/worlds), this machine is the server and the only client,
+// and every RPC reaches the handler registered on it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -148,26 +148,46 @@ public static class ZDOVars
     public static readonly int s_owner = "owner".GetStableHashCode();
 }
 
-/// <summary>Values written and read back in the same order.</summary>
+/// <summary>Values written as bytes and read back in the same order; its bytes go to files and come back.</summary>
 public class ZPackage
 {
-    private readonly List<object> m_values = new List<object>();
-    private int m_read;
+    private readonly MemoryStream m_stream = new MemoryStream();
+    private readonly BinaryWriter m_writer;
+    private readonly BinaryReader m_reader;
+    private long m_read;
 
-    public ZPackage() { }
-    public void Write(int v) => m_values.Add(v);
-    public void Write(long v) => m_values.Add(v);
-    public void Write(bool v) => m_values.Add(v);
-    public void Write(string v) => m_values.Add(v);
-    public void Write(Vector3 v) => m_values.Add(v);
-    public void Write(ZDOID v) => m_values.Add(v);
-    private T Next<T>() => (T)m_values[m_read++];
-    public int ReadInt() => Next<int>();
-    public long ReadLong() => Next<long>();
-    public bool ReadBool() => Next<bool>();
-    public string ReadString() => Next<string>();
-    public Vector3 ReadVector3() => Next<Vector3>();
-    public ZDOID ReadZDOID() => Next<ZDOID>();
+    public ZPackage()
+    {
+        m_writer = new BinaryWriter(m_stream);
+        m_reader = new BinaryReader(m_stream);
+    }
+    public ZPackage(byte[] data) : this() => m_stream.Write(data, 0, data.Length);
+    public byte[] GetArray() => m_stream.ToArray();
+    /// <summary>Writes go to the end; reads go on from where the last read stopped.</summary>
+    private BinaryWriter W { get { m_stream.Position = m_stream.Length; return m_writer; } }
+    private T Next<T>(Func<BinaryReader, T> read)
+    {
+        m_stream.Position = m_read;
+        T v = read(m_reader);
+        m_read = m_stream.Position;
+        return v;
+    }
+    public void Write(int v) => W.Write(v);
+    public void Write(long v) => W.Write(v);
+    public void Write(float v) => W.Write(v);
+    public void Write(bool v) => W.Write(v);
+    public void Write(string v) => W.Write(v);
+    public void Write(byte[] v) { W.Write(v.Length); m_writer.Write(v); }
+    public void Write(Vector3 v) { W.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
+    public void Write(ZDOID v) { W.Write(v.UserID); m_writer.Write(v.ID); }
+    public int ReadInt() => Next(r => r.ReadInt32());
+    public long ReadLong() => Next(r => r.ReadInt64());
+    public float ReadSingle() => Next(r => r.ReadSingle());
+    public bool ReadBool() => Next(r => r.ReadBoolean());
+    public string ReadString() => Next(r => r.ReadString());
+    public byte[] ReadByteArray() => Next(r => r.ReadBytes(r.ReadInt32()));
+    public Vector3 ReadVector3() => Next(r => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()));
+    public ZDOID ReadZDOID() => Next(r => new ZDOID(r.ReadInt64(), r.ReadUInt32()));
     public void SetPos(int pos) => m_read = pos;
 }
 
@@ -272,6 +292,20 @@ public class ZNet : MonoBehaviour
     }
 
     private void Update() => m_netTime += Time.deltaTime;
+
+    /// <summary>Saves the world in the saves' worlds folder: its time (.db) and its name, seed and id (.fwl).</summary>
+    public void Save(bool sync)
+    {
+        string path = Path.Combine(SaveSystem.SaveRoot, "worlds", m_world.m_name);
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllBytes(path + ".db", BitConverter.GetBytes(m_netTime));
+        var meta = new ZPackage();
+        meta.Write(m_world.m_name);
+        meta.Write(m_world.m_seedName);
+        meta.Write(m_world.m_seed);
+        meta.Write(m_world.m_uid);
+        File.WriteAllBytes(path + ".fwl", meta.GetArray());
+    }
 
     private void OnDestroy()
     {

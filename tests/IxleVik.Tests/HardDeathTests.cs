@@ -60,8 +60,9 @@ namespace IxleVik.Tests
     
 
         /// <summary>
-        /// Permadeath: the death is written down, respawning is refused, the game logs out after 5 s, and back at
-        /// the main menu the character's save and the player's own world's, backups included, are deleted.
+        /// Permadeath: the death is written down, respawning is refused, the game logs out after 5 s (saving the
+        /// character and the world), and back at the main menu the character's save and the player's own world's,
+        /// backups included, are deleted.
         /// </summary>
         [Fact]
         public void Permadeath_LogsOutThenTheMenuDeletesTheCharacterAndTheOwnWorld()
@@ -72,7 +73,7 @@ namespace IxleVik.Tests
             Directory.CreateDirectory(worlds);
             string[] saves = { Path.Combine(characters, "player.fch"), Path.Combine(worlds, "world.db"), Path.Combine(worlds, "world.fwl"), Path.Combine(worlds, "world.db.1") };
             string other = Path.Combine(worlds, "elsewhere.db");
-            foreach (string f in saves.Append(other)) File.WriteAllText(f, "save");
+            foreach (string f in new[] { saves[3], other }) File.WriteAllText(f, "save");   // a backup, another world
             var p = Player.m_localPlayer;
             GameObject menu = null;
             try
@@ -86,6 +87,7 @@ namespace IxleVik.Tests
                 Assert.Equal(new[] { "player", "Local", "world", "Local" }, File.ReadAllLines(pending));
                 Host.Game.Run("wait 5.1");
                 Assert.Null(Player.m_localPlayer);              // logged out, and no respawn
+                Assert.All(saves, f => Assert.True(File.Exists(f), f));     // the logout saved the character and the world
 
                 // Back at the main menu.
                 menu = new GameObject("_StartMenu");

@@ -4,16 +4,19 @@ using Xunit;
 
 namespace IxleVik.Tests
 {
-    /// <summary>The game booted once through the host's own boot code, with what it printed meanwhile.</summary>
-    public sealed class BootedGame
+    /// <summary>The game booted once through the host's own boot code, with what it printed meanwhile; its run folder goes at the end.</summary>
+    public sealed class BootedGame : IDisposable
     {
+        private readonly string run = Path.Combine(Path.GetTempPath(), "ixlevik-host-" + Guid.NewGuid().ToString("N"));
+
         public string Output { get; }
 
         public BootedGame()
         {
-            string run = Path.Combine(Path.GetTempPath(), "ixlevik-host-" + Guid.NewGuid().ToString("N"));
             Output = Play.Shown(() => Host.Game.Boot(run));
         }
+
+        public void Dispose() => Directory.Delete(run, true);
     }
 
     /// <summary>Every test that needs the booted game: the engine and the game keep static state, so it boots once.</summary>
