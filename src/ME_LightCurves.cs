@@ -4,15 +4,14 @@ using UnityEngine;
 /// Drives its light's level along the curve the effect's art gives it: the curve's 0 to 1 runs over
 /// GraphTimeMultiplier seconds from when the component is switched on, its value times
 /// GraphIntensityMultiplier, the effect's own level, which MeshFxItem scales with the brightness
-/// setting. A looping curve starts over at its end, another holds its last level. Switching the
-/// component off hands the light back to whoever fades it.
+/// setting; past its end the curve's own wrap mode says what follows. Switching the component off
+/// hands the light back to whoever fades it.
 /// </summary>
 public class ME_LightCurves : MonoBehaviour
 {
     public AnimationCurve LightCurves = AnimationCurve.EaseInOut(0, 0, 1, 1);
     public float GraphTimeMultiplier = 1f;
     public float GraphIntensityMultiplier = 1f;
-    public bool IsLoop;
 
     Light lightSource;
     float startTime;
@@ -27,7 +26,6 @@ public class ME_LightCurves : MonoBehaviour
         if (lightSource == null) lightSource = GetComponent<Light>();
         if (lightSource == null) return;
         float t = (Time.time - startTime) / Mathf.Max(1e-4f, GraphTimeMultiplier);
-        if (IsLoop) t -= Mathf.Floor(t);
         lightSource.intensity = LightCurves.Evaluate(t) * GraphIntensityMultiplier;
     }
 }
