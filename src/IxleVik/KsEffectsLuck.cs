@@ -381,10 +381,10 @@ namespace IxleVik
         [HarmonyPatch]
         static class Unbroken
         {
-            /// <summary>Where what you have on wears: drained over time, armor hit, a weapon used.</summary>
+            /// <summary>Where what you have on wears: drained over time, armor hit, a weapon used (its attack triggering).</summary>
             static IEnumerable<MethodBase> TargetMethods() => new[]
             {
-                AccessTools.Method(typeof(Humanoid), "DrainEquipedItemDurability"), AccessTools.Method(typeof(Player), "DamageArmorDurability"), AccessTools.Method(typeof(Attack), "WearWeapon"),
+                AccessTools.Method(typeof(Humanoid), "DrainEquipedItemDurability"), AccessTools.Method(typeof(Player), "DamageArmorDurability"), AccessTools.Method(typeof(Attack), "OnAttackTrigger"),
             };
 
             static void Prefix(out List<ItemDrop.ItemData> __state)
