@@ -1,6 +1,6 @@
 // Stand-in for the game's Attack: one swing, shot or cast of a weapon, as the weapon's data describes it.
 // Plain: Start pays the stamina and eitr; after a moment the attack triggers and strikes (melee: the
-// characters in reach in front; area: all around; projectile: one is launched); then it is done.
+// characters, trees and rocks in reach in front; area: all around; projectile: one is launched); then it is done.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -184,6 +184,15 @@ public class Attack
             if (flat.sqrMagnitude > 0.0001f && Vector3.Angle(forward, flat) > m_attackAngle / 2f) continue;
             AddHitPoint(hits, c.gameObject, c.GetComponent<Collider>(), c.GetCenterPoint(), to.magnitude);
         }
+        // Trees, rocks and whatever else breaks are struck where they stand in reach in front.
+        foreach (MonoBehaviour b in Object.FindObjectsOfType<MonoBehaviour>())
+        {
+            if (!(b is IDestructible) || b is Character) continue;
+            Vector3 flat = b.transform.position - m_character.transform.position;
+            flat.y = 0f;
+            if (flat.magnitude > m_attackRange + 0.5f || (flat.sqrMagnitude > 0.0001f && Vector3.Angle(forward, flat) > m_attackAngle / 2f)) continue;
+            AddHitPoint(hits, b.gameObject, b.GetComponent<Collider>(), b.transform.position + Vector3.up * m_attackHeight, flat.magnitude);
+        }
         Strike(hits);
     }
 
@@ -219,8 +228,8 @@ public class Attack
     {
         foreach (HitPoint hp in hits)
         {
-            Character target = hp.go != null ? hp.go.GetComponent<Character>() : null;
-            if (target == null || !BaseAI.IsEnemy(m_character, target)) continue;
+            IDestructible target = hp.go != null ? hp.go.GetComponent<IDestructible>() : null;
+            if (target == null || (target is Character c && !BaseAI.IsEnemy(m_character, c))) continue;
             HitData hit = MakeHit(hp.point, (hp.point - m_character.transform.position).normalized);
             hit.m_hitCollider = hp.collider;
             target.Damage(hit);

@@ -1,6 +1,7 @@
 // Stand-in for the game's Character: the base of every creature and of the player (health, damage,
 // stagger, movement values, skills and status effects). Plain: state in fields; damage lowers health and
-// kills at 0, heal raises it. A character walks its move direction; animation only holds its values.
+// kills at 0, heal raises it. A character walks its move direction, falls off the ground and lands (a player
+// taking fall damage); animation only holds its values.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -119,6 +120,7 @@ public class Character : MonoBehaviour, IDestructible
         UpdateSwimming(dt);
         UpdateLava(dt);
         UpdateMotion(dt);
+        UpdateGroundContact(dt);
         CheckDeath();
     }
 
@@ -369,9 +371,59 @@ public class Character : MonoBehaviour, IDestructible
         if (m_freezeTimer > 0f) return;
         transform.position += m_rootMotion;
         m_rootMotion = Vector3.zero;
-        m_currentVel = m_moveDir * (m_running ? m_runSpeed : m_speed);
+        // Off the ground, gravity pulls it down.
+        float fall = m_groundContact ? 0f : m_currentVel.y + Physics.gravity.y * dt;
+        m_currentVel = m_moveDir * (m_running ? m_runSpeed * GetRunSpeedFactor() : m_speed * GetJogSpeedFactor()) + Vector3.up * fall;
         if (m_body != null && !m_body.isKinematic) m_body.velocity = m_currentVel;
         else transform.position += m_currentVel * dt;
+    }
+
+    protected virtual float GetJogSpeedFactor() => 1f;
+
+    protected virtual float GetRunSpeedFactor() => 1f;
+
+    /// <summary>
+    /// The ground under its feet: a character that leaves it (a jump, or no ground under it out in the world) falls
+    /// until it is on the ground below again; there a player takes the fall's damage, from 4 m up to 100 at 20 m.
+    /// Flying creatures and dungeons (no floors here) are left as they are.
+    /// </summary>
+    private void UpdateGroundContact(float dt)
+    {
+        if (m_flying || InInterior() || !GroundBelow(out float ground)) return;
+        Vector3 pos = transform.position;
+        if (!m_groundContact)
+        {
+            m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, pos.y);
+            if (pos.y > ground || m_maxAirAltitude <= ground) return;
+            transform.position = new Vector3(pos.x, ground, pos.z);
+            m_currentVel.y = 0f;
+            if (m_body != null) m_body.velocity = new Vector3(m_body.velocity.x, 0f, m_body.velocity.z);
+            m_groundContact = true;
+        }
+        else if (pos.y - ground > 0.3f)
+        {
+            m_groundContact = false;
+            return;
+        }
+        float height = m_maxAirAltitude - transform.position.y;
+        m_maxAirAltitude = transform.position.y;
+        if (!IsPlayer() || height <= 4f) return;
+        var hit = new HitData { m_point = transform.position, m_dir = Vector3.down, m_hitType = HitData.HitType.Fall };
+        hit.m_damage.m_damage = Mathf.Clamp01((height - 4f) / 16f) * 100f;
+        Damage(hit);
+    }
+
+    /// <summary>The top of what is under the character's feet (not itself, not a trigger), if anything is.</summary>
+    private bool GroundBelow(out float height)
+    {
+        height = 0f;
+        foreach (RaycastHit h in Physics.SphereCastAll(transform.position + Vector3.up * 0.5f, 0f, Vector3.down, 10000f))
+        {
+            if (h.collider.isTrigger || h.collider.transform.IsChildOf(transform)) continue;
+            height = h.point.y;
+            return true;
+        }
+        return false;
     }
 
     protected void UpdateSwimming(float dt) { }

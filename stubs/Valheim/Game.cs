@@ -1,4 +1,5 @@
-// Stand-in for the game's session: Game (the world's rates, spawning and respawning the local player),
+// Stand-in for the game's session: Game (the world's rates, spawning and respawning the local player, the night
+// slept through when every player sleeps in a bed),
 // PlayerProfile (the character's save: stats, spawn points and the player's own data, in saves/characters/<name>.fch),
 // PlayerStatType, PlayerController (turns input into the player's controls) and Localization ($tokens to text). Plain:
 // state in fields; the game reads the character's file when it starts; the player spawns where the profile says, or at the start.
@@ -136,6 +137,7 @@ public class Game : MonoBehaviour
     private float m_respawnDelay;
     private bool m_respawnAfterDeath;
     private bool m_firstSpawn = true;
+    private bool m_sleeping;
 
     private void Awake()
     {
@@ -152,12 +154,28 @@ public class Game : MonoBehaviour
 
     private void Update()
     {
+        UpdateSleeping();
         if (!m_requestRespawn) return;
         m_respawnWait += Time.deltaTime;
         if (m_respawnWait < m_respawnDelay) return;
         if (!FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, Time.deltaTime)) return;
         m_requestRespawn = false;
         SpawnPlayer(point);
+    }
+
+    /// <summary>When every player sleeps in a bed at night, the night goes by; in the morning they wake and get up.</summary>
+    private void UpdateSleeping()
+    {
+        List<Player> players = Player.GetAllPlayers();
+        if (m_sleeping)
+        {
+            m_sleeping = false;
+            foreach (Player p in players.ToArray()) if (p.IsSleeping()) p.AttachStop();
+            return;
+        }
+        if (EnvMan.instance == null || !EnvMan.instance.IsNight() || players.Count == 0 || !players.TrueForAll(p => p.IsSleeping())) return;
+        EnvMan.instance.SkipToMorning();
+        m_sleeping = true;
     }
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;

@@ -1,5 +1,6 @@
 // Stand-in for the game's Humanoid: a character with an inventory, equipment slots and attacks.
-// Plain: EquipItem/UnequipItem set the slots, UseItem equips or consumes, StartAttack runs an Attack,
+// Plain: EquipItem/UnequipItem set the slots, UseItem equips or consumes, StartAttack runs an Attack, what is
+// held or worn wears by its drain over time (a torch burns down),
 // and a blocking character takes a blockable hit on its shield (or weapon): what the block power leaves still lands,
 // and a guard raised within a quarter second parries the hit.
 using UnityEngine;
@@ -42,6 +43,7 @@ public class Humanoid : Character
     public override void CustomFixedUpdate(float dt)
     {
         base.CustomFixedUpdate(dt);
+        UpdateEquipment(dt);
         m_timeSinceLastAttack += dt;
         if (m_currentAttack != null)
         {
@@ -307,10 +309,18 @@ public class Humanoid : Character
         return true;
     }
 
+    /// <summary>A player's things wear over time while they are held or worn, each by its own drain (a torch burns).</summary>
+    private void UpdateEquipment(float dt)
+    {
+        if (!IsPlayer() || IsDead()) return;
+        foreach (ItemDrop.ItemData item in new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem })
+            if (item != null && item.m_shared.m_durabilityDrain > 0f) DrainEquipedItemDurability(item, dt);
+    }
+
     protected void DrainEquipedItemDurability(ItemDrop.ItemData item, float dt)
     {
         if (item == null || !item.m_shared.m_useDurability) return;
-        item.m_durability = Mathf.Max(0f, item.m_durability - item.m_shared.m_durabilityDrain * dt);
+        item.m_durability = Mathf.Max(0f, item.m_durability - item.m_shared.m_durabilityDrain * dt * Game.m_durabilityRate);
         if (item.m_durability <= 0f) UnequipItem(item);
     }
 

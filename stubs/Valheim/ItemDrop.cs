@@ -100,7 +100,7 @@ public class ItemDrop : MonoBehaviour
             public int m_maxQuality = 1;
             public bool m_useDurability;
             public float m_useDurabilityDrain = 1f;
-            public float m_durabilityDrain = 1f;
+            public float m_durabilityDrain;
             public bool m_canBeReparied = true;
             public bool m_destroyBroken = true;
             public EffectList m_triggerEffect = new EffectList();

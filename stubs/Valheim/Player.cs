@@ -494,9 +494,9 @@ public class Player : Humanoid
         RaiseSkill(Skills.SkillType.Sneak, dt);
     }
 
-    private float GetJogSpeedFactor() => 1f + GetEquipmentMovementModifier();
+    protected override float GetJogSpeedFactor() => 1f + GetEquipmentMovementModifier();
 
-    private float GetRunSpeedFactor() => (1f + GetSkillFactor(Skills.SkillType.Run) * 0.25f) * (1f + GetEquipmentMovementModifier());
+    protected override float GetRunSpeedFactor() => (1f + GetSkillFactor(Skills.SkillType.Run) * 0.25f) * (1f + GetEquipmentMovementModifier());
 
     private void UpdateActionQueue(float dt) { }
 

@@ -118,7 +118,7 @@ public static class VanillaPrefabs
         typeof(Character).GetField("m_visual", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(player.GetComponent<Character>(), visual);
     }
 
-    /// <summary>Sets a field (or a field one level down, in a struct or object) from its text.</summary>
+    /// <summary>Sets a field (or a field one level down, in a struct or object) from its text; a prefab by the name of one above.</summary>
     private static void Set(GameObject go, object target, string path, string value)
     {
         int dot = path.IndexOf('.');
@@ -133,6 +133,7 @@ public static class VanillaPrefabs
         }
         object v;
         if (typeof(Component).IsAssignableFrom(field.FieldType)) v = go.AddComponent(GameType(value));
+        else if (field.FieldType == typeof(GameObject)) v = s_root.transform.Find(value)?.gameObject ?? throw new InvalidDataException("VanillaPrefabs.txt: no prefab " + value + " above");
         else if (field.FieldType.IsEnum) v = Enum.Parse(field.FieldType, value);
         else v = Convert.ChangeType(value, field.FieldType, System.Globalization.CultureInfo.InvariantCulture);
         field.SetValue(target, v);

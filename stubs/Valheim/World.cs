@@ -2,7 +2,7 @@
 // EnvMan, Location, DungeonGenerator, DungeonDB, Room, RandomSpawn, RandomObject, Minimap, SaveSystem, and the
 // small shared helpers (Utils, Vector2i, StringExtensionMethods, FileHelpers). A plain world: flat meadows
 // above the sea, no generated terrain, locations or dungeons unless something places them. EnvSetup is a weather
-// and SpawnSystem spawns creatures.
+// and SpawnSystem spawns creatures around the players over time.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -111,6 +111,7 @@ public class ZoneSystem : MonoBehaviour
         instance = this;
         if (WorldGenerator.instance == null) new WorldGenerator(ZNet.World ?? new World("world"));
         if (Heightmap.FindHeightmap(Vector3.zero) == null) new GameObject("Terrain").AddComponent<Heightmap>();
+        if (FindObjectOfType<SpawnSystem>() == null) new GameObject("_ZoneCtrl").AddComponent<SpawnSystem>();
     }
 
     private void OnDestroy()
@@ -200,19 +201,75 @@ public class EnvMan : MonoBehaviour
     }
 
     public bool IsNight() { float f = GetDayFraction(); return f < 0.25f || f > 0.75f; }
+    /// <summary>Time goes on to the next morning (at once; the game runs it by fast for a few seconds).</summary>
+    public void SkipToMorning()
+    {
+        double t = ZNet.instance.GetTimeSeconds();
+        ZNet.instance.SetNetTime((Math.Floor(t / m_dayLengthSec - 0.25) + 1.25) * m_dayLengthSec);
+    }
+
     public static bool CanSleep() => instance != null && instance.IsNight();
     public Vector3 GetWindDir() => m_windDir;
 }
 
-/// <summary>Spawns the world's creatures around the players; a spawned creature may level up.</summary>
+/// <summary>
+/// Spawns the world's creatures around the players: every 4 seconds each spawner whose interval has passed spawns by
+/// its chance, at its time of day, 40 to 80 m from a player out in the world, until as many of its creatures as it
+/// allows are around; a spawned creature may level up. The flat world's list: boars by day, greylings at night.
+/// </summary>
 public class SpawnSystem : MonoBehaviour
 {
     public class SpawnData
     {
+        public string m_name = "";
+        public bool m_enabled = true;
         public GameObject m_prefab;
+        public int m_maxSpawned = 1;
+        public float m_spawnInterval = 4f;
+        public float m_spawnChance = 100f;
+        public bool m_spawnAtNight = true;
+        public bool m_spawnAtDay = true;
+        public float m_groundOffset = 0.5f;
         public int m_minLevel = 1;
         public int m_maxLevel = 1;
         public float m_overrideLevelupChance = -1f;
+    }
+
+    public List<SpawnData> m_spawners = new List<SpawnData>
+    {
+        new SpawnData { m_name = "Boar", m_maxSpawned = 2, m_spawnInterval = 120f, m_spawnAtNight = false, m_maxLevel = 3 },
+        new SpawnData { m_name = "Greyling", m_maxSpawned = 2, m_spawnInterval = 120f, m_spawnAtDay = false, m_maxLevel = 3 },
+    };
+    private readonly Dictionary<SpawnData, double> m_lastSpawn = new Dictionary<SpawnData, double>();
+
+    private void Awake()
+    {
+        foreach (SpawnData critter in m_spawners)
+            if (critter.m_prefab == null && ZNetScene.instance != null) critter.m_prefab = ZNetScene.instance.GetPrefab(critter.m_name);
+        InvokeRepeating(nameof(UpdateSpawning), 10f, 4f);
+    }
+
+    private void UpdateSpawning()
+    {
+        if (ZNet.instance == null || EnvMan.instance == null || ZoneSystem.instance == null) return;
+        List<Player> players = Player.GetAllPlayers().FindAll(p => !p.InInterior() && !p.IsDead());
+        if (players.Count == 0) return;
+        double now = ZNet.instance.GetTimeSeconds();
+        bool night = EnvMan.instance.IsNight();
+        foreach (SpawnData critter in m_spawners)
+        {
+            if (!critter.m_enabled || critter.m_prefab == null || !(night ? critter.m_spawnAtNight : critter.m_spawnAtDay)) continue;
+            if (m_lastSpawn.TryGetValue(critter, out double last) && now - last < critter.m_spawnInterval) continue;
+            m_lastSpawn[critter] = now;
+            if (UnityEngine.Random.Range(0f, 100f) > critter.m_spawnChance) continue;
+            Vector3 center = players[UnityEngine.Random.Range(0, players.Count)].transform.position;
+            int around = Character.GetAllCharacters().FindAll(c => Utils.GetPrefabName(c.gameObject) == critter.m_prefab.name
+                && new Vector2(c.transform.position.x - center.x, c.transform.position.z - center.z).magnitude <= 80f).Count;
+            if (around >= critter.m_maxSpawned) continue;
+            Vector3 at = center + Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) * Vector3.forward * UnityEngine.Random.Range(40f, 80f);
+            at.y = ZoneSystem.instance.GetGroundHeight(at) + critter.m_groundOffset;
+            Spawn(critter, at, false);
+        }
     }
 
     /// <summary>The chance, in percent, that a spawn goes up a level: the creature's own, or 10.</summary>

@@ -1,9 +1,9 @@
 // Stand-in for the game's world objects (global namespace): containers, pickables and plants, the production
-// stations (Smelter, CookingStation, Fermenter, Beehive, Feast), fish, traders and the store, portals, ships and
-// carts, rocks, trees and other destructibles, building parts (WearNTear, Door, Fireplace, ItemStand...) and a
-// few effect components. Plain: each holds its state in its fields and its ZDO; a method does the small thing
-// its name says (an item goes in, a product comes out, a hit lowers health and breaks it at 0). Beacon marks
-// buried treasure.
+// stations (Smelter, CookingStation, Fermenter, Beehive, Feast), fish and the fishing float, traders and the store,
+// portals, ships and carts, rocks, trees and other destructibles, building parts (WearNTear, Bed, Door, Fireplace,
+// ItemStand...) and a few effect components (Aoe, an area that hurts). Plain: each holds its state in its fields and
+// its ZDO; a method does the small thing its name says (an item goes in, a product comes out, a hit lowers health and
+// breaks it at 0). Beacon marks buried treasure.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -599,10 +599,14 @@ public class Feast : MonoBehaviour
     }
 }
 
-/// <summary>A fish in the water; by a float it nibbles once a second; hooked, it tries to escape until its time runs out.</summary>
+/// <summary>
+/// A fish (also the item it becomes when caught): it swims to a float within 10 m, by it nibbles once a second;
+/// hooked, it goes where the float goes and tries to escape until its time runs out.
+/// </summary>
 public class Fish : MonoBehaviour
 {
     public float m_baseHookChance = 0.5f;
+    public float m_speed = 2f;
     private float m_escapeTime;
     private float m_lastNibbleTime;
     private FishingFloat m_fishingFloat;
@@ -612,9 +616,12 @@ public class Fish : MonoBehaviour
 
     private void FixedUpdate()
     {
-        if (IsHooked() || Time.time - m_lastNibbleTime < 1f) return;
-        FishingFloat ff = FishingFloat.GetAllInstances().Find(f => Vector3.Distance(f.transform.position, transform.position) < 1f);
+        if (IsHooked()) return;
+        FishingFloat ff = FishingFloat.GetAllInstances().Find(f => f.IsInWater() && Vector3.Distance(f.transform.position, transform.position) < 10f);
         if (ff == null) return;
+        Vector3 to = ff.transform.position - transform.position;
+        transform.position += to.normalized * Mathf.Min(m_speed * Time.fixedDeltaTime, to.magnitude);
+        if (Vector3.Distance(ff.transform.position, transform.position) >= 1f || Time.time - m_lastNibbleTime < 1f) return;
         m_lastNibbleTime = Time.time;
         ff.Nibble(this, true);
     }
@@ -630,15 +637,57 @@ public class Fish : MonoBehaviour
     }
 }
 
-/// <summary>The float of a fishing rod.</summary>
-public class FishingFloat : MonoBehaviour
+/// <summary>
+/// The float of a fishing rod, which the rod's attack casts: it flies until it comes down and floats there. A fish
+/// that takes the hook comes in with it while its fisher holds block (5 m a second), and within 2 m of the fisher
+/// it is caught. Without the rod in hand the line goes.
+/// </summary>
+public class FishingFloat : MonoBehaviour, IProjectile
 {
     private static readonly List<FishingFloat> s_allInstances = new List<FishingFloat>();
+    public float m_pullSpeed = 5f;
+    public float m_catchDistance = 2f;
+    private Character m_owner;
+    private ItemDrop.ItemData m_rod;
+    private Vector3 m_vel;
+    private bool m_inWater;
     private Fish m_catch;
 
     private void Awake() => s_allInstances.Add(this);
     private void OnDestroy() => s_allInstances.Remove(this);
     public static List<FishingFloat> GetAllInstances() => s_allInstances;
+
+    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
+    {
+        m_owner = owner;
+        m_vel = velocity;
+        m_rod = item;
+    }
+
+    public bool IsInWater() => m_inWater;
+
+    private void FixedUpdate()
+    {
+        float dt = Time.fixedDeltaTime;
+        if (m_owner == null || m_owner.IsDead() || !(m_owner is Humanoid fisher) || fisher.GetCurrentWeapon() != m_rod) { ZNetScene.instance.Destroy(gameObject); return; }
+        if (!m_inWater)
+        {
+            m_vel += Physics.gravity * dt;
+            transform.position += m_vel * dt;
+            float surface = ZoneSystem.instance != null ? Mathf.Max(ZoneSystem.instance.GetGroundHeight(transform.position), ZoneSystem.instance.m_waterLevel) : 0f;
+            if (transform.position.y > surface) return;
+            transform.position = new Vector3(transform.position.x, surface, transform.position.z);
+            m_inWater = true;
+        }
+        if (!m_owner.IsBlocking()) return;
+        Vector3 to = m_owner.transform.position - transform.position;
+        to.y = 0f;
+        transform.position += to.normalized * Mathf.Min(m_pullSpeed * dt, to.magnitude);
+        if (m_catch != null) m_catch.transform.position = transform.position;
+        if (to.magnitude > m_catchDistance) return;
+        if (m_catch != null) Catch(m_catch, m_owner);
+        ZNetScene.instance.Destroy(gameObject);
+    }
 
     /// <summary>A fish nibbles: on the right bait it takes the hook, by its hook chance.</summary>
     public void Nibble(Fish fish, bool correctBait)
@@ -646,18 +695,22 @@ public class FishingFloat : MonoBehaviour
         if (m_catch != null || !correctBait || UnityEngine.Random.value >= fish.m_baseHookChance) return;
         m_catch = fish;
         fish.OnHooked(this);
+        m_owner?.Message(MessageHud.MessageType.Center, "$msg_fishing_hooked");
     }
 
-    /// <summary>The fish is caught: it becomes an item by the fisher.</summary>
+    /// <summary>The fish is caught: it goes into the fisher's things.</summary>
     private void Catch(Fish fish, Character owner)
     {
         m_catch = null;
-        if (fish != null && owner != null) fish.transform.position = owner.transform.position + Vector3.up;
+        if (fish == null || !(owner is Humanoid fisher) || !fisher.Pickup(fish.gameObject)) return;
+        owner.Message(MessageHud.MessageType.Center, "$msg_fishing_catched " + fish.GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+        owner.RaiseSkill(Skills.SkillType.Fishing);
+        Game.instance?.IncrementPlayerStat(PlayerStatType.Fish);
     }
 }
 
-/// <summary>A trader: the items on offer.</summary>
-public class Trader : MonoBehaviour
+/// <summary>A trader: the items on offer; using the trader opens the store.</summary>
+public class Trader : MonoBehaviour, Interactable, Hoverable
 {
     [Serializable]
     public class TradeItem
@@ -676,9 +729,20 @@ public class Trader : MonoBehaviour
         => m_items.FindAll(t => string.IsNullOrEmpty(t.m_requiredGlobalKey) || (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(t.m_requiredGlobalKey)));
 
     public void OnBought(TradeItem item) => System.Console.WriteLine(m_name + ": sold " + item.m_prefab?.name);
+
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || StoreGui.instance == null) return false;
+        StoreGui.instance.Show(this);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    public string GetHoverText() => m_name;
+    public string GetHoverName() => m_name;
 }
 
-/// <summary>The trade screen: buys the selected item for coins, sells valuables.</summary>
+/// <summary>The trade screen: its buy button buys the selected item for coins, its sell button sells valuables.</summary>
 public class StoreGui : MonoBehaviour
 {
     public static StoreGui instance;
@@ -698,6 +762,8 @@ public class StoreGui : MonoBehaviour
 
     public void Hide() => m_visible = false;
     public void SelectItem(Trader.TradeItem item) => m_selectedItem = item;
+    public void OnBuyItem() => BuySelectedItem();
+    public void OnSellItem() => SellItem();
 
     private void BuySelectedItem()
     {
@@ -1109,6 +1175,30 @@ public class WearNTear : MonoBehaviour, IDestructible
     }
 }
 
+/// <summary>A bed: it becomes its user's spawn point, and at night the user lies down in it to sleep.</summary>
+public class Bed : MonoBehaviour, Interactable, Hoverable
+{
+    public Transform m_spawnPoint;
+
+    public bool Interact(Humanoid human, bool repeat, bool alt)
+    {
+        if (repeat || !(human is Player player)) return false;
+        Transform at = m_spawnPoint != null ? m_spawnPoint : transform;
+        Game.instance?.GetPlayerProfile().SetCustomSpawnPoint(at.position);
+        if (!EnvMan.CanSleep())
+        {
+            human.Message(MessageHud.MessageType.Center, "$msg_cantsleep");
+            return false;
+        }
+        player.AttachStart(at, gameObject, true, true, false, "attach_bed", new Vector3(0f, 0.5f, 0f));
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    public string GetHoverText() => "$piece_bed";
+    public string GetHoverName() => "$piece_bed";
+}
+
 /// <summary>A door: open or shut, kept in its ZDO's state.</summary>
 public class Door : MonoBehaviour, Interactable, Hoverable
 {
@@ -1147,6 +1237,35 @@ public class Fireplace : MonoBehaviour
 /// <summary>An area with an effect on who stands in it (warmth, no monsters...).</summary>
 public class EffectArea : MonoBehaviour
 {
+}
+
+/// <summary>
+/// An area that hurts whoever stands in it, every m_hitInterval seconds (fire, a poison cloud, thorns): the hit is
+/// its owner's when something cast it (Setup), else the world's own, with no attacker.
+/// </summary>
+public class Aoe : MonoBehaviour, IProjectile
+{
+    public HitData.DamageTypes m_damage;
+    public float m_radius = 4f;
+    public float m_hitInterval = 1f;
+    private Character m_owner;
+    private float m_hitTimer;
+
+    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo) => m_owner = owner;
+
+    private void FixedUpdate()
+    {
+        m_hitTimer -= Time.fixedDeltaTime;
+        if (m_hitTimer > 0f) return;
+        m_hitTimer = m_hitInterval;
+        foreach (Character c in new List<Character>(Character.GetAllCharacters()))
+        {
+            if (c == m_owner || c.IsDead() || Vector3.Distance(c.transform.position, transform.position) > m_radius) continue;
+            var hit = new HitData { m_damage = m_damage.Clone(), m_point = c.GetCenterPoint(), m_dir = (c.transform.position - transform.position).normalized };
+            hit.SetAttacker(m_owner);
+            c.Damage(hit);
+        }
+    }
 }
 
 /// <summary>A stand that shows an item hung on it.</summary>

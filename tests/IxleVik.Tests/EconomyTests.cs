@@ -123,7 +123,8 @@ namespace IxleVik.Tests
                 Assert.True(p.IsDead());
                 Host.Game.Run("wait 10.5");
                 Assert.NotSame(p, Player.m_localPlayer);
-                Assert.Equal(grace.SpawnPoint, Player.m_localPlayer.transform.position);
+                Vector3 arrived = Player.m_localPlayer.transform.position;     // from there it lands on the ground
+                Assert.Equal(new Vector2(grace.SpawnPoint.x, grace.SpawnPoint.z), new Vector2(arrived.x, arrived.z));
                 Assert.Equal(Flask.MaxCharges, Flask.Left);             // refilled on arrival
                 global::Game.instance.GetPlayerProfile().SetCustomSpawnPoint(stood);    // slept in a bed
                 Assert.False(SoulsData.TryGetGrace(out _));

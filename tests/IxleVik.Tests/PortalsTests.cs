@@ -21,6 +21,7 @@ namespace IxleVik.Tests
             var before = Object.FindObjectsOfType<TeleportWorld>();
             Host.Game.Run("spawn portal_wood 2");
             TeleportWorld[] portals = Object.FindObjectsOfType<TeleportWorld>().Where(t => !before.Contains(t)).ToArray();
+            portals[0].transform.position = new Vector3(portals[0].transform.position.x, stood.y, portals[0].transform.position.z);    // on the ground
             portals[1].transform.position = portals[0].transform.position + new Vector3(100f, 0f, 0f);
             Piece buildable = ZNetScene.instance.GetPrefab("portal_wood").GetComponent<Piece>();
             try
