@@ -254,12 +254,11 @@ namespace IxleVik
             static void Postfix(SpawnSystem.SpawnData critter, float __state) => critter.m_overrideLevelupChance = __state;
         }
 
-        // ---------- Raven Feather, Pukeberries, Loki's Dice ----
+        // ---------- Pukeberries, Loki's Dice, Raven Feather ----
         [HarmonyPatch(typeof(Character), "Damage")]
         [HarmonyPriority(Priority.Low)]
         static class Hits
         {
-            // Low priority: the fall is cut by the fall damage setting and the Feather first.
             static void Prefix(Character __instance, HitData hit)
             {
                 try
@@ -267,12 +266,26 @@ namespace IxleVik
                     if (hit == null) return;
                     Character from = hit.GetAttacker();
                     if (IsLocal(from) && !IsLocal(__instance) && Blessed(Keepsakes.LokisDice, 0)) hit.m_damage.Modify(1.25f);
-                    if (!IsLocal(__instance)) return;
+                    // The world's own damage has no one behind it; a fall is no danger of the world's.
+                    if (IsLocal(__instance) && from == null && hit.m_hitType != HitData.HitType.Fall && Keepsakes.Has(Keepsakes.Pukeberries)
+                        && UnityEngine.Random.value < 0.25f)
+                        hit.m_damage.Modify(0f);
+                }
+                catch (Exception e) { RhSafe.Swallowed(e); }
+            }
+        }
+
+        /// <summary>What lands, after armour: a quarter less under Loki's Dice; a fall that would kill leaves 1 health.</summary>
+        [HarmonyPatch(typeof(Character), "ApplyDamage")]
+        static class Landed
+        {
+            static void Prefix(Character __instance, HitData hit)
+            {
+                try
+                {
+                    if (hit == null || !IsLocal(__instance)) return;
                     Player me = Player.m_localPlayer;
                     if (Blessed(Keepsakes.LokisDice, 1)) hit.m_damage.Modify(0.75f);
-                    // The world's own damage has no one behind it; a fall is no danger of the world's.
-                    if (from == null && hit.m_hitType != HitData.HitType.Fall && Keepsakes.Has(Keepsakes.Pukeberries) && UnityEngine.Random.value < 0.25f)
-                        hit.m_damage.Modify(0f);
                     if (hit.m_hitType == HitData.HitType.Fall && hit.GetTotalDamage() >= me.GetHealth() && Keepsakes.Has(Keepsakes.RavenFeather)
                         && KeepsakeStatus.ReadyToday(Keepsakes.RavenFeather))
                     {

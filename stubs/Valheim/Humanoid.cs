@@ -289,7 +289,8 @@ public class Humanoid : Character
         ItemDrop.ItemData item = drop.m_itemData;
         if (item.m_dropPrefab == null) item.m_dropPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(go)) : null;
         if (!m_inventory.AddItem(item)) return false;
-        Destroy(go);
+        ZNetView view = go.GetComponent<ZNetView>();
+        if (view != null && view.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(go); else Destroy(go);
         if (autoequip && item.IsWeapon() && m_rightItem == null) EquipItem(item);
         return true;
     }

@@ -594,7 +594,7 @@ public class Player : Humanoid
             container.GetInventory().MoveItemToThis(m_inventory, item);
     }
 
-    /// <summary>Writes the player's data to save: its custom data and what it carries.</summary>
+    /// <summary>Writes the player's data to save: its custom data, what it carries and its skills.</summary>
     public void Save(ZPackage pkg)
     {
         pkg.Write(m_customData.Count);
@@ -612,6 +612,7 @@ public class Player : Humanoid
             pkg.Write(item.m_stack);
             pkg.Write(item.m_quality);
         }
+        m_skills.Save(pkg);
     }
 
     /// <summary>Reads the player's saved data.</summary>
@@ -633,6 +634,7 @@ public class Player : Humanoid
             item.m_quality = quality;
             m_inventory.AddItem(item);
         }
+        m_skills.Load(pkg);
     }
 
     // ---- states

@@ -1,5 +1,6 @@
 // Stand-in for the game's Skills: a player's skill levels (0 to 100). Plain: RaiseSkill gathers progress
-// and lifts the level a step at a time; death lowers them all by a share; the getters read the levels.
+// and lifts the level a step at a time; death lowers them all by a share; the getters read the levels; the player's
+// data keeps them (Save, Load).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -49,6 +50,31 @@ public class Skills : MonoBehaviour
         {
             m_levels[skill] -= m_levels[skill] * m_DeathLowerFactor;
             m_progress[skill] = 0f;
+        }
+    }
+
+    /// <summary>The levels and progress, as the player's data keeps them.</summary>
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_levels.Count);
+        foreach (KeyValuePair<SkillType, float> kv in m_levels)
+        {
+            pkg.Write((int)kv.Key);
+            pkg.Write(kv.Value);
+            pkg.Write(m_progress.TryGetValue(kv.Key, out float progress) ? progress : 0f);
+        }
+    }
+
+    public void Load(ZPackage pkg)
+    {
+        m_levels.Clear();
+        m_progress.Clear();
+        int count = pkg.ReadInt();
+        for (int i = 0; i < count; i++)
+        {
+            var skill = (SkillType)pkg.ReadInt();
+            m_levels[skill] = pkg.ReadSingle();
+            m_progress[skill] = pkg.ReadSingle();
         }
     }
 
