@@ -60,6 +60,7 @@ namespace Host
             main.AddComponent<ZNet>();
             main.AddComponent<ZoneSystem>();
             main.AddComponent<EnvMan>();
+            main.AddComponent<RandEventSystem>();
             main.AddComponent<DungeonDB>();
             main.AddComponent<Minimap>();
             main.AddComponent<ZInput>();

@@ -458,7 +458,7 @@ public class ZInput : MonoBehaviour
             { "Map", KeyCode.M }, { "Crouch", KeyCode.LeftControl }, { "Run", KeyCode.LeftShift },
             { "Forward", KeyCode.W }, { "Backward", KeyCode.S }, { "Left", KeyCode.A }, { "Right", KeyCode.D },
             { "Attack", KeyCode.Mouse0 }, { "SecondaryAttack", KeyCode.Mouse2 }, { "Block", KeyCode.Mouse1 }, { "Dodge", KeyCode.LeftAlt },
-            { "AltPlace", KeyCode.LeftShift }
+            { "AltPlace", KeyCode.LeftShift }, { "Remove", KeyCode.Mouse2 }
         })
             m_buttons[kv.Key] = new ButtonDef(kv.Key, kv.Value, "<Keyboard>/" + kv.Value.ToString().ToLowerInvariant());
         // The pad's default layout: one binding per action.

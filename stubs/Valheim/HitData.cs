@@ -19,7 +19,7 @@ public class HitData
 
     public enum HitType
     {
-        Undefined, EnemyHit, PlayerHit, Fall,
+        Undefined, EnemyHit, PlayerHit, Fall, Impact,
     }
 
     /// <summary>Damage by type. A struct, so a copy is a snapshot.</summary>

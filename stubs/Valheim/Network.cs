@@ -131,6 +131,7 @@ public static class ZDOVars
     public static readonly int s_follow = "follow".GetStableHashCode();
     public static readonly int s_haveSaddleHash = "HaveSaddle".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
+    public static readonly int s_lastTime = "lastTime".GetStableHashCode();
     public static readonly int s_pickedTime = "picked_time".GetStableHashCode();
     public static readonly int s_picked = "picked".GetStableHashCode();
     public static readonly int s_plantTime = "plantTime".GetStableHashCode();

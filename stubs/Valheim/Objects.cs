@@ -1,5 +1,6 @@
 // Stand-in for the game's object database, recipes and build pieces (global namespace): ObjectDB, Recipe,
-// Piece, PieceTable, CraftingStation, StationExtension. Plain: lists and look-ups, no crafting rules.
+// Piece, PieceTable, CraftingStation, StationExtension. Plain: lists and look-ups, no crafting rules; a station
+// works under a roof and lets pieces be built within its range.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -11,7 +12,7 @@ public class ObjectDB : MonoBehaviour
     /// <summary>The game's items, there before the object database wakes (as the scene's saved data is).</summary>
     public List<GameObject> m_items = new List<GameObject>(VanillaPrefabs.Items);
     public List<Recipe> m_recipes = new List<Recipe>();
-    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
+    public List<StatusEffect> m_StatusEffects = new List<StatusEffect> { SE_Rested.Vanilla() };
     private readonly Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
 
     private void Awake()
@@ -86,10 +87,33 @@ public class Piece : MonoBehaviour
     public bool m_groundOnly;
     public bool m_cultivatedGroundOnly;
     public EffectList m_placeEffect = new EffectList();
+    public int m_comfort;
+    public bool m_canBeRemoved = true;
+    /// <summary>The hammer's repair tool: "placing" it mends what is looked at.</summary>
+    public bool m_repairPiece;
     private long m_creator;
     private ZNetView m_nview;
+    private static readonly List<Piece> s_allPieces = new List<Piece>();
 
-    private void Awake() => m_nview = GetComponent<ZNetView>();
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        s_allPieces.Add(this);
+    }
+
+    private void OnDestroy() => s_allPieces.Remove(this);
+
+    public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
+        => pieces.AddRange(s_allPieces.FindAll(piece => piece != null && Vector3.Distance(piece.transform.position, p) < radius));
+
+    public int GetComfort() => m_comfort;
+
+    /// <summary>The resources it was built with, dropped where it stood (those that can be recovered).</summary>
+    public void DropResources(HitData hitData = null)
+    {
+        foreach (Requirement req in m_resources)
+            if (req.m_resItem != null && req.m_recover) ItemDrop.DropItem(req.m_resItem.m_itemData, req.m_amount, transform.position + Vector3.up, Quaternion.identity);
+    }
 
     public void SetCreator(long uid, Splatform.PlatformUserID platformUserID)
     {
@@ -124,12 +148,17 @@ public class PieceTable : MonoBehaviour
     }
 }
 
-/// <summary>A workbench, forge or other station: its name, range and level.</summary>
-public class CraftingStation : MonoBehaviour
+/// <summary>A workbench, forge or other station: its name, range and level; it works under a roof.</summary>
+public class CraftingStation : MonoBehaviour, Interactable
 {
     private static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
     public string m_name = "";
     public float m_useDistance = 2f;
+    /// <summary>How far around it pieces that need it can be built.</summary>
+    public float m_rangeBuild = 20f;
+    public float m_extraRangePerLevel;
+    public bool m_craftRequireRoof = true;
+    public Transform m_roofCheckPoint;
     public bool m_upgrader;
     public bool m_showBasicRecipies;
     public Skills.SkillType m_craftingSkill;
@@ -167,11 +196,34 @@ public class CraftingStation : MonoBehaviour
         return 1 + extensions.Count;
     }
 
+    public float GetStationBuildRange() => m_rangeBuild + (GetLevel() - 1) * m_extraRangePerLevel;
+
+    /// <summary>A station of that name whose build range reaches the point (level with it).</summary>
+    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
+        => m_allStations.Find(st => st != null && st.m_name == name
+            && Vector3.Distance(st.transform.position, new Vector3(point.x, st.transform.position.y, point.z)) < st.GetStationBuildRange());
+
     public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
     public float GetHoverOffset() => 1f;
 
-    /// <summary>Usable unless it needs a fire that is not there; fire is not simulated, so it is.</summary>
-    public bool CheckUsable(Player player, bool showMessage) => true;
+    /// <summary>Usable under a roof, when it needs one; a fire it needs is not simulated, so that is there.</summary>
+    public bool CheckUsable(Player player, bool showMessage)
+    {
+        if (!m_craftRequireRoof || Cover.IsUnderRoof((m_roofCheckPoint != null ? m_roofCheckPoint : transform).position)) return true;
+        if (showMessage) player.Message(MessageHud.MessageType.Center, "$msg_stationneedroof");
+        return false;
+    }
+
+    /// <summary>Using it makes it the player's station and opens crafting, when it is usable.</summary>
+    public bool Interact(Humanoid user, bool repeat, bool alt)
+    {
+        if (repeat || !(user is Player player) || !CheckUsable(player, true)) return false;
+        player.SetCraftingStation(this);
+        InventoryGui.instance?.Show(null);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 /// <summary>An add-on that raises a nearby station's level.</summary>

@@ -1,7 +1,9 @@
-// Stand-in for the game's Player: the humanoid a person plays (stamina, eitr, food, controls, dodge,
-// crafting requirements, emotes, teleport) and the list of players. Plain: state in fields; controls set by
-// SetControls drive attacks, blocking, dodges and walking; food and regeneration tick each physics step.
+// Stand-in for the game's Player: the humanoid a person plays (stamina, eitr, food, controls, dodge, building
+// where it looks, crafting requirements, shelter and rest, emotes, teleport) and the list of players. Plain:
+// state in fields; controls set by SetControls drive attacks, blocking, dodges and walking; food and
+// regeneration tick each physics step.
 using System.Collections.Generic;
+using System.Linq;
 using SoftReferenceableAssets;
 using UnityEngine;
 
@@ -109,6 +111,10 @@ public class Player : Humanoid
     private bool m_distantTeleport;
     private GameObject m_placementGhost;
     private Piece m_selectedPiece;
+    private Piece m_hoveringPiece;
+    public float m_maxPlaceDistance = 5f;
+    public float m_placeRotationDegrees = 22.5f;
+    private int m_placeRotation;
     private CraftingStation m_currentStation;
     private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
     private readonly Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
@@ -143,6 +149,7 @@ public class Player : Humanoid
         {
             UpdateHover();
             if (m_hoverObject != null && ZInput.GetButtonDown("Use")) Interact(m_hoverObject, false, ZInput.GetButton("AltPlace"));
+            if (InPlaceMode()) UpdatePlacement(true, Time.deltaTime);
         }
         if (m_teleporting)
         {
@@ -162,6 +169,7 @@ public class Player : Humanoid
         float dt = Time.fixedDeltaTime;
         UpdateStats(dt);
         UpdateFood(dt, false);
+        if (this == m_localPlayer) UpdateEnvStatusEffects(dt);
         UpdateActionQueue(dt);
         PlayerAttackInput(dt);
         UpdateDodge(dt);
@@ -502,7 +510,8 @@ public class Player : Humanoid
     {
         if (InPlaceMode())
         {
-            if (m_attack) TryPlacePiece(m_selectedPiece);
+            if (m_attack && m_selectedPiece != null && m_selectedPiece.m_repairPiece) Repair(m_rightItem, m_selectedPiece);
+            else if (m_attack) TryPlacePiece(m_selectedPiece);
             return;
         }
         ItemDrop.ItemData weapon = GetCurrentWeapon();
@@ -647,6 +656,16 @@ public class Player : Humanoid
 
     public bool IsSleeping() => m_sleeping;
 
+    /// <summary>Under shelter: a roof over the head.</summary>
+    public bool InShelter() => Cover.IsUnderRoof(GetTopPoint());
+
+    /// <summary>Sheltered by a fire's warmth, the player becomes Rested.</summary>
+    private void UpdateEnvStatusEffects(float dt)
+    {
+        if (EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Heat, 1f) != null && InShelter()
+            && !m_seman.HaveStatusEffect(SEMan.s_statusEffectRested)) m_seman.AddStatusEffect(SEMan.s_statusEffectRested);
+    }
+
     private void SetSleeping(bool sleep) { m_sleeping = sleep; }
 
     public bool IsSensed()
@@ -747,17 +766,87 @@ public class Player : Humanoid
     {
         if (m_placementGhost != null) Destroy(m_placementGhost);
         m_placementGhost = null;
-        if (m_selectedPiece == null) return;
+        if (m_selectedPiece == null || m_selectedPiece.m_repairPiece) return;
         m_placementGhost = new GameObject(m_selectedPiece.name + " ghost");
+        UpdatePlacementGhost(false);
     }
 
-    /// <summary>Places the selected piece in front of the player, paying its resources.</summary>
+    /// <summary>In place mode the wheel turns the piece a step and the remove button takes down what is looked at.</summary>
+    private void UpdatePlacement(bool takeInput, float dt)
+    {
+        UpdateWearNTearHover();
+        if (takeInput)
+        {
+            float wheel = ZInput.GetMouseScrollWheel();
+            if (wheel != 0f) m_placeRotation += wheel > 0f ? 1 : -1;
+            if (ZInput.GetButtonDown("Remove")) RemovePiece();
+        }
+        UpdatePlacementGhost(false);
+    }
+
+    /// <summary>The first solid thing on the ray from the eye along the look (within 50 m), not the player.</summary>
+    private bool PieceRayTest(out Vector3 point, out Piece piece)
+    {
+        RaycastHit hit = Physics.SphereCastAll(GetEyePoint(), 0f, GetLookDir(), 50f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)
+            .FirstOrDefault(h => h.distance > 0f && !h.collider.transform.IsChildOf(transform));
+        point = hit.point;
+        piece = hit.collider != null ? hit.collider.GetComponentInParent<Piece>() : null;
+        return hit.collider != null;
+    }
+
+    private void UpdateWearNTearHover()
+        => m_hoveringPiece = PieceRayTest(out Vector3 point, out Piece piece) && Vector3.Distance(GetEyePoint(), point) < m_maxPlaceDistance ? piece : null;
+
+    public Piece GetHoveringPiece() => m_hoveringPiece;
+
+    /// <summary>
+    /// The ghost stands where the look meets something, shown only within reach, turned by the rotation steps. A level
+    /// look over the flat world meets nothing: then it stands on the ground 2 m ahead.
+    /// </summary>
+    private void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        if (m_placementGhost == null) return;
+        bool looked = PieceRayTest(out Vector3 point, out Piece _);
+        m_placementGhost.SetActive(!looked || Vector3.Distance(GetEyePoint(), point) < m_maxPlaceDistance);
+        m_placementGhost.transform.position = looked ? point : transform.position + transform.forward * 2f;
+        m_placementGhost.transform.rotation = Quaternion.Euler(0f, m_placeRotationDegrees * m_placeRotation, 0f);
+    }
+
+    /// <summary>Places the selected piece where its ghost stands, paying its resources, near the station it needs.</summary>
     private bool TryPlacePiece(Piece piece)
     {
-        if (piece == null || !HaveRequirements(piece, RequirementMode.CanBuild)) return false;
-        Vector3 pos = transform.position + transform.forward * 2f;
-        PlacePiece(piece, pos, transform.rotation, true);
+        if (piece == null || m_placementGhost == null || !m_placementGhost.activeSelf || !HaveRequirements(piece, RequirementMode.CanBuild)) return false;
+        Vector3 pos = m_placementGhost.transform.position;
+        if (!m_noPlacementCost && piece.m_craftingStation != null && CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, pos) == null)
+        {
+            Message(MessageHud.MessageType.Center, "$msg_missingstation");
+            return false;
+        }
+        PlacePiece(piece, pos, m_placementGhost.transform.rotation, true);
         return true;
+    }
+
+    /// <summary>The remove button: the piece looked at comes down and gives back its resources.</summary>
+    private bool RemovePiece()
+    {
+        Piece piece = GetHoveringPiece();
+        if (piece == null || !piece.m_canBeRemoved) return false;
+        WearNTear wear = piece.GetComponent<WearNTear>();
+        if (wear != null) wear.Remove();
+        else
+        {
+            piece.DropResources();
+            ZNetScene.instance.Destroy(piece.gameObject);
+        }
+        return true;
+    }
+
+    /// <summary>The hammer's repair: mends the building part looked at.</summary>
+    private void Repair(ItemDrop.ItemData toolItem, Piece repairPiece)
+    {
+        Piece piece = GetHoveringPiece();
+        WearNTear wear = piece != null ? piece.GetComponent<WearNTear>() : null;
+        if (wear != null) Message(MessageHud.MessageType.TopLeft, wear.Repair() ? "$msg_repaired " + piece.m_name : piece.m_name + " $msg_doesnotneedrepair");
     }
 
     private void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)

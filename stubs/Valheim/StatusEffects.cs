@@ -1,6 +1,7 @@
 // Stand-in for the game's status effects: StatusEffect (a timed effect on a character, whose virtual
-// Modify* hooks adjust the character's values), SE_Stats (one with stat changes) and SEMan (the effects a
-// character carries). Plain: an added effect ticks each update and ends after its ttl.
+// Modify* hooks adjust the character's values), SE_Stats (one with stat changes), SE_Rested (comfort makes it
+// last) and SEMan (the effects a character carries). Plain: an added effect ticks each update and ends after
+// its ttl.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -126,6 +127,40 @@ public class SE_Stats : StatusEffect
     public override void ModifyHealthRegen(ref float regenMultiplier) { regenMultiplier *= m_healthRegenMultiplier; }
 
     public override void ModifyStaminaRegen(ref float staminaRegen) { staminaRegen *= m_staminaRegenMultiplier; }
+}
+
+/// <summary>Rested: it lasts the longer, the more comfort there is where the player rested.</summary>
+public class SE_Rested : SE_Stats
+{
+    public float m_baseTTL = 480f;
+    public float m_TTLPerComfortLevel = 60f;
+
+    /// <summary>The game's own Rested, as its object database holds it.</summary>
+    internal static SE_Rested Vanilla()
+    {
+        var rested = CreateInstance<SE_Rested>();
+        rested.name = "Rested";
+        rested.m_name = "$se_rested_name";
+        return rested;
+    }
+
+    public override void Setup(Character character)
+    {
+        base.Setup(character);
+        if (character is Player player) m_ttl = m_baseTTL + (CalculateComfortLevel(player) - 1) * m_TTLPerComfortLevel;
+    }
+
+    /// <summary>1, one more under shelter, and there the comfort of the pieces within 10 m, one of each kind.</summary>
+    public static int CalculateComfortLevel(Player player)
+    {
+        if (!player.InShelter()) return 1;
+        var pieces = new List<Piece>();
+        Piece.GetAllPiecesInRadius(player.transform.position, 10f, pieces);
+        var kinds = new HashSet<string>();
+        int comfort = 2;
+        foreach (Piece piece in pieces) if (piece.GetComfort() > 0 && kinds.Add(piece.m_name)) comfort += piece.GetComfort();
+        return comfort;
+    }
 }
 
 /// <summary>The status effects one character carries.</summary>

@@ -132,6 +132,9 @@ public static class VanillaPrefabs
         object v;
         if (typeof(Component).IsAssignableFrom(field.FieldType)) v = go.AddComponent(GameType(value));
         else if (field.FieldType.IsEnum) v = Enum.Parse(field.FieldType, value);
+        else if (field.FieldType == typeof(Piece.Requirement[]))      // item:amount,item:amount
+            v = value.Split(',').Select(r => r.Split(':')).Select(r => new Piece.Requirement
+                { m_resItem = s_items.Find(i => i.name == r[0]).GetComponent<ItemDrop>(), m_amount = int.Parse(r[1]) }).ToArray();
         else v = Convert.ChangeType(value, field.FieldType, System.Globalization.CultureInfo.InvariantCulture);
         field.SetValue(target, v);
     }

@@ -1,6 +1,6 @@
 // Stand-in for the game's world (global namespace): World, WorldGenerator, Heightmap, ZoneSystem and global keys,
-// EnvMan, Location, DungeonGenerator, DungeonDB, Room, RandomSpawn, RandomObject, Minimap, SaveSystem, and the
-// small shared helpers (Utils, Vector2i, StringExtensionMethods, FileHelpers). A plain world: flat meadows
+// EnvMan, RandEventSystem (raids), Location, DungeonGenerator, DungeonDB, Room, RandomSpawn, RandomObject,
+// Minimap, SaveSystem, and the small shared helpers (Utils, Vector2i, StringExtensionMethods, FileHelpers). A plain world: flat meadows
 // above the sea, no generated terrain, locations or dungeons unless something places them.
 using System;
 using System.Collections;
@@ -178,6 +178,86 @@ public class EnvMan : MonoBehaviour
     public bool IsNight() { float f = GetDayFraction(); return f < 0.25f || f > 0.75f; }
     public static bool CanSleep() => instance != null && instance.IsNight();
     public Vector3 GetWindDir() => m_windDir;
+}
+
+/// <summary>A raid: its name and how long it lasts, and where it came.</summary>
+public class RandomEvent
+{
+    public string m_name = "";
+    public bool m_enabled = true;
+    public bool m_random = true;
+    public float m_duration = 60f;
+    public string m_startMessage = "";
+    public Vector3 m_pos;
+
+    public RandomEvent Clone() => (RandomEvent)MemberwiseClone();
+}
+
+/// <summary>The world's raids: every m_eventIntervalMin minutes, at m_eventChance percent, a random event comes to where
+/// a player stands.</summary>
+public class RandEventSystem : MonoBehaviour
+{
+    public static RandEventSystem instance;
+    public float m_eventIntervalMin = 46f;
+    public float m_eventChance = 25f;
+    /// <summary>The game's raids (one here, the scene's first).</summary>
+    public List<RandomEvent> m_events = new List<RandomEvent> { new RandomEvent { m_name = "army_eikthyr", m_startMessage = "$enemy_eikthyr_army" } };
+    private float m_eventTimer;
+    private RandomEvent m_randomEvent;
+
+    private void Awake() => instance = this;
+
+    private void FixedUpdate() => UpdateRandomEvent(Time.fixedDeltaTime);
+
+    private void UpdateRandomEvent(float dt)
+    {
+        m_eventTimer += dt;
+        if (m_randomEvent != null && (m_randomEvent.m_duration -= dt) <= 0f) m_randomEvent = null;
+        if (m_eventTimer <= m_eventIntervalMin * 60f) return;
+        m_eventTimer = 0f;
+        if (UnityEngine.Random.Range(0f, 100f) > m_eventChance) return;
+        List<KeyValuePair<RandomEvent, Vector3>> possible = GetPossibleRandomEvents();
+        if (possible.Count > 0)
+        {
+            KeyValuePair<RandomEvent, Vector3> chosen = possible[UnityEngine.Random.Range(0, possible.Count)];
+            SetRandomEvent(chosen.Key, chosen.Value);
+        }
+    }
+
+    private List<KeyValuePair<RandomEvent, Vector3>> GetPossibleRandomEvents()
+    {
+        var possible = new List<KeyValuePair<RandomEvent, Vector3>>();
+        List<ZDO> characters = ZNet.instance.GetAllCharacterZDOS();
+        foreach (RandomEvent ev in m_events)
+        {
+            if (!ev.m_enabled || !ev.m_random) continue;
+            List<Vector3> points = GetValidEventPoints(ev, characters);
+            if (points.Count > 0) possible.Add(new KeyValuePair<RandomEvent, Vector3>(ev, points[UnityEngine.Random.Range(0, points.Count)]));
+        }
+        return possible;
+    }
+
+    /// <summary>Where the event may come: where each player stands, out in the world.</summary>
+    private List<Vector3> GetValidEventPoints(RandomEvent ev, List<ZDO> characters)
+    {
+        var points = new List<Vector3>();
+        foreach (ZDO zdo in characters)
+        {
+            Player player = ZNetScene.instance.FindInstance(zdo)?.GetComponent<Player>();
+            if (player != null && player.transform.position.y < 3000f) points.Add(player.transform.position);
+        }
+        return points;
+    }
+
+    public void SetRandomEvent(RandomEvent ev, Vector3 pos)
+    {
+        m_randomEvent = ev?.Clone();
+        if (m_randomEvent == null) return;
+        m_randomEvent.m_pos = pos;
+        MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, m_randomEvent.m_startMessage);
+    }
+
+    public RandomEvent GetCurrentRandomEvent() => m_randomEvent;
 }
 
 /// <summary>A placed location (a dungeon entrance, a trader's camp...).</summary>

@@ -1,8 +1,9 @@
 // Stand-in for the game's world objects (global namespace): containers, pickables and plants, the production
 // stations (Smelter, CookingStation, Fermenter, Beehive, Feast), fish, traders and the store, portals, ships and
-// carts, rocks, trees and other destructibles, building parts (WearNTear, Door, Fireplace, ItemStand...) and a
-// few effect components. Plain: each holds its state in its fields and its ZDO; a method does the small thing
-// its name says (an item goes in, a product comes out, a hit lowers health and breaks it at 0).
+// carts, rocks, trees and other destructibles, building parts (WearNTear, Door, Fireplace, ItemStand...), cover
+// and a few effect components. Plain: each holds its state in its fields and its ZDO; a method does the small
+// thing its name says (an item goes in, a product comes out, a hit lowers health and breaks it at 0, a part with
+// nothing to stand on breaks, a fire burns its fuel).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -770,23 +771,39 @@ public class Ship : MonoBehaviour
     private Vector3 GetSailForce(float sailSize, float dt) => transform.forward * (sailSize * m_sailForceFactor);
 }
 
-/// <summary>A cart that a character pulls.</summary>
+/// <summary>A cart that a character pulls: the more it carries, the heavier it is.</summary>
 public class Vagon : MonoBehaviour
 {
     private static List<Vagon> m_instances = new List<Vagon>();
     public string m_name = "Cart";
     public Transform m_attachPoint;
     public Container m_container;
+    public float m_baseMass = 20f;
+    public float m_itemWeightMassFactor = 1f;
     private Character m_attachedTo;
+    private Rigidbody m_body;
 
     private void Awake()
     {
         m_instances.Add(this);
         if (m_attachPoint == null) m_attachPoint = transform;
         if (m_container == null) m_container = GetComponentInChildren<Container>();
+        m_body = GetComponent<Rigidbody>();
     }
 
     private void OnDestroy() => m_instances.Remove(this);
+
+    private void FixedUpdate() => UpdateMass();
+
+    private void UpdateMass()
+    {
+        if (m_container != null) SetMass(m_baseMass + m_container.GetInventory().GetTotalWeight() * m_itemWeightMassFactor);
+    }
+
+    private void SetMass(float mass)
+    {
+        if (m_body != null) m_body.mass = mass;
+    }
 
     public bool IsAttached(Character character) => m_attachedTo != null && m_attachedTo == character;
 }
@@ -1012,24 +1029,103 @@ public class Destructible : MonoBehaviour, IDestructible
     }
 }
 
-/// <summary>A building part's health.</summary>
+/// <summary>A building part's health and support: it stands on the ground or on the parts it touches, and breaks
+/// when what holds it up falls below its material's least.</summary>
 public class WearNTear : MonoBehaviour, IDestructible
 {
+    public enum MaterialType { Wood, Stone, Iron, HardWood }
+
     public float m_health = 100f;
+    public MaterialType m_materialType;
+    public bool m_supports = true;
+    /// <summary>Ships and the like: no support needed.</summary>
+    public bool m_noSupportWear;
     public GameObject m_new;
     public GameObject m_worn;
     public GameObject m_broken;
     public GameObject m_wet;
     public float m_snowBuildup;
     private ZNetView m_nview;
+    private float m_support;
+    private static readonly List<WearNTear> s_allInstances = new List<WearNTear>();
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         if (m_nview != null && m_nview.GetZDO() != null) m_nview.Register<float>("RPC_HealthChanged", RPC_HealthChanged);
+        GetMaterialProperties(out m_support, out float _, out float _, out float _);
+        s_allInstances.Add(this);
+    }
+
+    private void OnDestroy() => s_allInstances.Remove(this);
+
+    public static List<WearNTear> GetAllInstances() => s_allInstances;
+
+    private void Update() => UpdateWear();
+
+    private void UpdateWear()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || m_noSupportWear) return;
+        UpdateSupport();
+        GetMaterialProperties(out float _, out float minSupport, out float _, out float _);
+        if (m_support < minSupport) Remove();
+    }
+
+    public void GetMaterialProperties(out float maxSupport, out float minSupport, out float horizontalLoss, out float verticalLoss)
+    {
+        switch (m_materialType)
+        {
+            case MaterialType.Stone: maxSupport = 1000f; minSupport = 100f; verticalLoss = 0.125f; horizontalLoss = 1f; return;
+            case MaterialType.Iron: maxSupport = 1500f; minSupport = 20f; verticalLoss = 1f / 15f; horizontalLoss = 1f / 15f; return;
+            case MaterialType.HardWood: maxSupport = 140f; minSupport = 10f; verticalLoss = 1f / 7f; horizontalLoss = 0.2f; return;
+            default: maxSupport = 100f; minSupport = 10f; verticalLoss = 0.125f; horizontalLoss = 0.2f; return;
+        }
+    }
+
+    /// <summary>
+    /// Full support when it touches something solid that is not a building part (the ground); else the best that a
+    /// touching part passes on, less its loss per metre between them (vertical from below, horizontal otherwise).
+    /// </summary>
+    private void UpdateSupport()
+    {
+        GetMaterialProperties(out float maxSupport, out float _, out float horizontalLoss, out float verticalLoss);
+        Vector3 com = transform.position;
+        float support = 0f;
+        foreach (Collider mine in GetComponentsInChildren<Collider>())
+        {
+            if (mine.isTrigger) continue;
+            Bounds b = mine.bounds;
+            foreach (Collider other in Physics.OverlapBox(b.center, b.extents + Vector3.one * 0.05f, Quaternion.identity, Physics.AllLayers, QueryTriggerInteraction.Ignore))
+            {
+                if (other.transform.IsChildOf(transform) || other.attachedRigidbody != null) continue;
+                WearNTear part = other.GetComponentInParent<WearNTear>();
+                if (part == null) { m_support = maxSupport; return; }
+                if (!part.m_supports) continue;
+                Vector3 from = part.transform.position;
+                float loss = from.y < com.y - 0.05f ? verticalLoss : horizontalLoss;
+                support = Mathf.Max(support, part.m_support * (1f - loss * (Vector3.Distance(com, from) + 0.1f)));
+            }
+        }
+        m_support = Mathf.Min(support, maxSupport);
     }
 
     public DestructibleType GetDestructibleType() => DestructibleType.Default;
+
+    /// <summary>Mends it to full health; false when it is whole already.</summary>
+    public bool Repair()
+    {
+        if (m_nview == null || !m_nview.IsValid() || m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) >= m_health) return false;
+        m_nview.GetZDO().Set(ZDOVars.s_health, m_health);
+        m_nview.InvokeRPC(ZNetView.Everybody, "RPC_HealthChanged", m_health);
+        return true;
+    }
+
+    /// <summary>Taken down: its resources drop where it stood and it is gone.</summary>
+    public void Remove()
+    {
+        GetComponent<Piece>()?.DropResources();
+        ZNetScene.instance?.Destroy(gameObject);
+    }
 
     public void Damage(HitData hit)
     {
@@ -1069,21 +1165,73 @@ public class Door : MonoBehaviour, Interactable, Hoverable
     public string GetHoverName() => m_name;
 }
 
-/// <summary>A fire: lit while it has fuel.</summary>
+/// <summary>A fire: lit while it has fuel, which burns down as time passes (its ZDO keeps what is left).</summary>
 public class Fireplace : MonoBehaviour
 {
     public GameObject m_enabledObject;
     public GameObject m_enabledObjectLow;
     public GameObject m_enabledObjectHigh;
     public GameObject m_emptyObject;
+    public float m_startFuel = 3f;
+    public float m_maxFuel = 10f;
+    public float m_secPerFuel = 3f;
     private ZNetView m_nview;
 
-    private void Awake() => m_nview = GetComponent<ZNetView>();
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview == null || !m_nview.IsValid()) return;
+        if (m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, -1f) < 0f) m_nview.GetZDO().Set(ZDOVars.s_fuel, m_startFuel);
+        InvokeRepeating("UpdateFireplace", 0f, 2f);
+    }
+
+    public bool IsBurning() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetFloat(ZDOVars.s_fuel) > 0f;
+
+    /// <summary>Burns a unit of fuel every m_secPerFuel seconds since the last time.</summary>
+    private void UpdateFireplace()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || m_secPerFuel <= 0f) return;
+        ZDO zdo = m_nview.GetZDO();
+        long now = ZNet.instance.GetTime().Ticks, last = zdo.GetLong(ZDOVars.s_lastTime, now);
+        zdo.Set(ZDOVars.s_lastTime, now);
+        float burnt = (float)((now - last) / (double)TimeSpan.TicksPerSecond / m_secPerFuel);
+        if (IsBurning()) zdo.Set(ZDOVars.s_fuel, Mathf.Max(0f, zdo.GetFloat(ZDOVars.s_fuel) - burnt));
+    }
 }
 
-/// <summary>An area with an effect on who stands in it (warmth, no monsters...).</summary>
+/// <summary>An area with an effect on who stands in it (warmth, no monsters...): its collider, a trigger.</summary>
 public class EffectArea : MonoBehaviour
 {
+    [Flags]
+    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32 }
+
+    public Type m_type;
+    private Collider m_collider;
+    private static readonly List<EffectArea> s_allAreas = new List<EffectArea>();
+
+    private void Awake()
+    {
+        m_collider = GetComponent<Collider>();
+        if (m_collider != null) m_collider.isTrigger = true;
+        s_allAreas.Add(this);
+    }
+
+    private void OnDestroy() => s_allAreas.Remove(this);
+
+    /// <summary>An area of the type within the radius of the point.</summary>
+    public static EffectArea IsPointInsideArea(Vector3 p, Type type, float radius = 0f)
+        => s_allAreas.Find(a => a != null && (a.m_type & type) != 0 && a.m_collider != null && a.m_collider.bounds.SqrDistance(p) <= radius * radius);
+}
+
+/// <summary>Whether a point is sheltered: something solid straight above it (a ray does not meet what it starts in).</summary>
+public static class Cover
+{
+    public static bool IsUnderRoof(Vector3 startPos)
+    {
+        foreach (RaycastHit hit in Physics.SphereCastAll(startPos, 0f, Vector3.up, 100f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+            if (hit.distance > 0f) return true;
+        return false;
+    }
 }
 
 /// <summary>A stand that shows an item hung on it.</summary>

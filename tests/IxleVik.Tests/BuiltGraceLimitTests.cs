@@ -24,6 +24,7 @@ namespace IxleVik.Tests
             Piece grace = ZNetScene.instance.GetPrefab(SiteOfGrace.PrefabName).GetComponent<Piece>();
             foreach (Piece.Requirement r in grace.m_resources) p.GetInventory().AddItem(r.m_resItem.gameObject, r.m_amount * 2);
             ItemDrop.ItemData hammer = Play.Equip("Hammer");
+            Play.LookDown(0f);
             // Built graces (the world's own ones come with Elden Ring mode, and go with it).
             SiteOfGrace[] Built() => Object.FindObjectsOfType<SiteOfGrace>().Where(g => Utils.GetPrefabName(g.gameObject) == SiteOfGrace.PrefabName).ToArray();
             var before = Built();

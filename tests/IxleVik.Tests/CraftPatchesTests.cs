@@ -34,6 +34,7 @@ namespace IxleVik.Tests
 
                 before = SoulsData.CraftRunes;
                 hammer = Play.Equip("Hammer");
+                Play.LookDown(0f);
                 p.SetSelectedPiece(workbench.GetComponent<Piece>());
                 var pieces = Object.FindObjectsOfType<Piece>();
                 Host.Game.Run("press Mouse0");

@@ -318,6 +318,7 @@ namespace IxleVik.Tests
             WithCheats(() =>
             {
                 var cultivator = Play.Equip("Cultivator");
+                Play.LookDown(0f);
                 p.SetSelectedPiece(sapling.GetComponent<Piece>());
                 try
                 {

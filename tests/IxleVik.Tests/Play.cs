@@ -68,6 +68,14 @@ namespace IxleVik.Tests
             return recipe;
         }
 
+        /// <summary>Looks that many degrees below level, straight ahead. Looking level meets nothing: a piece is then built on the ground 2 m in front.</summary>
+        public static void LookDown(float degrees)
+        {
+            Player p = Player.m_localPlayer;
+            HarmonyLib.Traverse.Create(p).Field("m_lookPitch").SetValue(degrees);
+            p.SetLookDir(Quaternion.AngleAxis(degrees, p.transform.right) * p.transform.forward);
+        }
+
         /// <summary>Takes the item off and out of the inventory again.</summary>
         public static void Drop(ItemDrop.ItemData item)
         {

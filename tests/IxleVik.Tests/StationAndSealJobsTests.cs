@@ -102,6 +102,7 @@ namespace IxleVik.Tests
                     }).ToArray();
                     Host.Game.Run("rs_keepsake equip 1 Honey");
                     hammer = Play.Equip("Hammer");
+                    Play.LookDown(0f);
                     p.SetSelectedPiece(prefab.GetComponent<Piece>());
                     var before = Object.FindObjectsOfType<CookingStation>();
                     Host.Game.Run("press Mouse0");
@@ -146,6 +147,7 @@ namespace IxleVik.Tests
                     prefab.m_secPerUnit = 1f;
                     prefab.m_maxHoney = 1;
                     hammer = Play.Equip("Hammer");
+                    Play.LookDown(0f);
                     p.SetSelectedPiece(prefab.GetComponent<Piece>());
                     ZDO Build()
                     {

@@ -305,6 +305,7 @@ namespace UnityEngine
 
         /// <summary>Calls the named method after time seconds (while the object is active).</summary>
         public void Invoke(string methodName, float time) => HostLoop.AddInvoke(this, methodName, time, -1f);
+        public void InvokeRepeating(string methodName, float time, float repeatRate) => HostLoop.AddInvoke(this, methodName, time, repeatRate);
         public void CancelInvoke() => HostLoop.CancelInvokes(this, null);
         public void CancelInvoke(string methodName) => HostLoop.CancelInvokes(this, methodName);
     }
