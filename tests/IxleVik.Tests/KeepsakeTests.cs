@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -331,6 +332,87 @@ namespace IxleVik.Tests
                     p.SetSelectedPiece(null);
                     Play.Drop(cultivator);
                     Host.Game.Run("wait 0.02");
+                }
+            });
+        }
+
+        /// <summary>
+        /// With the hammer, a chest goes where the look meets the ground: looking 15 degrees down that is 6.3 m from the eye,
+        /// past the hammer's 5 m bare and within its 8 m with the keepsake.
+        /// </summary>
+        [Fact]
+        public void WoodBeam_PiecesArePlacedThreeMetresFurther()
+        {
+            var p = Player.m_localPlayer;
+            var built = new List<Container>();
+            int Build()
+            {
+                var before = UnityEngine.Object.FindObjectsOfType<Container>();
+                Host.Game.Run("press Mouse0");
+                Host.Game.Run("wait 0.04");
+                built.AddRange(UnityEngine.Object.FindObjectsOfType<Container>().Except(before));
+                return built.Count;
+            }
+            WithCheats(() =>
+            {
+                var hammer = Play.Equip("Hammer");
+                Play.LookDown(15f);
+                p.SetSelectedPiece(ZNetScene.instance.GetPrefab("piece_chest_wood").GetComponent<Piece>());
+                try
+                {
+                    Assert.Equal(0, Build());
+                    Wear("WoodBeam");
+                    Assert.Equal(1, Build());
+                    Vector3 off = built[0].transform.position - p.transform.position;
+                    Assert.Equal(1.62f / Mathf.Tan(15f * Mathf.Deg2Rad), new Vector2(off.x, off.z).magnitude, 2);
+                }
+                finally
+                {
+                    p.SetSelectedPiece(null);
+                    Play.Drop(hammer);
+                    Play.LookDown(0f);
+                    foreach (var chest in built) ZNetScene.instance.Destroy(chest.gameObject);
+                }
+            });
+        }
+
+        /// <summary>A creature's blow on a wall the wearer built does nothing within 50 m of the wearer, and hurts it further off.</summary>
+        [Fact]
+        public void BlackMarble_CreaturesCantDamageYourBuildingWithinFiftyMetres()
+        {
+            var p = Player.m_localPlayer;
+            WithCheats(() =>
+            {
+                var hammer = Play.Equip("Hammer");
+                Play.LookDown(0f);
+                p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 2);
+                p.SetSelectedPiece(ZNetScene.instance.GetPrefab("woodwall").GetComponent<Piece>());
+                var before = UnityEngine.Object.FindObjectsOfType<WearNTear>();
+                Host.Game.Run("press Mouse0");
+                Host.Game.Run("wait 0.04");
+                p.SetSelectedPiece(null);
+                Play.Drop(hammer);
+                var wall = UnityEngine.Object.FindObjectsOfType<WearNTear>().Except(before).Single();
+                var boar = Play.Spawn("Boar");
+                float Hit(float away)
+                {
+                    wall.transform.position = p.transform.position + new Vector3(away, 0f, 0f);
+                    var hit = new HitData();
+                    hit.m_damage.m_blunt = 10f;
+                    hit.SetAttacker(boar);
+                    wall.Damage(hit);
+                    return wall.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health, wall.m_health);
+                }
+                try
+                {
+                    Wear("BlackMarble");
+                    Assert.Equal(100f, Hit(49f));
+                    Assert.Equal(90f, Hit(51f));
+                }
+                finally
+                {
+                    Play.Remove(boar);
+                    ZNetScene.instance.Destroy(wall.gameObject);
                 }
             });
         }
