@@ -148,7 +148,10 @@ public class PieceTable : MonoBehaviour
     }
 }
 
-/// <summary>A workbench, forge or other station: its name, range and level; it works under a roof.</summary>
+/// <summary>
+/// A workbench, forge or other station: its name, range and level; it works under a roof, and using it opens the
+/// crafting window there.
+/// </summary>
 public class CraftingStation : MonoBehaviour, Interactable
 {
     private static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
@@ -214,13 +217,15 @@ public class CraftingStation : MonoBehaviour, Interactable
         return false;
     }
 
-    /// <summary>Using it makes it the player's station and opens crafting, when it is usable.</summary>
+    /// <summary>The local player in reach works here: the crafting window opens at this station.</summary>
     public bool Interact(Humanoid user, bool repeat, bool alt)
     {
-        if (repeat || !(user is Player player) || !CheckUsable(player, true)) return false;
+        if (repeat || user != Player.m_localPlayer || !InUseDistance(user)) return false;
+        Player player = (Player)user;
+        if (!CheckUsable(player, true)) return false;
         player.SetCraftingStation(this);
-        InventoryGui.instance?.Show(null);
-        return true;
+        InventoryGui.instance.Show(null);
+        return false;
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
