@@ -12,7 +12,7 @@ public class ObjectDB : MonoBehaviour
     /// <summary>The game's items, there before the object database wakes (as the scene's saved data is).</summary>
     public List<GameObject> m_items = new List<GameObject>(VanillaPrefabs.Items);
     public List<Recipe> m_recipes = new List<Recipe>();
-    public List<StatusEffect> m_StatusEffects = new List<StatusEffect> { SE_Rested.Vanilla() };
+    public List<StatusEffect> m_StatusEffects = new List<StatusEffect> { SE_Rested.Vanilla(), SE_Stats.Vanilla("Wet", 120f), SE_Stats.Vanilla("Cold", 0f) };
     private readonly Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
 
     private void Awake()

@@ -1,5 +1,5 @@
 // Stand-in for the game's Player: the humanoid a person plays (stamina, eitr, food, controls, dodge, building
-// where it looks, crafting requirements, shelter and rest, emotes, teleport) and the list of players. Plain:
+// where it looks, crafting requirements, shelter, weather and rest, emotes, teleport) and the list of players. Plain:
 // state in fields; controls set by SetControls drive attacks, blocking, dodges and walking; food and
 // regeneration tick each physics step.
 using System.Collections.Generic;
@@ -663,11 +663,15 @@ public class Player : Humanoid
     /// <summary>Under shelter: a roof over the head.</summary>
     public bool InShelter() => Cover.IsUnderRoof(GetTopPoint());
 
-    /// <summary>Sheltered by a fire's warmth, the player becomes Rested.</summary>
+    /// <summary>Rain out from under a roof, or swimming, wets the player; cold weather chills them away from a fire's
+    /// heat; sheltered by a fire's warmth, the player becomes Rested.</summary>
     private void UpdateEnvStatusEffects(float dt)
     {
-        if (EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Heat, 1f) != null && InShelter()
-            && !m_seman.HaveStatusEffect(SEMan.s_statusEffectRested)) m_seman.AddStatusEffect(SEMan.s_statusEffectRested);
+        bool nearFire = EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Heat, 1f) != null;
+        if (EnvMan.IsWet() && !InShelter() || IsSwimming()) m_seman.AddStatusEffect(SEMan.s_statusEffectWet, true);
+        if (EnvMan.IsCold() && !nearFire) m_seman.AddStatusEffect(SEMan.s_statusEffectCold);
+        else m_seman.RemoveStatusEffect(SEMan.s_statusEffectCold, true);
+        if (nearFire && InShelter() && !m_seman.HaveStatusEffect(SEMan.s_statusEffectRested)) m_seman.AddStatusEffect(SEMan.s_statusEffectRested);
     }
 
     private void SetSleeping(bool sleep) { m_sleeping = sleep; }

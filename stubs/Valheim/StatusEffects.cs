@@ -99,6 +99,16 @@ public class SE_Stats : StatusEffect
     public float m_eitrRegenMultiplier = 1f;
     public float m_staminaRegenMultiplier = 1f;
 
+    /// <summary>One of the game's weather effects (Wet, Cold) as its object database holds it, without its stat changes.</summary>
+    internal static SE_Stats Vanilla(string name, float ttl)
+    {
+        var se = CreateInstance<SE_Stats>();
+        se.name = name;
+        se.m_name = "$se_" + name.ToLowerInvariant() + "_name";
+        se.m_ttl = ttl;
+        return se;
+    }
+
     public override void Setup(Character character)
     {
         base.Setup(character);

@@ -154,10 +154,13 @@ public class ZoneSystem : MonoBehaviour
     public void UpdateWorldRates() => Game.instance?.UpdateWorldRates();
 }
 
-/// <summary>One weather.</summary>
+/// <summary>One weather: whether its rain wets, and whether it chills always or at night.</summary>
 public class EnvSetup
 {
     public string m_name = "";
+    public bool m_isWet;
+    public bool m_isCold;
+    public bool m_isColdAtNight;
 }
 
 /// <summary>Day and night, the weather and the wind.</summary>
@@ -170,7 +173,8 @@ public class EnvMan : MonoBehaviour
     public long m_environmentDuration = 666L;
     public List<EnvSetup> m_environments = new List<EnvSetup>
     {
-        new EnvSetup { m_name = "Clear" }, new EnvSetup { m_name = "Rain" }, new EnvSetup { m_name = "Misty" }, new EnvSetup { m_name = "ThunderStorm" },
+        new EnvSetup { m_name = "Clear", m_isColdAtNight = true }, new EnvSetup { m_name = "Rain", m_isWet = true, m_isColdAtNight = true },
+        new EnvSetup { m_name = "Misty", m_isColdAtNight = true }, new EnvSetup { m_name = "ThunderStorm", m_isWet = true, m_isColdAtNight = true },
     };
     private EnvSetup m_currentEnv;
     private Vector3 m_windDir = Vector3.forward;
@@ -187,6 +191,9 @@ public class EnvMan : MonoBehaviour
         => m_currentEnv = m_environments[new System.Random((int)(sec / m_environmentDuration)).Next(m_environments.Count)];
 
     public EnvSetup GetCurrentEnvironment() => m_currentEnv;
+    public static bool IsWet() => instance != null && instance.m_currentEnv != null && instance.m_currentEnv.m_isWet;
+    public static bool IsCold() => instance != null && instance.m_currentEnv != null
+        && (instance.m_currentEnv.m_isCold || instance.m_currentEnv.m_isColdAtNight && instance.IsNight());
 
     public int GetDay(double time) => (int)(time / m_dayLengthSec);
     public int GetDay() => ZNet.instance != null ? GetDay(ZNet.instance.GetTimeSeconds()) : 0;

@@ -3,7 +3,8 @@
 // carts, rocks, trees and other destructibles, building parts (WearNTear, Door, Fireplace, ItemStand...), cover
 // and a few effect components. Plain: each holds its state in its fields and its ZDO; a method does the small
 // thing its name says (an item goes in, a product comes out, a hit lowers health and breaks it at 0, a part with
-// nothing to stand on breaks, a fire burns its fuel). Beacon marks buried treasure.
+// nothing to stand on breaks, a fire burns its fuel). Beacon marks buried treasure; ImpactEffect hurts a ship's hull by
+// what it runs into.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -831,6 +832,25 @@ public class Ship : MonoBehaviour
     private void CustomFixedUpdate(float fixedDeltaTime) { }
 
     private Vector3 GetSailForce(float sailSize, float dt) => transform.forward * (sailSize * m_sailForceFactor);
+}
+
+/// <summary>What a ship's hull does when it runs into rocks or the ground: it takes m_damages from
+/// m_minVelocity on, all of them at m_maxVelocity.</summary>
+public class ImpactEffect : MonoBehaviour
+{
+    public HitData.DamageTypes m_damages;
+    public float m_minVelocity;
+    public float m_maxVelocity;
+    public bool m_damageToSelf;
+
+    public void OnCollisionEnter(Collision info)
+    {
+        float speed = info.relativeVelocity.magnitude;
+        if (!m_damageToSelf || speed < m_minVelocity) return;
+        var hit = new HitData { m_point = info.contacts[0].point, m_dir = -info.relativeVelocity.normalized, m_hitType = HitData.HitType.Impact, m_damage = m_damages.Clone() };
+        hit.m_damage.Modify(m_maxVelocity > m_minVelocity ? Mathf.Clamp01((speed - m_minVelocity) / (m_maxVelocity - m_minVelocity)) : 1f);
+        GetComponent<IDestructible>()?.Damage(hit);
+    }
 }
 
 /// <summary>A cart that a character pulls: the more it carries, the heavier it is.</summary>

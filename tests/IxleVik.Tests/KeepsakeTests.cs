@@ -212,10 +212,12 @@ namespace IxleVik.Tests
             var profile = global::Game.instance.GetPlayerProfile();
             var env = EnvMan.instance;
             float time = env.m_debugTime;
+            var weathers = env.m_environments;
             WithCheats(() =>
             {
                 try
                 {
+                    env.m_environments = weathers.GetRange(0, 1);         // clear: no one lies down wet from the rain
                     Wear("Bedroll");
                     env.m_debugTimeOfDay = true;
                     env.m_debugTime = 0.5f;                 // noon
@@ -224,6 +226,7 @@ namespace IxleVik.Tests
 
                     env.m_debugTime = 0.9f;                 // night
                     Host.Game.Run("wait 0.1");
+                    p.GetSEMan().RemoveStatusEffect(SEMan.s_statusEffectWet);
                     Host.Game.Run("press N");
                     Assert.True(p.IsAttached());
                     Assert.True(p.IsSleeping());
@@ -234,6 +237,7 @@ namespace IxleVik.Tests
                 {
                     env.m_debugTimeOfDay = false;
                     env.m_debugTime = time;
+                    env.m_environments = weathers;
                     p.AttachStop();
                     profile.ClearCustomSpawnPoint();
                     Host.Game.Run("wait 0.6");              // the bedroll is put away

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine (namespace UnityEngine): rigidbodies, colliders and physics queries.
-// The physics step only carries each non-kinematic rigidbody by its velocity; nothing collides or falls. The queries
+// The physics step only carries each non-kinematic rigidbody by its velocity; nothing falls or pushes back, but the
+// body's scripts get OnCollisionEnter when one of its colliders comes to touch another solid one. The queries
 // are answered only as far as that is trivial: every enabled collider on an active object counts as its world-space
 // bounding box, and a query hits what it touches (layers and triggers filtered as asked). Nothing else is found.
 using System;
@@ -33,6 +34,23 @@ namespace UnityEngine
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         /// <summary>The velocity of a point of the body: the linear velocity plus the spin about the body's position.</summary>
         public Vector3 GetPointVelocity(Vector3 worldPoint) => m_Velocity + Vector3.Cross(angularVelocity, worldPoint - position);
+        /// <summary>The solid colliders the body's own touched after the last step.</summary>
+        internal HashSet<Collider> m_Touching = new HashSet<Collider>();
+    }
+
+    /// <summary>Where two colliders touch.</summary>
+    public struct ContactPoint
+    {
+        public Vector3 point { get; internal set; }
+        public Collider otherCollider { get; internal set; }
+    }
+
+    /// <summary>A body coming to touch a collider: the other collider, where, and how fast they met.</summary>
+    public class Collision
+    {
+        public Collider collider { get; internal set; }
+        public Vector3 relativeVelocity { get; internal set; }
+        public ContactPoint[] contacts { get; internal set; }
     }
 
     public class PhysicsMaterial : Object
@@ -141,11 +159,27 @@ namespace UnityEngine
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
 
-        /// <summary>One physics step: each non-kinematic rigidbody moves by its velocity.</summary>
+        /// <summary>One physics step: each non-kinematic rigidbody moves by its velocity, and its scripts get
+        /// OnCollisionEnter for each solid collider one of its own has come to touch.</summary>
         public static void Simulate(float step)
         {
+            var all = Collider.Live().Where(c => !c.isTrigger).Select(c => (c, body: c.attachedRigidbody, box: c.bounds)).ToArray();
             foreach (Rigidbody b in Rigidbody.Live())
-                if (!b.isKinematic) b.position += b.velocity * step;
+            {
+                if (b.isKinematic) continue;
+                b.position += b.velocity * step;
+                Bounds[] own = all.Where(o => o.body == b).Select(o => o.c.bounds).ToArray();
+                var touching = new HashSet<Collider>(all.Where(o => o.body != b && own.Any(box => box.Intersects(o.box))).Select(o => o.c));
+                foreach (Collider o in touching.Where(o => !b.m_Touching.Contains(o)).ToArray())
+                {
+                    var hit = new Collision { collider = o, relativeVelocity = b.velocity - (o.attachedRigidbody?.velocity ?? Vector3.zero),
+                        contacts = new[] { new ContactPoint { point = o.ClosestPoint(b.position), otherCollider = o } } };
+                    foreach (MonoBehaviour s in b.GetComponents<MonoBehaviour>())
+                        Lifecycle.Call(s, s.GetType().GetMethod("OnCollisionEnter", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
+                            | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(Collision) }, null), new object[] { hit });
+                }
+                b.m_Touching = touching;
+            }
         }
 
         private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
