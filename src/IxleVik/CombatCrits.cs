@@ -329,7 +329,7 @@ namespace IxleVik
                 // lastCrit.
                 if (Alerted(__instance))
                 {
-                    dmgMul *= critMul;
+                    dmgMul *= critMul * TalismanEffects.Backstab(__instance, hit);
                     lastCrit[id] = Time.time;
                     Critical(__instance, hit);
                 }
@@ -348,7 +348,7 @@ namespace IxleVik
             s == Skills.SkillType.Axes || s == Skills.SkillType.Unarmed || s == Skills.SkillType.Pickaxes;
 
         /// Behind = the attacker stands within BackstabAngle of the enemy's back (180° would be straight behind).
-        static bool Behind(Character target, Character attacker)
+        internal static bool Behind(Character target, Character attacker)
         {
             Vector3 toMe = attacker.transform.position - target.transform.position; toMe.y = 0;
             Vector3 facing = target.transform.forward; facing.y = 0;

@@ -218,6 +218,9 @@ namespace IxleVik
         private float _until;
         private float _restyleAt;
 
+        /// <summary>The player whose summon or reborn body this is.</summary>
+        public Player Owner => _owner;
+
         public void Init(Player owner, float life)
         {
             _owner = owner;

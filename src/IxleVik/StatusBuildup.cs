@@ -44,6 +44,8 @@ namespace IxleVik
         public static float PlayerBleedUntil, PlayerPoisonUntil, PlayerRotUntil, PlayerBurnUntil, PlayerShockUntil, PlayerBanishUntil;
         private static readonly AccessTools.FieldRef<Humanoid, bool> Secondary = RhSafe.FieldRef<Humanoid, bool>("m_currentAttackIsSecondary", "IxleVik\\StatusBuildup.cs", 202);
         private static bool inProc;
+        /// <summary>True while a proc's (or a talisman's) own hits land.</summary>
+        internal static bool Proccing => inProc;
 
         // === Innate and infused buildup ===
         public const string AffinityKey = "IxleVik.Affinity";

@@ -540,7 +540,7 @@ namespace IxleVik
         /// "Bows", "Shields", "Power stance" or "Sacred seals", give an empty array. An empty array
         /// disables the skill filter rather than matching nothing.
         /// </summary>
-        static Skills.SkillType[] WorksSkills(string works)
+        internal static Skills.SkillType[] WorksSkills(string works)
         {
             switch (works)
             {

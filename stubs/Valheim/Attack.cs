@@ -40,6 +40,7 @@ public class Attack
     public float m_drawDurationMin;
     public string m_drawAnimationState = "";
     public bool m_requiresReload;
+    public float m_reloadTime = 2f;
     public float m_attackStamina = 20f;
     public float m_attackEitr;
     public float m_attackHealthPercentage;
@@ -93,6 +94,7 @@ public class Attack
         m_weapon = weapon;
         float stamina = GetAttackStamina();
         float eitr = GetAttackEitr();
+        float health = GetAttackHealth();
         if (character is Player player)
         {
             if (stamina > 0f && !player.HaveStamina(stamina + 0.1f))
@@ -107,6 +109,7 @@ public class Attack
             }
             player.UseStamina(stamina);
             player.UseEitr(eitr);
+            if (health > 0f) player.SetHealth(player.GetHealth() - health);    // blood magic
         }
         character.AddNoise(m_attackStartNoise);
         m_startEffect.Create(character.transform.position, character.transform.rotation, character.transform, 1f, -1, character.GetZDOID());
@@ -123,6 +126,9 @@ public class Attack
     }
 
     private float GetAttackEitr() => m_attackEitr;
+
+    /// <summary>The health a blood magic attack takes: its share of the attacker's max health.</summary>
+    private float GetAttackHealth() => m_attackHealthPercentage / 100f * m_character.GetMaxHealth();
 
     /// <summary>The eitr this attack would cost that character with that weapon.</summary>
     public float GetAttackEitr(Humanoid character, ItemDrop.ItemData weapon)

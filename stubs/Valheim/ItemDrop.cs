@@ -224,6 +224,9 @@ public class ItemDrop : MonoBehaviour
 
         public HitData.DamageTypes GetDamage() => GetDamage(m_quality, m_worldLevel);
 
+        /// <summary>How long a weapon that needs reloading takes to reload.</summary>
+        public float GetWeaponLoadingTime() => m_shared.m_attack.m_reloadTime;
+
         /// <summary>The base damage, plus the per-level damage for each quality above the first.</summary>
         public HitData.DamageTypes GetDamage(int quality, float worldLevel)
         {

@@ -525,6 +525,8 @@ public class Player : Humanoid
 
     public bool IsWeaponLoaded() => m_weaponLoaded;
 
+    private void SetWeaponLoaded(ItemDrop.ItemData weapon) { m_weaponLoaded = weapon != null; }
+
     private float GetDodgeStaminaUse() => m_dodgeStaminaUsage;
 
     /// <summary>A queued dodge starts when there is stamina for it; the dodge lasts a moment.</summary>

@@ -135,6 +135,7 @@ public class SEMan
     public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
     public static readonly int s_statusEffectCold = "Cold".GetStableHashCode();
     public static readonly int s_statusEffectFreezing = "Freezing".GetStableHashCode();
+    public static readonly int s_statusEffectPoison = "Poison".GetStableHashCode();
     public static readonly int s_statusEffectSpirit = "Spirit".GetStableHashCode();
     public static readonly int s_statusEffectTared = "Tared".GetStableHashCode();
 

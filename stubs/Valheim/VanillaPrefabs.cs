@@ -131,6 +131,7 @@ public static class VanillaPrefabs
         }
         object v;
         if (typeof(Component).IsAssignableFrom(field.FieldType)) v = go.AddComponent(GameType(value));
+        else if (field.FieldType == typeof(GameObject)) v = s_netPrefabs.Find(p => p.name == value) ?? throw new InvalidDataException("VanillaPrefabs.txt: no prefab " + value);
         else if (field.FieldType.IsEnum) v = Enum.Parse(field.FieldType, value);
         else v = Convert.ChangeType(value, field.FieldType, System.Globalization.CultureInfo.InvariantCulture);
         field.SetValue(target, v);

@@ -261,6 +261,7 @@ public class Projectile : MonoBehaviour, IProjectile
     public GameObject m_spawnOnHit;
     public float m_spawnOnHitChance = 1f;
     public ItemDrop.ItemData m_spawnItem;
+    public bool m_respawnItemOnHit = true;
 
     private Character m_owner;
     private Vector3 m_vel;
@@ -278,7 +279,7 @@ public class Projectile : MonoBehaviour, IProjectile
         m_originalHitData = hitData;
         m_weapon = item;
         m_ammo = ammo;
-        if (item != null) m_spawnItem = item.Clone();
+        if (item != null && m_respawnItemOnHit) m_spawnItem = item.Clone();
         if (velocity.sqrMagnitude > 0f) transform.rotation = Quaternion.LookRotation(velocity);
     }
 

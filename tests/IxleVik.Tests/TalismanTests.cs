@@ -41,6 +41,36 @@ namespace IxleVik.Tests
             finally { UnityEngine.Object.Destroy(greydwarf.gameObject); }
         });
 
+        /// <summary>
+        /// A skeleton 1.5 m in front for the job: it has no mind (it neither moves nor strikes), 1000 health and a
+        /// body that arrows strike; gone after it.
+        /// </summary>
+        private static void WithSkeleton(Action<Character> job) => Cheating(() =>
+        {
+            var skeleton = Play.Spawn("Skeleton");
+            skeleton.gameObject.AddComponent<CapsuleCollider>();
+            skeleton.SetMaxHealth(1000f);
+            skeleton.SetHealth(1000f);
+            try { job(skeleton); }
+            finally { Play.Remove(skeleton); }
+        });
+
+        /// <summary>
+        /// The health the player's blow took from the creature, dealt with no skill in the weapon (so the skill adds
+        /// no random share); the skill is back as it was after.
+        /// </summary>
+        private static float Blow(Character target, Skills.SkillType skill, Action blow)
+        {
+            var p = Player.m_localPlayer;
+            var skills = p.GetSkills();
+            float level = skills.GetSkillLevel(skill), health = target.GetHealth();
+            skills.CheatResetSkill(skill.ToString());
+            p.AddStamina(p.GetMaxStamina());
+            try { blow(); }
+            finally { skills.CheatResetSkill(skill.ToString()); skills.CheatRaiseSkill(skill.ToString(), level, false); }
+            return health - target.GetHealth();
+        }
+
         private static void Wear(string talisman)
         {
             Host.Game.Run("rs_talisman give " + talisman);
@@ -54,6 +84,7 @@ namespace IxleVik.Tests
             var p = Player.m_localPlayer;
             float Sneak()
             {
+                p.AddStamina(p.GetMaxStamina());        // full: no regen comes in before the drain starts
                 Host.Game.Run("press LeftControl");     // crouch: sneaking drains stamina every frame
                 float before = p.GetStamina();
                 Host.Game.Run("wait 1");
@@ -169,6 +200,150 @@ namespace IxleVik.Tests
                 Play.Drop(sword);
                 p.SetHealth(p.GetMaxHealth());
             }
+        }
+
+        /// <summary>Damage dealt: a mace's fully charged heavy deals 15% more with the Troll Knuckle worn.</summary>
+        [Fact]
+        public void TrollKnuckle_AChargedMaceHeavyDealsFifteenPercentMore()
+        {
+            var mace = Play.Equip("MaceIron");
+            float Heavy(Character skeleton) => Blow(skeleton, Skills.SkillType.Clubs, () =>
+            {
+                HostLoop.SetKey(KeyCode.Mouse2, true);
+                Host.Game.Run("wait 1.5");             // held to the full charge
+                HostLoop.SetKey(KeyCode.Mouse2, false);
+                Host.Game.Run("wait 1");
+            });
+            try
+            {
+                WithSkeleton(skeleton =>
+                {
+                    float bare = Heavy(skeleton);
+                    Assert.True(bare > 1f);
+                    Wear("TrollKnuckle");
+                    Assert.Equal(bare * 1.15f, Heavy(skeleton), 2);
+                });
+            }
+            finally
+            {
+                HostLoop.SetKey(KeyCode.Mouse2, false);
+                Play.Drop(mace);
+            }
+        }
+
+        /// <summary>Damage taken: with Petrified Tissue worn the next hit deals half, the one after it (within 20 s) all.</summary>
+        [Fact]
+        public void PetrifiedTissue_TheNextHitTakenDealsHalf_OnceEveryTwentySeconds()
+        {
+            var p = Player.m_localPlayer;
+            WithSkeleton(skeleton =>
+            {
+                float Taken()
+                {
+                    p.SetHealth(p.GetMaxHealth());
+                    Play.Hit(skeleton, 10f);
+                    return p.GetMaxHealth() - p.GetHealth();
+                }
+                float bare = Taken();
+                Assert.True(bare > 1f);
+                Wear("PetrifiedTissue");
+                Assert.Equal(bare * 0.5f, Taken(), 3);
+                Assert.Equal(bare, Taken(), 3);
+            });
+            p.SetHealth(p.GetMaxHealth());
+        }
+
+        /// <summary>Perfect guard: a shield raised just before the blow costs its block's stamina, and none with the Stone Golem Heart worn.</summary>
+        [Fact]
+        public void GolemHeart_APerfectGuardWithAShieldGivesBackItsStamina()
+        {
+            var p = Player.m_localPlayer;
+            var shield = Play.Equip("ShieldWood");
+            float Guard(Character skeleton)
+            {
+                p.AddStamina(p.GetMaxStamina());
+                HostLoop.SetKey(KeyCode.Mouse1, true);
+                Host.Game.Run("wait 0.05");             // within the parry window
+                float before = p.GetStamina();
+                Play.Hit(skeleton, 5f, blockable: true);
+                float spent = before - p.GetStamina();
+                HostLoop.SetKey(KeyCode.Mouse1, false);
+                Host.Game.Run("wait 0.1");
+                return spent;
+            }
+            try
+            {
+                WithSkeleton(skeleton =>
+                {
+                    Assert.True(Guard(skeleton) > 1f);
+                    Wear("GolemHeart");
+                    Assert.Equal(0f, Guard(skeleton), 3);
+                });
+            }
+            finally
+            {
+                HostLoop.SetKey(KeyCode.Mouse1, false);
+                Play.Drop(shield);
+                p.SetHealth(p.GetMaxHealth());
+            }
+        }
+
+        /// <summary>Kill: the swing that kills a skeleton leaves the stamina it cost spent, and with Moder's Exultation worn refills it.</summary>
+        [Fact]
+        public void ModersExultation_AKillRefillsTheStamina()
+        {
+            var p = Player.m_localPlayer;
+            var sword = Play.Equip("SwordIron");
+            long runes = SoulsData.Runes, craftRunes = SoulsData.CraftRunes;
+            float Kill()
+            {
+                var skeleton = Play.Spawn("Skeleton");
+                skeleton.SetHealth(1f);
+                p.AddStamina(p.GetMaxStamina());
+                Host.Game.Run("press Mouse0");
+                Host.Game.Run("wait 0.8");
+                Assert.True(skeleton == null || skeleton.IsDead());
+                return p.GetMaxStamina() - p.GetStamina();
+            }
+            try
+            {
+                Cheating(() =>
+                {
+                    Assert.True(Kill() > 1f);
+                    Wear("ModerExultation");
+                    Assert.Equal(0f, Kill(), 3);
+                });
+            }
+            finally
+            {
+                Play.Drop(sword);
+                SoulsData.SpendRunes(Math.Max(0L, SoulsData.Runes - runes));     // the skeletons' runes
+                SoulsData.SpendCraftRunes(Math.Max(0L, SoulsData.CraftRunes - craftRunes));
+            }
+        }
+
+        /// <summary>Projectile: an arrow shot at a staggered skeleton deals a quarter more with the Skeleton Archer's Medallion worn.</summary>
+        [Fact]
+        public void SkeletonArcher_AnArrowOnAStaggeredEnemyDealsAQuarterMore()
+        {
+            var bow = Play.Equip("Bow");
+            float Shoot(Character skeleton) => Blow(skeleton, Skills.SkillType.Bows, () =>
+            {
+                skeleton.Stagger(Vector3.forward);
+                Host.Game.Run("press Mouse0");
+                Host.Game.Run("wait 1");
+            });
+            try
+            {
+                WithSkeleton(skeleton =>
+                {
+                    float bare = Shoot(skeleton);
+                    Assert.True(bare > 1f);
+                    Wear("SkeletonArcher");
+                    Assert.Equal(bare * 1.25f, Shoot(skeleton), 2);
+                });
+            }
+            finally { Play.Drop(bow); }
         }
     }
 }
