@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
@@ -47,9 +48,11 @@ namespace IxleVik
         // heavy, and Yagluth's Exultation's health to win back.
         private static float pactBank, spiteBank, wingBank, yagluthBank;
         // What the frames saw: when the sprint began and was last seen, when a light attack was
-        // last seen, the attack under way, and the hand that struck last (Hexen and Krigen).
+        // last seen, the attack under way, whether it had come down from a jump, and the hand that
+        // struck last (Hexen and Krigen).
         private static float sprintFrom = -999f, sprintSeen = -999f, lightSeen = -999f;
         private static AttackKind? seenKind;
+        private static bool landed;
         private static int lastHand;
         // The hit that is a backstab, the projectile whose hit lands now, the hit the player
         // takes now.
@@ -416,13 +419,14 @@ namespace IxleVik
         /// <summary>
         /// Stamina a roll or backstep costs. Deer Hide: -12%; Asksvin Tail: -40% within 1 s of
         /// being hit, once every 10 s; Jade Scale: a roll within 2 s of a perfect guard is free.
-        /// The savings multiply. It is also where a dodge starts: Bjorn's Claw's run ends, a
-        /// backstep arms Mistwalker, a roll after a kill gets Moder's Exultation's i-frames and a
+        /// The savings multiply. It is also where a dodge starts: a backstep arms Mistwalker, a roll after a kill gets Moder's Exultation's i-frames and a
         /// roll right after an attack Brenna's Ember's free roll attack.
         /// </summary>
         public static float DodgeCost(float cost)
         {
+            // The local player's own roll or backstep (fighters dodge through here too).
             var s = Engine();
+            bool roll = s != null && s.State == StateKind.Act && s.Act.Id.IsRollLike;
             bool backstep = s != null && s.State == StateKind.Act && s.Act.Id.Tag == CaldeNia.Sim.ActionTag.Backstep;
             if (Talismans.Has(Talismans.DeerHide)) cost *= 0.88f;
             if (Talismans.Has(Talismans.AsksvinTail) && Time.time - hitTakenAt <= 1f && Time.time - asksvinAt >= 10f)
@@ -430,11 +434,13 @@ namespace IxleVik
                 asksvinAt = Time.time;
                 cost *= 0.6f;
             }
-            if (!backstep && Talismans.Has(Talismans.JadeScale) && Since("guard") <= 2f && Take(Talismans.JadeScale) > 0) cost = 0f;
-            runs.Remove((Talismans.BjornClaw, 0));
+            if (roll && Talismans.Has(Talismans.JadeScale) && Since("guard") <= 2f && Take(Talismans.JadeScale) > 0) cost = 0f;
             if (backstep && Talismans.Has(Talismans.Mistwalker)) Stack(Talismans.Mistwalker, 1, 1);
-            stacks[Talismans.ModerExultation] = !backstep && Since("kill") <= 3f ? 1 : 0;
-            stacks[Talismans.BrennaEmber] = !backstep && Since("attack") <= 0.5f ? 1 : 0;
+            if (roll || backstep)
+            {
+                stacks[Talismans.ModerExultation] = roll && Since("kill") <= 3f ? 1 : 0;
+                stacks[Talismans.BrennaEmber] = roll && Since("attack") <= 0.5f ? 1 : 0;
+            }
             // Kept for Wraith Step, which can give this roll's stamina back once.
             lastRollCost = cost;
             rollRefunded = false;
@@ -522,14 +528,8 @@ namespace IxleVik
                 dmg *= 1.15f;
                 MarkOn(Talismans.DeathsquitoNeedle, target);
             }
-            if (Talismans.Has(Talismans.UlvPack))
-            {
-                int hunters = 0;
-                foreach (var c in EnemiesNear(p.transform.position, 8f))
-                    if (c.GetBaseAI()?.GetTargetCreature() == p) hunters++;
-                dmg *= 1f + 0.05f * Mathf.Min(4, hunters);
-            }
-            MarkOn(Talismans.NorthernVengeance, target);
+            if (Talismans.Has(Talismans.UlvPack)) dmg *= 1f + 0.05f * Mathf.Min(4, EnemiesNear(p.transform.position, 8f).Count(c => c.GetBaseAI()?.GetTargetCreature() == p));
+            if (Talismans.Has(Talismans.NorthernVengeance)) MarkOn(Talismans.NorthernVengeance, target);
 
             // Runs of hits and what the moments before this hit armed.
             if (Talismans.Has(Talismans.BloodgoldInsignia) && Streak(Talismans.BloodgoldInsignia, target.GetInstanceID(), 3f) % 4 == 0) dmg *= 1.5f;
@@ -561,7 +561,7 @@ namespace IxleVik
             if (Doing(Talismans.TrollSpite, skill, kind)) { flat += spiteBank; spiteBank = 0f; }
             if (Doing(Talismans.ModerWing, skill, kind)) { flat += wingBank; wingBank = 0f; }
             if (Doing(Talismans.SilverWolf, skill, kind)
-                && EnemyCount(p.transform.position, (p.GetCurrentWeapon()?.m_shared.m_attack.m_attackRange ?? 2f) + 1f) >= 3) dmg *= 1.2f;
+                && EnemiesNear(p.transform.position, (p.GetCurrentWeapon()?.m_shared.m_attack.m_attackRange ?? 2f) + 1f).Count() >= 3) dmg *= 1.2f;
 
             // Staffs (not seals), bows, crossbows and thrown spears.
             bool staff = skill is Skills.SkillType.ElementalMagic or Skills.SkillType.BloodMagic && !SealStrike.IsSeal(p.GetCurrentWeapon());
@@ -624,12 +624,13 @@ namespace IxleVik
             {
                 Vector3 line = target.transform.position - p.transform.position;
                 line.y = 0f;
-                foreach (var c in EnemiesNear(target.transform.position + line.normalized * 1.5f, 1.5f))
-                    if (c != target) { Strike(c, damage, 0.5f); break; }
+                if (Nearest(target.transform.position + line.normalized * 1.5f, 1.5f, target) is { } behind) Strike(behind, damage, 0.5f);
             }
-            if (Talismans.Has(Talismans.ThunderbloodHeart) && damage.m_lightning > 0f && Ready(Talismans.ThunderbloodHeart, 0.5f))
-                foreach (var c in EnemiesNear(target.transform.position, 4f))
-                    if (c != target) { Strike(c, new HitData.DamageTypes { m_lightning = damage.m_lightning }, 0.25f); break; }
+            if (Talismans.Has(Talismans.ThunderbloodHeart) && damage.m_lightning > 0f && Nearest(target.transform.position, 4f, target) is { } arc
+                && Ready(Talismans.ThunderbloodHeart, 0.5f))
+                Strike(arc, new HitData.DamageTypes { m_lightning = damage.m_lightning }, 0.25f);
+            // Royal Jelly: a guard counter that lands heals, once an attack.
+            if (Doing(Talismans.RoyalJelly, skill, kind) && Ready(Talismans.RoyalJelly, 1f)) p.Heal(0.03f * p.GetMaxHealth());
         }
 
         /// <summary>
@@ -775,8 +776,9 @@ namespace IxleVik
 
         /// <summary>
         /// Each frame: what the player is doing now, for the talismans whose moment is a change in
-        /// it: a sprint (Zil's Torch, and Lox Stampede while it lasts), a roll (Burial Candle), a
-        /// crouch (Wraith's Veil), a feint (Haldor's Dice) and a heavy after a light (Dyrnwyn).
+        /// it: a sprint (Zil's Torch, and Lox Stampede while it lasts), a roll (Burial Candle,
+        /// Bjorn's Claw), a jump attack's landing (Elder's Rootbind), a crouch (Wraith's Veil), a
+        /// feint (Haldor's Dice) and a heavy after a light (Dyrnwyn).
         /// </summary>
         private static void Tick(Player p)
         {
@@ -784,7 +786,16 @@ namespace IxleVik
             var kind = Kind();
             float t = Time.time;
             if (kind != null) Mark("attack");
-            if (s != null ? s.State == StateKind.Act && s.Act.Id.IsRollLike : p.InDodge()) Mark("roll");
+            if (s != null ? s.State == StateKind.Act && s.Act.Id.IsRollLike : p.InDodge())
+            {
+                Mark("roll");
+                runs.Remove((Talismans.BjornClaw, 0));
+            }
+            // Elder's Rootbind: a jump attack coming down slows the enemies around.
+            bool landing = kind is { } jump && Listed(Talismans.ElderRootbind, jump) && (s != null ? s.State == StateKind.Act : p.IsOnGround());
+            if (landing && !landed && Talismans.Has(Talismans.ElderRootbind))
+                foreach (var c in EnemiesNear(p.transform.position, 3f)) Slow.Apply(c, 0.75f, 2f, "Elder's Rootbind");
+            landed = landing;
             if (kind == null && (s?.Crouching ?? p.IsCrouching()) && Talismans.Has(Talismans.WraithVeil)) Stack(Talismans.WraithVeil, 1, 1);
             if (kind == null && (s != null ? s.Sprinting : p.IsRunning() && p.GetMoveDir().sqrMagnitude > 0f))
             {
@@ -824,9 +835,14 @@ namespace IxleVik
         [HarmonyPatch(typeof(Character), "RPC_Damage")]
         private static class HitPatch
         {
-            private static void Prefix(Character __instance, HitData hit) => taking = __instance == Player.m_localPlayer ? hit : null;
+            // A hit that a talisman throws back while this one lands keeps this one's place.
+            private static void Prefix(Character __instance, HitData hit, out HitData __state)
+            {
+                __state = taking;
+                taking = __instance == Player.m_localPlayer ? hit : null;
+            }
 
-            private static void Finalizer() => taking = null;
+            private static void Finalizer(HitData __state) => taking = __state;
         }
 
         [HarmonyPatch(typeof(Character), nameof(Character.ApplyDamage))]
@@ -1196,12 +1212,9 @@ namespace IxleVik
                     yield return c;
         }
 
-        private static int EnemyCount(Vector3 at, float radius)
-        {
-            int n = 0;
-            foreach (var c in EnemiesNear(at, radius)) n++;
-            return n;
-        }
+        // The enemy nearest the point within the radius, other than `not`.
+        private static Character Nearest(Vector3 at, float radius, Character not) =>
+            EnemiesNear(at, radius).Where(c => c != not).OrderBy(c => Vector3.Distance(c.transform.position, at)).FirstOrDefault();
 
         // A talisman's own blow: a share of the damage, as the player's, that builds no status
         // and wakes no talisman.
