@@ -381,6 +381,7 @@ namespace IxleVik.Tests
                 Character foe = null;
                 try
                 {
+                    UnityEngine.Random.InitState(1);        // the brain's rolls, whatever the tests before rolled
                     Host.Game.Run("rs_mimic 10");
                     mimic = Player.GetAllPlayers().Single(p => Fighters.Is(p));
                     foe = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), mimic.transform.position + mimic.transform.forward * 1.5f, Quaternion.identity).GetComponent<Character>();
