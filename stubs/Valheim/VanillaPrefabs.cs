@@ -133,6 +133,7 @@ public static class VanillaPrefabs
         }
         object v;
         if (typeof(Component).IsAssignableFrom(field.FieldType)) v = go.AddComponent(GameType(value));
+        else if (field.FieldType == typeof(GameObject)) v = s_netPrefabs.Find(p => p.name == value) ?? throw new InvalidDataException("VanillaPrefabs.txt: no prefab " + value);
         else if (field.FieldType.IsEnum) v = Enum.Parse(field.FieldType, value);
         else if (field.FieldType == typeof(Piece.Requirement[]))      // item:amount,item:amount
             v = value.Split(',').Select(r => r.Split(':')).Select(r => new Piece.Requirement
