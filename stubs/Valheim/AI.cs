@@ -1,6 +1,7 @@
 // Stand-in for the game's creature behaviour: BaseAI (who is an enemy, alerts, moving), MonsterAI (hunts the
-// closest enemy and attacks it, eats, follows, sleeps), AnimalAI (flees), Tameable (feeding and taming),
-// Procreation, Growup, EggGrow, Sadle (riding), CharacterDrop and DropTable (loot), and Valkyrie.
+// closest enemy and attacks it with its weapon once each attack interval, eats, follows, sleeps), AnimalAI (flees),
+// Tameable (feeding and taming), Procreation, Growup, EggGrow, Sadle (riding), CharacterDrop and DropTable (loot), and
+// Valkyrie.
 // Plain: small obvious steps each update, on this machine.
 using System.Collections.Generic;
 using UnityEngine;
@@ -136,12 +137,14 @@ public class MonsterAI : BaseAI
     private bool m_despawnInDay;
     private bool m_eventCreature;
     private float m_consumeSearchTimer;
+    private float m_timeSinceAttacking = 999f;
 
     protected override bool UpdateAI(float dt)
     {
         if (!base.UpdateAI(dt) || m_sleeping) return false;
         Humanoid humanoid = m_character as Humanoid;
         UpdateTarget(humanoid, dt, out bool canHearTarget, out bool canSeeTarget);
+        m_timeSinceAttacking += dt;
         if (m_tamable != null && m_tamable.IsHungry()) UpdateConsumeItem(dt);
         if (m_targetCreature != null)
         {
@@ -149,11 +152,12 @@ public class MonsterAI : BaseAI
             float reach = 1.5f;
             ItemDrop.ItemData weapon = humanoid != null ? humanoid.GetCurrentWeapon() : null;
             if (weapon != null) reach = weapon.m_shared.m_attack.m_attackRange;
-            if (MoveTo(dt, m_targetCreature.transform.position, reach + m_targetCreature.GetRadius(), true) && humanoid != null)
+            if (MoveTo(dt, m_targetCreature.transform.position, reach, true) && humanoid != null)
             {
                 transform.rotation = Quaternion.LookRotation(new Vector3(m_targetCreature.transform.position.x - transform.position.x, 0f,
                     m_targetCreature.transform.position.z - transform.position.z).normalized + transform.forward * 0.001f);
-                humanoid.StartAttack(m_targetCreature, false);
+                if (weapon != null && m_timeSinceAttacking >= weapon.m_shared.m_aiAttackInterval && humanoid.StartAttack(m_targetCreature, false))
+                    m_timeSinceAttacking = 0f;
             }
             return true;
         }

@@ -1,6 +1,7 @@
 // Stand-in for the game's Attack: one swing, shot or cast of a weapon, as the weapon's data describes it.
 // Plain: Start pays the stamina and eitr; after a moment the attack triggers and strikes (melee: the
-// characters in reach in front; area: all around; projectile: one is launched); then it is done.
+// characters in reach in front; area: all around; projectile: one is launched, and a thrown weapon leaves the hand);
+// then it is done.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -165,6 +166,19 @@ public class Attack
                 ProjectileAttackTriggered();
                 break;
         }
+        if (m_consumeItem) ConsumeItem();
+    }
+
+    /// <summary>The weapon used up by the attack: one off its stack, or the last one out of the inventory.</summary>
+    private void ConsumeItem()
+    {
+        if (m_weapon.m_shared.m_maxStackSize > 1 && m_weapon.m_stack > 1)
+        {
+            m_weapon.m_stack--;
+            return;
+        }
+        m_character.UnequipItem(m_weapon, false);
+        m_character.GetInventory().RemoveItem(m_weapon);
     }
 
     /// <summary>Strikes every character within reach in front of the attacker.</summary>

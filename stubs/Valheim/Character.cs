@@ -1,6 +1,6 @@
 // Stand-in for the game's Character: the base of every creature and of the player (health, damage,
-// stagger, movement values, skills and status effects). Plain: state in fields; damage lowers health and
-// kills at 0, heal raises it. Motion and animation only hold their values.
+// stagger, movement values, skills and status effects). Plain: state in fields; damage, scaled by the world's
+// difficulty, lowers health and kills at 0, heal raises it. Motion and animation only hold their values.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -8,7 +8,7 @@ public class Character : MonoBehaviour, IDestructible
 {
     public enum Faction
     {
-        Players, AnimalsVeg, ForestMonsters, Undead, TrainingDummy,
+        Players, AnimalsVeg, ForestMonsters, Undead, PlainsMonsters, Boss, TrainingDummy,
     }
 
     private static readonly List<Character> s_characters = new List<Character>();
@@ -98,6 +98,16 @@ public class Character : MonoBehaviour, IDestructible
         m_seman = new SEMan(this, m_nview);
         m_maxHealth = m_health;
         m_currentHealth = m_health;
+        // The world's enemy speed and size.
+        if (!IsPlayer() && Game.m_enemySpeedSize != 1f)
+        {
+            transform.localScale *= Game.m_enemySpeedSize;
+            m_walkSpeed *= Game.m_enemySpeedSize;
+            m_speed *= Game.m_enemySpeedSize;
+            m_runSpeed *= Game.m_enemySpeedSize;
+            m_crouchSpeed *= Game.m_enemySpeedSize;
+            m_swimSpeed *= Game.m_enemySpeedSize;
+        }
     }
 
     protected virtual void OnDestroy()
@@ -115,6 +125,8 @@ public class Character : MonoBehaviour, IDestructible
             m_staggerTimer -= dt;
             if (m_staggerTimer <= 0f) m_staggering = false;
         }
+        // The stagger damage taken fades, a full stagger's worth in 5 s.
+        m_staggerDamage = Mathf.Max(0f, m_staggerDamage - GetMaxHealth() * m_staggerDamageFactor / 5f * dt);
         m_seman.Update(dt);
         UpdateSwimming(dt);
         UpdateLava(dt);
@@ -211,6 +223,18 @@ public class Character : MonoBehaviour, IDestructible
         if (m_dead || hit == null) return;
         Character attacker = hit.GetAttacker();
         if (hit.m_dodgeable && IsDodgeInvincible()) return;
+        // The world's difficulty: a creature takes less with more players near, a player's hit and a creature's are scaled
+        // by the world's damage rates.
+        if (Game.instance != null)
+        {
+            if (!IsPlayer()) hit.ApplyModifier(Game.instance.GetDifficultyDamageScaleEnemy(transform.position));
+            if (attacker != null && !attacker.IsPlayer())
+            {
+                hit.ApplyModifier(Game.instance.GetDifficultyDamageScalePlayer(transform.position));
+                hit.ApplyModifier(Game.m_enemyDamageRate);
+            }
+            else if (attacker != null && !IsPlayer()) hit.ApplyModifier(Game.m_playerDamageRate);
+        }
         // A block takes off what it can; what is left of the hit still lands.
         if (hit.m_blockable && IsBlocking() && BlockAttack(hit, attacker) && hit.GetTotalDamage() <= 0f) return;
         hit.ApplyResistance(m_damageModifiers);
@@ -354,9 +378,12 @@ public class Character : MonoBehaviour, IDestructible
 
     public void Jump(bool force = false)
     {
-        if (!force && !IsOnGround()) return;
+        if (!force && !IsOnGround() || !OnJump()) return;
         ForceJump(Vector3.up * m_jumpForce + m_moveDir * m_jumpForceForward);
     }
+
+    /// <summary>What a jump costs, paid as it starts; false when it can't be paid.</summary>
+    protected virtual bool OnJump() => true;
 
     protected void OnAutoJump() { }
 
@@ -408,8 +435,10 @@ public class Character : MonoBehaviour, IDestructible
         return skills != null ? skills.GetSkillLevel(skill) : 0f;
     }
 
+    /// <summary>How well a hit lands: by the skill, and for a creature without skills 0.87 to 1.</summary>
     public float GetRandomSkillFactor(Skills.SkillType skill)
     {
+        if (GetSkills() == null) return Mathf.Sqrt(Random.Range(0.75f, 1f));
         float factor = GetSkillFactor(skill);
         return Mathf.Lerp(0.4f + factor * 0.6f, 1f, Random.Range(0f, 1f) * factor);
     }

@@ -1,7 +1,8 @@
 // Stand-in for the game's Humanoid: a character with an inventory, equipment slots and attacks.
 // Plain: EquipItem/UnequipItem set the slots, UseItem equips or consumes, StartAttack runs an Attack,
 // and a blocking character takes a blockable hit on its shield (or weapon): what the block power leaves still lands,
-// and a guard raised within a quarter second parries the hit.
+// and a guard raised within a quarter second parries the hit; out of stamina the hit goes through. A creature takes up
+// its own attacks (its default items) when it starts.
 using UnityEngine;
 
 public class Humanoid : Character
@@ -37,6 +38,22 @@ public class Humanoid : Character
     {
         base.Awake();
         m_visEquipment = GetComponent<VisEquipment>();
+    }
+
+    protected virtual void Start()
+    {
+        if (!IsPlayer()) GiveDefaultItems();
+    }
+
+    /// <summary>Each default item goes into the inventory and is equipped.</summary>
+    protected void GiveDefaultItems()
+    {
+        foreach (GameObject prefab in m_defaultItems)
+        {
+            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            if (m_inventory.AddItem(item)) EquipItem(item, false);
+        }
     }
 
     public override void CustomFixedUpdate(float dt)
@@ -85,7 +102,10 @@ public class Humanoid : Character
 
     public override bool IsBlocking() => m_blocking && !InAttack() && !m_staggering;
 
-    /// <summary>A blocked hit is taken off the shield's block power; true when there was something to block with.</summary>
+    /// <summary>
+    /// A blocked hit is taken off the shield's block power; true when there was something to block with. A player left
+    /// without stamina by the block takes the hit whole.
+    /// </summary>
     protected override bool BlockAttack(HitData hit, Character attacker)
     {
         ItemDrop.ItemData blocker = GetCurrentBlocker();
@@ -97,6 +117,7 @@ public class Humanoid : Character
             float use = 10f;
             m_seman.ModifyBlockStaminaUsage(10f, ref use);
             player.UseStamina(use);
+            if (!player.HaveStamina()) return true;
         }
         if (m_blockTimer < 0.25f)
         {

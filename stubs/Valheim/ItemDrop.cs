@@ -127,6 +127,7 @@ public class ItemDrop : MonoBehaviour
             public float m_attackForce;
             public string m_ammoType = "";
             public float m_timedBlockBonus = 1.5f;
+            public float m_aiAttackInterval = 2f;
             public AnimationState m_animationState;
             public bool m_isDrink;
             public bool m_teleportable = true;
@@ -200,7 +201,7 @@ public class ItemDrop : MonoBehaviour
 
         public float GetNonStackedWeight() => m_shared.m_weight;
 
-        public float GetWeight(int stackOverride = -1) => GetNonStackedWeight() * (stackOverride >= 0 ? stackOverride : m_stack);
+        public float GetWeight(int stackOverride = -1) => m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
 
         public float GetMaxDurability() => GetMaxDurability(m_quality);
 

@@ -1,6 +1,7 @@
 // Stand-in for the game's Player: the humanoid a person plays (stamina, eitr, food, controls, dodge,
 // crafting requirements, emotes, teleport) and the list of players. Plain: state in fields; controls set by
-// SetControls drive attacks, blocking, dodges and walking; food and regeneration tick each physics step.
+// SetControls drive attacks, blocking, dodges and walking; running and jumping cost stamina; food and regeneration
+// tick each physics step.
 using System.Collections.Generic;
 using SoftReferenceableAssets;
 using UnityEngine;
@@ -162,6 +163,7 @@ public class Player : Humanoid
         float dt = Time.fixedDeltaTime;
         UpdateStats(dt);
         UpdateFood(dt, false);
+        m_running = CheckRun(m_moveDir, dt);
         UpdateActionQueue(dt);
         PlayerAttackInput(dt);
         UpdateDodge(dt);
@@ -318,7 +320,7 @@ public class Player : Humanoid
         }
     }
 
-    /// <summary>Foods run down and end; the maximums follow what is eaten; health comes back while fed.</summary>
+    /// <summary>Foods run down and end; the maximums follow what is eaten; every 10 s health comes back by the foods' regen.</summary>
     private void UpdateFood(float dt, bool forceUpdate)
     {
         foreach (Food f in m_foods.ToArray())
@@ -332,12 +334,13 @@ public class Player : Humanoid
         m_maxEitr = eitr;
         if (m_stamina > m_maxStamina) m_stamina = m_maxStamina;
         if (m_eitr > m_maxEitr) m_eitr = m_maxEitr;
+        if (forceUpdate) return;
         m_foodRegenTimer += dt;
-        if (m_foodRegenTimer >= 10f || forceUpdate)
+        if (m_foodRegenTimer >= 10f)
         {
             m_foodRegenTimer = 0f;
             float regen = 0f;
-            foreach (Food f in m_foods) regen += f.m_health / 10f;
+            foreach (Food f in m_foods) regen += f.m_item.m_shared.m_foodRegen;
             float multiplier = 1f;
             m_seman.ModifyHealthRegen(ref multiplier);
             if (regen > 0f) Heal(regen * multiplier, false);
@@ -489,6 +492,33 @@ public class Player : Humanoid
         m_seman.ModifySneakStaminaUsage(dt * 2f, ref use);
         UseStamina(use);
         RaiseSkill(Skills.SkillType.Sneak, dt);
+    }
+
+    /// <summary>Running drains stamina (less with run skill) while moving; out of stamina the player stops running.</summary>
+    private bool CheckRun(Vector3 moveDir, float dt)
+    {
+        if (!m_running || moveDir.magnitude < 0.5f || IsCrouching()) return false;
+        bool had = HaveStamina();
+        float drain = m_runStaminaDrain * Mathf.Lerp(1f, 0.5f, GetSkillFactor(Skills.SkillType.Run)) * Game.m_moveStaminaRate;
+        m_seman.ModifyRunStaminaDrain(drain, ref drain, moveDir);
+        UseStamina(dt * drain);
+        if (HaveStamina()) return true;
+        if (had) Hud.instance?.StaminaBarEmptyFlash();
+        return false;
+    }
+
+    /// <summary>A jump costs stamina; without enough the player doesn't jump.</summary>
+    protected override bool OnJump()
+    {
+        float use = m_jumpStaminaUsage * Game.m_moveStaminaRate;
+        m_seman.ModifyJumpStaminaUsage(use, ref use);
+        if (!HaveStamina(use))
+        {
+            Hud.instance?.StaminaBarEmptyFlash();
+            return false;
+        }
+        UseStamina(use);
+        return true;
     }
 
     private float GetJogSpeedFactor() => 1f + GetEquipmentMovementModifier();

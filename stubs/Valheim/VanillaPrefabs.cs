@@ -1,7 +1,8 @@
 // Stand-in for the game's own prefabs (global namespace): makes the vanilla prefabs the mod looks up by name from
-// the data file VanillaPrefabs.txt (embedded in this assembly), once, when ZNetScene or ObjectDB is made. The
-// prefabs sit under an inactive root, so they never wake themselves; their copies (Instantiate) do. The player's
-// prefab gets the body the game's has: a skeleton of named bones and a renderer bound to it, no art.
+// the data file VanillaPrefabs.txt (embedded in this assembly), once, when ZNetScene or ObjectDB is made, with the
+// game's recipes listed there. The prefabs sit under an inactive root, so they never wake themselves; their copies
+// (Instantiate) do. The player's prefab gets the body the game's has: a skeleton of named bones and a renderer bound
+// to it, no art. Every item has one blank icon.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,7 +15,9 @@ public static class VanillaPrefabs
     private static readonly List<GameObject> s_items = new List<GameObject>();
     private static readonly List<GameObject> s_netPrefabs = new List<GameObject>();
     private static readonly List<GameObject> s_otherPrefabs = new List<GameObject>();
+    private static readonly List<Recipe> s_recipes = new List<Recipe>();
     private static GameObject s_root;
+    private static Sprite s_blankIcon;
 
     /// <summary>The item prefabs (ObjectDB's), made on first use.</summary>
     public static List<GameObject> Items { get { Create(); return s_items; } }
@@ -22,6 +25,8 @@ public static class VanillaPrefabs
     public static List<GameObject> NetPrefabs { get { Create(); return s_netPrefabs; } }
     /// <summary>The prefabs without a ZNetView (effects and sounds).</summary>
     public static List<GameObject> OtherPrefabs { get { Create(); return s_otherPrefabs; } }
+    /// <summary>The recipes (ObjectDB's).</summary>
+    public static List<Recipe> Recipes { get { Create(); return s_recipes; } }
 
     private static void Create()
     {
@@ -29,6 +34,7 @@ public static class VanillaPrefabs
         s_root = new GameObject("VanillaPrefabs");
         s_root.SetActive(false);
         UnityEngine.Object.DontDestroyOnLoad(s_root);
+        s_blankIcon = Sprite.Create(new Texture2D(64, 64), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f));
         using Stream stream = typeof(VanillaPrefabs).Assembly.GetManifestResourceStream("VanillaPrefabs.txt");
         using var reader = new StreamReader(stream);
         string line;
@@ -43,6 +49,14 @@ public static class VanillaPrefabs
 
     private static void Make(string name, string kind, string components, string[] fields)
     {
+        if (kind == "recipe")
+        {
+            var recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.name = name;
+            foreach (string field in fields) Set(null, recipe, field.Substring(0, field.IndexOf('=')), field.Substring(field.IndexOf('=') + 1));
+            s_recipes.Add(recipe);
+            return;
+        }
         var go = new GameObject(name);
         go.transform.SetParent(s_root.transform, false);
         if (kind == "item" || kind == "net") go.AddComponent<ZNetView>();
@@ -55,7 +69,7 @@ public static class VanillaPrefabs
             int eq = field.IndexOf('=');
             string path = field.Substring(0, eq), value = field.Substring(eq + 1);
             int dot = path.IndexOf('.');
-            Type owner = dot > 0 ? typeof(VanillaPrefabs).Assembly.GetType(path.Substring(0, dot)) : null;
+            Type owner = dot > 0 ? FindType(path.Substring(0, dot)) : null;
             if (owner != null && typeof(Component).IsAssignableFrom(owner))
                 Set(go, go.GetComponent(owner), path.Substring(dot + 1), value);
             else
@@ -65,13 +79,19 @@ public static class VanillaPrefabs
         if (item != null)
         {
             item.m_itemData.m_dropPrefab = go;
+            item.m_itemData.m_shared.m_icons = new[] { s_blankIcon };
             s_items.Add(go);
         }
         (kind == "fx" ? s_otherPrefabs : s_netPrefabs).Add(go);
     }
 
-    private static Type GameType(string name) => typeof(VanillaPrefabs).Assembly.GetType(name) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + name)
-        ?? throw new InvalidDataException("VanillaPrefabs.txt: no type " + name);
+    private static Type GameType(string name) => FindType(name) ?? throw new InvalidDataException("VanillaPrefabs.txt: no type " + name);
+
+    private static Type FindType(string name) => typeof(VanillaPrefabs).Assembly.GetType(name) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + name);
+
+    /// <summary>A prefab listed above, by its name.</summary>
+    private static GameObject Prefab(string name) => s_netPrefabs.Concat(s_otherPrefabs).FirstOrDefault(p => p.name == name)
+        ?? throw new InvalidDataException("VanillaPrefabs.txt: no prefab " + name + " above");
 
     /// <summary>
     /// The body the game's player prefab has, without art: a Visual with its Animator, a skeleton of the named bones
@@ -116,12 +136,15 @@ public static class VanillaPrefabs
         typeof(Character).GetField("m_visual", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(player.GetComponent<Character>(), visual);
     }
 
-    /// <summary>Sets a field (or a field one level down, in a struct or object) from its text.</summary>
+    /// <summary>Sets a field or property (or a field one level down, in a struct or object) from its text.</summary>
     private static void Set(GameObject go, object target, string path, string value)
     {
         int dot = path.IndexOf('.');
-        FieldInfo field = target.GetType().GetField(dot > 0 ? path.Substring(0, dot) : path, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
-            ?? throw new InvalidDataException("VanillaPrefabs.txt: no field " + path + " in " + target.GetType().Name);
+        string name = dot > 0 ? path.Substring(0, dot) : path;
+        const BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+        FieldInfo field = target.GetType().GetField(name, flags);
+        PropertyInfo property = field == null ? target.GetType().GetProperty(name, flags) : null;
+        if (field == null && property == null) throw new InvalidDataException("VanillaPrefabs.txt: no field " + path + " in " + target.GetType().Name);
         if (dot > 0)
         {
             object inner = field.GetValue(target) ?? Activator.CreateInstance(field.FieldType);
@@ -129,10 +152,33 @@ public static class VanillaPrefabs
             field.SetValue(target, inner);
             return;
         }
-        object v;
-        if (typeof(Component).IsAssignableFrom(field.FieldType)) v = go.AddComponent(GameType(value));
-        else if (field.FieldType.IsEnum) v = Enum.Parse(field.FieldType, value);
-        else v = Convert.ChangeType(value, field.FieldType, System.Globalization.CultureInfo.InvariantCulture);
-        field.SetValue(target, v);
+        object v = Parse(go, field?.FieldType ?? property.PropertyType, value);
+        if (field != null) field.SetValue(target, v);
+        else property.SetValue(target, v);
+    }
+
+    /// <summary>
+    /// A value from its text: a component is a prefab's above (named) or one added to this prefab (its type named);
+    /// a prefab is named; lists are split at commas, a requirement is item:amount, a vector x,y,z.
+    /// </summary>
+    private static object Parse(GameObject go, Type type, string value)
+    {
+        var invariant = System.Globalization.CultureInfo.InvariantCulture;
+        if (type == typeof(GameObject)) return Prefab(value);
+        if (type == typeof(GameObject[])) return value.Split(',').Select(Prefab).ToArray();
+        if (type == typeof(Vector3))
+        {
+            float[] xyz = value.Split(',').Select(f => float.Parse(f, invariant)).ToArray();
+            return new Vector3(xyz[0], xyz[1], xyz[2]);
+        }
+        if (type == typeof(Piece.Requirement[]))
+            return value.Split(',').Select(r => new Piece.Requirement
+            {
+                m_resItem = Prefab(r.Split(':')[0]).GetComponent<ItemDrop>(), m_amount = int.Parse(r.Split(':')[1], invariant),
+            }).ToArray();
+        if (typeof(Component).IsAssignableFrom(type))
+            return FindType(value) is Type added ? go.AddComponent(added) : Prefab(value).GetComponent(type);
+        if (type.IsEnum) return Enum.Parse(type, value);
+        return Convert.ChangeType(value, type, invariant);
     }
 }
