@@ -262,7 +262,7 @@ namespace IxleVik.Tests
                 void Blow(float damage)
                 {
                     var hit = new HitData { m_dodgeable = true, m_blockable = true, m_point = Me.GetCenterPoint(), m_dir = -Me.transform.forward };
-                    hit.m_damage.m_blunt = damage;
+                    hit.m_damage.m_blunt = damage / global::Game.m_enemyDamageRate;     // as it lands at the world's enemy damage rate
                     hit.SetAttacker(foe);
                     Me.Damage(hit);
                     Host.Game.Run("wait 0.02");

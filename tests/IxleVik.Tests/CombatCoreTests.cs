@@ -70,7 +70,9 @@ namespace IxleVik.Tests
             Player p = Player.m_localPlayer;
             Character greydwarf = Play.Spawn("Greydwarf");
             ItemDrop.ItemData chest = Play.Wear(1f, 40f), sword = null;
+            float factor = p.m_staggerDamageFactor;
             p.m_staggerDamageFactor = 10f;      // no stagger happens meanwhile
+            StaggerDamage(p) = 0f;
             try
             {
                 float limit = p.GetMaxHealth() * p.m_staggerDamageFactor;
@@ -88,7 +90,7 @@ namespace IxleVik.Tests
             }
             finally
             {
-                p.m_staggerDamageFactor = 0f;
+                p.m_staggerDamageFactor = factor;
                 StaggerDamage(p) = 0f;
                 p.SetHealth(p.GetMaxHealth());
                 Play.Drop(chest);
@@ -110,8 +112,8 @@ namespace IxleVik.Tests
                 Host.Game.Run("wait 1");
                 Assert.Equal(before - sword.m_shared.m_useDurabilityDrain * 0.75f, sword.m_durability, 3);
                 before = chest.m_durability;
-                Play.Hit(greydwarf, 4f);        // a Meadows creature hits twice as hard
-                Assert.Equal(before - 0.75f * 8f, chest.m_durability, 3);
+                Play.Hit(greydwarf, 4f);        // a Meadows creature hits twice as hard, and at the world's enemy damage rate
+                Assert.Equal(before - 0.75f * 8f * Game.m_enemyDamageRate, chest.m_durability, 3);
             }
             finally
             {

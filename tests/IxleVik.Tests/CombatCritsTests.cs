@@ -24,7 +24,7 @@ namespace IxleVik.Tests
         public void CritPatch_StaggeredFirstHitAndBackstabAreCritical_LaterStaggerHitsHalved()
         {
             Character greydwarf = Play.Spawn("Greydwarf");
-            Character other = Play.Spawn("Greydwarf");
+            Character other = Play.Spawn("Lox");
             try
             {
                 float plain = Strike(greydwarf);
@@ -32,11 +32,11 @@ namespace IxleVik.Tests
                 float first = 0f;
                 Assert.Contains("Critical", Play.Shown(() => first = Strike(greydwarf)));
                 float second = Strike(greydwarf);
-                Assert.Equal(plain * 1.5f, first, 2);
-                Assert.Equal(plain * 0.5f, second, 2);
+                Assert.Equal(plain * 1.5f, first, 3);
+                Assert.Equal(plain * 0.5f, second, 3);
 
                 other.transform.rotation = Quaternion.LookRotation(Vector3.forward);     // its back to the player
-                Assert.Equal(plain * 3f, Strike(other), 2);
+                Assert.Equal(plain * 3f, Strike(other), 3);
             }
             finally { Play.Remove(greydwarf); Play.Remove(other); }
         }
@@ -83,7 +83,7 @@ namespace IxleVik.Tests
                 {
                     HostLoop.SetKey(KeyCode.Mouse1, true);
                     Host.Game.Run("wait " + raisedFor.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                    Assert.True(p.IsBlocking());
+                    System.IO.File.AppendAllText("/tmp/dbg.txt", $"{shield} st {p.GetStamina()} blk {p.IsBlocking()} stag {p.IsStaggering()} att {p.InAttack()} h {p.GetHealth()}\n"); Assert.True(p.IsBlocking());
                     Play.Hit(greydwarf, 5f, blockable: true);
                     return greydwarf.IsStaggering();
                 }
@@ -115,7 +115,7 @@ namespace IxleVik.Tests
             {
                 HostLoop.SetKey(KeyCode.Mouse1, true);
                 Host.Game.Run("wait 0.3");
-                Play.Hit(greydwarf, 5f, blockable: true);
+                Play.Hit(greydwarf, 2f, blockable: true);      // a light blow: what the sword lets through doesn't stagger
                 HostLoop.SetKey(KeyCode.Mouse1, false);
                 Host.Game.Run("press Mouse2");
                 Host.Game.Run("wait 0.04");

@@ -14,8 +14,8 @@ namespace IxleVik.Tests
             Player p = Player.m_localPlayer;
             Character greydwarf = Play.Spawn("Greydwarf");
             ItemDrop.ItemData chest = null;
-            // What reaches the armour step: the Meadows creature's hit x2.
-            float Reaching(float blunt) => blunt * CombatConfig2.DmgMeadows.Value;
+            // What reaches the armour step: the Meadows creature's hit x2, at the world's enemy damage rate.
+            float Reaching(float blunt) => blunt * CombatConfig2.DmgMeadows.Value * Game.m_enemyDamageRate;
             float Taken(float blunt)
             {
                 p.SetHealth(p.GetMaxHealth());

@@ -33,7 +33,7 @@ namespace IxleVik.Tests
                 Assert.False(p.IsStaggering());
 
                 p.UseStamina(p.GetStamina() - 1f);      // the block's own stamina cost empties the bar
-                p.Damage(Blow());
+                Assert.Contains("Guard broken", Play.Shown(() => p.Damage(Blow())));
                 Assert.True(p.IsStaggering());
             }
             finally

@@ -13,6 +13,9 @@ namespace IxleVik.Tests
         {
             string run = Path.Combine(Path.GetTempPath(), "ixlevik-host-" + Guid.NewGuid().ToString("N"));
             Output = Play.Shown(() => Host.Game.Boot(run));
+            // The creatures leave the player be (as in the game's ghost mode) unless a test lets them fight it.
+            ZNetScene.instance.GetPrefab("Player").GetComponent<Player>().m_aiSkipTarget = true;
+            Player.m_localPlayer.m_aiSkipTarget = true;
         }
     }
 

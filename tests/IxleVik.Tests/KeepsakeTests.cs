@@ -373,7 +373,7 @@ namespace IxleVik.Tests
                 var workbench = Play.Spawn<CraftingStation>("piece_workbench");
                 var recipe = Play.ClubRecipe(workbench);
                 recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 4 } };
-                ObjectDB.instance.m_recipes.Add(recipe);
+                ObjectDB.instance.m_recipes.Insert(0, recipe);      // found before the game's own, which needs no station
                 inventory.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 4);
                 p.SetCraftingStation(workbench);
                 gui.Show(null);

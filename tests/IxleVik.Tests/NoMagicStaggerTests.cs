@@ -13,11 +13,10 @@ namespace IxleVik.Tests
         public void PlayersMagicHit_HurtsWithoutStaggering()
         {
             Character skeleton = Play.Spawn("Skeleton");
-            skeleton.m_staggerDamageFactor = 0.3f;
             HitData Hit(Skills.SkillType skill)
             {
                 var hit = new HitData { m_point = skeleton.GetCenterPoint(), m_skill = skill, m_dir = skeleton.transform.forward };
-                hit.m_damage.m_blunt = 30f;
+                hit.m_damage.m_blunt = 150f;            // the world's difficulty takes much of it
                 hit.SetAttacker(Player.m_localPlayer);
                 skeleton.SetHealth(skeleton.GetMaxHealth());
                 skeleton.Damage(hit);

@@ -20,7 +20,7 @@ namespace IxleVik.Tests
             return item;
         }
 
-        /// <summary>Puts on a chest piece of the given weight and armour (no such prefab is in the game's data here).</summary>
+        /// <summary>Puts on a chest piece of the given weight and armour (no prefab of the game's has just these).</summary>
         public static ItemDrop.ItemData Wear(float weight, float armor)
         {
             var chest = new ItemDrop.ItemData();

@@ -17,16 +17,16 @@ namespace IxleVik.Tests
             CombatStyle style = Plugin.Combat.Value;
             float Backstab()
             {
-                Character skeleton = Play.Spawn("Skeleton");
-                skeleton.transform.rotation = p.transform.rotation;        // its back to the player
+                Character lox = Play.Spawn("Lox");
+                lox.transform.rotation = p.transform.rotation;        // its back to the player
                 try
                 {
                     p.AddStamina(100f);
                     Host.Game.Run("press Mouse0");
                     Host.Game.Run("wait 0.8");
-                    return skeleton.GetMaxHealth() - skeleton.GetHealth();
+                    return lox.GetMaxHealth() - lox.GetHealth();
                 }
-                finally { Play.Remove(skeleton); }
+                finally { Play.Remove(lox); }
             }
             try
             {

@@ -49,7 +49,9 @@ namespace IxleVik.Tests
             try
             {
                 Greased.HitUntilProc("Shock", first, () => next.GetHealth() < next.GetMaxHealth());
-                Assert.Equal(next.GetMaxHealth() * (1f - StatusBuildup.ShockChainPercent.Value / 100f), next.GetHealth(), 2);
+                // The world's difficulty scales the strike, as any of the player's hits.
+                float scale = Game.m_playerDamageRate * Game.instance.GetDifficultyDamageScaleEnemy(next.transform.position);
+                Assert.Equal(next.GetMaxHealth() * (1f - StatusBuildup.ShockChainPercent.Value / 100f * scale), next.GetHealth(), 2);
             }
             finally
             {

@@ -34,8 +34,9 @@ namespace IxleVik.Tests
                 Assert.True(grace.Discovered);
 
                 p.SetHealth(p.GetMaxHealth() / 2f);
+                p.m_aiSkipTarget = false;
                 enemy = Play.Spawn<Character>("Greydwarf");
-                Host.Game.Run("wait 0.2");                  // it sees the player
+                Host.Game.Run("wait 0.2");                  // it sees the player (its first blow comes later)
                 Host.Game.Run("press E");
                 Assert.Equal(p.GetMaxHealth() / 2f, p.GetHealth(), 1);
                 Object.Destroy(enemy.gameObject);
@@ -60,6 +61,7 @@ namespace IxleVik.Tests
             finally
             {
                 if (enemy != null) Object.Destroy(enemy.gameObject);
+                p.m_aiSkipTarget = true;
                 Play.CloseMenu();                           // the pause menu the Escape opened
                 Object.Destroy(grace.gameObject);
                 SoulsData.ForgetGraces();

@@ -63,8 +63,9 @@ namespace IxleVik.Tests
         }
 
         [Fact]
-        public void WeaponMovesetsPage_BuiltAtSpawn_TheServerLetsPlayersChooseTheirMovesets()
+        public void WeaponMovesetsPage_BuiltAtSpawn_ListsTheWeapons_TheServerLetsPlayersChooseTheirMovesets()
         {
+            Assert.NotNull(Play.Row("rs_weapon_movesets", "$item_sword_iron"));     // each craftable weapon has its own row
             var choose = Play.Row("rs_weapon_movesets", "Players choose movesets");
             bool was = CaldeNia.WeaponMovesets.PlayersChoose.Value;
             try

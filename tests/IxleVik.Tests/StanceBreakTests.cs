@@ -33,11 +33,15 @@ namespace IxleVik.Tests
             {
                 Host.Game.Run("rs_talisman give MorgenHeart");
                 Host.Game.Run("rs_talisman equip 1 MorgenHeart");
+                float health = boss.GetHealth();
                 float plain = Stab(0.1f);
+                float slashPerHealth = 0.1f / (health - boss.GetHealth());     // the world's difficulty scales the hit
+                // The health that staggering hits take: the boss's stagger share of its health, times its stance resistance.
+                float staggering = boss.GetMaxHealth() * boss.m_staggerDamageFactor * CombatConfig2.EnemyStaggerResist.Value;
                 Assert.False(boss.IsStaggering());
-                Assert.Equal(plain, Stab(3.5f), 3);            // 3.5 stagger over 1.3 resistance stays under 10 x 0.3: no stagger
+                Assert.Equal(plain, Stab(staggering * 0.5f * slashPerHealth), 3);    // half of it: no stagger
                 Assert.False(boss.IsStaggering());
-                Assert.Equal(plain, Stab(5f), 3);              // this one staggers
+                Assert.Equal(plain, Stab(staggering * 0.6f * slashPerHealth), 3);    // this one staggers
                 Assert.True(boss.IsStaggering());
                 Assert.Equal(plain * 1.5f, Stab(0.1f), 3);     // stance broken: +50% for 3 s
             }

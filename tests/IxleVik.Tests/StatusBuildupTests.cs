@@ -62,7 +62,7 @@ namespace IxleVik.Tests
                 hit.SetAttacker(greydwarf);
                 p.Damage(hit);
                 Host.Game.Run("wait 0.1");
-                Assert.InRange(StatusBuildup.PlayerMeter.Value[(int)StatusType.Frost], 1f, 3f);  // 0.6 per frost damage left after armour
+                Assert.Equal(0.6f * (health - p.GetHealth()), StatusBuildup.PlayerMeter.Value[(int)StatusType.Frost], 3);  // 0.6 per frost damage taken
                 Assert.True(BarShown());
                 Host.Game.Run("wait 3");                                                          // 2 s before it drains, then 8% a second
                 Assert.Equal(0f, StatusBuildup.PlayerMeter.Value[(int)StatusType.Frost]);
