@@ -215,8 +215,8 @@ public class SpawnSystem : MonoBehaviour
         public float m_overrideLevelupChance = -1f;
     }
 
-    /// <summary>The chance, in percent, that a spawn goes up a level: the creature's own, or 10.</summary>
-    public static float GetLevelUpChance(SpawnData creature) => creature.m_overrideLevelupChance >= 0f ? creature.m_overrideLevelupChance : 10f;
+    /// <summary>The chance, in percent, that a spawn goes up a level: the creature's own, or 10, times the world's level-up rate.</summary>
+    public static float GetLevelUpChance(SpawnData creature) => (creature.m_overrideLevelupChance >= 0f ? creature.m_overrideLevelupChance : 10f) * Game.m_enemyLevelUpRate;
 
     /// <summary>Spawns the creature there, raised a level at a time by chance, up to its maximum.</summary>
     private void Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner)

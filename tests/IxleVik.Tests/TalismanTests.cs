@@ -241,7 +241,7 @@ namespace IxleVik.Tests
                 float Taken()
                 {
                     p.SetHealth(p.GetMaxHealth());
-                    Play.Hit(skeleton, 10f);
+                    Play.Hit(skeleton, 5f);
                     return p.GetMaxHealth() - p.GetHealth();
                 }
                 float bare = Taken();
@@ -251,6 +251,7 @@ namespace IxleVik.Tests
                 Assert.Equal(bare, Taken(), 3);
             });
             p.SetHealth(p.GetMaxHealth());
+            Host.Game.Run("wait 1.1");                  // the stagger the hits gave passes
         }
 
         /// <summary>Perfect guard: a shield raised just before the blow costs its block's stamina, and none with the Stone Golem Heart worn.</summary>
