@@ -131,13 +131,17 @@ namespace IxleVik.Tests
         }
 
         /// <summary>With the two-hand key (Use) held, the light attack key takes the sword in both hands instead of
-        /// swinging; the same again puts it back in one.</summary>
+        /// swinging, and hangs the shield of the other hand on the back; the same again puts it back in one, and the
+        /// shield leaves the back.</summary>
         [Fact]
-        public void TwoHandKeyWithLightAttack_SwapsTheGrip()
+        public void TwoHandKeyWithLightAttack_SwapsTheGrip_AndHangsTheShieldOnTheBack()
         {
             WithSword(() =>
             {
                 var me = Controller.Local;
+                ItemDrop.ItemData shield = Play.Equip("ShieldWood");
+                Host.Game.Run("wait 0.1");      // the engine takes the new item up on its next step
+                GameObject Back() => HarmonyLib.Traverse.Create(Me.GetComponent<VisEquipment>()).Field<GameObject>("m_leftBackItemInstance").Value;
                 void TwoHandLight()
                 {
                     HostLoop.SetKey(KeyCode.E, true);
@@ -151,10 +155,12 @@ namespace IxleVik.Tests
                 {
                     TwoHandLight();
                     Assert.Equal(Grip.TwoHandRight, me.Sim.Grip);
+                    Assert.Equal("ShieldWood", Back()?.name);
                     TwoHandLight();
                     Assert.Equal(Grip.OneHand, me.Sim.Grip);
+                    Assert.True(Back() == null);
                 }
-                finally { HostLoop.SetKey(KeyCode.E, false); }
+                finally { HostLoop.SetKey(KeyCode.E, false); Play.Drop(shield); }
             });
         }
 
@@ -369,7 +375,8 @@ namespace IxleVik.Tests
         }
 
         /// <summary>A fighter (the mimic the rs_mimic command calls, a copy of the player with the player's sword) is a
-        /// player body its brain drives through the engine: with an enemy at reach, it swings at it.</summary>
+        /// player body its brain drives through the engine: with an enemy at reach, the brain picks it, and the body
+        /// locks onto it and swings at it.</summary>
         [Fact]
         public void Fighter_DrivenByItsBrain_SwingsAtAnEnemyInReach()
         {
@@ -392,6 +399,7 @@ namespace IxleVik.Tests
                         swung = fighter.Active && fighter.Sim.State == StateKind.Act && fighter.Sim.Act.Id.IsAttack;
                     }
                     Assert.True(swung);
+                    Assert.Same(foe, ((FighterBrain)fighter.Brain).Target);
                     Assert.Same(foe, fighter.LockTarget);
                 }
                 finally

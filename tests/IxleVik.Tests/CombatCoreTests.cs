@@ -13,7 +13,7 @@ namespace IxleVik.Tests
         public CombatCoreTests(BootedGame game) { }
 
         [Fact]
-        public void LockOnKey_LocksOntoTheEnemyInFront_TheWheelAndAFlickSwitch_AndItReleases()
+        public void LockOnKey_LocksOntoTheEnemyInFront_AFlickSwitches_AndItReleases()
         {
             Player p = Player.m_localPlayer;
             Character ahead = Play.Spawn("Greydwarf"), right = Play.Spawn("Greydwarf");
@@ -23,7 +23,7 @@ namespace IxleVik.Tests
                 Host.Game.Run("press Q");
                 Assert.Same(ahead, LockOn.Target);
                 Assert.True(GameObject.Find("IxleVik_LockOn").activeSelf);     // the reticle on it
-                HostLoop.SetMouse(Vector2.zero, Vector2.zero, new Vector2(0f, LockScroll.Reverse.Value ? -1f : 1f));
+                HostLoop.SetMouse(Vector2.zero, new Vector2(40f, 0f), Vector2.zero);
                 Host.Game.Run("wait 0.02");
                 Assert.Same(right, LockOn.Target);
                 HostLoop.SetMouse(Vector2.zero, new Vector2(-40f, 0f), Vector2.zero);

@@ -9,36 +9,43 @@ namespace IxleVik.Tests
     {
         public CombatCritsTests(BootedGame game) { }
 
-        /// <summary>The player's sword hit of 2 slash on the creature, as the swing deals it; the health it took.</summary>
-        private static float Strike(Character target)
-        {
-            var hit = new HitData { m_point = target.GetCenterPoint(), m_dir = target.transform.position - Player.m_localPlayer.transform.position, m_skill = Skills.SkillType.Swords };
-            hit.m_damage.m_slash = 2f;
-            hit.SetAttacker(Player.m_localPlayer);
-            float before = target.GetHealth();
-            target.Damage(hit);
-            return before - target.GetHealth();
-        }
-
+        /// <summary>A master's sword swings on a skeleton: one as it comes, the first on it staggered (a critical, half
+        /// the critical damage of 3), the next in that stagger (halved); and on another, a swing at its back.</summary>
         [Fact]
         public void CritPatch_StaggeredFirstHitAndBackstabAreCritical_LaterStaggerHitsHalved()
         {
-            Character greydwarf = Play.Spawn("Greydwarf");
-            Character other = Play.Spawn("Greydwarf");
+            Player p = Player.m_localPlayer;
+            ItemDrop.ItemData sword = Play.Equip("SwordIron");
+            Character skeleton = null, other = null;
+            Character Skeleton(Quaternion facing)
+            {
+                Character c = Play.Spawn("Skeleton");
+                c.SetMaxHealth(1000f);
+                c.SetHealth(1000f);
+                c.transform.rotation = facing;
+                return c;
+            }
             try
             {
-                float plain = Strike(greydwarf);
-                greydwarf.Stagger(Vector3.forward);
-                float first = 0f;
-                Assert.Contains("Critical", Play.Shown(() => first = Strike(greydwarf)));
-                float second = Strike(greydwarf);
-                Assert.Equal(plain * 1.5f, first, 2);
-                Assert.Equal(plain * 0.5f, second, 2);
+                Play.Mastered(Skills.SkillType.Swords, () =>
+                {
+                    skeleton = Skeleton(Quaternion.LookRotation(-p.transform.forward));     // facing the player
+                    float plain = Play.Swing(skeleton);
+                    Assert.True(plain > 0f);
+                    skeleton.Stagger(Vector3.forward);
+                    float first = 0f;
+                    Assert.Contains("Critical", Play.Shown(() => first = Play.Swing(skeleton)));
+                    skeleton.Stagger(Vector3.forward);
+                    float second = Play.Swing(skeleton);
+                    Assert.Equal(plain * 1.5f, first, 2);
+                    Assert.Equal(plain * 0.5f, second, 2);
 
-                other.transform.rotation = Quaternion.LookRotation(Vector3.forward);     // its back to the player
-                Assert.Equal(plain * 3f, Strike(other), 2);
+                    Play.Remove(skeleton);
+                    other = Skeleton(p.transform.rotation);     // its back to the player
+                    Assert.Equal(plain * 3f, Play.Swing(other), 2);
+                });
             }
-            finally { Play.Remove(greydwarf); Play.Remove(other); }
+            finally { Play.Remove(skeleton); Play.Remove(other); Play.Drop(sword); }
         }
 
         [Fact]

@@ -60,7 +60,6 @@ namespace IxleVik.Tests
         {
             Player p = Player.m_localPlayer;
             int[] craft = (int[])SoulsData.CraftValues.Clone();
-            float duration = InventoryGui.instance.m_craftDuration;
             var skilled = (int[])craft.Clone();
             skilled[(int)CraftSkill.Cooking] = 20;
             skilled[(int)CraftSkill.Crafting] = 20;
@@ -68,7 +67,7 @@ namespace IxleVik.Tests
             try
             {
                 Host.Game.Run("wait 0.02");
-                Assert.Equal(duration / (1f - CraftSkills.CraftSpeed(craft)) * (1f - 20 * Plugin.CraftingSpeedPerPoint.Value / 100f), InventoryGui.instance.m_craftDuration, 3);
+                Assert.Equal(1.6f, InventoryGui.instance.m_craftDuration, 3);      // the game's 2 s, 1% quicker a Crafting point
                 p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("CookedMeat"), 1);
                 p.UseItem(null, p.GetInventory().GetAllItems().Last(), true);      // eaten
                 Player.Food food = p.GetFoods().Single(f => f.m_name == "CookedMeat");

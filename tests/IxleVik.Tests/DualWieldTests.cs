@@ -14,31 +14,23 @@ namespace IxleVik.Tests
         {
             Player p = Player.m_localPlayer;
             Character greydwarf = Play.Spawn("Greydwarf");
+            greydwarf.SetMaxHealth(1000f);
+            greydwarf.SetHealth(1000f);
             ItemDrop.ItemData sword = Play.Equip("SwordIron"), axe = null;
-            float SwingHit()
-            {
-                p.AddStamina(p.GetMaxStamina());
-                Host.Game.Run("press Mouse0");
-                Host.Game.Run("wait 0.04");
-                Assert.True(p.InAttack());
-                var hit = new HitData { m_point = greydwarf.GetCenterPoint(), m_skill = Skills.SkillType.Swords };
-                hit.m_damage.m_slash = 4f;
-                hit.SetAttacker(p);
-                greydwarf.Damage(hit);          // the swing's hit, as it lands
-                Host.Game.Run("wait 1");
-                greydwarf.SetHealth(greydwarf.GetMaxHealth());
-                return hit.m_damage.m_chop;
-            }
             try
             {
-                Assert.Equal(0f, SwingHit());
-                p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("AxeIron"), 1);
-                axe = p.GetInventory().GetAllItems()[^1];
-                InventoryGui.instance.Show(null);
-                p.UseItem(null, axe, true);       // equipped while the primary is out: the left hand
-                InventoryGui.instance.Hide();
-                Assert.Same(axe, DualWield.LeftWeapon(p));
-                Assert.True(SwingHit() > 0f);     // the axe's chop comes along
+                Play.Mastered(Skills.SkillType.Swords, () =>
+                {
+                    float alone = Play.Swing(greydwarf);
+                    Assert.True(alone > 0f);
+                    p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("AxeIron"), 1);
+                    axe = p.GetInventory().GetAllItems()[^1];
+                    InventoryGui.instance.Show(null);
+                    p.UseItem(null, axe, true);       // equipped while the primary is out: the left hand
+                    InventoryGui.instance.Hide();
+                    Assert.Same(axe, DualWield.LeftWeapon(p));
+                    Assert.True(Play.Swing(greydwarf) > alone);      // the axe's share comes along
+                });
                 HostLoop.SetKey(KeyCode.Mouse1, true);
                 Host.Game.Run("wait 0.1");
                 Assert.False(p.IsBlocking());

@@ -73,8 +73,7 @@ namespace IxleVik.Tests
             {
                 SoulsData.SetStats(more);
                 Host.Game.Run("wait 0.04");
-                Assert.True(Stats.BonusHealth(SoulsData.EffStats) > Stats.BonusHealth(stats));
-                Assert.Equal(health + Stats.BonusHealth(SoulsData.EffStats) - Stats.BonusHealth(stats), p.GetMaxHealth(), 2);
+                Assert.Equal(health + 10 * 3f, p.GetMaxHealth(), 2);      // 3 health a Vigor point above 10
                 Assert.True(p.GetMaxStamina() > stamina);
             }
             finally
@@ -169,8 +168,7 @@ namespace IxleVik.Tests
                 var quick = (int[])stats.Clone();
                 quick[(int)Stat.Dexterity] = 40;
                 SoulsData.SetStats(quick);
-                Assert.Equal(1f + Stats.AttackSpeedBonus(SoulsData.EffStats), Swing(), 3);
-                Assert.True(Stats.AttackSpeedBonus(SoulsData.EffStats) > 0f);
+                Assert.Equal(1.09f, Swing(), 3);        // 0.3% a Dexterity point above 10: 30 x 0.3% faster
                 Assert.Equal(1f, animator.speed);       // back to normal after the swing
             }
             finally

@@ -14,8 +14,6 @@ namespace IxleVik.Tests
             Player p = Player.m_localPlayer;
             Character greydwarf = Play.Spawn("Greydwarf");
             ItemDrop.ItemData chest = null;
-            // What reaches the armour step: the Meadows creature's hit x2.
-            float Reaching(float blunt) => blunt * CombatConfig2.DmgMeadows.Value;
             float Taken(float blunt)
             {
                 p.SetHealth(p.GetMaxHealth());
@@ -25,12 +23,15 @@ namespace IxleVik.Tests
             }
             try
             {
-                float weak = Reaching(1f), strong = Reaching(10f);
-                Assert.Equal(weak * EldenDamage.Curve(weak, EldenDamage.Defense()), Taken(1f), 3);
-                Assert.Equal(strong * EldenDamage.Curve(strong, EldenDamage.Defense()), Taken(10f), 3);
-                Assert.True(Taken(10f) / strong > Taken(1f) / weak);     // weak hits do little, strong ones cut through
+                // At level 0 the defence is 10 + 1 x 0.6 = 10.6, and the Meadows doubles a creature's hit. 1 blunt reaches
+                // the curve as 2, 0.189 of the defence: 0.4 - 0.3 x ((1 - 0.189) / 0.875)^2 = 0.142, under the floor of a
+                // quarter, so 0.5 is taken. 10 reaches it as 20, 1.887 of the defence: 0.7 - 0.3 x ((2.5 - 1.887) / 1.5)^2
+                // = 0.6499 of it, 12.997, is taken.
+                Assert.Equal(0, SoulsData.Level);
+                Assert.Equal(0.5f, Taken(1f), 3);
+                Assert.Equal(12.997f, Taken(10f), 3);
                 chest = Play.Wear(1f, 60f);
-                Assert.Equal(strong * EldenDamage.Curve(strong, EldenDamage.Defense()) * (1f - 60f / (60f + CombatConfig2.PhysicalNegationK.Value)), Taken(10f), 3);
+                Assert.Equal(6.499f, Taken(10f), 3);       // armour 60 takes off 60 / (60 + 60), half
             }
             finally
             {

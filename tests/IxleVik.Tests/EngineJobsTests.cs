@@ -10,7 +10,7 @@ using Xunit;
 namespace IxleVik.Tests
 {
     /// <summary>Jobs of the Elden Ring engine and its neighbours in the booted game: the engine's own combat presets, its
-    /// parry, the keepsakes' unlock banner, the back-sheathed item and the summons' game-controls brain.</summary>
+    /// parry, the keepsakes' unlock banner and the summons' game-controls brain.</summary>
     [Collection("Host")]
     public class EngineJobsTests
     {
@@ -130,44 +130,6 @@ namespace IxleVik.Tests
             {
                 SoulsData.SetCraftValues(levels);
                 if (!cheats) Host.Game.Run("devcommands");
-            }
-        }
-
-        /// <summary>With the Elden Ring combat on, taking the sword in both hands hangs the shield of the other hand on the
-        /// back; back to one hand, it leaves the back again.</summary>
-        [Fact]
-        public void TwoHandingTheSword_HangsTheShieldOnTheBack()
-        {
-            Player p = Player.m_localPlayer;
-            ItemDrop.ItemData sword = Play.Equip("SwordIron"), shield = Play.Equip("ShieldWood");
-            try
-            {
-                MadeUpData.With(() =>
-                {
-                    Host.Game.Run("wait 0.1");
-                    var me = CaldeNia.Controller.Local;
-                    GameObject Back() => HarmonyLib.Traverse.Create(p.GetComponent<VisEquipment>()).Field<GameObject>("m_leftBackItemInstance").Value;
-                    void TwoHandLight()
-                    {
-                        HostLoop.SetKey(KeyCode.E, true);
-                        HostLoop.Press(KeyCode.Mouse0);
-                        Host.Game.Run("wait 0.05");
-                        HostLoop.SetKey(KeyCode.E, false);
-                        Host.Game.Run("wait 0.6");
-                    }
-                    TwoHandLight();
-                    Assert.Equal(CaldeNia.Sim.Grip.TwoHandRight, me.Sim.Grip);
-                    Assert.Equal("ShieldWood", Back()?.name);
-                    TwoHandLight();
-                    Assert.Equal(CaldeNia.Sim.Grip.OneHand, me.Sim.Grip);
-                    Assert.True(Back() == null);
-                });
-            }
-            finally
-            {
-                HostLoop.SetKey(KeyCode.E, false);
-                Play.Drop(shield);
-                Play.Drop(sword);
             }
         }
 

@@ -61,29 +61,21 @@ namespace IxleVik.Tests
             Player p = Player.m_localPlayer;
             ItemDrop.ItemData sword = Play.Equip("SwordIron");
             Character greydwarf = Play.Spawn("Greydwarf");
-            // The sword's hit on the greydwarf as the swing deals it; the health it took.
-            float Swing()
-            {
-                p.AddStamina(p.GetMaxStamina());
-                HostLoop.Press(KeyCode.Mouse0);
-                Host.Game.Run("wait 0.04");
-                Assert.True(p.InAttack());
-                var hit = new HitData { m_point = greydwarf.GetCenterPoint(), m_dir = greydwarf.transform.position - p.transform.position, m_skill = Skills.SkillType.Swords };
-                hit.m_damage.m_slash = 2f;
-                hit.SetAttacker(p);
-                float before = greydwarf.GetHealth();
-                greydwarf.Damage(hit);
-                return before - greydwarf.GetHealth();
-            }
+            greydwarf.SetMaxHealth(1000f);
+            greydwarf.SetHealth(1000f);
             try
             {
-                float standing = Swing();
-                Host.Game.Run("wait 1.2");
-                HostLoop.SetKey(KeyCode.W, true);
-                HostLoop.SetKey(KeyCode.LeftShift, true);
-                Host.Game.Run("wait 0.2");
-                Assert.True(p.IsRunning());
-                Assert.Equal(standing * (1f + CombatConfig2.RunningBonus.Value), Swing(), 3);
+                Play.Mastered(Skills.SkillType.Swords, () =>
+                {
+                    float standing = Play.Swing(greydwarf);
+                    Assert.True(standing > 0f);
+                    Host.Game.Run("wait 0.4");
+                    HostLoop.SetKey(KeyCode.W, true);
+                    HostLoop.SetKey(KeyCode.LeftShift, true);
+                    Host.Game.Run("wait 0.2");
+                    Assert.True(p.IsRunning());
+                    Assert.Equal(standing * 1.1f, Play.Swing(greydwarf), 3);     // the setting's running bonus: 10%
+                });
             }
             finally
             {

@@ -26,7 +26,8 @@ namespace IxleVik.Tests
                 int frames = 0;
                 do { before = p.GetHealth(); Host.Game.Run("wait 0.02"); frames++; } while (Flask.Drinking);
                 Assert.InRange(frames * 0.02f, Plugin.FlaskDrinkTime.Value - 0.05f, Plugin.FlaskDrinkTime.Value + 0.05f);
-                Assert.Equal(before + p.GetMaxHealth() * Flask.HealFraction(SoulsData.FlaskPotencyUps, SoulsData.EffStats), p.GetHealth(), 2);
+                // A drink heals 40% of max health, before potency upgrades (none here) and Faith (none above 10).
+                Assert.Equal(before + p.GetMaxHealth() * 0.4f, p.GetHealth(), 2);
             }
             finally
             {

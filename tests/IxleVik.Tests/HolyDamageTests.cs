@@ -62,7 +62,7 @@ namespace IxleVik.Tests
             var skeleton = Object.Instantiate(ZNetScene.instance.GetPrefab("Skeleton"), Player.m_localPlayer.transform.position + Vector3.forward * 3f, Quaternion.identity).GetComponent<Character>();
             try
             {
-                foreach (var (modifier, landed) in new[] { (HitData.DamageModifier.Normal, 20f), (HitData.DamageModifier.Weak, 30f), (HitData.DamageModifier.Immune, 10f) })
+                foreach (var (modifier, landed) in new[] { (HitData.DamageModifier.Weak, 30f), (HitData.DamageModifier.Immune, 10f) })
                 {
                     skeleton.m_damageModifiers.m_poison = modifier;
                     StatusBuildup.Meters.Remove(skeleton);

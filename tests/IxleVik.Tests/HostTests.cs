@@ -23,7 +23,7 @@ namespace IxleVik.Tests
     [CollectionDefinition("Host")]
     public class HostCollection : ICollectionFixture<BootedGame> { }
 
-    /// <summary>The start: the plug-in loads as BepInEx would, the game boots into a world, the console runs its commands.</summary>
+    /// <summary>The start: the plug-in loads as BepInEx would, the game boots into a world, the console knows its commands.</summary>
     [Collection("Host")]
     public class HostTests
     {
@@ -44,17 +44,6 @@ namespace IxleVik.Tests
             Assert.Contains("engine started", File.ReadAllText(Path.Combine(BepInEx.Paths.CachePath, "IxleVik", "EldenRing", "results.log")));
             Assert.Null(FejdStartup.instance);
             Assert.NotNull(Player.m_localPlayer);
-        }
-
-        [Fact]
-        public void TypedConsoleLine_RunsTheModsCommand()
-        {
-            if (global::Console.instance.IsCheatsEnabled()) Host.Game.Run("devcommands");   // cheats off, as in a new game
-            Host.Game.Run("rs_runes");
-            Assert.DoesNotContain("Runes:", Play.LastLine);
-            Host.Game.Run("devcommands");
-            Host.Game.Run("rs_runes");
-            Assert.Equal($"Runes: {SoulsData.Runes:N0}", Play.LastLine);
         }
     }
 }

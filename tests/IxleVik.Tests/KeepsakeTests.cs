@@ -368,6 +368,7 @@ namespace IxleVik.Tests
             var p = Player.m_localPlayer;
             var inventory = p.GetInventory();
             var gui = InventoryGui.instance;
+            float refund = Plugin.CraftingRefundPerPoint.Value;
             WithCheats(() =>
             {
                 var workbench = Play.Spawn<CraftingStation>("piece_workbench");
@@ -380,22 +381,24 @@ namespace IxleVik.Tests
                 try
                 {
                     Wear("GrindingWheel");
+                    // At Crafting 40 the craft skill would refund the wood by chance: its refund is set to none, so
+                    // the club costs all its wood.
+                    Plugin.CraftingRefundPerPoint.Value = 0f;
                     gui.SetRecipe(recipe, null);
                     Host.Game.Run("wait 2.1");
                     var club = inventory.GetAllItems().Single(i => i.m_shared.m_name == "$item_club");
-                    // At Crafting 40 the craft skill may refund the wood, and then the club cost nothing.
-                    int left = inventory.CountItems("$item_wood");
-                    Assert.Contains(left, new[] { 0, 4 });
-                    Assert.Equal(left == 0 ? "Wood:4" : "", club.m_customData[KsEffectsCrafting.CostKey]);
+                    Assert.Equal(0, inventory.CountItems("$item_wood"));
+                    Assert.Equal("Wood:4", club.m_customData[KsEffectsCrafting.CostKey]);
 
                     HostLoop.SetKey(KeyCode.LeftAlt, true);
                     gui.m_playerGrid.RightClick(club.m_gridPos);
                     HostLoop.SetKey(KeyCode.LeftAlt, false);
                     Assert.Equal(0, inventory.CountItems("$item_club"));
-                    Assert.Equal(left == 0 ? 3 : 4, inventory.CountItems("$item_wood"));
+                    Assert.Equal(3, inventory.CountItems("$item_wood"));
                 }
                 finally
                 {
+                    Plugin.CraftingRefundPerPoint.Value = refund;
                     HostLoop.SetKey(KeyCode.LeftAlt, false);
                     gui.Hide();
                     p.SetCraftingStation(null);

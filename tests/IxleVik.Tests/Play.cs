@@ -45,6 +45,30 @@ namespace IxleVik.Tests
             return hit;
         }
 
+        /// <summary>The local player's swing (the attack key) at a creature in reach, as the game deals it: the health it took.</summary>
+        public static float Swing(Character target)
+        {
+            Player.m_localPlayer.AddStamina(Player.m_localPlayer.GetMaxStamina());
+            float before = target.GetHealth();
+            Host.Game.Run("press Mouse0");
+            Host.Game.Run("wait 0.8");
+            return before - target.GetHealth();
+        }
+
+        /// <summary>Runs the action with the local player's skill at 100, where a swing's damage rolls no chance; then puts the skill back.</summary>
+        public static void Mastered(Skills.SkillType skill, System.Action action)
+        {
+            Skills skills = Player.m_localPlayer.GetSkills();
+            float level = skills.GetSkillLevel(skill);
+            skills.CheatRaiseSkill(skill.ToString(), 100f);
+            try { action(); }
+            finally
+            {
+                skills.CheatResetSkill(skill.ToString());
+                skills.CheatRaiseSkill(skill.ToString(), level);
+            }
+        }
+
         /// <summary>What the game printed (console, messages, damage texts) while the lines ran.</summary>
         public static string Shown(params string[] lines) => Shown(() => { foreach (string line in lines) Host.Game.Run(line); });
 

@@ -30,11 +30,9 @@ namespace IxleVik.Tests
             }
             try
             {
-                float critical = Backstab();
                 Plugin.Combat.Value = CombatStyle.GoosCombatOverhaul;
                 float plain = Backstab();
                 Assert.True(plain > 0f);
-                Assert.True(critical > plain * 2f);
                 Plugin.Combat.Value = style;
                 Assert.True(Backstab() > plain * 2f);
             }

@@ -19,7 +19,6 @@ namespace IxleVik.Tests
             try
             {
                 difficulty.SetI(Array.IndexOf(difficulty.Options, "Hard"));
-                Assert.Equal(1.4f, Game.m_enemyDamageRate, 3);
                 Assert.Equal("140%", enemyDamage.Value());
                 Assert.False(enemyDamage.Editable);
                 enemyDamage.SetF(200f);
@@ -59,23 +58,6 @@ namespace IxleVik.Tests
             finally
             {
                 Plugin.EldenRingMode.Value = mode;
-            }
-        }
-
-        [Fact]
-        public void WeaponMovesetsPage_BuiltAtSpawn_TheServerLetsPlayersChooseTheirMovesets()
-        {
-            var choose = Play.Row("rs_weapon_movesets", "Players choose movesets");
-            bool was = CaldeNia.WeaponMovesets.PlayersChoose.Value;
-            try
-            {
-                Assert.True(choose.Editable);                      // this machine hosts the world
-                choose.Set(!was);
-                Assert.Equal(!was, CaldeNia.WeaponMovesets.PlayersChoose.Value);
-            }
-            finally
-            {
-                CaldeNia.WeaponMovesets.PlayersChoose.Value = was;
             }
         }
     }

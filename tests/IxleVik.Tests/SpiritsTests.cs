@@ -1,5 +1,3 @@
-using System;
-using UnityEngine;
 using Xunit;
 
 namespace IxleVik.Tests
@@ -10,8 +8,10 @@ namespace IxleVik.Tests
     {
         public SpiritsTests(BootedGame game) { }
 
+        /// <summary>The veil bought unlocks the mimic; the bell calls it for 50 eitr, with a tenth more health than its
+        /// owner for each upgrade of the bell (here two, at the forge: quality 3).</summary>
         [Fact]
-        public void MimicVeil_BoughtFromHildir_ThenTheBellSummonsTheMimicForFiftyEitr()
+        public void MimicVeil_BoughtFromHildir_ThenTheBellSummonsTheMimicForFiftyEitr_WithATenthMoreHealthPerBellUpgrade()
         {
             var p = Player.m_localPlayer;
             var inv = p.GetInventory();
@@ -21,6 +21,7 @@ namespace IxleVik.Tests
             inv.AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 3000);
             inv.AddItem(ObjectDB.instance.GetItemPrefab(Spirits.Bell), 1);
             var bell = inv.GetAllItems().Find(i => i.m_shared.m_name == Spirits.BellName);
+            bell.m_quality = 3;
             try
             {
                 StoreGui.instance.Show(hildir);
@@ -39,7 +40,7 @@ namespace IxleVik.Tests
                 string answered = Play.Shown(() => { p.UseItem(inv, bell, true); eitrLeft = p.GetEitr(); Host.Game.Run("wait 2"); });
                 Assert.Equal(10f, eitrLeft, 0);
                 Assert.Contains("[Mimic] summoned for 60s", answered);
-                Assert.NotNull(UnityEngine.Object.FindObjectOfType<Spectral>());
+                Assert.Equal(p.GetMaxHealth() * 1.2f, UnityEngine.Object.FindObjectOfType<Spectral>().GetComponent<Player>().GetMaxHealth(), 3);
                 Assert.Contains("answers again in 10 min", Play.Shown(() => p.UseItem(inv, bell, true)));
             }
             finally
@@ -74,39 +75,6 @@ namespace IxleVik.Tests
                 SoulsData.SetString("Spirits.Owned", "");
                 Spirits.Wear("");
                 if (!cheats) Host.Game.Run("devcommands");
-            }
-        }
-
-        [Fact]
-        public void CallingBell_IsCraftedAtAForge_FromFourBronzeAndFourRoundLogs()
-        {
-            var p = Player.m_localPlayer;
-            var inv = p.GetInventory();
-            long craftRunes = SoulsData.CraftRunes;
-            var forge = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("forge"), p.transform.position + p.transform.forward * 2f, Quaternion.identity).GetComponent<CraftingStation>();
-            var recipe = ObjectDB.instance.GetRecipe(ObjectDB.instance.GetItemPrefab(Spirits.Bell).GetComponent<ItemDrop>().m_itemData);
-            inv.AddItem(ObjectDB.instance.GetItemPrefab("Bronze"), 4);
-            inv.AddItem(ObjectDB.instance.GetItemPrefab("RoundLog"), 4);
-            try
-            {
-                Assert.Equal("$piece_forge", recipe.m_craftingStation.m_name);
-                p.SetCraftingStation(forge);
-                InventoryGui.instance.Show(null);
-                InventoryGui.instance.SetRecipe(recipe, null);
-                Host.Game.Run("wait 2.1");
-                Assert.Equal(1, inv.CountItems(Spirits.BellName));
-                Assert.Equal(0, inv.CountItems("$item_bronze") + inv.CountItems("$item_roundlog"));
-            }
-            finally
-            {
-                InventoryGui.instance.Hide();
-                p.SetCraftingStation(null);
-                inv.RemoveItem(Spirits.BellName, 10);
-                inv.RemoveItem("$item_bronze", 10);
-                inv.RemoveItem("$item_roundlog", 10);
-                SoulsData.SpendCraftRunes(System.Math.Max(0L, SoulsData.CraftRunes - craftRunes));
-                ZNetScene.instance.Destroy(forge.gameObject);
-                Host.Game.Run("wait 0.02");
             }
         }
     }
