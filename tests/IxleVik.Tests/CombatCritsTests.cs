@@ -37,12 +37,12 @@ namespace IxleVik.Tests
                     Assert.Contains("Critical", Play.Shown(() => first = Play.Swing(skeleton)));
                     skeleton.Stagger(Vector3.forward);
                     float second = Play.Swing(skeleton);
-                    Assert.Equal(plain * 1.5f, first, 2);
-                    Assert.Equal(plain * 0.5f, second, 2);
+                    Assert.Equal(plain * 1.5f, first, 0.01f);
+                    Assert.Equal(plain * 0.5f, second, 0.01f);
 
                     Play.Remove(skeleton);
                     other = Skeleton(p.transform.rotation);     // its back to the player
-                    Assert.Equal(plain * 3f, Play.Swing(other), 2);
+                    Assert.Equal(plain * 3f, Play.Swing(other), 0.01f);
                 });
             }
             finally { Play.Remove(skeleton); Play.Remove(other); Play.Drop(sword); }

@@ -14,6 +14,7 @@ namespace IxleVik.Tests
             Player p = Player.m_localPlayer;
             Character greydwarf = Play.Spawn("Greydwarf");
             ItemDrop.ItemData chest = null;
+            int[] stats = (int[])SoulsData.StatValues.Clone();
             float Taken(float blunt)
             {
                 p.SetHealth(p.GetMaxHealth());
@@ -27,6 +28,7 @@ namespace IxleVik.Tests
                 // the curve as 2, 0.189 of the defence: 0.4 - 0.3 x ((1 - 0.189) / 0.875)^2 = 0.142, under the floor of a
                 // quarter, so 0.5 is taken. 10 reaches it as 20, 1.887 of the defence: 0.7 - 0.3 x ((2.5 - 1.887) / 1.5)^2
                 // = 0.6499 of it, 12.997, is taken.
+                SoulsData.SetStats(new int[8]);             // no point above a class's base: level 0
                 Assert.Equal(0, SoulsData.Level);
                 Assert.Equal(0.5f, Taken(1f), 3);
                 Assert.Equal(12.997f, Taken(10f), 3);
@@ -35,6 +37,7 @@ namespace IxleVik.Tests
             }
             finally
             {
+                SoulsData.SetStats(stats);
                 p.SetHealth(p.GetMaxHealth());
                 if (chest != null) Play.Drop(chest);
                 Play.Remove(greydwarf);

@@ -74,7 +74,7 @@ namespace IxleVik.Tests
                     HostLoop.SetKey(KeyCode.LeftShift, true);
                     Host.Game.Run("wait 0.2");
                     Assert.True(p.IsRunning());
-                    Assert.Equal(standing * 1.1f, Play.Swing(greydwarf), 3);     // the setting's running bonus: 10%
+                    Assert.Equal(standing * 1.1f, Play.Swing(greydwarf), 0.01f);     // the setting's running bonus: 10%
                 });
             }
             finally

@@ -99,12 +99,14 @@ namespace IxleVik.Tests
             Player.m_localPlayer.GetInventory().RemoveItem(item);
         }
 
-        /// <summary>Spawns a prefab through the console (cheats on) and gives the new object's component.</summary>
+        /// <summary>Spawns a prefab through the console (cheats on) and gives the new object's component: the one in front
+        /// of the player, where the console puts it (the world may place its own graces in the same frame).</summary>
         public static T Spawn<T>(string prefab) where T : Component
         {
             var before = Object.FindObjectsOfType<T>();
             Host.Game.Run("spawn " + prefab);
-            return Object.FindObjectsOfType<T>().Except(before).Single();
+            Vector3 at = Player.m_localPlayer.transform.position;
+            return Object.FindObjectsOfType<T>().Except(before).OrderBy(c => Vector3.Distance(c.transform.position, at)).First();
         }
 
         /// <summary>Spawns a creature through the console and returns it, in reach in front of the player.</summary>
