@@ -74,11 +74,13 @@ public static class VanillaPrefabs
         ?? throw new InvalidDataException("VanillaPrefabs.txt: no type " + name);
 
     /// <summary>
-    /// The body the game's player prefab has, without art: a Visual with its Animator, a skeleton of the named bones
-    /// (hips 1 m up, facing +z), the hands' attach points, and a body renderer bound to the bones as they stand.
+    /// The body the game's player prefab has, without art: on the character layer, a Visual with its Animator, a
+    /// skeleton of the named bones (hips 1 m up, facing +z), the hands' attach points, and a body renderer bound to the
+    /// bones as they stand.
     /// </summary>
     private static void PlayerBody(GameObject player)
     {
+        player.layer = LayerMask.NameToLayer("character");
         var visual = new GameObject("Visual");
         visual.transform.SetParent(player.transform, false);
         visual.AddComponent<Animator>().avatar = new Avatar { isHuman = true };
@@ -132,6 +134,9 @@ public static class VanillaPrefabs
         object v;
         if (typeof(Component).IsAssignableFrom(field.FieldType)) v = go.AddComponent(GameType(value));
         else if (field.FieldType.IsEnum) v = Enum.Parse(field.FieldType, value);
+        else if (field.FieldType == typeof(Piece.Requirement[]))      // item:amount,item:amount
+            v = value.Split(',').Select(r => r.Split(':')).Select(r => new Piece.Requirement
+                { m_resItem = s_items.Find(i => i.name == r[0]).GetComponent<ItemDrop>(), m_amount = int.Parse(r[1]) }).ToArray();
         else v = Convert.ChangeType(value, field.FieldType, System.Globalization.CultureInfo.InvariantCulture);
         field.SetValue(target, v);
     }

@@ -59,6 +59,7 @@ namespace IxleVik.Tests
         public void AttackStartedWhileSprinting_HitsWithTheRunningBonus()
         {
             Player p = Player.m_localPlayer;
+            Vector3 stood = p.transform.position;
             ItemDrop.ItemData sword = Play.Equip("SwordIron");
             Character greydwarf = Play.Spawn("Greydwarf");
             greydwarf.SetMaxHealth(1000f);
@@ -82,6 +83,7 @@ namespace IxleVik.Tests
                 HostLoop.SetKey(KeyCode.W, false);
                 HostLoop.SetKey(KeyCode.LeftShift, false);
                 Host.Game.Run("wait 1.2");
+                p.transform.position = stood;
                 Play.Remove(greydwarf);
                 Play.Drop(sword);
             }

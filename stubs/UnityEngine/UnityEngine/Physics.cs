@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine (namespace UnityEngine): rigidbodies, colliders and physics queries.
-// There is no simulation: rigidbodies hold their values. The queries are answered only as far as that is trivial:
-// every enabled collider on an active object counts as its world-space bounding box, and a query hits what it
-// touches (layers and triggers filtered as asked). Nothing else is found.
+// The physics step only carries each non-kinematic rigidbody by its velocity; nothing collides or falls. The queries
+// are answered only as far as that is trivial: every enabled collider on an active object counts as its world-space
+// bounding box, and a query hits what it touches (layers and triggers filtered as asked). Nothing else is found.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,12 +12,22 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
+        private static readonly List<Rigidbody> s_All = new List<Rigidbody>();
+        public Rigidbody() { s_All.Add(this); }
+
+        internal static IEnumerable<Rigidbody> Live()
+        {
+            s_All.RemoveAll(b => b.m_Destroyed);
+            return s_All.Where(b => b.m_GameObject != null && b.m_GameObject.activeInHierarchy).ToArray();
+        }
+
         private Vector3 m_Velocity;
         public Vector3 linearVelocity { get => m_Velocity; set => m_Velocity = value; }
         public Vector3 velocity { get => m_Velocity; set => m_Velocity = value; }
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
+        public float mass { get; set; } = 1f;
         public float linearDamping { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
@@ -131,6 +141,13 @@ namespace UnityEngine
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
 
+        /// <summary>One physics step: each non-kinematic rigidbody moves by its velocity.</summary>
+        public static void Simulate(float step)
+        {
+            foreach (Rigidbody b in Rigidbody.Live())
+                if (!b.isKinematic) b.position += b.velocity * step;
+        }
+
         private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
         {
             bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
@@ -202,6 +219,8 @@ namespace UnityEngine
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Candidates(layerMask, queryTriggerInteraction).Where(c => c.bounds.SqrDistance(position) <= radius * radius).ToArray();
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Candidates(layerMask, queryTriggerInteraction).Where(c => c.bounds.Intersects(new Bounds(center, halfExtents * 2f))).ToArray();
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
