@@ -61,21 +61,24 @@ namespace IxleVik.Tests
             Player p = Player.m_localPlayer;
             Vector3 stood = p.transform.position;
             ItemDrop.ItemData sword = Play.Equip("SwordIron");
-            Character greydwarf = Play.Spawn("Greydwarf");
-            greydwarf.SetMaxHealth(1000f);
-            greydwarf.SetHealth(1000f);
+            Character skeleton = Play.Spawn("Skeleton");      // it stands where it is put
+            skeleton.SetMaxHealth(1000f);
+            skeleton.SetHealth(1000f);
+            skeleton.transform.rotation = Quaternion.LookRotation(-p.transform.forward);
             try
             {
                 Play.Mastered(Skills.SkillType.Swords, () =>
                 {
-                    float standing = Play.Swing(greydwarf);
+                    float standing = Play.Swing(skeleton);
                     Assert.True(standing > 0f);
                     Host.Game.Run("wait 0.4");
                     HostLoop.SetKey(KeyCode.W, true);
                     HostLoop.SetKey(KeyCode.LeftShift, true);
                     Host.Game.Run("wait 0.2");
                     Assert.True(p.IsRunning());
-                    Assert.Equal(standing * 1.1f, Play.Swing(greydwarf), 0.01f);     // the setting's running bonus: 10%
+                    // Where the sprint and the running attack's lunge carry the player by the time the blow lands.
+                    skeleton.transform.position = p.transform.position + p.transform.forward * 4.5f;
+                    Assert.Equal(standing * 1.1f, Play.Swing(skeleton), 0.01f);     // the setting's running bonus: 10%
                 });
             }
             finally
@@ -84,7 +87,7 @@ namespace IxleVik.Tests
                 HostLoop.SetKey(KeyCode.LeftShift, false);
                 Host.Game.Run("wait 1.2");
                 p.transform.position = stood;
-                Play.Remove(greydwarf);
+                Play.Remove(skeleton);
                 Play.Drop(sword);
             }
         }
