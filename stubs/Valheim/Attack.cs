@@ -1,6 +1,7 @@
 // Stand-in for the game's Attack: one swing, shot or cast of a weapon, as the weapon's data describes it.
 // Plain: Start pays the stamina and eitr; after a moment the attack triggers and strikes (melee: the
-// characters in reach in front; area: all around; projectile: one is launched); then it is done.
+// characters in reach in front; area: all around; projectile: one is launched, and a thrown weapon leaves the hand);
+// then it is done.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -40,6 +41,7 @@ public class Attack
     public float m_drawDurationMin;
     public string m_drawAnimationState = "";
     public bool m_requiresReload;
+    public float m_reloadTime = 2f;
     public float m_attackStamina = 20f;
     public float m_attackEitr;
     public float m_attackHealthPercentage;
@@ -93,6 +95,7 @@ public class Attack
         m_weapon = weapon;
         float stamina = GetAttackStamina();
         float eitr = GetAttackEitr();
+        float health = GetAttackHealth();
         if (character is Player player)
         {
             if (stamina > 0f && !player.HaveStamina(stamina + 0.1f))
@@ -107,6 +110,7 @@ public class Attack
             }
             player.UseStamina(stamina);
             player.UseEitr(eitr);
+            if (health > 0f) player.SetHealth(player.GetHealth() - health);    // blood magic
         }
         character.AddNoise(m_attackStartNoise);
         m_startEffect.Create(character.transform.position, character.transform.rotation, character.transform, 1f, -1, character.GetZDOID());
@@ -123,6 +127,9 @@ public class Attack
     }
 
     private float GetAttackEitr() => m_attackEitr;
+
+    /// <summary>The health a blood magic attack takes: its share of the attacker's max health.</summary>
+    private float GetAttackHealth() => m_attackHealthPercentage / 100f * m_character.GetMaxHealth();
 
     /// <summary>The eitr this attack would cost that character with that weapon.</summary>
     public float GetAttackEitr(Humanoid character, ItemDrop.ItemData weapon)
@@ -165,6 +172,19 @@ public class Attack
                 ProjectileAttackTriggered();
                 break;
         }
+        if (m_consumeItem) ConsumeItem();
+    }
+
+    /// <summary>The weapon used up by the attack: one off its stack, or the last one out of the inventory.</summary>
+    private void ConsumeItem()
+    {
+        if (m_weapon.m_shared.m_maxStackSize > 1 && m_weapon.m_stack > 1)
+        {
+            m_weapon.m_stack--;
+            return;
+        }
+        m_character.UnequipItem(m_weapon, false);
+        m_character.GetInventory().RemoveItem(m_weapon);
     }
 
     /// <summary>Strikes every character within reach in front of the attacker.</summary>

@@ -61,30 +61,25 @@ namespace IxleVik.Tests
             Player p = Player.m_localPlayer;
             Vector3 stood = p.transform.position;
             ItemDrop.ItemData sword = Play.Equip("SwordIron");
-            Character greydwarf = Play.Spawn("Greydwarf");
-            // The sword's hit on the greydwarf as the swing deals it; the health it took.
-            float Swing()
-            {
-                p.AddStamina(p.GetMaxStamina());
-                HostLoop.Press(KeyCode.Mouse0);
-                Host.Game.Run("wait 0.04");
-                Assert.True(p.InAttack());
-                var hit = new HitData { m_point = greydwarf.GetCenterPoint(), m_dir = greydwarf.transform.position - p.transform.position, m_skill = Skills.SkillType.Swords };
-                hit.m_damage.m_slash = 2f;
-                hit.SetAttacker(p);
-                float before = greydwarf.GetHealth();
-                greydwarf.Damage(hit);
-                return before - greydwarf.GetHealth();
-            }
+            Character skeleton = Play.Spawn("Skeleton");      // it stands where it is put
+            skeleton.SetMaxHealth(1000f);
+            skeleton.SetHealth(1000f);
+            skeleton.transform.rotation = Quaternion.LookRotation(-p.transform.forward);
             try
             {
-                float standing = Swing();
-                Host.Game.Run("wait 1.2");
-                HostLoop.SetKey(KeyCode.W, true);
-                HostLoop.SetKey(KeyCode.LeftShift, true);
-                Host.Game.Run("wait 0.2");
-                Assert.True(p.IsRunning());
-                Assert.Equal(standing * (1f + CombatConfig2.RunningBonus.Value), Swing(), 3);
+                Play.Mastered(Skills.SkillType.Swords, () =>
+                {
+                    float standing = Play.Swing(skeleton);
+                    Assert.True(standing > 0f);
+                    Host.Game.Run("wait 0.4");
+                    HostLoop.SetKey(KeyCode.W, true);
+                    HostLoop.SetKey(KeyCode.LeftShift, true);
+                    Host.Game.Run("wait 0.2");
+                    Assert.True(p.IsRunning());
+                    // Where the sprint and the running attack's lunge carry the player by the time the blow lands.
+                    skeleton.transform.position = p.transform.position + p.transform.forward * 4.5f;
+                    Assert.Equal(standing * 1.1f, Play.Swing(skeleton), 0.01f);     // the setting's running bonus: 10%
+                });
             }
             finally
             {
@@ -92,7 +87,7 @@ namespace IxleVik.Tests
                 HostLoop.SetKey(KeyCode.LeftShift, false);
                 Host.Game.Run("wait 1.2");
                 p.transform.position = stood;
-                Play.Remove(greydwarf);
+                Play.Remove(skeleton);
                 Play.Drop(sword);
             }
         }

@@ -20,7 +20,7 @@ namespace IxleVik.Tests
             return item;
         }
 
-        /// <summary>Puts on a chest piece of the given weight and armour (no such prefab is in the game's data here).</summary>
+        /// <summary>Puts on a chest piece of the given weight and armour (no prefab of the game's has just these).</summary>
         public static ItemDrop.ItemData Wear(float weight, float armor)
         {
             var chest = new ItemDrop.ItemData();
@@ -43,6 +43,30 @@ namespace IxleVik.Tests
             hit.SetAttacker(attacker);
             Player.m_localPlayer.Damage(hit);
             return hit;
+        }
+
+        /// <summary>The local player's swing (the attack key) at a creature in reach, as the game deals it: the health it took.</summary>
+        public static float Swing(Character target)
+        {
+            Player.m_localPlayer.AddStamina(Player.m_localPlayer.GetMaxStamina());
+            float before = target.GetHealth();
+            Host.Game.Run("press Mouse0");
+            Host.Game.Run("wait 0.8");
+            return before - target.GetHealth();
+        }
+
+        /// <summary>Runs the action with the local player's skill at 100, where a swing's damage rolls no chance; then puts the skill back.</summary>
+        public static void Mastered(Skills.SkillType skill, System.Action action)
+        {
+            Skills skills = Player.m_localPlayer.GetSkills();
+            float level = skills.GetSkillLevel(skill);
+            skills.CheatRaiseSkill(skill.ToString(), 100f);
+            try { action(); }
+            finally
+            {
+                skills.CheatResetSkill(skill.ToString());
+                skills.CheatRaiseSkill(skill.ToString(), level);
+            }
         }
 
         /// <summary>What the game printed (console, messages, damage texts) while the lines ran.</summary>
@@ -83,12 +107,14 @@ namespace IxleVik.Tests
             Player.m_localPlayer.GetInventory().RemoveItem(item);
         }
 
-        /// <summary>Spawns a prefab through the console (cheats on) and gives the new object's component.</summary>
+        /// <summary>Spawns a prefab through the console (cheats on) and gives the new object's component: the one in front
+        /// of the player, where the console puts it (the world may place its own graces in the same frame).</summary>
         public static T Spawn<T>(string prefab) where T : Component
         {
             var before = Object.FindObjectsOfType<T>();
             Host.Game.Run("spawn " + prefab);
-            return Object.FindObjectsOfType<T>().Except(before).Single();
+            Vector3 at = Player.m_localPlayer.transform.position;
+            return Object.FindObjectsOfType<T>().Except(before).OrderBy(c => Vector3.Distance(c.transform.position, at)).First();
         }
 
         /// <summary>Spawns a creature through the console and returns it, in reach in front of the player.</summary>
