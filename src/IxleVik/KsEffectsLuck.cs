@@ -30,6 +30,8 @@ namespace IxleVik
         // ---------- Thistle, Greyling ----------
         /// <summary>How near a spawn point a wearer stands for the spawn to be around them.</summary>
         const float Around = 100f;
+        /// <summary>True while a spawn around a Thistle wearer is being made.</summary>
+        static bool thistle;
         // ---------- Seagull Feather ----------
         const double WindCooldown = 600.0;
         static Ship windShip;
@@ -235,23 +237,31 @@ namespace IxleVik
         [HarmonyPatch(typeof(SpawnSystem), "Spawn")]
         static class Spawns
         {
-            static bool Prefix(SpawnSystem.SpawnData critter, Vector3 spawnPoint, out float __state)
+            static bool Prefix(Vector3 spawnPoint)
             {
-                __state = critter.m_overrideLevelupChance;
+                thistle = false;
                 try
                 {
                     // A quarter of the night's spawns around a Greyling wearer never come.
                     if (EnvMan.instance != null && EnvMan.instance.IsNight() && Keepsakes.AnyPlayerNear(spawnPoint, Around, Keepsakes.Greyling)
                         && UnityEngine.Random.value < 0.25f) return false;
-                    // Each level up (a star) is 25% less likely around a Thistle wearer.
-                    if (Keepsakes.AnyPlayerNear(spawnPoint, Around, Keepsakes.Thistle))
-                        critter.m_overrideLevelupChance = SpawnSystem.GetLevelUpChance(critter) * 0.75f;
+                    thistle = Keepsakes.AnyPlayerNear(spawnPoint, Around, Keepsakes.Thistle);
                 }
                 catch (Exception e) { RhSafe.Swallowed(e); }
                 return true;
             }
 
-            static void Postfix(SpawnSystem.SpawnData critter, float __state) => critter.m_overrideLevelupChance = __state;
+            static void Postfix() => thistle = false;
+        }
+
+        /// <summary>Each level up (a star) of a spawn around a Thistle wearer is 25% less likely, whatever the world's rate.</summary>
+        [HarmonyPatch(typeof(SpawnSystem), "GetLevelUpChance", new Type[] { typeof(SpawnSystem.SpawnData) })]
+        static class Stars
+        {
+            static void Postfix(ref float __result)
+            {
+                if (thistle) __result *= 0.75f;
+            }
         }
 
         // ---------- Pukeberries, Loki's Dice, Raven Feather ----

@@ -1,7 +1,9 @@
-// Stand-in for the game's Player: the humanoid a person plays (stamina, eitr, food, controls, dodge,
-// crafting requirements, emotes, teleport) and the list of players. Plain: state in fields; controls set by
-// SetControls drive attacks, blocking, dodges and walking; food and regeneration tick each physics step.
+// Stand-in for the game's Player: the humanoid a person plays (stamina, eitr, food, controls, dodge, building
+// where it looks, crafting requirements, shelter, weather and rest, emotes, teleport) and the list of players. Plain:
+// state in fields; controls set by SetControls drive attacks, blocking, dodges and walking; running and jumping cost
+// stamina; food and regeneration tick each physics step.
 using System.Collections.Generic;
+using System.Linq;
 using SoftReferenceableAssets;
 using UnityEngine;
 
@@ -109,6 +111,10 @@ public class Player : Humanoid
     private bool m_distantTeleport;
     private GameObject m_placementGhost;
     private Piece m_selectedPiece;
+    private Piece m_hoveringPiece;
+    public float m_maxPlaceDistance = 5f;
+    public float m_placeRotationDegrees = 22.5f;
+    private int m_placeRotation;
     private CraftingStation m_currentStation;
     private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
     private readonly Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
@@ -143,6 +149,7 @@ public class Player : Humanoid
         {
             UpdateHover();
             if (m_hoverObject != null && ZInput.GetButtonDown("Use")) Interact(m_hoverObject, false, ZInput.GetButton("AltPlace"));
+            if (InPlaceMode()) UpdatePlacement(true, Time.deltaTime);
         }
         if (m_teleporting)
         {
@@ -162,6 +169,8 @@ public class Player : Humanoid
         float dt = Time.fixedDeltaTime;
         UpdateStats(dt);
         UpdateFood(dt, false);
+        m_running = CheckRun(m_moveDir, dt);
+        if (this == m_localPlayer) UpdateEnvStatusEffects(dt);
         UpdateActionQueue(dt);
         PlayerAttackInput(dt);
         UpdateDodge(dt);
@@ -318,7 +327,7 @@ public class Player : Humanoid
         }
     }
 
-    /// <summary>Foods run down and end; the maximums follow what is eaten; health comes back while fed.</summary>
+    /// <summary>Foods run down and end; the maximums follow what is eaten; every 10 s health comes back by the foods' regen.</summary>
     private void UpdateFood(float dt, bool forceUpdate)
     {
         foreach (Food f in m_foods.ToArray())
@@ -332,12 +341,13 @@ public class Player : Humanoid
         m_maxEitr = eitr;
         if (m_stamina > m_maxStamina) m_stamina = m_maxStamina;
         if (m_eitr > m_maxEitr) m_eitr = m_maxEitr;
+        if (forceUpdate) return;
         m_foodRegenTimer += dt;
-        if (m_foodRegenTimer >= 10f || forceUpdate)
+        if (m_foodRegenTimer >= 10f)
         {
             m_foodRegenTimer = 0f;
             float regen = 0f;
-            foreach (Food f in m_foods) regen += f.m_health / 10f;
+            foreach (Food f in m_foods) regen += f.m_item.m_shared.m_foodRegen;
             float multiplier = 1f;
             m_seman.ModifyHealthRegen(ref multiplier);
             if (regen > 0f) Heal(regen * multiplier, false);
@@ -494,6 +504,33 @@ public class Player : Humanoid
         RaiseSkill(Skills.SkillType.Sneak, dt);
     }
 
+    /// <summary>Running drains stamina (less with run skill) while moving; out of stamina the player stops running.</summary>
+    private bool CheckRun(Vector3 moveDir, float dt)
+    {
+        if (!m_running || moveDir.magnitude < 0.5f || IsCrouching()) return false;
+        bool had = HaveStamina();
+        float drain = m_runStaminaDrain * Mathf.Lerp(1f, 0.5f, GetSkillFactor(Skills.SkillType.Run)) * Game.m_moveStaminaRate;
+        m_seman.ModifyRunStaminaDrain(drain, ref drain, moveDir);
+        UseStamina(dt * drain);
+        if (HaveStamina()) return true;
+        if (had) Hud.instance?.StaminaBarEmptyFlash();
+        return false;
+    }
+
+    /// <summary>A jump costs stamina; without enough the player doesn't jump.</summary>
+    protected override bool OnJump()
+    {
+        float use = m_jumpStaminaUsage * Game.m_moveStaminaRate;
+        m_seman.ModifyJumpStaminaUsage(use, ref use);
+        if (!HaveStamina(use))
+        {
+            Hud.instance?.StaminaBarEmptyFlash();
+            return false;
+        }
+        UseStamina(use);
+        return true;
+    }
+
     protected override float GetJogSpeedFactor() => 1f + GetEquipmentMovementModifier();
 
     protected override float GetRunSpeedFactor() => (1f + GetSkillFactor(Skills.SkillType.Run) * 0.25f) * (1f + GetEquipmentMovementModifier());
@@ -505,7 +542,8 @@ public class Player : Humanoid
     {
         if (InPlaceMode())
         {
-            if (m_attack) TryPlacePiece(m_selectedPiece);
+            if (m_attack && m_selectedPiece != null && m_selectedPiece.m_repairPiece) Repair(m_rightItem, m_selectedPiece);
+            else if (m_attack) TryPlacePiece(m_selectedPiece);
             return;
         }
         ItemDrop.ItemData weapon = GetCurrentWeapon();
@@ -527,6 +565,8 @@ public class Player : Humanoid
     }
 
     public bool IsWeaponLoaded() => m_weaponLoaded;
+
+    private void SetWeaponLoaded(ItemDrop.ItemData weapon) { m_weaponLoaded = weapon != null; }
 
     private float GetDodgeStaminaUse() => m_dodgeStaminaUsage;
 
@@ -653,6 +693,20 @@ public class Player : Humanoid
 
     public bool IsSleeping() => m_sleeping;
 
+    /// <summary>Under shelter: a roof over the head.</summary>
+    public bool InShelter() => Cover.IsUnderRoof(GetTopPoint());
+
+    /// <summary>Rain out from under a roof, or swimming, wets the player; cold weather chills them away from a fire's
+    /// heat; sheltered by a fire's warmth, the player becomes Rested.</summary>
+    private void UpdateEnvStatusEffects(float dt)
+    {
+        bool nearFire = EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Heat, 1f) != null;
+        if (EnvMan.IsWet() && !InShelter() || IsSwimming()) m_seman.AddStatusEffect(SEMan.s_statusEffectWet, true);
+        if (EnvMan.IsCold() && !nearFire) m_seman.AddStatusEffect(SEMan.s_statusEffectCold);
+        else m_seman.RemoveStatusEffect(SEMan.s_statusEffectCold, true);
+        if (nearFire && InShelter() && !m_seman.HaveStatusEffect(SEMan.s_statusEffectRested)) m_seman.AddStatusEffect(SEMan.s_statusEffectRested);
+    }
+
     private void SetSleeping(bool sleep) { m_sleeping = sleep; }
 
     public bool IsSensed()
@@ -758,17 +812,87 @@ public class Player : Humanoid
     {
         if (m_placementGhost != null) Destroy(m_placementGhost);
         m_placementGhost = null;
-        if (m_selectedPiece == null) return;
+        if (m_selectedPiece == null || m_selectedPiece.m_repairPiece) return;
         m_placementGhost = new GameObject(m_selectedPiece.name + " ghost");
+        UpdatePlacementGhost(false);
     }
 
-    /// <summary>Places the selected piece in front of the player, paying its resources.</summary>
+    /// <summary>In place mode the wheel turns the piece a step and the remove button takes down what is looked at.</summary>
+    private void UpdatePlacement(bool takeInput, float dt)
+    {
+        UpdateWearNTearHover();
+        if (takeInput)
+        {
+            float wheel = ZInput.GetMouseScrollWheel();
+            if (wheel != 0f) m_placeRotation += wheel > 0f ? 1 : -1;
+            if (ZInput.GetButtonDown("Remove")) RemovePiece();
+        }
+        UpdatePlacementGhost(false);
+    }
+
+    /// <summary>The first solid thing on the ray from the eye along the look (within 50 m), not the player.</summary>
+    private bool PieceRayTest(out Vector3 point, out Piece piece)
+    {
+        RaycastHit hit = Physics.SphereCastAll(GetEyePoint(), 0f, GetLookDir(), 50f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)
+            .FirstOrDefault(h => h.distance > 0f && !h.collider.transform.IsChildOf(transform));
+        point = hit.point;
+        piece = hit.collider != null ? hit.collider.GetComponentInParent<Piece>() : null;
+        return hit.collider != null;
+    }
+
+    private void UpdateWearNTearHover()
+        => m_hoveringPiece = PieceRayTest(out Vector3 point, out Piece piece) && Vector3.Distance(GetEyePoint(), point) < m_maxPlaceDistance ? piece : null;
+
+    public Piece GetHoveringPiece() => m_hoveringPiece;
+
+    /// <summary>
+    /// The ghost stands where the look meets something, shown only within reach, turned by the rotation steps. A level
+    /// look over the flat world meets nothing: then it stands on the ground 2 m ahead.
+    /// </summary>
+    private void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        if (m_placementGhost == null) return;
+        bool looked = PieceRayTest(out Vector3 point, out Piece _);
+        m_placementGhost.SetActive(!looked || Vector3.Distance(GetEyePoint(), point) < m_maxPlaceDistance);
+        m_placementGhost.transform.position = looked ? point : transform.position + transform.forward * 2f;
+        m_placementGhost.transform.rotation = Quaternion.Euler(0f, m_placeRotationDegrees * m_placeRotation, 0f);
+    }
+
+    /// <summary>Places the selected piece where its ghost stands, paying its resources, near the station it needs.</summary>
     private bool TryPlacePiece(Piece piece)
     {
-        if (piece == null || !HaveRequirements(piece, RequirementMode.CanBuild)) return false;
-        Vector3 pos = transform.position + transform.forward * 2f;
-        PlacePiece(piece, pos, transform.rotation, true);
+        if (piece == null || m_placementGhost == null || !m_placementGhost.activeSelf || !HaveRequirements(piece, RequirementMode.CanBuild)) return false;
+        Vector3 pos = m_placementGhost.transform.position;
+        if (!m_noPlacementCost && piece.m_craftingStation != null && CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, pos) == null)
+        {
+            Message(MessageHud.MessageType.Center, "$msg_missingstation");
+            return false;
+        }
+        PlacePiece(piece, pos, m_placementGhost.transform.rotation, true);
         return true;
+    }
+
+    /// <summary>The remove button: the piece looked at comes down and gives back its resources.</summary>
+    private bool RemovePiece()
+    {
+        Piece piece = GetHoveringPiece();
+        if (piece == null || !piece.m_canBeRemoved) return false;
+        WearNTear wear = piece.GetComponent<WearNTear>();
+        if (wear != null) wear.Remove();
+        else
+        {
+            piece.DropResources();
+            ZNetScene.instance.Destroy(piece.gameObject);
+        }
+        return true;
+    }
+
+    /// <summary>The hammer's repair: mends the building part looked at.</summary>
+    private void Repair(ItemDrop.ItemData toolItem, Piece repairPiece)
+    {
+        Piece piece = GetHoveringPiece();
+        WearNTear wear = piece != null ? piece.GetComponent<WearNTear>() : null;
+        if (wear != null) Message(MessageHud.MessageType.TopLeft, wear.Repair() ? "$msg_repaired " + piece.m_name : piece.m_name + " $msg_doesnotneedrepair");
     }
 
     private void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)

@@ -13,7 +13,7 @@ namespace IxleVik.Tests
         public CombatCoreTests(BootedGame game) { }
 
         [Fact]
-        public void LockOnKey_LocksOntoTheEnemyInFront_TheWheelAndAFlickSwitch_AndItReleases()
+        public void LockOnKey_LocksOntoTheEnemyInFront_AFlickSwitches_AndItReleases()
         {
             Player p = Player.m_localPlayer;
             Character ahead = Play.Spawn("Greydwarf"), right = Play.Spawn("Greydwarf");
@@ -23,7 +23,7 @@ namespace IxleVik.Tests
                 Host.Game.Run("press Q");
                 Assert.Same(ahead, LockOn.Target);
                 Assert.True(GameObject.Find("IxleVik_LockOn").activeSelf);     // the reticle on it
-                HostLoop.SetMouse(Vector2.zero, Vector2.zero, new Vector2(0f, LockScroll.Reverse.Value ? -1f : 1f));
+                HostLoop.SetMouse(Vector2.zero, new Vector2(40f, 0f), Vector2.zero);
                 Host.Game.Run("wait 0.02");
                 Assert.Same(right, LockOn.Target);
                 HostLoop.SetMouse(Vector2.zero, new Vector2(-40f, 0f), Vector2.zero);
@@ -70,7 +70,9 @@ namespace IxleVik.Tests
             Player p = Player.m_localPlayer;
             Character greydwarf = Play.Spawn("Greydwarf");
             ItemDrop.ItemData chest = Play.Wear(1f, 40f), sword = null;
+            float factor = p.m_staggerDamageFactor;
             p.m_staggerDamageFactor = 10f;      // no stagger happens meanwhile
+            StaggerDamage(p) = 0f;
             try
             {
                 float limit = p.GetMaxHealth() * p.m_staggerDamageFactor;
@@ -88,7 +90,7 @@ namespace IxleVik.Tests
             }
             finally
             {
-                p.m_staggerDamageFactor = 0f;
+                p.m_staggerDamageFactor = factor;
                 StaggerDamage(p) = 0f;
                 p.SetHealth(p.GetMaxHealth());
                 Play.Drop(chest);
@@ -110,8 +112,8 @@ namespace IxleVik.Tests
                 Host.Game.Run("wait 1");
                 Assert.Equal(before - sword.m_shared.m_useDurabilityDrain * 0.75f, sword.m_durability, 3);
                 before = chest.m_durability;
-                Play.Hit(greydwarf, 4f);        // a Meadows creature hits twice as hard
-                Assert.Equal(before - 0.75f * 8f, chest.m_durability, 3);
+                Play.Hit(greydwarf, 4f);        // a Meadows creature hits twice as hard, and at the world's enemy damage rate
+                Assert.Equal(before - 0.75f * 8f * Game.m_enemyDamageRate, chest.m_durability, 3);
             }
             finally
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -211,10 +212,12 @@ namespace IxleVik.Tests
             var profile = global::Game.instance.GetPlayerProfile();
             var env = EnvMan.instance;
             float time = env.m_debugTime;
+            var weathers = env.m_environments;
             WithCheats(() =>
             {
                 try
                 {
+                    env.m_environments = weathers.GetRange(0, 1);         // clear: no one lies down wet from the rain
                     Wear("Bedroll");
                     env.m_debugTimeOfDay = true;
                     env.m_debugTime = 0.5f;                 // noon
@@ -223,6 +226,7 @@ namespace IxleVik.Tests
 
                     env.m_debugTime = 0.9f;                 // night
                     Host.Game.Run("wait 0.1");
+                    p.GetSEMan().RemoveStatusEffect(SEMan.s_statusEffectWet);
                     Host.Game.Run("press N");
                     Assert.True(p.IsAttached());
                     Assert.True(p.IsSleeping());
@@ -233,6 +237,7 @@ namespace IxleVik.Tests
                 {
                     env.m_debugTimeOfDay = false;
                     env.m_debugTime = time;
+                    env.m_environments = weathers;
                     p.AttachStop();
                     profile.ClearCustomSpawnPoint();
                     Host.Game.Run("wait 0.6");              // the bedroll is put away
@@ -318,6 +323,7 @@ namespace IxleVik.Tests
             WithCheats(() =>
             {
                 var cultivator = Play.Equip("Cultivator");
+                Play.LookDown(0f);
                 p.SetSelectedPiece(sapling.GetComponent<Piece>());
                 try
                 {
@@ -330,6 +336,87 @@ namespace IxleVik.Tests
                     p.SetSelectedPiece(null);
                     Play.Drop(cultivator);
                     Host.Game.Run("wait 0.02");
+                }
+            });
+        }
+
+        /// <summary>
+        /// With the hammer, a chest goes where the look meets the ground: looking 15 degrees down that is 6.3 m from the eye,
+        /// past the hammer's 5 m bare and within its 8 m with the keepsake.
+        /// </summary>
+        [Fact]
+        public void WoodBeam_PiecesArePlacedThreeMetresFurther()
+        {
+            var p = Player.m_localPlayer;
+            var built = new List<Container>();
+            int Build()
+            {
+                var before = UnityEngine.Object.FindObjectsOfType<Container>();
+                Host.Game.Run("press Mouse0");
+                Host.Game.Run("wait 0.04");
+                built.AddRange(UnityEngine.Object.FindObjectsOfType<Container>().Except(before));
+                return built.Count;
+            }
+            WithCheats(() =>
+            {
+                var hammer = Play.Equip("Hammer");
+                Play.LookDown(15f);
+                p.SetSelectedPiece(ZNetScene.instance.GetPrefab("piece_chest_wood").GetComponent<Piece>());
+                try
+                {
+                    Assert.Equal(0, Build());
+                    Wear("WoodBeam");
+                    Assert.Equal(1, Build());
+                    Vector3 off = built[0].transform.position - p.transform.position;
+                    Assert.Equal(1.62f / Mathf.Tan(15f * Mathf.Deg2Rad), new Vector2(off.x, off.z).magnitude, 2);
+                }
+                finally
+                {
+                    p.SetSelectedPiece(null);
+                    Play.Drop(hammer);
+                    Play.LookDown(0f);
+                    foreach (var chest in built) ZNetScene.instance.Destroy(chest.gameObject);
+                }
+            });
+        }
+
+        /// <summary>A creature's blow on a wall the wearer built does nothing within 50 m of the wearer, and hurts it further off.</summary>
+        [Fact]
+        public void BlackMarble_CreaturesCantDamageYourBuildingWithinFiftyMetres()
+        {
+            var p = Player.m_localPlayer;
+            WithCheats(() =>
+            {
+                var hammer = Play.Equip("Hammer");
+                Play.LookDown(0f);
+                p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 2);
+                p.SetSelectedPiece(ZNetScene.instance.GetPrefab("woodwall").GetComponent<Piece>());
+                var before = UnityEngine.Object.FindObjectsOfType<WearNTear>();
+                Host.Game.Run("press Mouse0");
+                Host.Game.Run("wait 0.04");
+                p.SetSelectedPiece(null);
+                Play.Drop(hammer);
+                var wall = UnityEngine.Object.FindObjectsOfType<WearNTear>().Except(before).Single();
+                var boar = Play.Spawn("Boar");
+                float Hit(float away)
+                {
+                    wall.transform.position = p.transform.position + new Vector3(away, 0f, 0f);
+                    var hit = new HitData();
+                    hit.m_damage.m_blunt = 10f;
+                    hit.SetAttacker(boar);
+                    wall.Damage(hit);
+                    return wall.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health, wall.m_health);
+                }
+                try
+                {
+                    Wear("BlackMarble");
+                    Assert.Equal(100f, Hit(49f));
+                    Assert.Equal(90f, Hit(51f));
+                }
+                finally
+                {
+                    Play.Remove(boar);
+                    ZNetScene.instance.Destroy(wall.gameObject);
                 }
             });
         }
@@ -453,34 +540,37 @@ namespace IxleVik.Tests
             var p = Player.m_localPlayer;
             var inventory = p.GetInventory();
             var gui = InventoryGui.instance;
+            float refund = Plugin.CraftingRefundPerPoint.Value;
             WithCheats(() =>
             {
                 var workbench = Play.Spawn<CraftingStation>("piece_workbench");
                 var recipe = Play.ClubRecipe(workbench);
                 recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 4 } };
-                ObjectDB.instance.m_recipes.Add(recipe);
+                ObjectDB.instance.m_recipes.Insert(0, recipe);      // found before the game's own, which needs no station
                 inventory.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 4);
                 p.SetCraftingStation(workbench);
                 gui.Show(null);
                 try
                 {
                     Wear("GrindingWheel");
+                    // At Crafting 40 the craft skill would refund the wood by chance: its refund is set to none, so
+                    // the club costs all its wood.
+                    Plugin.CraftingRefundPerPoint.Value = 0f;
                     gui.SetRecipe(recipe, null);
                     Host.Game.Run("wait 2.1");
                     var club = inventory.GetAllItems().Single(i => i.m_shared.m_name == "$item_club");
-                    // At Crafting 40 the craft skill may refund the wood, and then the club cost nothing.
-                    int left = inventory.CountItems("$item_wood");
-                    Assert.Contains(left, new[] { 0, 4 });
-                    Assert.Equal(left == 0 ? "Wood:4" : "", club.m_customData[KsEffectsCrafting.CostKey]);
+                    Assert.Equal(0, inventory.CountItems("$item_wood"));
+                    Assert.Equal("Wood:4", club.m_customData[KsEffectsCrafting.CostKey]);
 
                     HostLoop.SetKey(KeyCode.LeftAlt, true);
                     gui.m_playerGrid.RightClick(club.m_gridPos);
                     HostLoop.SetKey(KeyCode.LeftAlt, false);
                     Assert.Equal(0, inventory.CountItems("$item_club"));
-                    Assert.Equal(left == 0 ? 3 : 4, inventory.CountItems("$item_wood"));
+                    Assert.Equal(3, inventory.CountItems("$item_wood"));
                 }
                 finally
                 {
+                    Plugin.CraftingRefundPerPoint.Value = refund;
                     HostLoop.SetKey(KeyCode.LeftAlt, false);
                     gui.Hide();
                     p.SetCraftingStation(null);

@@ -17,24 +17,22 @@ namespace IxleVik.Tests
             CombatStyle style = Plugin.Combat.Value;
             float Backstab()
             {
-                Character skeleton = Play.Spawn("Skeleton");
-                skeleton.transform.rotation = p.transform.rotation;        // its back to the player
+                Character lox = Play.Spawn("Lox");
+                lox.transform.rotation = p.transform.rotation;        // its back to the player
                 try
                 {
                     p.AddStamina(100f);
                     Host.Game.Run("press Mouse0");
                     Host.Game.Run("wait 0.8");
-                    return skeleton.GetMaxHealth() - skeleton.GetHealth();
+                    return lox.GetMaxHealth() - lox.GetHealth();
                 }
-                finally { Play.Remove(skeleton); }
+                finally { Play.Remove(lox); }
             }
             try
             {
-                float critical = Backstab();
                 Plugin.Combat.Value = CombatStyle.GoosCombatOverhaul;
                 float plain = Backstab();
                 Assert.True(plain > 0f);
-                Assert.True(critical > plain * 2f);
                 Plugin.Combat.Value = style;
                 Assert.True(Backstab() > plain * 2f);
             }
