@@ -10,7 +10,7 @@ public class ObjectDB : MonoBehaviour
     public static ObjectDB instance;
     /// <summary>The game's items, there before the object database wakes (as the scene's saved data is).</summary>
     public List<GameObject> m_items = new List<GameObject>(VanillaPrefabs.Items);
-    public List<Recipe> m_recipes = new List<Recipe>();
+    public List<Recipe> m_recipes = new List<Recipe>(VanillaPrefabs.Recipes);
     public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
     private readonly Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
 

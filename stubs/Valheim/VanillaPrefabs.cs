@@ -1,7 +1,8 @@
 // Stand-in for the game's own prefabs (global namespace): makes the vanilla prefabs the mod looks up by name from
-// the data file VanillaPrefabs.txt (embedded in this assembly), once, when ZNetScene or ObjectDB is made. The
-// prefabs sit under an inactive root, so they never wake themselves; their copies (Instantiate) do. The player's
-// prefab gets the body the game's has: a skeleton of named bones and a renderer bound to it, no art.
+// the data file VanillaPrefabs.txt (embedded in this assembly), once, when ZNetScene or ObjectDB is made, with the
+// game's recipes, dungeon rooms and locations listed there. The prefabs sit under an inactive root, so they never
+// wake themselves; their copies (Instantiate) do. The player's prefab gets the body the game's has: a skeleton of
+// named bones and a renderer bound to it, no art.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,6 +15,10 @@ public static class VanillaPrefabs
     private static readonly List<GameObject> s_items = new List<GameObject>();
     private static readonly List<GameObject> s_netPrefabs = new List<GameObject>();
     private static readonly List<GameObject> s_otherPrefabs = new List<GameObject>();
+    private static readonly List<Recipe> s_recipes = new List<Recipe>();
+    private static readonly List<GameObject> s_rooms = new List<GameObject>();
+    private static readonly List<(GameObject, Vector3)> s_locations = new List<(GameObject, Vector3)>();
+    private static readonly Dictionary<string, GameObject> s_byName = new Dictionary<string, GameObject>();
     private static GameObject s_root;
 
     /// <summary>The item prefabs (ObjectDB's), made on first use.</summary>
@@ -22,6 +27,12 @@ public static class VanillaPrefabs
     public static List<GameObject> NetPrefabs { get { Create(); return s_netPrefabs; } }
     /// <summary>The prefabs without a ZNetView (effects and sounds).</summary>
     public static List<GameObject> OtherPrefabs { get { Create(); return s_otherPrefabs; } }
+    /// <summary>The recipes (ObjectDB's).</summary>
+    public static List<Recipe> Recipes { get { Create(); return s_recipes; } }
+    /// <summary>The dungeon rooms (DungeonDB's).</summary>
+    public static List<GameObject> Rooms { get { Create(); return s_rooms; } }
+    /// <summary>The locations (ZoneSystem's), each with the spot where the flat world places it.</summary>
+    public static List<(GameObject prefab, Vector3 at)> Locations { get { Create(); return s_locations; } }
 
     private static void Create()
     {
@@ -43,21 +54,42 @@ public static class VanillaPrefabs
 
     private static void Make(string name, string kind, string components, string[] fields)
     {
+        if (kind == "recipe")
+        {
+            var recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.name = name;
+            foreach (string field in fields) Set(null, recipe, field.Substring(0, field.IndexOf('=')), field.Substring(field.IndexOf('=') + 1));
+            s_recipes.Add(recipe);
+            return;
+        }
         var go = new GameObject(name);
         go.transform.SetParent(s_root.transform, false);
         if (kind == "item" || kind == "net") go.AddComponent<ZNetView>();
         ItemDrop item = kind == "item" ? go.AddComponent<ItemDrop>() : null;
+        if (kind == "room") go.AddComponent<Room>();
+        if (kind == "location") go.AddComponent<Location>();
         if (components != "-")
             foreach (string c in components.Split(',')) go.AddComponent(GameType(c));
+        Vector3 at = Vector3.zero;
         foreach (string field in fields)
         {
             if (field == "-") continue;
             int eq = field.IndexOf('=');
             string path = field.Substring(0, eq), value = field.Substring(eq + 1);
+            if (path == "children") { foreach (string part in value.Split(';')) Place(go, part); continue; }
+            if (path == "at") { at = (Vector3)Parse(go, typeof(Vector3), value); continue; }
+            // child/Type.field: a field of a component of the child with that name.
+            Transform holder = go.transform;
+            int slash = path.IndexOf('/');
+            if (slash > 0)
+            {
+                holder = Utils.FindChild(go.transform, path.Substring(0, slash)) ?? throw new InvalidDataException("VanillaPrefabs.txt: no child " + path);
+                path = path.Substring(slash + 1);
+            }
             int dot = path.IndexOf('.');
-            Type owner = dot > 0 ? typeof(VanillaPrefabs).Assembly.GetType(path.Substring(0, dot)) : null;
+            Type owner = dot > 0 ? FindType(path.Substring(0, dot)) : null;
             if (owner != null && typeof(Component).IsAssignableFrom(owner))
-                Set(go, go.GetComponent(owner), path.Substring(dot + 1), value);
+                Set(go, holder.gameObject.GetComponent(owner), path.Substring(dot + 1), value);
             else
                 Set(go, item.m_itemData.m_shared, path, value);
         }
@@ -67,11 +99,29 @@ public static class VanillaPrefabs
             item.m_itemData.m_dropPrefab = go;
             s_items.Add(go);
         }
-        (kind == "fx" ? s_otherPrefabs : s_netPrefabs).Add(go);
+        s_byName[name] = go;
+        if (kind == "room") s_rooms.Add(go);
+        else if (kind == "location") s_locations.Add((go, at));
+        else if (kind != "part") (kind == "fx" ? s_otherPrefabs : s_netPrefabs).Add(go);
     }
 
-    private static Type GameType(string name) => typeof(VanillaPrefabs).Assembly.GetType(name) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + name)
-        ?? throw new InvalidDataException("VanillaPrefabs.txt: no type " + name);
+    private static Type GameType(string name) => FindType(name) ?? throw new InvalidDataException("VanillaPrefabs.txt: no type " + name);
+
+    private static Type FindType(string name) => typeof(VanillaPrefabs).Assembly.GetType(name) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + name);
+
+    /// <summary>A prefab listed above, by its name.</summary>
+    private static GameObject Prefab(string name)
+        => s_byName.TryGetValue(name, out GameObject prefab) ? prefab : throw new InvalidDataException("VanillaPrefabs.txt: no prefab " + name + " above");
+
+    /// <summary>A copy of a prefab listed above inside this one, at a local position: prefab@x,y,z.</summary>
+    private static GameObject Place(GameObject go, string value)
+    {
+        string[] parts = value.Split('@');
+        GameObject copy = UnityEngine.Object.Instantiate(Prefab(parts[0]), go.transform);
+        copy.name = parts[0];
+        copy.transform.localPosition = (Vector3)Parse(go, typeof(Vector3), parts[1]);
+        return copy;
+    }
 
     /// <summary>
     /// The body the game's player prefab has, without art: on the character layer, a Visual with its Animator, a
@@ -131,10 +181,49 @@ public static class VanillaPrefabs
             field.SetValue(target, inner);
             return;
         }
-        object v;
-        if (typeof(Component).IsAssignableFrom(field.FieldType)) v = go.AddComponent(GameType(value));
-        else if (field.FieldType.IsEnum) v = Enum.Parse(field.FieldType, value);
-        else v = Convert.ChangeType(value, field.FieldType, System.Globalization.CultureInfo.InvariantCulture);
-        field.SetValue(target, v);
+        field.SetValue(target, Parse(go, field.FieldType, value));
+    }
+
+    /// <summary>
+    /// A value from its text. A component is one of a child of this prefab or of a prefab listed above (named), one
+    /// added to this prefab (its type named), or one of a copy placed inside this prefab (prefab@x,y,z); a prefab is
+    /// named. Lists are split at commas (at semicolons when they place copies); an entry of a list of records (a
+    /// requirement, a conversion, an effect) gives the record's fields in order, split at colons (item:amount).
+    /// </summary>
+    private static object Parse(GameObject go, Type type, string value)
+    {
+        var invariant = System.Globalization.CultureInfo.InvariantCulture;
+        if (type == typeof(GameObject)) return Prefab(value);
+        if (type == typeof(Vector3))
+        {
+            float[] xyz = value.Split(',').Select(f => float.Parse(f, invariant)).ToArray();
+            return new Vector3(xyz[0], xyz[1], xyz[2]);
+        }
+        bool list = type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>);
+        if (type.IsArray || list)
+        {
+            Type element = list ? type.GetGenericArguments()[0] : type.GetElementType();
+            object[] items = value.Split(value.Contains('@') ? ';' : ',').Select(v => Parse(go, element, v)).ToArray();
+            var values = Array.CreateInstance(element, items.Length);
+            Array.Copy(items, values, items.Length);
+            return list ? Activator.CreateInstance(type, values) : values;
+        }
+        if (typeof(Component).IsAssignableFrom(type))
+        {
+            if (value.Contains('@')) return Place(go, value).GetComponent(type);
+            Transform child = go != null ? Utils.FindChild(go.transform, value) : null;
+            if (child != null) return child.gameObject.GetComponent(type);
+            return s_byName.ContainsKey(value) ? Prefab(value).GetComponent(type) : go.AddComponent(GameType(value));
+        }
+        if (type.IsEnum) return Enum.Parse(type, value);
+        if (type.IsClass && type != typeof(string))
+        {
+            object record = Activator.CreateInstance(type);
+            string[] parts = value.Split(':');
+            FieldInfo[] recordFields = type.GetFields(BindingFlags.Public | BindingFlags.Instance);
+            for (int i = 0; i < parts.Length; i++) recordFields[i].SetValue(record, Parse(go, recordFields[i].FieldType, parts[i]));
+            return record;
+        }
+        return Convert.ChangeType(value, type, invariant);
     }
 }

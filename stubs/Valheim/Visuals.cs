@@ -5,6 +5,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
+[System.Serializable]
 public class EffectList
 {
     [System.Serializable]

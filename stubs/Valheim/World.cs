@@ -1,7 +1,7 @@
 // Stand-in for the game's world (global namespace): World, WorldGenerator, Heightmap, ZoneSystem and global keys,
 // EnvMan, Location, DungeonGenerator, DungeonDB, Room, RandomSpawn, RandomObject, Minimap, SaveSystem, and the
 // small shared helpers (Utils, Vector2i, StringExtensionMethods, FileHelpers). A plain world: flat meadows
-// above the sea, no generated terrain, locations or dungeons unless something places them.
+// above the sea, no generated terrain; the locations of the game's data stand where the data puts them.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -112,10 +112,26 @@ public class ZoneSystem : MonoBehaviour
         if (Heightmap.FindHeightmap(Vector3.zero) == null) new GameObject("Terrain").AddComponent<Heightmap>();
     }
 
+    /// <summary>
+    /// The world's locations: each of the game's data is placed once, at the spot the data gives (the game's generator
+    /// picks spots by the world's seed), and kept in <see cref="m_locationInstances"/> by its zone.
+    /// </summary>
+    private void Start()
+    {
+        foreach (var (prefab, at) in VanillaPrefabs.Locations)
+        {
+            Instantiate(prefab, at, Quaternion.identity);
+            m_locationInstances[GetZone(at)] = new LocationInstance { m_location = new ZoneLocation { m_prefabName = prefab.name }, m_position = at };
+        }
+    }
+
     private void OnDestroy()
     {
         if (instance == this) instance = null;
     }
+
+    /// <summary>The 64 m zone a point is in.</summary>
+    public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f));
 
     public bool GetGroundHeight(Vector3 p, out float height)
     {
@@ -203,16 +219,45 @@ public class DungeonGenerator : MonoBehaviour
 {
     public enum Algorithm { Dungeon, CampGrid, CampRadial }
     public Algorithm m_algorithm;
+    public Room.Theme m_themes = Room.Theme.Crypt;
     public bool m_useCustomInteriorTransform;
     public bool m_addBaseSeedToRandomSpawn;
     private ZNetView m_nview;
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
 
+    /// <summary>A dungeon placed for the first time is generated (one that has its rooms already keeps them).</summary>
+    private void Start()
+    {
+        if (m_nview != null && m_nview.IsValid() && !m_nview.GetZDO().GetByteArray(ZDOVars.s_roomData, out byte[] _)) Generate();
+    }
+
+    /// <summary>
+    /// Places the rooms of its themes, one after another 20 m apart from its own spot, with what they hold, and keeps
+    /// them in its ZDO as the game does: their count, then each one's hash, position and rotation (Euler angles).
+    /// </summary>
+    public void Generate()
+    {
+        var data = new MemoryStream();
+        var rooms = DungeonDB.instance.GetRooms().FindAll(r => (r.m_prefab.Asset.GetComponent<Room>().m_theme & m_themes) != 0);
+        using (var w = new BinaryWriter(data))
+        {
+            w.Write(rooms.Count);
+            for (int i = 0; i < rooms.Count; i++)
+            {
+                Vector3 pos = transform.position + transform.forward * (20f * i);
+                Instantiate(rooms[i].m_prefab.Asset, pos, transform.rotation);
+                w.Write(rooms[i].Hash);
+                foreach (float f in new[] { pos.x, pos.y, pos.z, transform.eulerAngles.x, transform.eulerAngles.y, transform.eulerAngles.z }) w.Write(f);
+            }
+        }
+        m_nview.GetZDO().Set(ZDOVars.s_roomData, data.ToArray());
+    }
+
     public int GetSeed() => WorldGenerator.instance != null && ZNet.World != null ? ZNet.World.m_seed : 0;
 }
 
-/// <summary>The dungeon rooms by hash.</summary>
+/// <summary>The dungeon rooms of the game's data, by hash.</summary>
 public class DungeonDB : MonoBehaviour
 {
     public static DungeonDB instance;
@@ -224,15 +269,27 @@ public class DungeonDB : MonoBehaviour
     }
 
     private readonly Dictionary<int, RoomData> m_roomByHash = new Dictionary<int, RoomData>();
-    private void Awake() => instance = this;
 
-    public void AddRoom(RoomData room) => m_roomByHash[room.Hash] = room;
+    private void Awake()
+    {
+        instance = this;
+        foreach (GameObject room in VanillaPrefabs.Rooms)
+        {
+            var data = new RoomData { m_prefab = new SoftReference<GameObject>(room) };
+            m_roomByHash[data.Hash] = data;
+        }
+    }
+
+    public List<RoomData> GetRooms() => new List<RoomData>(m_roomByHash.Values);
     public RoomData GetRoom(int hash) => m_roomByHash.TryGetValue(hash, out RoomData room) ? room : null;
 }
 
-/// <summary>A dungeon room's prefab part.</summary>
+/// <summary>A dungeon room's prefab part: the kinds of dungeon it belongs to.</summary>
 public class Room : MonoBehaviour
 {
+    [Flags]
+    public enum Theme { None = 0, Crypt = 1, SunkenCrypt = 2, Cave = 4, ForestCrypt = 8, GoblinCamp = 16, MeadowsVillage = 32, MeadowsFarm = 64, DvergerTown = 128 }
+    public Theme m_theme = Theme.Crypt;
 }
 
 /// <summary>An object that is there or not, by chance.</summary>

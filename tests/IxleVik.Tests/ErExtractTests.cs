@@ -145,7 +145,7 @@ namespace IxleVik.Tests
         }
 
         /// <summary>The made-up game: the Longsword (attack file a30) with two light attacks and a
-        /// jump attack, its hit's numbers in the params, a light roll and a run to measure.</summary>
+        /// jump attack, its hit's numbers in the params, a light roll, a standing jump and a run to measure.</summary>
         private static Dictionary<string, byte[]> Game() => new Dictionary<string, byte[]>
         {
             ["regulation.bin"] = Bnd(
@@ -155,7 +155,7 @@ namespace IxleVik.Tests
             ["chr/c0000.anibnd.dcx"] = Bnd(
                 ("skeleton.hkx", Skeleton()),
                 ("a000.tae", Tae((27000, -1, new[] { (67, 0.1f, 0.4f, new int[0]) }))),
-                ("a000_027000.hkx", Clip(31)), ("a000_020100.hkx", Clip(31, 5f)),
+                ("a000_027000.hkx", Clip(31)), ("a000_202000.hkx", Clip(31)), ("a000_020100.hkx", Clip(31, 5f)),
                 ("a030.tae", Tae((30000, -1, new[] { (1, 0.3f, 0.5f, new[] { 0, 0, 310 }), (0, 0.8f, 1.2f, new[] { 4 }) }),
                     (30010, 30000, new (int, float, float, int[])[0]), (30610, -1, new[] { (1, 0.2f, 0.4f, new[] { 0, 0, 310 }) }))),
                 ("a030_030000.hkx", Clip(46))),

@@ -17,18 +17,16 @@ namespace IxleVik.Tests
             Inventory bag = p.GetInventory();
             bag.AddItem(ObjectDB.instance.GetItemPrefab("Club"), 1);
             ItemDrop.ItemData club = bag.GetAllItems().Last(i => i.m_shared.m_name == "$item_club");
-            float power = club.m_shared.m_blockPower;
             HitData Blow() { var hit = new HitData { m_blockable = true, m_point = p.transform.position }; hit.m_damage.m_blunt = 10f; return hit; }
             try
             {
-                club.m_shared.m_blockPower = 20f;
                 p.EquipItem(club);
                 HostLoop.SetKey(KeyCode.Mouse1, true);
                 Host.Game.Run("wait 0.1");
                 Assert.True(p.IsBlocking());
 
                 float health = p.GetHealth();
-                p.Damage(Blow());                       // 10 against a guard of 20 (x1.5 for a weapon): all blocked
+                p.Damage(Blow());                       // 10 against the club's guard of 10 (x1.5 for a weapon): all blocked
                 Assert.InRange(health - p.GetHealth(), 0.01f, 10f * CombatConfig3.ShieldChip.Value + 0.01f);
                 Assert.False(p.IsStaggering());
 
@@ -39,7 +37,6 @@ namespace IxleVik.Tests
             finally
             {
                 HostLoop.SetKey(KeyCode.Mouse1, false);
-                club.m_shared.m_blockPower = power;
                 p.UnequipItem(club);
                 bag.RemoveItem(club);
                 p.SetHealth(p.GetMaxHealth());

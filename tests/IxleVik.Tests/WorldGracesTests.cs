@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -19,13 +20,9 @@ namespace IxleVik.Tests
         {
             bool mode = Plugin.EldenRingMode.Value, system = Plugin.GraceSystem.Value;
             float eitrRegen = Player.m_localPlayer.m_eiterRegen;
-            var camp = new Vector2i(9, 9);
-            ZoneSystem.instance.m_locationInstances[camp] = new ZoneSystem.LocationInstance
-            {
-                m_location = new ZoneSystem.ZoneLocation { m_prefabName = "Vendor_BlackForest" },
-                m_position = new Vector3(600f, 31f, 600f),
-            };
-            var haldor = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Haldor"), new Vector3(610f, 31f, 600f), Quaternion.identity);
+            // Haldor's camp, where the world placed it.
+            Vector3 camp = Array.Find(ZoneSystem.instance.m_locationInstances.Values.ToArray(), l => l.m_location.m_prefabName == "Vendor_BlackForest").m_position;
+            Trader haldor = Array.Find(UnityEngine.Object.FindObjectsOfType<Trader>(), t => Vector3.Distance(t.transform.position, camp) < 40f);
             try
             {
                 Plugin.GraceSystem.Value = true;
@@ -39,7 +36,7 @@ namespace IxleVik.Tests
                 Assert.NotNull(byHaldor);
                 Assert.Equal("Grace of Haldor", IxleVik.WorldGraces.NameFor(byHaldor.transform.position));
                 string saved = Path.Combine(BepInEx.Paths.ConfigPath, "IxleVik.Graces", ZNet.instance.GetWorldUID() + ".txt");
-                Assert.Contains("600,600", File.ReadAllText(saved));
+                Assert.Contains(camp.x + "," + camp.z, File.ReadAllText(saved));
 
                 Plugin.EldenRingMode.Value = false;
                 Host.Game.Run("wait 2.5");
@@ -49,8 +46,6 @@ namespace IxleVik.Tests
             {
                 Plugin.EldenRingMode.Value = mode;
                 Plugin.GraceSystem.Value = system;
-                ZoneSystem.instance.m_locationInstances.Remove(camp);
-                UnityEngine.Object.Destroy(haldor);
                 Host.Game.Run("wait 2.5");
                 Player.m_localPlayer.m_eiterRegen = eitrRegen;     // the flasks stopped it, until the world is loaded again
             }
