@@ -8,9 +8,14 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Audio;
 
-/// <summary>A clickable part of a station (the ore slot, the fuel slot).</summary>
-public class Switch : MonoBehaviour
+/// <summary>A usable part of a station (the ore slot, the fuel slot): using it, with an item or without, calls its station.</summary>
+public class Switch : MonoBehaviour, Interactable
 {
+    public delegate bool Callback(Switch caller, Humanoid user, ItemDrop.ItemData item);
+    public Callback m_onUse;
+
+    public bool Interact(Humanoid user, bool hold, bool alt) => !hold && m_onUse != null && m_onUse(this, user, null);
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
 }
 
 /// <summary>A chest: an inventory kept with the object.</summary>
@@ -266,8 +271,9 @@ public class Beehive : MonoBehaviour
     }
 }
 
-/// <summary>A fermenter: one item goes in and turns into its product after the fermentation time.</summary>
-public class Fermenter : MonoBehaviour
+/// <summary>A fermenter: one item goes in and turns into its product after the fermentation time; E puts in the first item
+/// it takes from the user's inventory, or taps it once ready.</summary>
+public class Fermenter : MonoBehaviour, Interactable
 {
     [Serializable]
     public class ItemConversion
@@ -302,6 +308,30 @@ public class Fermenter : MonoBehaviour
         m_nview.GetZDO().Set(ZDOVars.s_startTime, ZNet.instance.GetTime().Ticks);
     }
 
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || m_nview == null || !m_nview.IsValid()) return false;
+        if (m_nview.GetZDO().GetString("Content", "") == "")
+        {
+            ItemDrop.ItemData item = user.GetInventory().GetAllItems().Find(i => IsItemAllowed(i));
+            if (item == null) { user.Message(MessageHud.MessageType.Center, "$msg_noprocessableitems"); return false; }
+            return UseItem(user, item);
+        }
+        if (GetFermentationTime() < m_fermentationDuration) return false;
+        m_nview.InvokeRPC("RPC_Tap");
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (!IsItemAllowed(item) || m_nview.GetZDO().GetString("Content", "") != "") return false;
+        user.GetInventory().RemoveOneItem(item);
+        m_nview.InvokeRPC("RPC_AddItem", item.m_dropPrefab.name);
+        return true;
+    }
+
+    private bool IsItemAllowed(ItemDrop.ItemData item) => item.m_dropPrefab != null && m_conversion.Exists(c => c?.m_from != null && c.m_from.gameObject.name == item.m_dropPrefab.name);
+
     /// <summary>Once the content has fermented for the duration, empties the fermenter and puts its product out.</summary>
     private void RPC_Tap(long sender)
     {
@@ -314,7 +344,7 @@ public class Fermenter : MonoBehaviour
     }
 }
 
-/// <summary>A smelter or kiln: ore and fuel go in, one product comes out per processing time.</summary>
+/// <summary>A smelter or kiln: ore and fuel go in (E at its ore or fuel switch), one product comes out per processing time.</summary>
 public class Smelter : MonoBehaviour
 {
     [Serializable]
@@ -332,11 +362,15 @@ public class Smelter : MonoBehaviour
     public float m_secPerProduct = 30f;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public Transform m_outputPoint;
+    public Switch m_addOreSwitch;
+    public Switch m_addWoodSwitch;
     private ZNetView m_nview;
     private float m_accumulator;
 
     private void Awake()
     {
+        if (m_addOreSwitch != null) m_addOreSwitch.m_onUse = OnAddOre;
+        if (m_addWoodSwitch != null) m_addWoodSwitch.m_onUse = OnAddFuel;
         m_nview = GetComponent<ZNetView>();
         if (m_nview == null || m_nview.GetZDO() == null) return;
         m_nview.Register<string>("RPC_AddOre", RPC_AddOre);
@@ -439,8 +473,9 @@ public class Smelter : MonoBehaviour
     }
 }
 
-/// <summary>A cooking station: raw items on its slots cook, then burn.</summary>
-public class CookingStation : MonoBehaviour
+/// <summary>A cooking station: raw items on its slots cook, then burn. E takes a done item off, or puts on the first raw
+/// item the user carries.</summary>
+public class CookingStation : MonoBehaviour, Interactable
 {
     [Serializable]
     public class ItemConversion
@@ -523,6 +558,47 @@ public class CookingStation : MonoBehaviour
                 Zdo.Set("slotstatus" + i, 2);
             }
         }
+    }
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || m_nview == null || !m_nview.IsValid()) return false;
+        if (HaveDoneItem())
+        {
+            m_nview.InvokeRPC("RPC_RemoveDoneItem", user.transform.position);
+            return true;
+        }
+        ItemDrop.ItemData item = user.GetInventory().GetAllItems().Find(i => IsItemAllowed(i.m_dropPrefab != null ? i.m_dropPrefab.name : ""));
+        if (item == null) { user.Message(MessageHud.MessageType.Center, "$msg_nocookitems"); return false; }
+        return UseItem(user, item);
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (item.m_dropPrefab == null || !IsItemAllowed(item.m_dropPrefab.name)) return false;
+        if (GetFreeSlot() < 0) { user.Message(MessageHud.MessageType.Center, "$msg_nocookroom"); return false; }
+        user.GetInventory().RemoveOneItem(item);
+        m_nview.InvokeRPC("RPC_AddItem", item.m_dropPrefab.name);
+        return true;
+    }
+
+    private bool IsItemAllowed(string itemName) => m_conversion.Exists(c => c?.m_from != null && c.m_from.gameObject.name == itemName);
+    private int GetFreeSlot()
+    {
+        for (int i = 0; i < m_slots.Length; i++) if (Zdo.GetString("slot" + i, "") == "") return i;
+        return -1;
+    }
+
+    /// <summary>A cooked or burnt item waits on a slot.</summary>
+    private bool HaveDoneItem()
+    {
+        for (int i = 0; i < m_slots.Length; i++)
+        {
+            string item = Zdo.GetString("slot" + i, "");
+            if (item != "" && (m_conversion.Exists(c => c?.m_to != null && c.m_to.gameObject.name == item)
+                || m_overCookedItem != null && m_overCookedItem.gameObject.name == item)) return true;
+        }
+        return false;
     }
 
     private void RPC_AddItem(long sender, string itemName)
@@ -621,8 +697,8 @@ public class FishingFloat : MonoBehaviour
     }
 }
 
-/// <summary>A trader: the items on offer.</summary>
-public class Trader : MonoBehaviour
+/// <summary>A trader: the items on offer; E opens the store with them.</summary>
+public class Trader : MonoBehaviour, Interactable
 {
     [Serializable]
     public class TradeItem
@@ -641,28 +717,95 @@ public class Trader : MonoBehaviour
         => m_items.FindAll(t => string.IsNullOrEmpty(t.m_requiredGlobalKey) || (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(t.m_requiredGlobalKey)));
 
     public void OnBought(TradeItem item) => System.Console.WriteLine(m_name + ": sold " + item.m_prefab?.name);
+
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (!hold) StoreGui.instance.Show(this);
+        return false;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
-/// <summary>The trade screen: buys the selected item for coins.</summary>
+/// <summary>The trade screen: a button for each item on offer (a click picks it) and the buy button, which buys the
+/// picked item for coins. Escape, or walking off, closes it.</summary>
 public class StoreGui : MonoBehaviour
 {
     public static StoreGui instance;
+    public GameObject m_rootPanel;
+    public RectTransform m_listRoot;
+    public UnityEngine.UI.Button m_buyButton;
+    public float m_hideDistance = 5f;
     private Trader m_trader;
     private Trader.TradeItem m_selectedItem;
-    private bool m_visible;
+    private readonly List<GameObject> m_itemList = new List<GameObject>();
 
-    private void Awake() => instance = this;
-    public static bool IsVisible() => instance != null && instance.m_visible;
+    private void Awake()
+    {
+        instance = this;
+        if (m_rootPanel == null)
+        {
+            m_rootPanel = new GameObject("Store", typeof(RectTransform));
+            m_rootPanel.transform.SetParent(transform, false);
+            m_rootPanel.SetActive(false);
+        }
+        if (m_listRoot == null)
+        {
+            m_listRoot = (RectTransform)new GameObject("ItemList", typeof(RectTransform)).transform;
+            m_listRoot.SetParent(m_rootPanel.transform, false);
+        }
+        if (m_buyButton == null) m_buyButton = GuiButton.Make(m_rootPanel.transform, "$store_buy", OnBuyItem);
+    }
+
+    private void Update()
+    {
+        if (!IsVisible()) return;
+        Player player = Player.m_localPlayer;
+        if (Input.GetKeyDown(KeyCode.Escape) || m_trader == null || player == null
+            || Vector3.Distance(m_trader.transform.position, player.transform.position) > m_hideDistance) Hide();
+    }
+
+    public static bool IsVisible() => instance != null && instance.m_rootPanel.activeSelf;
 
     public void Show(Trader trader)
     {
         m_trader = trader;
-        m_visible = true;
-        m_selectedItem = trader.GetAvailableItems().Find(t => t != null);
+        m_selectedItem = null;
+        m_rootPanel.SetActive(true);
+        FillList();
     }
 
-    public void Hide() => m_visible = false;
-    public void SelectItem(Trader.TradeItem item) => m_selectedItem = item;
+    public void Hide()
+    {
+        m_trader = null;
+        m_rootPanel.SetActive(false);
+    }
+
+    /// <summary>A button for each item the trader offers now: its name.</summary>
+    private void FillList()
+    {
+        foreach (GameObject element in m_itemList)
+        {
+            element.SetActive(false);
+            Destroy(element);
+        }
+        m_itemList.Clear();
+        List<Trader.TradeItem> items = m_trader.GetAvailableItems();
+        for (int i = 0; i < items.Count; i++)
+        {
+            int index = i;
+            m_itemList.Add(GuiButton.Make(m_listRoot, Localization.instance.Localize(items[i].m_prefab.m_itemData.m_shared.m_name), () => SelectItem(index, false)).gameObject);
+        }
+        if (!items.Contains(m_selectedItem)) m_selectedItem = null;
+    }
+
+    private void SelectItem(int index, bool center) => m_selectedItem = m_trader.GetAvailableItems()[index];
+
+    private void OnBuyItem()
+    {
+        BuySelectedItem();
+        if (m_trader != null) FillList();
+    }
 
     private void BuySelectedItem()
     {

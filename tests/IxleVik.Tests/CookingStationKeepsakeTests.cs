@@ -12,42 +12,38 @@ namespace IxleVik.Tests
         public CookingStationKeepsakeTests(BootedGame game) { }
 
         /// <summary>
-        /// Meat that cooks in 1 s and burns 1 s later: bare it is still raw at 0.9 s and burnt at 2.2 s. Worn, the ladle
-        /// cooks it by 0.9 s (x1.2), the mortar keeps it from burning until 2.33 s (2/3 speed), and the kettle tags the
+        /// Meat cooks in 25 s and burns 25 s later: bare it is still raw at 22.5 s and burnt at 55 s. Worn, the ladle
+        /// cooks it by 22.5 s (x1.2), the mortar keeps it from burning until 58 s (2/3 speed), and the kettle tags the
         /// meat taken off the station.
         /// </summary>
         [Fact]
         public void LadleCooksFaster_MortarBurnsSlower_KettleTagsTheCookedMeat()
         {
             Player p = Player.m_localPlayer;
+            var bag = p.GetInventory();
             bool cheats = global::Console.instance.IsCheatsEnabled();
             int[] levels = (int[])SoulsData.CraftValues.Clone();
             long runes = SoulsData.CraftRunes;
             if (!cheats) Host.Game.Run("devcommands");
             var station = Play.Spawn<CookingStation>("piece_cookingstation");
             var spawned = new ItemDrop[0];
+            bag.AddItem(ObjectDB.instance.GetItemPrefab("RawMeat"), 2);
             try
             {
-                station.m_slots = new[] { station.transform };
-                station.m_overCookedItem = ObjectDB.instance.GetItemPrefab("Coal").GetComponent<ItemDrop>();
-                station.m_conversion.Add(new CookingStation.ItemConversion
-                {
-                    m_from = ObjectDB.instance.GetItemPrefab("RawMeat").GetComponent<ItemDrop>(),
-                    m_to = ObjectDB.instance.GetItemPrefab("CookedMeat").GetComponent<ItemDrop>(),
-                    m_cookTime = 1f,
-                });
                 var view = station.GetComponent<ZNetView>();
                 string[] Cook()
                 {
-                    view.InvokeRPC("RPC_AddItem", "RawMeat");
-                    Host.Game.Run("wait 0.9");
+                    Play.Use(station);
+                    Host.Game.Run("wait 22.5");
                     string early = view.GetZDO().GetString("slot0");
-                    Host.Game.Run("wait 1.3");
+                    Host.Game.Run("wait 32.5");
                     return new[] { early, view.GetZDO().GetString("slot0") };
                 }
                 Assert.Equal(new[] { "RawMeat", "Coal" }, Cook());
-                view.InvokeRPC("RPC_RemoveDoneItem", p.transform.position);
+                var burnt = Object.FindObjectsOfType<ItemDrop>();
+                Play.Use(station);
                 Assert.Equal("", view.GetZDO().GetString("slot0"));
+                spawned = Object.FindObjectsOfType<ItemDrop>().Except(burnt).ToArray();
 
                 Host.Game.Run("rs_keepsake level cooking 35");
                 Host.Game.Run("rs_keepsake equip 1 CauldronLadle");
@@ -55,15 +51,17 @@ namespace IxleVik.Tests
                 Host.Game.Run("rs_keepsake equip 3 BogWitchsKettle");
                 Assert.Equal(new[] { "CookedMeat", "CookedMeat" }, Cook());
                 var before = Object.FindObjectsOfType<ItemDrop>();
-                view.InvokeRPC("RPC_RemoveDoneItem", p.transform.position);
-                spawned = Object.FindObjectsOfType<ItemDrop>().Except(before).ToArray();
-                Assert.NotEmpty(spawned);   // one, or two when the cooking skill cooks double
-                Assert.All(spawned, d => Assert.Equal("CookedMeat(Clone)", d.name));
-                Assert.All(spawned, d => Assert.NotEqual("", d.m_itemData.m_customData.GetValueOrDefault("rs_kettle", "")));
+                Play.Use(station);
+                var cooked = Object.FindObjectsOfType<ItemDrop>().Except(before).ToArray();
+                spawned = spawned.Concat(cooked).ToArray();
+                Assert.NotEmpty(cooked);   // one, or two when the cooking skill cooks double
+                Assert.All(cooked, d => Assert.Equal("CookedMeat(Clone)", d.name));
+                Assert.All(cooked, d => Assert.NotEqual("", d.m_itemData.m_customData.GetValueOrDefault("rs_kettle", "")));
             }
             finally
             {
                 foreach (var d in spawned) ZNetScene.instance.Destroy(d.gameObject);
+                bag.RemoveItem("$item_rawmeat", bag.CountItems("$item_rawmeat"));
                 ZNetScene.instance.Destroy(station.gameObject);
                 Host.Game.Run("rs_keepsake unequip all");
                 SoulsData.SetCraftValues(levels);

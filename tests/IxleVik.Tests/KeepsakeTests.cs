@@ -79,37 +79,36 @@ namespace IxleVik.Tests
             Assert.True(Keepsakes.Has(d.Id));
         }
 
+        /// <summary>Sausages need a cauldron of level 2: a bare cauldron can't make them, the Galdr Table's wearer can (a batch of four).</summary>
         [Fact]
         public void GaldrTable_RecipesNeedOneStationLevelLess()
         {
             var p = Player.m_localPlayer;
-            var gui = InventoryGui.instance;
+            var bag = p.GetInventory();
+            string[] ingredients = { "Entrails", "RawMeat", "Thistle" };
             WithCheats(() =>
             {
-                var workbench = Play.Spawn<CraftingStation>("piece_workbench");
-                var recipe = Play.ClubRecipe(workbench);
-                recipe.m_minStationLevel = 2;
+                var cauldron = Play.Spawn<CraftingStation>("piece_cauldron");
+                foreach (string item in ingredients) bag.AddItem(ObjectDB.instance.GetItemPrefab(item), 10);
                 int Craft()
                 {
-                    int had = p.GetInventory().CountItems("$item_club");
-                    gui.SetRecipe(recipe, null);
-                    Host.Game.Run("wait 2.1");
-                    return p.GetInventory().CountItems("$item_club") - had;
+                    int had = bag.CountItems("$item_sausages");
+                    Play.Craft("$item_sausages x4");
+                    return bag.CountItems("$item_sausages") - had;
                 }
-                p.SetCraftingStation(workbench);
-                gui.Show(null);
+                Play.Use(cauldron);
                 try
                 {
-                    Assert.Equal(0, Craft());       // a level 1 workbench is one short
+                    Assert.Equal(0, Craft());       // a level 1 cauldron is one short
                     Wear("GaldrTable");
-                    Assert.Equal(1, Craft());
+                    Assert.Equal(4, Craft());
                 }
                 finally
                 {
-                    gui.Hide();
-                    p.SetCraftingStation(null);
-                    p.GetInventory().RemoveItem("$item_club", 1);
-                    ZNetScene.instance.Destroy(workbench.gameObject);
+                    InventoryGui.instance.Hide();
+                    foreach (var item in bag.GetAllItems().Where(i => ingredients.Contains(i.m_dropPrefab.name) || i.m_dropPrefab.name == "Sausages").ToList())
+                        bag.RemoveItem(item);
+                    ZNetScene.instance.Destroy(cauldron.gameObject);
                 }
             });
         }
@@ -117,20 +116,27 @@ namespace IxleVik.Tests
         [Fact]
         public void SurtlingCore_SmeltersNearTheWearerWorkFifteenPercentFaster()
         {
-            // A one-second bar: 0.9 s is not enough bare, and is with the keepsake (0.9 x 1.15).
+            // A 30-second bar: 27 s is not enough bare, and is with the keepsake (27 x 1.15).
+            var bag = Player.m_localPlayer.GetInventory();
             int Smelted()
             {
                 var smelter = Play.Spawn<Smelter>("smelter");
+                bag.AddItem(ObjectDB.instance.GetItemPrefab("Coal"), 2);
+                bag.AddItem(ObjectDB.instance.GetItemPrefab("CopperOre"), 1);
                 try
                 {
-                    smelter.m_secPerProduct = 1f;
-                    smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ObjectDB.instance.GetItemPrefab("CopperOre").GetComponent<ItemDrop>(), m_to = ObjectDB.instance.GetItemPrefab("Copper").GetComponent<ItemDrop>() });
-                    smelter.GetComponent<ZNetView>().InvokeRPC("RPC_AddOre", "CopperOre");
-                    Assert.Equal(1, smelter.GetQueueSize());
-                    Host.Game.Run("wait 0.9");
+                    Play.Use(smelter.m_addWoodSwitch);
+                    Play.Use(smelter.m_addWoodSwitch);
+                    Play.Use(smelter.m_addOreSwitch);
+                    Assert.Equal((1, 2f), (smelter.GetQueueSize(), smelter.GetFuel()));
+                    Host.Game.Run("wait 27");
                     return 1 - smelter.GetQueueSize();
                 }
-                finally { ZNetScene.instance.Destroy(smelter.gameObject); }
+                finally
+                {
+                    foreach (var copper in UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => d.name == "Copper(Clone)")) ZNetScene.instance.Destroy(copper.gameObject);
+                    ZNetScene.instance.Destroy(smelter.gameObject);
+                }
             }
             WithCheats(() =>
             {
@@ -148,9 +154,8 @@ namespace IxleVik.Tests
                 var wolf = Play.Spawn<Tameable>("Wolf");
                 try
                 {
-                    wolf.GetComponent<MonsterAI>().m_consumeItems.Add(ObjectDB.instance.GetItemPrefab("Entrails").GetComponent<ItemDrop>());
-                    Host.Game.Run("spawn Entrails");
-                    Host.Game.Run("wait 0.1");
+                    Host.Game.Run("spawn RawMeat");
+                    Host.Game.Run("wait 10.1");         // it looks for food every 10 s
                     Assert.False(wolf.IsHungry());
                     float Tamed(float seconds)
                     {
@@ -181,9 +186,8 @@ namespace IxleVik.Tests
                 prefab.m_tamingTime = taming;
                 try
                 {
-                    wolf.GetComponent<MonsterAI>().m_consumeItems.Add(ObjectDB.instance.GetItemPrefab("Entrails").GetComponent<ItemDrop>());
-                    Host.Game.Run("spawn Entrails");
-                    Host.Game.Run("wait 0.5");
+                    Host.Game.Run("spawn RawMeat");
+                    Host.Game.Run("wait 10.5");         // it looks for food every 10 s
                     Assert.True(wolf.GetComponent<Character>().IsTamed());
                     wolf.transform.position = p.transform.position + new Vector3(40f, 0f, 0f);
 
@@ -246,29 +250,24 @@ namespace IxleVik.Tests
         {
             var p = Player.m_localPlayer;
             Vector3 stood = p.transform.position;
-            // A dungeon's exit door, its inside above 3000 m, leading out to the entrance.
-            var exit = new GameObject("exit door").AddComponent<Teleport>();
-            exit.transform.position = stood + new Vector3(0f, 5000f, 0f);
-            exit.m_targetPoint = new GameObject("entrance").AddComponent<Teleport>();
-            exit.m_targetPoint.transform.position = stood + new Vector3(0f, 0f, 5f);
+            // The exit door of the Burial Chamber the world placed, inside it above 3000 m.
+            var exit = UnityEngine.Object.FindObjectsOfType<Teleport>().Single(t => t.transform.position.y > 3000f);
             WithCheats(() =>
             {
                 try
                 {
                     Wear("MuninsWing");
-                    p.transform.position = stood + new Vector3(60f, 5000f, 0f);
+                    p.transform.position = exit.transform.position + new Vector3(60f, 0f, 0f);
                     Host.Game.Run("press K");
                     Host.Game.Run("wait 0.1");
                     Assert.InRange(Vector3.Distance(p.transform.position, exit.transform.position), 0f, 2f);
-                    p.transform.position = stood + new Vector3(60f, 5000f, 0f);
+                    p.transform.position = exit.transform.position + new Vector3(60f, 0f, 0f);
                     Host.Game.Run("wait 0.1");
                     Assert.Contains("Munin's Wing is spent", Play.Shown(() => Host.Game.Run("press K")));
                 }
                 finally
                 {
                     p.transform.position = stood;
-                    UnityEngine.Object.Destroy(exit.m_targetPoint.gameObject);
-                    UnityEngine.Object.Destroy(exit.gameObject);
                     Host.Game.Run("wait 0.6");              // outside again, the wing is ready for the next dungeon
                 }
             });
@@ -318,7 +317,7 @@ namespace IxleVik.Tests
             WithCheats(() =>
             {
                 var cultivator = Play.Equip("Cultivator");
-                p.SetSelectedPiece(sapling.GetComponent<Piece>());
+                Play.Pick(sapling.GetComponent<Piece>().m_name);
                 try
                 {
                     float bare = Sow();
@@ -327,7 +326,6 @@ namespace IxleVik.Tests
                 }
                 finally
                 {
-                    p.SetSelectedPiece(null);
                     Play.Drop(cultivator);
                     Host.Game.Run("wait 0.02");
                 }
@@ -371,37 +369,33 @@ namespace IxleVik.Tests
             WithCheats(() =>
             {
                 var workbench = Play.Spawn<CraftingStation>("piece_workbench");
-                var recipe = Play.ClubRecipe(workbench);
-                recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 4 } };
-                ObjectDB.instance.m_recipes.Add(recipe);
-                inventory.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 4);
-                p.SetCraftingStation(workbench);
-                gui.Show(null);
+                inventory.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 5);
+                inventory.AddItem(ObjectDB.instance.GetItemPrefab("Stone"), 2);
+                Play.Use(workbench);
                 try
                 {
                     Wear("GrindingWheel");
-                    gui.SetRecipe(recipe, null);
-                    Host.Game.Run("wait 2.1");
-                    var club = inventory.GetAllItems().Single(i => i.m_shared.m_name == "$item_club");
-                    // At Crafting 40 the craft skill may refund the wood, and then the club cost nothing.
-                    int left = inventory.CountItems("$item_wood");
-                    Assert.Contains(left, new[] { 0, 4 });
-                    Assert.Equal(left == 0 ? "Wood:4" : "", club.m_customData[KsEffectsCrafting.CostKey]);
+                    Play.Craft("$item_hoe");
+                    var hoe = inventory.GetAllItems().Single(i => i.m_shared.m_name == "$item_hoe");
+                    // At Crafting 40 the craft skill may refund a material, and then the hoe cost none of it.
+                    int wood = inventory.CountItems("$item_wood"), stone = inventory.CountItems("$item_stone");
+                    Assert.Contains(wood, new[] { 0, 5 });
+                    Assert.Contains(stone, new[] { 0, 2 });
+                    Assert.Equal(string.Join(",", new[] { wood == 0 ? "Wood:5" : null, stone == 0 ? "Stone:2" : null }.Where(c => c != null)),
+                        hoe.m_customData[KsEffectsCrafting.CostKey]);
 
                     HostLoop.SetKey(KeyCode.LeftAlt, true);
-                    gui.m_playerGrid.RightClick(club.m_gridPos);
+                    var cell = gui.m_playerGrid.GetElement(hoe.m_gridPos.x, hoe.m_gridPos.y, inventory.GetWidth()).m_go;
+                    cell.GetComponent<UIInputHandler>().OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Right });
                     HostLoop.SetKey(KeyCode.LeftAlt, false);
-                    Assert.Equal(0, inventory.CountItems("$item_club"));
-                    Assert.Equal(left == 0 ? 3 : 4, inventory.CountItems("$item_wood"));
+                    Assert.Equal(0, inventory.CountItems("$item_hoe"));
+                    Assert.Equal((wood == 0 ? 3 : 5, stone == 0 ? 1 : 2), (inventory.CountItems("$item_wood"), inventory.CountItems("$item_stone")));
                 }
                 finally
                 {
                     HostLoop.SetKey(KeyCode.LeftAlt, false);
                     gui.Hide();
-                    p.SetCraftingStation(null);
-                    ObjectDB.instance.m_recipes.Remove(recipe);
-                    inventory.RemoveItem("$item_club", inventory.CountItems("$item_club"));
-                    inventory.RemoveItem("$item_wood", inventory.CountItems("$item_wood"));
+                    foreach (string item in new[] { "$item_hoe", "$item_wood", "$item_stone" }) inventory.RemoveItem(item, inventory.CountItems(item));
                     ZNetScene.instance.Destroy(workbench.gameObject);
                 }
             });

@@ -179,12 +179,10 @@ namespace IxleVik.Tests
             string Switch(bool on)
             {
                 global::Game.instance.Logout();
-                Host.Game.Run("wait 0.02");
-                var menu = new UnityEngine.GameObject("_StartMenu");
-                menu.AddComponent<FejdStartup>();
+                Host.Game.Run("wait 0.02");         // at the main menu
                 Play.Row("rs_systems", "Souls Combat Only").Set(on);
                 Play.Row("rs_systems", "Confirm").Click();
-                UnityEngine.Object.Destroy(menu);
+                UnityEngine.Object.Destroy(FejdStartup.instance.gameObject);
                 global::Game.instance.RequestRespawn(0f);
                 return Play.Shown("wait 0.05");
             }
@@ -279,42 +277,32 @@ namespace IxleVik.Tests
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(after, @"Character saved \(periodic\)\."));
         }
         /// <summary>
-        /// With the flask system on as the player arrives, the removed meads' recipes are switched off (a stamina mead's
-        /// stays on), and a fermenter built afterwards no longer turns a health mead base into its mead.
+        /// With the flask system on as the player arrives, the removed meads' recipes are switched off (a stamina mead
+        /// base's stays on), and a fermenter built afterwards no longer turns a health mead base into its mead.
         /// </summary>
         [Fact]
         public void FlaskSystem_SwitchesTheRemovedMeadsRecipesOff_AndTheFermentersConversion()
         {
             var db = ObjectDB.instance;
-            ItemDrop Item(string prefab) => db.GetItemPrefab(prefab).GetComponent<ItemDrop>();
-            Recipe Recipe(string prefab)           // the game's own recipes, which the stand-in's data doesn't hold
-            {
-                var r = UnityEngine.ScriptableObject.CreateInstance<Recipe>();
-                r.m_item = Item(prefab);
-                db.m_recipes.Add(r);
-                return r;
-            }
-            Recipe healthBase = Recipe("MeadBaseHealthMinor"), staminaMead = Recipe("MeadStaminaMinor");
-            var template = new UnityEngine.GameObject("fermenter");
-            template.AddComponent<Fermenter>().m_conversion.Add(new Fermenter.ItemConversion { m_from = Item("MeadBaseHealthMinor"), m_to = Item("MeadHealthMinor") });
-            bool mode = Plugin.EldenRingMode.Value;
-            UnityEngine.GameObject built = null;
+            Recipe Recipe(string prefab) => db.m_recipes.Single(r => r.m_item.name == prefab);
+            Recipe healthBase = Recipe("MeadBaseHealthMinor"), staminaBase = Recipe("MeadBaseStaminaMinor");
+            bool mode = Plugin.EldenRingMode.Value, cheats = global::Console.instance.IsCheatsEnabled();
+            Fermenter built = null;
             try
             {
                 Plugin.EldenRingMode.Value = true;
                 Player.m_localPlayer.OnSpawned(false);
                 Assert.False(healthBase.m_enabled);
-                Assert.True(staminaMead.m_enabled);
-                built = UnityEngine.Object.Instantiate(template);
-                Assert.Empty(built.GetComponent<Fermenter>().m_conversion);
+                Assert.True(staminaBase.m_enabled);
+                if (!cheats) Host.Game.Run("devcommands");
+                built = Play.Spawn<Fermenter>("fermenter");
+                Assert.Equal(new[] { "MeadBaseStaminaMinor" }, built.m_conversion.Select(c => c.m_from.name));
             }
             finally
             {
                 Plugin.EldenRingMode.Value = mode;
-                db.m_recipes.Remove(healthBase);
-                db.m_recipes.Remove(staminaMead);
-                UnityEngine.Object.Destroy(template);
-                if (built != null) UnityEngine.Object.Destroy(built);
+                if (!cheats) Host.Game.Run("devcommands");
+                if (built != null) ZNetScene.instance.Destroy(built.gameObject);
             }
         }
     }

@@ -73,21 +73,19 @@ namespace IxleVik.Tests
         {
             var p = Player.m_localPlayer;
             var inv = p.GetInventory();
-            var haldor = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Haldor")).GetComponent<Trader>();
+            var haldor = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Haldor"), p.transform.position + p.transform.forward * 2f, UnityEngine.Quaternion.identity).GetComponent<Trader>();
             var hildir = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Hildir")).GetComponent<Trader>();
-            var buy = HarmonyLib.AccessTools.Method(typeof(StoreGui), "BuySelectedItem");
             Trader.TradeItem Arc(Trader t) => t.GetAvailableItems().Find(i => i.m_prefab.name == SoulsItems.RuneArc);
             inv.AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 500);
             try
             {
                 Assert.Null(Arc(hildir));
-                StoreGui.instance.Show(haldor);
+                Play.Use(haldor);
                 for (int bought = 0; bought < 2; bought++)
                 {
-                    var arc = Arc(haldor);
-                    Assert.Equal(150, arc.m_price);
-                    StoreGui.instance.SelectItem(arc);
-                    buy.Invoke(StoreGui.instance, null);
+                    Assert.Equal(150, Arc(haldor).m_price);
+                    Play.Click("Store", "Rune Arc");
+                    Play.Click("Store", "$store_buy");
                 }
                 Assert.Equal(2, inv.CountItems("Rune Arc"));
                 Assert.Equal(200, inv.CountItems("$item_coins"));

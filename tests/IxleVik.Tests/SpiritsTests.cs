@@ -15,7 +15,7 @@ namespace IxleVik.Tests
         {
             var p = Player.m_localPlayer;
             var inv = p.GetInventory();
-            var hildir = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Hildir")).GetComponent<Trader>();
+            var hildir = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Hildir"), p.transform.position + p.transform.forward * 2f, Quaternion.identity).GetComponent<Trader>();
             Trader.TradeItem Veil() => hildir.GetAvailableItems().Find(i => i.m_prefab.name == "RS_Spirit_Mimic");
             float baseEitr = Plugin.BaseEitr.Value;
             inv.AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 3000);
@@ -23,9 +23,9 @@ namespace IxleVik.Tests
             var bell = inv.GetAllItems().Find(i => i.m_shared.m_name == Spirits.BellName);
             try
             {
-                StoreGui.instance.Show(hildir);
-                StoreGui.instance.SelectItem(Veil());
-                HarmonyLib.AccessTools.Method(typeof(StoreGui), "BuySelectedItem").Invoke(StoreGui.instance, null);
+                Play.Use(hildir);
+                Play.Click("Store", "Mimic Veil");
+                Play.Click("Store", "$store_buy");
                 Assert.True(Spirits.Owns("Mimic"));
                 Assert.Equal("Mimic", Spirits.Worn);
                 Assert.Equal(0, inv.CountItems("Mimic Veil"));      // the token is redeemed at once
@@ -84,23 +84,18 @@ namespace IxleVik.Tests
             var inv = p.GetInventory();
             long craftRunes = SoulsData.CraftRunes;
             var forge = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("forge"), p.transform.position + p.transform.forward * 2f, Quaternion.identity).GetComponent<CraftingStation>();
-            var recipe = ObjectDB.instance.GetRecipe(ObjectDB.instance.GetItemPrefab(Spirits.Bell).GetComponent<ItemDrop>().m_itemData);
             inv.AddItem(ObjectDB.instance.GetItemPrefab("Bronze"), 4);
             inv.AddItem(ObjectDB.instance.GetItemPrefab("RoundLog"), 4);
             try
             {
-                Assert.Equal("$piece_forge", recipe.m_craftingStation.m_name);
-                p.SetCraftingStation(forge);
-                InventoryGui.instance.Show(null);
-                InventoryGui.instance.SetRecipe(recipe, null);
-                Host.Game.Run("wait 2.1");
+                Play.Use(forge);
+                Play.Craft(Spirits.BellName);
                 Assert.Equal(1, inv.CountItems(Spirits.BellName));
                 Assert.Equal(0, inv.CountItems("$item_bronze") + inv.CountItems("$item_roundlog"));
             }
             finally
             {
                 InventoryGui.instance.Hide();
-                p.SetCraftingStation(null);
                 inv.RemoveItem(Spirits.BellName, 10);
                 inv.RemoveItem("$item_bronze", 10);
                 inv.RemoveItem("$item_roundlog", 10);

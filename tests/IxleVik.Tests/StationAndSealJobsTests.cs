@@ -35,57 +35,56 @@ namespace IxleVik.Tests
         }
 
         /// <summary>
-        /// A mead base that ferments in 1 s: bare, the fermenter gives nothing when tapped at 0.85 s and the mead at
-        /// 1.15 s; put in by the Fermenter keepsake's wearer, the mead is ready at 0.85 s (25% faster).
+        /// A mead base ferments in 2400 s: bare, the fermenter gives nothing when tapped at 1900 s and the mead at 2500 s;
+        /// put in by the Fermenter keepsake's wearer, the mead is ready at 1930 s (25% faster).
         /// </summary>
         [Fact]
         public void FermenterKeepsake_MeadPutInByTheWearerFerments25PercentFaster()
         {
             var spawned = new List<ItemDrop>();
+            var bag = Player.m_localPlayer.GetInventory();
+            double time = ZNet.instance.GetTimeSeconds();
             WithKeepsakes("cooking", () =>
             {
                 var fermenter = Play.Spawn<Fermenter>("fermenter");
+                bag.AddItem(ObjectDB.instance.GetItemPrefab("MeadBaseHealthMinor"), 1);
+                bag.AddItem(ObjectDB.instance.GetItemPrefab("MeadBaseHealthMinor"), 1);
                 try
                 {
-                    fermenter.m_fermentationDuration = 1f;
-                    fermenter.m_conversion.Add(new Fermenter.ItemConversion
+                    string Tap(int after)
                     {
-                        m_from = ObjectDB.instance.GetItemPrefab("MeadBaseHealthMinor").GetComponent<ItemDrop>(),
-                        m_to = ObjectDB.instance.GetItemPrefab("MeadHealthMinor").GetComponent<ItemDrop>(),
-                    });
-                    var view = fermenter.GetComponent<ZNetView>();
-                    string Tap(float after)
-                    {
-                        Host.Game.Run("wait " + after);
+                        Host.Game.Run("skiptime " + after);
+                        Host.Game.Run("wait 0.02");
                         var before = Object.FindObjectsOfType<ItemDrop>();
-                        view.InvokeRPC("RPC_Tap");
+                        Play.Use(fermenter);
                         var got = Object.FindObjectsOfType<ItemDrop>().Except(before).ToList();
                         spawned.AddRange(got);
                         return string.Join(",", got.Select(d => d.name));
                     }
-                    view.InvokeRPC("RPC_AddItem", "MeadBaseHealthMinor");
-                    Assert.Equal("", Tap(0.85f));
-                    Assert.Equal("MeadHealthMinor(Clone)", Tap(0.3f));
+                    Play.Use(fermenter);
+                    Assert.Equal("", Tap(1900));
+                    Assert.Equal("MeadHealthMinor(Clone)", Tap(600));
 
                     Host.Game.Run("rs_keepsake equip 1 Fermenter");
-                    view.InvokeRPC("RPC_AddItem", "MeadBaseHealthMinor");
-                    Assert.Equal("MeadHealthMinor(Clone)", Tap(0.85f));
+                    Play.Use(fermenter);
+                    Assert.Equal("MeadHealthMinor(Clone)", Tap(1930));
                 }
                 finally
                 {
                     foreach (var d in spawned) ZNetScene.instance.Destroy(d.gameObject);
                     ZNetScene.instance.Destroy(fermenter.gameObject);
+                    bag.RemoveItem("$item_meadbasehealth", bag.CountItems("$item_meadbasehealth"));
+                    ZNet.instance.SetNetTime(time);
                 }
             });
         }
 
-        /// <summary>A cooking station of two slots, built by the Honey keepsake's wearer, takes a third piece of meat.</summary>
+        /// <summary>The cooking station holds two pieces of meat; one built by the Honey keepsake's wearer takes a third.</summary>
         [Fact]
         public void HoneyKeepsake_StationBuiltByTheWearerHoldsOneMorePiece()
         {
             Player p = Player.m_localPlayer;
-            var prefab = ZNetScene.instance.GetPrefab("piece_cookingstation").GetComponent<CookingStation>();
-            Transform[] slots = prefab.m_slots;
+            var bag = p.GetInventory();
             long runes = SoulsData.CraftRunes;
             GameObject built = null;
             ItemDrop.ItemData hammer = null;
@@ -93,49 +92,39 @@ namespace IxleVik.Tests
             {
                 try
                 {
-                    prefab.m_slots = new[] { 0f, 0.25f }.Select(x =>
-                    {
-                        var slot = new GameObject("slot", typeof(ParticleSystem), typeof(AudioSource)).transform;
-                        slot.SetParent(prefab.transform, false);
-                        slot.localPosition = new Vector3(x, 1f, 0f);
-                        return slot;
-                    }).ToArray();
                     Host.Game.Run("rs_keepsake equip 1 Honey");
                     hammer = Play.Equip("Hammer");
-                    p.SetSelectedPiece(prefab.GetComponent<Piece>());
+                    Play.Pick("$piece_cookingstation");
                     var before = Object.FindObjectsOfType<CookingStation>();
                     Host.Game.Run("press Mouse0");
                     Host.Game.Run("wait 0.04");
                     var station = Object.FindObjectsOfType<CookingStation>().Except(before).Single();
                     built = station.gameObject;
+                    bag.AddItem(ObjectDB.instance.GetItemPrefab("RawMeat"), 4);
+                    for (int i = 0; i < 4; i++) Play.Use(station);
                     var view = station.GetComponent<ZNetView>();
-                    for (int i = 0; i < 4; i++) view.InvokeRPC("RPC_AddItem", "RawMeat");
                     Assert.Equal(new[] { "RawMeat", "RawMeat", "RawMeat", "" },
                         Enumerable.Range(0, 4).Select(i => view.GetZDO().GetString("slot" + i)).ToArray());
                 }
                 finally
                 {
-                    p.SetSelectedPiece(null);
                     if (hammer != null) Play.Drop(hammer);
                     if (built != null) ZNetScene.instance.Destroy(built);
-                    foreach (var slot in prefab.m_slots) Object.Destroy(slot.gameObject);
-                    prefab.m_slots = slots;
+                    bag.RemoveItem("$item_rawmeat", bag.CountItems("$item_rawmeat"));
                     SoulsData.SpendCraftRunes(SoulsData.CraftRunes - runes);
                 }
             });
         }
 
         /// <summary>
-        /// A hive that makes a unit of honey a second and holds one: built by the wearer of the Queen Bee and Beehive keepsakes,
-        /// it has one at 0.9 s (25% faster) and two by 3 s (twice as much); built bare just after, none at 0.8 s and one by 3 s.
+        /// A hive makes a unit of honey in 1200 s and holds four: built by the wearer of the Queen Bee and Beehive keepsakes,
+        /// it has one at 1000 s (25% faster) and eight by 10000 s (twice as much); built bare just after, none at 1000 s
+        /// and four by 10000 s.
         /// </summary>
         [Fact]
         public void QueenBeeAndBeehiveKeepsakes_HiveBuiltByTheWearerMakesHoneyFasterAndHoldsTwice()
         {
-            Player p = Player.m_localPlayer;
-            var prefab = ZNetScene.instance.GetPrefab("piece_beehive").GetComponent<Beehive>();
-            float secPerUnit = prefab.m_secPerUnit;
-            int maxHoney = prefab.m_maxHoney;
+            double time = ZNet.instance.GetTimeSeconds();
             long runes = SoulsData.CraftRunes;
             var built = new List<GameObject>();
             ItemDrop.ItemData hammer = null;
@@ -143,10 +132,8 @@ namespace IxleVik.Tests
             {
                 try
                 {
-                    prefab.m_secPerUnit = 1f;
-                    prefab.m_maxHoney = 1;
                     hammer = Play.Equip("Hammer");
-                    p.SetSelectedPiece(prefab.GetComponent<Piece>());
+                    Play.Pick("$piece_beehive");
                     ZDO Build()
                     {
                         var before = Object.FindObjectsOfType<Beehive>();
@@ -160,21 +147,20 @@ namespace IxleVik.Tests
                     ZDO worn = Build();
                     Host.Game.Run("rs_keepsake unequip all");
                     ZDO bare = Build();
-                    int[] Honey(float after)
+                    int[] Honey(int after)
                     {
-                        Host.Game.Run("wait " + after);
+                        Host.Game.Run("skiptime " + after);
+                        Host.Game.Run("wait 0.2");          // a unit an update, until it has caught up
                         return new[] { bare.GetInt("level"), worn.GetInt("level") };
                     }
-                    Assert.Equal(new[] { 0, 1 }, Honey(0.8f));
-                    Assert.Equal(new[] { 1, 2 }, Honey(2f));
+                    Assert.Equal(new[] { 0, 1 }, Honey(1000));
+                    Assert.Equal(new[] { 4, 8 }, Honey(9000));
                 }
                 finally
                 {
-                    p.SetSelectedPiece(null);
                     if (hammer != null) Play.Drop(hammer);
                     foreach (var hive in built) ZNetScene.instance.Destroy(hive);
-                    prefab.m_secPerUnit = secPerUnit;
-                    prefab.m_maxHoney = maxHoney;
+                    ZNet.instance.SetNetTime(time);
                     SoulsData.SpendCraftRunes(SoulsData.CraftRunes - runes);
                 }
             });
