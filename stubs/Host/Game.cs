@@ -49,10 +49,7 @@ namespace Host
             SaveSystem.SaveRoot = Path.Combine(RunDir, "saves");
             Directory.CreateDirectory(SaveSystem.SaveRoot);
             // The main menu; its Start runs in the first frame.
-            var menu = new GameObject("_StartMenu");
-            menu.AddComponent<FejdStartup>();
-            menu.AddComponent<UnifiedPopup>();
-            menu.AddComponent<TextInput>();
+            GameObject menu = FejdStartup.LoadStartScene();
             HostLoop.Frame(FrameTime);
             // A world on this machine, server and client at once: the menu goes, the world's objects come.
             ZNet.SetWorld(new World("world"));

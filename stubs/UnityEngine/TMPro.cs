@@ -1,4 +1,4 @@
-// Stand-in for TextMesh Pro (namespace TMPro). Plain: text components keep their string and settings. Nothing is
+// Stand-in for TextMesh Pro (namespace TMPro). Plain: text components and input fields keep their string and settings. Nothing is
 // laid out; a text's measured size is an estimate from its length and font size (half an em per character,
 // 1.2 em per line), and its character info is empty.
 using System;
@@ -88,4 +88,10 @@ namespace TMPro
     public class TextMeshProUGUI : TMP_Text { }
 
     public class TextMeshPro : TMP_Text { }
+
+    /// <summary>A field the player types into: it keeps what was typed.</summary>
+    public class TMP_InputField : Selectable
+    {
+        public string text { get; set; } = "";
+    }
 }

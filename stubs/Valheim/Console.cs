@@ -116,7 +116,7 @@ public class Terminal : MonoBehaviour
 
     static Terminal() => InitTerminal();
 
-    /// <summary>The game's own commands that the mod's jobs use: help, devcommands and spawn.</summary>
+    /// <summary>The game's own commands that the mod's jobs use: help, devcommands, spawn and skiptime.</summary>
     private static void InitTerminal()
     {
         new ConsoleCommand("help", "Shows the commands", args =>
@@ -140,6 +140,12 @@ public class Terminal : MonoBehaviour
             Vector3 at = player != null ? player.transform.position + player.transform.forward * 2f + Vector3.up : Vector3.zero;
             for (int i = 0; i < amount; i++) Instantiate(prefab, at, Quaternion.identity);
             args.Context.AddString("Spawning object " + args[1]);
+        }, isCheat: true);
+        new ConsoleCommand("skiptime", "[gameseconds] Skips head in seconds", args =>
+        {
+            double time = ZNet.instance.GetTimeSeconds() + (args.Length > 1 && float.TryParse(args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float s) ? s : 240f);
+            ZNet.instance.SetNetTime(time);
+            args.Context.AddString("Skipping " + (args.Length > 1 ? args[1] : "240") + "s , Day:" + EnvMan.instance.GetDay(time));
         }, isCheat: true);
     }
 
@@ -222,6 +228,17 @@ public class FejdStartup : MonoBehaviour
         UpdateWorldList(true);
     }
 
+    /// <summary>The start scene, as the game loads it when it starts and after a logout: the main menu with its popups
+    /// and its text input.</summary>
+    public static GameObject LoadStartScene()
+    {
+        var menu = new GameObject("_StartMenu");
+        menu.AddComponent<FejdStartup>();
+        menu.AddComponent<UnifiedPopup>();
+        menu.AddComponent<TextInput>();
+        return menu;
+    }
+
     private void UpdateCharacterList() => SaveSystem.InvalidateCache();
     private void UpdateWorldList(bool centerSelection) => SaveSystem.InvalidateCache();
 }
@@ -279,11 +296,18 @@ public class UnifiedPopup : MonoBehaviour
 {
     private static UnifiedPopup instance;
     private readonly Stack<PopupBase> m_popups = new Stack<PopupBase>();
+    /// <summary>The one of the scene this one's came over (the world's, under the start scene after a logout).</summary>
+    private UnifiedPopup m_under;
 
-    private void Awake() => instance = this;
+    private void Awake()
+    {
+        m_under = instance;
+        instance = this;
+    }
+
     private void OnDestroy()
     {
-        if (instance == this) instance = null;
+        if (instance == this) instance = m_under;
     }
 
     public static bool IsAvailable() => instance != null;
@@ -301,19 +325,35 @@ public class UnifiedPopup : MonoBehaviour
     }
 }
 
-/// <summary>The text entry dialog: asks a receiver for its text and hands back what was typed.</summary>
+/// <summary>The text entry dialog: asks a receiver for its text, and hands back what was typed in its field when Enter is
+/// pressed (Escape leaves it).</summary>
 public class TextInput : MonoBehaviour
 {
     public static TextInput instance;
     private TextReceiver m_queuedSign;
     private bool m_visible;
     public string m_topic = "";
-    public string m_text = "";
+    public TMPro.TMP_InputField m_inputField;
+    /// <summary>The one of the scene this one's came over (the world's, under the start scene after a logout).</summary>
+    private TextInput m_under;
 
-    private void Awake() => instance = this;
+    private void Awake()
+    {
+        m_under = instance;
+        instance = this;
+        if (m_inputField == null) m_inputField = gameObject.AddComponent<TMPro.TMP_InputField>();
+    }
+
     private void OnDestroy()
     {
-        if (instance == this) instance = null;
+        if (instance == this) instance = m_under;
+    }
+
+    private void Update()
+    {
+        if (!m_visible) return;
+        if (Input.GetKeyDown(KeyCode.Return)) OnEnter();
+        else if (Input.GetKeyDown(KeyCode.Escape)) m_visible = false;
     }
 
     public static bool IsVisible() => instance != null && instance.m_visible;
@@ -322,16 +362,16 @@ public class TextInput : MonoBehaviour
     {
         m_queuedSign = sign;
         m_topic = topic;
-        m_text = sign.GetText() ?? "";
-        if (m_text.Length > charLimit) m_text = m_text.Substring(0, charLimit);
+        string text = sign.GetText() ?? "";
+        m_inputField.text = text.Length > charLimit ? text.Substring(0, charLimit) : text;
         m_visible = true;
     }
 
     /// <summary>Ends the dialog with the text typed.</summary>
-    public void OnEnter(string text)
+    public void OnEnter()
     {
         m_visible = false;
-        m_queuedSign?.SetText(text);
+        m_queuedSign?.SetText(m_inputField.text);
         m_queuedSign = null;
     }
 }
@@ -458,7 +498,7 @@ public class ZInput : MonoBehaviour
             { "Map", KeyCode.M }, { "Crouch", KeyCode.LeftControl }, { "Run", KeyCode.LeftShift },
             { "Forward", KeyCode.W }, { "Backward", KeyCode.S }, { "Left", KeyCode.A }, { "Right", KeyCode.D },
             { "Attack", KeyCode.Mouse0 }, { "SecondaryAttack", KeyCode.Mouse2 }, { "Block", KeyCode.Mouse1 }, { "Dodge", KeyCode.LeftAlt },
-            { "AltPlace", KeyCode.LeftShift }
+            { "AltPlace", KeyCode.LeftShift }, { "BuildMenu", KeyCode.Mouse1 }
         })
             m_buttons[kv.Key] = new ButtonDef(kv.Key, kv.Value, "<Keyboard>/" + kv.Value.ToString().ToLowerInvariant());
         // The pad's default layout: one binding per action.

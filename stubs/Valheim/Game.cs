@@ -1,5 +1,5 @@
 // Stand-in for the game's session: Game (the world's rates, spawning and respawning the local player),
-// PlayerProfile (the character's save: stats, spawn points and the player's own data, in saves/characters/<name>.fch),
+// PlayerProfile (the character's save: its name, stats, spawn points and the player's own data, in saves/characters/<name>.fch),
 // PlayerStatType, PlayerController (turns input into the player's controls) and Localization ($tokens to text). Plain:
 // state in fields; the game reads the character's file when it starts; the player spawns where the profile says, or at the start.
 using System.Collections.Generic;
@@ -25,12 +25,17 @@ public class PlayerProfile
     private readonly Dictionary<string, float> m_foodEaten = new Dictionary<string, float>();
     private Vector3? m_customSpawnPoint;
     private Vector3? m_logoutPoint;
+    private string m_playerName = "Stranger";
 
     public PlayerProfile(string filename = "", FileHelpers.FileSource fileSource = FileHelpers.FileSource.Local)
     {
         m_filename = filename;
         m_fileSource = fileSource;
     }
+
+    public string GetName() => m_playerName;
+
+    public void SetName(string name) { m_playerName = name; }
 
     public void IncrementStat(PlayerStatType stat, float amount = 1f, bool cheated = false)
     {
@@ -76,10 +81,11 @@ public class PlayerProfile
 
     private string FilePath => Path.Combine(SaveSystem.SaveRoot, "characters", m_filename + ".fch");
 
-    /// <summary>Writes the character to its file: stats, foods eaten, spawn and logout points, the player's data.</summary>
+    /// <summary>Writes the character to its file: its name, stats, foods eaten, spawn and logout points, the player's data.</summary>
     public void Save()
     {
         var pkg = new ZPackage();
+        pkg.Write(m_playerName);
         pkg.Write(m_playerStats.Count);
         foreach (KeyValuePair<PlayerStatType, float> kv in m_playerStats) { pkg.Write((int)kv.Key); pkg.Write(kv.Value); }
         pkg.Write(m_foodEaten.Count);
@@ -100,6 +106,7 @@ public class PlayerProfile
     {
         if (!File.Exists(FilePath)) return false;
         var pkg = new ZPackage(File.ReadAllBytes(FilePath));
+        m_playerName = pkg.ReadString();
         for (int i = pkg.ReadInt(); i > 0; i--) m_playerStats[(PlayerStatType)pkg.ReadInt()] = pkg.ReadSingle();
         for (int i = pkg.ReadInt(); i > 0; i--) m_foodEaten[pkg.ReadString()] = pkg.ReadSingle();
         m_customSpawnPoint = pkg.ReadBool() ? pkg.ReadVector3() : (Vector3?)null;
@@ -169,7 +176,8 @@ public class Game : MonoBehaviour
         m_playerProfile.Save();
     }
 
-    /// <summary>Leaves the world: the local player and the world are saved, the player is removed.</summary>
+    /// <summary>Leaves the world: the local player and the world are saved, the player is removed, and the start scene (the
+    /// main menu) comes back when asked.</summary>
     public void Logout(bool save = true, bool changeToStartScene = true)
     {
         if (save)
@@ -179,6 +187,7 @@ public class Game : MonoBehaviour
         }
         if (Player.m_localPlayer != null) Destroy(Player.m_localPlayer.gameObject);
         m_requestRespawn = false;
+        if (changeToStartScene) FejdStartup.LoadStartScene();
     }
 
     /// <summary>Asks for the local player to (re)spawn after a delay.</summary>
@@ -215,6 +224,7 @@ public class Game : MonoBehaviour
         if (go.GetComponent<PlayerController>() == null) go.AddComponent<PlayerController>();
         if (Player.m_localPlayer != null) m_playerProfile.SavePlayerData(Player.m_localPlayer);   // the one that fell, not yet gone
         Player.m_localPlayer = player;
+        player.SetPlayerID(player.GetPlayerID(), m_playerProfile.GetName());
         m_playerProfile.LoadPlayerData(player);
         player.OnSpawned(m_firstSpawn);
         m_firstSpawn = false;
@@ -271,7 +281,7 @@ public class PlayerController : MonoBehaviour
     private bool TakeInput(bool look)
     {
         if (m_character == null || m_character != Player.m_localPlayer) return false;
-        if (InventoryGui.IsVisible() || Minimap.IsOpen() || Console.IsVisible() || Menu.IsVisible()) return false;
+        if (InventoryGui.IsVisible() || Minimap.IsOpen() || Console.IsVisible() || Menu.IsVisible() || Hud.IsPieceSelectionVisible()) return false;
         return true;
     }
 

@@ -1,10 +1,28 @@
-// Stand-in for the game's HUDs and camera: Hud (bars, food slots, radial menu), MessageHud (messages shown
-// to the player), DamageText (floating numbers), EnemyHud (bars over creatures) and GameCamera. Plain: UI
-// holds its values; what would be shown is kept and printed to the console.
+// Stand-in for the game's HUDs and camera: Hud (bars, food slots, radial menu, the build menu), MessageHud (messages
+// shown to the player), DamageText (floating numbers), EnemyHud (bars over creatures) and GameCamera, and the plain
+// buttons the game's windows are made of (GuiButton). Plain: UI holds its values; what would be shown is kept and
+// printed to the console.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
+
+/// <summary>A window's button as the game's UI prefabs have it: a Button with its label's Text.</summary>
+internal static class GuiButton
+{
+    public static Button Make(Transform parent, string label, UnityAction onClick)
+    {
+        var go = new GameObject(label, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        var text = new GameObject("Text", typeof(RectTransform));
+        text.transform.SetParent(go.transform, false);
+        text.AddComponent<Text>().text = label;
+        var button = go.AddComponent<Button>();
+        button.onClick.AddListener(onClick);
+        return button;
+    }
+}
 
 public class Hud : MonoBehaviour
 {
@@ -34,6 +52,7 @@ public class Hud : MonoBehaviour
     public TMP_Text[] m_foodTime = new TMP_Text[0];
     public RadialMenu m_radialMenu;
     public RadialConfig m_config;
+    public GameObject m_pieceSelectionWindow;
 
     private bool m_userHidden;
     private int m_staminaFlashes;
@@ -49,6 +68,13 @@ public class Hud : MonoBehaviour
             m_rootObject.transform.SetParent(transform, false);
         }
         if (m_radialMenu == null) m_radialMenu = gameObject.AddComponent<RadialMenu>();
+        if (m_pieceSelectionWindow == null)
+        {
+            // The build menu, closed.
+            m_pieceSelectionWindow = new GameObject("PieceSelection", typeof(RectTransform));
+            m_pieceSelectionWindow.transform.SetParent(transform, false);
+            m_pieceSelectionWindow.SetActive(false);
+        }
     }
 
     private void OnDestroy()
@@ -77,7 +103,28 @@ public class Hud : MonoBehaviour
 
     public static bool InRadial() => instance != null && instance.m_radialMenu != null && instance.m_radialMenu.m_isOpen;
 
-    public static bool IsPieceSelectionVisible() => false;
+    public static bool IsPieceSelectionVisible() => instance != null && instance.m_pieceSelectionWindow.activeSelf;
+
+    /// <summary>Opens the build menu with a button for each piece the tool in hand offers (a click picks it), or closes it.</summary>
+    public void TogglePieceSelection()
+    {
+        if (IsPieceSelectionVisible()) { HidePieceSelection(); return; }
+        Player player = Player.m_localPlayer;
+        foreach (Transform old in m_pieceSelectionWindow.transform)
+        {
+            old.gameObject.SetActive(false);
+            Destroy(old.gameObject);
+        }
+        foreach (Piece piece in player.GetBuildPieces())
+            GuiButton.Make(m_pieceSelectionWindow.transform, Localization.instance.Localize(piece.m_name), () =>
+            {
+                player.SetSelectedPiece(piece);
+                HidePieceSelection();
+            });
+        m_pieceSelectionWindow.SetActive(true);
+    }
+
+    public void HidePieceSelection() => m_pieceSelectionWindow.SetActive(false);
 
     public void StaminaBarEmptyFlash() { m_staminaFlashes++; }
 

@@ -1,9 +1,13 @@
 // Stand-in for the game's inventories: Inventory (a grid of item stacks), InventoryGui (the inventory and
-// crafting window) and InventoryGrid (one grid shown in it). Plain: items are added, stacked, moved and
-// removed; the window opens and closes with its keys, holds its state and crafts the selected recipe.
+// crafting window), InventoryGrid (one grid shown in it) and UIInputHandler (a UI object's clicks). Plain: items are
+// added, stacked, moved and removed; the window opens and closes with its keys, holds its state, lists the recipes
+// that can be made where the player stands and crafts the one picked when its craft button is pressed.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 public class Inventory
 {
@@ -225,18 +229,60 @@ public class Inventory
     }
 }
 
-/// <summary>One inventory's grid in the window.</summary>
+/// <summary>A UI object's clicks, handed to who hears them.</summary>
+public class UIInputHandler : MonoBehaviour, IPointerClickHandler
+{
+    public Action<UIInputHandler> m_onLeftClick;
+    public Action<UIInputHandler> m_onRightClick;
+
+    public void OnPointerClick(PointerEventData eventData)
+    {
+        if (eventData.button == PointerEventData.InputButton.Left) m_onLeftClick?.Invoke(this);
+        else if (eventData.button == PointerEventData.InputButton.Right) m_onRightClick?.Invoke(this);
+    }
+}
+
+/// <summary>One inventory's grid in the window: a cell for each slot of the inventory.</summary>
 public class InventoryGrid : MonoBehaviour
 {
+    /// <summary>A cell: its slot and its UI object.</summary>
+    public class Element
+    {
+        public Vector2i m_pos;
+        public GameObject m_go;
+    }
+
     private Inventory m_inventory;
+    private readonly List<Element> m_elements = new List<Element>();
 
     /// <summary>Who hears a right click on one of the grid's cells.</summary>
     public Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
 
-    public void UpdateInventory(Inventory inventory) { m_inventory = inventory; }
+    /// <summary>Shows the inventory: the grid gets a cell for each of its slots.</summary>
+    public void UpdateInventory(Inventory inventory)
+    {
+        m_inventory = inventory;
+        int cells = inventory != null ? inventory.GetWidth() * inventory.GetHeight() : 0;
+        if (m_elements.Count == cells) return;
+        foreach (Element e in m_elements) Destroy(e.m_go);
+        m_elements.Clear();
+        for (int i = 0; i < cells; i++)
+        {
+            var element = new Element { m_pos = new Vector2i(i % inventory.GetWidth(), i / inventory.GetWidth()), m_go = new GameObject("cell", typeof(RectTransform)) };
+            element.m_go.transform.SetParent(transform, false);
+            element.m_go.AddComponent<UIInputHandler>().m_onRightClick = OnRightClick;
+            m_elements.Add(element);
+        }
+    }
+
+    public Element GetElement(int x, int y, int width) => m_elements[y * width + x];
 
     /// <summary>A right click on a cell: the item there (or none) goes to who hears it.</summary>
-    public void RightClick(Vector2i pos) => m_onRightClick?.Invoke(this, m_inventory?.GetItemAt(pos.x, pos.y), pos);
+    private void OnRightClick(UIInputHandler element)
+    {
+        Vector2i pos = m_elements.Find(e => e.m_go == element.gameObject).m_pos;
+        m_onRightClick?.Invoke(this, m_inventory?.GetItemAt(pos.x, pos.y), pos);
+    }
 
     public Inventory GetInventory() => m_inventory;
 }
@@ -275,6 +321,9 @@ public class InventoryGui : MonoBehaviour
     public Dialog m_splitDialog;
     public InventoryGrid m_playerGrid;
     public InventoryGrid m_containerGrid;
+    public RectTransform m_crafting;
+    public RectTransform m_recipeListRoot;
+    public Button m_craftButton;
 
     private bool m_visible;
     private Container m_currentContainer;
@@ -284,12 +333,13 @@ public class InventoryGui : MonoBehaviour
     private float m_craftTimer = -1f;
     private float m_multiCraftDuration = 0.5f;
     private readonly List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
+    private readonly List<GameObject> m_recipeList = new List<GameObject>();
 
     private void Awake()
     {
         instance = this;
-        if (m_playerGrid == null) m_playerGrid = gameObject.AddComponent<InventoryGrid>();
-        if (m_containerGrid == null) m_containerGrid = gameObject.AddComponent<InventoryGrid>();
+        if (m_playerGrid == null) m_playerGrid = Panel("PlayerGrid").gameObject.AddComponent<InventoryGrid>();
+        if (m_containerGrid == null) m_containerGrid = Panel("ContainerGrid").gameObject.AddComponent<InventoryGrid>();
         m_playerGrid.m_onRightClick = OnRightClickItem;
         m_containerGrid.m_onRightClick = OnRightClickItem;
         // The window's panels and dialogs, closed.
@@ -299,6 +349,15 @@ public class InventoryGui : MonoBehaviour
         if (m_textsDialog == null) m_textsDialog = Panel("Texts");
         if (m_variantDialog == null) m_variantDialog = Panel("Variants");
         if (m_splitDialog == null) m_splitDialog = Panel("Split").gameObject.AddComponent<Dialog>();
+        // The crafting panel: the list of recipes and the craft button.
+        if (m_crafting == null) m_crafting = Panel("Crafting");
+        if (m_recipeListRoot == null)
+        {
+            m_recipeListRoot = Panel("RecipeList");
+            m_recipeListRoot.SetParent(m_crafting, false);
+            m_recipeListRoot.gameObject.SetActive(true);
+        }
+        if (m_craftButton == null) m_craftButton = GuiButton.Make(m_crafting, "$inventory_craftbutton", OnCraftPressed);
     }
 
     private RectTransform Panel(string name)
@@ -323,21 +382,28 @@ public class InventoryGui : MonoBehaviour
         Player player = Player.m_localPlayer;
         if (player != null) m_playerGrid.UpdateInventory(player.GetInventory());
         m_containerGrid.UpdateInventory(container != null ? container.GetInventory() : null);
+        m_crafting.gameObject.SetActive(true);
     }
 
+    /// <summary>Closes the window; the player no longer works at a station.</summary>
     public void Hide()
     {
         m_visible = false;
         m_currentContainer = null;
         m_craftTimer = -1f;
+        m_crafting.gameObject.SetActive(false);
+        Player.m_localPlayer?.SetCraftingStation(null);
     }
 
-    /// <summary>Picks a recipe to craft, as a click in the list does.</summary>
-    public void SetRecipe(Recipe recipe, ItemDrop.ItemData upgradeItem)
+    /// <summary>A click on a recipe in the list picks it.</summary>
+    private void SetRecipe(int index, bool center) => m_selectedRecipe = m_availableRecipes[index];
+
+    /// <summary>The craft button starts crafting the picked recipe.</summary>
+    private void OnCraftPressed()
     {
-        m_selectedRecipe = new RecipeDataPair(recipe, upgradeItem);
-        m_craftRecipe = recipe;
-        m_craftUpgradeItem = upgradeItem;
+        if (m_selectedRecipe.Recipe == null) return;
+        m_craftRecipe = m_selectedRecipe.Recipe;
+        m_craftUpgradeItem = m_selectedRecipe.ItemData;
         m_craftTimer = 0f;
     }
 
@@ -361,13 +427,36 @@ public class InventoryGui : MonoBehaviour
             Hide();
             return;
         }
+        UpdateCraftingPanel(player);
         UpdateRecipe(player, Time.deltaTime);
     }
 
+    /// <summary>The list shows the recipes the player can make where it stands.</summary>
+    private void UpdateCraftingPanel(Player player)
+    {
+        var recipes = new List<Recipe>();
+        player.GetAvailableRecipes(ref recipes);
+        if (!recipes.SequenceEqual(m_availableRecipes.Select(r => r.Recipe))) UpdateRecipeList(recipes);
+    }
+
+    /// <summary>A button for each recipe: the item's name, and how many one craft makes.</summary>
     private void UpdateRecipeList(List<Recipe> recipes)
     {
         m_availableRecipes.Clear();
-        foreach (Recipe recipe in recipes) m_availableRecipes.Add(new RecipeDataPair(recipe, null));
+        foreach (GameObject element in m_recipeList)
+        {
+            element.SetActive(false);
+            Destroy(element);
+        }
+        m_recipeList.Clear();
+        foreach (Recipe recipe in recipes)
+        {
+            int index = m_availableRecipes.Count;
+            m_availableRecipes.Add(new RecipeDataPair(recipe, null));
+            string name = Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name) + (recipe.m_amount > 1 ? " x" + recipe.m_amount : "");
+            m_recipeList.Add(GuiButton.Make(m_recipeListRoot, name, () => SetRecipe(index, false)).gameObject);
+        }
+        if (!recipes.Contains(m_selectedRecipe.Recipe)) m_selectedRecipe = default;
     }
 
     private void UpdateRecipe(Player player, float dt)

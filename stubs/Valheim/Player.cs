@@ -143,6 +143,7 @@ public class Player : Humanoid
         {
             UpdateHover();
             if (m_hoverObject != null && ZInput.GetButtonDown("Use")) Interact(m_hoverObject, false, ZInput.GetButton("AltPlace"));
+            if (InPlaceMode() && ZInput.GetButtonDown("BuildMenu") && Hud.instance != null) Hud.instance.TogglePieceSelection();
         }
         if (m_teleporting)
         {
@@ -240,6 +241,13 @@ public class Player : Humanoid
     public override bool IsPlayer() => true;
 
     public long GetPlayerID() => m_playerID;
+
+    /// <summary>The player's id and name, from the character's profile.</summary>
+    public void SetPlayerID(long playerID, string name)
+    {
+        m_playerID = playerID;
+        m_playerName = name;
+    }
 
     public string GetPlayerName() => m_playerName;
 
@@ -805,11 +813,14 @@ public class Player : Humanoid
         }
     }
 
-    /// <summary>A recipe that needs a station is made only at that station, of a level high enough.</summary>
+    /// <summary>
+    /// A recipe that needs a station is made only at that station, of a level high enough; one that needs none, away
+    /// from a station or at one that shows the basic recipes.
+    /// </summary>
     private bool RequiredCraftingStation(Recipe recipe, int qualityLevel, bool checkLevel)
     {
         CraftingStation needed = recipe.m_craftingStation;
-        if (needed == null) return true;
+        if (needed == null) return m_currentStation == null || m_currentStation.m_showBasicRecipies;
         if (m_currentStation == null || m_currentStation.m_name != needed.m_name) return false;
         return !checkLevel || m_currentStation.GetLevel() >= recipe.GetRequiredStationLevel(qualityLevel);
     }
@@ -829,15 +840,33 @@ public class Player : Humanoid
             if (recipe != null && recipe.m_item != null) m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
     }
 
+    /// <summary>The recipes the crafting window lists where the player stands: known, switched on, for this station.</summary>
+    public void GetAvailableRecipes(ref List<Recipe> available)
+    {
+        available.Clear();
+        UpdateKnownRecipesList();
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+            if (recipe != null && recipe.m_enabled && recipe.m_item != null && (m_knownRecipes.Contains(recipe.m_item.m_itemData.m_shared.m_name) || m_noPlacementCost)
+                && RequiredCraftingStation(recipe, 1, false)) available.Add(recipe);
+    }
+
+    /// <summary>The pieces the build tool in hand offers: its table's, those it makes available.</summary>
     private void UpdateAvailablePiecesList()
     {
         m_availablePieces.Clear();
-        ItemDrop.ItemData right = m_rightItem;
-        if (right?.m_shared.m_buildPieces == null) return;
-        foreach (GameObject go in right.m_shared.m_buildPieces.m_pieces)
+        PieceTable table = m_rightItem?.m_shared.m_buildPieces;
+        if (table == null) return;
+        table.UpdateAvailable(null, this, false, m_noPlacementCost);
+        foreach (GameObject go in table.m_pieces)
         {
             Piece piece = go != null ? go.GetComponent<Piece>() : null;
-            if (piece != null && HaveRequirements(piece, RequirementMode.IsKnown)) m_availablePieces.Add(piece);
+            if (piece != null && table.m_availablePieces.Contains(piece)) m_availablePieces.Add(piece);
         }
+    }
+
+    public List<Piece> GetBuildPieces()
+    {
+        UpdateAvailablePiecesList();
+        return m_availablePieces;
     }
 }

@@ -29,7 +29,7 @@ namespace IxleVik.Tests
             var before = Built();
             try
             {
-                p.SetSelectedPiece(grace);
+                Play.Pick(grace.m_name);
                 Host.Game.Run("press Mouse0");
                 Host.Game.Run("wait 0.04");
                 Assert.Single(Built().Except(before));
@@ -42,7 +42,6 @@ namespace IxleVik.Tests
             finally
             {
                 foreach (SiteOfGrace g in Built().Except(before)) ZNetScene.instance.Destroy(g.gameObject);
-                p.SetSelectedPiece(null);
                 Play.Drop(hammer);
                 foreach (Piece.Requirement r in grace.m_resources) p.GetInventory().RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, p.GetInventory().CountItems(r.m_resItem.m_itemData.m_shared.m_name));
                 SoulsData.SpendCraftRunes(SoulsData.CraftRunes - craftRunes);     // building earned some

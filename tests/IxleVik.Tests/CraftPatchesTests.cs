@@ -19,22 +19,22 @@ namespace IxleVik.Tests
             if (!cheats) Host.Game.Run("devcommands");
             CraftingStation workbench = Play.Spawn<CraftingStation>("piece_workbench");
             if (!cheats) Host.Game.Run("devcommands");
-            var recipe = Play.ClubRecipe(workbench);
+            Inventory bag = p.GetInventory();
+            bag.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 5);
+            bag.AddItem(ObjectDB.instance.GetItemPrefab("Stone"), 2);
             ItemDrop.ItemData hammer = null;
             GameObject built = null;
             try
             {
-                p.SetCraftingStation(workbench);
-                InventoryGui.instance.Show(null);
-                InventoryGui.instance.SetRecipe(recipe, null);
-                Host.Game.Run("wait 2.1");
-                Assert.Equal(1, p.GetInventory().CountItems("$item_club"));
+                Play.Use(workbench);
+                Play.Craft("$item_hoe");
+                Assert.Equal(1, bag.CountItems("$item_hoe"));
                 Assert.Equal(Plugin.EarnCraft.Value, SoulsData.CraftRunes - before);
                 Host.Game.Run("press Tab");             // the window closes, so the hammer builds
 
                 before = SoulsData.CraftRunes;
                 hammer = Play.Equip("Hammer");
-                p.SetSelectedPiece(workbench.GetComponent<Piece>());
+                Play.Pick("$piece_workbench");
                 var pieces = Object.FindObjectsOfType<Piece>();
                 Host.Game.Run("press Mouse0");
                 Host.Game.Run("wait 0.04");
@@ -44,10 +44,8 @@ namespace IxleVik.Tests
             finally
             {
                 InventoryGui.instance.Hide();
-                p.SetCraftingStation(null);
-                p.SetSelectedPiece(null);
                 if (hammer != null) Play.Drop(hammer);
-                p.GetInventory().RemoveItem("$item_club", p.GetInventory().CountItems("$item_club"));
+                foreach (string item in new[] { "$item_hoe", "$item_wood", "$item_stone" }) bag.RemoveItem(item, bag.CountItems(item));
                 SoulsData.SpendCraftRunes(SoulsData.CraftRunes - start);
                 ZNetScene.instance.Destroy(workbench.gameObject);
                 if (built != null) ZNetScene.instance.Destroy(built);

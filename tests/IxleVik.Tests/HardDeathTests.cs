@@ -62,7 +62,7 @@ namespace IxleVik.Tests
         /// <summary>
         /// Permadeath: the death is written down, respawning is refused, the game logs out after 5 s (saving the
         /// character and the world), and back at the main menu the character's save and the player's own world's,
-        /// backups included, are deleted.
+        /// backups included, are deleted (the logout's own saves among them).
         /// </summary>
         [Fact]
         public void Permadeath_LogsOutThenTheMenuDeletesTheCharacterAndTheOwnWorld()
@@ -75,7 +75,6 @@ namespace IxleVik.Tests
             string other = Path.Combine(worlds, "elsewhere.db");
             foreach (string f in new[] { saves[3], other }) File.WriteAllText(f, "save");   // a backup, another world
             var p = Player.m_localPlayer;
-            GameObject menu = null;
             try
             {
                 Row("Permadeath").Set(true);
@@ -85,14 +84,11 @@ namespace IxleVik.Tests
                 p.Damage(hit);
                 Assert.True(p.IsDead());
                 Assert.Equal(new[] { "player", "Local", "world", "Local" }, File.ReadAllLines(pending));
-                Host.Game.Run("wait 5.1");
+                string said = Play.Shown("wait 5.1");
                 Assert.Null(Player.m_localPlayer);              // logged out, and no respawn
-                Assert.All(saves, f => Assert.True(File.Exists(f), f));     // the logout saved the character and the world
-
-                // Back at the main menu.
-                menu = new GameObject("_StartMenu");
-                menu.AddComponent<FejdStartup>();
-                Host.Game.Run("wait 0.05");
+                Assert.NotNull(FejdStartup.instance);           // back at the main menu
+                Assert.Contains("Permadeath: deleted Character 'player' (1 file sets", said);
+                Assert.Contains("Permadeath: deleted World 'world' (2 file sets", said);
                 Assert.All(saves, f => Assert.False(File.Exists(f), f));
                 Assert.True(File.Exists(other));
                 Assert.False(File.Exists(pending));
@@ -102,7 +98,7 @@ namespace IxleVik.Tests
                 Row("Permadeath").Set(false);
                 File.Delete(pending);
                 foreach (string f in saves.Append(other)) File.Delete(f);
-                if (menu != null) Object.Destroy(menu);
+                if (FejdStartup.instance != null) Object.Destroy(FejdStartup.instance.gameObject);
                 if (Player.m_localPlayer == null || Player.m_localPlayer.IsDead()) global::Game.instance.RequestRespawn(0f, true);
                 Host.Game.Run("wait 0.1");
             }

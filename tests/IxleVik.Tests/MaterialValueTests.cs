@@ -18,29 +18,25 @@ namespace IxleVik.Tests
             long start = SoulsData.CraftRunes;
             bool cheats = global::Console.instance.IsCheatsEnabled();
             if (!cheats) Host.Game.Run("devcommands");
-            CraftingStation workbench = Play.Spawn<CraftingStation>("piece_workbench");
+            CraftingStation forge = Play.Spawn<CraftingStation>("forge");
             if (!cheats) Host.Game.Run("devcommands");
-            var recipe = Play.ClubRecipe(workbench);
-            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Bronze").GetComponent<ItemDrop>(), m_amount = 1 } };
-            p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Bronze"), 1);
+            Inventory bag = p.GetInventory();
+            bag.AddItem(ObjectDB.instance.GetItemPrefab("Bronze"), 1);
             try
             {
-                p.SetCraftingStation(workbench);
-                InventoryGui.instance.Show(null);
-                InventoryGui.instance.SetRecipe(recipe, null);
-                Host.Game.Run("wait 2.1");
-                Assert.Equal(1, p.GetInventory().CountItems("$item_club"));
+                Play.Use(forge);
+                Play.Craft("$item_bronzenails x10");
+                Assert.Equal(10, bag.CountItems("$item_bronzenails"));
                 Assert.Equal(Mathf.RoundToInt(Plugin.EarnCraft.Value * (1 + Plugin.EarnMaterialTier.Value)), SoulsData.CraftRunes - start);
                 Assert.Contains("Bronze = 1", File.ReadAllLines(Path.Combine(BepInEx.Paths.ConfigPath, "IxleVik.MaterialTiers.txt")));
             }
             finally
             {
                 InventoryGui.instance.Hide();
-                p.SetCraftingStation(null);
-                p.GetInventory().RemoveItem("$item_club", p.GetInventory().CountItems("$item_club"));
-                p.GetInventory().RemoveItem("$item_bronze", p.GetInventory().CountItems("$item_bronze"));
+                bag.RemoveItem("$item_bronzenails", bag.CountItems("$item_bronzenails"));
+                bag.RemoveItem("$item_bronze", bag.CountItems("$item_bronze"));
                 SoulsData.SpendCraftRunes(SoulsData.CraftRunes - start);
-                ZNetScene.instance.Destroy(workbench.gameObject);
+                ZNetScene.instance.Destroy(forge.gameObject);
                 Host.Game.Run("wait 0.02");
             }
         }

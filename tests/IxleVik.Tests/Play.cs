@@ -59,13 +59,33 @@ namespace IxleVik.Tests
             return output.ToString();
         }
 
-        /// <summary>A recipe (in no list) that crafts a Club at the given station.</summary>
-        public static Recipe ClubRecipe(CraftingStation station)
+        /// <summary>
+        /// Walks up to the thing, uses it with E and steps back: what is in reach goes by the distance from the player's
+        /// feet here, so the player stands on it for the press.
+        /// </summary>
+        public static void Use(Component thing)
         {
-            var recipe = ScriptableObject.CreateInstance<Recipe>();
-            recipe.m_item = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>();
-            recipe.m_craftingStation = station;
-            return recipe;
+            Transform p = Player.m_localPlayer.transform;
+            Vector3 stood = p.position;
+            p.position = thing.transform.position;
+            Host.Game.Run("press E");
+            Host.Game.Run("wait 0.02");         // E is let go
+            p.position = stood;
+        }
+
+        /// <summary>In the open crafting window: picks the recipe from the list, presses the craft button and waits the craft out.</summary>
+        public static void Craft(string recipe)
+        {
+            Click("Crafting", recipe);
+            Click("Crafting", "$inventory_craftbutton");
+            Host.Game.Run("wait 2.1");
+        }
+
+        /// <summary>With a build tool in hand: opens the build menu (right click) and picks the piece by its name.</summary>
+        public static void Pick(string piece)
+        {
+            Host.Game.Run("press Mouse1");
+            Click("PieceSelection", Localization.instance.Localize(piece));
         }
 
         /// <summary>Takes the item off and out of the inventory again.</summary>

@@ -53,7 +53,8 @@ namespace IxleVik.Tests
                 Host.Game.Run("press E");
                 HostLoop.SetKey(KeyCode.LeftShift, false);
                 Assert.True(TextInput.IsVisible());
-                TextInput.instance.OnEnter("Firelink");
+                TextInput.instance.m_inputField.text = "Firelink";     // typed
+                Host.Game.Run("press Return");
                 Assert.Equal("Firelink", SoulsData.GraceName(at));
                 Assert.Equal("Firelink", grace.DisplayName);
             }
