@@ -1,6 +1,6 @@
 // Stand-in for the author's core library (RuneheimCore, a separate plug-in not in this repository): the registry of
-// settings pages that its in-game settings screen shows. Rows read and write what they were built from; the host
-// lists the pages through Pages, each page's Rows, and a row's Shown and Value.
+// settings pages that its in-game settings screen shows. Rows read and write what they were built from; Pages lists
+// the pages as that screen orders them, with each page's Rows and a row's Shown and Value (no screen is drawn here).
 using System;
 using System.Collections.Generic;
 using System.Globalization;

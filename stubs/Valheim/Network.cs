@@ -402,11 +402,18 @@ public class ZNetScene : MonoBehaviour
 
     private void Update() => RemoveObjects();
 
-    /// <summary>Drops the instances whose object is gone.</summary>
+    /// <summary>
+    /// Lets go of the instances whose ZDO is gone. An instance whose object was destroyed behind the scene's back (not
+    /// through its Destroy) makes it fail, as the game's does when it reaches that object: the scene stops there.
+    /// </summary>
     private void RemoveObjects()
     {
         var gone = new List<ZDO>();
-        foreach (KeyValuePair<ZDO, ZNetView> kv in m_instances) if (kv.Value == null || !kv.Key.IsValid()) gone.Add(kv.Key);
+        foreach (KeyValuePair<ZDO, ZNetView> kv in m_instances)
+        {
+            if (kv.Value == null) throw new MissingReferenceException("The object of type 'ZNetView' has been destroyed but you are still trying to access it.");
+            if (!kv.Key.IsValid()) gone.Add(kv.Key);
+        }
         foreach (ZDO zdo in gone) m_instances.Remove(zdo);
     }
 

@@ -503,6 +503,12 @@ namespace UnityEngine
         public UnityException(string message) : base(message) { }
     }
 
+    /// <summary>What Unity throws when a destroyed object is used.</summary>
+    public class MissingReferenceException : Exception
+    {
+        public MissingReferenceException(string message) : base(message) { }
+    }
+
     [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteInEditMode : Attribute { }
     /// <summary>Marks a private field as serialised: Instantiate copies it.</summary>
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
