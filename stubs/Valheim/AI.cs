@@ -280,6 +280,16 @@ public class Tameable : MonoBehaviour
 
     public float GetRemainingTime() => Mathf.Max(0f, m_remainingTime);
 
+    /// <summary>Tames every tameable creature within the radius at once.</summary>
+    public static void TameAllInArea(Vector3 point, float radius)
+    {
+        foreach (Character c in Character.GetAllCharacters())
+        {
+            Tameable tameable = c.GetComponent<Tameable>();
+            if (tameable != null && Vector3.Distance(c.transform.position, point) < radius) tameable.Tame();
+        }
+    }
+
     private void Tame()
     {
         if (m_character == null || m_character.IsTamed()) return;

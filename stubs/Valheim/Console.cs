@@ -116,7 +116,7 @@ public class Terminal : MonoBehaviour
 
     static Terminal() => InitTerminal();
 
-    /// <summary>The game's own commands that the mod's jobs use: help, devcommands, spawn and skiptime.</summary>
+    /// <summary>The game's own commands that the mod's jobs use: help, devcommands, spawn, tame and skiptime.</summary>
     private static void InitTerminal()
     {
         new ConsoleCommand("help", "Shows the commands", args =>
@@ -141,6 +141,7 @@ public class Terminal : MonoBehaviour
             for (int i = 0; i < amount; i++) Instantiate(prefab, at, Quaternion.identity);
             args.Context.AddString("Spawning object " + args[1]);
         }, isCheat: true);
+        new ConsoleCommand("tame", "Tame all creatures in area", args => Tameable.TameAllInArea(Player.m_localPlayer.transform.position, 20f), isCheat: true);
         new ConsoleCommand("skiptime", "[gameseconds] Skips head in seconds", args =>
         {
             double time = ZNet.instance.GetTimeSeconds() + (args.Length > 1 && float.TryParse(args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float s) ? s : 240f);

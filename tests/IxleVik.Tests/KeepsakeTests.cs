@@ -177,17 +177,12 @@ namespace IxleVik.Tests
         public void HornOfCelebration_HKeyCallsYourTameToYou_ThenWaitsItsCooldown()
         {
             var p = Player.m_localPlayer;
-            var prefab = ZNetScene.instance.GetPrefab("Wolf").GetComponent<Tameable>();
-            float taming = prefab.m_tamingTime;
             WithCheats(() =>
             {
-                prefab.m_tamingTime = 0.2f;         // a quick tame; the horn is what is tested
                 var wolf = Play.Spawn<Tameable>("Wolf");
-                prefab.m_tamingTime = taming;
                 try
                 {
-                    Host.Game.Run("spawn RawMeat");
-                    Host.Game.Run("wait 10.5");         // it looks for food every 10 s
+                    Host.Game.Run("tame");              // a quick tame; the horn is what is tested
                     Assert.True(wolf.GetComponent<Character>().IsTamed());
                     wolf.transform.position = p.transform.position + new Vector3(40f, 0f, 0f);
 
