@@ -2,7 +2,7 @@
 // the data file VanillaPrefabs.txt (embedded in this assembly), once, when ZNetScene or ObjectDB is made, with the
 // game's recipes, dungeon rooms and locations listed there. The prefabs sit under an inactive root, so they never
 // wake themselves; their copies (Instantiate) do. The player's prefab gets the body the game's has: a skeleton of
-// named bones and a renderer bound to it, no art.
+// named bones and a renderer bound to it, no art. Every item has one blank icon.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,6 +20,7 @@ public static class VanillaPrefabs
     private static readonly List<(GameObject, Vector3)> s_locations = new List<(GameObject, Vector3)>();
     private static readonly Dictionary<string, GameObject> s_byName = new Dictionary<string, GameObject>();
     private static GameObject s_root;
+    private static Sprite s_blankIcon;
 
     /// <summary>The item prefabs (ObjectDB's), made on first use.</summary>
     public static List<GameObject> Items { get { Create(); return s_items; } }
@@ -40,6 +41,7 @@ public static class VanillaPrefabs
         s_root = new GameObject("VanillaPrefabs");
         s_root.SetActive(false);
         UnityEngine.Object.DontDestroyOnLoad(s_root);
+        s_blankIcon = Sprite.Create(new Texture2D(64, 64), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f));
         using Stream stream = typeof(VanillaPrefabs).Assembly.GetManifestResourceStream("VanillaPrefabs.txt");
         using var reader = new StreamReader(stream);
         string line;
@@ -97,6 +99,7 @@ public static class VanillaPrefabs
         if (item != null)
         {
             item.m_itemData.m_dropPrefab = go;
+            item.m_itemData.m_shared.m_icons = new[] { s_blankIcon };
             s_items.Add(go);
         }
         s_byName[name] = go;
@@ -168,12 +171,15 @@ public static class VanillaPrefabs
         typeof(Character).GetField("m_visual", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(player.GetComponent<Character>(), visual);
     }
 
-    /// <summary>Sets a field (or a field one level down, in a struct or object) from its text.</summary>
+    /// <summary>Sets a field or property (or a field one level down, in a struct or object) from its text.</summary>
     private static void Set(GameObject go, object target, string path, string value)
     {
         int dot = path.IndexOf('.');
-        FieldInfo field = target.GetType().GetField(dot > 0 ? path.Substring(0, dot) : path, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
-            ?? throw new InvalidDataException("VanillaPrefabs.txt: no field " + path + " in " + target.GetType().Name);
+        string name = dot > 0 ? path.Substring(0, dot) : path;
+        const BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+        FieldInfo field = target.GetType().GetField(name, flags);
+        PropertyInfo property = field == null ? target.GetType().GetProperty(name, flags) : null;
+        if (field == null && property == null) throw new InvalidDataException("VanillaPrefabs.txt: no field " + path + " in " + target.GetType().Name);
         if (dot > 0)
         {
             object inner = field.GetValue(target) ?? Activator.CreateInstance(field.FieldType);
@@ -181,14 +187,17 @@ public static class VanillaPrefabs
             field.SetValue(target, inner);
             return;
         }
-        field.SetValue(target, Parse(go, field.FieldType, value));
+        object v = Parse(go, field?.FieldType ?? property.PropertyType, value);
+        if (field != null) field.SetValue(target, v);
+        else property.SetValue(target, v);
     }
 
     /// <summary>
     /// A value from its text. A component is one of a child of this prefab or of a prefab listed above (named), one
     /// added to this prefab (its type named), or one of a copy placed inside this prefab (prefab@x,y,z); a prefab is
-    /// named. Lists are split at commas (at semicolons when they place copies); an entry of a list of records (a
-    /// requirement, a conversion, an effect) gives the record's fields in order, split at colons (item:amount).
+    /// named, a vector is x,y,z. Lists are split at commas (at semicolons when they place copies); an entry of a list
+    /// of records (a requirement, a conversion, an effect) gives the record's fields in order, split at colons
+    /// (item:amount).
     /// </summary>
     private static object Parse(GameObject go, Type type, string value)
     {
@@ -213,7 +222,7 @@ public static class VanillaPrefabs
             if (value.Contains('@')) return Place(go, value).GetComponent(type);
             Transform child = go != null ? Utils.FindChild(go.transform, value) : null;
             if (child != null) return child.gameObject.GetComponent(type);
-            return s_byName.ContainsKey(value) ? Prefab(value).GetComponent(type) : go.AddComponent(GameType(value));
+            return FindType(value) is Type added ? go.AddComponent(added) : Prefab(value).GetComponent(type);
         }
         if (type.IsEnum) return Enum.Parse(type, value);
         if (type.IsClass && type != typeof(string))

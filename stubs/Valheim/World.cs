@@ -1,7 +1,8 @@
 // Stand-in for the game's world (global namespace): World, WorldGenerator, Heightmap, ZoneSystem and global keys,
-// EnvMan, Location, DungeonGenerator, DungeonDB, Room, RandomSpawn, RandomObject, Minimap, SaveSystem, and the
-// small shared helpers (Utils, Vector2i, StringExtensionMethods, FileHelpers). A plain world: flat meadows
-// above the sea, no generated terrain; the locations of the game's data stand where the data puts them.
+// EnvMan, RandEventSystem (raids), Location, DungeonGenerator, DungeonDB, Room, RandomSpawn, RandomObject,
+// Minimap, SaveSystem, and the small shared helpers (Utils, Vector2i, StringExtensionMethods, FileHelpers). A plain
+// world: flat meadows above the sea, no generated terrain; the locations of the game's data stand where the data puts
+// them. EnvSetup is a weather and SpawnSystem spawns creatures.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -169,16 +170,46 @@ public class ZoneSystem : MonoBehaviour
     public void UpdateWorldRates() => Game.instance?.UpdateWorldRates();
 }
 
-/// <summary>Day and night, and the wind.</summary>
+/// <summary>One weather: whether its rain wets, and whether it chills always or at night.</summary>
+public class EnvSetup
+{
+    public string m_name = "";
+    public bool m_isWet;
+    public bool m_isCold;
+    public bool m_isColdAtNight;
+}
+
+/// <summary>Day and night, the weather and the wind.</summary>
 public class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
     public long m_dayLengthSec = 1200L;
     public bool m_debugTimeOfDay;
     public float m_debugTime = 0.5f;
+    public long m_environmentDuration = 666L;
+    public List<EnvSetup> m_environments = new List<EnvSetup>
+    {
+        new EnvSetup { m_name = "Clear", m_isColdAtNight = true }, new EnvSetup { m_name = "Rain", m_isWet = true, m_isColdAtNight = true },
+        new EnvSetup { m_name = "Misty", m_isColdAtNight = true }, new EnvSetup { m_name = "ThunderStorm", m_isWet = true, m_isColdAtNight = true },
+    };
+    private EnvSetup m_currentEnv;
     private Vector3 m_windDir = Vector3.forward;
 
     private void Awake() => instance = this;
+
+    private void Update()
+    {
+        if (ZNet.instance != null) UpdateEnvironment((long)ZNet.instance.GetTimeSeconds(), Heightmap.Biome.Meadows);
+    }
+
+    /// <summary>Each period of m_environmentDuration has one weather, picked by a chance seeded with the period.</summary>
+    private void UpdateEnvironment(long sec, Heightmap.Biome biome)
+        => m_currentEnv = m_environments[new System.Random((int)(sec / m_environmentDuration)).Next(m_environments.Count)];
+
+    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
+    public static bool IsWet() => instance != null && instance.m_currentEnv != null && instance.m_currentEnv.m_isWet;
+    public static bool IsCold() => instance != null && instance.m_currentEnv != null
+        && (instance.m_currentEnv.m_isCold || instance.m_currentEnv.m_isColdAtNight && instance.IsNight());
 
     public int GetDay(double time) => (int)(time / m_dayLengthSec);
     public int GetDay() => ZNet.instance != null ? GetDay(ZNet.instance.GetTimeSeconds()) : 0;
@@ -194,6 +225,110 @@ public class EnvMan : MonoBehaviour
     public bool IsNight() { float f = GetDayFraction(); return f < 0.25f || f > 0.75f; }
     public static bool CanSleep() => instance != null && instance.IsNight();
     public Vector3 GetWindDir() => m_windDir;
+}
+
+/// <summary>Spawns the world's creatures around the players; a spawned creature may level up.</summary>
+public class SpawnSystem : MonoBehaviour
+{
+    public class SpawnData
+    {
+        public GameObject m_prefab;
+        public int m_minLevel = 1;
+        public int m_maxLevel = 1;
+        public float m_overrideLevelupChance = -1f;
+    }
+
+    /// <summary>The chance, in percent, that a spawn goes up a level: the creature's own, or 10, times the world's level-up rate.</summary>
+    public static float GetLevelUpChance(SpawnData creature) => (creature.m_overrideLevelupChance >= 0f ? creature.m_overrideLevelupChance : 10f) * Game.m_enemyLevelUpRate;
+
+    /// <summary>Spawns the creature there, raised a level at a time by chance, up to its maximum.</summary>
+    private void Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner)
+    {
+        Character c = Instantiate(critter.m_prefab, spawnPoint, Quaternion.identity).GetComponent<Character>();
+        int level = critter.m_minLevel;
+        while (level < critter.m_maxLevel && UnityEngine.Random.Range(0f, 100f) <= GetLevelUpChance(critter)) level++;
+        if (c != null && level > 1) c.SetLevel(level);
+    }
+}
+
+/// <summary>A raid: its name and how long it lasts, and where it came.</summary>
+public class RandomEvent
+{
+    public string m_name = "";
+    public bool m_enabled = true;
+    public bool m_random = true;
+    public float m_duration = 60f;
+    public string m_startMessage = "";
+    public Vector3 m_pos;
+
+    public RandomEvent Clone() => (RandomEvent)MemberwiseClone();
+}
+
+/// <summary>The world's raids: every m_eventIntervalMin minutes, at m_eventChance percent, a random event comes to where
+/// a player stands.</summary>
+public class RandEventSystem : MonoBehaviour
+{
+    public static RandEventSystem instance;
+    public float m_eventIntervalMin = 46f;
+    public float m_eventChance = 25f;
+    /// <summary>The game's raids (one here, the scene's first).</summary>
+    public List<RandomEvent> m_events = new List<RandomEvent> { new RandomEvent { m_name = "army_eikthyr", m_startMessage = "$enemy_eikthyr_army" } };
+    private float m_eventTimer;
+    private RandomEvent m_randomEvent;
+
+    private void Awake() => instance = this;
+
+    private void FixedUpdate() => UpdateRandomEvent(Time.fixedDeltaTime);
+
+    private void UpdateRandomEvent(float dt)
+    {
+        m_eventTimer += dt;
+        if (m_randomEvent != null && (m_randomEvent.m_duration -= dt) <= 0f) m_randomEvent = null;
+        if (m_eventTimer <= m_eventIntervalMin * 60f) return;
+        m_eventTimer = 0f;
+        if (UnityEngine.Random.Range(0f, 100f) > m_eventChance) return;
+        List<KeyValuePair<RandomEvent, Vector3>> possible = GetPossibleRandomEvents();
+        if (possible.Count > 0)
+        {
+            KeyValuePair<RandomEvent, Vector3> chosen = possible[UnityEngine.Random.Range(0, possible.Count)];
+            SetRandomEvent(chosen.Key, chosen.Value);
+        }
+    }
+
+    private List<KeyValuePair<RandomEvent, Vector3>> GetPossibleRandomEvents()
+    {
+        var possible = new List<KeyValuePair<RandomEvent, Vector3>>();
+        List<ZDO> characters = ZNet.instance.GetAllCharacterZDOS();
+        foreach (RandomEvent ev in m_events)
+        {
+            if (!ev.m_enabled || !ev.m_random) continue;
+            List<Vector3> points = GetValidEventPoints(ev, characters);
+            if (points.Count > 0) possible.Add(new KeyValuePair<RandomEvent, Vector3>(ev, points[UnityEngine.Random.Range(0, points.Count)]));
+        }
+        return possible;
+    }
+
+    /// <summary>Where the event may come: where each player stands, out in the world.</summary>
+    private List<Vector3> GetValidEventPoints(RandomEvent ev, List<ZDO> characters)
+    {
+        var points = new List<Vector3>();
+        foreach (ZDO zdo in characters)
+        {
+            Player player = ZNetScene.instance.FindInstance(zdo)?.GetComponent<Player>();
+            if (player != null && player.transform.position.y < 3000f) points.Add(player.transform.position);
+        }
+        return points;
+    }
+
+    public void SetRandomEvent(RandomEvent ev, Vector3 pos)
+    {
+        m_randomEvent = ev?.Clone();
+        if (m_randomEvent == null) return;
+        m_randomEvent.m_pos = pos;
+        MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, m_randomEvent.m_startMessage);
+    }
+
+    public RandomEvent GetCurrentRandomEvent() => m_randomEvent;
 }
 
 /// <summary>A placed location (a dungeon entrance, a trader's camp...).</summary>

@@ -17,7 +17,7 @@ namespace IxleVik.Tests
             long start = SoulsData.CraftRunes, before = start;
             bool cheats = global::Console.instance.IsCheatsEnabled();
             if (!cheats) Host.Game.Run("devcommands");
-            CraftingStation workbench = Play.Spawn<CraftingStation>("piece_workbench");
+            CraftingStation workbench = Play.Station("piece_workbench");
             if (!cheats) Host.Game.Run("devcommands");
             Inventory bag = p.GetInventory();
             bag.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 5);
@@ -34,6 +34,7 @@ namespace IxleVik.Tests
 
                 before = SoulsData.CraftRunes;
                 hammer = Play.Equip("Hammer");
+                Play.LookDown(0f);
                 Play.Pick("$piece_workbench");
                 var pieces = Object.FindObjectsOfType<Piece>();
                 Host.Game.Run("press Mouse0");
@@ -58,7 +59,6 @@ namespace IxleVik.Tests
         {
             Player p = Player.m_localPlayer;
             int[] craft = (int[])SoulsData.CraftValues.Clone();
-            float duration = InventoryGui.instance.m_craftDuration;
             var skilled = (int[])craft.Clone();
             skilled[(int)CraftSkill.Cooking] = 20;
             skilled[(int)CraftSkill.Crafting] = 20;
@@ -66,7 +66,7 @@ namespace IxleVik.Tests
             try
             {
                 Host.Game.Run("wait 0.02");
-                Assert.Equal(duration / (1f - CraftSkills.CraftSpeed(craft)) * (1f - 20 * Plugin.CraftingSpeedPerPoint.Value / 100f), InventoryGui.instance.m_craftDuration, 3);
+                Assert.Equal(1.6f, InventoryGui.instance.m_craftDuration, 3);      // the game's 2 s, 1% quicker a Crafting point
                 p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("CookedMeat"), 1);
                 p.UseItem(null, p.GetInventory().GetAllItems().Last(), true);      // eaten
                 Player.Food food = p.GetFoods().Single(f => f.m_name == "CookedMeat");

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -88,7 +89,7 @@ namespace IxleVik.Tests
             string[] ingredients = { "Entrails", "RawMeat", "Thistle" };
             WithCheats(() =>
             {
-                var cauldron = Play.Spawn<CraftingStation>("piece_cauldron");
+                var cauldron = Play.Station("piece_cauldron");
                 foreach (string item in ingredients) bag.AddItem(ObjectDB.instance.GetItemPrefab(item), 10);
                 int Craft()
                 {
@@ -210,10 +211,12 @@ namespace IxleVik.Tests
             var profile = global::Game.instance.GetPlayerProfile();
             var env = EnvMan.instance;
             float time = env.m_debugTime;
+            var weathers = env.m_environments;
             WithCheats(() =>
             {
                 try
                 {
+                    env.m_environments = weathers.GetRange(0, 1);         // clear: no one lies down wet from the rain
                     Wear("Bedroll");
                     env.m_debugTimeOfDay = true;
                     env.m_debugTime = 0.5f;                 // noon
@@ -222,6 +225,7 @@ namespace IxleVik.Tests
 
                     env.m_debugTime = 0.9f;                 // night
                     Host.Game.Run("wait 0.1");
+                    p.GetSEMan().RemoveStatusEffect(SEMan.s_statusEffectWet);
                     Host.Game.Run("press N");
                     Assert.True(p.IsAttached());
                     Assert.True(p.IsSleeping());
@@ -232,6 +236,7 @@ namespace IxleVik.Tests
                 {
                     env.m_debugTimeOfDay = false;
                     env.m_debugTime = time;
+                    env.m_environments = weathers;
                     p.AttachStop();
                     profile.ClearCustomSpawnPoint();
                     Host.Game.Run("wait 0.6");              // the bedroll is put away
@@ -312,6 +317,7 @@ namespace IxleVik.Tests
             WithCheats(() =>
             {
                 var cultivator = Play.Equip("Cultivator");
+                Play.LookDown(0f);
                 Play.Pick(sapling.GetComponent<Piece>().m_name);
                 try
                 {
@@ -323,6 +329,85 @@ namespace IxleVik.Tests
                 {
                     Play.Drop(cultivator);
                     Host.Game.Run("wait 0.02");
+                }
+            });
+        }
+
+        /// <summary>
+        /// With the hammer, a chest goes where the look meets the ground: looking 15 degrees down that is 6.3 m from the eye,
+        /// past the hammer's 5 m bare and within its 8 m with the keepsake.
+        /// </summary>
+        [Fact]
+        public void WoodBeam_PiecesArePlacedThreeMetresFurther()
+        {
+            var p = Player.m_localPlayer;
+            var built = new List<Container>();
+            int Build()
+            {
+                var before = UnityEngine.Object.FindObjectsOfType<Container>();
+                Host.Game.Run("press Mouse0");
+                Host.Game.Run("wait 0.04");
+                built.AddRange(UnityEngine.Object.FindObjectsOfType<Container>().Except(before));
+                return built.Count;
+            }
+            WithCheats(() =>
+            {
+                var hammer = Play.Equip("Hammer");
+                Play.LookDown(15f);
+                Play.Pick("$piece_chest_wood");
+                try
+                {
+                    Assert.Equal(0, Build());
+                    Wear("WoodBeam");
+                    Assert.Equal(1, Build());
+                    Vector3 off = built[0].transform.position - p.transform.position;
+                    Assert.Equal(1.62f / Mathf.Tan(15f * Mathf.Deg2Rad), new Vector2(off.x, off.z).magnitude, 2);
+                }
+                finally
+                {
+                    Play.Drop(hammer);
+                    Play.LookDown(0f);
+                    foreach (var chest in built) ZNetScene.instance.Destroy(chest.gameObject);
+                }
+            });
+        }
+
+        /// <summary>A creature's blow on a wall the wearer built does nothing within 50 m of the wearer, and hurts it further off.</summary>
+        [Fact]
+        public void BlackMarble_CreaturesCantDamageYourBuildingWithinFiftyMetres()
+        {
+            var p = Player.m_localPlayer;
+            WithCheats(() =>
+            {
+                var hammer = Play.Equip("Hammer");
+                Play.LookDown(0f);
+                p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 2);
+                Play.Pick("$piece_woodwall");
+                var before = UnityEngine.Object.FindObjectsOfType<WearNTear>();
+                Host.Game.Run("press Mouse0");
+                Host.Game.Run("wait 0.04");
+                Play.Drop(hammer);
+                var wall = UnityEngine.Object.FindObjectsOfType<WearNTear>().Except(before).Single();
+                var boar = Play.Spawn("Boar");
+                float Hit(float away)
+                {
+                    wall.transform.position = p.transform.position + new Vector3(away, 0f, 0f);
+                    var hit = new HitData();
+                    hit.m_damage.m_blunt = 10f;
+                    hit.SetAttacker(boar);
+                    wall.Damage(hit);
+                    return wall.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health, wall.m_health);
+                }
+                try
+                {
+                    Wear("BlackMarble");
+                    Assert.Equal(100f, Hit(49f));
+                    Assert.Equal(90f, Hit(51f));
+                }
+                finally
+                {
+                    Play.Remove(boar);
+                    ZNetScene.instance.Destroy(wall.gameObject);
                 }
             });
         }
@@ -351,6 +436,91 @@ namespace IxleVik.Tests
         }
     
 
+        [Fact]
+        public void Ruby_SellingToHaldorPaysFifteenPercentMoreCoins()
+        {
+            var p = Player.m_localPlayer;
+            var inventory = p.GetInventory();
+            var haldor = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Haldor"), p.transform.position + p.transform.forward * 2f, Quaternion.identity).GetComponent<Trader>();
+            int coins = inventory.CountItems("$item_coins");
+            int Sold()
+            {
+                int had = inventory.CountItems("$item_coins");
+                inventory.AddItem(ObjectDB.instance.GetItemPrefab("Ruby"), 2);
+                Play.Click("Store", "$store_sell");
+                Assert.Equal(0, inventory.CountItems("$item_ruby"));
+                return inventory.CountItems("$item_coins") - had;
+            }
+            WithCheats(() =>
+            {
+                Play.Use(haldor);
+                try
+                {
+                    Assert.Equal(40, Sold());       // two rubies of 20
+                    Wear("Ruby");
+                    Assert.Equal(46, Sold());
+                }
+                finally
+                {
+                    StoreGui.instance.Hide();
+                    inventory.RemoveItem("$item_coins", inventory.CountItems("$item_coins") - coins);
+                    UnityEngine.Object.Destroy(haldor.gameObject);
+                }
+            });
+        }
+
+        [Fact]
+        public void FulingTotem_TodaysCraftSkillCountsFiveLevelsHigher_UnlockingItsKeepsakesEarly()
+        {
+            WithCheats(() =>
+            {
+                Host.Game.Run("rs_keepsake level all 0");
+                Wear("FulingTotem");
+                Host.Game.Run("wait 1.1");          // the day's skill is rolled within a second
+                var skill = Enum.GetValues<CraftSkill>().Single(s => Keepsakes.Level(s) != SoulsData.CraftValues[(int)s]);
+                int stored = SoulsData.CraftValues[(int)skill];
+                Assert.Equal(stored + 5, Keepsakes.Level(skill));
+                var early = Keepsakes.All.First(d => d.Skill == skill && d.Level == stored + 5);
+                Assert.True(Keepsakes.Owns(early.Id));
+
+                Host.Game.Run("rs_keepsake unequip 1");
+                Assert.Equal(stored, Keepsakes.Level(skill));
+                Assert.False(Keepsakes.Owns(early.Id));
+            });
+        }
+
+        [Fact]
+        public void WishboneShard_OnceADayAnArmorPieceAboutToBreakIsFullyRepairedInstead()
+        {
+            var p = Player.m_localPlayer;
+            float refund = CombatConfig.DurabilityRefund.Value;
+            WithCheats(() =>
+            {
+                var chest = Play.Wear(1f, 10f);
+                CombatConfig.DurabilityRefund.Value = 0f;     // none of the wear comes back: the piece breaks
+                float Hit()
+                {
+                    chest.m_durability = 1f;
+                    float health = p.GetHealth();
+                    Play.Hit(null, 6f);
+                    p.Heal(health - p.GetHealth(), false);
+                    return chest.m_durability;
+                }
+                try
+                {
+                    KeepsakeStatus.SetInt("day." + Keepsakes.WishboneShard, 0);
+                    Wear("WishboneShard");
+                    Assert.Equal(chest.GetMaxDurability(), Hit());
+                    Assert.Equal(0f, Hit());        // not twice in a day
+                }
+                finally
+                {
+                    CombatConfig.DurabilityRefund.Value = refund;
+                    Play.Drop(chest);
+                }
+            });
+        }
+
         /// <summary>
         /// A craft records what the item really cost; at its station, Alt + right-click on it under the Grinding
         /// Wheel breaks it down for three quarters of that.
@@ -361,33 +531,34 @@ namespace IxleVik.Tests
             var p = Player.m_localPlayer;
             var inventory = p.GetInventory();
             var gui = InventoryGui.instance;
+            float refund = Plugin.CraftingRefundPerPoint.Value;
             WithCheats(() =>
             {
-                var workbench = Play.Spawn<CraftingStation>("piece_workbench");
+                var workbench = Play.Station("piece_workbench");
                 inventory.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 5);
                 inventory.AddItem(ObjectDB.instance.GetItemPrefab("Stone"), 2);
                 Play.Use(workbench);
                 try
                 {
                     Wear("GrindingWheel");
+                    // At Crafting 40 the craft skill would refund the materials by chance: its refund is set to none, so
+                    // the hoe costs all its wood and stone.
+                    Plugin.CraftingRefundPerPoint.Value = 0f;
                     Play.Craft("$item_hoe");
                     var hoe = inventory.GetAllItems().Single(i => i.m_shared.m_name == "$item_hoe");
-                    // At Crafting 40 the craft skill may refund a material, and then the hoe cost none of it.
-                    int wood = inventory.CountItems("$item_wood"), stone = inventory.CountItems("$item_stone");
-                    Assert.Contains(wood, new[] { 0, 5 });
-                    Assert.Contains(stone, new[] { 0, 2 });
-                    Assert.Equal(string.Join(",", new[] { wood == 0 ? "Wood:5" : null, stone == 0 ? "Stone:2" : null }.Where(c => c != null)),
-                        hoe.m_customData[KsEffectsCrafting.CostKey]);
+                    Assert.Equal(0, inventory.CountItems("$item_wood") + inventory.CountItems("$item_stone"));
+                    Assert.Equal("Wood:5,Stone:2", hoe.m_customData[KsEffectsCrafting.CostKey]);
 
                     HostLoop.SetKey(KeyCode.LeftAlt, true);
                     var cell = gui.m_playerGrid.GetElement(hoe.m_gridPos.x, hoe.m_gridPos.y, inventory.GetWidth()).m_go;
                     cell.GetComponent<UIInputHandler>().OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Right });
                     HostLoop.SetKey(KeyCode.LeftAlt, false);
                     Assert.Equal(0, inventory.CountItems("$item_hoe"));
-                    Assert.Equal((wood == 0 ? 3 : 5, stone == 0 ? 1 : 2), (inventory.CountItems("$item_wood"), inventory.CountItems("$item_stone")));
+                    Assert.Equal((3, 1), (inventory.CountItems("$item_wood"), inventory.CountItems("$item_stone")));
                 }
                 finally
                 {
+                    Plugin.CraftingRefundPerPoint.Value = refund;
                     HostLoop.SetKey(KeyCode.LeftAlt, false);
                     gui.Hide();
                     foreach (string item in new[] { "$item_hoe", "$item_wood", "$item_stone" }) inventory.RemoveItem(item, inventory.CountItems(item));

@@ -18,7 +18,7 @@ namespace IxleVik.Tests
             long start = SoulsData.CraftRunes;
             bool cheats = global::Console.instance.IsCheatsEnabled();
             if (!cheats) Host.Game.Run("devcommands");
-            CraftingStation forge = Play.Spawn<CraftingStation>("forge");
+            CraftingStation forge = Play.Station("forge");
             if (!cheats) Host.Game.Run("devcommands");
             Inventory bag = p.GetInventory();
             bag.AddItem(ObjectDB.instance.GetItemPrefab("Bronze"), 1);

@@ -94,6 +94,7 @@ namespace IxleVik.Tests
                 {
                     Host.Game.Run("rs_keepsake equip 1 Honey");
                     hammer = Play.Equip("Hammer");
+                    Play.LookDown(0f);
                     Play.Pick("$piece_cookingstation");
                     var before = Object.FindObjectsOfType<CookingStation>();
                     Host.Game.Run("press Mouse0");
@@ -133,6 +134,7 @@ namespace IxleVik.Tests
                 try
                 {
                     hammer = Play.Equip("Hammer");
+                    Play.LookDown(0f);
                     Play.Pick("$piece_beehive");
                     ZDO Build()
                     {
