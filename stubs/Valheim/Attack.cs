@@ -1,7 +1,7 @@
 // Stand-in for the game's Attack: one swing, shot or cast of a weapon, as the weapon's data describes it.
-// Plain: Start pays the stamina and eitr; after a moment the attack triggers and strikes (melee: the
-// characters in reach in front; area: all around; projectile: one is launched, and a thrown weapon leaves the hand);
-// then it is done.
+// Plain: Start pays the stamina and eitr (a weapon that needs reloading must be loaded, one that shoots ammo must have
+// some); after a moment the attack triggers and strikes (melee: the characters in reach in front; area: all around;
+// projectile: one is launched, the ammo's if it shoots ammo, and a thrown weapon leaves the hand); then it is done.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -96,8 +96,10 @@ public class Attack
         float stamina = GetAttackStamina();
         float eitr = GetAttackEitr();
         float health = GetAttackHealth();
+        if (FindAmmo(character, weapon) == null && !string.IsNullOrEmpty(weapon.m_shared.m_ammoType)) return false;
         if (character is Player player)
         {
+            if (m_requiresReload && !player.IsWeaponLoaded()) return false;
             if (stamina > 0f && !player.HaveStamina(stamina + 0.1f))
             {
                 Hud.instance?.StaminaBarEmptyFlash();
@@ -111,6 +113,7 @@ public class Attack
             player.UseStamina(stamina);
             player.UseEitr(eitr);
             if (health > 0f) player.SetHealth(player.GetHealth() - health);    // blood magic
+            if (m_requiresReload) player.ResetLoadedWeapon();
         }
         character.AddNoise(m_attackStartNoise);
         m_startEffect.Create(character.transform.position, character.transform.rotation, character.transform, 1f, -1, character.GetZDOID());
@@ -172,19 +175,30 @@ public class Attack
                 ProjectileAttackTriggered();
                 break;
         }
-        if (m_consumeItem) ConsumeItem();
+        if (m_consumeItem) ConsumeItem(m_weapon);
     }
 
-    /// <summary>The weapon used up by the attack: one off its stack, or the last one out of the inventory.</summary>
-    private void ConsumeItem()
+    /// <summary>The weapon or ammo used up by the attack: one off its stack, or the last one out of the inventory.</summary>
+    private void ConsumeItem(ItemDrop.ItemData item)
     {
-        if (m_weapon.m_shared.m_maxStackSize > 1 && m_weapon.m_stack > 1)
+        if (item.m_shared.m_maxStackSize > 1 && item.m_stack > 1)
         {
-            m_weapon.m_stack--;
+            item.m_stack--;
             return;
         }
-        m_character.UnequipItem(m_weapon, false);
-        m_character.GetInventory().RemoveItem(m_weapon);
+        m_character.UnequipItem(item, false);
+        m_character.GetInventory().RemoveItem(item);
+    }
+
+    /// <summary>The ammo a weapon shoots: the equipped ammo of its kind, else the first of its kind carried; null for none.</summary>
+    public static ItemDrop.ItemData FindAmmo(Humanoid character, ItemDrop.ItemData weapon)
+    {
+        string type = weapon.m_shared.m_ammoType;
+        if (string.IsNullOrEmpty(type)) return null;
+        ItemDrop.ItemData equipped = character.GetAmmoItem();
+        if (equipped != null && equipped.m_shared.m_ammoType == type && character.GetInventory().ContainsItem(equipped)) return equipped;
+        return character.GetInventory().GetAllItems().Find(i => i.m_shared.m_ammoType == type
+            && (i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.AmmoNonEquipable));
     }
 
     /// <summary>Strikes every character within reach in front of the attacker.</summary>
@@ -251,7 +265,7 @@ public class Attack
         if (hits.Count > 0) m_character.RaiseSkill(m_weapon.m_shared.m_skillType, m_raiseSkillAmount);
     }
 
-    private HitData MakeHit(Vector3 point, Vector3 dir)
+    private HitData MakeHit(Vector3 point, Vector3 dir, ItemDrop.ItemData ammo = null)
     {
         var hit = new HitData
         {
@@ -269,6 +283,7 @@ public class Attack
             m_itemLevel = (short)m_weapon.m_quality,
             m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit,
         };
+        if (ammo != null) hit.m_damage.Add(ammo.GetDamage());
         hit.m_damage.Modify(m_damageMultiplier * m_character.GetRandomSkillFactor(m_weapon.m_shared.m_skillType));
         hit.SetAttacker(m_character);
         m_character.GetSEMan().ModifyAttack(m_weapon.m_shared.m_skillType, ref hit);
@@ -279,11 +294,14 @@ public class Attack
     private void ProjectileAttackTriggered()
     {
         WearWeapon();
-        if (m_attackProjectile == null) return;
+        ItemDrop.ItemData ammo = FindAmmo(m_character, m_weapon);
+        GameObject prefab = ammo?.m_shared.m_attack.m_attackProjectile ?? m_attackProjectile;
+        if (prefab == null) return;
         Vector3 origin = m_character.transform.position + Vector3.up * m_attackHeight + m_character.transform.forward * m_attackOffset;
         Vector3 dir = Quaternion.AngleAxis(-m_launchAngle, m_character.transform.right) * m_character.GetLookDir();
-        GameObject shot = Object.Instantiate(m_attackProjectile, origin, Quaternion.LookRotation(dir));
+        GameObject shot = Object.Instantiate(prefab, origin, Quaternion.LookRotation(dir));
         IProjectile projectile = shot.GetComponent<IProjectile>();
-        projectile?.Setup(m_character, dir * m_projectileVel, m_attackHitNoise, MakeHit(origin, dir), m_weapon, null);
+        projectile?.Setup(m_character, dir * m_projectileVel, m_attackHitNoise, MakeHit(origin, dir, ammo), m_weapon, ammo);
+        if (ammo != null) ConsumeItem(ammo);
     }
 }

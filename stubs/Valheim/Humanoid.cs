@@ -94,6 +94,8 @@ public class Humanoid : Character
         return m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null;
     }
 
+    public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
+
     protected ItemDrop.ItemData GetCurrentBlocker()
     {
         if (m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) return m_leftItem;

@@ -1,4 +1,4 @@
-// Stand-in for the game's Player: the humanoid a person plays (stamina, eitr, food, controls, dodge, building
+// Stand-in for the game's Player: the humanoid a person plays (stamina, eitr, food, controls, dodge, a crossbow's reload, building
 // where it looks, crafting requirements, shelter and rest, emotes, teleport) and the list of players. Plain:
 // state in fields; controls set by SetControls drive attacks, blocking, dodges and walking; running and jumping cost
 // stamina; food and regeneration tick each physics step.
@@ -94,7 +94,8 @@ public class Player : Humanoid
     private float m_queuedDodgeTimer;
     private Vector3 m_queuedDodgeDir;
     private float m_attackDrawTime;
-    private bool m_weaponLoaded;
+    private ItemDrop.ItemData m_weaponLoaded;
+    private float m_reloadTimer;
 
     private bool m_intro;
     private bool m_sleeping;
@@ -535,7 +536,21 @@ public class Player : Humanoid
 
     private float GetRunSpeedFactor() => (1f + GetSkillFactor(Skills.SkillType.Run) * 0.25f) * (1f + GetEquipmentMovementModifier());
 
-    private void UpdateActionQueue(float dt) { }
+    /// <summary>
+    /// The player's minor actions; here the reload of a weapon that needs it: held unloaded and not attacking, it is
+    /// loaded once its loading time has passed.
+    /// </summary>
+    private void UpdateActionQueue(float dt)
+    {
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (weapon == null || !weapon.m_shared.m_attack.m_requiresReload || m_weaponLoaded == weapon || InAttack())
+        {
+            m_reloadTimer = 0f;
+            return;
+        }
+        m_reloadTimer += dt;
+        if (m_reloadTimer >= weapon.GetWeaponLoadingTime()) SetWeaponLoaded(weapon);
+    }
 
     /// <summary>Swings when the attack buttons ask for it; in place mode the attack button places the piece.</summary>
     private void PlayerAttackInput(float dt)
@@ -564,9 +579,11 @@ public class Player : Humanoid
         return Mathf.Clamp01(m_attackDrawTime / Mathf.Max(0.01f, weapon.m_shared.m_attack.m_drawDurationMin));
     }
 
-    public bool IsWeaponLoaded() => m_weaponLoaded;
+    public bool IsWeaponLoaded() => m_weaponLoaded != null && m_weaponLoaded == GetCurrentWeapon();
 
-    private void SetWeaponLoaded(ItemDrop.ItemData weapon) { m_weaponLoaded = weapon != null; }
+    private void SetWeaponLoaded(ItemDrop.ItemData weapon) { m_weaponLoaded = weapon; }
+
+    public void ResetLoadedWeapon() => SetWeaponLoaded(null);
 
     private float GetDodgeStaminaUse() => m_dodgeStaminaUsage;
 
