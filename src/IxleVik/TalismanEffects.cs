@@ -81,7 +81,7 @@ namespace IxleVik
             (Talismans.GreydwarfPebble, 1.1f, 1f), (Talismans.NeckScale, 1.1f, 1f), (Talismans.EikthyrAntler, 1.15f, 1f),
             (Talismans.TrollKnuckle, 1.15f, 1f), (Talismans.HuginFeather, 1.15f, 1f), (Talismans.LeechFang, 1.12f, 1f),
             (Talismans.DraugrBlade, 1.12f, 1f), (Talismans.SeekerChitin, 1.15f, 1f), (Talismans.BlackMetalAtgeir, 1.2f, 1f),
-            (Talismans.BlackMetalTwin, 1.4f, 1f), (Talismans.FenringTwin, 1f, 1.25f), (Talismans.IronMaul, 1f, 1.2f),
+            (Talismans.BlackMetalTwin, 1.4f, 1f), (Talismans.IronMaul, 1f, 1.2f),
             (Talismans.SilverOre, 1f, 1.2f), (Talismans.Porcupine, 1f, 1.2f), (Talismans.LoxHide, 1f, 1.2f),
         };
 
@@ -417,7 +417,7 @@ namespace IxleVik
         }
 
         /// <summary>
-        /// Stamina a roll or backstep costs. Deer Hide: -12%; Asksvin Tail: -40% within 1 s of
+        /// Stamina a roll or backstep costs. Deer Hide: -12%; Asksvin Tail: a roll -40% within 1 s of
         /// being hit, once every 10 s; Jade Scale: a roll within 2 s of a perfect guard is free.
         /// The savings multiply. It is also where a dodge starts: a backstep arms Mistwalker, a roll after a kill gets Moder's Exultation's i-frames and a
         /// roll right after an attack Brenna's Ember's free roll attack.
@@ -429,7 +429,7 @@ namespace IxleVik
             bool roll = s != null && s.State == StateKind.Act && s.Act.Id.IsRollLike;
             bool backstep = s != null && s.State == StateKind.Act && s.Act.Id.Tag == CaldeNia.Sim.ActionTag.Backstep;
             if (Talismans.Has(Talismans.DeerHide)) cost *= 0.88f;
-            if (Talismans.Has(Talismans.AsksvinTail) && Time.time - hitTakenAt <= 1f && Time.time - asksvinAt >= 10f)
+            if (roll && Talismans.Has(Talismans.AsksvinTail) && Time.time - hitTakenAt <= 1f && Time.time - asksvinAt >= 10f)
             {
                 asksvinAt = Time.time;
                 cost *= 0.6f;
@@ -521,7 +521,6 @@ namespace IxleVik
             if (Fits(Talismans.CharredTwitcher, skill) && target.InAttack()) stance *= 1.2f;
             if (Talismans.Has(Talismans.Grausten) && target.IsBlocking()) stance *= 1.15f;
             if (Talismans.Has(Talismans.UlvFang) && target is Humanoid h && !h.InAttack() && SinceAttack(h) <= 1f) dmg *= 1.15f;
-            if (Talismans.Has(Talismans.WolfPelt) && hit != backstab && NotFacing(target, p)) dmg *= 1.12f;
             if (Talismans.Has(Talismans.ThungrsClub) && SinceOn(Talismans.ThungrsClub, target) <= 3f) dmg *= 1.3f;
             if (Talismans.Has(Talismans.DeathsquitoNeedle) && !marks.ContainsKey((Talismans.DeathsquitoNeedle, target.GetInstanceID())))
             {
@@ -535,6 +534,12 @@ namespace IxleVik
             if (Talismans.Has(Talismans.BloodgoldInsignia) && Streak(Talismans.BloodgoldInsignia, target.GetInstanceID(), 3f) % 4 == 0) dmg *= 1.5f;
             if (Fits(Talismans.BjornClaw, skill)) dmg *= 1f + 0.03f * Mathf.Min(5, Streak(Talismans.BjornClaw, 0, 3f) - 1);
             if (Doing(Talismans.DraugrElite, skill, kind) && Streak(Talismans.DraugrElite, 0, 3f) % 4 == 0) stance *= 1.25f;
+            // Fenring Twin: a paired move strikes with both weapons; the second within 0.5 s on the same enemy.
+            if (Doing(Talismans.FenringTwin, skill, kind))
+            {
+                if (SinceOn(Talismans.FenringTwin, target) <= 0.5f) stance *= 1.25f;
+                MarkOn(Talismans.FenringTwin, target);
+            }
             if (Talismans.Has(Talismans.HexenKrigenPact) && PowerStance(p))
             {
                 // Alternating (a paired move counts) within 3 s adds 10%; the same hand twice ends it.
@@ -588,6 +593,8 @@ namespace IxleVik
                 p.AddStamina(ShotWeapon(projectile)?.m_shared.m_secondaryAttack.m_attackStamina ?? 0f);
                 if (staggered) dmg *= 1.25f;
             }
+            // Wolf Pelt: after Spinesnap, whose arrow may be a backstab.
+            if (Talismans.Has(Talismans.WolfPelt) && hit != backstab && NotFacing(target, p)) dmg *= 1.12f;
             // Elements: only what the hit already carries.
             ref var damage = ref hit.m_damage;
             if (Talismans.Has(Talismans.Sulfur)) damage.m_fire *= 1.1f;
@@ -867,6 +874,9 @@ namespace IxleVik
             [HarmonyPriority(Priority.Last)]
             private static void Prefix(Humanoid __instance, HitData hit, out (bool, HitData.DamageTypes, float) __state)
             {
+                // Grausten Bulwark: a hit from behind meets the guard as one from the front.
+                if (__instance == Player.m_localPlayer && GuardAllAround && Vector3.Dot(hit.m_dir, __instance.transform.forward) > 0f)
+                    hit.m_dir = -__instance.transform.forward;
                 float timer = BlockTimer(__instance);
                 __state = (timer >= 0f && timer < 0.25f, hit.m_damage, (__instance as Player)?.GetStamina() ?? 0f);
             }
@@ -902,15 +912,16 @@ namespace IxleVik
         [HarmonyPatch(typeof(Projectile), nameof(Projectile.Setup))]
         private static class LoosedPatch
         {
-            private static void Prefix(Character owner, ref Vector3 velocity, HitData hitData, ItemDrop.ItemData item)
+            private static void Prefix(Projectile __instance, Character owner, ref Vector3 velocity, HitData hitData, ItemDrop.ItemData item)
             {
                 if (owner == null || owner != Player.m_localPlayer || item?.m_shared.m_skillType != Skills.SkillType.Bows) return;
+                marks[("loosed", __instance.GetInstanceID())] = Time.time;
                 if (Talismans.Has(Talismans.DrakeTrophy) && InAir((Player)owner) && hitData != null) hitData.m_damage.Modify(1.25f);
                 if (Talismans.Has(Talismans.CharredArcher) && velocity.magnitude >= 0.99f * item.m_shared.m_attack.m_projectileVel) velocity *= 1.25f;
             }
         }
 
-        /// <summary>Fallen Valkyrie Feather: the player's arrow turns toward a staggered enemy within 25 degrees of its flight.</summary>
+        /// <summary>Fallen Valkyrie Feather: the player's arrow turns toward a staggered enemy within 25 degrees of its flight, for its first 3 s.</summary>
         [HarmonyPatch(typeof(Projectile), "FixedUpdate")]
         private static class CurvePatch
         {
@@ -918,7 +929,8 @@ namespace IxleVik
             {
                 var p = Player.m_localPlayer;
                 if (p == null || ShotBy(__instance) != p || ShotWeapon(__instance)?.m_shared.m_skillType != Skills.SkillType.Bows
-                    || !Talismans.Has(Talismans.FallenValkyrieFeather)) return;
+                    || !Talismans.Has(Talismans.FallenValkyrieFeather)
+                    || Time.time - marks.GetValueOrDefault(("loosed", __instance.GetInstanceID()), -999f) > 3f) return;
                 ref Vector3 vel = ref ShotVel(__instance);
                 Vector3 at = __instance.transform.position;
                 Character aim = null;
@@ -982,8 +994,8 @@ namespace IxleVik
         }
 
         /// <summary>
-        /// A creature looks for an enemy: Hugin and Munin's Pact hides the player for 2 s after a
-        /// backstab; Wraith's Concealing Veil, crouching, from creatures more than 10 m away.
+        /// A creature looks for an enemy: Hugin and Munin's Pact hides the player from those within
+        /// 20 m for 2 s after a backstab; Wraith's Concealing Veil, crouching, from creatures more than 10 m away.
         /// </summary>
         [HarmonyPatch(typeof(BaseAI), "FindEnemy")]
         private static class UnseenPatch
@@ -992,8 +1004,9 @@ namespace IxleVik
             {
                 var p = Player.m_localPlayer;
                 if (p == null || __result != p) return;
-                if (Talismans.Has(Talismans.HuginMuninPact) && Since(Talismans.HuginMuninPact) < 2f
-                    || Talismans.Has(Talismans.WraithVeil) && p.IsCrouching() && Vector3.Distance(p.transform.position, __instance.transform.position) > 10f)
+                float distance = Vector3.Distance(p.transform.position, __instance.transform.position);
+                if (Talismans.Has(Talismans.HuginMuninPact) && Since(Talismans.HuginMuninPact) < 2f && distance <= 20f
+                    || Talismans.Has(Talismans.WraithVeil) && p.IsCrouching() && distance > 10f)
                     __result = null;
             }
         }

@@ -105,11 +105,12 @@ public class Humanoid : Character
     public override bool IsBlocking() => m_blocking && !InAttack() && !m_staggering;
 
     /// <summary>
-    /// A blocked hit is taken off the shield's block power; true when there was something to block with. A player left
-    /// without stamina by the block takes the hit whole.
+    /// A blocked hit is taken off the shield's block power; true when there was something to block with and the hit
+    /// came from the front. A player left without stamina by the block takes the hit whole.
     /// </summary>
     protected override bool BlockAttack(HitData hit, Character attacker)
     {
+        if (Vector3.Dot(hit.m_dir, transform.forward) > 0f) return false;
         ItemDrop.ItemData blocker = GetCurrentBlocker();
         if (blocker == null) return false;
         float power = blocker.GetBlockPower(blocker.m_quality, 0f);
