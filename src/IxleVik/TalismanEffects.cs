@@ -119,10 +119,13 @@ namespace IxleVik
 
         /// <summary>
         /// Multiplier on the local player's poise, which divides the stagger a hit deals.
-        /// <paramref name="charging"/> is true while a heavy is being charged (Troll Hide).
+        /// <paramref name="charging"/> is true while a heavy is being charged (Troll Hide), as is
+        /// the game's own charged heavy; Troll's Spite then lets nothing stagger.
         /// </summary>
         public static float PoiseMult(bool charging)
         {
+            charging |= AttackState.Charging;
+            if (charging && Talismans.Has(Talismans.TrollSpite)) return float.PositiveInfinity;
             // Crystal Golem: the guarded hit takes no stagger at all.
             return CrystalGuard() ? float.PositiveInfinity : Poise(charging, 0f);
         }
@@ -688,7 +691,7 @@ namespace IxleVik
 
         /// <summary>
         /// The hit took the local player from <paramref name="before"/> health: the talismans that
-        /// count hits taken (Drake Scale, Barka Bark), wait for the next hit landed (Cultist's
+        /// count hits taken (Drake Scale, Barka Bark) or bank them (Troll's Spite), wait for the next hit landed (Cultist's
         /// Hand, Yagluth's Exultation), Asksvin Tail's roll timing and Fader's Exultation.
         /// </summary>
         private static void Took(Player p, HitData hit, float before)
@@ -696,6 +699,8 @@ namespace IxleVik
             float lost = before - p.GetHealth(), max = p.GetMaxHealth();
             if (lost <= 0f || hit.m_hitType == HitData.HitType.Fall) return;
             hitTakenAt = Time.time;
+            // Troll's Spite, charging the game's own heavy (the engine's banks in KnockdownScale).
+            if (AttackState.Charging && Talismans.Has(Talismans.TrollSpite)) spiteBank += 0.3f * lost;
             Streak(Talismans.DrakeScale, 0, 5f);
             if (Talismans.Has(Talismans.BarkaBark)) Stack(Talismans.BarkaBark, 1, 5);
             if (Talismans.Has(Talismans.CultistHand)) Stack(Talismans.CultistHand, 1, 1);
@@ -894,6 +899,18 @@ namespace IxleVik
             {
                 var p = Player.m_localPlayer;
                 if (p != null && !__instance.IsPlayer() && LastHit(__instance)?.GetAttacker() == p) Killed(__instance);
+                // Seeker Brood: a summon of the player's that dies bursts as one that fades.
+                if (Summoned(__instance)) SummonBurst(__instance.transform.position);
+            }
+        }
+
+        /// <summary>Seeker Brood: a mimic of the player's dies as a player does.</summary>
+        [HarmonyPatch(typeof(Player), "OnDeath")]
+        private static class SummonDiedPatch
+        {
+            private static void Prefix(Player __instance)
+            {
+                if (Summoned(__instance)) SummonBurst(__instance.transform.position);
             }
         }
 
