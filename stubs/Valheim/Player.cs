@@ -1,5 +1,5 @@
-// Stand-in for the game's Player: the humanoid a person plays (stamina, eitr, food, controls, dodge, a crossbow's reload, building
-// where it looks, crafting requirements, shelter and rest, emotes, teleport) and the list of players. Plain:
+// Stand-in for the game's Player: the humanoid a person plays (stamina, eitr, food, controls, dodge, a crossbow's reload,
+// building where it looks, crafting requirements, shelter, weather and rest, emotes, teleport) and the list of players. Plain:
 // state in fields; controls set by SetControls drive attacks, blocking, dodges and walking; running and jumping cost
 // stamina; food and regeneration tick each physics step.
 using System.Collections.Generic;
@@ -250,6 +250,13 @@ public class Player : Humanoid
     public override bool IsPlayer() => true;
 
     public long GetPlayerID() => m_playerID;
+
+    /// <summary>The player's id and name, from the character's profile.</summary>
+    public void SetPlayerID(long playerID, string name)
+    {
+        m_playerID = playerID;
+        m_playerName = name;
+    }
 
     public string GetPlayerName() => m_playerName;
 
@@ -711,11 +718,15 @@ public class Player : Humanoid
     /// <summary>Under shelter: a roof over the head.</summary>
     public bool InShelter() => Cover.IsUnderRoof(GetTopPoint());
 
-    /// <summary>Sheltered by a fire's warmth, the player becomes Rested.</summary>
+    /// <summary>Rain out from under a roof, or swimming, wets the player; cold weather chills them away from a fire's
+    /// heat; sheltered by a fire's warmth, the player becomes Rested.</summary>
     private void UpdateEnvStatusEffects(float dt)
     {
-        if (EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Heat, 1f) != null && InShelter()
-            && !m_seman.HaveStatusEffect(SEMan.s_statusEffectRested)) m_seman.AddStatusEffect(SEMan.s_statusEffectRested);
+        bool nearFire = EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Heat, 1f) != null;
+        if (EnvMan.IsWet() && !InShelter() || IsSwimming()) m_seman.AddStatusEffect(SEMan.s_statusEffectWet, true);
+        if (EnvMan.IsCold() && !nearFire) m_seman.AddStatusEffect(SEMan.s_statusEffectCold);
+        else m_seman.RemoveStatusEffect(SEMan.s_statusEffectCold, true);
+        if (nearFire && InShelter() && !m_seman.HaveStatusEffect(SEMan.s_statusEffectRested)) m_seman.AddStatusEffect(SEMan.s_statusEffectRested);
     }
 
     private void SetSleeping(bool sleep) { m_sleeping = sleep; }
@@ -837,6 +848,7 @@ public class Player : Humanoid
             float wheel = ZInput.GetMouseScrollWheel();
             if (wheel != 0f) m_placeRotation += wheel > 0f ? 1 : -1;
             if (ZInput.GetButtonDown("Remove")) RemovePiece();
+            if (ZInput.GetButtonDown("BuildMenu") && Hud.instance != null) Hud.instance.TogglePieceSelection();
         }
         UpdatePlacementGhost(false);
     }
@@ -948,11 +960,14 @@ public class Player : Humanoid
         }
     }
 
-    /// <summary>A recipe that needs a station is made only at that station, of a level high enough.</summary>
+    /// <summary>
+    /// A recipe that needs a station is made only at that station, of a level high enough; one that needs none, away
+    /// from a station or at one that shows the basic recipes.
+    /// </summary>
     private bool RequiredCraftingStation(Recipe recipe, int qualityLevel, bool checkLevel)
     {
         CraftingStation needed = recipe.m_craftingStation;
-        if (needed == null) return true;
+        if (needed == null) return m_currentStation == null || m_currentStation.m_showBasicRecipies;
         if (m_currentStation == null || m_currentStation.m_name != needed.m_name) return false;
         return !checkLevel || m_currentStation.GetLevel() >= recipe.GetRequiredStationLevel(qualityLevel);
     }
@@ -972,15 +987,33 @@ public class Player : Humanoid
             if (recipe != null && recipe.m_item != null) m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
     }
 
+    /// <summary>The recipes the crafting window lists where the player stands: known, switched on, for this station.</summary>
+    public void GetAvailableRecipes(ref List<Recipe> available)
+    {
+        available.Clear();
+        UpdateKnownRecipesList();
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+            if (recipe != null && recipe.m_enabled && recipe.m_item != null && (m_knownRecipes.Contains(recipe.m_item.m_itemData.m_shared.m_name) || m_noPlacementCost)
+                && RequiredCraftingStation(recipe, 1, false)) available.Add(recipe);
+    }
+
+    /// <summary>The pieces the build tool in hand offers: its table's, those it makes available.</summary>
     private void UpdateAvailablePiecesList()
     {
         m_availablePieces.Clear();
-        ItemDrop.ItemData right = m_rightItem;
-        if (right?.m_shared.m_buildPieces == null) return;
-        foreach (GameObject go in right.m_shared.m_buildPieces.m_pieces)
+        PieceTable table = m_rightItem?.m_shared.m_buildPieces;
+        if (table == null) return;
+        table.UpdateAvailable(null, this, false, m_noPlacementCost);
+        foreach (GameObject go in table.m_pieces)
         {
             Piece piece = go != null ? go.GetComponent<Piece>() : null;
-            if (piece != null && HaveRequirements(piece, RequirementMode.IsKnown)) m_availablePieces.Add(piece);
+            if (piece != null && table.m_availablePieces.Contains(piece)) m_availablePieces.Add(piece);
         }
+    }
+
+    public List<Piece> GetBuildPieces()
+    {
+        UpdateAvailablePiecesList();
+        return m_availablePieces;
     }
 }

@@ -15,7 +15,7 @@ namespace IxleVik.Tests
         {
             var p = Player.m_localPlayer;
             var inv = p.GetInventory();
-            var hildir = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Hildir")).GetComponent<Trader>();
+            var hildir = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Hildir"), p.transform.position + p.transform.forward * 2f, UnityEngine.Quaternion.identity).GetComponent<Trader>();
             Trader.TradeItem Veil() => hildir.GetAvailableItems().Find(i => i.m_prefab.name == "RS_Spirit_Mimic");
             float baseEitr = Plugin.BaseEitr.Value;
             inv.AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 3000);
@@ -24,9 +24,9 @@ namespace IxleVik.Tests
             bell.m_quality = 3;
             try
             {
-                StoreGui.instance.Show(hildir);
-                StoreGui.instance.SelectItem(Veil());
-                HarmonyLib.AccessTools.Method(typeof(StoreGui), "BuySelectedItem").Invoke(StoreGui.instance, null);
+                Play.Use(hildir);
+                Play.Click("Store", "Mimic Veil");
+                Play.Click("Store", "$store_buy");
                 Assert.True(Spirits.Owns("Mimic"));
                 Assert.Equal("Mimic", Spirits.Worn);
                 Assert.Equal(0, inv.CountItems("Mimic Veil"));      // the token is redeemed at once
