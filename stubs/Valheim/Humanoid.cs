@@ -96,6 +96,8 @@ public class Humanoid : Character
         return m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null;
     }
 
+    public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
+
     protected ItemDrop.ItemData GetCurrentBlocker()
     {
         if (m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) return m_leftItem;
@@ -105,11 +107,12 @@ public class Humanoid : Character
     public override bool IsBlocking() => m_blocking && !InAttack() && !m_staggering;
 
     /// <summary>
-    /// A blocked hit is taken off the shield's block power; true when there was something to block with. A player left
-    /// without stamina by the block takes the hit whole.
+    /// A blocked hit is taken off the shield's block power; true when there was something to block with and the hit
+    /// came from the front. A player left without stamina by the block takes the hit whole.
     /// </summary>
     protected override bool BlockAttack(HitData hit, Character attacker)
     {
+        if (Vector3.Dot(hit.m_dir, transform.forward) > 0f) return false;
         ItemDrop.ItemData blocker = GetCurrentBlocker();
         if (blocker == null) return false;
         float power = blocker.GetBlockPower(blocker.m_quality, 0f);

@@ -35,10 +35,11 @@ namespace IxleVik.Tests
             return chest;
         }
 
-        /// <summary>A creature's hit on the local player, as its attack deals it.</summary>
+        /// <summary>A creature's hit on the local player, as its attack deals it: from where it stands (with none, along -z).</summary>
         public static HitData Hit(Character attacker, float blunt, bool blockable = false)
         {
-            var hit = new HitData { m_point = Player.m_localPlayer.GetCenterPoint(), m_dir = Vector3.back, m_blockable = blockable };
+            Vector3 dir = attacker != null ? Player.m_localPlayer.transform.position - attacker.transform.position : Vector3.back;
+            var hit = new HitData { m_point = Player.m_localPlayer.GetCenterPoint(), m_dir = new Vector3(dir.x, 0f, dir.z).normalized, m_blockable = blockable };
             hit.m_damage.m_blunt = blunt;
             hit.SetAttacker(attacker);
             Player.m_localPlayer.Damage(hit);
