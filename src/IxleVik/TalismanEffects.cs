@@ -55,8 +55,8 @@ namespace IxleVik
         private static bool landed;
         private static int lastHand;
         // The hit that is a backstab, the projectile whose hit lands now, the hit the player
-        // takes now.
-        private static HitData backstab, taking;
+        // takes now, the last hit that met a guard.
+        private static HitData backstab, taking, guarded;
         private static Projectile projectile;
 
         private static readonly AccessTools.FieldRef<Humanoid, float> BlockTimer = RhSafe.FieldRef<Humanoid, float>("m_blockTimer");
@@ -708,7 +708,7 @@ namespace IxleVik
             yagluthBank = (Since(Talismans.YagluthExultation) <= 5f ? yagluthBank : 0f) + 0.2f * lost;
             Mark(Talismans.YagluthExultation);
             if (Talismans.Has(Talismans.FaderExultation) && before >= 0.3f * max && p.GetHealth() < 0.3f * max && Ready(Talismans.FaderExultation, 60f))
-                foreach (var c in EnemiesNear(p.transform.position, 20f)) Slow.Apply(c, 0.5f, 3f, "Fader's Exultation");
+                foreach (var c in EnemiesNear(p.transform.position, 20f)) Slow.Apply(c, 0.5f, 3f, "Fader's Exultation", true);
         }
 
         /// <summary>
@@ -724,14 +724,14 @@ namespace IxleVik
             float rawTotal = raw.GetTotalDamage(), blocked = rawTotal - hit.GetTotalDamage();
             if (h != p)
             {
-                // Stone Golem Knuckle: what the creature's guard took off the charged heavy still
-                // hits its stance.
-                if (attacker == p && Doing(Talismans.GolemKnuckle, hit.m_skill, Kind()))
-                    StaggerDamage.Invoke(h, new object[] { blocked * hit.m_staggerMultiplier, hit.m_dir, hit });
+                // Stone Golem Knuckle: what the creature's guard took off the charged heavy hits its
+                // stance in full, where the guard itself counts it once.
+                if (attacker == p && Doing(Talismans.GolemKnuckle, hit.m_skill, Kind()) && hit.m_staggerMultiplier > 1f)
+                    StaggerDamage.Invoke(h, new object[] { blocked * (hit.m_staggerMultiplier - 1f), hit.m_dir, hit });
                 return;
             }
-            if (Talismans.Has(Talismans.Tar)) hit.m_pushForce *= 0.5f;
-            if (Talismans.Has(Talismans.GraustenWall)) hit.m_staggerMultiplier *= 0.7f;
+            // Tar Charm: a push slows down steadily, so half the way back takes a push of 1/sqrt(2).
+            if (Talismans.Has(Talismans.Tar)) hit.m_pushForce *= Mathf.Sqrt(0.5f);
             if (Talismans.Has(Talismans.GolemOath) && StandingStill(p)) Stack(Talismans.GolemOath, 1, 8);
             if (Talismans.Has(Talismans.BlackMetalShield)) Stack(Talismans.BlackMetalShield, 1, 3);
             bool shield = (Blocker.Invoke(p, null) as ItemDrop.ItemData)?.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield;
@@ -879,6 +879,7 @@ namespace IxleVik
             [HarmonyPriority(Priority.Last)]
             private static void Prefix(Humanoid __instance, HitData hit, out (bool, HitData.DamageTypes, float) __state)
             {
+                guarded = hit;
                 // Grausten Bulwark: a hit from behind meets the guard as one from the front.
                 if (__instance == Player.m_localPlayer && GuardAllAround && Vector3.Dot(hit.m_dir, __instance.transform.forward) > 0f)
                     hit.m_dir = -__instance.transform.forward;
@@ -889,6 +890,20 @@ namespace IxleVik
             private static void Postfix(Humanoid __instance, HitData hit, Character attacker, bool __result, (bool, HitData.DamageTypes, float) __state)
             {
                 if (__result) Blocked(__instance, hit, attacker, __state.Item1, __state.Item2, __state.Item3);
+                else guarded = null;
+            }
+        }
+
+        /// <summary>
+        /// Grausten Wall Talisman: a blow the player's guard takes fills their stagger meter 30% slower, both what
+        /// the guard stops and what gets past it.
+        /// </summary>
+        [HarmonyPatch(typeof(Character), "AddStaggerDamage")]
+        private static class GuardMeterPatch
+        {
+            private static void Prefix(Character __instance, ref float damage)
+            {
+                if (taking != null && guarded == taking && __instance == Player.m_localPlayer && Talismans.Has(Talismans.GraustenWall)) damage *= 0.7f;
             }
         }
 
@@ -1273,16 +1288,21 @@ namespace IxleVik
     }
 
     /// <summary>
-    /// Timed status effect that scales a creature's movement speed.
+    /// Timed status effect that scales a creature's movement speed, and with <see cref="Attacks"/> its attacks'.
     /// </summary>
     public class Slow : StatusEffect
     {
         public float Factor = 0.7f;
 
+        /// <summary>The creature's animation, and so its attacks, also play at the factor.</summary>
+        public bool Attacks;
+
+        private static readonly AccessTools.FieldRef<Character, Animator> Animation = RhSafe.FieldRef<Character, Animator>("m_animator");
+
         /// <summary>Slow a creature by <paramref name="factor"/> for
-        /// <paramref name="seconds"/>.</summary>
+        /// <paramref name="seconds"/>; its attacks too when <paramref name="attacks"/>.</summary>
         public static void Apply(Character c, float factor, float seconds,
-            string name = "Rooted")
+            string name = "Rooted", bool attacks = false)
         {
             // A creature without a status-effect manager cannot carry the slow, so the call does
             // nothing.
@@ -1292,7 +1312,15 @@ namespace IxleVik
             s.m_name = name;
             s.m_ttl = seconds;
             s.Factor = factor;
+            s.Attacks = attacks;
             c.GetSEMan().AddStatusEffect(s, true);
+        }
+
+        public override void UpdateStatusEffect(float dt)
+        {
+            base.UpdateStatusEffect(dt);
+            // Held each frame, as an attack's end sets its own pace again; back to 1 as the slow ends.
+            if (Attacks && Animation(m_character) is { } animator) animator.speed = m_ttl > 0f && m_time > m_ttl ? 1f : Factor;
         }
 
         public override void ModifySpeed(float baseSpeed, ref float speed,

@@ -1,5 +1,6 @@
-// Stand-in for the game's creature behaviour: BaseAI (who is an enemy, alerts, moving), MonsterAI (hunts the
-// closest enemy and attacks it with its weapon once each attack interval, eats, follows, sleeps), AnimalAI (flees),
+// Stand-in for the game's creature behaviour: BaseAI (who is an enemy, alerts, moving as its status effects let it),
+// MonsterAI (hunts the closest enemy and attacks it with its weapon once each attack interval, a shooter from its
+// weapon's range, eats, follows, sleeps), AnimalAI (flees),
 // Tameable (feeding and taming), Procreation, Growup, EggGrow, Sadle (riding), CharacterDrop and DropTable (loot), and
 // Valkyrie.
 // Plain: small obvious steps each update, on this machine.
@@ -82,13 +83,14 @@ public class BaseAI : MonoBehaviour
 
     public void StopMoving() { }
 
-    /// <summary>Steps toward the point; true once within the distance.</summary>
+    /// <summary>Steps toward the point, at the speed its status effects leave; true once within the distance.</summary>
     protected bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
         Vector3 to = point - transform.position;
         to.y = 0f;
         if (to.magnitude <= dist) return true;
         float speed = run ? m_character.m_runSpeed : m_character.m_walkSpeed;
+        m_character.GetSEMan().ApplyStatusEffectSpeedMods(ref speed, to.normalized);
         transform.position += to.normalized * Mathf.Min(speed * dt, to.magnitude - dist);
         transform.rotation = Quaternion.LookRotation(to);
         return to.magnitude - speed * dt <= dist;
@@ -149,9 +151,11 @@ public class MonsterAI : BaseAI
         if (m_targetCreature != null)
         {
             SetAlerted(true);
+            // A shooter keeps to its weapon's range; a melee attacker comes into its swing's reach.
             float reach = 1.5f;
             ItemDrop.ItemData weapon = humanoid != null ? humanoid.GetCurrentWeapon() : null;
-            if (weapon != null) reach = weapon.m_shared.m_attack.m_attackRange;
+            if (weapon != null) reach = weapon.m_shared.m_attack.m_attackType == Attack.AttackType.Projectile
+                ? weapon.m_shared.m_aiAttackRange : weapon.m_shared.m_attack.m_attackRange;
             if (MoveTo(dt, m_targetCreature.transform.position, reach, true) && humanoid != null)
             {
                 transform.rotation = Quaternion.LookRotation(new Vector3(m_targetCreature.transform.position.x - transform.position.x, 0f,

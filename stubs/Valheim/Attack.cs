@@ -300,7 +300,7 @@ public class Attack
         return hit;
     }
 
-    /// <summary>Launches the attack's projectile the way the attacker looks.</summary>
+    /// <summary>Launches the attack's projectile the way the attacker aims.</summary>
     private void ProjectileAttackTriggered()
     {
         WearWeapon();
@@ -308,7 +308,7 @@ public class Attack
         GameObject prefab = ammo?.m_shared.m_attack.m_attackProjectile ?? m_attackProjectile;
         if (prefab == null) return;
         Vector3 origin = m_character.transform.position + Vector3.up * m_attackHeight + m_character.transform.forward * m_attackOffset;
-        Vector3 dir = Quaternion.AngleAxis(-m_launchAngle, m_character.transform.right) * m_character.GetLookDir();
+        Vector3 dir = Quaternion.AngleAxis(-m_launchAngle, m_character.transform.right) * m_character.GetAimDir(origin);
         GameObject shot = Object.Instantiate(prefab, origin, Quaternion.LookRotation(dir));
         IProjectile projectile = shot.GetComponent<IProjectile>();
         projectile?.Setup(m_character, dir * m_projectileVel, m_attackHitNoise, MakeHit(origin, dir, ammo), m_weapon, ammo);

@@ -1,7 +1,7 @@
 // Stand-in for the game's Character: the base of every creature and of the player (health, damage,
 // stagger, movement values, skills and status effects). Plain: state in fields; damage, scaled by the world's
-// difficulty, lowers health and kills at 0, heal raises it. A character walks its move direction, falls off the
-// ground and lands (a player taking fall damage); animation only holds its values.
+// difficulty, lowers health and kills at 0, heal raises it; a hit pushes a character with a body back. A character
+// walks its move direction, falls off the ground and lands (a player taking fall damage); animation only holds its values.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -131,6 +131,7 @@ public class Character : MonoBehaviour, IDestructible
         m_seman.Update(dt);
         UpdateSwimming(dt);
         UpdateLava(dt);
+        UpdatePushback(dt);
         UpdateMotion(dt);
         UpdateGroundContact(dt);
         CheckDeath();
@@ -237,14 +238,28 @@ public class Character : MonoBehaviour, IDestructible
             }
             else if (attacker != null && !IsPlayer()) hit.ApplyModifier(Game.m_playerDamageRate);
         }
-        // A block takes off what it can; what is left of the hit still lands.
-        if (hit.m_blockable && IsBlocking() && BlockAttack(hit, attacker) && hit.GetTotalDamage() <= 0f) return;
+        // A block takes off what it can; what is left of the hit still lands. Blocked or not, the hit pushes.
+        bool blocked = hit.m_blockable && IsBlocking() && BlockAttack(hit, attacker);
+        ApplyPushback(hit);
+        if (blocked && hit.GetTotalDamage() <= 0f) return;
         hit.ApplyResistance(m_damageModifiers);
         DamageArmorDurability(hit);
         hit.ApplyArmor(GetBodyArmor());
         AddStaggerDamage(hit.m_damage.GetTotalDamage() * hit.m_staggerMultiplier, hit.m_dir, hit);
         m_lastHit = hit;
         ApplyDamage(hit, true, true);
+    }
+
+    /// <summary>
+    /// A hit pushes the character the way it goes, by its push force over the body's mass (a character without a body
+    /// stands); a stronger push takes the place of a weaker one under way.
+    /// </summary>
+    private void ApplyPushback(HitData hit)
+    {
+        if (hit.m_pushForce == 0f || m_body == null) return;
+        Vector3 push = hit.m_dir * (hit.m_pushForce / m_body.mass);
+        push.y = 0f;
+        if (m_pushForce.magnitude < push.magnitude) m_pushForce = push;
     }
 
     public virtual bool IsDodgeInvincible() => false;
@@ -400,9 +415,15 @@ public class Character : MonoBehaviour, IDestructible
         m_rootMotion = Vector3.zero;
         // Off the ground, gravity pulls it down.
         float fall = m_groundContact ? 0f : m_currentVel.y + Physics.gravity.y * dt;
-        m_currentVel = m_moveDir * (m_running ? m_runSpeed * GetRunSpeedFactor() : m_speed * GetJogSpeedFactor()) + Vector3.up * fall;
+        m_currentVel = m_moveDir * (m_running ? m_runSpeed * GetRunSpeedFactor() : m_speed * GetJogSpeedFactor()) + Vector3.up * fall + m_pushForce;
         if (m_body != null && !m_body.isKinematic) m_body.velocity = m_currentVel;
         else transform.position += m_currentVel * dt;
+    }
+
+    /// <summary>A push dies away, 100 m/s each second.</summary>
+    private void UpdatePushback(float dt)
+    {
+        m_pushForce = Vector3.ClampMagnitude(m_pushForce, Mathf.Max(0f, m_pushForce.magnitude - 100f * dt));
     }
 
     protected virtual float GetJogSpeedFactor() => 1f;

@@ -2,8 +2,9 @@
 // Plain: EquipItem/UnequipItem set the slots, UseItem equips or consumes, StartAttack runs an Attack, what is
 // held or worn wears by its drain over time (a torch burns down),
 // and a blocking character takes a blockable hit on its shield (or weapon): what the block power leaves still lands,
-// and a guard raised within a quarter second parries the hit; out of stamina the hit goes through. A creature takes up
-// its own attacks (its default items) when it starts.
+// what it stops fills the stagger meter, and a guard raised within a quarter second parries the hit; out of stamina
+// the hit goes through. A creature takes up its own attacks (its default items) when it starts, and aims its shots at
+// the creature it hunts.
 using UnityEngine;
 
 public class Humanoid : Character
@@ -84,7 +85,12 @@ public class Humanoid : Character
 
     public GameObject GetHoverObject() => m_hoverObject;
 
-    public Vector3 GetAimDir(Vector3 fromPoint) => GetLookDir();
+    /// <summary>Where a shot from the point goes: a creature's at the creature it hunts, a player's where it looks.</summary>
+    public Vector3 GetAimDir(Vector3 fromPoint)
+    {
+        Character target = m_baseAI != null ? m_baseAI.GetTargetCreature() : null;
+        return target != null ? (target.GetCenterPoint() - fromPoint).normalized : GetLookDir();
+    }
 
     public override bool InAttack() => m_currentAttack != null;
 
@@ -107,8 +113,9 @@ public class Humanoid : Character
     public override bool IsBlocking() => m_blocking && !InAttack() && !m_staggering;
 
     /// <summary>
-    /// A blocked hit is taken off the shield's block power; true when there was something to block with and the hit
-    /// came from the front. A player left without stamina by the block takes the hit whole.
+    /// A blocked hit is taken off the shield's block power, which adds what it stopped to the stagger meter; true when
+    /// there was something to block with and the hit came from the front. A player left without stamina by the block
+    /// takes the hit whole.
     /// </summary>
     protected override bool BlockAttack(HitData hit, Character attacker)
     {
@@ -133,6 +140,8 @@ public class Humanoid : Character
             return true;
         }
         hit.m_damage.Modify(damage <= power ? 0f : (damage - power) / damage);
+        // What the guard stops fills its stagger meter: a full one breaks the guard.
+        AddStaggerDamage(damage - hit.GetTotalDamage(), hit.m_dir, hit);
         return true;
     }
 

@@ -127,6 +127,7 @@ public class ItemDrop : MonoBehaviour
             public float m_attackForce;
             public string m_ammoType = "";
             public float m_timedBlockBonus = 1.5f;
+            public float m_aiAttackRange = 2f;
             public float m_aiAttackInterval = 2f;
             public AnimationState m_animationState;
             public bool m_isDrink;
