@@ -36,10 +36,7 @@ namespace IxleVik.Tests
                 hammer = Play.Equip("Hammer");
                 Play.LookDown(0f);
                 Play.Pick("$piece_workbench");
-                var pieces = Object.FindObjectsOfType<Piece>();
-                Host.Game.Run("press Mouse0");
-                Host.Game.Run("wait 0.04");
-                built = Object.FindObjectsOfType<Piece>().Except(pieces).Single().gameObject;
+                built = Play.Place<Piece>().gameObject;
                 Assert.Equal(Plugin.EarnBuild.Value, SoulsData.CraftRunes - before);
             }
             finally

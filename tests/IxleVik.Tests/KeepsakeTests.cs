@@ -383,11 +383,8 @@ namespace IxleVik.Tests
                 Play.LookDown(0f);
                 p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 2);
                 Play.Pick("$piece_woodwall");
-                var before = UnityEngine.Object.FindObjectsOfType<WearNTear>();
-                Host.Game.Run("press Mouse0");
-                Host.Game.Run("wait 0.04");
+                var wall = Play.Place<WearNTear>();
                 Play.Drop(hammer);
-                var wall = UnityEngine.Object.FindObjectsOfType<WearNTear>().Except(before).Single();
                 var boar = Play.Spawn("Boar");
                 float Hit(float away)
                 {

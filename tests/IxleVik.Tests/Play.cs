@@ -113,6 +113,15 @@ namespace IxleVik.Tests
             Click("PieceSelection", Localization.instance.Localize(piece));
         }
 
+        /// <summary>With a piece picked: builds it where the player looks (left click) and gives the new piece's component.</summary>
+        public static T Place<T>() where T : Component
+        {
+            var before = Object.FindObjectsOfType<T>();
+            Host.Game.Run("press Mouse0");
+            Host.Game.Run("wait 0.04");
+            return Object.FindObjectsOfType<T>().Except(before).Single();
+        }
+
         /// <summary>Looks that many degrees below level, straight ahead. Looking level meets nothing: a piece is then built on the ground 2 m in front.</summary>
         public static void LookDown(float degrees)
         {

@@ -96,10 +96,7 @@ namespace IxleVik.Tests
                     hammer = Play.Equip("Hammer");
                     Play.LookDown(0f);
                     Play.Pick("$piece_cookingstation");
-                    var before = Object.FindObjectsOfType<CookingStation>();
-                    Host.Game.Run("press Mouse0");
-                    Host.Game.Run("wait 0.04");
-                    var station = Object.FindObjectsOfType<CookingStation>().Except(before).Single();
+                    var station = Play.Place<CookingStation>();
                     built = station.gameObject;
                     bag.AddItem(ObjectDB.instance.GetItemPrefab("RawMeat"), 4);
                     for (int i = 0; i < 4; i++) Play.Use(station);
@@ -138,10 +135,7 @@ namespace IxleVik.Tests
                     Play.Pick("$piece_beehive");
                     ZDO Build()
                     {
-                        var before = Object.FindObjectsOfType<Beehive>();
-                        Host.Game.Run("press Mouse0");
-                        Host.Game.Run("wait 0.04");
-                        built.Add(Object.FindObjectsOfType<Beehive>().Except(before).Single().gameObject);
+                        built.Add(Play.Place<Beehive>().gameObject);
                         return built[^1].GetComponent<ZNetView>().GetZDO();
                     }
                     Host.Game.Run("rs_keepsake equip 1 QueenBee");
