@@ -280,9 +280,9 @@ namespace IxleVik
                 string savedStamp = File.Exists(stampFile) ? File.ReadAllText(stampFile) : null;
                 string formatFile = Path.Combine(Dir, "bake.format");
                 // Reuse is allowed only when the Elden Ring files match the last build and
-                // bake.format holds ErBake.Format; a port-version change alone still counts as incremental.
+                // bake.format says "1"; a port-version change alone still counts as incremental.
                 bool incremental = savedStamp != null && Body(savedStamp) == Body(stamp)
-                    && File.Exists(formatFile) && File.ReadAllText(formatFile).Trim() == "" + ErPort.ErBake.Format;
+                    && File.Exists(formatFile) && File.ReadAllText(formatFile).Trim() == "1";
                 var old = incremental && File.Exists(Path.Combine(Dir, "eldenheim_anims_all.bin"))
                     ? ErPort.ErBake.ReadOld(File.ReadAllBytes(Path.Combine(Dir, "eldenheim_anims_all.bin"))) : null;
                 var soundReuse = ErPort.ErSoundBake.Reuse.Load(
@@ -345,7 +345,7 @@ namespace IxleVik
                     if (File.Exists(path)) File.Delete(path);
                     File.Move(path + ".tmp", path);
                 }
-                File.WriteAllText(formatFile, "" + ErPort.ErBake.Format);
+                File.WriteAllText(formatFile, "1");
                 var askedNow = new System.Text.StringBuilder();
                 // Every action tag and every fixed sound is recorded as asked for, so CheckGaps
                 // can tell "the install lacks it" (not fixable) from "an older build never looked

@@ -962,7 +962,7 @@ namespace IxleVik
                 var p = Player.m_localPlayer;
                 if (p == null || ShotBy(__instance) != p || ShotWeapon(__instance)?.m_shared.m_skillType != Skills.SkillType.Bows
                     || !Talismans.Has(Talismans.FallenValkyrieFeather)
-                    || Time.time - marks.GetValueOrDefault(("loosed", __instance.GetInstanceID()), -999f) > 3f) return;
+                    || Time.time - (marks.TryGetValue(("loosed", __instance.GetInstanceID()), out float loosed) ? loosed : -999f) > 3f) return;
                 ref Vector3 vel = ref ShotVel(__instance);
                 Vector3 at = __instance.transform.position;
                 Character aim = null;

@@ -36,8 +36,6 @@ public class PlayerProfile
 
     public string GetName() => m_playerName;
 
-    public void SetName(string name) { m_playerName = name; }
-
     public void IncrementStat(PlayerStatType stat, float amount = 1f, bool cheated = false)
     {
         m_playerStats[stat] = GetStat(stat) + amount;

@@ -232,13 +232,11 @@ public class Inventory
 /// <summary>A UI object's clicks, handed to who hears them.</summary>
 public class UIInputHandler : MonoBehaviour, IPointerClickHandler
 {
-    public Action<UIInputHandler> m_onLeftClick;
     public Action<UIInputHandler> m_onRightClick;
 
     public void OnPointerClick(PointerEventData eventData)
     {
-        if (eventData.button == PointerEventData.InputButton.Left) m_onLeftClick?.Invoke(this);
-        else if (eventData.button == PointerEventData.InputButton.Right) m_onRightClick?.Invoke(this);
+        if (eventData.button == PointerEventData.InputButton.Right) m_onRightClick?.Invoke(this);
     }
 }
 

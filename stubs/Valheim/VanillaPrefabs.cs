@@ -43,14 +43,16 @@ public static class VanillaPrefabs
         UnityEngine.Object.DontDestroyOnLoad(s_root);
         s_blankIcon = Sprite.Create(new Texture2D(64, 64), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f));
         using Stream stream = typeof(VanillaPrefabs).Assembly.GetManifestResourceStream("VanillaPrefabs.txt");
-        using var reader = new StreamReader(stream);
-        string line;
-        while ((line = reader.ReadLine()) != null)
+        using (var reader = new StreamReader(stream))
         {
-            line = line.Trim();
-            if (line.Length == 0 || line.StartsWith("#")) continue;
-            string[] parts = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-            Make(parts[0], parts[1], parts[2], parts[3..]);
+            string line;
+            while ((line = reader.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                string[] parts = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                Make(parts[0], parts[1], parts[2], parts[3..]);
+            }
         }
     }
 

@@ -384,8 +384,6 @@ public class RandEventSystem : MonoBehaviour
         m_randomEvent.m_pos = pos;
         MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, m_randomEvent.m_startMessage);
     }
-
-    public RandomEvent GetCurrentRandomEvent() => m_randomEvent;
 }
 
 /// <summary>A placed location (a dungeon entrance, a trader's camp...).</summary>

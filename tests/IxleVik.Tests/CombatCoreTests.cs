@@ -75,7 +75,6 @@ namespace IxleVik.Tests
             StaggerDamage(p) = 0f;
             try
             {
-                float limit = p.GetMaxHealth() * p.m_staggerDamageFactor;
                 HitData hit = Play.Hit(greydwarf, 5f);
                 Assert.Equal(hit.GetTotalDamage() / 1.8f, StaggerDamage(p), 3);
                 StaggerDamage(p) = 0f;

@@ -242,9 +242,11 @@ namespace IxleVik.Tests
             file.CopyTo(data, 0);
             if (key != null)
             {
-                using var aes = Aes.Create();
-                aes.Key = key;
-                aes.EncryptEcb(data.AsSpan(0, 16), data.AsSpan(0, 16), PaddingMode.None);
+                using (var aes = Aes.Create())
+                {
+                    aes.Key = key;
+                    aes.EncryptEcb(data.AsSpan(0, 16), data.AsSpan(0, 16), PaddingMode.None);
+                }
             }
             return data;
         }
@@ -260,14 +262,19 @@ namespace IxleVik.Tests
                 byte[] bank = Build(w => { w.Write(Encoding.ASCII.GetBytes("BKHD")); w.Write(0); });
                 File.WriteAllBytes(Path.Combine(game, "regulation.bin"), new byte[] { 1, 2, 3 });
                 // The index is encrypted with a private key whose public half sits in the executable.
-                using var rsa = RSA.Create(1024);
-                var p = rsa.ExportParameters(true);
+                RSAParameters p;
+                string pem;
+                using (var rsa = RSA.Create(1024))
+                {
+                    p = rsa.ExportParameters(true);
+                    pem = rsa.ExportRSAPublicKeyPem();
+                }
                 byte[] plain = Bhd5("chr/c0000.anibnd.dcx", binder.Length, key);
                 Array.Resize(ref plain, 127);
                 byte[] cipher = BigInteger.ModPow(new BigInteger(plain, true, true), new BigInteger(p.D, true, true), new BigInteger(p.Modulus, true, true)).ToByteArray(true, true);
                 File.WriteAllBytes(Path.Combine(game, "Data0.bhd"), new byte[128 - cipher.Length].Concat(cipher).ToArray());
                 File.WriteAllBytes(Path.Combine(game, "Data0.bdt"), Bdt(binder, key));
-                File.WriteAllText(Path.Combine(game, "eldenring.exe"), "MZ\0\0" + rsa.ExportRSAPublicKeyPem() + "\0\0");
+                File.WriteAllText(Path.Combine(game, "eldenring.exe"), "MZ\0\0" + pem + "\0\0");
                 File.WriteAllBytes(Path.Combine(game, "sd", "sd.bhd"), Bhd5("/enus/cs_main.bnk", bank.Length, null));
                 File.WriteAllBytes(Path.Combine(game, "sd", "sd.bdt"), Bdt(bank, null));
 

@@ -267,11 +267,14 @@ namespace IxleVik.Tests
             var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
             start.ArgumentList.Add(typeof(Host.Game).Assembly.Location);
             start.ArgumentList.Add(run);
-            using var host = System.Diagnostics.Process.Start(start);
-            host.StandardInput.Write("wait 3\ndevcommands\nrs_talisman give TurnipSeed\nwait 3\n");   // 1.2 s beats: two pass after the change
-            host.StandardInput.Close();
-            string shown = host.StandardOutput.ReadToEnd();
-            host.WaitForExit();
+            string shown;
+            using (var host = System.Diagnostics.Process.Start(start))
+            {
+                host.StandardInput.Write("wait 3\ndevcommands\nrs_talisman give TurnipSeed\nwait 3\n");   // 1.2 s beats: two pass after the change
+                host.StandardInput.Close();
+                shown = host.StandardOutput.ReadToEnd();
+                host.WaitForExit();
+            }
             System.IO.Directory.Delete(run, true);
             string after = shown.Substring(shown.IndexOf("Owned 1/"));
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(after, @"Character saved \(periodic\)\."));
