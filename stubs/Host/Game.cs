@@ -8,6 +8,8 @@ using System.IO;
 using BepInEx;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 namespace Host
 {
@@ -88,7 +90,9 @@ namespace Host
 
         /// <summary>
         /// One typed line: "wait &lt;seconds&gt;" lets time pass, "press &lt;KeyCode&gt;" presses a key for one
-        /// frame, anything else goes to the game's console and a frame runs. Then the HUD's new texts are printed.
+        /// frame, "hold &lt;KeyCode&gt;[+&lt;KeyCode&gt;...] &lt;seconds&gt;" holds keys down while that time passes, "mouse &lt;x&gt; &lt;y&gt;" puts the
+        /// pointer there, "click &lt;label&gt; [n]" clicks the nth shown button with that label, anything else goes to the
+        /// game's console and a frame runs. Then the HUD's new texts are printed.
         /// </summary>
         public static void Run(string line)
         {
@@ -101,12 +105,56 @@ namespace Host
                 HostLoop.Press(key);
                 HostLoop.Frame(FrameTime);
             }
+            else if (words.Length == 3 && words[0] == "hold" && float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds))
+            {
+                var keys = new List<KeyCode>();
+                foreach (string name in words[1].Split('+'))
+                {
+                    if (!Enum.TryParse(name, true, out KeyCode key)) { System.Console.WriteLine("No such key: " + name); return; }
+                    keys.Add(key);
+                }
+                foreach (KeyCode key in keys) HostLoop.SetKey(key, true);
+                HostLoop.Run(seconds, FrameTime);
+                foreach (KeyCode key in keys) HostLoop.SetKey(key, false);
+                HostLoop.Frame(FrameTime);
+            }
+            else if (words.Length == 3 && words[0] == "mouse" && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                && float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
+            {
+                HostLoop.SetMouse(new Vector2(x, y), Vector2.zero, Vector2.zero);
+                HostLoop.Frame(FrameTime);
+            }
+            else if (words.Length >= 2 && words[0] == "click")
+            {
+                int end = words.Length;
+                if (words.Length > 2 && int.TryParse(words[end - 1], out int nth)) end--;
+                else nth = 1;
+                string label = string.Join(" ", words, 1, end - 1);
+                var shown = new List<Button>();
+                foreach (Button b in UnityEngine.Object.FindObjectsOfType<Button>())
+                    if (b.isActiveAndEnabled && Label(b) == label) shown.Add(b);
+                if (nth < 1 || nth > shown.Count) { System.Console.WriteLine("No such button: " + label); return; }
+                // The pointer goes over the button and the left button goes down; on its release the button hears the click.
+                HostLoop.SetMouse(shown[nth - 1].transform.position, Vector2.zero, Vector2.zero);
+                HostLoop.Press(KeyCode.Mouse0);
+                HostLoop.Frame(FrameTime);
+                shown[nth - 1].OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+                HostLoop.Frame(FrameTime);
+            }
             else
             {
                 if (words.Length > 0) Console.instance.TryRunCommand(line.Trim());
                 HostLoop.Frame(FrameTime);
             }
             ShowHud();
+        }
+
+        /// <summary>A button's label: the text on it.</summary>
+        private static string Label(Button button)
+        {
+            var text = button.GetComponentInChildren<UnityEngine.UI.Text>();
+            if (text != null) return text.text;
+            return button.GetComponentInChildren<TMP_Text>()?.text;
         }
 
         /// <summary>Prints each HUD text that is on screen and shows something new since it was last printed.</summary>

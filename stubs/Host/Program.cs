@@ -1,6 +1,6 @@
 // The host's part, a console program standing in for BepInEx and the game: it loads and runs the plug-in.
-// Usage: Host [run folder] (default ./run). Each line typed is a console command, "wait <seconds>" or
-// "press <KeyCode>"; what the game shows is printed; the end of the input quits.
+// Usage: Host [run folder] (default ./run). Each line typed is a console command, "wait <seconds>", "press <KeyCode>",
+// "hold <KeyCode> <seconds>", "mouse <x> <y>" or "click <label> [n]"; what the game shows is printed; the end of the input quits.
 using UnityEngine;
 
 namespace Host

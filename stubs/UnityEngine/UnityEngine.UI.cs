@@ -1,7 +1,8 @@
 // Stand-in for Unity's UI package (namespace UnityEngine.UI). Plain: graphics and controls hold the values set on
 // them; nothing is drawn or laid out. Text keeps its string so a screen can be read back, and a Button's onClick
-// runs its listeners when invoked.
+// runs its listeners when invoked or when the button is clicked with the left button.
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
@@ -60,9 +61,15 @@ namespace UnityEngine.UI
         public bool interactable { get; set; } = true;
     }
 
-    public class Button : Selectable
+    public class Button : Selectable, IPointerClickHandler
     {
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+
+        /// <summary>A left click on a shown, interactable button runs its onClick.</summary>
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            if (eventData.button == PointerEventData.InputButton.Left && isActiveAndEnabled && interactable) onClick.Invoke();
+        }
     }
 }

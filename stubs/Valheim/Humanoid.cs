@@ -321,7 +321,9 @@ public class Humanoid : Character
         if (drop == null) return false;
         ItemDrop.ItemData item = drop.m_itemData;
         if (item.m_dropPrefab == null) item.m_dropPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(go)) : null;
+        int stack = item.m_stack;
         if (!m_inventory.AddItem(item)) return false;
+        if (IsPlayer()) Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, stack, item.GetIcon());
         ZNetView view = go.GetComponent<ZNetView>();
         if (view != null && view.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(go); else Destroy(go);
         if (autoequip && item.IsWeapon() && m_rightItem == null) EquipItem(item);

@@ -37,6 +37,9 @@ public class ItemDrop : MonoBehaviour
         return clone >= 0 ? name.Substring(0, clone) : name;
     }
 
+    /// <summary>A new drop can't be picked up by itself for half a second.</summary>
+    public bool CanPickup(bool autoPickupDelay = true) => !autoPickupDelay || Time.time - m_spawnTime >= 0.5f;
+
     public void SetStack(int stack)
     {
         m_itemData.m_stack = Mathf.Clamp(stack, 1, Mathf.Max(1, m_itemData.m_shared.m_maxStackSize));

@@ -1,5 +1,5 @@
-// Stand-in for the game's Player: the humanoid a person plays (stamina, eitr, food, controls, dodge, a crossbow's reload,
-// building where it looks, crafting requirements, shelter, weather and rest, emotes, teleport) and the list of players. Plain:
+// Stand-in for the game's Player: the humanoid a person plays (stamina, eitr, food, controls, the hotbar, auto pickup, dodge,
+// a crossbow's reload, building where it looks, crafting requirements, shelter, weather and rest, emotes, teleport) and the list of players. Plain:
 // state in fields; controls set by SetControls drive attacks, blocking, dodges and walking; running and jumping cost
 // stamina; food and regeneration tick each physics step.
 using System.Collections.Generic;
@@ -122,6 +122,7 @@ public class Player : Humanoid
     private readonly List<Piece> m_availablePieces = new List<Piece>();
     private float m_guardianPowerCooldown;
     public float m_maxInteractDistance = 5f;
+    public float m_autoPickupRange = 2f;
 
     protected override void Awake()
     {
@@ -150,7 +151,11 @@ public class Player : Humanoid
         {
             UpdateHover();
             if (m_hoverObject != null && ZInput.GetButtonDown("Use")) Interact(m_hoverObject, false, ZInput.GetButton("AltPlace"));
+            if (TakeInput())
+                for (int i = 1; i <= 8; i++)
+                    if (Input.GetKeyDown(KeyCode.Alpha0 + i)) UseHotbarItem(i);
             if (InPlaceMode()) UpdatePlacement(true, Time.deltaTime);
+            AutoPickup(Time.deltaTime);
         }
         if (m_teleporting)
         {
@@ -206,6 +211,32 @@ public class Player : Humanoid
             if (!(b is Interactable) || b.transform.IsChildOf(transform)) continue;
             float d = Vector3.Distance(b.transform.position, transform.position);
             if (d <= best) { best = d; m_hoverObject = b.gameObject; }
+        }
+    }
+
+    /// <summary>The player's own keys (the hotbar) are read only while no window has the input.</summary>
+    private bool TakeInput() => !InventoryGui.IsVisible() && !Minimap.IsOpen() && !Console.IsVisible() && !Menu.IsVisible() && !StoreGui.IsVisible();
+
+    /// <summary>Uses the item in that slot (1-8) of the inventory's first row.</summary>
+    public void UseHotbarItem(int index)
+    {
+        ItemDrop.ItemData item = m_inventory.GetItemAt(index - 1, 0);
+        if (item != null) UseItem(null, item, false);
+    }
+
+    /// <summary>Items lying within the pickup range are drawn to the player and taken into the inventory once close.</summary>
+    private void AutoPickup(float dt)
+    {
+        if (IsTeleporting()) return;
+        Vector3 center = transform.position + Vector3.up;
+        foreach (ItemDrop item in FindObjectsOfType<ItemDrop>())
+        {
+            if (!item.m_autoPickup || !item.CanPickup() || !m_inventory.CanAddItem(item.m_itemData)
+                || item.m_itemData.GetWeight() + m_inventory.GetTotalWeight() > GetMaxCarryWeight()) continue;
+            float distance = Vector3.Distance(item.transform.position, center);
+            if (distance > m_autoPickupRange) continue;
+            if (distance < 0.3f) Pickup(item.gameObject);
+            else item.transform.position += (center - item.transform.position).normalized * 15f * dt;
         }
     }
 

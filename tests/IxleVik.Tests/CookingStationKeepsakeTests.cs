@@ -62,6 +62,7 @@ namespace IxleVik.Tests
             {
                 foreach (var d in spawned) ZNetScene.instance.Destroy(d.gameObject);
                 bag.RemoveItem("$item_rawmeat", bag.CountItems("$item_rawmeat"));
+                bag.RemoveItem("$item_coal", bag.CountItems("$item_coal"));         // the burnt meat, picked up meanwhile
                 ZNetScene.instance.Destroy(station.gameObject);
                 Host.Game.Run("rs_keepsake unequip all");
                 SoulsData.SetCraftValues(levels);

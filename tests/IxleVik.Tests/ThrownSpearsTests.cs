@@ -16,6 +16,7 @@ namespace IxleVik.Tests
             var p = Player.m_localPlayer;
             ItemDrop.ItemData spear = Play.Equip("SpearFlint");
             Character boar = Play.Spawn("Boar");
+            boar.transform.position = p.transform.position + p.transform.forward * 4f;     // where the spear lands is out of the pickup range
             ItemDrop dropped = null;
             try
             {
