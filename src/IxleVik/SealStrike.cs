@@ -30,7 +30,7 @@ namespace IxleVik
                 // method unchanged.
                 if (!mine || secondaryAttack || !IsSeal(__instance.GetCurrentWeapon())) return true;
                 // Eitr is only checked here. It is spent in Strike after the delay.
-                if (!__instance.HaveEitr(TalismanEffects.SealEitr))
+                if (TalismanEffects.SealEitr > 0f && !__instance.HaveEitr(TalismanEffects.SealEitr))
                 {
                     if (!fighter) Hud.instance?.EitrBarEmptyFlash(); // the eitr bar flashes to say why nothing happened
                     return false;
@@ -84,15 +84,17 @@ namespace IxleVik
                 Vector3.Distance(target.transform.position, p.transform.position) > TalismanEffects.SealRange + 2f)
                 yield break;
             bool erCaster = CaldeNia.Fighters.Is(p);
-            if (!p.HaveEitr(TalismanEffects.SealEitr))
+            // Who pays (the eitr, or Gjall Heart's stamina) is settled on the eitr before it is spent.
+            float eitr = TalismanEffects.SealEitr;
+            if (eitr > 0f && !p.HaveEitr(eitr))
             {
                 if (!erCaster) Hud.instance?.EitrBarEmptyFlash(); // the eitr bar flashes to say why nothing happened
                 yield break;
             }
             // Read before spending: within 0.5 of full eitr counts as full.
             bool atCap = p.GetEitr() >= p.GetMaxEitr() - 0.5f;
-            p.UseEitr(TalismanEffects.SealEitr);
             if (!erCaster) TalismanEffects.OnSpellCast(atCap);
+            p.UseEitr(eitr);
             // With no fire effect, the burst follows immediately.
             if (SacredSeals.FireEffect.HasEffects())
             {

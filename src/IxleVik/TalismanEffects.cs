@@ -318,8 +318,8 @@ namespace IxleVik
         }
 
         /// <summary>
-        /// The local player has just paid for a seal spell; <paramref name="atFullEitr"/> says the
-        /// eitr was full before it.
+        /// The local player casts a seal spell, its eitr not yet spent; <paramref name="atFullEitr"/>
+        /// says the eitr was full before it.
         /// </summary>
         public static void OnSpellCast(bool atFullEitr)
         {
@@ -329,7 +329,9 @@ namespace IxleVik
             if (GjallPays()) { p.UseStamina(SealCost()); lastCastEitr = 0f; }
             else lastCastEitr = SealEitr;
             PaidFromPact(lastCastEitr);
-            // Each cast refreshes the 10 s; a cast after they ran out starts the count over.
+            // Surtling Ember: each cast made with it refreshes the 10 s; a cast after they ran out
+            // starts the count over.
+            if (!Talismans.Has(Talismans.SurtlingEmber)) return;
             emberStacks = Time.time < emberUntil ? Mathf.Min(4, emberStacks + 1) : 1;
             emberUntil = Time.time + 10f;
         }

@@ -71,6 +71,47 @@ namespace IxleVik.Tests
             return health - target.GetHealth();
         }
 
+        /// <summary>
+        /// The seal in hand and a skeleton with 1000 health locked on for the job, the eitr staying as the job leaves it (no
+        /// regeneration); after it, the skeleton is gone and the look, eitr and stamina are back as they were.
+        /// </summary>
+        private static void WithSeal(Action<Character> job)
+        {
+            var p = Player.m_localPlayer;
+            var seal = Play.Equip(SacredSeals.WoodenCross);
+            var skeleton = Play.Spawn("Skeleton");
+            float regen = p.m_eiterRegen, eitr = p.GetEitr(), pitch = HarmonyLib.Traverse.Create(p).Field<float>("m_lookPitch").Value;
+            Quaternion facing = p.transform.rotation;
+            p.m_eiterRegen = 0f;
+            try
+            {
+                skeleton.SetMaxHealth(1000f);
+                skeleton.SetHealth(1000f);
+                Host.Game.Run("press Q");               // lock on
+                Assert.Same(skeleton, LockOn.Target);
+                Cheating(() => job(skeleton));
+            }
+            finally
+            {
+                p.m_eiterRegen = regen;
+                LockOn.Target = null;
+                p.transform.rotation = facing;          // the lock turned the player and the look to the skeleton
+                Play.LookDown(pitch);
+                Play.Remove(skeleton);
+                Play.Drop(seal);
+                p.UseEitr(p.GetMaxEitr());
+                p.AddEitr(eitr);
+                p.AddStamina(p.GetMaxStamina());
+            }
+        }
+
+        /// <summary>A cast with the attack key, waited out past its strike.</summary>
+        private static void Cast()
+        {
+            Host.Game.Run("press Mouse0");
+            Host.Game.Run("wait 1");
+        }
+
         private static void Wear(string talisman)
         {
             Host.Game.Run("rs_talisman give " + talisman);
@@ -346,5 +387,46 @@ namespace IxleVik.Tests
             }
             finally { Play.Drop(bow); }
         }
+
+        /// <summary>Gjall Heart worn: a cast the eitr pays for takes no stamina as well.</summary>
+        [Fact]
+        public void GjallHeart_ACastPaidWithEitrLeavesTheStamina() => WithSeal(skeleton =>
+        {
+            var p = Player.m_localPlayer;
+            Wear("GjallHeart");
+            p.UseEitr(p.GetMaxEitr());
+            p.AddEitr(1.5f * SacredSeals.StrikeEitr);   // enough for this cast, not for one more
+            p.AddStamina(p.GetMaxStamina());
+            Cast();
+            Assert.Equal(0.5f * SacredSeals.StrikeEitr, p.GetEitr(), 3);
+            Assert.Equal(p.GetMaxStamina(), p.GetStamina(), 3);
+        });
+
+        /// <summary>Gjall Heart worn: with the eitr empty the seal still strikes, its cost taken from the stamina.</summary>
+        [Fact]
+        public void GjallHeart_WithTheEitrEmpty_ACastTakesItsCostFromTheStamina() => WithSeal(skeleton =>
+        {
+            var p = Player.m_localPlayer;
+            Wear("GjallHeart");
+            p.UseEitr(p.GetMaxEitr());
+            p.AddStamina(p.GetMaxStamina());
+            float health = skeleton.GetHealth();
+            Cast();
+            Assert.True(skeleton.GetHealth() < health);
+            Assert.Equal(p.GetMaxStamina() - SacredSeals.StrikeEitr, p.GetStamina(), 3);
+        });
+
+        /// <summary>Surtling Ember put on after two casts without it: the first cast with it deals 5% more, as a first cast does.</summary>
+        [Fact]
+        public void SurtlingEmber_CastsMadeWithoutItAddNothing() => WithSeal(skeleton =>
+        {
+            var p = Player.m_localPlayer;
+            float Strike() => Blow(skeleton, p.GetCurrentWeapon().m_shared.m_skillType, () => { p.AddEitr(p.GetMaxEitr()); Cast(); });
+            float bare = Strike();
+            Assert.True(bare > 1f);
+            Strike();
+            Wear("SurtlingEmber");
+            Assert.Equal(bare * 1.05f, Strike(), 2);
+        });
     }
 }
