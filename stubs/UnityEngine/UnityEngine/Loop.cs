@@ -311,13 +311,14 @@ namespace UnityEngine
             InputSystem.Mouse.current.scroll.Set(Vector2.zero);
         }
 
-        /// <summary>The scripts whose Update-like messages run now: started, enabled, on active objects.</summary>
-        private static MonoBehaviour[] Running()
+        /// <summary>The scripts whose Update-like messages run now: started, enabled, on active objects; one switched off
+        /// or destroyed by an earlier script of the pass is skipped when its turn comes.</summary>
+        private static IEnumerable<MonoBehaviour> Running()
         {
             var list = new List<MonoBehaviour>(s_Behaviours.Count);
             foreach (MonoBehaviour b in s_Behaviours)
                 if (b.m_Started && !b.m_Destroyed && b.m_OnEnableCalled) list.Add(b);
-            return list.Where(b => b.m_OnEnableCalled && !b.m_Destroyed).ToArray();
+            return list.Where(b => b.m_OnEnableCalled && !b.m_Destroyed);
         }
 
         /// <summary>Start runs once, before a script's first Update, when it is enabled on an active object.</summary>
