@@ -493,7 +493,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * (GetHeight() * 0.9f);
 
-    public float GetHeight() => 1.8f;
+    public float GetHeight() => GetComponent<CapsuleCollider>().height;
 
     public float GetRadius() => 0.5f;
 
