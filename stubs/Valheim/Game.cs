@@ -192,8 +192,9 @@ public class Game : MonoBehaviour
         m_playerProfile.Save();
     }
 
-    /// <summary>Leaves the world: the local player and the world are saved, the player is removed, and the start scene (the
-    /// main menu) comes back when asked.</summary>
+    /// <summary>Leaves the world: the local player and the world are saved, the player is removed from the world's scene
+    /// (the game's scene goes down whole, so nothing of it is left), and the start scene (the main menu) comes back when
+    /// asked.</summary>
     public void Logout(bool save = true, bool changeToStartScene = true)
     {
         if (save)
@@ -201,7 +202,7 @@ public class Game : MonoBehaviour
             SavePlayerProfile(true, true);
             ZNet.instance?.Save(true);
         }
-        if (Player.m_localPlayer != null) Destroy(Player.m_localPlayer.gameObject);
+        if (Player.m_localPlayer != null) ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject);
         m_requestRespawn = false;
         if (changeToStartScene) FejdStartup.LoadStartScene();
     }
