@@ -65,6 +65,7 @@ public class Humanoid : Character
         m_timeSinceLastAttack += dt;
         if (m_currentAttack != null)
         {
+            if (m_staggering) m_currentAttack.Stop();     // a stagger cuts the swing off
             m_currentAttack.Update(m_animator != null ? dt * m_animator.speed : dt);    // the swing goes at its animation's pace
             if (m_currentAttack.IsDone())
             {
