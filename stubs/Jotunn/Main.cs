@@ -1,6 +1,7 @@
 // Stand-in for Jotunn's plug-in class: its GUID, its log, and the host's entry that loads the mods' additions into the game.
 using BepInEx;
 using BepInEx.Logging;
+using HarmonyLib;
 using Jotunn.Managers;
 using Jotunn.Registry;
 
@@ -17,13 +18,14 @@ namespace Jotunn
 
         /// <summary>
         /// The host's entry, called once the game's ZNetScene and ObjectDB exist with their prefabs (and again if the
-        /// game makes a new ObjectDB): the first time it raises PrefabManager.OnVanillaPrefabsAvailable; each time it
-        /// makes the front GUI canvas if missing, registers every added prefab, status effect, item (with its recipe),
-        /// piece and console command into the game, then raises ItemManager.OnItemsRegistered. What mods add after
-        /// this goes into the game at once.
+        /// game makes a new ObjectDB): the first time it patches the game as Jotunn does (GUIManager's input block) and
+        /// raises PrefabManager.OnVanillaPrefabsAvailable; each time it makes the front GUI canvas if missing, registers
+        /// every added prefab, status effect, item (with its recipe), piece and console command into the game, then
+        /// raises ItemManager.OnItemsRegistered. What mods add after this goes into the game at once.
         /// </summary>
         public static void LoadIntoGame()
         {
+            if (!Harmony.HasAnyPatches(ModGuid)) new Harmony(ModGuid).PatchAll(typeof(Main).Assembly);
             GUIManager.CreateCustomGUIFront();
             GameRegistry.Load();
         }

@@ -1,5 +1,6 @@
-// Stand-in for Jotunn.Managers.GUIManager: the front canvas mods put their screens on, and plain UI objects
-// (panel, text, button) made from the Unity stand-in's UI types.
+// Stand-in for Jotunn.Managers.GUIManager: the front canvas mods put their screens on, plain UI objects (panel, text,
+// button) made from the Unity stand-in's UI types, and the block on the player's input while a mod's screen asks for it.
+using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -17,6 +18,13 @@ namespace Jotunn.Managers
 
         /// <summary>Blocks (true) or frees (false) the player's and camera's input while a screen is open.</summary>
         public static void BlockInput(bool state) => InputBlocked = state;
+
+        /// <summary>While blocked, the player's controller takes no input (its keys, buttons and the camera's look).</summary>
+        [HarmonyPatch(typeof(PlayerController), "TakeInput")]
+        private static class BlockedInput
+        {
+            private static void Postfix(ref bool __result) => __result &= !InputBlocked;
+        }
 
         /// <summary>The game's orange text colour.</summary>
         public Color ValheimOrange { get; } = new Color(1f, 0.631f, 0.235f, 1f);
