@@ -195,8 +195,8 @@ public static class VanillaPrefabs
     }
 
     /// <summary>
-    /// A value from its text. A component is one of a child of this prefab or of a prefab listed above (named), one
-    /// added to this prefab (its type named), or one of a copy placed inside this prefab (prefab@x,y,z); a prefab is
+    /// A value from its text. A component is one of a child of this prefab or of a prefab listed above (named), or one
+    /// of a copy placed inside this prefab (prefab@x,y,z); a prefab is
     /// named, a vector is x,y,z. Lists are split at commas (at semicolons when they place copies); an entry of a list
     /// of records (a requirement, a conversion, an effect) gives the record's fields in order, split at colons
     /// (item:amount).
@@ -224,7 +224,7 @@ public static class VanillaPrefabs
             if (value.Contains('@')) return Place(go, value).GetComponent(type);
             Transform child = go != null ? Utils.FindChild(go.transform, value) : null;
             if (child != null) return child.gameObject.GetComponent(type);
-            return FindType(value) is Type added ? go.AddComponent(added) : Prefab(value).GetComponent(type);
+            return Prefab(value).GetComponent(type);
         }
         if (type.IsEnum) return Enum.Parse(type, value);
         if (type.IsClass && type != typeof(string))
