@@ -298,8 +298,7 @@ public class PlayerController : MonoBehaviour
     private bool TakeInput(bool look)
     {
         if (m_character == null || m_character != Player.m_localPlayer) return false;
-        if (InventoryGui.IsVisible() || StoreGui.IsVisible() || Minimap.IsOpen() || Console.IsVisible() || Menu.IsVisible() || Hud.IsPieceSelectionVisible()) return false;
-        return true;
+        return m_character.TakeInput() && !Hud.IsPieceSelectionVisible();
     }
 
     private void FixedUpdate()

@@ -214,8 +214,8 @@ public class Player : Humanoid
         }
     }
 
-    /// <summary>The player's own keys (the hotbar) are read only while no window has the input.</summary>
-    private bool TakeInput() => !InventoryGui.IsVisible() && !Minimap.IsOpen() && !Console.IsVisible() && !Menu.IsVisible() && !StoreGui.IsVisible();
+    /// <summary>The player's keys (its own, as the hotbar, and its controller's) are read only while no window has the input.</summary>
+    internal bool TakeInput() => !InventoryGui.IsVisible() && !Minimap.IsOpen() && !Console.IsVisible() && !Menu.IsVisible() && !StoreGui.IsVisible();
 
     /// <summary>Uses the item in that slot (1-8) of the inventory's first row.</summary>
     public void UseHotbarItem(int index)
