@@ -90,8 +90,8 @@ namespace Host
 
         /// <summary>
         /// One typed line: "wait &lt;seconds&gt;" lets time pass, "press &lt;KeyCode&gt;" presses a key for one
-        /// frame, "hold &lt;KeyCode&gt;[+&lt;KeyCode&gt;...] &lt;seconds&gt;" holds keys down while that time passes, "mouse &lt;x&gt; &lt;y&gt;" puts the
-        /// pointer there, "click &lt;label&gt; [n]" clicks the nth shown button with that label, anything else goes to the
+        /// frame, "hold &lt;KeyCode&gt;[+&lt;KeyCode&gt;...] &lt;seconds&gt;" holds keys down while that time passes, "mouse &lt;x&gt; &lt;y&gt;" moves the
+        /// pointer there (the move turns the player's look, as a mouse does in play), "click &lt;label&gt; [n]" clicks the nth shown button with that label, anything else goes to the
         /// game's console and a frame runs. Then the HUD's new texts are printed.
         /// </summary>
         public static void Run(string line)
@@ -121,7 +121,7 @@ namespace Host
             else if (words.Length == 3 && words[0] == "mouse" && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
                 && float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
             {
-                HostLoop.SetMouse(new Vector2(x, y), Vector2.zero, Vector2.zero);
+                HostLoop.SetMouse(new Vector2(x, y), new Vector2(x, y) - (Vector2)UnityEngine.Input.mousePosition, Vector2.zero);
                 HostLoop.Frame(FrameTime);
             }
             else if (words.Length >= 2 && words[0] == "click")
