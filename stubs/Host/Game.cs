@@ -91,8 +91,8 @@ namespace Host
         /// <summary>
         /// One typed line: "wait &lt;seconds&gt;" lets time pass, "press &lt;KeyCode&gt;" presses a key for one
         /// frame, "hold &lt;KeyCode&gt;[+&lt;KeyCode&gt;...] &lt;seconds&gt;" holds keys down while that time passes, "mouse &lt;x&gt; &lt;y&gt;" moves the
-        /// pointer there (the move turns the player's look, as a mouse does in play), "click &lt;label&gt; [n]" clicks the nth shown button with that label, anything else goes to the
-        /// game's console and a frame runs. Then the HUD's new texts are printed.
+        /// pointer there (the move turns the player's look, as a mouse does in play), "click &lt;label&gt; [n]" clicks the nth
+        /// shown button with that label, anything else goes to the game's console and a frame runs. Then the HUD's new texts are printed.
         /// </summary>
         public static void Run(string line)
         {
