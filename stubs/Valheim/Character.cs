@@ -495,7 +495,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public float GetHeight() => GetComponent<CapsuleCollider>().height;
 
-    public float GetRadius() => 0.5f;
+    public float GetRadius() => GetComponent<CapsuleCollider>().radius;
 
     public virtual float GetEquipmentMovementModifier() => 0f;
 

@@ -1,7 +1,8 @@
 // Stand-in for the game's console, chat, menus and input (global namespace, plus Valheim.SettingsGui):
 // Terminal with its console commands, Console, Chat, FejdStartup, Menu, UnifiedPopup, TextInput, TextViewer,
 // Settings, ServerOptionsGUI, ZInput and the interaction interfaces. Plain: the console runs the commands
-// registered in it and prints their output on standard output; menus and popups keep whether they are shown.
+// registered in it and prints their output on standard output; menus and popups keep whether they are shown; the pause
+// menu's Logout goes to the main menu, whose Start brings the character back.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -215,7 +216,15 @@ public class FejdStartup : MonoBehaviour
         {
             m_mainMenu = new GameObject("MainMenu");
             m_mainMenu.transform.SetParent(transform, false);
+            GuiButton.Make(m_mainMenu.transform, "Start", OnStartGame);
         }
+    }
+
+    /// <summary>Start: the saved character comes back into the world it left (this machine's), and the main menu goes.</summary>
+    private void OnStartGame()
+    {
+        Destroy(gameObject);
+        Game.instance.RequestRespawn(0f);
     }
 
     private void OnDestroy()
@@ -244,16 +253,27 @@ public class FejdStartup : MonoBehaviour
     private void UpdateWorldList(bool centerSelection) => SaveSystem.InvalidateCache();
 }
 
-/// <summary>The in-game pause menu.</summary>
+/// <summary>The in-game pause menu, with its Logout button. Escape opens it unless a window takes that Escape.</summary>
 public class Menu : MonoBehaviour
 {
     private static Menu m_instance;
     public static Menu instance => m_instance;
     public GameObject m_gamepadRoot;
     public Valheim.SettingsGui.GamepadMapController m_gamepadMapController;
+    private GameObject m_root;
     private bool m_visible;
+    /// <summary>Whether a window that Escape closes was open at the end of the last frame.</summary>
+    private bool m_windowWasOpen;
 
-    private void Awake() => m_instance = this;
+    private void Awake()
+    {
+        m_instance = this;
+        m_root = new GameObject("Menu", typeof(RectTransform));
+        m_root.transform.SetParent(transform, false);
+        m_root.SetActive(false);
+        GuiButton.Make(m_root.transform, "Logout", OnLogout);
+    }
+
     private void OnDestroy()
     {
         if (m_instance == this) m_instance = null;
@@ -261,12 +281,35 @@ public class Menu : MonoBehaviour
 
     private void Update()
     {
-        if (Input.GetKeyDown(KeyCode.Escape)) { if (m_visible) Hide(); else Show(); }
+        if (!Input.GetKeyDown(KeyCode.Escape) || FejdStartup.instance != null) return;
+        // A window open now, or one that this Escape closed earlier in the frame, takes it.
+        if (m_visible) Hide();
+        else if (!m_windowWasOpen && !WindowOpen()) Show();
+    }
+
+    private void LateUpdate() => m_windowWasOpen = WindowOpen();
+
+    private static bool WindowOpen() => InventoryGui.IsVisible() || StoreGui.IsVisible() || TextInput.IsVisible();
+
+    /// <summary>Logout: the character and the world are saved and the main menu comes.</summary>
+    private void OnLogout()
+    {
+        Hide();
+        Game.instance.Logout();
     }
 
     public static bool IsVisible() => m_instance != null && m_instance.m_visible;
-    public void Show() => m_visible = true;
-    public void Hide() => m_visible = false;
+    public void Show()
+    {
+        m_visible = true;
+        m_root.SetActive(true);
+    }
+
+    public void Hide()
+    {
+        m_visible = false;
+        m_root.SetActive(false);
+    }
 }
 
 public delegate void PopupButtonCallback();

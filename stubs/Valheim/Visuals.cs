@@ -291,7 +291,7 @@ public class Projectile : MonoBehaviour, IProjectile
         m_timer += dt;
         if (m_timer > m_ttl)
         {
-            Destroy(gameObject);
+            ZNetScene.instance.Destroy(gameObject);
             return;
         }
         m_vel += Vector3.down * (m_gravity * dt);
@@ -323,7 +323,7 @@ public class Projectile : MonoBehaviour, IProjectile
         }
         m_didHit = true;
         SpawnOnHit(hitObject, collider);
-        Destroy(gameObject);
+        ZNetScene.instance.Destroy(gameObject);
     }
 
     /// <summary>What the projectile leaves where it lands: its spawn prefab, and its item as a drop.</summary>

@@ -48,5 +48,22 @@ namespace IxleVik.Tests
             Assert.Null(FejdStartup.instance);
             Assert.NotNull(Player.m_localPlayer);
         }
+
+        /// <summary>Escape that closes the inventory opens no pause menu with it: the next swing at a greydwarf lands.</summary>
+        [Fact]
+        public void EscapeClosingTheInventory_OpensNoPauseMenu_TheNextSwingLands()
+        {
+            Character greydwarf = Play.Spawn("Greydwarf");
+            try
+            {
+                Host.Game.Run("press Tab");
+                Assert.True(InventoryGui.IsVisible());
+                Host.Game.Run("press Escape");
+                Assert.False(InventoryGui.IsVisible());
+                Assert.False(Menu.IsVisible());
+                Assert.True(Play.Swing(greydwarf) > 0f);
+            }
+            finally { Play.Remove(greydwarf); }
+        }
     }
 }

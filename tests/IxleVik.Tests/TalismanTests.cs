@@ -388,6 +388,44 @@ namespace IxleVik.Tests
             finally { Play.Drop(bow); }
         }
 
+        /// <summary>
+        /// Projectile: a crossbow bolt strikes a boss whose middle stands higher than a man's (Eikthyr's body is as wide), and
+        /// deals 15% more from within 5 m with the Dvergr Extractor Charm worn; no shot, hit or missed, leaves its object
+        /// behind the networked scene's back.
+        /// </summary>
+        [Fact]
+        public void DvergrExtractor_ABoltAtABossWithinFiveMetresDealsFifteenPercentMore()
+        {
+            var p = Player.m_localPlayer;
+            var crossbow = Play.Equip("CrossbowArbalest");
+            p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("BoltBone"), 3);
+            string said = "";
+            float Shoot(Character boss) => Blow(boss, Skills.SkillType.Crossbows, () => said += Play.Shown("wait 3.5", "press Mouse0", "wait 1"));
+            try
+            {
+                Cheating(() =>
+                {
+                    var eikthyr = Play.Spawn("Eikthyr");
+                    try
+                    {
+                        float bare = Shoot(eikthyr);
+                        Assert.True(bare > 1f);
+                        Wear("DvergrExtractor");
+                        Assert.Equal(bare * 1.15f, Shoot(eikthyr), 2);
+                    }
+                    finally { Play.Remove(eikthyr); }
+                    said += Play.Shown("wait 3.5", "press Mouse0", "wait 5");     // at nobody, to the end of its flight
+                });
+                Assert.Equal(0, p.GetInventory().CountItems("$item_bolt_bone"));
+                Assert.DoesNotContain("Removed a destroyed networked object", said);
+            }
+            finally
+            {
+                Play.Drop(crossbow);
+                p.GetInventory().RemoveItem("$item_bolt_bone", 3);
+            }
+        }
+
         /// <summary>Gjall Heart worn: a cast the eitr pays for takes no stamina as well.</summary>
         [Fact]
         public void GjallHeart_ACastPaidWithEitrLeavesTheStamina() => WithSeal(skeleton =>
