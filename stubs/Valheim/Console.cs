@@ -261,7 +261,6 @@ public class Menu : MonoBehaviour
     public GameObject m_gamepadRoot;
     public Valheim.SettingsGui.GamepadMapController m_gamepadMapController;
     private GameObject m_root;
-    private bool m_visible;
     /// <summary>Whether a window that Escape closes was open at the end of the last frame.</summary>
     private bool m_windowWasOpen;
 
@@ -283,7 +282,7 @@ public class Menu : MonoBehaviour
     {
         if (!Input.GetKeyDown(KeyCode.Escape) || FejdStartup.instance != null) return;
         // A window open now, or one that this Escape closed earlier in the frame, takes it.
-        if (m_visible) Hide();
+        if (IsVisible()) Hide();
         else if (!m_windowWasOpen && !WindowOpen()) Show();
     }
 
@@ -298,18 +297,9 @@ public class Menu : MonoBehaviour
         Game.instance.Logout();
     }
 
-    public static bool IsVisible() => m_instance != null && m_instance.m_visible;
-    public void Show()
-    {
-        m_visible = true;
-        m_root.SetActive(true);
-    }
-
-    public void Hide()
-    {
-        m_visible = false;
-        m_root.SetActive(false);
-    }
+    public static bool IsVisible() => m_instance != null && m_instance.m_root.activeSelf;
+    public void Show() => m_root.SetActive(true);
+    public void Hide() => m_root.SetActive(false);
 }
 
 public delegate void PopupButtonCallback();
