@@ -261,7 +261,7 @@ public class Menu : MonoBehaviour
     public GameObject m_gamepadRoot;
     public Valheim.SettingsGui.GamepadMapController m_gamepadMapController;
     private GameObject m_root;
-    /// <summary>Whether a window that Escape closes was open at the end of the last frame.</summary>
+    /// <summary>Whether a window that Escape closes (the large map among them) was open at the end of the last frame.</summary>
     private bool m_windowWasOpen;
 
     private void Awake()
@@ -288,7 +288,7 @@ public class Menu : MonoBehaviour
 
     private void LateUpdate() => m_windowWasOpen = WindowOpen();
 
-    private static bool WindowOpen() => InventoryGui.IsVisible() || StoreGui.IsVisible() || TextInput.IsVisible();
+    private static bool WindowOpen() => InventoryGui.IsVisible() || StoreGui.IsVisible() || TextInput.IsVisible() || Minimap.IsOpen();
 
     /// <summary>Logout: the character and the world are saved and the main menu comes.</summary>
     private void OnLogout()

@@ -565,8 +565,8 @@ public class Minimap : MonoBehaviour
     {
         Player p = Player.m_localPlayer;
         if (p != null) UpdateExplore(Time.deltaTime, p);
-        // M opens the large map and closes it again.
-        if (ZInput.GetButtonDown("Map")) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
+        // M opens the large map and closes it again; Escape closes it too.
+        if (ZInput.GetButtonDown("Map") || m_mode == MapMode.Large && Input.GetKeyDown(KeyCode.Escape)) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
         // A left click on the large map is the map's.
         if (m_mode == MapMode.Large && Input.GetKeyDown(KeyCode.Mouse0)) OnMapLeftClick();
     }
