@@ -30,6 +30,13 @@ namespace IxleVik.Tests
 
                 Play.Click("IxleVik_LevelScreen", "Travel");
                 Assert.True(Minimap.IsOpen());
+                Host.Game.Run("wait 0.1");
+                Host.Game.Run("press Escape");              // the map closes with no pick, and the rest screen comes back
+                Host.Game.Run("wait 1");
+                Assert.False(Minimap.IsOpen());
+                Assert.False(Menu.IsVisible());
+                Assert.True(LevelScreen.IsOpen);
+                Play.Click("IxleVik_LevelScreen", "Travel");
                 Vector3 off = (built.transform.position - p.transform.position) / Minimap.instance.m_pixelSize;   // the map opens on the player
                 HostLoop.SetMouse(new Vector2(Screen.width / 2f + off.x, Screen.height / 2f + off.z), Vector2.zero, Vector2.zero);
                 Host.Game.Run("press Mouse0");

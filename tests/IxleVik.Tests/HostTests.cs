@@ -49,9 +49,9 @@ namespace IxleVik.Tests
             Assert.NotNull(Player.m_localPlayer);
         }
 
-        /// <summary>Escape that closes the inventory or the large map opens no pause menu with it: the next swing at a greydwarf lands.</summary>
+        /// <summary>Escape that closes the inventory opens no pause menu with it: the next swing at a greydwarf lands.</summary>
         [Fact]
-        public void EscapeClosingAWindow_OpensNoPauseMenu_TheNextSwingLands()
+        public void EscapeClosingTheInventory_OpensNoPauseMenu_TheNextSwingLands()
         {
             Character greydwarf = Play.Spawn("Greydwarf");
             try
@@ -60,12 +60,6 @@ namespace IxleVik.Tests
                 Assert.True(InventoryGui.IsVisible());
                 Host.Game.Run("press Escape");
                 Assert.False(InventoryGui.IsVisible());
-                Assert.False(Menu.IsVisible());
-                Assert.True(Play.Swing(greydwarf) > 0f);
-                Host.Game.Run("press M");
-                Assert.True(Minimap.IsOpen());
-                Host.Game.Run("press Escape");
-                Assert.False(Minimap.IsOpen());
                 Assert.False(Menu.IsVisible());
                 Assert.True(Play.Swing(greydwarf) > 0f);
             }
