@@ -244,7 +244,7 @@ namespace CaldeNia
             // frictionless slippery collider or on the compat layer's frost ground.
             if (!(!this.Sim.Airborne() && this.Sim.State != CaldeNia.Sim.StateKind.Air
                 && ((ground != null && ground.material != null && ground.material.dynamicFriction <= 0f
-                     && !Controller.IceShoes(this._vp) && (Controller.SlipperyMask & ground.gameObject.layer) != 0)
+                     && !Controller.IceShoes(this._vp) && (Controller.SlipperyMask & (1 << ground.gameObject.layer)) != 0)
                     || (!Controller.IceShoes(this._vp) && PovCompat.FrostGround(this._vp)))))
             {
                 // Off ice the stored velocity follows the intended movement, so stepping onto ice
