@@ -12,7 +12,8 @@ namespace IxleVik.Tests
     {
         public EngineStepsTests(BootedGame game) { }
 
-        /// <summary>With the Elden Ring combat on, a jump in the engine (the made-up game's standing jump) plays the player's own jump effects.</summary>
+        /// <summary>With the Elden Ring combat on, a jump in the engine (the made-up game's standing jump) plays the player's own jump effects;
+        /// that jump never lifts, so it ends on the ground rather than holding the player in it.</summary>
         [Fact]
         public void EngineJump_PlaysThePlayersJumpEffects()
         {
@@ -27,7 +28,7 @@ namespace IxleVik.Tests
                     int before = Effects();
                     HostLoop.Press(KeyCode.Space);
                     Host.Game.Run("wait 0.1");
-                    Assert.Equal((StateKind.Act, ActionTag.Jump), (CaldeNia.Controller.Local.Sim.State, CaldeNia.Controller.Local.Sim.Act.Id.Tag));
+                    Assert.Equal((StateKind.Ground, ActionTag.Jump), (CaldeNia.Controller.Local.Sim.State, CaldeNia.Controller.Local.Sim.Act.Id.Tag));
                     Assert.Equal(before + 1, Effects());
                     Host.Game.Run("wait 1.1");
                 });

@@ -774,6 +774,7 @@ namespace CaldeNia.Sim
                 // height.
                 if (Pos.Y - ground <= GROUND_SNAP) Pos.Y = ground;
                 _jumpBase = Pos.Y; _peak = Pos.Y;
+                if (a.F >= def.Total) { State = StateKind.Ground; Speed = 0; return; }
                 State = StateKind.Act; Act = a;
                 return;
             }
