@@ -113,7 +113,13 @@ internal static class DungeonRespawn
     {
         // Rolled before anything is removed, so the keep set and the new fill come from the same
         // roll.
-        var placements = Placements(dg, Rooms(dgZdo));
+        var rooms = Rooms(dgZdo);
+        // The room prefabs stay loaded until the fill is placed, and the rolls toggle children of
+        // those shared assets, so their active states are put back afterwards.
+        foreach (var r in rooms) r.room.m_prefab.Load();
+        var states = rooms.SelectMany(r => r.room.m_prefab.Asset.GetComponentsInChildren<Transform>(true))
+            .Select(t => (obj: t.gameObject, active: t.gameObject.activeSelf)).ToList();
+        var placements = Placements(dg, rooms);
 
         // Things players dropped (or built) inside it are not reset's to delete. Fresh pickups
         // match by prefab + position, so a loot pile that stays behind doesn't double up.
@@ -167,6 +173,8 @@ internal static class DungeonRespawn
                 go.GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_preSnow, true);
             added++;
         }
+        foreach (var (obj, active) in states) obj.SetActive(active);
+        foreach (var r in rooms) r.room.m_prefab.Release();
         Plugin.Log.LogInfo($"Dungeon respawn: {NameOf(dg)} at {dg.transform.position}: {removed} removed, {added} placed, {relocked} doors locked again.");
     }
 
