@@ -62,9 +62,9 @@ public static class EffectCatalog
 
     private static void Scan(object obj, int depth, HashSet<object> seen)
     {
-        // Depth 0 is the top object, and nested item data and attacks are followed two levels
+        // Depth 0 is the top object, and nested item data and attacks are followed three levels
         // down. The seen set stops shared objects being scanned twice.
-        if (obj == null || depth > 2 || !seen.Add(obj)) return;
+        if (obj == null || depth > 3 || !seen.Add(obj)) return;
         foreach (FieldInfo f in obj.GetType().GetFields(AnyField))
         {
             object? val;
