@@ -137,7 +137,7 @@ namespace IxleVik.ErPort
             List<string> lean = Lean.Where(names.Contains).ToList();       // desired order
             int[] index = lean.Select(b => names.IndexOf(b)).ToArray();
             // Indices into lean, not into the skeleton.
-            int[] idx = Positioned.Select(b => lean.IndexOf(b)).ToArray();
+            int[] idx = Positioned.Select(b => lean.IndexOf(b)).Where(i => i >= 0).ToArray();
 
             // Mark the lean bones plus every ancestor for world transforms.
             bool[] needed = new bool[names.Count];
