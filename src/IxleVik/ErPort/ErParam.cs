@@ -19,7 +19,7 @@ namespace IxleVik.ErPort
             var o = new List<long>(); foreach (var h in hdr) o.Add(h.Data);
             o.Sort();
             // Offsets 0x400 and 0x430 give every row 48 bytes.
-            long fs = n > 1 ? o[1] - o[0] : f - o[0];
+            long fs = n > 1 ? o[1] - o[0] : n == 1 ? f - o[0] : 0;
             var r = new Dictionary<int, byte[]>();
             foreach (var h in hdr)
             {
