@@ -16,11 +16,12 @@ namespace IxleVik.ErPort
         public const int Tag = 19;
         public const int SkillVariation = 6000;
         /// <summary>
-        /// Filled on the first call only and then reused for every later source. Keys are the last
-        /// three digits of a behavior id.
+        /// Filled for the current source and rebuilt when a different source is given. Keys are the
+        /// last three digits of a behavior id.
         /// </summary>
         static Dictionary<int, List<long>> rows;
         static Dictionary<long, int> common;
+        static readonly WeakReference<ErExtract.Source> rowsSrc = new WeakReference<ErExtract.Source>(null);
         /// <summary>
         /// Each id that shares the judge's last three digits and is at or above the judge gives (id
         /// - judge) / 1000. Judge 310 with id 6000310 yields 6000.
@@ -34,8 +35,9 @@ namespace IxleVik.ErPort
         }
         static int BestVariation(ErExtract.Source src, IEnumerable<int> judges)
         {
-            if (rows == null)
+            if (rows == null || !rowsSrc.TryGetTarget(out var last) || last != src)
             {
+                rowsSrc.SetTarget(src);
                 rows = new Dictionary<int, List<long>>();
                 common = new Dictionary<long, int>();
                 foreach (var kv in src.Behavior)
