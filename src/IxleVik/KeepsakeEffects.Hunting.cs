@@ -1142,7 +1142,7 @@ namespace IxleVik
                     Player p = Player.m_localPlayer;
                     if (p == null || SadleSpeed == null || !Keepsakes.Has("RS_Ks_AsksvinBridle")) return;
                     ZNetView nv = SadleView.Invoke(__instance);
-                    if (nv == null || !nv.IsValid() || nv.GetZDO().GetLong(ZDOVars.s_user, 0L) != p.GetZDOID().UserID) return;
+                    if (nv == null || !nv.IsValid() || nv.GetZDO().GetLong(ZDOVars.s_user, 0L) != p.GetPlayerID()) return;
                     int speed = Convert.ToInt32(SadleSpeed.GetValue(__instance));
                     walkNoDrain = speed == 1 || (speed == 2 && __instance.GetStamina() <= 0f);
                 }
