@@ -84,6 +84,7 @@ internal static class MeshFxProxy {
         if (bones == null || bones.Length == 0) return null;
         // Weapon/shield: only the bones that actually cover it (Covered).
         var on = weapon ? Covered(src, bones) : null;
+        if (weapon && on == null) return null;
 
         var go = new GameObject("RS_meshfx_body");
         go.transform.SetParent(holder, false);
