@@ -158,7 +158,8 @@ namespace IxleVik
                     // Invariant culture keeps '.' as the decimal separator on every system locale.
                     float f = float.Parse(m[1], System.Globalization.CultureInfo.InvariantCulture);
                     Transform node = m.Length > 3 && m[3] != "" ? b.Inst.transform.Find(m[3]) : null;
-                    b.Gravity.Add((ps, f, m[2] == "1", node ?? b.Inst.transform, Vector3.zero));
+                    Transform tg = node ?? b.Inst.transform;
+                    b.Gravity.Add((ps, f, m[2] == "1", tg, main.simulationSpace == ParticleSystemSimulationSpace.Local ? ps.transform.InverseTransformPoint(tg.position) : tg.position));
                 }
             }
             Transform mat = b.Inst.transform.Find("rs_meshmat");
