@@ -207,6 +207,10 @@ namespace IxleVik
                         o.Value.Value = old;
                         was[o.Key] = old;
                         Message(Find(o.Key).Key + " moved to " + RhPad.Name(old));
+                        // A partner still sharing the old button follows this one, so the moved action is alone there.
+                        foreach (KeyValuePair<Act, ConfigEntry<RhPad.Button>> s in buttons)
+                            if (s.Key != a && s.Key != o.Key && s.Value.Value == old && Shareable(a, s.Key))
+                            { s.Value.Value = now; was[s.Key] = now; Message(Find(s.Key).Key + " moved to " + RhPad.Name(now)); }
                     }
                 // Stored only after the loop, because the loop still needs the old value.
                 was[a] = now;

@@ -12,7 +12,8 @@ namespace IxleVik.Tests
 
         /// <summary>
         /// On the Controller layout page, Jump picked on Dodge's button swaps the two, the engine's gamepad paths follow
-        /// and the preset reads Custom; picking the Elden Ring preset puts every button back.
+        /// and the preset reads Custom; Crouch picked on Dodge's new button takes Sprint, which shares its button, along,
+        /// so Dodge is alone where it goes. Picking the Elden Ring preset puts every button back.
         /// </summary>
         [Fact]
         public void ControllerPage_AButtonAnotherActionUses_SwapsTheTwo_AndTheEngineFollows()
@@ -27,6 +28,9 @@ namespace IxleVik.Tests
                 Assert.Equal("<Gamepad>/buttonSouth", CaldeNia.Settings.Gamepad["Dodge"].Value);
                 Assert.Equal("<Gamepad>/buttonEast", CaldeNia.Settings.Gamepad["Jump"].Value);
                 Assert.Equal("Custom", preset.Value());
+                var crouch = Play.Row("rs_controller", "Crouch");
+                Assert.Contains("Dodge moved to LS", Play.Shown(() => crouch.SetI(Array.IndexOf(crouch.Options, "A"))));
+                Assert.Equal("A", Play.Row("rs_controller", "Sprint").Value());
             }
             finally { preset.SetI(Array.IndexOf(preset.Options, "Elden Ring")); }
             Assert.Equal("<Gamepad>/buttonEast", CaldeNia.Settings.Gamepad["Dodge"].Value);
