@@ -21,7 +21,8 @@ namespace IxleVik
             if (c == null) return;
             // One mark per character: a second call reuses the component and its aura and glow
             // instead of stacking another.
-            SleepMark m = c.GetComponent<SleepMark>() ?? c.gameObject.AddComponent<SleepMark>();
+            SleepMark m = c.GetComponent<SleepMark>();
+            if (m == null) m = c.gameObject.AddComponent<SleepMark>();
             m.who = c;
             // The end time is set to now plus seconds, replacing any earlier end time.
             m.until = Time.time + seconds;
