@@ -192,7 +192,12 @@ namespace IxleVik
                       + "  <color=#cfe6a0>+" + craftGain.ToString("N0", Ci) + "</color>"
                     : "Craft runes  " + shownCraft.ToString("N0", Ci);
             }
-            if (craftGainTimer > 0f) craftGainTimer -= Time.deltaTime;
+            if (craftGainTimer > 0f)
+            {
+                craftGainTimer -= Time.deltaTime;
+                // Once the pop-up runs out, the label is written again without the gain.
+                if (craftGainTimer <= 0f) shownCraft = -1;
+            }
             if (gainTimer > 0f)
             {
                 gainTimer -= Time.deltaTime;

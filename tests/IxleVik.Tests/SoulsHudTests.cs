@@ -13,23 +13,26 @@ namespace IxleVik.Tests
         private static string[] Lines(GameObject hud) =>
             hud.GetComponentsInChildren<UnityEngine.UI.Text>(true).Select(t => t.text).ToArray();
 
-        /// <summary>Runes gained show in the read-out with a "+N" pop-up, and the read-out hides with the game's HUD.</summary>
+        /// <summary>Runes and craft runes gained show in the read-out with a "+N" pop-up that goes again, and the read-out hides with the game's HUD.</summary>
         [Fact]
         public void RunesGained_ShowInTheReadOutWhileTheGamesHudShows()
         {
             bool cheats = global::Console.instance.IsCheatsEnabled();
             if (!cheats) Host.Game.Run("devcommands");
-            long start = SoulsData.Runes;
+            long start = SoulsData.Runes, craftStart = SoulsData.CraftRunes;
             try
             {
                 Host.Game.Run("rs_runes give 1234");
+                Host.Game.Run("rs_craftrunes give 56");
                 Host.Game.Run("wait 0.1");
                 GameObject hud = GameObject.Find("IxleVik_Hud");
                 Assert.True(hud.activeInHierarchy);
                 Assert.Contains("Runes  " + (start + 1234).ToString("N0", System.Globalization.CultureInfo.InvariantCulture), Lines(hud));
                 Assert.Contains("+1,234", Lines(hud));
+                Assert.Contains(Lines(hud), line => line.StartsWith("Craft runes") && line.Contains("+56"));
                 Host.Game.Run("wait 3");
                 Assert.DoesNotContain("+1,234", Lines(hud));
+                Assert.DoesNotContain(Lines(hud), line => line.Contains("+56"));
 
                 Hud.instance.m_rootObject.SetActive(false);
                 Host.Game.Run("wait 0.1");
@@ -41,6 +44,7 @@ namespace IxleVik.Tests
             finally
             {
                 Host.Game.Run("rs_runes set " + start);
+                Host.Game.Run("rs_craftrunes set " + craftStart);
                 if (!cheats) Host.Game.Run("devcommands");
             }
         }
