@@ -109,7 +109,7 @@ namespace IxleVik
             {
                 bool padConnected = false;
                 try { padConnected = RhPad.Using; } catch (Exception e) { RhSafe.Swallowed(e, "IxleVik\\SoulsMenuBuild.cs", 51, "Update"); }
-                label.text = (ErBuild.NeedsBuild ? "Build" : "Rebuild") + (padConnected ? " (X)" : "");
+                label.text = (ErBuild.NeedsBuild ? "Build" : "Rebuild") + (padConnected ? " (Y)" : "");
             }
             Place();
             Bar();
