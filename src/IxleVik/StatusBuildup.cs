@@ -32,6 +32,7 @@ namespace IxleVik
             /// </summary>
             public readonly float[] ResistMult = { 1f, 1f, 1f, 1f, 1f, 1f, 1f, 1f, 1f, 1f };
             public readonly float[] LastHit = new float[Count];
+            public bool BlightHeld;
             /// <summary>
             /// These are Time.time stamps in seconds. A status is locked out while Time.time is
             /// below its stamp.
@@ -459,6 +460,12 @@ namespace IxleVik
                     // now keeps Decay from draining it while the mark lasts.
                     kv.Value.Value[d] = Threshold(kv.Key, kv.Value, d) * 0.999f;
                     kv.Value.LastHit[d] = now;
+                    kv.Value.BlightHeld = true;
+                }
+                else if (kv.Value.BlightHeld)
+                {
+                    kv.Value.Value[(int)StatusType.DeathBlight] = 0f;
+                    kv.Value.BlightHeld = false;
                 }
             var gone = new List<Character>();
             foreach (var kv in Meters)

@@ -35,7 +35,10 @@ namespace IxleVik.Tests
             }
         }
 
-        /// <summary>A monster the player's Death Blight marked rises again when it dies: tamed, spectral, at the player's heel.</summary>
+        /// <summary>
+        /// A monster the player's Death Blight marked rises again when it dies: tamed, spectral, at the player's heel. A mark
+        /// that runs out leaves the monster's meter empty, so the next hit doesn't mark it again.
+        /// </summary>
         [Fact]
         public void DeathBlightMarkedMonster_RisesTamedToFollowThePlayer()
         {
@@ -48,9 +51,19 @@ namespace IxleVik.Tests
             bag.AddItem(ObjectDB.instance.GetItemPrefab("RS_Grease_Blight"), 1);
             p.UseItem(bag, bag.GetAllItems().Single(i => i.m_dropPrefab.name == "RS_Grease_Blight"), true);
             Character reborn = null;
+            void Swing() { p.AddStamina(100f); Host.Game.Run("press Mouse0"); Host.Game.Run("wait 0.8"); }
             try
             {
-                for (int i = 0; i < 20 && !StatusEffects.IsMarked(greydwarf); i++) { p.AddStamina(100f); Host.Game.Run("press Mouse0"); Host.Game.Run("wait 0.8"); }
+                for (int i = 0; i < 20 && !StatusEffects.IsMarked(greydwarf); i++) Swing();
+                Assert.True(StatusEffects.IsMarked(greydwarf));
+                p.SetHealth(p.GetMaxHealth());
+                Host.Game.Run("wait " + StatusBuildup.BlightMarkSeconds.Value);
+                Assert.False(StatusEffects.IsMarked(greydwarf));
+                float health = greydwarf.GetHealth();
+                Swing();
+                Assert.True(greydwarf.GetHealth() < health);
+                Assert.False(StatusEffects.IsMarked(greydwarf));
+                for (int i = 0; i < 20 && !StatusEffects.IsMarked(greydwarf); i++) Swing();
                 Assert.True(StatusEffects.IsMarked(greydwarf));
                 greydwarf.SetHealth(1f);
                 p.AddStamina(100f);
