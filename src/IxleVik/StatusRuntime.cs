@@ -407,7 +407,7 @@ namespace IxleVik
             {
                 float frac = m.Value[s] / StatusBuildup.PlayerThreshold(s);
                 // Frost also shows while frostbite lasts, not only while its meter is up.
-                bool vis = m.Value[s] > 0.5f || (s == 1 && Time.time < StatusBuildup.PlayerFrostbiteUntil) ||
+                bool vis = m.Value[s] > 0.5f | (s == 1 && Time.time < StatusBuildup.PlayerFrostbiteUntil) |
                     (Player.m_localPlayer != null && Bursting(Player.m_localPlayer, s, frac));
                 playerBars[s].gameObject.SetActive(vis);
                 if (!vis) continue;
