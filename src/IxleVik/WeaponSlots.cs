@@ -80,6 +80,7 @@ namespace IxleVik
             // marked.
             if (RightItem(p) == item)
                 p.UnequipItem(item, true);
+            item.m_customData.Remove(PrimaryMark);
             item.m_customData[SecondaryMark] = "1";
             return true;
         }
