@@ -520,7 +520,11 @@ namespace IxleVik
             GameObject root = Menu.instance != null ? Menu.instance.m_gamepadRoot : null;
             if (root == null) return;
             // Looked up again if the menu's gamepad root is replaced.
-            if (pauseGroup == null || pauseGroup.gameObject != root) pauseGroup = root.GetComponent<CanvasGroup>() ?? root.AddComponent<CanvasGroup>();
+            if (pauseGroup == null || pauseGroup.gameObject != root)
+            {
+                pauseGroup = root.GetComponent<CanvasGroup>();
+                if (pauseGroup == null) pauseGroup = root.AddComponent<CanvasGroup>();
+            }
             float want = DiagramOnPause != null && DiagramOnPause.Value ? 1f : 0f;
             // Only a change is written. A zero alpha also turns off raycasts, so the hidden
             // picture takes no clicks.

@@ -78,7 +78,8 @@ namespace IxleVik
                 if (local) m.simulationSpace = ParticleSystemSimulationSpace.Local;
             }
 
-            TimedDestruction timer = printed.GetComponent<TimedDestruction>() ?? printed.AddComponent<TimedDestruction>();
+            TimedDestruction timer = printed.GetComponent<TimedDestruction>();
+            if (timer == null) timer = printed.AddComponent<TimedDestruction>();
             // The lifetime shrinks with speed: 3 s at speed 2 gives 1.5 s, and the 0.1 floor gives
             // 30 s at speed 0.
             timer.m_timeout = seconds / Mathf.Max(0.1f, speed);
