@@ -112,8 +112,8 @@ public partial class Controller : MonoBehaviour
 
     private bool LegsClear()
     {
-        // ChopGrace is the clearance above the ground needed before low hits pass under.
-        return this.Sim != null && this.Sim.Airborne() && this.Sim.Pos.Y - _level.Height(this.Sim.Pos.X, this.Sim.Pos.Z) > ChopGrace;
+        // 0.35 m is the clearance above the ground needed before low hits pass under.
+        return this.Sim != null && this.Sim.Airborne() && this.Sim.Pos.Y - _level.Height(this.Sim.Pos.X, this.Sim.Pos.Z) > 0.35f;
     }
 
     private bool Below(Vector3 point)

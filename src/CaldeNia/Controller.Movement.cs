@@ -23,7 +23,7 @@ namespace CaldeNia
             this._vp.GetSEMan().ModifyWalkVelocity(ref grav);
             var floating = grav.y > -999f;
             this.Sim.MaxFallSpeed = floating ? -grav.y : 0f;
-            var run = inp.Dodge.Held && this.Sim.DodgeHold >= AUTO_LOCK_RANGE; // held: run, not roll
+            var run = inp.Dodge.Held && this.Sim.DodgeHold >= 10f; // held: run, not roll
             this.Sim.AirSpeed = floating ? run ? CaldeNia.Sim.ErData.SPRINT_SPEED : CaldeNia.Sim.ErData.RUN_SPEED
                                          : CaldeNia.Sim.ErData.RUN_SPEED;
             this.Sim.AirAccel = floating ? 12f : 2.5f;
@@ -325,7 +325,7 @@ namespace CaldeNia
         private float SprintScale()
         {
             var overload = this.GearMovement();
-            var skill = 1f + this._vp.GetSkillFactor(Skills.SkillType.Run) * BOW_OUT; // 1.25 at 100
+            var skill = 1f + this._vp.GetSkillFactor(Skills.SkillType.Run) * 0.25f; // 1.25 at 100
             // Vanilla sprint ratio, with gear counted 1.5× and floored at 0.
             var vanilla = this._vp.m_runSpeed / Mathf.Max(CaldeNia.Sim.ErData.SPRINT_SPEED, 0.01f)
                           * skill * Mathf.Max(1f + overload * 1.5f, 0f);
@@ -627,11 +627,11 @@ namespace CaldeNia
             if (hits.Length != 0 && (landed & 1U) == 0U && hits[0].From > fromF && hits[0].From <= this.Sim.Act.F)
             {
                 // Counts as a guard counter if guard was held within the move's elapsed time plus
-                // BOW_OUT. Elapsed is F / (30 × AttackRate), with the rate floored at 0.1. E.g. F
+                // 0.25 s. Elapsed is F / (30 × AttackRate), with the rate floored at 0.1. E.g. F
                 // 15 at rate 1 is 0.5 s.
                 PovCompat.Swing(this._vp, this.AttackItem(id, 0), HeavyMove(id.Kind),
                     id.Kind is >= CaldeNia.Sim.AttackKind.Plunging1 and <= CaldeNia.Sim.AttackKind.Plunging21,
-                    id.Kind == CaldeNia.Sim.AttackKind.GuardCounter || this._povGuardAt >= Time.time - this.Sim.Act.F / (30f * Mathf.Max(0.1f, this.Sim.AttackRate)) - BOW_OUT);
+                    id.Kind == CaldeNia.Sim.AttackKind.GuardCounter || this._povGuardAt >= Time.time - this.Sim.Act.F / (30f * Mathf.Max(0.1f, this.Sim.AttackRate)) - 0.25f);
             }
         }
 

@@ -128,12 +128,12 @@ namespace CaldeNia
             rightArmed = !Hands.IsPair(Right) && !p.SwapState.HasValue && !Handless(p.Weapon)
                          && (p.Grip != CaldeNia.Sim.Grip.OneHand || Anim.Chooser.GuardsTwoHanded(p));
 
-            // During a jump or airborne, the grip hold eases toward 1 over SWIM_OUT seconds,
+            // During a jump or airborne, the grip hold eases toward 1 over 0.2 seconds,
             // except during air attacks or one-handed.
             lockHeld = !p.AirAttackState.HasValue && p.Grip != CaldeNia.Sim.Grip.OneHand
                        && (p.State == CaldeNia.Sim.StateKind.Air
                            || (p.State == CaldeNia.Sim.StateKind.Act && IsJumpAct(p.Act.Id.Tag)));
-            _gripHold = Mathf.MoveTowards(_gripHold, lockHeld ? 1f : 0f, dt / SWIM_OUT);
+            _gripHold = Mathf.MoveTowards(_gripHold, lockHeld ? 1f : 0f, dt / 0.2f);
 
             // ArmDepth is reset every frame. The right arm (0) is pushed out before the grip is
             // solved, and the left arm (1) after, so the grip is judged against the corrected

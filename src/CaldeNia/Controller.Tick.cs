@@ -255,8 +255,8 @@ namespace CaldeNia
                 // Ease the view toward the lock point, lowered a little with distance.
                 var d = p - _vp.GetEyePoint();
                 // The lock point is never looked up at: the height difference is capped at zero,
-                // then lowered by 0.3·BOW_OUT per metre of distance.
-                d.y = Mathf.Min(d.y, 0f) - BOW_OUT * d.magnitude * 0.3f;
+                // then lowered by 0.3·0.25 per metre of distance.
+                d.y = Mathf.Min(d.y, 0f) - 0.25f * d.magnitude * 0.3f;
                 // The 1 − e^(−12·dt) fraction makes the easing independent of frame rate: about
                 // 0.18 per frame at 60 fps.
                 _vp.SetLookDir(Vector3.Slerp(_vp.GetLookDir(), d.normalized,
@@ -264,7 +264,7 @@ namespace CaldeNia
             }
             else if (TakeRecenter())
             {
-                _vp.SetLookDir(transform.forward, SWIM_OUT);
+                _vp.SetLookDir(transform.forward, 0.2f);
             }
             else AutoRotateCamera();
         }
@@ -300,7 +300,7 @@ namespace CaldeNia
             float h = new Vector2(to.x - from.x, to.z - from.z).magnitude;
             // Off the ground, dead, or a step too big for the distance covered: no glue.
             bool walking = Sim.Airborne() || Sim.State == StateKind.Air || Sim.State == StateKind.Dead
-                || Mathf.Abs(dy) > BOW_IN + 1.2f * h;
+                || Mathf.Abs(dy) > 0.12f + 1.2f * h;
             if (walking) { _groundRate = 0f; return _groundY = gy; }
             // The ground's vertical rate is smoothed toward this tick's rise. The candidate height
             // is then pulled toward the true ground by 1 − e^(−8·Dt) each tick.
@@ -310,8 +310,8 @@ namespace CaldeNia
             // Zero while the ground normal's y is 0.9 or more, rising to 0.03 m at 0.7 or less, so
             // steep ground lifts the glue slightly.
             float bank = _level != null ? 0.03f * Mathf.InverseLerp(0.9f, 0.7f, _level.GroundNormal.y) : 0f;
-            // The glued height never sits below the ground plus bank or more than BOW_IN above it.
-            return _groundY = Mathf.Clamp(cand, gy + bank, gy + BOW_IN);
+            // The glued height never sits below the ground plus bank or more than 0.12 m above it.
+            return _groundY = Mathf.Clamp(cand, gy + bank, gy + 0.12f);
         }
     }
 
@@ -334,9 +334,9 @@ namespace CaldeNia
         {
             var arm = _retarget.ArmBones(1);
             if (arm == null || arm.Any(i => i < 0)) return;
-            // The ease is held at BOW_IN while the hand is pushed and then counts down in real
+            // The ease is held at 0.12 s while the hand is pushed and then counts down in real
             // time.
-            _leftArmEase = pushed > 0.005f ? BOW_IN : Mathf.Max(_leftArmEase - dt, 0f);
+            _leftArmEase = pushed > 0.005f ? 0.12f : Mathf.Max(_leftArmEase - dt, 0f);
             // Easing needs a shown pose from an earlier call, so the first call only records one.
             if (_leftArmEase > 0f && _leftArmHeld && dt > 0f)
             {
@@ -497,11 +497,11 @@ namespace CaldeNia
                 if (Time.time - aat < 0.5f) Hitboxes.Capsule(acen - Vector3.up * 0.01f, acen + Vector3.up * 0.01f, arad, Hitboxes.Live);
             }
             if (Settings.IframeDebug.Value && Active && Sim.Invincible())
-                Hitboxes.Capsule(transform.position + Vector3.up * ChopGrace, transform.position + Vector3.up * 1.55f,
-                    ChopGrace, Hitboxes.Iframes);
+                Hitboxes.Capsule(transform.position + Vector3.up * 0.35f, transform.position + Vector3.up * 1.55f,
+                    0.35f, Hitboxes.Iframes);
             else if (Settings.IframeDebug.Value && Active && LegsClear() && _retarget?.Hips != null)
                 Hitboxes.Capsule(transform.position + Vector3.up * 0.15f, _retarget.Hips.position,
-                    BOW_OUT, Hitboxes.Iframes);
+                    0.25f, Hitboxes.Iframes);
             Hitboxes.End();
         }
 
