@@ -499,7 +499,7 @@ namespace CaldeNia
             ErCapsules.Add((Space.ToUnity(hit.SweepA[4]), Space.ToUnity(hit.SweepB[4])));
 
             // The ER sweep's capsules.
-            for (var s = 0; s < 5; s++)
+            for (var s = 0; s < ErSim.Player.SWEEP_STEPS; s++)
             {
                 var a = Space.ToUnity(hit.SweepA[s]);
                 var b = Space.ToUnity(hit.SweepB[s]);
@@ -553,7 +553,7 @@ namespace CaldeNia
                 if (c == (Character)vp || Vector3.Distance(c.transform.position, vp.transform.position) > 4f) continue;
                 var center = c.GetCenterPoint();
                 float er = float.MaxValue, dump = float.MaxValue;
-                for (int s = 0; s < 5; s++) er = Mathf.Min(er, SegmentDistance(Space.ToUnity(hit.SweepA[s]), Space.ToUnity(hit.SweepB[s]), center));
+                for (int s = 0; s < ErSim.Player.SWEEP_STEPS; s++) er = Mathf.Min(er, SegmentDistance(Space.ToUnity(hit.SweepA[s]), Space.ToUnity(hit.SweepB[s]), center));
                 foreach (var b in new[] { right, left })
                     if (b != null && b.Valid) dump = Mathf.Min(dump, SegmentDistance(b.A, b.B, center));
                 parts.Add($"{c.name} center: ER capsule {er:0.00} m, hands/items {dump:0.00} m");

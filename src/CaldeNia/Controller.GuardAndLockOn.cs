@@ -287,7 +287,7 @@ public partial class Controller : MonoBehaviour
                 Vector3 to = c.transform.position - transform.position;
                 to.y = 0f;
                 float angle = Vector3.Angle(aim, to);
-                if (to.magnitude > 6f || angle > 75f) continue;
+                if (to.magnitude > AUTO_TARGET_RANGE || angle > 75f) continue;
                 // Here distance dominates: 20 degrees adds only 1 to the score.
                 float score = to.magnitude + angle * 0.05f;
                 if (score < best)
@@ -305,10 +305,10 @@ public partial class Controller : MonoBehaviour
     {
         bool throwing;
         if (this.Sim.AirAttackState is AirAttack air)
-            throwing = air.Def.Throw != 0 && air.F < air.Def.To;
+            throwing = air.Def.Throw != ThrowKind.None && air.F < air.Def.To;
         else
             throwing = this.Sim.State == StateKind.Act && this.Sim.Act.Id.IsAttack
-                && this.Sim.Act.Id.Def().Hits.Any(h => h.Throw != 0 && this.Sim.Act.F < h.To);
+                && this.Sim.Act.Id.Def().Hits.Any(h => h.Throw != ThrowKind.None && this.Sim.Act.F < h.To);
         if (!throwing || GameCamera.instance == null) return null;
         Vector3 forward = GameCamera.instance.transform.forward;
         forward.y = 0f;
@@ -489,7 +489,7 @@ public partial class Controller : MonoBehaviour
     {
         // Knocked down lasts until the cancel-move frame or the end of the action, whichever comes
         // first.
-        return this.Sim != null && this.Sim.State == StateKind.Act && this.Sim.Act.Id.Tag == ActionTag.Hurt && this.Sim.Act.Id.A == 3
+        return this.Sim != null && this.Sim.State == StateKind.Act && this.Sim.Act.Id.Tag == ActionTag.Hurt && this.Sim.Act.Id.A == (byte)HurtLevel.Knockdown
             && this.Sim.Act.F < Math.Min(this.Sim.Act.Id.Def().CancelMove, this.Sim.Act.Id.Def().Total);
     }
 

@@ -344,7 +344,7 @@ public partial class Controller : MonoBehaviour {
         var root = w.parent != null ? w.parent.position : w.position;
         // The blade runs from the forearm end of the wrist to 0.3 m past the knuckle, with zero
         // radius.
-        blade.Move(root, k.position + dir * 0.3f);
+        blade.Move(root, k.position + dir * FIST_REACH);
         blade.Radius = 0f;
     }
 

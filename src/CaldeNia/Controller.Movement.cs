@@ -38,7 +38,7 @@ namespace CaldeNia
                 if (this.Sim.State == CaldeNia.Sim.StateKind.Ground && this.Sim.Speed > 0.1f)
                 {
                     // Drained per 1/60 s tick, only while moving in the stand state.
-                    this._vp.UseStamina(this._vp.m_encumberedStaminaDrain * (1f / 60f));
+                    this._vp.UseStamina(this._vp.m_encumberedStaminaDrain * Dt);
                 }
             }
 
@@ -56,7 +56,7 @@ namespace CaldeNia
             var sceptre = this.InPowerStance()
                 ? IsSceptre(this.Right) || IsSceptre(this.Left)
                 : IsSceptre((this.Sim.Grip == CaldeNia.Sim.Grip.TwoHandLeft ? this.Left : this.Right) ?? this.Unarmed);
-            if (sceptre) this.Sim.AttackRate *= 0.9f;            // casting can't be rushed
+            if (sceptre) this.Sim.AttackRate *= SCEPTRE_ATTACK_RATE;            // casting can't be rushed
             // The compat layer is applied only for the local player.
             if (PovCompat.Active && !this.Remote)
             {
@@ -79,7 +79,7 @@ namespace CaldeNia
                 var push = PovCompat.Push(this._vp);
                 // The push is a per-second velocity, moved by 1/60 of it. Pushes under 0.01 m/s
                 // are ignored.
-                if (push.sqrMagnitude > 0.0001f) this.Sim.Pos += Space.ToSim(push * (1f / 60f));
+                if (push.sqrMagnitude > 0.0001f) this.Sim.Pos += Space.ToSim(push * Dt);
             }
 
             // Heavy gear never cuts movement below a tenth. E.g. a -0.95 modifier still leaves
@@ -137,7 +137,7 @@ namespace CaldeNia
             // holds while airborne or deeper than swimDepth - SWIM_OUT.
             if (this.Active)
             {
-                return this.LiquidDepth() > this._vp.m_swimDepth + 0.3f;
+                return this.LiquidDepth() > this._vp.m_swimDepth + SWIM_IN;
             }
             return this._vp.IsSwimming() && (!this._vp.IsOnGround()
                                              || this.LiquidDepth() > this._vp.m_swimDepth - SWIM_OUT);
@@ -238,7 +238,7 @@ namespace CaldeNia
             // under m_slippery.
             var intended = Space.ToUnity(this.Sim.Pos) - Space.ToUnity(before);
             // Horizontal velocity per second from this tick's 1/60 s of movement.
-            var goal = new Vector3(intended.x, 0f, intended.z) / (1f / 60f);
+            var goal = new Vector3(intended.x, 0f, intended.z) / Dt;
             var ground = this._level.GroundCollider;
             // Slides only on the ground, outside the air state, without ice shoes, on a
             // frictionless slippery collider or on the compat layer's frost ground.
@@ -276,7 +276,7 @@ namespace CaldeNia
             }
             // The sim already moved by goal this tick, so only the gap between the ice velocity
             // and goal is added as slide, in metres per tick.
-            var slide = (this._iceVel - goal) * (1f / 60f);
+            var slide = (this._iceVel - goal) * Dt;
             this._level.Slide(ref this.Sim.Pos, CaldeNia.Space.ToSim(slide));
         }
 

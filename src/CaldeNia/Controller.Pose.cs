@@ -106,7 +106,7 @@ namespace CaldeNia
             // m/s. Lift reach runs from 0.5 at 0.5 m/s or slower down to 0.15 at 3 m/s or faster.
             // For example, 1.75 m/s gives 0.325.
             up = new Vector2(_tickTo.x - _tickFrom.x, _tickTo.z - _tickFrom.z).magnitude
-                 / (1f / 60f);
+                 / Dt;
             _retarget.LiftReach = Mathf.Lerp(0.5f, 0.15f, Mathf.InverseLerp(0.5f, 3f, up));
             // Each foot probe casts from 1 m above the body height over 1.8 m, so only ground
             // between +1 and -0.8 m of the body is found. The hit height is returned relative to

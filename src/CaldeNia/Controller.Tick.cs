@@ -282,7 +282,7 @@ namespace CaldeNia
             var v = (_tickTo - _tickFrom) / Dt;
             v.y = 0f;
             float speed = v.magnitude;
-            if (_autoRotateIdle < 3f || speed < 0.5f) return;
+            if (_autoRotateIdle < AutoRotateHold || speed < 0.5f) return;
             var fwd = _vp.GetLookDir(); fwd.y = 0f;
             if (fwd.sqrMagnitude < 1e-4f) return;
             float a = Vector3.SignedAngle(fwd, v, Vector3.up);

@@ -77,7 +77,7 @@ namespace CaldeNia
             if (act && (_lastState != StateKind.Act || !p.Act.Id.Equals(_lastAct) || p.Act.F < _lastF))
             {
                 ActionTag tag = p.Act.Id.Tag;
-                if ((byte)tag <= 2)
+                if (tag <= ActionTag.Backstep)
                 {
                     _vp.m_dodgeEffects.Create(_vp.transform.position, Quaternion.identity,
                         _vp.transform, 1f, -1, _vp.GetZDOID());

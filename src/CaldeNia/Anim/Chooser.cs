@@ -118,7 +118,7 @@ namespace CaldeNia.Anim
         {
             // The shield variant is used only with grip 0, a shield in the left hand, and a guard
             // that is not held with the right.
-            return p.Grip == 0 && p.Left == ErData.SHIELD && !p.GuardsWithRight();
+            return p.Grip == Grip.OneHand && p.Left == ErData.SHIELD && !p.GuardsWithRight();
         }
         internal static bool GuardsTwoHanded(Sim.Player p)
         {
@@ -158,7 +158,7 @@ namespace CaldeNia.Anim
             }
             else if (!_still && _ran < STOP_WITHIN)
             {
-                int l = p.Grip == 0 ? 0 : cat;
+                int l = p.Grip == Grip.OneHand ? 0 : cat;
                 var tries = p.Crouching
                     ? new[] { ClipName(0, CROUCH_RUN_STOP) }
                     : new[] { ClipName(l, RUN_STOP + _ranDir), ClipName(l, RUN_STOP) };
@@ -255,7 +255,7 @@ namespace CaldeNia.Anim
                     /// the loop's frame advance scales with movement speed
                     name = ClipName(cat, actual);
                     /// falls back to the 000 set when the stance has no clip for it
-                    if (p.Grip == 0 || p.Crouching || _clips.Get(name) == null) name = ClipName(0, actual);
+                    if (p.Grip == Grip.OneHand || p.Crouching || _clips.Get(name) == null) name = ClipName(0, actual);
                     var loco = _clips.Get(name);
                     // 1 when the clip is missing, so the phase still advances without dividing by
                     // zero.
@@ -293,7 +293,7 @@ namespace CaldeNia.Anim
             {
                 var swing = Quaternion.Inverse(mean) * Shown.Rot[_rUpper];
                 swing.ToAngleAxis(out float ang, out Vector3 axis);
-                float cap = onChest ? 6 : CARRY_SWING_MAX;
+                float cap = onChest ? POLE_SWING_MAX : CARRY_SWING_MAX;
                 // ToAngleAxis gives 0..360, so angles are first mapped to -180..180. For example,
                 // 350° becomes -10°, times 0.6 is -6°, which is within the ±20° cap. On the chest
                 // the factor is 0.15 and the cap ±6°.

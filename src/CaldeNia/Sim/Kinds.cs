@@ -50,7 +50,7 @@ namespace CaldeNia.Sim
     public enum HurtLevel
     {
         /// <summary>
-        /// Knockdown is 3: Controller.KnockedDown reads the Hurt action's byte as that number.
+        /// Knockdown is 3: Controller.KnockedDown compares the Hurt action's byte with it.
         /// </summary>
         Small, Middle, Large, Knockdown,
         /// <summary>
@@ -77,7 +77,7 @@ namespace CaldeNia.Sim
     /// <summary>What the sim is doing: moving on the ground, running an action, in the air, or dead.</summary>
     public enum StateKind { Ground, Act, Air, Dead }
 
-    /// <summary>How the weapons are held. OneHand is 0, which the chooser tests for.</summary>
+    /// <summary>How the weapons are held. OneHand is 0.</summary>
     public enum Grip { OneHand, TwoHandRight, TwoHandLeft }
 
     /// <summary>A buffered button press waiting for its cancel frame.</summary>

@@ -239,7 +239,7 @@ namespace CaldeNia.Sim
                 // The air attack deals the landing attack's first-hit values, but swings the air
                 // blade and radius.
                 var hit = new ActiveHit { Attack = a.Moveset.Info.Attack, Mv = h0.Mv, GuardDamage = h0.GuardDamage, Stop = h0.Stop, Radius = d.Radius };
-                if (!Sweep(d.Blade, d.From, a.F, .5f * d.SpeedAt(a.F), hit)) return null;
+                if (!Sweep(d.Blade, d.From, a.F, FRAME * d.SpeedAt(a.F), hit)) return null;
                 return reaching ? hit : null;
             }
             if (State != StateKind.Act || !Act.Id.IsAttack) return null;
@@ -249,7 +249,7 @@ namespace CaldeNia.Sim
             // The step is the frames advanced this tick, AttackRate included, so the sweep joins
             // this tick's blade to the last.
             if (!Sweep(full.Blade, full.From, Act.F,
-                .5f * Act.Id.Def().SpeedAt(Act.F) * (Act.Id.IsAttack ? AttackRate : 1f), hit2))
+                FRAME * Act.Id.Def().SpeedAt(Act.F) * (Act.Id.IsAttack ? AttackRate : 1f), hit2))
                 return null;
             return hit2;
         }
@@ -261,7 +261,7 @@ namespace CaldeNia.Sim
             var hits = Act.Id.Def().Hits;
             // The window stays open for one tick's worth of frames past its end, so the tick that
             // crosses To still sweeps up to To.
-            float pad = .5f * Act.Id.Def().SpeedAt(Act.F);
+            float pad = FRAME * Act.Id.Def().SpeedAt(Act.F);
             if (i < 0 || i >= hits.Length || Act.F < hits[i].From || Act.F - pad >= hits[i].To) return null;
             var h = hits[i];
             var hit = new ActiveHit { Attack = Act.Id.Moveset.Info.Attack, Mv = h.Mv, GuardDamage = h.GuardDamage, Stop = h.Stop, Radius = h.Radius };
@@ -342,7 +342,7 @@ namespace CaldeNia.Sim
             int first = LaterBlow(a, out var full);
             if (first < 0 || i < first || i >= full.Hits.Length) return null;
             var h = full.Hits[i];
-            float pad = .5f * a.Def.SpeedAt(a.F);
+            float pad = FRAME * a.Def.SpeedAt(a.F);
             if (a.F < h.From || a.F - pad >= h.To) return null;
             var hit = new ActiveHit { Attack = a.Moveset.Info.Attack, Mv = h.Mv, GuardDamage = h.GuardDamage, Stop = h.Stop, Radius = h.Radius };
             if (!Sweep(h.Blade, h.From, F.Min(a.F, h.To), pad, hit)) return null;

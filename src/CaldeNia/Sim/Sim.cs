@@ -134,7 +134,7 @@ namespace CaldeNia.Sim
     {
         public float Attack, Mv, GuardDamage, Stop;
         public float Radius;
-        public Vec3[] SweepA = new Vec3[5], SweepB = new Vec3[5];
+        public Vec3[] SweepA = new Vec3[Player.SWEEP_STEPS], SweepB = new Vec3[Player.SWEEP_STEPS];
     }
 
     /// <summary>A training dummy: it takes hits and, when aggressive, swings back.</summary>
