@@ -227,7 +227,7 @@ namespace CaldeNia
                 if (p.ActiveHitNow() is { } landing)
                 {
                     var landAtk = air.Moveset.Attack(ErSim.Player.LandingOf(air));
-                    var landHits = landAtk != null ? (uint)ErSim.Player.SwingHits(landAtk) : 0u;
+                    var landHits = landAtk != null ? ErSim.Player.SwingHits(landAtk) : 0u;
                     // A pair whose landing has several hits strikes with each blade in its own window.
                     bool struck = swing == Swinging.Both && right.Valid && left.Valid && (landHits & (landHits - 1)) != 0
                         ? Window(vp, p, landing, 15, Swinging.Right, right, left, log) | Window(vp, p, landing, 16, Swinging.Left, right, left, log)
@@ -338,7 +338,7 @@ namespace CaldeNia
             }
             if (atk?.m_attackProjectile == null) return false;
 
-            string name = ErSim.ErData.Weapons[(int)SwingMoveset(p).Weapon].Name;
+            string name = ErSim.ErData.Weapons[SwingMoveset(p).Weapon].Name;
             Vector3 origin, toward;
             if (AimAt.HasValue)
             {

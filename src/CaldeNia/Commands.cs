@@ -572,7 +572,7 @@ namespace CaldeNia {
                         var mean = steady.Count > 0 ? steady.Average() : 0f;
                         // The spread is the standard deviation, reported as a share of the mean.
                         // For example, a mean of 5 m/s with a deviation of 0.25 reads as 5%.
-                        var sd = steady.Count > 0 ? (float)Math.Sqrt(steady.Average(d => (float)(d - mean) * (d - mean))) : 0f;
+                        var sd = steady.Count > 0 ? (float)Math.Sqrt(steady.Average(d => (d - mean) * (d - mean))) : 0f;
                         Plugin.Report($"smooth: {steady.Count} frames, speed {mean:0.00} m/s, frame-to-frame spread {sd / Mathf.Max(mean, 0.0001f) * 100f:0.0}%, worst {(steady.Count > 0 ? steady.Max() / mean : 0f):0.00}x mean");
                         _smooth = null;
                         break;

@@ -97,7 +97,7 @@ public partial class Controller : MonoBehaviour {
     // colliders or trails; returns whether the twin was created or dropped.
     private bool TwinBlade(Sim.Player p, GameObject knife, bool thrownLeft) {
         var wanted = p.Grip != Grip.OneHand && knife != null && _retarget.LeftAttach != null
-            && !Hands.IsPair(Right) && ErData.Weapons[(int)p.Moveset().Weapon].Category == 53;
+            && !Hands.IsPair(Right) && ErData.Weapons[p.Moveset().Weapon].Category == 53;
         var changed = false;
         // The twin is rebuilt when it is no longer wanted or its source instance changed; both
         // happen within this call.

@@ -800,7 +800,7 @@ namespace CaldeNia
             {
                 return 0;
             }
-            var k = list[(int)id.A];
+            var k = list[id.A];
             switch (id.SkillPart)
             {
                 case 0:

@@ -226,9 +226,9 @@ namespace CaldeNia
                 Transform spine = Utils.FindChild(transform, "Spine1");
                 Transform arm = Utils.FindChild(transform, "RightForeArm");
                 return string.Format("inactive ({0}) spine {1:F1} forearm {2:F1} animator {3} {4}",
-                    Why, (object)(spine != null ? (Vector3?)spine.localRotation.eulerAngles : null),
-                    (object)(arm != null ? (Vector3?)arm.localRotation.eulerAngles : null),
-                    (object)_animator.enabled, (object)_animator.GetCurrentAnimatorStateInfo(0).shortNameHash);
+                    Why, (spine != null ? (Vector3?)spine.localRotation.eulerAngles : null),
+                    (arm != null ? (Vector3?)arm.localRotation.eulerAngles : null),
+                    _animator.enabled, _animator.GetCurrentAnimatorStateInfo(0).shortNameHash);
             }
             st = p.State != CaldeNia.Sim.StateKind.Act ? p.State.ToString()
                 : p.Act.Id.ToString() + string.Format(" f={0:0.0}", p.Act.F);

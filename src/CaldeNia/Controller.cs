@@ -339,10 +339,10 @@ public partial class Controller : MonoBehaviour
     public static bool Posing(Character c) => c is Player && c.TryGetComponent<Controller>(out var ctl) && ctl.Active;
 
     /// <summary>The right-hand item; the replicated one for a remote body.</summary>
-    public ItemDrop.ItemData Right => Remote ? _remoteRight : RightItem((Player)_vp);
+    public ItemDrop.ItemData Right => Remote ? _remoteRight : RightItem(_vp);
     public bool Attacking => Active && Sim != null
         && ((Sim.State == CaldeNia.Sim.StateKind.Act && Sim.Act.Id.IsAttack) || Sim.AirAttackState != null);
-    public ItemDrop.ItemData Left => Remote ? _remoteLeft : LeftItem((Player)_vp);
+    public ItemDrop.ItemData Left => Remote ? _remoteLeft : LeftItem(_vp);
 
     /// <summary>
     /// The preset gate applies to damage and stamina. PresetStagger uses InPowerStance directly, so

@@ -697,7 +697,7 @@ namespace CaldeNia.Sim
 
             // The velocity carried into a fall is the last tick's root motion, capped at sprint
             // speed.
-            Vec3 dv = step / TICK; var carry = dv.ClampLengthMax(ErData.SPRINT_SPEED);
+            var carry = (step / TICK).ClampLengthMax(ErData.SPRINT_SPEED);
             // The in-action fall only carries on through attacks; any other action clears it.
             ActFalling &= a.Id.IsAttack;
             if (FallsOnInAct(a, level))
@@ -921,7 +921,7 @@ namespace CaldeNia.Sim
                 // LandInPlace and later blows, it must also have passed the end of the landing's
                 // last hit.
                 bool worked_out = a.F >= a.Def.To;
-                int blow = LandInPlace ? LaterBlow(a, out var later) : -1;
+                int blow = LandInPlace ? LaterBlow(a, out _) : -1;
                 if (blow >= 0) worked_out &= a.F >= full_def.Hits[full_def.Hits.Length - 1].To;
                 // The short landing is used only after a worked-out window, and only when the
                 // moveset has one.
@@ -1390,12 +1390,11 @@ namespace CaldeNia.Sim
                     p.SwapState = null;
                     if (r.ReadBoolean())
                     {
-                        var s = new Swap
+                        p.SwapState = new Swap
                         {
                             Kind = (SwapKind)r.ReadByte(), F = r.ReadSingle(), Grip = (Grip)r.ReadByte(),
                             Weapon = r.ReadByte(), Left = r.ReadByte(), Applied = r.ReadBoolean(),
                         };
-                        p.SwapState = s;
                     }
                     p.Grip = (Grip)r.ReadByte(); p.Weapon = r.ReadByte(); p.Left = r.ReadByte(); p.Ash = r.ReadInt16();
                     p.Load = (Load)r.ReadByte();

@@ -296,8 +296,7 @@ namespace CaldeNia.Sim
                         // Respawn rebuilds from a fresh dummy at the same spot and keeps only
                         // Aggressive. Hp, poise, yaw and the swing order all reset.
                         var aggressive = Aggressive;
-                        var next = new Dummy(Pos) { Aggressive = aggressive };
-                        CopyFrom(next);
+                        CopyFrom(new Dummy(Pos) { Aggressive = aggressive });
                     }
                     break;
             }
