@@ -287,9 +287,9 @@ namespace CaldeNia.Anim
             if (RightAttach == null || _erLHand < 0 || _erRWeapon < 0
                 || _leftArm.Any(i => i < 0)) return 0f;
 
-            Vector3 along = er.Pos[_erRWeapon];
+            Vector3 weaponPos = er.Pos[_erRWeapon];
             Vector3 axis = er.Rot[_erRWeapon] * Vector3.up;
-            Vector3 d = er.Pos[_erLHand] - along;
+            Vector3 d = er.Pos[_erLHand] - weaponPos;
             Vector3 off = d - axis * Vector3.Dot(d, axis);
             float err = off.magnitude;
             GripErOff = err;
@@ -509,9 +509,9 @@ namespace CaldeNia.Anim
             float ovr = Mathf.Sqrt(dir.x * dir.x / (w * w) + dir.z * dir.z / (h * h));
             // The surface point lies on the ray from the centre through q, which is not always the
             // closest point on the ellipse.
-            Vector3 out2 = dir / ovr;
-            surface = centre + chest * new Vector3(out2.x, qy, out2.z + bias);
-            return ovr < 1f ? (out2 - q).magnitude : 0f; // inside: the depth of the push needed
+            Vector3 onSurface = dir / ovr;
+            surface = centre + chest * new Vector3(onSurface.x, qy, onSurface.z + bias);
+            return ovr < 1f ? (onSurface - q).magnitude : 0f; // inside: the depth of the push needed
         }
 
         private void TwoBone(int[] arm, Vector3 s, Vector3 e, Vector3 w, Vector3 target, Vector3 bendHint, Quaternion[] local)
@@ -527,11 +527,11 @@ namespace CaldeNia.Anim
             bend = bend.sqrMagnitude > 1e-8f ? bend.normalized : Vector3.down;
             float proj = (u * u - l * l + d * d) / (2 * d);
             Vector3 elbow = s + aim * proj + bend * Mathf.Sqrt(Mathf.Max(u * u - proj * proj, 0f));
-            Vector3 base2 = s + aim * d;
+            Vector3 wrist = s + aim * d;
 
             Quaternion upSwing = Quaternion.FromToRotation(e - s, elbow - s);
             Quaternion upNew = upSwing * _model[up];
-            Quaternion foreSwing = Quaternion.FromToRotation(upSwing * (w - e), base2 - elbow);
+            Quaternion foreSwing = Quaternion.FromToRotation(upSwing * (w - e), wrist - elbow);
             Quaternion foreNew = foreSwing * upSwing * _model[fore];
             Quaternion handNew = _model[hand];
 
@@ -570,12 +570,12 @@ namespace CaldeNia.Anim
             if (_legs[0][0] < 0 || _legs[1][0] < 0 || Hips == null) return;
 
             Quaternion hipsW = _model[Hips];
-            Vector3[] target = new Vector3[2], knee = new Vector3[2], foot = new Vector3[2];
+            Vector3[] thigh = new Vector3[2], knee = new Vector3[2], foot = new Vector3[2];
             for (int k = 0; k < 2; k++)
             {
                 Transform up = Bones[_legs[k][0]], fore = Bones[_legs[k][1]], ft = Bones[_legs[k][2]];
-                target[k] = hips + hipsW * Offset(Hips, up);
-                knee[k] = target[k] + _model[up] * Offset(up, fore);
+                thigh[k] = hips + hipsW * Offset(Hips, up);
+                knee[k] = thigh[k] + _model[up] * Offset(up, fore);
                 foot[k] = knee[k] + _model[fore] * Offset(fore, ft);
 
                 // A dt of zero or less skips the ground query and keeps the lifts as they are.
@@ -592,10 +592,10 @@ namespace CaldeNia.Anim
             }
 
             // Only a lower foot sinks the hips, and only when planted.
-            float target0 = Mathf.Min(Mathf.Min(_footLift[0], _footLift[1]), 0f);
+            float lowest = Mathf.Min(Mathf.Min(_footLift[0], _footLift[1]), 0f);
             // Drops toward a lower foot at SINK_SETTLE but rises back at SINK_RISE. At dt = 1/60
             // that is about 12.5% against 2.5% of the gap per frame.
-            if (dt > 0f) _sink += (target0 - _sink) * (1f - Mathf.Exp(-(target0 < _sink ? SINK_SETTLE : SINK_RISE) * dt));
+            if (dt > 0f) _sink += (lowest - _sink) * (1f - Mathf.Exp(-(lowest < _sink ? SINK_SETTLE : SINK_RISE) * dt));
             // When not planted, the stored sink is also zeroed, so the next planted frame starts
             // from zero.
             float sink = planted ? Mathf.Min(_sink, 0f) : _sink = 0f;
@@ -609,31 +609,31 @@ namespace CaldeNia.Anim
                 float delta = _footLift[k] - sink;
                 if (Mathf.Abs(delta) < 1e-4f) continue;
                 Transform up = Bones[_legs[k][0]], fore = Bones[_legs[k][1]], ft = Bones[_legs[k][2]];
-                Vector3 tg = target[k] + Vector3.up * sink;
+                Vector3 tg = thigh[k] + Vector3.up * sink;
                 Vector3 kn = knee[k] + Vector3.up * sink;
                 Vector3 fo = foot[k] + Vector3.up * sink;
                 float len0 = (kn - tg).magnitude, len1 = (fo - kn).magnitude;
                 Vector3 entry = fo + Vector3.up * delta - tg;
                 float z = Mathf.Clamp(entry.magnitude, Mathf.Abs(len0 - len1) + 1e-3f, len0 + len1 - 1e-3f);
-                Vector3 dang = entry.sqrMagnitude > 1e-8f ? entry.normalized : Vector3.down;
+                Vector3 aim = entry.sqrMagnitude > 1e-8f ? entry.normalized : Vector3.down;
                 Vector3 hint = (fo - tg).sqrMagnitude > 1e-8f ? (fo - tg).normalized : Vector3.down;
                 // A small forward bias makes a straight leg bend its knee forward.
-                Vector3 ang = kn - tg - hint * Vector3.Dot(kn - tg, hint) + Vector3.forward * 0.08f;
-                ang -= dang * Vector3.Dot(ang, dang);
-                ang = ang.sqrMagnitude > 1e-8f ? ang.normalized : Vector3.forward;
+                Vector3 bend = kn - tg - hint * Vector3.Dot(kn - tg, hint) + Vector3.forward * 0.08f;
+                bend -= aim * Vector3.Dot(bend, aim);
+                bend = bend.sqrMagnitude > 1e-8f ? bend.normalized : Vector3.forward;
                 float proj = (len0 * len0 - len1 * len1 + z * z) / (2f * z);
-                Vector3 kneeD = tg + dang * proj + ang * Mathf.Sqrt(Mathf.Max(len0 * len0 - proj * proj, 0f));
-                Vector3 footD = tg + dang * z;
+                Vector3 kneeD = tg + aim * proj + bend * Mathf.Sqrt(Mathf.Max(len0 * len0 - proj * proj, 0f));
+                Vector3 footD = tg + aim * z;
                 Quaternion swing0 = Quaternion.FromToRotation(kn - tg, kneeD - tg);
-                Quaternion bend0 = swing0 * _model[up];
+                Quaternion upNew = swing0 * _model[up];
                 Quaternion swing1 = Quaternion.FromToRotation(swing0 * (fo - kn), footD - kneeD);
-                Quaternion bend1 = swing1 * swing0 * _model[fore];
-                Quaternion bend2 = _model[ft];
-                // Treats Hips as the thigh's parent, as target[k] does above. Leg entries in
+                Quaternion foreNew = swing1 * swing0 * _model[fore];
+                Quaternion footNew = _model[ft];
+                // Treats Hips as the thigh's parent, as thigh[k] does above. Leg entries in
                 // _model are not updated here.
-                local[_legs[k][0]] = Quaternion.Inverse(hipsW) * bend0;
-                local[_legs[k][1]] = Quaternion.Inverse(bend0) * bend1;
-                local[_legs[k][2]] = Quaternion.Inverse(bend1) * bend2;
+                local[_legs[k][0]] = Quaternion.Inverse(hipsW) * upNew;
+                local[_legs[k][1]] = Quaternion.Inverse(upNew) * foreNew;
+                local[_legs[k][2]] = Quaternion.Inverse(foreNew) * footNew;
             }
         }
 

@@ -234,24 +234,24 @@ namespace CaldeNia.Sim
                 // Under LandFollowUps, the air attack keeps reaching after it has hit.
                 bool reaching = (LandFollowUps || !a.HitDone) && a.F >= d.From && a.F < d.To;
                 var landing = a.Moveset.Attack(LandingOf(a));
-                var h0 = landing?.FirstHit;
-                if (h0 is null) return null;
+                var first = landing?.FirstHit;
+                if (first is null) return null;
                 // The air attack deals the landing attack's first-hit values, but swings the air
                 // blade and radius.
-                var hit = new ActiveHit { Attack = a.Moveset.Info.Attack, Mv = h0.Mv, GuardDamage = h0.GuardDamage, Stop = h0.Stop, Radius = d.Radius };
+                var hit = new ActiveHit { Attack = a.Moveset.Info.Attack, Mv = first.Mv, GuardDamage = first.GuardDamage, Stop = first.Stop, Radius = d.Radius };
                 if (!Sweep(d.Blade, d.From, a.F, FRAME * d.SpeedAt(a.F), hit)) return null;
                 return reaching ? hit : null;
             }
             if (State != StateKind.Act || !Act.Id.IsAttack) return null;
             var h = LiveHit(Act, out var full);
             if (h < 0) return null;
-            var hit2 = new ActiveHit { Attack = Act.Id.Moveset.Info.Attack, Mv = full.Mv, GuardDamage = full.GuardDamage, Stop = full.Stop, Radius = full.Radius };
+            var live = new ActiveHit { Attack = Act.Id.Moveset.Info.Attack, Mv = full.Mv, GuardDamage = full.GuardDamage, Stop = full.Stop, Radius = full.Radius };
             // The step is the frames advanced this tick, AttackRate included, so the sweep joins
             // this tick's blade to the last.
             if (!Sweep(full.Blade, full.From, Act.F,
-                FRAME * Act.Id.Def().SpeedAt(Act.F) * (Act.Id.IsAttack ? AttackRate : 1f), hit2))
+                FRAME * Act.Id.Def().SpeedAt(Act.F) * (Act.Id.IsAttack ? AttackRate : 1f), live))
                 return null;
-            return hit2;
+            return live;
         }
 
         /// <summary>Hit i of the current attack, while its window is live.</summary>
@@ -795,10 +795,10 @@ namespace CaldeNia.Sim
             // The height curve is scaled by JumpScale, so the carried launch speed is scaled by
             // its square root. The ballistic rise v²/36 then grows by the same JumpScale factor as
             // the keyed part.
-            float up_vel = (def.Motion[n - 1][1] - def.Motion[n - 2][1]) * FPS * F.Sqrt(JumpScale);
-            var carry0 = step / TICK;
+            float launch = (def.Motion[n - 1][1] - def.Motion[n - 2][1]) * FPS * F.Sqrt(JumpScale);
+            var carry = step / TICK;
             State = StateKind.Air;
-            Air = new Air { Vel = new Vec3(carry0.X, up_vel, carry0.Z), Jumped = true, F = 0 };
+            Air = new Air { Vel = new Vec3(carry.X, launch, carry.Z), Jumped = true, F = 0 };
         }
 
         bool DoAir(Air a, Input inp, ILevel level, bool locked)
@@ -815,9 +815,9 @@ namespace CaldeNia.Sim
                 // Steering aims the planar velocity at the stick at the larger of AirSpeed and the
                 // current speed (capped at sprint speed). The change per tick is at most AirAccel
                 // × TICK.
-                var vel0 = wish * F.Max(AirSpeed, F.Min(planar.Length(), ErData.SPRINT_SPEED)) - planar;
-                var limit = (vel0.ClampLengthMax(AirAccel * TICK));
-                a.Vel.X += limit.X; a.Vel.Z += limit.Z;
+                var want = wish * F.Max(AirSpeed, F.Min(planar.Length(), ErData.SPRINT_SPEED)) - planar;
+                var change = (want.ClampLengthMax(AirAccel * TICK));
+                a.Vel.X += change.X; a.Vel.Z += change.Z;
                 float goal = SimMath.YawOf(wish);
                 Yaw = SimMath.TurnToward(Yaw, goal, F.ToRadians(RUN_TURN) * TICK);
             }
@@ -825,13 +825,13 @@ namespace CaldeNia.Sim
             level.Slide(ref Pos, new Vec3(a.Vel.X, 0f, a.Vel.Z) * TICK);
             Pos.Y += a.Vel.Y * TICK;
             _peak = F.Max(_peak, Pos.Y);
-            float g2 = level.Height(Pos.X, Pos.Z);
+            float ground = level.Height(Pos.X, Pos.Z);
             // A jump, or a fall from high enough that wasn't a throw, lets an air attack start.
-            TryAirAttack(a.Jumped || FallAttacks && !a.Thrown && Pos.Y - g2 > FALL_ATTACK_HEIGHT);
+            TryAirAttack(a.Jumped || FallAttacks && !a.Thrown && Pos.Y - ground > FALL_ATTACK_HEIGHT);
 
-            if (a.Vel.Y > 0 || Pos.Y > g2) { State = StateKind.Air; Air = a; return false; }
+            if (a.Vel.Y > 0 || Pos.Y > ground) { State = StateKind.Air; Air = a; return false; }
             // Only a jump that has not turned into a fall counts as jumped for the landing.
-            Land(g2, inp, a.Jumped && !a.Falling, locked, a.Thrown);
+            Land(ground, inp, a.Jumped && !a.Falling, locked, a.Thrown);
             return false;
         }
 
@@ -916,16 +916,16 @@ namespace CaldeNia.Sim
                 if (a.Paired) { full = AttackKind.PairedJumpLand; clipped = AttackKind.PairedJumpLandShort; }
                 else if (a.Heavy) { full = AttackKind.JumpHeavyLand; clipped = AttackKind.JumpHeavyLandShort; }
                 else { full = AttackKind.JumpLightLand; clipped = AttackKind.JumpLightLandShort; }
-                var full_def = a.Moveset.Attack(full);
+                var fullDef = a.Moveset.Attack(full);
                 // The air attack worked its window out if its frame reached the window's end. With
                 // LandInPlace and later blows, it must also have passed the end of the landing's
                 // last hit.
-                bool worked_out = a.F >= a.Def.To;
+                bool workedOut = a.F >= a.Def.To;
                 int blow = LandInPlace ? LaterBlow(a, out _) : -1;
-                if (blow >= 0) worked_out &= a.F >= full_def.Hits[full_def.Hits.Length - 1].To;
+                if (blow >= 0) workedOut &= a.F >= fullDef.Hits[fullDef.Hits.Length - 1].To;
                 // The short landing is used only after a worked-out window, and only when the
                 // moveset has one.
-                var kind = worked_out && a.Moveset.Has(clipped) ? clipped : full;
+                var kind = workedOut && a.Moveset.Has(clipped) ? clipped : full;
                 var def = a.Moveset.Attack(kind);
                 if (def == null) { Start(ActionId.LandLight); return; }
                 Start(ActionId.Attack(a.Moveset, kind));
@@ -936,16 +936,16 @@ namespace CaldeNia.Sim
                     // A worked-out window lands from frame 0. LandInPlace carries the air frame
                     // straight over. Otherwise the landing resumes no later than its first hit's
                     // start, so that hit still swings.
-                    Act.F = worked_out ? 0f : (LandInPlace ? a.F : F.Min(a.F, def.FirstHit?.From ?? 0));
+                    Act.F = workedOut ? 0f : (LandInPlace ? a.F : F.Min(a.F, def.FirstHit?.From ?? 0));
                     // Stamina was paid when the air attack started, so no landing hit charges it
                     // again.
                     Act.Paid = uint.MaxValue;
                     // -1 cast to uint sets every bit. A hit made in the air spends all the
                     // landing's hits, or only the opener's swing under LandFollowUps. A miss
                     // spends none.
-                    Act.Landed = worked_out ? uint.MaxValue : (uint)(a.HitDone ? (LandFollowUps ? (int)SwingHits(def) : -1) : 0);
-                    Hit h1 = def.FirstHit;
-                    if (blow >= 0 && !worked_out)
+                    Act.Landed = workedOut ? uint.MaxValue : (uint)(a.HitDone ? (LandFollowUps ? (int)SwingHits(def) : -1) : 0);
+                    Hit opener = def.FirstHit;
+                    if (blow >= 0 && !workedOut)
                     {
                         // Later blows whose whole window already passed in the air are marked
                         // spent.
@@ -953,11 +953,11 @@ namespace CaldeNia.Sim
                     }
                     // Landing inside the opener's window, with the air window running past it:
                     // the opener strikes anew.
-                    else if (LandInPlace && !worked_out && h1 != null && a.Def.To > h1.To + 2 && a.F >= h1.From)
+                    else if (LandInPlace && !workedOut && opener != null && a.Def.To > opener.To + 2 && a.F >= opener.From)
                     {
                         // The opener is replayed: from the current frame if that is still inside
                         // the opener's window, otherwise from the opener's first frame.
-                        Act.F = a.F < h1.To ? a.F : h1.From;
+                        Act.F = a.F < opener.To ? a.F : opener.From;
                         Act.Landed = 0;
                         Act.NewStrike = true;
                     }
@@ -1183,13 +1183,13 @@ namespace CaldeNia.Sim
         /// the action on.</summary>
         bool SkillStep(Act a, ActionDef def, Input inp)
         {
-            int part = a.Id.SkillPart, ash = a.Id.A, w0 = a.Id.C;
-            bool has(int p) => ErData.Skill(ash, p, w0) != null;
+            int part = a.Id.SkillPart, ash = a.Id.A, weapon = a.Id.C;
+            bool has(int p) => ErData.Skill(ash, p, weapon) != null;
             bool go(int p)
             {
                 if (!has(p)) return false;
                 Buffer = null;
-                Start(ActionId.Skill(ash, p, w0));
+                Start(ActionId.Skill(ash, p, weapon));
                 // go is true only when Start actually entered that part, since an attack the
                 // player cannot afford is refused.
                 return State == StateKind.Act && Act.Id.IsSkill && Act.Id.SkillPart == p;
