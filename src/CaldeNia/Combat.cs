@@ -552,11 +552,11 @@ namespace CaldeNia
             {
                 if (c == (Character)vp || Vector3.Distance(c.transform.position, vp.transform.position) > 4f) continue;
                 var center = c.GetCenterPoint();
-                float er = float.MaxValue, dump = float.MaxValue;
+                float er = float.MaxValue, blades = float.MaxValue;
                 for (int s = 0; s < ErSim.Player.SWEEP_STEPS; s++) er = Mathf.Min(er, SegmentDistance(Space.ToUnity(hit.SweepA[s]), Space.ToUnity(hit.SweepB[s]), center));
                 foreach (var b in new[] { right, left })
-                    if (b != null && b.Valid) dump = Mathf.Min(dump, SegmentDistance(b.A, b.B, center));
-                parts.Add($"{c.name} center: ER capsule {er:0.00} m, hands/items {dump:0.00} m");
+                    if (b != null && b.Valid) blades = Mathf.Min(blades, SegmentDistance(b.A, b.B, center));
+                parts.Add($"{c.name} center: ER capsule {er:0.00} m, hands/items {blades:0.00} m");
             }
             return parts.Count > 0 ? string.Join("; ", parts) : "nobody near";
         }

@@ -56,13 +56,13 @@ namespace CaldeNia {
             }
             var worst = float.MinValue;
             foreach (var c in vp.GetComponentsInChildren<MagicaCloth2.MagicaCloth>()) {
-                var team2 = c.Process?.TeamId ?? 0;
+                var teamId = c.Process?.TeamId ?? 0;
                 // Team 0 and ids outside the team array are skipped, because no particle chunk can
                 // be read for them.
-                if (team2 <= 0 || team2 >= team.Count) {
+                if (teamId <= 0 || teamId >= team.Count) {
                     continue;
                 }
-                var chunk = team[team2].particleChunk;
+                var chunk = team[teamId].particleChunk;
                 // The index is bounded by both the team's chunk and the display array, so a chunk
                 // reaching past the array is cut short.
                 for (var i = chunk.startIndex; i < chunk.startIndex + chunk.dataLength && i < cloth.dispPosArray.Count; i++) {
@@ -100,10 +100,10 @@ namespace CaldeNia {
             if (worst == float.MinValue) {
                 return;
             }
-            var peer = Controller.Local;
+            var local = Controller.Local;
             // The key is the action id and frame while acting, otherwise the sim state name. The
             // worst values are grouped by this key.
-            var state = peer?.Sim == null ? "?" : peer.Sim.State == Sim.StateKind.Act ? $"{peer.Sim.Act.Id} f{peer.Sim.Act.F:0}" : peer.Sim.State.ToString();
+            var state = local?.Sim == null ? "?" : local.Sim.State == Sim.StateKind.Act ? $"{local.Sim.Act.Id} f{local.Sim.Act.F:0}" : local.Sim.State.ToString();
             _capeFrames++;
             // A frame counts as "over" when any vertex sits more than 10 cm in front of Spine2.
             if (worst > 0.1f) {
@@ -393,17 +393,17 @@ namespace CaldeNia {
                     break;
                 case "landings":
                     // Frame data of the jump-attack landings.
-                    var moves0 = me.Sim.Moveset();
+                    var moveset = me.Sim.Moveset();
                     foreach (var k in new[] { Sim.AttackKind.JumpLightLand, Sim.AttackKind.JumpLightLandShort, Sim.AttackKind.JumpHeavyLand, Sim.AttackKind.JumpHeavyLandShort, Sim.AttackKind.PairedJumpLand, Sim.AttackKind.PairedJumpLandShort }) {
-                        var a = moves0.Attack(k);
+                        var a = moveset.Attack(k);
                         Plugin.Report(a == null ? $"landings: {k} none" : $"landings: {k} total {a.Total:0} move {a.CancelMove:0} light {a.CancelLight:0} hits {string.Join(" ", a.Hits.Select(h => $"{h.From:0}-{h.To:0}"))} src {a.Source}");
                     }
                     // The air attacks, light and heavy, and the paired one.
-                    foreach (var aggro in new[] { false, true }) {
-                        var a = moves0.Air(aggro);
-                        Plugin.Report($"landings: air {(aggro ? "heavy" : "light")} {a?.From:0}-{a?.To:0} src {a?.Source}");
+                    foreach (var heavy in new[] { false, true }) {
+                        var a = moveset.Air(heavy);
+                        Plugin.Report($"landings: air {(heavy ? "heavy" : "light")} {a?.From:0}-{a?.To:0} src {a?.Source}");
                     }
-                    var pa = moves0.AirPaired();
+                    var pa = moveset.AirPaired();
                     Plugin.Report($"landings: air paired {pa?.From:0}-{pa?.To:0} src {pa?.Source}");
                     break;
                 case "capeprobe":
@@ -498,24 +498,24 @@ namespace CaldeNia {
                         Plugin.Report($"ramp: bumpy {parts[1]}° from {bstart:F1}");
                         break;
                     }
-                    var top = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                    top.name = "eh_test_ramp";
-                    top.layer = LayerMask.NameToLayer("static_solid");
+                    var ramp = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                    ramp.name = "eh_test_ramp";
+                    ramp.layer = LayerMask.NameToLayer("static_solid");
                     var forward = self.transform.forward;
                     forward.y = 0;
                     forward.Normalize();
                     // The cube is pitched by the negative angle so that its far end rises away
                     // from the player.
                     var rot = Quaternion.LookRotation(forward) * Quaternion.Euler(-deg, 0, 0);
-                    top.transform.rotation = rot;
-                    top.transform.localScale = new Vector3(4f, 1f, 12f);
+                    ramp.transform.rotation = rot;
+                    ramp.transform.localScale = new Vector3(4f, 1f, 12f);
 
                     // Starts a metre ahead of the player.
                     var start = self.transform.position + forward * 1f;
                     // The cube is scaled to 4 × 1 × 12 m. Its centre sits 6 m along the slope and
                     // half a metre below it, so the top face starts level with the player's
                     // position 1 m ahead and rises from there.
-                    top.transform.position = start + rot * new Vector3(0, -0.5f, 6f);
+                    ramp.transform.position = start + rot * new Vector3(0, -0.5f, 6f);
                     Plugin.Report($"ramp: {deg}° from {start:F1} toward yaw {Quaternion.LookRotation(forward).eulerAngles.y:0}");
                     break;
                 case "steep":
@@ -589,9 +589,9 @@ namespace CaldeNia {
                 case "mv":
                     {
                         // The motion values of every attack of a weapon, one- and two-handed.
-                        var air = Array.FindIndex(Sim.ErData.Weapons, w => w.Name == string.Join(" ", parts.Skip(1)));
-                        foreach (var all in new[] { false, true }) {
-                            var set = new Sim.Moveset(air, all);
+                        var weapon = Array.FindIndex(Sim.ErData.Weapons, w => w.Name == string.Join(" ", parts.Skip(1)));
+                        foreach (var twoHand in new[] { false, true }) {
+                            var set = new Sim.Moveset(weapon, twoHand);
                             var names = new List<string>();
                             foreach (Sim.AttackKind k in Enum.GetValues(typeof(Sim.AttackKind))) {
                                 var a = set.Attack(k);
@@ -599,7 +599,7 @@ namespace CaldeNia {
                                     names.Add($"{k} {string.Join("+", a.Hits.Select(h => h.Mv.ToString("0.00")))}");
                                 }
                             }
-                            Plugin.Report($"mv {(all ? "2H" : "1H")}: " + string.Join(", ", names));
+                            Plugin.Report($"mv {(twoHand ? "2H" : "1H")}: " + string.Join(", ", names));
                         }
                         break;
                     }
@@ -688,12 +688,12 @@ namespace CaldeNia {
                     Plugin.Report($"near: guard held? sim guarding {me.Sim?.Guarding} up {me.Sim?.GuardUp()} t {me.Sim?.GuardT} forced {Bindings.Forced.TryGetValue("Guard", out var gh) && gh}");
                     break;
                 case "spawn":
-                    var prefab2 = ZNetScene.instance.GetPrefab(parts[1]);
+                    var spawnPrefab = ZNetScene.instance.GetPrefab(parts[1]);
                     var sp = self.transform.position + self.transform.forward * (parts.Length > 2 ? F(parts[2]) : 3f);
-                    if (prefab2 != null) {
-                        UnityEngine.Object.Instantiate(prefab2, sp, Quaternion.LookRotation(-self.transform.forward));
+                    if (spawnPrefab != null) {
+                        UnityEngine.Object.Instantiate(spawnPrefab, sp, Quaternion.LookRotation(-self.transform.forward));
                     }
-                    Plugin.Report($"spawn: {parts[1]} {(prefab2 != null ? $"at {sp:F1}" : "not found")}");
+                    Plugin.Report($"spawn: {parts[1]} {(spawnPrefab != null ? $"at {sp:F1}" : "not found")}");
                     break;
                 case "noon":
                     EnvMan.instance.m_debugTimeOfDay = true;
@@ -777,14 +777,14 @@ namespace CaldeNia {
                     }
                     self.transform.position = feet;
                     self.GetComponent<Rigidbody>().position = feet;
-                    var gf = Quaternion.LookRotation(dir).eulerAngles.y;
-                    self.GetComponent<Rigidbody>().rotation = Quaternion.Euler(0, gf, 0);
+                    var yaw = Quaternion.LookRotation(dir).eulerAngles.y;
+                    self.GetComponent<Rigidbody>().rotation = Quaternion.Euler(0, yaw, 0);
                     if (me.Sim != null) {
-                        me.Sim.Yaw = Space.YawToSim(gf);
+                        me.Sim.Yaw = Space.YawToSim(yaw);
                         me.Sim.Pos = Space.ToSim(feet);
                     }
-                    self.SetLookDir(Quaternion.Euler(10, gf, 0) * Vector3.forward, 0f);
-                    Plugin.Report($"goto: {bestObj.name} at {bestObj.transform.position:F1}, standing at {feet:F1} facing {gf:0}");
+                    self.SetLookDir(Quaternion.Euler(10, yaw, 0) * Vector3.forward, 0f);
+                    Plugin.Report($"goto: {bestObj.name} at {bestObj.transform.position:F1}, standing at {feet:F1} facing {yaw:0}");
                     break;
                 case "colliders":
                     GameObject bestC = null;
@@ -899,12 +899,12 @@ namespace CaldeNia {
                 return;
             }
             var points = new List<(string name, Vector3 pos)>();
-            var upper = me.Retargeter.Bones.Find(b => b.name == "LeftForeArm");
+            var forearm = me.Retargeter.Bones.Find(b => b.name == "LeftForeArm");
             var hand = me.Retargeter.Bones.Find(b => b.name == "LeftHand");
-            if (upper == null || hand == null) {
+            if (forearm == null || hand == null) {
                 return;
             }
-            points.Add(("forearm", Vector3.Lerp(upper.position, hand.position, 0.5f)));
+            points.Add(("forearm", Vector3.Lerp(forearm.position, hand.position, 0.5f)));
             points.Add(("wrist", hand.position));
             foreach (Transform f in hand) {
                 points.Add((f.name, f.position));
@@ -944,11 +944,11 @@ namespace CaldeNia {
                     var best = -1;
                     // The search starts at a squared radius of 12 cm, so only vertices closer than
                     // 12 cm can be chosen.
-                    var r0 = 0.12f * 0.12f;
+                    var bestSq = 0.12f * 0.12f;
                     foreach (var i in torso) {
                         var d = (vs[i] - lp).sqrMagnitude;
-                        if (d < r0) {
-                            r0 = d;
+                        if (d < bestSq) {
+                            bestSq = d;
                             best = i;
                         }
                     }

@@ -372,7 +372,7 @@ namespace CaldeNia
       var right = Right;
       var left = Left;
       if (!force && right == _lastRight && left == _lastLeft && Settings.MovesetVersion == _lastMovesets) return;
-      var heldBefore = right != _lastRight;
+      var rightChanged = right != _lastRight;
       var configWrote = Settings.MovesetVersion != _lastMovesets;
       _lastMovesets = Settings.MovesetVersion;
       _lastRight = right;
@@ -392,7 +392,7 @@ namespace CaldeNia
       {
         Sim.SwapState = new()
         {
-          Kind = heldBefore ? SwapKind.NextWeapon : SwapKind.NextLeft,
+          Kind = rightChanged ? SwapKind.NextWeapon : SwapKind.NextLeft,
           F = 0,
           Grip = grip,
           Weapon = wield,

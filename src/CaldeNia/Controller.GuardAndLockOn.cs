@@ -436,14 +436,14 @@ public partial class Controller : MonoBehaviour
         Vector3? point = LockPoint();
         Camera cam = GameCamera.instance.GetComponent<Camera>();
         if (!point.HasValue || cam == null) return;
-        Vector3 vp = cam.WorldToViewportPoint(point.Value);
+        Vector3 view = cam.WorldToViewportPoint(point.Value);
         // Points behind the camera would project mirrored, so they are skipped.
-        if (vp.z <= 0f) return;
+        if (view.z <= 0f) return;
         if (_dot == null) _dot = DotTexture(32);
         // About 1/70 of screen height, at least 10 px. At 1080 p that is about 15 px.
         float size = Mathf.Max(Screen.height / 70f, 10f);
         // Viewport y grows upward while GUI y grows downward, hence the flip.
-        GUI.DrawTexture(new Rect(vp.x * Screen.width - size / 2f, (1f - vp.y) * Screen.height - size / 2f, size, size), _dot);
+        GUI.DrawTexture(new Rect(view.x * Screen.width - size / 2f, (1f - view.y) * Screen.height - size / 2f, size, size), _dot);
     }
 
     private static Texture2D DotTexture(int n)

@@ -18,22 +18,22 @@ public partial class Controller : MonoBehaviour {
         var left = LeftInstance(_vis);
         // In a two-hand-left grip the left item sits on the right hand, so it takes the right
         // blade and the right item is hidden.
-        var sim = p.Grip == Grip.TwoHandLeft;
+        var leftDocked = p.Grip == Grip.TwoHandLeft;
         var (thrownRight, thrownLeft) = Combat.ThrownHands(p);
 
         if (left != null && _retarget.LeftAttach != null && _retarget.RightAttach != null) {
-            var dock = sim ? _retarget.RightAttach : _retarget.LeftAttach;
+            var dock = leftDocked ? _retarget.RightAttach : _retarget.LeftAttach;
             if (left.transform.parent != dock) left.transform.SetParent(dock, false);
-            Show(left, (p.Grip == Grip.OneHand || sim) && SwapHiding() != SwapKind.NextLeft
-                    && !(sim ? thrownRight : thrownLeft));
+            Show(left, (p.Grip == Grip.OneHand || leftDocked) && SwapHiding() != SwapKind.NextLeft
+                    && !(leftDocked ? thrownRight : thrownLeft));
         }
         if (shown != null) {
-            Show(shown, !sim && SwapHiding() != SwapKind.NextWeapon && !thrownRight);
+            Show(shown, !leftDocked && SwapHiding() != SwapKind.NextWeapon && !thrownRight);
         }
 
         SheatheIdleHand(p);
 
-        var twinChanged = TwinBlade(p, sim ? left : shown, thrownLeft);
+        var twinChanged = TwinBlade(p, leftDocked ? left : shown, thrownLeft);
 
         bool equipped = false;
         if (twinChanged || p.Grip != _lastGrip || shown != _lastRightInstance || left != _lastLeftInstance) {
@@ -44,7 +44,7 @@ public partial class Controller : MonoBehaviour {
             _lastGrip = p.Grip;
             _lastRightInstance = shown;
             _lastLeftInstance = left;
-            var blade = sim ? Left : Right;
+            var blade = leftDocked ? Left : Right;
             _bladeRight = BladeAxis(_retarget.RightAttach, blade,
                 out _rangeRight, out _radiusRight);
             _leftShield = Left != null && Left.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield;
@@ -54,7 +54,7 @@ public partial class Controller : MonoBehaviour {
             // A twin occupies the left attach, so no shield face is measured.
             _leftShield &= _twin == null;
             _bladeLeft = _twin != null ? BladeAxis(_retarget.LeftAttach, null, out _rangeLeft, out _radiusLeft)
-                         : sim || Left == null ? Vector3.zero    // one-hand grip: nothing in the left hand
+                         : leftDocked || Left == null ? Vector3.zero    // one-hand grip: nothing in the left hand
                          : _leftShield ? ShieldFace(_retarget.LeftAttach)
                          : BladeAxis(_retarget.LeftAttach, Left,
                              out _rangeLeft, out _radiusLeft);
@@ -77,20 +77,20 @@ public partial class Controller : MonoBehaviour {
 
         // Poles slide only on the call that saw an equip change. Skinned pairs are never slid.
         if (equipped && !_skinnedBlades) {
-            _rangeRight = SlidePole(sim ? left : shown, sim ? Left : Right,
+            _rangeRight = SlidePole(leftDocked ? left : shown, leftDocked ? Left : Right,
                 _retarget.RightAttach, _bladeRight, _rangeRight);
             if (!_leftShield && _bladeLeft != Vector3.zero)
                 _rangeLeft = SlidePole(left, Left, _retarget.LeftAttach, _bladeLeft, _rangeLeft);
         }
 
-        _rightBlade.Item = sim ? Left : Right;
-        _rightBlade.Instance = sim ? left : shown;
+        _rightBlade.Item = leftDocked ? Left : Right;
+        _rightBlade.Instance = leftDocked ? left : shown;
 
         // Only left-hand weapons and torches get a left blade. In two-hand-left the left item is
         // tracked as the right blade, so no instance is given here.
-        var attacking = Hands.IsLeftWeapon(Left) || Left != null && Left.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Torch;
-        _leftBlade.Item = attacking ? Left : null;
-        _leftBlade.Instance = attacking && !sim ? left : null;
+        var leftBladed = Hands.IsLeftWeapon(Left) || Left != null && Left.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Torch;
+        _leftBlade.Item = leftBladed ? Left : null;
+        _leftBlade.Instance = leftBladed && !leftDocked ? left : null;
     }
 
     // A copy of the held blade on the left hand for weapons of the twin category, without
@@ -369,41 +369,41 @@ public partial class Controller : MonoBehaviour {
 
         var ra = _retarget.RightAttach;
         var la = _retarget.LeftAttach;
-        var w = BakeSkinned(sp.Instance);
+        var verts = BakeSkinned(sp.Instance);
         // On the first sample, or after the mesh's vertex count changes, only rest positions are
         // recorded, because there is no drift to measure yet.
-        if (sp.R0 == null || sp.R0.Length != w.Count) {
-            sp.R0 = w.Select(v => ra.InverseTransformPoint(v)).ToArray();
-            sp.L0 = w.Select(v => la.InverseTransformPoint(v)).ToArray();
-            sp.DriftR = new float[w.Count];
-            sp.DriftL = new float[w.Count];
+        if (sp.R0 == null || sp.R0.Length != verts.Count) {
+            sp.R0 = verts.Select(v => ra.InverseTransformPoint(v)).ToArray();
+            sp.L0 = verts.Select(v => la.InverseTransformPoint(v)).ToArray();
+            sp.DriftR = new float[verts.Count];
+            sp.DriftL = new float[verts.Count];
             return;
         }
         int carried = 0;
-        for (int i = 0; i < w.Count; i++) {
+        for (int i = 0; i < verts.Count; i++) {
             // Drift is the largest offset seen over all samples, so a vertex is classified by the
             // hand it ever left, not by the current frame.
-            sp.DriftR[i] = Mathf.Max(sp.DriftR[i], (ra.InverseTransformPoint(w[i]) - sp.R0[i]).magnitude);
-            sp.DriftL[i] = Mathf.Max(sp.DriftL[i], (la.InverseTransformPoint(w[i]) - sp.L0[i]).magnitude);
+            sp.DriftR[i] = Mathf.Max(sp.DriftR[i], (ra.InverseTransformPoint(verts[i]) - sp.R0[i]).magnitude);
+            sp.DriftL[i] = Mathf.Max(sp.DriftL[i], (la.InverseTransformPoint(verts[i]) - sp.L0[i]).magnitude);
             if (Mathf.Abs(sp.DriftR[i] - sp.DriftL[i]) > 0.05f) carried++;
         }
         // Wait until at least 90% of vertices follow one hand more than the other. With 1000
         // vertices, 900 must differ by more than 5 cm.
-        if (carried < w.Count * 0.9f) return;
-        var rootless = new List<Vector3>();   // vertices that stay with the right attach
-        var wristless = new List<Vector3>();  // vertices that stay with the left attach
-        for (int i = 0; i < w.Count; i++) {
+        if (carried < verts.Count * 0.9f) return;
+        var rightVerts = new List<Vector3>();   // vertices that stay with the right attach
+        var leftVerts = new List<Vector3>();  // vertices that stay with the left attach
+        for (int i = 0; i < verts.Count; i++) {
             // Each vertex goes to the hand it drifts less from and is kept in that attach's rest
             // coordinates. Vertices within 5 cm of both are dropped.
-            if (sp.DriftL[i] - sp.DriftR[i] > 0.05f) rootless.Add(sp.R0[i]);
-            else if (sp.DriftR[i] - sp.DriftL[i] > 0.05f) wristless.Add(sp.L0[i]);
+            if (sp.DriftL[i] - sp.DriftR[i] > 0.05f) rightVerts.Add(sp.R0[i]);
+            else if (sp.DriftR[i] - sp.DriftL[i] > 0.05f) leftVerts.Add(sp.L0[i]);
         }
         var pair = default(SkinnedPair);
-        pair.AxisRight = FitBlade(rootless, out pair.OffsetRight, out pair.RangeRight, out pair.RadiusRight);
-        pair.AxisLeft = FitBlade(wristless, out pair.OffsetLeft, out pair.RangeLeft, out pair.RadiusLeft);
-        Plugin.Trace("blade: " + _pairKey + " split by motion: right " + rootless.Count
+        pair.AxisRight = FitBlade(rightVerts, out pair.OffsetRight, out pair.RangeRight, out pair.RadiusRight);
+        pair.AxisLeft = FitBlade(leftVerts, out pair.OffsetLeft, out pair.RangeLeft, out pair.RadiusLeft);
+        Plugin.Trace("blade: " + _pairKey + " split by motion: right " + rightVerts.Count
             + " vertices, reach " + pair.RangeRight.y.ToString("0.00")
-            + " m, radius " + pair.RadiusRight.ToString("0.000") + " m; left " + wristless.Count
+            + " m, radius " + pair.RadiusRight.ToString("0.000") + " m; left " + leftVerts.Count
             + ", reach " + pair.RangeLeft.y.ToString("0.00") + " m, radius "
             + pair.RadiusLeft.ToString("0.000") + " m");
         SkinnedCache[_pairKey] = pair;
@@ -474,8 +474,8 @@ public partial class Controller : MonoBehaviour {
         if (!_poleRest.ContainsKey(instance)) _poleRest[instance] = instance.transform.localPosition;
         // The axis is mapped from attach space into the space of the instance's parent, where
         // localPosition is measured.
-        var toWorld = instance.transform.parent.InverseTransformVector(attach.TransformVector(axis));
-        instance.transform.localPosition = _poleRest[instance] + toWorld.normalized * slide;
+        var axisInParent = instance.transform.parent.InverseTransformVector(attach.TransformVector(axis));
+        instance.transform.localPosition = _poleRest[instance] + axisInParent.normalized * slide;
         Plugin.Trace("pole: " + item.m_shared.m_name + " slid " + slide.ToString("+0.00;-0.00")
             + " m (tip " + range.y.ToString("0.00") + " → " + wanted.ToString("0.00") + ")");
         return range + Vector2.one * slide;

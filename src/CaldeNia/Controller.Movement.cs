@@ -585,11 +585,11 @@ namespace CaldeNia
             var light = (m.Has(CaldeNia.Sim.AttackKind.Light1) ? m : new CaldeNia.Sim.Moveset(m.Weapon, false))
                         .Attack(CaldeNia.Sim.AttackKind.Light1);
             var lightTotal = light?.Hits.Sum(h => h.Stamina) ?? 0f;
-            var weapon = WeaponStamina(item);
+            var weaponStamina = WeaponStamina(item);
             // E.g. weapon stamina 12, light-1 total 20 and move stamina 30 give 18. Otherwise the
             // move stamina is scaled by max stamina over MAX_STAMINA.
-            return lightTotal > 0f && weapon > 0f
-                ? weapon * erStamina / lightTotal
+            return lightTotal > 0f && weaponStamina > 0f
+                ? weaponStamina * erStamina / lightTotal
                 : erStamina * this._vp.GetMaxStamina() / CaldeNia.Sim.ErData.MAX_STAMINA;
         }
 
@@ -650,18 +650,18 @@ namespace CaldeNia
             // an aerial combo's later strikes are charged here (no state change to catch them)
             if (this.Sim.AirAttackState is { } air && wasAir)
             {
-                var blow = CaldeNia.Sim.Player.LaterBlow(air, out var ground);
+                var blow = CaldeNia.Sim.Player.LaterBlow(air, out var landing);
                 if (blow >= 0)
                 {
-                    for (var i = blow; i < ground.Hits.Length; i++)
+                    for (var i = blow; i < landing.Hits.Length; i++)
                     {
                         // Later aerial blows are charged when their start frame falls between last
                         // tick's air frame and now.
-                        if (ground.Hits[i].From > this._wasAirF && ground.Hits[i].From <= air.F)
+                        if (landing.Hits[i].From > this._wasAirF && landing.Hits[i].From <= air.F)
                         {
                             var weapon = (this.Sim.Grip == CaldeNia.Sim.Grip.TwoHandLeft ? this.Left : this.Right) ?? this.Unarmed;
                             this.UseAttack($"jump attack blow {i + 1} ({weapon?.m_shared.m_name})",
-                                this.PresetAirCost(air.Heavy, weapon, this.AttackCost(air.Moveset, weapon, ground.Hits[i].Stamina)));
+                                this.PresetAirCost(air.Heavy, weapon, this.AttackCost(air.Moveset, weapon, landing.Hits[i].Stamina)));
                         }
                     }
                 }

@@ -72,9 +72,9 @@ namespace CaldeNia
             // advance is the horizontal distance covered since the last rendered frame.
             Vector3 tickTo = Vector3.Lerp(_tickFrom, _tickTo, Mathf.Clamp01(alpha));
             float advance = new Vector2(tickTo.x - _rootAt.x, tickTo.z - _rootAt.z).magnitude;
-            float up;
-            bool rightArmed, lockHeld, sheath;
-            int lefts;
+            float speed;
+            bool rightArmed, lockHeld, guarding;
+            int slot;
             Vector3 bodyWorld;
             // When airborne, or after a jump of more than 1 m (for example a teleport), the
             // smoothed body height snaps to the character height and any step easing is dropped.
@@ -105,9 +105,9 @@ namespace CaldeNia
             // Treats the tick-to-tick displacement as 1/60 s of travel, which gives a speed in
             // m/s. Lift reach runs from 0.5 at 0.5 m/s or slower down to 0.15 at 3 m/s or faster.
             // For example, 1.75 m/s gives 0.325.
-            up = new Vector2(_tickTo.x - _tickFrom.x, _tickTo.z - _tickFrom.z).magnitude
+            speed = new Vector2(_tickTo.x - _tickFrom.x, _tickTo.z - _tickFrom.z).magnitude
                  / Dt;
-            _retarget.LiftReach = Mathf.Lerp(0.5f, 0.15f, Mathf.InverseLerp(0.5f, 3f, up));
+            _retarget.LiftReach = Mathf.Lerp(0.5f, 0.15f, Mathf.InverseLerp(0.5f, 3f, speed));
             // Each foot probe casts from 1 m above the body height over 1.8 m, so only ground
             // between +1 and -0.8 m of the body is found. The hit height is returned relative to
             // the body height, and a miss returns null. When feet is false, a zero dt is passed.
@@ -140,7 +140,7 @@ namespace CaldeNia
             // right arm.
             _retarget.ArmDepth = 0f;
             if (Settings.ArmsOutOfTorso) _retarget.KeepArmOut(0, _local, root);
-            sheath = p.Guarding || (p.State == CaldeNia.Sim.StateKind.Act && p.Act.Id == CaldeNia.Sim.ActionId.GuardHit);
+            guarding = p.Guarding || (p.State == CaldeNia.Sim.StateKind.Act && p.Act.Id == CaldeNia.Sim.ActionId.GuardHit);
             _grip = rightArmed
                 ? _retarget.GripLeftHand(_chooser.Shown, _local, root, _gripHold,
                                          _chooser.GuardAlong, _chooser.GuardWeight) : 0f;
@@ -148,7 +148,7 @@ namespace CaldeNia
             {
                 // The left arm is only left uncorrected when it is guarding or sheathing and also
                 // gripping.
-                if (!sheath || _grip <= 0f)
+                if (!guarding || _grip <= 0f)
                 {
                     _armOut = _retarget.KeepArmOut(1, _local, root);
                     _gripRaw = _grip;
@@ -167,12 +167,12 @@ namespace CaldeNia
             // If there is no right attach, the left one takes slot _local.Length.
             for (int i = 0; i < _local.Length; i++)
                 _pose.Set(i, _local[i]);
-            lefts = _local.Length;
+            slot = _local.Length;
 
             if (_retarget.RightAttach != null)
-                _pose.Set(lefts++, _retarget.RightAttachRotation(_chooser.Shown, _bladeRight));
+                _pose.Set(slot++, _retarget.RightAttachRotation(_chooser.Shown, _bladeRight));
             if (_retarget.LeftAttach != null)
-                _pose.Set(lefts, _retarget.LeftAttachRotation(_chooser.Shown,
+                _pose.Set(slot, _retarget.LeftAttachRotation(_chooser.Shown,
                     _bladeLeft,
                     _leftShield ? ShieldFaceAxis : LeftBladeAxis));
 
@@ -218,7 +218,7 @@ namespace CaldeNia
         public string Status()
         {
             Sim.Player p = this.Sim;
-            string st, fist;
+            string state, detail;
             if (!Active)
             {
                 // When inactive, the raw spine and forearm rotations and the animator state are
@@ -230,10 +230,10 @@ namespace CaldeNia
                     (arm != null ? (Vector3?)arm.localRotation.eulerAngles : null),
                     _animator.enabled, _animator.GetCurrentAnimatorStateInfo(0).shortNameHash);
             }
-            st = p.State != CaldeNia.Sim.StateKind.Act ? p.State.ToString()
+            state = p.State != CaldeNia.Sim.StateKind.Act ? p.State.ToString()
                 : p.Act.Id.ToString() + string.Format(" f={0:0.0}", p.Act.F);
 
-            fist = "";
+            detail = "";
             if (_retarget?.RightAttach != null && _bladeRight != Vector3.zero
                 && _chooser != null)
             {
@@ -242,7 +242,7 @@ namespace CaldeNia
                 int wp = Clips.Bone("R_Weapon");
                 Vector3 placed = _retarget.RightAttach.TransformDirection(_bladeRight);
                 Vector3 shown = transform.rotation * (_chooser.Shown.Rot[wp] * Vector3.up);
-                fist = string.Format(" blade {0:0}deg off ER, pointing {1:F2}",
+                detail = string.Format(" blade {0:0}deg off ER, pointing {1:F2}",
                     Vector3.Angle(placed, shown), placed);
             }
             if (_retarget?.LeftAttach != null && _bladeLeft != Vector3.zero && _chooser != null)
@@ -254,7 +254,7 @@ namespace CaldeNia
                 // The left-hand direction is reported in character space, unlike the right, so it
                 // reads the same whichever way the character faces.
                 Vector3 inCharacter = transform.InverseTransformDirection(placed);
-                fist += string.Format(" left {0} {1:0}deg off ER, pointing {2:F2} (char)",
+                detail += string.Format(" left {0} {1:0}deg off ER, pointing {2:F2} (char)",
                     _leftShield ? "shield face" : "blade",
                     Vector3.Angle(placed, shown), inCharacter);
             }
@@ -262,7 +262,7 @@ namespace CaldeNia
             {
                 Transform hand = _retarget.Bones.Find(delegate(Transform b) { return b.name == "LeftHand"; });
                 if (hand != null)
-                    fist += string.Format(" grip off by {0:0.00} m", Vector3.Distance(hand.position,
+                    detail += string.Format(" grip off by {0:0.00} m", Vector3.Distance(hand.position,
                                 transform.TransformPoint(_retarget.GripTarget)))
                     + string.Format(" (attach computed {0:F2} vs real {1:F2},",
                         transform.InverseTransformPoint(transform.TransformPoint(_retarget.GripAttach)),
@@ -272,10 +272,10 @@ namespace CaldeNia
                         _retarget.GripErOff);
             }
             return string.Format("{0}{1} weapon {2}/{3} {4} ",
-                                 Active ? "active" : "inactive (" + Why + ")", fist,
+                                 Active ? "active" : "inactive (" + Why + ")", detail,
                                  CaldeNia.Sim.ErData.Weapons[p.Weapon].Name, CaldeNia.Sim.ErData.Weapons[p.Left].Name, p.Grip)
                    + string.Format("state {0} speed {1:0.00} stamina {2:0.0} clip {3} f={4:0.0} pose weight {5:0.00} guard {6} ",
-                        st, p.Speed, p.Stamina, _chooser?.Clip, _chooser?.Frame, _weight, _chooser?.GuardClip)
+                        state, p.Speed, p.Stamina, _chooser?.Clip, _chooser?.Frame, _weight, _chooser?.GuardClip)
                    + string.Format("crouch {0} sneaking {1} vh crouch {2} sneak {3} worst bone {4} grip {5:0.00} arms in (peak) {6:0.000} m fall top {7:0.00} y {8:0.00} steps '{9}' lock {10} last hit {11}",
                         p.Crouching, Sneaking, _vp.IsCrouching(), _vp.IsSneaking(), _pose?.WorstBone(),
                         _grip, ArmPeak, MaxAirAltitude(_vp), base.transform.position.y, _steps?.Last,

@@ -56,21 +56,21 @@ namespace CaldeNia
             if (!Ai)
             {
                 // Take the input once per rendered frame.
-                bool gok = TakeInputFast?.Invoke(_pc != null && _pc.gameObject == _vp.gameObject
+                bool takeInput = TakeInputFast?.Invoke(_pc != null && _pc.gameObject == _vp.gameObject
                     ? _pc : (_pc = _vp.GetComponent<PlayerController>()), false) ?? false;
-                if (gok && ZInput.IsGamepadActive() && PadWindowBusy()) gok = false;
+                if (takeInput && ZInput.IsGamepadActive() && PadWindowBusy()) takeInput = false;
                 bool modal = InventoryGui.IsVisible() || Minimap.IsOpen() || StoreGui.IsVisible() || Hud.IsPieceSelectionVisible();
                 modal |= _vp.InPlaceMode();
-                float held = GameCamera.instance != null
+                float camYaw = GameCamera.instance != null
                     ? GameCamera.instance.transform.eulerAngles.y : transform.eulerAngles.y;
-                bool padInv = !gok && ZInput.IsGamepadActive() && InventoryGui.IsVisible() && !Menu.IsVisible()
+                bool padInv = !takeInput && ZInput.IsGamepadActive() && InventoryGui.IsVisible() && !Menu.IsVisible()
                     && (Settings.LeftJoystickInventory.Value || Settings.DodgeInInventory.Value)
                     && !RhPad.Driving;
                  // Bindings gather whenever game input is open, the gamepad inventory can steer,
                  // or a forced input is pending.
-                 _bindings.Gather(gok || padInv || Bindings.ForcedStick.HasValue || Bindings.Forced.Count > 0, modal, held, padInv,
+                 _bindings.Gather(takeInput || padInv || Bindings.ForcedStick.HasValue || Bindings.Forced.Count > 0, modal, camYaw, padInv,
                     Hud.InRadial());
-                LockSwitching(gok && !modal && !Hud.InRadial());
+                LockSwitching(takeInput && !modal && !Hud.InRadial());
             }
             // The sub-step leftover in _acc moves the pose fraction past the last physics step.
             Pose(Sim, dt, (_acc + Time.time - Time.fixedTime) / Dt, _clock + (Time.time - Time.fixedTime), true);
@@ -150,10 +150,10 @@ namespace CaldeNia
             // Outside an act or an air attack, no extra pose is needed between physics steps.
             if (!Active || Sim == null || Sim.State != StateKind.Act && !Sim.AirAttackState.HasValue) return;
 
-            float airS = Time.fixedDeltaTime;
+            float step = Time.fixedDeltaTime;
             // Posed one physics step ahead of the leftover sub-step time.
-            Pose(Sim, Time.time - _posedAt, (_acc + airS) / Dt,
-                _clock + airS, false);
+            Pose(Sim, Time.time - _posedAt, (_acc + step) / Dt,
+                _clock + step, false);
             // Update's next dt is then measured from this pose, not from the previous Update.
             _posedAt = Time.time;
             _pose?.Write();
@@ -248,9 +248,9 @@ namespace CaldeNia
                 }
                 return;
             }
-            var lock_ = LockPoint();
-            if (!lock_.HasValue && Hud.InRadial()) _vp.SetMouseLook(Vector2.zero);
-            if (lock_ is { } p)
+            var lockPoint = LockPoint();
+            if (!lockPoint.HasValue && Hud.InRadial()) _vp.SetMouseLook(Vector2.zero);
+            if (lockPoint is { } p)
             {
                 // Ease the view toward the lock point, lowered a little with distance.
                 var d = p - _vp.GetEyePoint();
@@ -299,9 +299,9 @@ namespace CaldeNia
             float dy = gy - _groundY;
             float h = new Vector2(to.x - from.x, to.z - from.z).magnitude;
             // Off the ground, dead, or a step too big for the distance covered: no glue.
-            bool walking = Sim.Airborne() || Sim.State == StateKind.Air || Sim.State == StateKind.Dead
+            bool unglued = Sim.Airborne() || Sim.State == StateKind.Air || Sim.State == StateKind.Dead
                 || Mathf.Abs(dy) > 0.12f + 1.2f * h;
-            if (walking) { _groundRate = 0f; return _groundY = gy; }
+            if (unglued) { _groundRate = 0f; return _groundY = gy; }
             // The ground's vertical rate is smoothed toward this tick's rise. The candidate height
             // is then pulled toward the true ground by 1 − e^(−8·Dt) each tick.
             _groundRate += (dy / Dt - _groundRate) * (1f - Mathf.Exp(-RateRate * Dt));
@@ -538,31 +538,31 @@ namespace CaldeNia
                 inp.Jump = inp.Dodge = default;
             PovLeapInput(ref inp);
             AirAndSkills(inp);
-            var lk = LockTarget != null ? LockTarget : (Ai ? null : AutoTarget(inp));
+            var target = LockTarget != null ? LockTarget : (Ai ? null : AutoTarget(inp));
 
             // Face the target when there is one, else the throw's facing, else the guard's.
-            Vec3? lpoint = lk != null
-                ? Space.ToSim(lk.transform.position) : (Ai ? null : ThrowFacing() ?? GuardFacing(inp));
-            Sim.AimPitch = FreeAim(lk);
+            Vec3? facePoint = target != null
+                ? Space.ToSim(target.transform.position) : (Ai ? null : ThrowFacing() ?? GuardFacing(inp));
+            Sim.AimPitch = FreeAim(target);
             // These are taken before Step, so the swing and charge checks can tell whether the
             // same act carried on.
-            bool postWasAct = Sim.State == StateKind.Act, postWasAir = Sim.AirAttackState.HasValue;
+            bool wasAct = Sim.State == StateKind.Act, wasAir = Sim.AirAttackState.HasValue;
             var actBefore = Sim.Act.Id;
             float actF0 = Sim.Act.F;
             _wasAirF = Sim.AirAttackState is { } af0 ? af0.F : -1;
 
             _level.NoSlide = Sim.Sprinting;
             var prePos = Sim.Pos;
-            Sim.Step(inp, _level, lpoint, InCombat());
-            if (!postWasAir && Sim.AirAttackState is { } a0 && a0.Resumed)
+            Sim.Step(inp, _level, facePoint, InCombat());
+            if (!wasAir && Sim.AirAttackState is { } a0 && a0.Resumed)
                 Log.Add($"jump attack: off an edge at frame {a0.F:0}, back in the air");
             Ice(prePos);
 
             if (!Ai) Combat.AimAt = LockTarget != null ? LockTarget.GetCenterPoint() : (Vector3?)null;
             // actF0 is passed only when the same act continued and its frame did not go back;
             // otherwise −1.
-            PovSwingStart(postWasAct && actBefore.Equals(Sim.Act.Id) && Sim.Act.F >= actF0 ? actF0 : -1,
-                postWasAir);
+            PovSwingStart(wasAct && actBefore.Equals(Sim.Act.Id) && Sim.Act.F >= actF0 ? actF0 : -1,
+                wasAir);
             _combat.AfterTick(_vp, Sim, _rightBlade, _leftBlade, Log);
             SceptreBlowsDone();
             FlushSwingLog();
@@ -588,7 +588,7 @@ namespace CaldeNia
             // Sprint drain.
             if (Sim.Sprinting && Sim.State == StateKind.Ground)
                 RunStamina(Dt);
-            ChargeAttacks(postWasAct && actBefore.Equals(Sim.Act.Id) && Sim.Act.F >= actF0 ? actF0 : -1, postWasAir);
+            ChargeAttacks(wasAct && actBefore.Equals(Sim.Act.Id) && Sim.Act.F >= actF0 ? actF0 : -1, wasAir);
             PauseRegen();
 
             Sneak(Dt);
@@ -601,10 +601,10 @@ namespace CaldeNia
         {
             // This is the stamina that will be left once this cost at the game's stamina rate is
             // taken, read before Use runs.
-            float before = _vp.GetStamina() - stamina * Game.m_staminaRate;
+            float after = _vp.GetStamina() - stamina * Game.m_staminaRate;
             Use(what, stamina);
             RegenTimer(_vp) = 0f;
-            if (Settings.NegativeStamina.Value && before <= 0f)
+            if (Settings.NegativeStamina.Value && after <= 0f)
             { _exhausted = true; Log.Add("stamina: out"); }
         }
 
@@ -627,8 +627,8 @@ namespace CaldeNia
 
         private void PauseRegen()
         {
-            bool dotSpent = Sim.Buffer is Req.Light or Req.Heavy or Req.Left;
-            if (!Sim.Regenerating || dotSpent)
+            bool attackBuffered = Sim.Buffer is Req.Light or Req.Heavy or Req.Left;
+            if (!Sim.Regenerating || attackBuffered)
                 RegenTimer(_vp) = Mathf.Max(RegenTimer(_vp), 0.05f);
         }
     }

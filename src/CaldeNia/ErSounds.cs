@@ -133,10 +133,10 @@ internal sealed class ErSounds : MonoBehaviour
         // Tree indices come from the file, so they are checked against the table.
         if (tree < 0 || tree >= _trees.Length) return false;
         // The suffix is the clip name's last three characters.
-        string file = clip.Substring(clip.Length - 3);
+        string suffix = clip.Substring(clip.Length - 3);
         foreach (int sound in _trees[tree].All())
             if (!Families.TryGetValue(sound, out HashSet<string> animations) || animations.Count != 1
-                || !animations.Contains(file))
+                || !animations.Contains(suffix))
                 return false;
         return true;
     }

@@ -112,9 +112,9 @@ namespace CaldeNia
             if (WantsLeft(item)) { __result = EquipLeft(p, item, triggerEquipEffects); return false; }
 
             var oldLeft = LeftItem(p);
-            var right0 = RightItem(p);
+            var oldRight = RightItem(p);
             // A torch goes to the left hand while the right holds an unlocked hand weapon.
-            if (Type(item) == ItemDrop.ItemData.ItemType.Torch && IsHandWeapon(right0) && !HeavyLocked(right0))
+            if (Type(item) == ItemDrop.ItemData.ItemType.Torch && IsHandWeapon(oldRight) && !HeavyLocked(oldRight))
             {
                 __result = EquipLeft(p, item, triggerEquipEffects);
                 return false;
@@ -123,8 +123,8 @@ namespace CaldeNia
             // weapon across a shield equip.
             if (IsHandWeapon(item) && oldLeft != null && oldLeft != item && IsOffHand(oldLeft) && !HeavyLocked(item))
                 __state.Left = oldLeft;
-            if (Type(item) == ItemDrop.ItemData.ItemType.Shield && IsHandWeapon(right0) && !HeavyLocked(right0))
-                __state.Right = right0;
+            if (Type(item) == ItemDrop.ItemData.ItemType.Shield && IsHandWeapon(oldRight) && !HeavyLocked(oldRight))
+                __state.Right = oldRight;
             // The kept slot is cleared, so vanilla leaves that item alone.
             if (__state.Left != null) LeftItem(p) = null;
             if (__state.Right != null) RightItem(p) = null;
