@@ -74,7 +74,7 @@ namespace IxleVik
 
         public static void Bind(ConfigFile c)
         {
-            Setting = c.Bind("Difficulty", "Difficulty", Tier.Nightmare, Aei(
+            Setting = c.Bind("Difficulty", "Difficulty", Tier.Nightmare, AdminOnly(
                 "Server: Runeheim's difficulty, replacing the world's Combat and Death penalty modifiers. "
                 + "Story: enemies have 75% health and deal 50%, you deal 150%, half the star chance; health and eitr regen and the vanilla meads on; unlimited built graces. "
                 + "Easy: everything 100%; eitr regen and the vanilla meads on, no health regen; 3 built graces. "
@@ -83,14 +83,14 @@ namespace IxleVik
                 + "Nightmare: enemies have 200% health and deal 175%, you deal 70%, enemies 20% faster and bigger, 2x star chance; no regen or meads; no built graces. "
                 + "Custom: every Custom setting below. "
                 + "Off: the world's own modifiers apply again (regen, meads and graces follow the Custom settings)."));
-            CustomEnemyHealth = c.Bind("Difficulty", "Custom: enemy health %", 100f, Aei("Custom difficulty: how much health enemies have.", new AcceptableValueRange<float>(25f, 400f)));
-            CustomEnemyDamage = c.Bind("Difficulty", "Custom: enemy damage %", 100f, Aei("Custom difficulty: how hard enemies hit.", new AcceptableValueRange<float>(25f, 300f)));
-            CustomPlayerDamage = c.Bind("Difficulty", "Custom: your damage %", 100f, Aei("Custom difficulty: how hard players hit.", new AcceptableValueRange<float>(25f, 300f)));
-            CustomSpeedSize = c.Bind("Difficulty", "Custom: enemy speed and size %", 100f, Aei("Custom difficulty: enemies' movement speed and size.", new AcceptableValueRange<float>(80f, 130f)));
-            CustomStars = c.Bind("Difficulty", "Custom: star chance %", 100f, Aei("Custom difficulty: chance for enemies to spawn with stars.", new AcceptableValueRange<float>(0f, 300f)));
-            CustomHealthRegen = c.Bind("Difficulty", "Custom: health regen", false, Aei("Custom difficulty: health regenerates (food, meads, items). Off: only the flask heals."));
-            CustomEitrRegen = c.Bind("Difficulty", "Custom: eitr regen", false, Aei("Custom difficulty: eitr regenerates. Off: only the eitr flask refills it."));
-            CustomMeads = c.Bind("Difficulty", "Custom: vanilla meads", false, Aei("Custom difficulty: the vanilla health and eitr meads can be made and drunk (applies on the next world load)."));
+            CustomEnemyHealth = c.Bind("Difficulty", "Custom: enemy health %", 100f, AdminOnly("Custom difficulty: how much health enemies have.", new AcceptableValueRange<float>(25f, 400f)));
+            CustomEnemyDamage = c.Bind("Difficulty", "Custom: enemy damage %", 100f, AdminOnly("Custom difficulty: how hard enemies hit.", new AcceptableValueRange<float>(25f, 300f)));
+            CustomPlayerDamage = c.Bind("Difficulty", "Custom: your damage %", 100f, AdminOnly("Custom difficulty: how hard players hit.", new AcceptableValueRange<float>(25f, 300f)));
+            CustomSpeedSize = c.Bind("Difficulty", "Custom: enemy speed and size %", 100f, AdminOnly("Custom difficulty: enemies' movement speed and size.", new AcceptableValueRange<float>(80f, 130f)));
+            CustomStars = c.Bind("Difficulty", "Custom: star chance %", 100f, AdminOnly("Custom difficulty: chance for enemies to spawn with stars.", new AcceptableValueRange<float>(0f, 300f)));
+            CustomHealthRegen = c.Bind("Difficulty", "Custom: health regen", false, AdminOnly("Custom difficulty: health regenerates (food, meads, items). Off: only the flask heals."));
+            CustomEitrRegen = c.Bind("Difficulty", "Custom: eitr regen", false, AdminOnly("Custom difficulty: eitr regenerates. Off: only the eitr flask refills it."));
+            CustomMeads = c.Bind("Difficulty", "Custom: vanilla meads", false, AdminOnly("Custom difficulty: the vanilla health and eitr meads can be made and drunk (applies on the next world load)."));
             CustomGraces = c.Bind("Difficulty", "Custom: built graces per world", -1, new ConfigDescription(
                 "Old setting: building Sites of Grace is no longer limited.",
                 new AcceptableValueRange<int>(-1, 20),
@@ -212,7 +212,7 @@ namespace IxleVik
             }
         }
 
-        internal static ConfigDescription Aei(string text, AcceptableValueBase range = null)
+        internal static ConfigDescription AdminOnly(string text, AcceptableValueBase range = null)
         {
             // Every entry built here is marked admin only.
             return new ConfigDescription(text, range, new ConfigurationManagerAttributes { IsAdminOnly = true });

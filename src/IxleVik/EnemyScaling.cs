@@ -17,38 +17,38 @@ namespace IxleVik
         public static ConfigEntry<int> MaxPlayers;
 
         /// <summary>
-        /// Every entry except the hidden revision goes through afo, so all of them are admin-only.
+        /// Every entry except the hidden revision goes through AdminOnly, so all of them are admin-only.
         /// </summary>
         public static void Bind(ConfigFile c)
         {
             Players = c.Bind("Difficulty scaling", "Scale with players nearby", true,
-                afo("Each extra player within 100 m of a fight makes enemies tougher (replaces the game's own player-count scaling; off = the game's own)."));
+                AdminOnly("Each extra player within 100 m of a fight makes enemies tougher (replaces the game's own player-count scaling; off = the game's own)."));
             PlayerHealth = c.Bind("Difficulty scaling", "Health per extra player %", 30f,
-                afo("Extra enemy health for each player after the first (the game's own: 30).",
+                AdminOnly("Extra enemy health for each player after the first (the game's own: 30).",
                     new AcceptableValueRange<float>(0f, 200f)));
             PlayerDamage = c.Bind("Difficulty scaling", "Damage per extra player %", 10f,
-                afo("Extra enemy damage for each player after the first (the game's own: 4).",
+                AdminOnly("Extra enemy damage for each player after the first (the game's own: 4).",
                     new AcceptableValueRange<float>(0f, 100f)));
             MaxPlayers = c.Bind("Difficulty scaling", "Players counted at most", 5,
-                afo("Players beyond this many don't add more.",
+                AdminOnly("Players beyond this many don't add more.",
                     new AcceptableValueRange<int>(2, 10)));
 
             Level = c.Bind("Difficulty scaling", "Scale with player level", false,
-                afo("Enemies get tougher as the Runeheim level of the strongest player nearby rises."));
+                AdminOnly("Enemies get tougher as the Runeheim level of the strongest player nearby rises."));
             LevelHealth = c.Bind("Difficulty scaling", "Health per level %", 1f,
-                afo("Extra enemy health per level above 1.",
+                AdminOnly("Extra enemy health per level above 1.",
                     new AcceptableValueRange<float>(0f, 10f)));
             LevelDamage = c.Bind("Difficulty scaling", "Damage per level %", 0.5f,
-                afo("Extra enemy damage per level above 1.",
+                AdminOnly("Extra enemy damage per level above 1.",
                     new AcceptableValueRange<float>(0f, 10f)));
             LevelCap = c.Bind("Difficulty scaling", "Level bonus cap %", 150f,
-                afo("The most health or damage the level can add.",
+                AdminOnly("The most health or damage the level can add.",
                     new AcceptableValueRange<float>(0f, 500f)));
 
             Bosses = c.Bind("Difficulty scaling", "Scale with bosses defeated", false,
-                afo("Every boss defeated in the world makes all enemies tougher."));
+                AdminOnly("Every boss defeated in the world makes all enemies tougher."));
             BossHealth = c.Bind("Difficulty scaling", "Health per boss %", 15f,
-                afo("Extra enemy health per boss defeated.",
+                AdminOnly("Extra enemy health per boss defeated.",
                     new AcceptableValueRange<float>(0f, 100f)));
             // Hidden revision marker. Below 1, level and boss scaling are switched off once,
             // whatever the file held, and the marker is raised so later loads keep the player's
@@ -63,7 +63,7 @@ namespace IxleVik
                 rev.Value = 1;
             }
             BossDamage = c.Bind("Difficulty scaling", "Damage per boss %", 8f,
-                afo("Extra enemy damage per boss defeated.",
+                AdminOnly("Extra enemy damage per boss defeated.",
                     new AcceptableValueRange<float>(0f, 100f)));
         }
 
@@ -126,7 +126,7 @@ namespace IxleVik
         /// <summary>
         /// Marks an entry admin-only in the configuration manager, optionally with a value range.
         /// </summary>
-        internal static ConfigDescription afo(string text, AcceptableValueBase range = null)
+        internal static ConfigDescription AdminOnly(string text, AcceptableValueBase range = null)
             => new ConfigDescription(text, range,
                 new ConfigurationManagerAttributes { IsAdminOnly = true });
 

@@ -290,18 +290,18 @@ namespace IxleVik
                     incremental ? Path.Combine(Dir, "sounds") : null);
                 double lap = 0;
                 // Logs the seconds since the previous step, not since the start.
-                void Step(string what) { double t = sw.Elapsed.TotalSeconds; afr($"{what}: {t - lap:0.0} s"); lap = t; }
-                afr(incremental ? "same Elden Ring files as the last build: keeping what it made, building only what's new" : "full build");
+                void Step(string what) { double t = sw.Elapsed.TotalSeconds; BuildLog($"{what}: {t - lap:0.0} s"); lap = t; }
+                BuildLog(incremental ? "same Elden Ring files as the last build: keeping what it made, building only what's new" : "full build");
                 ErPort.ErArchives.IndexCache.Dir = Path.Combine(Dir, "index");
                 progress = 0.02f; Show("Building Elden Ring combat data: reading your game files...", false);
                 ErPort.ErContainers.LoadOodle(game);
-                var files = ErPort.ErUnpacker.Unpack(game, afr);
+                var files = ErPort.ErUnpacker.Unpack(game, BuildLog);
                 Step("reading the game files");
                 progress = 0.4f; Show("Building Elden Ring combat data: attacks and timings...", false);
                 var source = new ErPort.ErExtract.Source(files);
-                var gathered = ErPort.ErExtract.Gather(source, afr);
+                var gathered = ErPort.ErExtract.Gather(source, BuildLog);
                 string data = ErPort.ErExtract.Generate(source, gathered);
-                var output = new Dictionary<string, byte[]> { ["eldenheim_data.bin"] = ErPort.ErExport.Export(data, afr) };
+                var output = new Dictionary<string, byte[]> { ["eldenheim_data.bin"] = ErPort.ErExport.Export(data, BuildLog) };
                 // Releases the generated text before the animation stage, which needs a lot of
                 // memory; old is released the same way after it.
                 data = null;
@@ -309,7 +309,7 @@ namespace IxleVik
                 progress = 0.55f; Show("Building Elden Ring combat data: animations...", false);
                 using (var animStream = new MemoryStream())
                 {
-                    ErPort.ErBake.WriteLean(source, ErPort.ErBake.ClipNames(source, gathered), animStream, afr, old);
+                    ErPort.ErBake.WriteLean(source, ErPort.ErBake.ClipNames(source, gathered), animStream, BuildLog, old);
                     output["eldenheim_anims_all.bin"] = animStream.ToArray();
                 }
                 old = null;
@@ -319,7 +319,7 @@ namespace IxleVik
                 if (ErPort.ErSoundBake.HaveBanks(files))
                 {
                     progress = 0.82f; Show("Building Elden Ring combat data: sounds...", false);
-                    var (combat, voices) = ErPort.ErSoundBake.Bake(source, files, gathered, afr, soundReuse);
+                    var (combat, voices) = ErPort.ErSoundBake.Bake(source, files, gathered, BuildLog, soundReuse);
                     output["player_sounds.bin"] = combat;
                     foreach (var kv in voices) output[kv.Key] = kv.Value;
                     output["sound_check.txt"] = System.Text.Encoding.UTF8.GetBytes(soundReuse.Save());
@@ -359,7 +359,7 @@ namespace IxleVik
                 File.WriteAllText(stampFile, stamp);
                 built = true; outdated = false;
                 progress = 1f; gapsAt = -99f;
-                afr($"done in {sw.Elapsed.TotalSeconds:0.0} s -> {Dir}");
+                BuildLog($"done in {sw.Elapsed.TotalSeconds:0.0} s -> {Dir}");
                 done = true;
             }
             catch (Exception e)
@@ -387,7 +387,7 @@ namespace IxleVik
         /// </summary>
         private static void Show(string s, bool timed) { status = s; hideAt = timed ? -1f : float.MaxValue; }
 
-        internal static void afr(string s) { Plugin.Log.LogInfo("[ER build] " + s); }
+        internal static void BuildLog(string s) { Plugin.Log.LogInfo("[ER build] " + s); }
 
         private void OnGUI()
         {

@@ -180,10 +180,10 @@ namespace IxleVik
             // Smoke means smoke with alpha, Soft means flash with alpha, Glow means flash without
             // alpha, and the remaining kind means smoke without alpha; names match
             // case-insensitively.
-            m = kind == M.Smoke ? all.FirstOrDefault(x => aha(x, "Smoke") && aha(x, "Alpha"))
-                : kind == M.Soft ? all.FirstOrDefault(x => aha(x, "Flash") && aha(x, "Alpha"))
-                : kind == M.Glow ? all.FirstOrDefault(x => aha(x, "Flash") && !aha(x, "Alpha"))
-                : all.FirstOrDefault(x => aha(x, "Smoke") && !aha(x, "Alpha"));
+            m = kind == M.Smoke ? all.FirstOrDefault(x => NameHas(x, "Smoke") && NameHas(x, "Alpha"))
+                : kind == M.Soft ? all.FirstOrDefault(x => NameHas(x, "Flash") && NameHas(x, "Alpha"))
+                : kind == M.Glow ? all.FirstOrDefault(x => NameHas(x, "Flash") && !NameHas(x, "Alpha"))
+                : all.FirstOrDefault(x => NameHas(x, "Smoke") && !NameHas(x, "Alpha"));
             // Any bundle material stands in when none matches. A null is also cached when the
             // bundle has none, so the lookup is not repeated.
             m = m ?? all.FirstOrDefault();
@@ -422,7 +422,7 @@ namespace IxleVik
         /// <summary>
         /// Case-insensitive substring match on the material name; x must not be null.
         /// </summary>
-        internal static bool aha(Material x, string w) => x.name.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0;
+        internal static bool NameHas(Material x, string w) => x.name.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0;
 
         /// a vanilla item's own particle systems as a coat - the first of the names found
         private static void EmitVanilla(Transform parent, Vector3 box, Part part)

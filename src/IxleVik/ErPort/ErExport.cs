@@ -104,18 +104,18 @@ namespace IxleVik.ErPort
                     // Every action key is four bytes: a category code followed by up to three
                     // sub-indices. Category 12 is weapon attacks and 19 is Ash of War parts; both
                     // are added in Export.
-                    keys.Add((bjl("Roll", (double)load, (double)dir), new[] { 0, load, dir, 0 }));
-                    keys.Add((bjl("CrouchRoll", (double)load, (double)dir), new[] { 1, load, dir, 0 }));
+                    keys.Add((TupleKey("Roll", (double)load, (double)dir), new[] { 0, load, dir, 0 }));
+                    keys.Add((TupleKey("CrouchRoll", (double)load, (double)dir), new[] { 1, load, dir, 0 }));
                 }
             keys.Add((Key("Backstep"), new[] { 2, 0, 0, 0 }));
             keys.Add((Key("SprintStop"), new[] { 3, 0, 0, 0 }));
             for (int j = 0; j < 10; j++)
-                keys.Add((bjl("Jump", (double)j), new[] { 4, j, 0, 0 }));
+                keys.Add((TupleKey("Jump", (double)j), new[] { 4, j, 0, 0 }));
             keys.Add((Key("LandLight"), new[] { 5, 0, 0, 0 }));
             keys.Add((Key("LandRun"), new[] { 6, 0, 0, 0 }));
             keys.Add((Key("LandSprint"), new[] { 7, 0, 0, 0 }));
-            for (int spd = 0; spd < 4; spd++) keys.Add((bjl("LandStrafeWalk", (double)spd), new[] { 8, spd, 0, 0 }));
-            for (int spd = 0; spd < 4; spd++) keys.Add((bjl("LandStrafe", (double)spd), new[] { 9, spd, 0, 0 }));
+            for (int spd = 0; spd < 4; spd++) keys.Add((TupleKey("LandStrafeWalk", (double)spd), new[] { 8, spd, 0, 0 }));
+            for (int spd = 0; spd < 4; spd++) keys.Add((TupleKey("LandStrafe", (double)spd), new[] { 9, spd, 0, 0 }));
             keys.Add((Key("LandHeavy"), new[] { 10, 0, 0, 0 }));
             keys.Add((Key("LandFall"), new[] { 11, 0, 0, 0 }));
             keys.Add((Key("GuardHit"), new[] { 13, 0, 0, 0 }));
@@ -123,7 +123,7 @@ namespace IxleVik.ErPort
             keys.Add((Key("GuardBlow"), new[] { 16, 0, 0, 0 }));
             for (int level = 0; level < 4; level++)
                 for (int dir = 0; dir < 4; dir++)
-                    keys.Add((bjl("Hurt", (double)level, (double)dir), new[] { 15, level, dir, 0 }));
+                    keys.Add((TupleKey("Hurt", (double)level, (double)dir), new[] { 15, level, dir, 0 }));
             keys.Add((Key("UseItem"), new[] { 17, 0, 0, 0 }));
             keys.Add((Key("UseGrease"), new[] { 18, 0, 0, 0 }));
             return keys;
@@ -229,7 +229,7 @@ namespace IxleVik.ErPort
         /// Builds the key for a call-style arm key such as Roll(Load::Light, Dir::Back). The parser
         /// stores that as a tuple with the name first, followed by the variant indices (0, 1).
         /// </summary>
-        internal static string bjl(params object[] v) { return Key(new Tup(v)); }
+        internal static string TupleKey(params object[] v) { return Key(new Tup(v)); }
 
         private class Tup : List<object>
         {
