@@ -172,10 +172,10 @@ namespace IxleVik
                 sb.AppendLine(add > 0 ? $"{Stats.Names[s],-13} {Mathf.Min(99, have + 10 + add)}   <color=#f0b45a>+{add}</color>" : $"<color=#8a8478>{Stats.Names[s],-13} {Mathf.Min(99, have + 10 + add)}</color>");
             }
             stats.text = sb.ToString();
-            for (int i2 = 0; i2 < rows.Length; i2++)
+            for (int row = 0; row < rows.Length; row++)
             {
-                var t = rows[i2].GetComponentInChildren<Text>();
-                if (t != null) t.color = i2 == i ? Jotunn.Managers.GUIManager.Instance.ValheimOrange : Color.white;
+                var t = rows[row].GetComponentInChildren<Text>();
+                if (t != null) t.color = row == i ? Jotunn.Managers.GUIManager.Instance.ValheimOrange : Color.white;
             }
         }
 

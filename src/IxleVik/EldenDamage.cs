@@ -200,10 +200,10 @@ namespace IxleVik
 
                 // The curve is read once from the total, not per type. For example, raw 60 against
                 // defense 30 is ratio 2, giving 0.667.
-                float bleed = Curve(raw, Defense());
+                float curve = Curve(raw, Defense());
                 // For example, curve 0.667 and negation 0.333 give physMul 0.444.
-                float physMul = bleed * (1f - PhysicalNegation(ac));
-                float elemMul = bleed * (1f - ElementalNegation(ac));
+                float physMul = curve * (1f - PhysicalNegation(ac));
+                float elemMul = curve * (1f - ElementalNegation(ac));
                 d.m_blunt *= physMul;
                 d.m_slash *= physMul;
                 d.m_pierce *= physMul;
@@ -211,7 +211,7 @@ namespace IxleVik
                 d.m_frost *= elemMul;
                 d.m_lightning *= elemMul;
                 d.m_spirit *= elemMul;
-                d.m_poison *= bleed; // poison: curve only, no armor negation
+                d.m_poison *= curve; // poison: curve only, no armor negation
                 // DamageTypes is a struct, so the edits above were made on a copy and must be
                 // written back.
                 __instance.m_damage = d;

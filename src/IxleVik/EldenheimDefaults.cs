@@ -33,20 +33,20 @@ internal static class EldenheimDefaults
                 new ConfigDescription("Internal: Eldenheim settings IxleVik has already set once (never set again).",
                     null, new ConfigurationManagerAttributes { Browsable = false }));
 
-            foreach ((string p1, string p2, object val) in Defaults)
+            foreach ((string section, string key, object value) in Defaults)
             {
-                string id = p1 + "/" + p2;
+                string id = section + "/" + key;
                 // Pipes on both ends make the match whole: "a|b" finds "b" but not part of a
                 // longer id.
                 if (("|" + done.Value + "|").Contains("|" + id + "|")) continue;   // already set once: yours now
-                var cd = new ConfigDefinition(p1, p2);
+                var cd = new ConfigDefinition(section, key);
                 if (hers.ContainsKey(cd))
                 {
                     ConfigEntryBase entry = hers[cd];
                     if (Equals(entry.BoxedValue, entry.DefaultValue))   // unchanged by you: take ours
                     {
-                        entry.BoxedValue = val;
-                        Plugin.Log.LogInfo($"Eldenheim: {p2} set to {val} (Runeheim default).");
+                        entry.BoxedValue = value;
+                        Plugin.Log.LogInfo($"Eldenheim: {key} set to {value} (Runeheim default).");
                     }
                     // Recorded even when you had changed it, so it is never checked again. A
                     // setting missing from her file is not recorded and is tried again next run.

@@ -49,20 +49,20 @@ internal class EldenheimLoad : MonoBehaviour
     {
         try
         {
-            var local = Player.m_localPlayer;
+            var player = Player.m_localPlayer;
             // Does nothing while Eldenheim is inactive or Runeheim combat is off. The last logged
             // class is kept until then.
-            if (local == null || !EldenheimCompat.Active || !Plugin.RuneheimCombat) return;
-            var p = EldenheimLoad.local.GetValue(null);
-            var sim = p != null ? EldenheimLoad.sim.GetValue(p) : null;
-            if (sim == null) return;
-            var roll = EquipLoad.Class(local);
+            if (player == null || !EldenheimCompat.Active || !Plugin.RuneheimCombat) return;
+            var p = local.GetValue(null);
+            var simObj = p != null ? sim.GetValue(p) : null;
+            if (simObj == null) return;
+            var roll = EquipLoad.Class(player);
             // Writes the enum's underlying number. Light is 0, Medium is 1, and every other class
             // is 2.
             int want = roll == LoadClass.Light ? 0 : roll == LoadClass.Medium ? 1 : 2;
             // Runs every frame, but writes only when the value differs.
-            if (Convert.ToInt32(load.GetValue(sim)) != want)
-                load.SetValue(sim, Enum.ToObject(loadEnum, want));
+            if (Convert.ToInt32(load.GetValue(simObj)) != want)
+                load.SetValue(simObj, Enum.ToObject(loadEnum, want));
             // Logs once per change of class, not once per frame.
             if (want != last)
             {

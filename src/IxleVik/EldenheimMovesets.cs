@@ -173,14 +173,14 @@ internal static class EldenheimMovesets
                 {
                     // This is the type's moveset list, not a single default. First throws if the
                     // type key is missing from Types.
-                    var def = Types.First(t => t.Item1 == w.Item1).Item3;
-                    var c = cfg.Bind(Section, w.Item2, w.Item4,
-                        new ConfigDescription($"{w.Item3}: Eldenheim moveset. Default = Eldenheim's choice for its type.",
-                            new AcceptableValueList<string>(new[] { Default }.Concat(def).ToArray())));
+                    var options = Types.First(t => t.key == w.type).types;
+                    var c = cfg.Bind(Section, w.key, w.def,
+                        new ConfigDescription($"{w.label}: Eldenheim moveset. Default = Eldenheim's choice for its type.",
+                            new AcceptableValueList<string>(new[] { Default }.Concat(options).ToArray())));
                     c.SettingChanged += (s, a) => Remap();
                     // Keyed by prefab name. ClassOfPostfix, OwnAnimations and Page all look
                     // weapons up here.
-                    byPrefab[w.Item2] = c;
+                    byPrefab[w.key] = c;
                 }
 
             // Patched only after every entry is bound, so the postfix never sees a half-filled

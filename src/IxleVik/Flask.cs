@@ -258,8 +258,8 @@ public static class Flask
         }
 
         // Reading Left or EitrLeft may refill a flask that was never filled.
-        var empty = eitr ? EitrLeft : Left;
-        if (empty <= 0)
+        var left = eitr ? EitrLeft : Left;
+        if (left <= 0)
         {
             // A cap of zero means no charges were given to eitr, which reads differently from an
             // eitr flask that is spent.

@@ -51,7 +51,7 @@ public class GraceGuide : MonoBehaviour
                 return;
             }
 
-            var player = p.transform.position;
+            var playerPos = p.transform.position;
             var discovered = SoulsData.DiscoveredGraces();
 
             // Sites of grace not yet discovered, within range.
@@ -82,7 +82,7 @@ public class GraceGuide : MonoBehaviour
                     continue;
                 }
 
-                var flat = new Vector2(s.Pos.x - player.x, s.Pos.z - player.z).magnitude;
+                var flat = new Vector2(s.Pos.x - playerPos.x, s.Pos.z - playerPos.z).magnitude;
                 // Within 3 m the player is already at the site, so no stream is made.
                 if (flat < Plugin.GraceGuideRange.Value && flat > 3f)
                 {
@@ -102,7 +102,7 @@ public class GraceGuide : MonoBehaviour
             {
                 wanted.Add(c.key);
 
-                var toSite = new Vector3(c.pos.x - player.x, 0f, c.pos.z - player.z);
+                var toSite = new Vector3(c.pos.x - playerPos.x, 0f, c.pos.z - playerPos.z);
                 Vector3 at;
                 if (c.d <= NearDistance)
                 {
@@ -110,7 +110,7 @@ public class GraceGuide : MonoBehaviour
                 }
                 else
                 {
-                    at = player + (toSite.normalized * FarStreamDistance);
+                    at = playerPos + (toSite.normalized * FarStreamDistance);
                 }
 
                 // Hover just above the ground.
@@ -133,7 +133,7 @@ public class GraceGuide : MonoBehaviour
                     ps.transform.position = at;
                 }
 
-                Aim(ps, player);
+                Aim(ps, playerPos);
             }
 
             // Drop newly discovered or out-of-range streams.
@@ -174,9 +174,9 @@ public class GraceGuide : MonoBehaviour
         streams.Clear();
     }
 
-    private static void Aim(ParticleSystem ps, Vector3 player)
+    private static void Aim(ParticleSystem ps, Vector3 playerPos)
     {
-        var toPlayer = player - ps.transform.position;
+        var toPlayer = playerPos - ps.transform.position;
         toPlayer.y = 0f;
         // Directly over the player the direction is zero, so the motes only rise.
         var dir = toPlayer.sqrMagnitude > 0.01f ? toPlayer.normalized : Vector3.zero;

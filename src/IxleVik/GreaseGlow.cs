@@ -217,15 +217,15 @@ namespace IxleVik
         {
             // Vanilla parts skip the asset bundle entirely.
             if (part.Vanilla != null) { EmitVanilla(parent, box, part); return; }
-            var bp = Source(part);
-            if (bp == null) return;
+            var source = Source(part);
+            if (source == null) return;
             // built inactive and switched on once tuned
             var layer = new GameObject("Layer");
             // An inactive parent keeps the copied system from playing, so its duration can still
             // be set and it never shows the bundle's own settings for a frame.
             layer.SetActive(false);
             layer.transform.SetParent(parent, false);
-            var child = GameObject.Instantiate(bp.gameObject, layer.transform, false);
+            var child = GameObject.Instantiate(source.gameObject, layer.transform, false);
             child.transform.localPosition = Vector3.zero;
             child.transform.localRotation = Quaternion.identity;
             child.transform.localScale = Vector3.one;
@@ -443,13 +443,13 @@ namespace IxleVik
                 Plugin.Log.LogInfo("Greases: coat from " + used + ": " + string.Join(", ",
                     all.Select(x => x.name + " (" + ((x.GetComponent<ParticleSystemRenderer>())?.sharedMaterial?.name ?? "-") + ")")));
             // Every particle system in the item, inactive ones included, becomes its own layer.
-            foreach (var src0 in all)
+            foreach (var emitter in all)
             {
             // built inactive and switched on once tuned
             var layer = new GameObject("Layer");
             layer.SetActive(false);
             layer.transform.SetParent(parent, false);
-            var go = GameObject.Instantiate(src0.gameObject, layer.transform, false);
+            var go = GameObject.Instantiate(emitter.gameObject, layer.transform, false);
             go.transform.localPosition = Vector3.zero;
             go.transform.localRotation = Quaternion.identity;
             go.transform.localScale = Vector3.one;
@@ -567,9 +567,9 @@ namespace IxleVik
             if (d == null) { Clear(); Destroy(this); return; }
             // The right hand wins over the left.
             var inst = vis != null ? (Right(vis) ?? Left(vis)) : null;
-            var helm = Greases.HeldAfflicted(p);
+            var heldAfflicted = Greases.HeldAfflicted(p);
             // While the held item is afflicted, the coat is taken off.
-            if (helm) inst = null;
+            if (heldAfflicted) inst = null;
             // Rebuild when the held instance changes, the Def reference changes, the glow object
             // is gone, or the mesh-coat switch flips since the last build.
             if (inst != on || d != shown || glow == null || meshLook != MeshFx.On)
@@ -647,16 +647,16 @@ namespace IxleVik
             // The middle ribbon sits 55% of the coat depth back toward the hilt; with a depth of
             // 0.78 that is 0.429 in from the point.
             mid[axis] += (far == low ? -1f : 1f) * dep * 0.55f;
-            var t2 = new GameObject("RS_GreaseSwingMid").transform;
-            t2.SetParent(inst.transform, false);
-            t2.localPosition = mid;
+            var midTransform = new GameObject("RS_GreaseSwingMid").transform;
+            midTransform.SetParent(inst.transform, false);
+            midTransform.localPosition = mid;
             // the blade's size scales the ribbons, thicker toward the point
             var bladeSize = Vector3.Scale(b.size, inst.transform.lossyScale).magnitude;
             var tMat = TrailMat(fx);
             trails = new[]
             {
                 SwingTrail.Make(t, Mathf.Clamp(bladeSize * 0.06f, .02f, .08f), Fade(fx.Trail, .55f), tMat, 0.30f, 1.4f),
-                SwingTrail.Make(t2, Mathf.Clamp(bladeSize * 0.04f, .015f, .06f), Fade(fx.Trail, .35f), tMat, 0.22f, 1.8f),
+                SwingTrail.Make(midTransform, Mathf.Clamp(bladeSize * 0.04f, .015f, .06f), Fade(fx.Trail, .35f), tMat, 0.22f, 1.8f),
             };
         }
 

@@ -422,14 +422,14 @@ namespace IxleVik
                         return;
                     }
 
-                    int r2 = made.Count;
+                    int pieces = made.Count;
                     bool weapons = Keepsakes.Has("RS_Ks_HildirsNeedle")
                         && (IsWeapon(shared) || IsArmor(shared)),
                          eitr = Keepsakes.Has("RS_Ks_EitrRefinery")
                         && (IsWeapon(shared) || IsArmor(shared)),
                          goblin = Keepsakes.Has("RS_Ks_YmirFlesh"),
                          echo = Keepsakes.Has("RS_Ks_Flametal") && !cooking;
-                    for (int i = 0; i < r2; i++)
+                    for (int i = 0; i < pieces; i++)
                     {
                         var piece = made[i];
                         // Each piece gets its share of the cost, the remainder going to the first ones.
@@ -438,7 +438,7 @@ namespace IxleVik
                         {
                             // Example: 7 Iron over 3 pieces gives 3, 2 and 2, so the shares always
                             // add up to the cost.
-                            int amount = kv.Value / r2 + (i < kv.Value % r2 ? 1 : 0);
+                            int amount = kv.Value / pieces + (i < kv.Value % pieces ? 1 : 0);
                             if (amount > 0) share[kv.Key] = amount;
                         }
                         piece.m_customData[CostKey] = FormatCost(share);

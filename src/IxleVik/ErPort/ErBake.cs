@@ -203,7 +203,7 @@ namespace IxleVik.ErPort
                 reuse = null;
             // Keys that had no source clip, listed in the log.
             List<string> missing = new List<string>();
-            var local2 = new (double[] t, double[] q)[bind.Length];
+            var localPose = new (double[] t, double[] q)[bind.Length];
             foreach (string key in namesWanted)
             {
                 if (reuse != null && reuse.Clips.TryGetValue(key, out var recorded))
@@ -234,13 +234,13 @@ namespace IxleVik.ErPort
                 {
                     // Each frame starts from the bind pose. Bones the clip doesn't animate stay at
                     // bind, and nothing carries over from the previous frame.
-                    Array.Copy(bind, local2, bind.Length);
+                    Array.Copy(bind, localPose, bind.Length);
                     var pose = anim.SampleSeconds(f / 30.0);
                     // Both bounds apply, because the bone map and the sampled pose can differ in
                     // length.
                     for (int k = 0; k < anim.Bones.Length && k < pose.Count; k++)
-                        local2[anim.Bones[k]] = pose[k];
-                    var frame = ModelOf(local2);
+                        localPose[anim.Bones[k]] = pose[k];
+                    var frame = ModelOf(localPose);
                     foreach (var (_, q) in frame)
                         foreach (double v in q) w.Write(Q16(v));
                     foreach (int i in idx)
@@ -258,7 +258,7 @@ namespace IxleVik.ErPort
         {
             // Same order as WantedClips, so these names line up with the records WriteLean writes
             // when passed as namesWanted.
-            return WantedClips(src, g).Select(x => ClipName(x.Item1, x.Item2)).ToList();
+            return WantedClips(src, g).Select(x => ClipName(x.file, x.id)).ToList();
         }
 
         /// <summary>

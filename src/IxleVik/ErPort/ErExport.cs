@@ -200,8 +200,8 @@ namespace IxleVik.ErPort
                     foreach (bool weak in new[] { false, true })
                         if (airFn.TryGetValue(Key(new Tup(new object[] { (double)w, heavy, weak })), out object hit))
                             air.Add((new[] { w, weak ? 1 : 0, heavy ? 1 : 0 }, (Dictionary<string, object>)hit));
-                if (airPairedFn.TryGetValue(Key((double)w), out object hit2))
-                    air.Add((new[] { w, 0, 2 }, (Dictionary<string, object>)hit2));
+                if (airPairedFn.TryGetValue(Key((double)w), out object paired))
+                    air.Add((new[] { w, 0, 2 }, (Dictionary<string, object>)paired));
             }
             o.U32(air.Count);
             foreach (var (key, d) in air)

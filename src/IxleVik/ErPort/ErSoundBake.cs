@@ -199,9 +199,9 @@ namespace IxleVik.ErPort
             var miss = new HashSet<(int, int)>();
             var handles = ErBake.WantedClips(src, g);
             handles.Add(("a00", 5800));
-            foreach (var (file, time) in handles)
+            foreach (var (file, clipId) in handles)
             {
-                var a = src.AnimEntry(file, time);
+                var a = src.AnimEntry(file, clipId);
                 if (a == null) continue;
                 // wid stays 0 for files that no weapon uses, which leaves only the bare id.
                 byChar.TryGetValue(file, out int wid);
@@ -229,7 +229,7 @@ namespace IxleVik.ErPort
                 }
                 // Clips that resolve no sound are left out. Sorting by frame and then by tree
                 // keeps the output stable.
-                if (s.Count > 0) rows.Add((ErExtract.ClipName(file, time), s.OrderBy(x => x.At).ThenBy(x => x.Tree).ToList()));
+                if (s.Count > 0) rows.Add((ErExtract.ClipName(file, clipId), s.OrderBy(x => x.At).ThenBy(x => x.Tree).ToList()));
             }
 
             // Sorted and distinct, so a recording shared by several trees is converted once, in
@@ -285,18 +285,18 @@ namespace IxleVik.ErPort
             foreach (var m in missed.Take(10)) log?.Invoke($"  recording skipped: {m}");
 
             var families = new Dictionary<uint, HashSet<string>>();
-            var rm = prunedTrees.Select(MediaOf).ToList();
+            var treeMedia = prunedTrees.Select(MediaOf).ToList();
             foreach (var (file, inst) in rows)
             {
-                // g0 is the last three characters of a clip name, such as 700. families maps each
+                // ending is the last three characters of a clip name, such as 700. families maps each
                 // recording to the endings of the clips that play it.
-                string g0 = file.Substring(file.Length - 3);
+                string ending = file.Substring(file.Length - 3);
                 foreach (var (_, tree) in inst)
-                    if (tree < rm.Count)
-                        foreach (var m in rm[tree])
+                    if (tree < treeMedia.Count)
+                        foreach (var m in treeMedia[tree])
                         {
                             if (!families.TryGetValue(m, out var set)) families[m] = set = new HashSet<string>();
-                            set.Add(g0);
+                            set.Add(ending);
                         }
             }
             // Recordings heard only from clips ending in 700 are written out loose as well.
@@ -305,8 +305,8 @@ namespace IxleVik.ErPort
             {
                 if (!file.EndsWith("700")) continue;
                 foreach (var (_, tree) in inst)
-                    if (tree < rm.Count && rm[tree].All(m => families.TryGetValue(m, out var f) && f.Count == 1 && f.Contains("700")))
-                        foreach (var m in rm[tree]) extra.Add(m);
+                    if (tree < treeMedia.Count && treeMedia[tree].All(m => families.TryGetValue(m, out var f) && f.Count == 1 && f.Contains("700")))
+                        foreach (var m in treeMedia[tree]) extra.Add(m);
             }
             var loose = new Dictionary<string, byte[]>();
             foreach (uint m in extra.OrderBy(x => x))

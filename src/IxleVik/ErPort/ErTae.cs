@@ -55,8 +55,8 @@ namespace IxleVik.ErPort
             }
             // Parameter buffers carry no length, so each is cut at the next known offset in the
             // file, and at 64 bytes at most.
-            var offSet = new SortedSet<long>();
-            var evs = new List<(Anim A, int T, long Fl, long Fe, long Ep)>();
+            var offsets = new SortedSet<long>();
+            var evs = new List<(Anim A, int T, long StartAt, long EndAt, long ParamsAt)>();
             foreach (var r in raw)
             {
                 long o = r.Ev; int c = r.En;
@@ -64,22 +64,22 @@ namespace IxleVik.ErPort
                 {
                     // Each record is 24 bytes of three offsets: the start time, the end time, and
                     // a block whose first 8 bytes hold the type and next 8 the parameter offset.
-                    long rec = Q(o + i * 24), fs = Q(o + i * 24 + 8), fe = Q(o + i * 24 + 16), ep = Q(fe), pb = Q(fe + 8);
-                    evs.Add((r.A, (int)ep, rec, fs, pb));
-                    offSet.Add(pb); offSet.Add(fe);
+                    long startAt = Q(o + i * 24), endAt = Q(o + i * 24 + 8), block = Q(o + i * 24 + 16), type = Q(block), paramsAt = Q(block + 8);
+                    evs.Add((r.A, (int)type, startAt, endAt, paramsAt));
+                    offsets.Add(paramsAt); offsets.Add(block);
                 }
-                if (c > 0) offSet.Add(o);
+                if (c > 0) offsets.Add(o);
             }
-            var noOff = new List<long>(offSet);
-            foreach (var (a, type, fl, fe, pb) in evs)
+            var sortedOffsets = new List<long>(offsets);
+            foreach (var (a, type, startAt, endAt, paramsAt) in evs)
             {
-                int j = UpperBound(noOff, pb);
+                int j = UpperBound(sortedOffsets, paramsAt);
                 // Parameters at 0x100 with the next boundary at 0x120 get 32 bytes. With no
                 // boundary above them, they get 16.
-                long end = Math.Min(j < noOff.Count ? noOff[j] : pb + 16, pb + 64);
-                var p = new byte[Math.Max(0, end - pb)];
-                Array.Copy(data, pb, p, 0, p.Length);
-                a.Events.Add(new Event { Type = type, Start = BitConverter.ToSingle(data, (int)fl), End = BitConverter.ToSingle(data, (int)fe), Params = p });
+                long end = Math.Min(j < sortedOffsets.Count ? sortedOffsets[j] : paramsAt + 16, paramsAt + 64);
+                var p = new byte[Math.Max(0, end - paramsAt)];
+                Array.Copy(data, paramsAt, p, 0, p.Length);
+                a.Events.Add(new Event { Type = type, Start = BitConverter.ToSingle(data, (int)startAt), End = BitConverter.ToSingle(data, (int)endAt), Params = p });
             }
             return anims;
         }

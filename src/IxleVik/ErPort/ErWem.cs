@@ -354,9 +354,9 @@ namespace IxleVik.ErPort
                 for (long j = 0; j < classifications; j++)
                 {
                     long low = packet.Read(3); head.Write(low, 3);
-                    long flag = packet.Read(1); head.Write(flag, 1);
+                    long hasHigh = packet.Read(1); head.Write(hasHigh, 1);
                     long high = 0;
-                    if (flag != 0) { high = packet.Read(5); head.Write(high, 5); }
+                    if (hasHigh != 0) { high = packet.Read(5); head.Write(high, 5); }
                     // This is a bitmap of up to 8 passes, and each set bit takes one book below.
                     // For example, low=5 with no high part selects passes 0 and 2.
                     cascades.Add(high * 8 + low);
@@ -378,10 +378,10 @@ namespace IxleVik.ErPort
             {
                 head.Write(0, 16);
                 long submaps = 1;
-                long flag = packet.Read(1); head.Write(flag, 1);
-                if (flag != 0) { submaps = packet.Read(4) + 1; head.Write(submaps - 1, 4); }
-                flag = packet.Read(1); head.Write(flag, 1); // couplings
-                if (flag != 0)
+                long hasSubmaps = packet.Read(1); head.Write(hasSubmaps, 1);
+                if (hasSubmaps != 0) { submaps = packet.Read(4) + 1; head.Write(submaps - 1, 4); }
+                long hasCouplings = packet.Read(1); head.Write(hasCouplings, 1); // couplings
+                if (hasCouplings != 0)
                 {
                     long couplings = packet.Read(8) + 1;
                     head.Write(couplings - 1, 8);

@@ -100,7 +100,7 @@ namespace IxleVik.ErPort
                     for (uint k = 0; k < count; k++)
                     {
                         int kind = data[at];
-                        int size2 = (int)BitConverter.ToUInt32(data, at + 1);
+                        int objectSize = (int)BitConverter.ToUInt32(data, at + 1);
                         uint oid = BitConverter.ToUInt32(data, at + 5);
                         // A repeated id replaces the earlier object but keeps its first place in
                         // order.
@@ -109,9 +109,9 @@ namespace IxleVik.ErPort
                         {
                             Kind = kind,
                             Id = oid,
-                            Body = Slice(data, at + 9, at + 5 + size2),
+                            Body = Slice(data, at + 9, at + 5 + objectSize),
                         };
-                        at += 5 + size2;
+                        at += 5 + objectSize;
                     }
                 }
                 pos = start + size;
@@ -137,8 +137,8 @@ namespace IxleVik.ErPort
         {
             // The effect list is a count byte, then, when the count is non-zero, one extra byte
             // and 7 bytes per effect.
-            int num = body[at + 1];
-            at += 2 + (num != 0 ? 1 + 7 * num : 0);
+            int effectCount = body[at + 1];
+            at += 2 + (effectCount != 0 ? 1 + 7 * effectCount : 0);
             at++;
             // The value is discarded. The read only makes a short body throw before the parent is
             // taken.
