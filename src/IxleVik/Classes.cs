@@ -34,9 +34,9 @@ namespace IxleVik
         /// </summary>
         public static int[] Bonus(Def d)
         {
-            var b = new int[8];
-            for (int i = 0; i < 8; i++)
-                b[i] = Mathf.Clamp(d.Er[i] - 10, 0, Plugin.ClassMaxPerStat.Value);
+            var b = new int[Stats.Count];
+            for (int i = 0; i < Stats.Count; i++)
+                b[i] = Mathf.Clamp(d.Er[i] - Stats.Base, 0, Plugin.ClassMaxPerStat.Value);
             return b;
         }
 
@@ -53,7 +53,7 @@ namespace IxleVik
             var stats = (int[])SoulsData.StatValues.Clone();
             // Each stat gains 10 plus its bonus, capped at 99. ClassScreen.Select shows the same
             // figures.
-            for (int i = 0; i < 8; i++) stats[i] = Mathf.Min(99, stats[i] + 10 + bonus[i]);
+            for (int i = 0; i < Stats.Count; i++) stats[i] = Mathf.Min(Stats.Max, stats[i] + Stats.Base + bonus[i]);
             SoulsData.SetStats(stats);
             // Storing the class name makes HasChosen true, which blocks any further pick.
             SoulsData.SetString("Class", d.Name);
@@ -165,11 +165,11 @@ namespace IxleVik
                 ? $"Level {keep + bonusTotal} (your {keep} points stay)"
                 : $"Starts at level {bonusTotal}") + "</color>");
             sb.AppendLine();
-            for (int s = 0; s < 8; s++)
+            for (int s = 0; s < Stats.Count; s++)
             {
                 int have = SoulsData.StatValues[s], add = bonus[s];
                 // Stats with a bonus show it in orange. The rest are greyed.
-                sb.AppendLine(add > 0 ? $"{Stats.Names[s],-13} {Mathf.Min(99, have + 10 + add)}   <color=#f0b45a>+{add}</color>" : $"<color=#8a8478>{Stats.Names[s],-13} {Mathf.Min(99, have + 10 + add)}</color>");
+                sb.AppendLine(add > 0 ? $"{Stats.Names[s],-13} {Mathf.Min(Stats.Max, have + Stats.Base + add)}   <color=#f0b45a>+{add}</color>" : $"<color=#8a8478>{Stats.Names[s],-13} {Mathf.Min(Stats.Max, have + Stats.Base + add)}</color>");
             }
             stats.text = sb.ToString();
             for (int row = 0; row < rows.Length; row++)

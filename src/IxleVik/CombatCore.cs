@@ -276,9 +276,9 @@ namespace IxleVik
             return sum;
         }
         /// <summary>
-        /// Reads stats[3], so the array needs at least four entries.
+        /// Reads stats[(int)Stat.Strength], so the array needs at least four entries.
         /// </summary>
-        public static float Max(int[] stats) { return CombatConfig.EquipLoadBase.Value + Stats.Effective(stats[3]) * CombatConfig.EquipLoadPerStrength.Value; }
+        public static float Max(int[] stats) { return CombatConfig.EquipLoadBase.Value + Stats.Effective(stats[(int)Stat.Strength]) * CombatConfig.EquipLoadPerStrength.Value; }
         /// <summary>
         /// The divisor is at least 1, so it never divides by zero. When SoulsData.Ensure fails the
         /// ratio is 0, which means Light load.

@@ -276,7 +276,7 @@ namespace IxleVik
 
                 float[] buildup = StatusBuildup.WeaponBuildup(item);
                 // Assumes WeaponBuildup returns at least 10 entries.
-                for (int i = 0; i < 10; i++)
+                for (int i = 0; i < StatusBuildup.Count; i++)
                     if (buildup[i] > 0f)
                         sb.Append(string.Format("\n<color=#{0}>{1} buildup</color>  {2:0}", ColorUtility.ToHtmlStringRGB(StatusBuildup.Colors[i]), StatusBuildup.Names[i], buildup[i]));
 
@@ -504,7 +504,7 @@ namespace IxleVik
 
             Section("Attributes");
             // Assumes exactly 8 attributes, in the order of Stats.Names.
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < Stats.Count; i++)
                 Row("Attributes", Stats.Names[i], v[i].ToString(), Stats.Blurbs[i]);
 
             Section("Vitals");
@@ -556,7 +556,7 @@ namespace IxleVik
             Section("Crafting skills");
             Row("Crafting skills", "Craft level", SoulsData.CraftLevel.ToString(), string.Format("{0:N0} craft runes held", SoulsData.CraftRunes));
             // Assumes exactly 7 crafting skills, in CraftSkill order.
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < CraftSkills.Count; i++)
                 Row("Crafting skills", CraftSkills.Names[i], SoulsData.CraftValues[i].ToString(), CraftSkills.Effect((CraftSkill)i, SoulsData.CraftValues));
 
             return rows;

@@ -85,13 +85,13 @@ namespace IxleVik
         private static float MidY => 88f;
         static Vector3 Mid => new Vector3(MidY, 1, 1);
         // previous above and next below, smaller and faded; Below is where the next one comes in from
-        static Vector3 Top => new Vector3(MidY + 28 + 4 + 21.84f, Small, Faded);
-        static Vector3 Bottom => new Vector3(MidY - 28 - 4 - 21.84f, Small, Faded);
+        static Vector3 Top => new Vector3(MidY + 28 + Gap + 21.84f, Small, Faded);
+        static Vector3 Bottom => new Vector3(MidY - 28 - Gap - 21.84f, Small, Faded);
         /// <summary>
         /// One small slot (43.68) plus Gap under Bottom, at 0.8 of Small's scale and fully
         /// transparent, so the next item fades in from nowhere.
         /// </summary>
-        static Vector3 Below => new Vector3(Bottom.x - 43.68f - 4, 0.624f, 0);
+        static Vector3 Below => new Vector3(Bottom.x - 43.68f - Gap, 0.624f, 0);
 
         public static void Init(ConfigFile c)
         {

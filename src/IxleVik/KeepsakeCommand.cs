@@ -42,7 +42,7 @@ namespace IxleVik
                     int[] lv = (int[])SoulsData.CraftValues.Clone();
                     // Covers seven craft skills. An unknown skill name matches none, yet the
                     // values are still set and printed.
-                    for (int i = 0; i < 7; i++)
+                    for (int i = 0; i < CraftSkills.Count; i++)
                         if (args[1].ToLowerInvariant() == "all" || CraftSkills.Names[i].ToLowerInvariant() == args[1].ToLowerInvariant()) lv[i] = v;
                     SoulsData.SetCraftValues(lv);
                     c.Print("Craft skills: " + string.Join(", ", CraftSkills.Names.Select(delegate(string n, int i) { return string.Format("{0} {1}", n, SoulsData.CraftValues[i]); })));
@@ -50,7 +50,7 @@ namespace IxleVik
                 case "equip":
                 {
                     // Slots are 1 to 8 on the console and 0 to 7 for Equip.
-                    if (args.Length < 3 || !int.TryParse(args[1], out int slot) || slot < 1 || slot > 8) { c.Print(string.Format("Usage: {0} equip <1-{1}> <name>", Name, 8)); return; }
+                    if (args.Length < 3 || !int.TryParse(args[1], out int slot) || slot < 1 || slot > Keepsakes.MaxSlots) { c.Print(string.Format("Usage: {0} equip <1-{1}> <name>", Name, Keepsakes.MaxSlots)); return; }
                     // The name may span several arguments.
                     List<Keepsakes.Def> hits = Pick(c, string.Join(" ", args.Skip(2)));
                     // No match has already been reported by Pick. Several matches print at most 8
@@ -65,9 +65,9 @@ namespace IxleVik
                 {
                     string target = string.Join(" ", args.Skip(1));
                     // "all" must be typed in lowercase here.
-                    if (target == "all") { for (int i = 0; i < 8; i++) Keepsakes.Equip(p, i, ""); }
-                    else if (int.TryParse(target, out int slot) && slot >= 1 && slot <= 8) Keepsakes.Equip(p, slot - 1, "");
-                    else { c.Print(string.Format("Usage: {0} unequip <1-{1}|all>", Name, 8)); return; }
+                    if (target == "all") { for (int i = 0; i < Keepsakes.MaxSlots; i++) Keepsakes.Equip(p, i, ""); }
+                    else if (int.TryParse(target, out int slot) && slot >= 1 && slot <= Keepsakes.MaxSlots) Keepsakes.Equip(p, slot - 1, "");
+                    else { c.Print(string.Format("Usage: {0} unequip <1-{1}|all>", Name, Keepsakes.MaxSlots)); return; }
                     break;
                 }
                 case "worn":
@@ -79,7 +79,7 @@ namespace IxleVik
             }
 
             // Where every slot stands afterwards - and whether its piece is actually working.
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < Keepsakes.MaxSlots; i++)
             {
                 Keepsakes.Def d = Keepsakes.Find(Keepsakes.InSlot(i));
                 // A piece can sit in a slot without working; those are marked.

@@ -10,7 +10,7 @@ namespace IxleVik.ErPort
     public class ErWwise
     {
         /// <summary>
-        /// HIRC object kinds. Link and TreeOf compare against the same values written as literals.
+        /// HIRC object kinds. Link and TreeOf compare against them.
         /// </summary>
         const int SOUND = 2;
         const int ACTION = 3;
@@ -182,7 +182,7 @@ namespace IxleVik.ErPort
                 byte[] b = node.Body;
                 try
                 {
-                    if (node.Kind == 2)
+                    if (node.Kind == SOUND)
                     {
                         if (b.Length < 14) throw new ArgumentException("struct.error");
                         uint pluginId = BitConverter.ToUInt32(b, 0);
@@ -202,7 +202,7 @@ namespace IxleVik.ErPort
                         if ((pluginId & 0xf) != 0x1) node.Media = 0;
                         BaseParams(node, b, at);
                     }
-                    else if (node.Kind == 5 || node.Kind == 6 || node.Kind == 9 || node.Kind == 7)
+                    else if (node.Kind == RANSEQ || node.Kind == SWITCH || node.Kind == LAYER || node.Kind == ACTOR_MIXER)
                     {
                         BaseParams(node, b, 0);
                     }
@@ -358,7 +358,7 @@ namespace IxleVik.ErPort
             Node n;
             // A depth over 16 ends a chain of containers, which also stops a child cycle.
             if (!objects.TryGetValue(oid, out n) || depth > 16) return null;
-            if (n.Kind == 2)
+            if (n.Kind == SOUND)
             {
                 if (n.Media == 0) return null;
                 return new Tree { Kind = "media", Media = n.Media, Mix = MixOf(oid) };
@@ -367,9 +367,9 @@ namespace IxleVik.ErPort
             string gather;
             // Random containers become a random choice among their children. Switches give only
             // the chosen path, and layers and actor mixers play all their children.
-            if (n.Kind == 5) { items = n.Children; gather = "random"; }
-            else if (n.Kind == 6) { items = SwitchItems(n, switches); gather = "all"; }
-            else if (n.Kind == 9 || n.Kind == 7) { items = n.Children; gather = "all"; }
+            if (n.Kind == RANSEQ) { items = n.Children; gather = "random"; }
+            else if (n.Kind == SWITCH) { items = SwitchItems(n, switches); gather = "all"; }
+            else if (n.Kind == LAYER || n.Kind == ACTOR_MIXER) { items = n.Children; gather = "all"; }
             else return null;
             var children = items.Select(c => TreeOf(c, switches, depth + 1))
                                 .Where(t => t != null).ToList();
