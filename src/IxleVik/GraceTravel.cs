@@ -265,7 +265,7 @@ namespace IxleVik
                 shape.scale = new Vector3(Mathf.Max(0.02f, tw - th), th * 0.15f, 0.02f);
                 var life = o.Core.colorOverLifetime;
                 life.enabled = true;
-                life.color = FadeInOut(Gap);
+                life.color = FadeInOut(0.35f);
                 var core = o.Core.sizeOverLifetime;
                 core.enabled = true;
                 core.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.EaseInOut(0f, 0.7f, 1f, 1.15f));
@@ -293,13 +293,13 @@ namespace IxleVik
                 vel.space = ParticleSystemSimulationSpace.World;
                 vel.x = new ParticleSystem.MinMaxCurve(-0.05f, 0.05f);
                 vel.z = new ParticleSystem.MinMaxCurve(-0.05f, 0.05f);
-                vel.y = new ParticleSystem.MinMaxCurve(Gap, 0.8f);
+                vel.y = new ParticleSystem.MinMaxCurve(0.35f, 0.8f);
                 var sl = o.Sparks.colorOverLifetime;
                 sl.enabled = true;
                 sl.color = FadeInOut(0.15f);
                 var ssz = o.Sparks.sizeOverLifetime;
                 ssz.enabled = true;
-                ssz.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 1f, 1f, MinWidth));
+                ssz.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 1f, 1f, 0.3f));
                 var flare = SoulsFx.Flare();
                 if (flare != null)
                 {
