@@ -433,7 +433,7 @@ namespace IxleVik
         static void Prefix(Pickable __instance, out bool __state) { __state = PickedLocal(__instance); }
         static void Postfix(Pickable __instance, Humanoid character, bool __state)
         {
-            if (__state || !PickedLocal(__instance) || character != (Humanoid)Player.m_localPlayer || !SoulsData.Ensure()) return;
+            if (__state || !PickedLocal(__instance) || character != Player.m_localPlayer || !SoulsData.Ensure()) return;
             PlayerStatType sk = __instance.m_harvestStat;
             // Bees and sap are left out; only these crop stats get the extra roll.
             if (sk != PlayerStatType.BerriesHarvested && sk != PlayerStatType.TurnipsHarvested

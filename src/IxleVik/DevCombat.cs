@@ -257,8 +257,7 @@ namespace IxleVik
             hit.m_damage.m_slash = 20f;
             // DamageArmorDurability is not public and is called by reflection with a 20-slash hit
             // that has no point or attacker.
-            System.Reflection.MethodInfo m = AccessTools.Method(typeof(Player), "DamageArmorDurability");
-            m.Invoke(p, new object[] { hit });
+            AccessTools.Method(typeof(Player), "DamageArmorDurability").Invoke(p, new object[] { hit });
             float after = 0f;
             foreach (ItemDrop.ItemData item in p.GetInventory().GetEquippedItems())
             {
@@ -279,8 +278,7 @@ namespace IxleVik
         {
             Player p = Player.m_localPlayer;
             // The enemy spawns 4 m ahead with identity rotation, so it does not face the player.
-            GameObject obj = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), p.transform.position + p.transform.forward * 4f + Vector3.up * 0.5f, Quaternion.identity);
-            Character c = obj.GetComponent<Character>();
+            Character c = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), p.transform.position + p.transform.forward * 4f + Vector3.up * 0.5f, Quaternion.identity).GetComponent<Character>();
             c.SetMaxHealth(1000f);
             c.SetHealth(1000f);
             // Twelve hits of 15 make 180 raw damage against 1000 health.
@@ -465,8 +463,7 @@ namespace IxleVik
         public static void BarsTest()
         {
             Player p = Player.m_localPlayer;
-            GameObject obj = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), p.transform.position + p.transform.forward * 4f + Vector3.up * 0.5f, Quaternion.LookRotation(-p.transform.forward));
-            Character t = obj.GetComponent<Character>();
+            Character t = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), p.transform.position + p.transform.forward * 4f + Vector3.up * 0.5f, Quaternion.LookRotation(-p.transform.forward)).GetComponent<Character>();
             t.SetMaxHealth(2000f);
             t.SetHealth(2000f);
             // Each kind deals one hit to the target, then one counter hit to the player from the

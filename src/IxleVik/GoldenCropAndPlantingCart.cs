@@ -8,7 +8,7 @@ namespace IxleVik
             base.Setup(character);
             // Only the local player's copy starts the effect; errors are reported instead of
             // escaping Setup.
-            try { if (character == Player.m_localPlayer) KsEffectsFarming.AteGolden((Player)(object)character); } catch (Exception e) { RhSafe.Swallowed(e); }
+            try { if (character == Player.m_localPlayer) KsEffectsFarming.AteGolden((Player)character); } catch (Exception e) { RhSafe.Swallowed(e); }
         }
     }
 

@@ -61,7 +61,7 @@ namespace IxleVik
                     // Ticking only arms the confirm; the config entry is written only by the
                     // Confirm button.
                     setPending(true);
-                    ((Character)Player.m_localPlayer)?.Message(MessageHud.MessageType.Center, title + ": press Confirm to turn it on");
+                    Player.m_localPlayer?.Message(MessageHud.MessageType.Center, title + ": press Confirm to turn it on");
                 },
                 IsDefault = delegate() { return !e.Value && !pending(); },
                 Reset = delegate() { e.Value = false; setPending(false); }

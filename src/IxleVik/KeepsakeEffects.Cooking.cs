@@ -1109,7 +1109,7 @@ public static class KsEffectsCooking
 
                 // When the icon is the slot root, the clone itself is the icon. Otherwise the icon
                 // is found by its path under the clone.
-                var icon = root3 == ((Graphic)hud.m_foodIcons[2]).rectTransform ? dup.GetComponent<Image>()
+                var icon = root3 == hud.m_foodIcons[2].rectTransform ? dup.GetComponent<Image>()
                     : dup.Find(PathFrom(root3, hud.m_foodIcons[2].transform))?.GetComponent<Image>();
                 TMP_Text timer;
                 if (IsUnder(hud.m_foodTime[2].transform, root3)) timer = dup.Find(PathFrom(root3, hud.m_foodTime[2].transform))?.GetComponent<TMP_Text>();
@@ -1127,10 +1127,10 @@ public static class KsEffectsCooking
                 if (IsUnder(hud.m_foodBars[2].transform, root3)) bar = dup.Find(PathFrom(root3, hud.m_foodBars[2].transform))?.GetComponent<Image>();
                 else  // bar lives outside the icon too
                 {
-                    var sbar = ((Graphic)hud.m_foodBars[2]).rectTransform;
-                    var sbar1 = ((Graphic)hud.m_foodBars[1]).rectTransform;
+                    var sbar = hud.m_foodBars[2].rectTransform;
+                    var sbar1 = hud.m_foodBars[1].rectTransform;
                     bar = UnityEngine.Object.Instantiate(sbar.gameObject, sbar.parent).GetComponent<Image>();
-                    ((Graphic)bar).rectTransform.anchoredPosition = sbar.anchoredPosition + (sbar.anchoredPosition - sbar1.anchoredPosition);
+                    bar.rectTransform.anchoredPosition = sbar.anchoredPosition + (sbar.anchoredPosition - sbar1.anchoredPosition);
                     dups.Add(bar.gameObject);
                 }
                 if (icon == null || timer == null || bar == null)   // the slot's layout differs from the one we expect

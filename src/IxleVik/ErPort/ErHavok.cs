@@ -57,16 +57,15 @@ namespace IxleVik.ErPort
 
         private static double[] Nurbs(List<double[]> points, int[] knots, int degree, double frame)
         {
-            int deg = degree;
             int n = points.Count - 1;
             // A single control point is returned as the stored array itself, not a copy.
             if (n == 0) return points[0];
-            int span = FindSpan(n, deg, frame, knots);
-            var B = new double[deg + 1];
+            int span = FindSpan(n, degree, frame, knots);
+            var B = new double[degree + 1];
             B[0] = 1.0;
             // Builds the degree+1 nonzero basis functions in place; a zero-width knot interval
             // contributes 0 rather than dividing by zero.
-            for (int k = 1; k <= deg; k++)
+            for (int k = 1; k <= degree; k++)
                 for (int j = k - 1; j >= 0; j--)
                 {
                     double d = knots[span + k - j] - knots[span - j];
@@ -77,7 +76,7 @@ namespace IxleVik.ErPort
                 }
             int dim = points[0].Length;
             var outp = new double[dim];
-            for (int j = 0; j <= deg; j++)
+            for (int j = 0; j <= degree; j++)
             {
                 // The basis weights apply to control points span-degree through span.
                 var q = points[span - j];
@@ -377,7 +376,7 @@ namespace IxleVik.ErPort
                 foreach (var (_, off, ln) in tf.Items)
                 {
                     // Single-track files keep the identity mapping.
-                    if (ln != (uint)Tracks || ln <= 1) continue;
+                    if (ln != Tracks || ln <= 1) continue;
                     var b = new int[ln];
                     for (int i = 0; i < ln; i++) b[i] = BitConverter.ToInt16(d, tf.Data0 + off + i * 2);
                     // Takes the first int16 array of length Tracks that is strictly ascending,
