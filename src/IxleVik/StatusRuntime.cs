@@ -158,7 +158,7 @@ namespace IxleVik
                 playerBars[s].rectTransform.anchoredPosition = new Vector2(0, -s * PlayerRow - 10f);
                 playerLabels[s] = GUIManager.Instance.CreateText(StatusBuildup.Names[s], playerBars[s].transform,
                     new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0, 8f),
-                    GUIManager.Instance.AveriaSerifBold, Pool, StatusBuildup.Colors[s], true, Color.black, 220, 16, false)
+                    GUIManager.Instance.AveriaSerifBold, 12, StatusBuildup.Colors[s], true, Color.black, 220, 16, false)
                     .GetComponent<Text>();
                 playerLabels[s].alignment = TextAnchor.MiddleCenter;
             }
