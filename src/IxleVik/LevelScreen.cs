@@ -43,10 +43,10 @@ namespace IxleVik
         private string pendingSpirit;
 
         // the chosen talisman for each slot. null = leave it alone; "" = empty
-        private readonly string[] pendingTal = new string[4];
+        private readonly string[] pendingTal = new string[Talismans.MaxSlots];
 
         // keepsakes worn, one per keepsake slot. null = leave alone; "" = empty
-        private readonly string[] pendingKs = new string[8];
+        private readonly string[] pendingKs = new string[Keepsakes.MaxSlots];
 
         private static readonly string[] FlaskNames = { "Health flask charges", "Eitr flask charges" };
         private static readonly string[] FlaskBlurbs =
@@ -205,10 +205,10 @@ namespace IxleVik
             flask = BuildPage(p, FlaskNames, FlaskBlurbs);
             talisman = BuildPage(p, SlotNames, SlotBlurbs);
             spirit = BuildPage(p, new[] { "Spirit" }, new[] { "" });
-            string[] ksNames = new string[8];
-            for (int i = 0; i < 8; i++) ksNames[i] = "Keepsake " + (i + 1);
+            string[] ksNames = new string[Keepsakes.MaxSlots];
+            for (int i = 0; i < Keepsakes.MaxSlots; i++) ksNames[i] = "Keepsake " + (i + 1);
             // Eight rows at 44 end at y -156, above the footers at -226.
-            keepsake = BuildPage(p, ksNames, new string[8], 44f);
+            keepsake = BuildPage(p, ksNames, new string[Keepsakes.MaxSlots], 44f);
             BuildTravel(p);
 
             footer1 = Label(p, "", 15, new Vector2(0f, -226f), Soft, 640f);
@@ -432,7 +432,7 @@ namespace IxleVik
                 bool taken = false;
                 // All 8 keepsake slots are searched, unlike talismans, which check only the open
                 // slots.
-                for (int s = 0; s < 8; s++)
+                for (int s = 0; s < Keepsakes.MaxSlots; s++)
                     if (s != slot && ShownInKeepsakeSlot(s) == d.Id) taken = true;   // already in another slot
                 if (!taken) opts.Add(d.Id);
             }
@@ -453,7 +453,7 @@ namespace IxleVik
             heldText.text = KeepsakesChanged() ? "Press Confirm to wear your picks" : "Pick up to 8 keepsakes with - / +, then Confirm";
             costText.text = "";
 
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < Keepsakes.MaxSlots; i++)
             {
                 keepsake.Values[i].text = "";
                 Keepsakes.Def d = Keepsakes.Find(ShownInKeepsakeSlot(i));
@@ -572,8 +572,8 @@ namespace IxleVik
             if (p == flask) return new[] { Flask.MaxCharges, Flask.EitrShare };
             // Equipment pages own nothing countable; zeros keep Preview and the value column
             // harmless.
-            if (p == talisman) return new int[4];
-            if (p == keepsake) return new int[8];
+            if (p == talisman) return new int[Talismans.MaxSlots];
+            if (p == keepsake) return new int[Keepsakes.MaxSlots];
             if (p == spirit) return new int[1];
             return SoulsData.StatValues;
         }
@@ -581,7 +581,7 @@ namespace IxleVik
         /// <summary>
         /// Combat stats cap at 99.
         /// </summary>
-        private int Max(Page p, int row) => p == craft ? CraftSkills.Max : p == flask ? Flask.TotalCharges : 99;
+        private int Max(Page p, int row) => p == craft ? CraftSkills.Max : p == flask ? Flask.TotalCharges : Stats.Max;
 
         private long Wallet(Page p) => p == craft ? SoulsData.CraftRunes : SoulsData.Runes;
 
@@ -784,7 +784,7 @@ namespace IxleVik
             {
                 // The seven craft skills map to CraftSkill by row. Effects use the preview values,
                 // so pending points show their result.
-                for (int i = 0; i < 7; i++)
+                for (int i = 0; i < CraftSkills.Count; i++)
                     craft.Blurbs[i].text = owned[i] > 0 || craft.Pending[i] > 0 ? CraftSkills.Effect((CraftSkill)i, next) : CraftSkills.Blurbs[i];
                 footer1.text = "Earn craft runes by crafting, building, hunting, cooking, farming and exploring.";
                 footer2.text = $"Each skill goes up to {CraftSkills.Max}.";
@@ -911,7 +911,7 @@ namespace IxleVik
             heldText.text = TalismansChanged() ? "Press Confirm to equip your picks" : "Pick talismans from your inventory with - / +, then Confirm";
             costText.text = "More slots: Talisman Pouches (Haldor, Hildir, the Bog Witch)";
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Talismans.MaxSlots; i++)
             {
                 talisman.Values[i].text = "";
                 // Talismans have no number column.

@@ -541,7 +541,7 @@ namespace IxleVik
             if (!con.IsCheatsEnabled()) { con.Print("Enable devcommands first."); return; }
             // A missing or unreadable argument gives 60 s. Zero or a negative number is accepted,
             // and the mimic then ends on its first Update.
-            float life = args.Length > 0 && float.TryParse(args[0], out float s) ? s : 60f;
+            float life = args.Length > 0 && float.TryParse(args[0], out float s) ? s : Mimic.Lifetime;
             con.Print(Mimic.Summon(Player.m_localPlayer, life) != null ? "Mimic summoned." : "Couldn't summon the mimic.");
         }
     }

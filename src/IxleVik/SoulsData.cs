@@ -56,12 +56,12 @@ namespace IxleVik
             string[] now = (Get("Stats") ?? "").Split(',');
             // Once a Class is stored, every stat is at least 10; before that the floor is 0. The
             // cap is always 99.
-            int statFloor = string.IsNullOrEmpty(Get("Class")) ? 0 : 10;
-            for (int i = 0; i < 8; i++)
+            int statFloor = string.IsNullOrEmpty(Get("Class")) ? 0 : Stats.Base;
+            for (int i = 0; i < Stats.Count; i++)
             {
                 int v;
                 StatValues[i] = i < now.Length && int.TryParse(now[i], System.Globalization.NumberStyles.Integer, Inv, out v)
-                    ? Mathf.Clamp(v, statFloor, 99) : statFloor;
+                    ? Mathf.Clamp(v, statFloor, Stats.Max) : statFloor;
             }
             long craft;
             CraftRunes = long.TryParse(Get("CraftRunes"), System.Globalization.NumberStyles.Integer, Inv, out craft) ? System.Math.Max(0, craft) : 0;
@@ -74,7 +74,7 @@ namespace IxleVik
             FlaskEitrLeft = int.TryParse(Get("FlaskEitrLeft"), System.Globalization.NumberStyles.Integer, Inv, out n) ? Mathf.Max(0, n) : -1;
             FlaskEitrShare = int.TryParse(Get("FlaskEitrShare"), System.Globalization.NumberStyles.Integer, Inv, out n) ? Mathf.Max(0, n) : 0;
             string[] earned = (Get("CraftSkills") ?? "").Split(',');
-            for (int j = 0; j < 7; j++)
+            for (int j = 0; j < CraftSkills.Count; j++)
             {
                 int v;
                 CraftValues[j] = j < earned.Length && int.TryParse(earned[j], System.Globalization.NumberStyles.Integer, Inv, out v)
@@ -102,9 +102,9 @@ namespace IxleVik
         public static void SetStats(int[] values)
         {
             if (!Ensure()) return;
-            int floor = string.IsNullOrEmpty(Get("Class")) ? 0 : 10;
+            int floor = string.IsNullOrEmpty(Get("Class")) ? 0 : Stats.Base;
             // values must hold at least 8 entries; entries past 8 are ignored.
-            for (int i = 0; i < 8; i++) StatValues[i] = Mathf.Clamp(values[i], floor, 99);
+            for (int i = 0; i < Stats.Count; i++) StatValues[i] = Mathf.Clamp(values[i], floor, Stats.Max);
             Set("Stats", string.Join(",", System.Array.ConvertAll(StatValues, v => v.ToString(Inv))));
         }
 
@@ -128,7 +128,7 @@ namespace IxleVik
         {
             if (!Ensure()) return;
             // values must hold at least 7 entries.
-            for (int i = 0; i < 7; i++) CraftValues[i] = Mathf.Clamp(values[i], 0, CraftSkills.Max);
+            for (int i = 0; i < CraftSkills.Count; i++) CraftValues[i] = Mathf.Clamp(values[i], 0, CraftSkills.Max);
             Set("CraftSkills", string.Join(",", System.Array.ConvertAll(CraftValues, v => v.ToString(Inv))));
         }
 
@@ -358,14 +358,14 @@ namespace IxleVik
         public static void SetString(string key, string value) { if (Ensure()) Set(key, value ?? ""); }
 
         private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
-        public static readonly int[] StatValues = new int[8];
-        public static readonly int[] CraftValues = new int[7];
+        public static readonly int[] StatValues = new int[Stats.Count];
+        public static readonly int[] CraftValues = new int[CraftSkills.Count];
         /// <summary>
         /// The same shared buffer is returned and overwritten on every read, so callers must copy
         /// it to keep it.
         /// </summary>
-        public static int[] EffStats { get { Ensure(); System.Array.Copy(StatValues, eff, 8); return eff; } }
-        private static readonly int[] eff = new int[8];
+        public static int[] EffStats { get { Ensure(); System.Array.Copy(StatValues, eff, Stats.Count); return eff; } }
+        private static readonly int[] eff = new int[Stats.Count];
 
         private static string World
         {

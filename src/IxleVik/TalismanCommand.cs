@@ -63,7 +63,7 @@ namespace IxleVik {
                         SoulsData.SetString("TalismansFound", string.Join(",", kept));
                         // All four slots are checked, not just the current count, so a taken
                         // talisman also leaves any slot past the count.
-                        for (int i = 0; i < 4; i++) {
+                        for (int i = 0; i < Talismans.MaxSlots; i++) {
                             if (gone.Contains(Talismans.InSlot(i))) {
                                 Talismans.Equip(p, i, "");
                             }
@@ -88,7 +88,7 @@ namespace IxleVik {
                         }
                         TalismanScrolls.MarkFound(found[0].Id);
                         // A talisman sits in one slot only.
-                        for (int i = 0; i < 4; i++) {
+                        for (int i = 0; i < Talismans.MaxSlots; i++) {
                             if (i != slot - 1 && Talismans.InSlot(i) == found[0].Id) {
                                 Talismans.Equip(p, i, "");
                             }
@@ -98,26 +98,26 @@ namespace IxleVik {
                     }
                 case "unequip":
                     if (rest == "all") {
-                        for (int i = 0; i < 4; i++) {
+                        for (int i = 0; i < Talismans.MaxSlots; i++) {
                             Talismans.Equip(p, i, "");
                         }
                     } else if (int.TryParse(rest, out int slot)
-                               && slot >= 1 && slot <= 4) {
+                               && slot >= 1 && slot <= Talismans.MaxSlots) {
                         Talismans.Equip(p, slot - 1, "");
                     } else {
-                        c.Print($"Usage: {Name} unequip <1-{4}|all>");
+                        c.Print($"Usage: {Name} unequip <1-{Talismans.MaxSlots}|all>");
                         return;
                     }
                     break;
                 case "slots":
                     if (!int.TryParse(rest, out int n) || n < 1
-                        || n > 4) {
-                        c.Print($"Usage: {Name} slots <1-{4}>");
+                        || n > Talismans.MaxSlots) {
+                        c.Print($"Usage: {Name} slots <1-{Talismans.MaxSlots}>");
                         return;
                     }
                     Talismans.Slots = n;
                     // Slots beyond the new count are emptied.
-                    for (int i = n; i < 4; i++) {
+                    for (int i = n; i < Talismans.MaxSlots; i++) {
                         Talismans.Equip(p, i, "");
                     }
                     break;
