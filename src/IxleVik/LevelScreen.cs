@@ -24,7 +24,7 @@ namespace IxleVik
 
         /// <summary>
         /// The numeric values index the tabs array, so Build must create the tab buttons in this
-        /// same order. FlaskTab's tabs[2], tabs[4] and tabs[5] and SetMode's interactable loop both
+        /// same order. FlaskTab's (int)Mode indices and SetMode's interactable loop both
         /// rely on it. TabOrder only sets the on-screen order.
         /// </summary>
         private enum Mode
@@ -502,9 +502,9 @@ namespace IxleVik
             bool flasksShown = Flask.Enabled;
             bool travelShown = Plugin.EldenRingMode.Value;
             bool spiritsShown = Spirits.On;
-            if (tabs[2].gameObject.activeSelf != flasksShown) tabs[2].gameObject.SetActive(flasksShown);
-            if (tabs[4].gameObject.activeSelf != travelShown) tabs[4].gameObject.SetActive(travelShown);
-            if (tabs[5].gameObject.activeSelf != spiritsShown) tabs[5].gameObject.SetActive(spiritsShown);
+            if (tabs[(int)Mode.Flask].gameObject.activeSelf != flasksShown) tabs[(int)Mode.Flask].gameObject.SetActive(flasksShown);
+            if (tabs[(int)Mode.Travel].gameObject.activeSelf != travelShown) tabs[(int)Mode.Travel].gameObject.SetActive(travelShown);
+            if (tabs[(int)Mode.Spirit].gameObject.activeSelf != spiritsShown) tabs[(int)Mode.Spirit].gameObject.SetActive(spiritsShown);
 
             int shown = 0;
             foreach (Mode m in TabOrder) if (tabs[(int)m].gameObject.activeSelf) shown++;

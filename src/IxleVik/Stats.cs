@@ -82,16 +82,16 @@ namespace IxleVik
         /// <summary>
         /// Vigor, Mind and Endurance sit at indexes 0, 1 and 2 of the stats array.
         /// </summary>
-        public static float BonusHealth(int[] s) { return Effective(s[0]) * Plugin.HealthPerPoint.Value; }
-        public static float BonusEitr(int[] s) { return Effective(s[1]) * Plugin.EitrPerPoint.Value; }
-        public static float BonusStamina(int[] s) { return Effective(s[2]) * Plugin.StaminaPerPoint.Value; }
+        public static float BonusHealth(int[] s) { return Effective(s[(int)Stat.Vigor]) * Plugin.HealthPerPoint.Value; }
+        public static float BonusEitr(int[] s) { return Effective(s[(int)Stat.Mind]) * Plugin.EitrPerPoint.Value; }
+        public static float BonusStamina(int[] s) { return Effective(s[(int)Stat.Endurance]) * Plugin.StaminaPerPoint.Value; }
 
-        public static float FlaskBonus(int[] s) { return Effective(s[6]) * Plugin.FlaskFaithPerPoint.Value / 100f; }
+        public static float FlaskBonus(int[] s) { return Effective(s[(int)Stat.Faith]) * Plugin.FlaskFaithPerPoint.Value / 100f; }
 
         /// <summary>Extra loot chance (0-1).</summary>
-        public static float LootChance(int[] s) { return Effective(s[7]) * Plugin.LootPerPoint.Value / 100f; }
+        public static float LootChance(int[] s) { return Effective(s[(int)Stat.Arcane]) * Plugin.LootPerPoint.Value / 100f; }
 
-        public static float AttackSpeedBonus(int[] s) { return Effective(s[4]) * Plugin.AttackSpeedPerPoint.Value / 100f; }
+        public static float AttackSpeedBonus(int[] s) { return Effective(s[(int)Stat.Dexterity]) * Plugin.AttackSpeedPerPoint.Value / 100f; }
 
         public static Scale[] ScalingOf(ItemDrop.ItemData item)
         {

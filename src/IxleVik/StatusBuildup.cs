@@ -241,14 +241,14 @@ namespace IxleVik
             if (c.IsBoss()) t *= Plugin.BossResistMult.Value;
             // Index 3 is Scarlet Rot. For example, with a base of 50 and 0.1 per health point, a
             // 400 hp creature needs 90, and Rot at 1.4 needs 126.
-            if (s == 3) t *= RotBuildupHarder.Value;      // heavy: slower to build
+            if (s == (int)StatusType.Rot) t *= RotBuildupHarder.Value;      // heavy: slower to build
             // ResistMult grows with each proc, so repeated bursts on the same target need more and
             // more buildup until Tick resets it.
             return t * m.ResistMult[s];
         }
 
         /// A player's resistance to the statuses.
-        public static Stat ResistStat(int s) { return s > 3 ? Stat.Mind : Stat.Endurance; }
+        public static Stat ResistStat(int s) { return s > (int)StatusType.Rot ? Stat.Mind : Stat.Endurance; }
         /// <summary>
         /// The base plus 2 per effective point of the resisting stat, times the growth since the
         /// last reset. For example, a base of 30 with 15 Endurance gives 60 for Bleed.
@@ -479,7 +479,7 @@ namespace IxleVik
                 // A creature's growth resets only after the reset time has passed since its last
                 // proc and all of its meters have drained to zero.
                 if (now - kv.Value.LastProc > Plugin.ResistResetTime.Value && Array.TrueForAll(kv.Value.Value, v => v <= 0f))
-                    for (int i = 0; i < 10; i++) kv.Value.ResistMult[i] = 1f;
+                    for (int i = 0; i < Count; i++) kv.Value.ResistMult[i] = 1f;
             }
             foreach (var c in gone) Meters.Remove(c);
             if (Player.m_localPlayer != null && SoulsData.Ensure())
@@ -487,13 +487,13 @@ namespace IxleVik
                 Decay(PlayerMeter, now, dt, PlayerThreshold);
                 // The player's growth resets on time alone, whatever the meters hold.
                 if (now - PlayerMeter.LastProc > Plugin.ResistResetTime.Value)
-                    for (int i = 0; i < 10; i++) PlayerMeter.ResistMult[i] = 1f;
+                    for (int i = 0; i < Count; i++) PlayerMeter.ResistMult[i] = 1f;
             }
         }
 
         private static void Decay(Meter m, float now, float dt, Func<int, float> threshold)
         {
-            for (int s = 0; s < 10; s++)
+            for (int s = 0; s < Count; s++)
                 if (m.Value[s] > 0f && now - m.LastHit[s] > Plugin.DecayDelay.Value)
                     m.Value[s] = Mathf.Max(0f, m.Value[s] - threshold(s) * Plugin.DecayPerSecond.Value / 100f * dt);
         }

@@ -133,25 +133,25 @@ namespace IxleVik
             // Enemy bar boxes, hidden until needed; each holds one bar per build-up.
             for (int i = 0; i < Pool; i++)
             {
-                RectTransform box = NewRect("Enemy", root, new Vector2(BarW, 10 * Row));
+                RectTransform box = NewRect("Enemy", root, new Vector2(BarW, StatusBuildup.Count * Row));
                 box.anchorMin = box.anchorMax = new Vector2(0.5f, 0.5f);
                 // Pivot at the bottom centre, so the box's anchored position is the point the
                 // stack sits on and rows hang down from its top.
                 box.pivot = new Vector2(0.5f, 0f);
 
-                Image[] barsA = new Image[10], fillsA = new Image[10];
-                for (int s = 0; s < 10; s++) MakeBar(box, s, BarW, BarH, IconSize, Row, out barsA[s], out fillsA[s]);
+                Image[] barsA = new Image[StatusBuildup.Count], fillsA = new Image[StatusBuildup.Count];
+                for (int s = 0; s < StatusBuildup.Count; s++) MakeBar(box, s, BarW, BarH, IconSize, Row, out barsA[s], out fillsA[s]);
                 enemyBoxes.Add(box); enemyBars.Add(barsA); enemyFills.Add(fillsA);
             }
 
             // Player panel, at the bottom centre of the screen.
-            playerBox = NewRect("Player", root, new Vector2(220f, PlayerRow * 10));
+            playerBox = NewRect("Player", root, new Vector2(220f, PlayerRow * StatusBuildup.Count));
             playerBox.anchorMin = playerBox.anchorMax = new Vector2(0.5f, 0f);
             playerBox.pivot = new Vector2(0.5f, 0f);
             playerBox.anchoredPosition = new Vector2(0, 150f);
 
-            playerBars = new Image[10]; playerFills = new Image[10]; playerLabels = new Text[10];
-            for (int s = 0; s < 10; s++)
+            playerBars = new Image[StatusBuildup.Count]; playerFills = new Image[StatusBuildup.Count]; playerLabels = new Text[StatusBuildup.Count];
+            for (int s = 0; s < StatusBuildup.Count; s++)
             {
                 MakeBar(playerBox, s, 220f, PlayerBarH, PlayerIcon, PlayerRow, out playerBars[s], out playerFills[s]);
                 // Stack downward; the row spacing is taller than the bar so the label sits above it.
@@ -246,7 +246,7 @@ namespace IxleVik
         // is what starts the flash. The previous value is stored per character.
         private bool Bursting(Character c, int s, float frac)
         {
-            if (!lastFrac.TryGetValue(c, out float[] prev)) { lastFrac[c] = prev = new float[10]; burstUntil[c] = new float[10]; }
+            if (!lastFrac.TryGetValue(c, out float[] prev)) { lastFrac[c] = prev = new float[StatusBuildup.Count]; burstUntil[c] = new float[StatusBuildup.Count]; }
             float[] until = burstUntil[c];
             // A meter that was above 80% last frame and is under 20% now has just procced; it
             // flashes for 0.45 s.
@@ -327,10 +327,10 @@ namespace IxleVik
 
                     // Which meters this enemy has that are worth showing: shown once built up, and
                     // kept on screen for a short beat after a proc empties them.
-                    float[] fr = new float[10];
-                    bool[] show = new bool[10];
+                    float[] fr = new float[StatusBuildup.Count];
+                    bool[] show = new bool[StatusBuildup.Count];
                     bool any = false;
-                    for (int s = 0; s < 10; s++)
+                    for (int s = 0; s < StatusBuildup.Count; s++)
                     {
                         fr[s] = m.Value[s] / StatusBuildup.Threshold(c, m, s);
                         // The non-short-circuit | makes Bursting run every frame, so it records
@@ -368,17 +368,17 @@ namespace IxleVik
                     if (used < slotOwner.Length && slotOwner[used] != c)
                     {
                         slotOwner[used] = c;
-                        for (int s = 0; s < 10; s++) BuildupFx.For(enemyBars[used][s], enemyFills[used][s]).Reset();
+                        for (int s = 0; s < StatusBuildup.Count; s++) BuildupFx.For(enemyBars[used][s], enemyFills[used][s]).Reset();
                     }
                     box.anchoredPosition = myPos;
                     int rows = 0;
-                    for (int s = 0; s < 10; s++) if (show[s]) rows++;
+                    for (int s = 0; s < StatusBuildup.Count; s++) if (show[s]) rows++;
                     // The box only takes as many rows as there are shown meters, so hidden meters
                     // leave no gaps.
                     box.sizeDelta = new Vector2(myW, rows * Row);
 
                     int row = 0;
-                    for (int s = 0; s < 10; s++)
+                    for (int s = 0; s < StatusBuildup.Count; s++)
                     {
                         Image bar = enemyBars[used][s], fill = enemyFills[used][s];
                         bool vis = show[s];
@@ -403,18 +403,18 @@ namespace IxleVik
         {
             StatusBuildup.Meter m = StatusBuildup.PlayerMeter;
             int row = 0;
-            for (int s = 0; s < 10; s++)
+            for (int s = 0; s < StatusBuildup.Count; s++)
             {
                 float frac = m.Value[s] / StatusBuildup.PlayerThreshold(s);
                 // Frost also shows while frostbite lasts, not only while its meter is up.
-                bool vis = m.Value[s] > 0.5f | (s == 1 && Time.time < StatusBuildup.PlayerFrostbiteUntil) |
+                bool vis = m.Value[s] > 0.5f | (s == (int)StatusType.Frost && Time.time < StatusBuildup.PlayerFrostbiteUntil) |
                     (Player.m_localPlayer != null && Bursting(Player.m_localPlayer, s, frac));
                 playerBars[s].gameObject.SetActive(vis);
                 if (!vis) continue;
                 // Visible rows are repositioned every frame so hidden meters leave no gap in the
                 // panel.
                 playerBars[s].rectTransform.anchoredPosition = new Vector2(0, -row++ * PlayerRow - 10f);
-                bool screen = s == 1 && Time.time < StatusBuildup.PlayerFrostbiteUntil;
+                bool screen = s == (int)StatusType.Frost && Time.time < StatusBuildup.PlayerFrostbiteUntil;
                 playerLabels[s].text = screen
                     ? "Frostbitten (" + (StatusBuildup.PlayerFrostbiteUntil - Time.time).ToString("0") + "s)"
                     : StatusBuildup.Names[s];
