@@ -152,7 +152,7 @@ namespace IxleVik
                         {
                             // Only the part above 1 is halved: a peak of 3 becomes 2, since f = (1
                             // + 1) / 3.
-                            float f = (1f + (peak - 1f) * 0.5f) / peak;
+                            float f = (1f + (peak - 1f) * Hdr) / peak;
                             v = new Color(v.r * f, v.g * f, v.b * f, v.a);
                             c.SetColor(nm, v);
                         }

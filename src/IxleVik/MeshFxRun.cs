@@ -83,7 +83,7 @@ namespace IxleVik
             b.Inst.transform.localScale = new Vector3(1f / Mathf.Max(0.0001f, Mathf.Abs(ls.x)), 1f / Mathf.Max(0.0001f, Mathf.Abs(ls.y)), 1f / Mathf.Max(0.0001f, Mathf.Abs(ls.z)));
             // Particle scale factor, e.g. size 1.2 with no per-status entry gives 1.2 * 0.4 =
             // 0.48.
-            float k = size * 0.4f * (MeshFx.SizeOf.TryGetValue(status, out float e) ? e : 1f);
+            float k = size * MeshFx.SizeMul * (MeshFx.SizeOf.TryGetValue(status, out float e) ? e : 1f);
             b.Ps = b.Inst.GetComponentsInChildren<ParticleSystem>(true);
             Renderer e2 = r;
             Mesh cm = r is SkinnedMeshRenderer smr ? smr.sharedMesh : r.GetComponent<MeshFilter>()?.sharedMesh;
@@ -124,18 +124,18 @@ namespace IxleVik
                     // At most 15 times the authored rate, capped at the larger of the authored
                     // rate and 6000, so the rate never drops: 100 becomes 1500, 1000 becomes 6000,
                     // 8000 stays 8000.
-                    emission.rateOverTimeMultiplier = Mathf.Min(emission.rateOverTimeMultiplier * 15f, Mathf.Max(emission.rateOverTimeMultiplier, 6000f));
+                    emission.rateOverTimeMultiplier = Mathf.Min(emission.rateOverTimeMultiplier * MeshFx.Density, Mathf.Max(emission.rateOverTimeMultiplier, 6000f));
                     for (int i = 0; i < emission.burstCount; i++)
                     {
                         var db = emission.GetBurst(i);
                         var bc = db.count;
                         // Bursts become a constant count, 15 times the authored maximum but never
                         // above 600.
-                        db.count = new ParticleSystem.MinMaxCurve(Mathf.Min(bc.constantMax * 15f, 600f));
+                        db.count = new ParticleSystem.MinMaxCurve(Mathf.Min(bc.constantMax * MeshFx.Density, 600f));
                         emission.SetBurst(i, db);
                     }
                     // Same 15x rule as the rate, with a 15000 cap and at least 1 particle.
-                    main.maxParticles = Mathf.Min(Mathf.Max(1, (int)(main.maxParticles * 15f)), Mathf.Max(main.maxParticles, 15000));
+                    main.maxParticles = Mathf.Min(Mathf.Max(1, (int)(main.maxParticles * MeshFx.Density)), Mathf.Max(main.maxParticles, 15000));
                 }
                 var noise = ps.noise;
                 if (noise.enabled)

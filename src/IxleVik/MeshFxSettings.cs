@@ -67,9 +67,9 @@ namespace IxleVik
                 for (var i = 0; i < Defs.Length; i++)
                 {
                     var d = Defs[i];
-                    vv.Own[i] = c.Bind("Weapon effect - " + Safe(vv.Name), d.Key, -1f, new ConfigDescription(
+                    vv.Own[i] = c.Bind("Weapon effect - " + Safe(vv.Name), d.Key, Defaults.Same, new ConfigDescription(
                         vv.Name + " only: " + d.Desc + " -1 = same as All effects.",
-                        new AcceptableValueRange<float>(-1, d.Max)));
+                        new AcceptableValueRange<float>(Defaults.Same, d.Max)));
                     // Only this effect's template is redone when its own value changes.
                     vv.Own[i].SettingChanged += (_, __) => { vv.Version++; Apply(vv); };
                 }
@@ -219,8 +219,7 @@ namespace IxleVik
         }
 
         /// <summary>
-        /// Defs holds its own copies of these values in Def0, so a change must be made in both
-        /// places.
+        /// Defs takes its Def0 values from these.
         /// </summary>
         public static class Defaults
         {
@@ -240,29 +239,29 @@ namespace IxleVik
         /// </summary>
         static readonly Def[] Defs =
         {
-            new Def { Id = S.Amount, Section = LookSection, Key = "Particle amount", Title = "Particle amount", Def0 = 1f, Min = 0, Max = 2,
+            new Def { Id = S.Amount, Section = LookSection, Key = "Particle amount", Title = "Particle amount", Def0 = Defaults.Amount, Min = 0, Max = 2,
                 Desc = "How many particles the effect makes, as a share of normal (bursts and the particle cap included)." },
-            new Def { Id = S.Strength, Section = LookSection, Key = "Particle strength", Title = "Particle strength", Def0 = 1f, Min = 0, Max = 2,
+            new Def { Id = S.Strength, Section = LookSection, Key = "Particle strength", Title = "Particle strength", Def0 = Defaults.Strength, Min = 0, Max = 2,
                 Desc = "How strong the particles are: below 100% they fade, above 100% they glow brighter." },
-            new Def { Id = S.Glow, Section = LookSection, Key = "Glow layer", Title = "Glow layer", Def0 = 1f, Min = 0, Max = 2,
+            new Def { Id = S.Glow, Section = LookSection, Key = "Glow layer", Title = "Glow layer", Def0 = Defaults.Glow, Min = 0, Max = 2,
                 Desc = "How strong the glow drawn over the weapon is, as a share of normal (0% = no glow)." },
-            new Def { Id = S.Size, Section = LookSection, Key = "Particle size", Title = "Particle size", Def0 = 1f, Min = .5f, Max = 2,
+            new Def { Id = S.Size, Section = LookSection, Key = "Particle size", Title = "Particle size", Def0 = Defaults.Size, Min = .5f, Max = 2,
                 Desc = "How big the particles are, as a share of normal." },
-            new Def { Id = S.Spread, Section = LookSection, Key = "Spread from weapon", Title = "Spread from weapon", Def0 = 0f, Min = 0, Max = .3f,
+            new Def { Id = S.Spread, Section = LookSection, Key = "Spread from weapon", Title = "Spread from weapon", Def0 = Defaults.Spread, Min = 0, Max = .3f,
                 Desc = "How far off the weapon's surface the particles start (0 cm = on the surface; knuckles and claws too)." },
-            new Def { Id = S.Light, Section = LookSection, Key = "Light", Title = "Light", Def0 = 1f, Min = 0, Max = 2,
+            new Def { Id = S.Light, Section = LookSection, Key = "Light", Title = "Light", Def0 = Defaults.Light, Min = 0, Max = 2,
                 Desc = "How bright the effect's light on and around the weapon is, as a share of normal. Bleed, Frostbite, Poison and Death blight have no light." },
-            new Def { Id = S.Follow, Section = RunSection, Key = "Follow the player", Title = "Follow the player", Def0 = 0f, Min = 0, Max = 1, Running = true,
+            new Def { Id = S.Follow, Section = RunSection, Key = "Follow the player", Title = "Follow the player", Def0 = Defaults.Follow, Min = 0, Max = 1, Running = true,
                 Desc = "While you run: how much of your movement the loose particles (sparks, embers, drips) copy, so they don't string out behind you. 0% = they stay where they were let go (normal)." },
-            new Def { Id = S.Trail, Section = RunSection, Key = "Trail length", Title = "Trail length", Def0 = 1f, Min = .1f, Max = 1, Running = true,
+            new Def { Id = S.Trail, Section = RunSection, Key = "Trail length", Title = "Trail length", Def0 = Defaults.Trail, Min = .1f, Max = 1, Running = true,
                 Desc = "While you run: how long loose particles live, as a share of normal. The mist on the weapon isn't changed." },
-            new Def { Id = S.LetGo, Section = RunSection, Key = "Particles let go", Title = "Particles let go", Def0 = 1f, Min = 0, Max = 1, Running = true,
+            new Def { Id = S.LetGo, Section = RunSection, Key = "Particles let go", Title = "Particles let go", Def0 = Defaults.LetGo, Min = 0, Max = 1, Running = true,
                 Desc = "While you run: how many loose particles the effect lets go, as a share of normal." },
-            new Def { Id = S.Brightness, Section = RunSection, Key = "Brightness", Title = "Brightness", Def0 = 1f, Min = .1f, Max = 1, Running = true,
+            new Def { Id = S.Brightness, Section = RunSection, Key = "Brightness", Title = "Brightness", Def0 = Defaults.Brightness, Min = .1f, Max = 1, Running = true,
                 Desc = "While you run: how bright loose particles are, as a share of normal." },
-            new Def { Id = S.StartSpeed, Section = RunSection, Key = "Start speed", Title = "Start speed", Def0 = 4.5f, Min = 0, Max = 10, Running = true,
+            new Def { Id = S.StartSpeed, Section = RunSection, Key = "Start speed", Title = "Start speed", Def0 = Defaults.StartSpeed, Min = 0, Max = 10, Running = true,
                 Desc = "The speed at which the running changes begin (walk about 1.6, jog about 4, run about 7 m/s). Slower, the effect is as normal." },
-            new Def { Id = S.FullSpeed, Section = RunSection, Key = "Full speed", Title = "Full speed", Def0 = 6.5f, Min = .5f, Max = 12, Running = true,
+            new Def { Id = S.FullSpeed, Section = RunSection, Key = "Full speed", Title = "Full speed", Def0 = Defaults.FullSpeed, Min = .5f, Max = 12, Running = true,
                 Desc = "The speed at which the running changes apply in full." },
         };
 
@@ -409,7 +408,7 @@ namespace IxleVik
             {
                 var v = EditingVariant;
                 if (v == null) return;
-                foreach (var e in v.Own) if (e != null) e.Value = -1;
+                foreach (var e in v.Own) if (e != null) e.Value = Defaults.Same;
             }).Active = () => on() && EditingVariant != null && EditingVariant.Own.Any(e => e != null && e.Value >= 0);
 
             foreach (var d in Defs)
@@ -435,7 +434,7 @@ namespace IxleVik
                 GetF = () => { var o = Own(); return o != null && o.Value >= 0 ? o.Value : All[i].Value; },
                 SetF = v => { v = (float)Math.Round(v, 2); var o = Own(); if (o != null) o.Value = Mathf.Max(0, v); else All[i].Value = v; },
                 IsDefault = () => { var o = Own(); return o == null ? Mathf.Abs(All[i].Value - d.Def0) < .005f : o.Value < 0; },
-                Reset = () => { var o = Own(); if (o != null) o.Value = -1; else All[i].Value = d.Def0; },
+                Reset = () => { var o = Own(); if (o != null) o.Value = Defaults.Same; else All[i].Value = d.Def0; },
             });
         }
     }
