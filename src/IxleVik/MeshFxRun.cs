@@ -85,29 +85,29 @@ namespace IxleVik
             // 0.48.
             float k = size * MeshFx.SizeMul * (MeshFx.SizeOf.TryGetValue(status, out float e) ? e : 1f);
             b.Ps = b.Inst.GetComponentsInChildren<ParticleSystem>(true);
-            Renderer e2 = r;
+            Renderer shapeSource = r;
             Mesh cm = r is SkinnedMeshRenderer smr ? smr.sharedMesh : r.GetComponent<MeshFilter>()?.sharedMesh;
             // Mesh-shaped emitters need readable mesh data, so unreadable meshes are replaced by a
             // proxy renderer when one can be built.
             if (cm != null && !cm.isReadable)
             {
-                Renderer r2 = r is SkinnedMeshRenderer p ? MeshFxProxy.Skinned(p, base.transform, size / 1.2f * 1.8f, false) : (r is MeshRenderer p2 ? MeshFxProxy.Rigid(p2) : null);
-                if (r2 != null)
+                Renderer proxy = r is SkinnedMeshRenderer skinned ? MeshFxProxy.Skinned(skinned, base.transform, size / 1.2f * 1.8f, false) : (r is MeshRenderer rigid ? MeshFxProxy.Rigid(rigid) : null);
+                if (proxy != null)
                 {
-                    e2 = r2;
-                    b.Proxy = r2.gameObject;
+                    shapeSource = proxy;
+                    b.Proxy = proxy.gameObject;
                 }
             }
             foreach (ParticleSystem ps in b.Ps)
             {
                 ParticleSystem.ShapeModule shape = ps.shape;
                 if (shape.enabled)
-                    if ((e2 as SkinnedMeshRenderer) is SkinnedMeshRenderer sk)
+                    if ((shapeSource as SkinnedMeshRenderer) is SkinnedMeshRenderer sk)
                     {
                         shape.shapeType = ParticleSystemShapeType.SkinnedMeshRenderer;
                         shape.skinnedMeshRenderer = sk;
                     }
-                    else if (e2 as MeshRenderer is MeshRenderer mr)
+                    else if (shapeSource as MeshRenderer is MeshRenderer mr)
                     {
                         shape.shapeType = ParticleSystemShapeType.MeshRenderer;
                         shape.meshRenderer = mr;

@@ -63,15 +63,14 @@ namespace IxleVik
             BuildVariants();
             foreach (var v in Variants)
             {
-                var vv = v;
                 for (var i = 0; i < Defs.Length; i++)
                 {
                     var d = Defs[i];
-                    vv.Own[i] = c.Bind("Weapon effect - " + Safe(vv.Name), d.Key, Defaults.Same, new ConfigDescription(
-                        vv.Name + " only: " + d.Desc + " -1 = same as All effects.",
+                    v.Own[i] = c.Bind("Weapon effect - " + Safe(v.Name), d.Key, Defaults.Same, new ConfigDescription(
+                        v.Name + " only: " + d.Desc + " -1 = same as All effects.",
                         new AcceptableValueRange<float>(Defaults.Same, d.Max)));
                     // Only this effect's template is redone when its own value changes.
-                    vv.Own[i].SettingChanged += (_, __) => { vv.Version++; Apply(vv); };
+                    v.Own[i].SettingChanged += (_, __) => { v.Version++; Apply(v); };
                 }
             }
 

@@ -457,7 +457,7 @@ namespace IxleVik
         /// <summary>
         /// The rise takes 1.2 s and starts 1.8 below the target spot.
         /// </summary>
-        private const float Time_ = 1.2f, Depth = 1.8f;
+        private const float RiseTime = 1.2f, Depth = 1.8f;
         private Vector3 to;
         private float born;
         private Rigidbody body;
@@ -501,7 +501,7 @@ namespace IxleVik
         private void LateUpdate()
         {
             // Ease-out: most of the way first.
-            float a = (Time.time - born) / Time_;
+            float a = (Time.time - born) / RiseTime;
             if (a >= 1f) { Done(); return; }
             // Ease-out curve e = 1 - (1 - a)². At a = 0.5 (0.6 s in), e = 0.75, so the body is 1.8
             // × 0.25 = 0.45 below its spot.

@@ -632,9 +632,9 @@ namespace IxleVik
             if (kind != null && kind.StartsWith("scroll:") &&
                 character is Player sp && System.Enum.TryParse<Heightmap.Biome>(kind.Substring(7), out var biome))
             {
-                var msg = TalismanScrolls.Read(sp, biome, out var tt, out var ts, out var ta);
+                var msg = TalismanScrolls.Read(sp, biome, out var caption, out var title, out var detail);
                 // the popup shows the result; without it, a message does
-                if (!TalismanPopup.Show(tt, ts, ta))
+                if (!TalismanPopup.Show(caption, title, detail))
                 {
                     sp.Message(MessageHud.MessageType.Center, msg);
                 }
@@ -644,10 +644,10 @@ namespace IxleVik
             if (kind != null && kind.StartsWith("talisman:") && character is Player tp)
             {
                 // Substring(9) drops "talisman:", leaving the talisman id.
-                var msg2 = TalismanScrolls.ReadNamed(tp, kind.Substring(9), out var tt2, out var ts2, out var ta2);
-                if (!TalismanPopup.Show(tt2, ts2, ta2, kind.Substring(9)))
+                var msg = TalismanScrolls.ReadNamed(tp, kind.Substring(9), out var caption, out var title, out var detail);
+                if (!TalismanPopup.Show(caption, title, detail, kind.Substring(9)))
                 {
-                    tp.Message(MessageHud.MessageType.Center, msg2);
+                    tp.Message(MessageHud.MessageType.Center, msg);
                 }
                 Plugin.Log.LogInfo($"Used {itemName}");
                 return;

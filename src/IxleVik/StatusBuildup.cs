@@ -568,16 +568,16 @@ namespace IxleVik
             if (target == null || amount <= 0f || target.IsDead() || Immune(target, s)) return;
             // Each of these lockout checks drops new buildup while that status's burst is still
             // running, for the player and for creatures alike.
-            if (s == StatusType.Bleed && Time.time < (target == player ? PlayerBleedUntil : Meters.TryGetValue(target, out var bm) ? bm.BleedUntil : 0f)) return;
-            if (s == StatusType.Frost && Time.time < (target == player ? PlayerFrostbiteUntil : Meters.TryGetValue(target, out var fm) ? fm.FrostbiteUntil : 0f)) return;
-            if (s == StatusType.Poison && Time.time < (target == player ? PlayerPoisonUntil : Meters.TryGetValue(target, out var pm) ? pm.PoisonUntil : 0f)) return;
-            if (s == StatusType.Rot && Time.time < (target == player ? PlayerRotUntil : Meters.TryGetValue(target, out var wm) ? wm.RotUntil : 0f)) return;
-            if (s == StatusType.Burn && Time.time < (target == player ? PlayerBurnUntil : Meters.TryGetValue(target, out var um) ? um.BurnUntil : 0f)) return;
-            if (s == StatusType.Shock && Time.time < (target == player ? PlayerShockUntil : Meters.TryGetValue(target, out var nm) ? nm.ShockUntil : 0f)) return;
-            if (s == StatusType.Banish && Time.time < (target == player ? PlayerBanishUntil : Meters.TryGetValue(target, out var om) ? om.BanishUntil : 0f)) return;
+            if (s == StatusType.Bleed && Time.time < (target == player ? PlayerBleedUntil : Meters.TryGetValue(target, out var bleedMeter) ? bleedMeter.BleedUntil : 0f)) return;
+            if (s == StatusType.Frost && Time.time < (target == player ? PlayerFrostbiteUntil : Meters.TryGetValue(target, out var frostMeter) ? frostMeter.FrostbiteUntil : 0f)) return;
+            if (s == StatusType.Poison && Time.time < (target == player ? PlayerPoisonUntil : Meters.TryGetValue(target, out var poisonMeter) ? poisonMeter.PoisonUntil : 0f)) return;
+            if (s == StatusType.Rot && Time.time < (target == player ? PlayerRotUntil : Meters.TryGetValue(target, out var rotMeter) ? rotMeter.RotUntil : 0f)) return;
+            if (s == StatusType.Burn && Time.time < (target == player ? PlayerBurnUntil : Meters.TryGetValue(target, out var burnMeter) ? burnMeter.BurnUntil : 0f)) return;
+            if (s == StatusType.Shock && Time.time < (target == player ? PlayerShockUntil : Meters.TryGetValue(target, out var shockMeter) ? shockMeter.ShockUntil : 0f)) return;
+            if (s == StatusType.Banish && Time.time < (target == player ? PlayerBanishUntil : Meters.TryGetValue(target, out var banishMeter) ? banishMeter.BanishUntil : 0f)) return;
             // Madness has no lockout on the player; PlayerProc never sets one.
-            if (s == StatusType.Madness && target != player && Meters.TryGetValue(target, out var ym) && Time.time < ym.MadnessUntil) return;
-            if (s == StatusType.Sleep && (target == player ? Time.time < PlayerSleepUntil : Meters.TryGetValue(target, out var zm) && Time.time < zm.SleepUntil)) return;
+            if (s == StatusType.Madness && target != player && Meters.TryGetValue(target, out var madnessMeter) && Time.time < madnessMeter.MadnessUntil) return;
+            if (s == StatusType.Sleep && (target == player ? Time.time < PlayerSleepUntil : Meters.TryGetValue(target, out var sleepMeter) && Time.time < sleepMeter.SleepUntil)) return;
 
             if (target == player)
             {

@@ -583,7 +583,7 @@ namespace IxleVik
 
         private static readonly Color Dream = new Color(0.62f, 0.30f, 1f);
 
-        internal static void Tint(GameObject go, Color Rot)
+        internal static void Tint(GameObject go, Color tint)
         {
             foreach (ParticleSystem ps in go.GetComponentsInChildren<ParticleSystem>(true))
             {
@@ -592,7 +592,7 @@ namespace IxleVik
                 // The existing start alpha is kept only for a single-colour start. Any other mode
                 // becomes fully opaque.
                 float alpha = mm.mode == ParticleSystemGradientMode.Color ? mm.color.a : 1f;
-                main.startColor = new ParticleSystem.MinMaxGradient(new Color(Rot.r, Rot.g, Rot.b, alpha));
+                main.startColor = new ParticleSystem.MinMaxGradient(new Color(tint.r, tint.g, tint.b, alpha));
 
                 ParticleSystem.ColorOverLifetimeModule col = ps.colorOverLifetime;
                 if (col.enabled)
@@ -600,7 +600,7 @@ namespace IxleVik
                     Gradient g = new Gradient();
                     // The colour fades to 60% of the tint over each particle's life. The alpha
                     // keys are kept, or a plain fade-out is used if there is no gradient.
-                    g.colorKeys = new[] { new GradientColorKey(Rot, 0f), new GradientColorKey(Rot * 0.6f, 1f) };
+                    g.colorKeys = new[] { new GradientColorKey(tint, 0f), new GradientColorKey(tint * 0.6f, 1f) };
                     g.alphaKeys = col.color.gradient != null
                         ? col.color.gradient.alphaKeys
                         : new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0f, 1f) };
