@@ -612,7 +612,7 @@ namespace IxleVik
             {
                 if (inProc || hit == null) return;
                 var player = Player.m_localPlayer;
-                if (player == null || __instance == player || __instance.IsDead() || hit.GetAttacker() != (Character)player || !SoulsData.Ensure()) return;
+                if (player == null || __instance == player || __instance.IsDead() || hit.GetAttacker() != player || !SoulsData.Ensure()) return;
                 try
                 {
                     // The meter is created before the buildup is worked out, so a first hit that
@@ -657,7 +657,7 @@ namespace IxleVik
                     // The power-attack multiplier is applied last and scales every status. For
                     // example, 25 Bleed with Arcane giving ×1.4 becomes 35, and a power multiplier
                     // of 1.5 makes it 52.5.
-                    if (Secondary((Humanoid)player))
+                    if (Secondary(player))
                         for (int i = 0; i < Count; i++) buildup[i] *= Plugin.PowerAttackBuildup.Value;
 
                     for (int i = 0; i < Count; i++)
@@ -688,7 +688,7 @@ namespace IxleVik
             private static void Prefix(Character __instance, HitData hit)
             {
                 var player = Player.m_localPlayer;
-                if (__instance != (Character)player || hit == null || player.IsDead() || !SoulsData.Ensure()) return;
+                if (__instance != player || hit == null || player.IsDead() || !SoulsData.Ensure()) return;
                 var attacker = hit.GetAttacker();
                 // Only hits with a non-player attacker build status on the player. PlayerProc's
                 // own burst hit sets no attacker, so it stops here and cannot recurse.

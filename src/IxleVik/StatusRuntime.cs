@@ -125,7 +125,7 @@ namespace IxleVik
             enemyBoxes.Clear(); enemyBars.Clear(); enemyFills.Clear();
 
             root = new GameObject("IxleVik_StatusHud", typeof(RectTransform)).GetComponent<RectTransform>();
-            ((RectTransform)root.transform).SetParent(canvas.transform, false);
+            root.SetParent(canvas.transform, false);
             root.anchorMin = Vector2.zero;
             root.anchorMax = Vector2.one;
             root.offsetMin = root.offsetMax = Vector2.zero;

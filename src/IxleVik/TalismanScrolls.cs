@@ -164,8 +164,7 @@ namespace IxleVik
         }
 
         public static string Read(Player p, Heightmap.Biome b) {
-            string caption, name, effect;
-            return Read(p, b, out caption, out name, out effect);
+            return Read(p, b, out _, out _, out _);
         }
 
         public static string Read(Player p, Heightmap.Biome b,

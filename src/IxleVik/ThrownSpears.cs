@@ -28,7 +28,7 @@ namespace IxleVik
                 ItemDrop.ItemData item = __instance.m_spawnItem;
                 // Only the local player's own projectile with a spawn item is recorded. Anything
                 // else leaves 0, which means no tag.
-                pendingThrower = self != null && item != null && Owner(__instance) == (Character)self
+                pendingThrower = self != null && item != null && Owner(__instance) == self
                     ? self.GetPlayerID() : 0L;
             }
 
