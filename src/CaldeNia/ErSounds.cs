@@ -48,13 +48,19 @@ internal sealed class ErSounds : MonoBehaviour
     private static bool _tried;
     private static AudioMixerGroup _sfx;
 
+    /// <summary>The character's sound host, added on first use.</summary>
+    private static ErSounds HostOn(Character who)
+    {
+        ErSounds host = who.GetComponent<ErSounds>();
+        return host != null ? host : who.gameObject.AddComponent<ErSounds>();
+    }
+
     public static void PlaySignature(Character who, string clip, float late = 0f)
     {
         // Only trees owned by this clip are scheduled. Sounds shared with other clips are left
         // out.
         if (!Settings.GuardCounterSound.Value || who == null || !Load() || !Clips.TryGetValue(clip, out List<(float At, int Tree)> sounds)) return;
-        ErSounds host = who.GetComponent<ErSounds>();
-        if (host == null) host = who.gameObject.AddComponent<ErSounds>();
+        ErSounds host = HostOn(who);
         int mine = 0;
         foreach ((float At, int tree) in sounds)
             if (Own(tree, clip))
@@ -74,8 +80,7 @@ internal sealed class ErSounds : MonoBehaviour
     public static void Preload(Character who)
     {
         if (who == null) return;
-        ErSounds host = who.GetComponent<ErSounds>();
-        if (host == null) host = who.gameObject.AddComponent<ErSounds>();
+        ErSounds host = HostOn(who);
         host.Clip(GuardBreakFile);
         host.Clip(ParryFile);
         foreach (uint pick in IxleVik.ErPort.ErSoundBake.Fixed)
@@ -91,8 +96,7 @@ internal sealed class ErSounds : MonoBehaviour
     public static void PlayGuardBreak(Character who)
     {
         if (who == null || Settings.GuardBreakVolume.Value <= 0) return;
-        ErSounds host = who.GetComponent<ErSounds>();
-        if (host == null) host = who.gameObject.AddComponent<ErSounds>();
+        ErSounds host = HostOn(who);
         AudioClip clip = host.Clip(GuardBreakFile);
         // At a setting of 100, the guard break plays at 0.79.
         if (clip != null) host.Emit(clip, Settings.GuardBreakVolume.Value / 100f * GuardBreakGain, 1f);
@@ -101,16 +105,13 @@ internal sealed class ErSounds : MonoBehaviour
     public static void PreloadRecording(Character who, string file)
     {
         if (who == null) return;
-        ErSounds host = who.GetComponent<ErSounds>();
-        if (host == null) host = who.gameObject.AddComponent<ErSounds>();
-        host.Clip(file);
+        HostOn(who).Clip(file);
     }
 
     public static void PlayRecording(Character who, string file, float volume)
     {
         if (who == null) return;
-        ErSounds host = who.GetComponent<ErSounds>();
-        if (host == null) host = who.gameObject.AddComponent<ErSounds>();
+        ErSounds host = HostOn(who);
         AudioClip clip = host.Clip(file);
         if (clip != null) host.Emit(clip, volume, 1f);
     }
@@ -120,8 +121,7 @@ internal sealed class ErSounds : MonoBehaviour
     public static void PlayParry(Character who)
     {
         if (who == null) return;
-        ErSounds host = who.GetComponent<ErSounds>();
-        if (host == null) host = who.gameObject.AddComponent<ErSounds>();
+        ErSounds host = HostOn(who);
         AudioClip clip = host.Clip(ParryFile);
         if (clip != null) host.Emit(clip, Settings.ParryVolume.Value / 100f, 1f);
     }
