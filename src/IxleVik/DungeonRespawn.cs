@@ -117,7 +117,8 @@ internal static class DungeonRespawn
         // The room prefabs stay loaded until the fill is placed, and the rolls toggle children of
         // those shared assets, so their active states are put back afterwards.
         foreach (var r in rooms) r.room.m_prefab.Load();
-        var states = rooms.SelectMany(r => r.room.m_prefab.Asset.GetComponentsInChildren<Transform>(true))
+        var states = rooms.Select(r => r.room.m_prefab.Asset).Distinct()
+            .SelectMany(prefab => prefab.GetComponentsInChildren<Transform>(true))
             .Select(t => (obj: t.gameObject, active: t.gameObject.activeSelf)).ToList();
         var placements = Placements(dg, rooms);
 
