@@ -167,7 +167,11 @@ namespace IxleVik.Tests
             var source = new ErExtract.Source(Game());
             var gathered = ErExtract.Gather(source, null);
             string path = Path.Combine(Path.GetTempPath(), $"erextract-{Guid.NewGuid():N}.bin");
-            File.WriteAllBytes(path, ErExport.Export(ErExtract.Generate(source, gathered)));
+            // An air arm that is None for a weapon is left out, as in the other tables.
+            string text = ErExtract.Generate(source, gathered)
+                .Replace("Some(match (w, heavy, two_hand) {\n", "Some(match (w, heavy, two_hand) {\n        (1, true, true) => None,\n")
+                .Replace("Option<AirAttackDef> {\n    Some(match w {\n", "Option<AirAttackDef> {\n    Some(match w {\n        1 => None,\n");
+            File.WriteAllBytes(path, ErExport.Export(text));
             try { ErData.Load(path); } finally { File.Delete(path); }
 
             Assert.Equal(ErExtract.Weapons.Length, ErData.Weapons.Length);

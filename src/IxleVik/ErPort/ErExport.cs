@@ -198,10 +198,11 @@ namespace IxleVik.ErPort
             {
                 foreach (bool heavy in new[] { false, true })
                     foreach (bool weak in new[] { false, true })
-                        if (airFn.TryGetValue(Key(new Tup(new object[] { (double)w, heavy, weak })), out object hit))
-                            air.Add((new[] { w, weak ? 1 : 0, heavy ? 1 : 0 }, (Dictionary<string, object>)hit));
-                if (airPairedFn.TryGetValue(Key((double)w), out object paired))
-                    air.Add((new[] { w, 0, 2 }, (Dictionary<string, object>)paired));
+                        if (airFn.TryGetValue(Key(new Tup(new object[] { (double)w, heavy, weak })), out object hit) &&
+                            hit is Dictionary<string, object> d)
+                            air.Add((new[] { w, weak ? 1 : 0, heavy ? 1 : 0 }, d));
+                if (airPairedFn.TryGetValue(Key((double)w), out object paired) && paired is Dictionary<string, object> pd)
+                    air.Add((new[] { w, 0, 2 }, pd));
             }
             o.U32(air.Count);
             foreach (var (key, d) in air)
